@@ -1,0 +1,644 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+
+namespace MelreVo;
+
+public partial class MainWindow : BrimeVanWindow
+{
+    internal Grid ShellRoot = new();
+    internal TextBlock HeaderLogoMonogram = new();
+    internal ToggleButton HeaderMoreToggle = new();
+    internal Border WorkspaceSurface = new();
+    internal Grid MainInteractionRoot = new();
+    internal ColumnDefinition InvoiceRailColumn = new();
+    internal TextBox VehicleLookupOdometerInput = new();
+    internal Grid SharedWorkspaceLayer = new();
+    internal CustomerConfirmationView CustomerConfirmationHost = new();
+    internal WorkforceView WorkforceWorkspace = new();
+    internal ColumnDefinition StickyOneScreenSaleColumn = new();
+    internal ScrollViewer CardScrollViewer = new();
+    internal ColumnDefinition BodyOneScreenSaleColumn = new();
+    internal ItemsControl CardItemsControl = new();
+    internal Border RemoteScreenshotConsentOverlayRoot = new();
+    internal Border OneScreenStyleOverlayRoot = new();
+    internal Button OneScreenStylePitProButton = new();
+    internal Border AutoDataPreviewLegacyRoot = new();
+    internal Border AutoDataPreviewRoot = new();
+    internal Border AutoDataEnhancedServicesOverlayRoot = new();
+    internal Border AutoDataLineOverlayRoot = new();
+    internal Border AutoDataPaymentOverlayRoot = new();
+    internal Border AutoDataTechOverlayRoot = new();
+    internal Border AutoDataCustomerOverlayRoot = new();
+    internal TextBox AutoDataPreviewCustomerSearchBox = new();
+    internal TextBox AutoDataPreviewCustomerDraftNameBox = new();
+    internal Border AutoDataVehicleFinderOverlayRoot = new();
+    internal TextBox AutoDataPreviewVehicleSearchBox = new();
+    internal TextBox AutoDataPreviewManualVinBox = new();
+    internal Border FeedbackOverlayRoot = new();
+    internal ScrollViewer FeedbackMessageScrollViewer = new();
+    internal Border SyncConflictOverlayRoot = new();
+    internal Border OpenOrderActionOverlayRoot = new();
+    internal Button OpenOrderActionOpenButton = new();
+    internal Border StartNewOverlayRoot = new();
+    internal Border StickerIntervalOverlayRoot = new();
+    internal TextBox StickerCustomMilesBox = new();
+    internal Border CustomStickerOverlayRoot = new();
+    internal Border PrintProfileOverlayRoot = new();
+    internal Border EnhancedStickerDesignerOverlayRoot = new();
+    internal TextBox StickerContentTemplateBox = new();
+    internal Canvas EnhancedStickerPreviewText = new();
+    internal Border StaffSwitchOverlayRoot = new();
+    internal PasswordBox StaffSwitchPinPasswordBox = new();
+    internal Border LoginBlockOverlayRoot = new();
+    internal Border FirstSetupTechOverlayRoot = new();
+    internal Border SettingsPinOverlayRoot = new();
+    internal TextBox CashDrawerReasonTextBox = new();
+    internal PasswordBox SettingsPinPasswordBox = new();
+    internal Border PaymentOverlayRoot = new();
+    internal Border OrderStaffOverlayRoot = new();
+    internal Border FleetSearchOverlayRoot = new();
+    internal Border ManualCardBrandOverlayRoot = new();
+    internal Border TerminalSelectionOverlayRoot = new();
+    internal Border TerminalProcessingOverlayRoot = new();
+    internal Border PrintProcessingOverlayRoot = new();
+    internal Border PrintErrorOverlayRoot = new();
+    internal Border CustomerInfoOverlayRoot = new();
+    internal Border SpecOverlayRoot = new();
+    internal DataGrid SpecHistoryOrdersGrid = new();
+    internal Border InvoiceEditOverlayRoot = new();
+    internal TextBox InvoiceEditPriceBox = new();
+    internal Border PaidReceiptNotesOverlayRoot = new();
+    internal TextBox PaidRecommendationFilterBox = new();
+    internal TextBox PaidReceiptNotesBox = new();
+    internal Border ReceiptEmailOverlayRoot = new();
+    internal Border ReceiptEmailResultOverlayRoot = new();
+    internal Border ManufacturerRecommendationsOverlayRoot = new();
+    internal Border OilResetOverlayRoot = new();
+    internal Border NotesOverlayRoot = new();
+    internal Border CreateProductOverlayRoot = new();
+    internal TextBox CreateProductPartNumberBox = new();
+    internal Border CreateCustomServiceEntryOverlayRoot = new();
+    internal TextBox CreateCustomServiceEntryNameBox = new();
+    internal PriceBookIconPickerView PriceBookIconPickerRoot = new();
+    internal Border PricePromptOverlayRoot = new();
+    internal TextBox PricePromptQtyBox = new();
+    internal TextBox PricePromptUnitPriceBox = new();
+    internal TextBox PricePromptBaseQtyBox = new();
+    internal TextBox PricePromptBasePriceBox = new();
+    internal TextBox PricePromptExtraPriceBox = new();
+    internal TextBox PricePromptStockQuantityBox = new();
+    internal Border InvoiceActionsOverlayRoot = new();
+    internal Border CustomInvoiceItemOverlayRoot = new();
+    internal TextBox CustomInvoiceItemNameBox = new();
+    internal TextBox CustomInvoiceItemPriceBox = new();
+    internal Border DiscountOpenOrdersVisualScrim = new();
+    internal DiscountOverlayView DiscountOverlayRoot = new();
+    internal Border ChoiceOverlayRoot = new();
+    internal StoreShiftOverlayView StoreShiftOverlayRoot = new();
+    internal Border TimeClockPromptOverlayRoot = new();
+    internal CashEntryOverlayView CashEntryOverlayRoot = new();
+    internal Border ReportCustomRangeOverlayRoot = new();
+    internal Border ReportCostSettingsOverlayRoot = new();
+    internal Border OrderAdjustmentOverlayRoot = new();
+    internal ReleaseDetailsOverlayView ReleaseDetailsOverlayRoot = new();
+    internal Border EodOpenOrdersOverlayRoot = new();
+    internal UpdateStatusOverlayView UpdateStatusOverlayRoot = new();
+    internal UpdateReadyOverlayView UpdateReadyOverlayRoot = new();
+    internal EnvironmentSwitchOverlayView EnvironmentSwitchOverlayRoot = new();
+    internal Border OneScreenOdometerOverlayRoot = new();
+    internal TextBox OneScreenOdometerCompactBox = new();
+    internal TextBox OneScreenOdometerBox = new();
+    internal Border OneScreenOdometerHistoryOverlayRoot = new();
+    internal Border OneScreenSaleDetailsOverlayRoot = new();
+    internal Border OneScreenPlateOverlayRoot = new();
+    internal ComboBox OneScreenPlateStateBox = new();
+    internal TextBox OneScreenPlateBox = new();
+    internal Border OneScreenVinOverlayRoot = new();
+    internal TextBox OneScreenVinBox = new();
+    internal Border RequiredDriveChoiceOverlayRoot = new();
+    internal Button RequiredDriveChoiceCancelButton = new();
+    internal Border RequiredEngineChoiceOverlayRoot = new();
+    internal Border DriveChoiceOverlayRoot = new();
+    internal Button DriveChoiceCancelButton = new();
+    internal Button DriveChoiceNoButton = new();
+    internal Button DriveChoiceYesButton = new();
+    internal Border ManualOilCapacityOverlayRoot = new();
+    internal TextBox ManualOilCapacityBox = new();
+    internal Border ServiceCategorySettingsOverlayRoot = new();
+    internal TextBox ServiceCategoryDisplayNameBox = new();
+    internal Border OneScreenFleetOverlayRoot = new();
+    internal Border OneScreenFleetDialog = new();
+    internal TextBox OneScreenFleetSearchBox = new();
+    internal TextBox OneScreenFleetCompanyNameBox = new();
+    internal Border OneScreenCustomerOverlayRoot = new();
+    internal Border OneScreenCustomerDialog = new();
+    internal TextBox OneScreenCustomerSearchBox = new();
+    internal TextBox OneScreenCustomerFirstNameBox = new();
+    internal TextBox OneScreenCustomerPhoneBox = new();
+    internal Border OneScreenCustomerVehicleOverlayRoot = new();
+    internal Border OneScreenCustomerVehicleDialog = new();
+    internal TextBox OneScreenCustomerVehicleFilterBox = new();
+    internal Border OneScreenVehicleOverlayRoot = new();
+    internal Border OneScreenVehicleDialog = new();
+    internal TextBox OneScreenVehicleSearchBox = new();
+    internal TextBox OneScreenManualVinBox = new();
+    internal Button OneScreenManualDecodeButton = new();
+    internal Border QuickSaleVehicleOverlayRoot = new();
+    internal TextBox QuickSaleVehicleLookupInput = new();
+    internal Border F1ServiceSummaryOverlayRoot = new();
+    internal Button F1TransactionBreakdownCloseButton = new();
+    internal FleetPaymentView FleetPaymentOverlayRoot = new();
+    internal OrderPhotoOverlayView OrderPhotoOverlayRoot = new();
+    internal RewardsOverlayView RewardsOverlayRoot = new();
+    internal RewardStatementPromptOverlayView RewardStatementPromptOverlayRoot = new();
+    internal Border VehicleFitmentLoadingOverlayRoot = new();
+    internal BusyOverlayView BusyOverlayRoot = new();
+
+    /// <summary>
+    /// This must run only once. A second call would re-add the same field instances to new parents,
+    /// and WPF throws InvalidOperationException when an element that already has a logical parent
+    /// is added again. Every handler would also be attached twice.
+    /// </summary>
+    public void InitializeComponent()
+    {
+        ShellRoot.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        ShellRoot.RowDefinitions.Add(new RowDefinition());
+
+        ShellRoot.Children.Add(CreateHeader());
+
+        WorkspaceSurface.Child = CreateMainInteraction();
+        Grid.SetRow(WorkspaceSurface, 1);
+        ShellRoot.Children.Add(WorkspaceSurface);
+
+        AddSupportOverlays();
+        AddAutoDataOverlays();
+        AddOrderAndStickerOverlays();
+        AddStaffAndPaymentOverlays();
+        AddInvoiceOverlays();
+        AddShiftAndUpdateOverlays();
+        AddOneScreenOverlays();
+        AddSummaryAndStatusOverlays();
+
+        Content = ShellRoot;
+    }
+
+    private UIElement CreateHeader()
+    {
+        var header = new StackPanel { Orientation = Orientation.Horizontal };
+
+        // A Grid with no Background is only hit-tested where its children draw. Clicks therefore
+        // land only on the rendered monogram text, not on the empty area of the logo.
+        var logo = new Grid();
+        logo.MouseLeftButtonDown += HeaderLogo_MouseLeftButtonDown;
+        logo.Children.Add(HeaderLogoMonogram);
+        header.Children.Add(logo);
+
+        header.Children.Add(HeaderMoreToggle);
+        return header;
+    }
+
+    private UIElement CreateMainInteraction()
+    {
+        MainInteractionRoot.ColumnDefinitions.Add(new ColumnDefinition());
+        // InvoiceRailColumn is a field so its width can be set elsewhere. Nothing is placed in it
+        // here, and the workspace occupies column 0.
+        MainInteractionRoot.ColumnDefinitions.Add(InvoiceRailColumn);
+
+        var workspace = new DockPanel();
+
+        var lookupBar = new StackPanel { Orientation = Orientation.Horizontal };
+        lookupBar.Children.Add(CreateButton(ServiceCategorySettings_Click));
+        lookupBar.Children.Add(VehicleLookupOdometerInput);
+        // Docking to the top and bottom must be set before SharedWorkspaceLayer is added, so that
+        // the bars claim their space first.
+        DockPanel.SetDock(lookupBar, Dock.Top);
+        workspace.Children.Add(lookupBar);
+
+        var footer = new StackPanel { Orientation = Orientation.Horizontal };
+        footer.Children.Add(CreateButton(ShiftSummary_Click));
+        footer.Children.Add(CreateButton(VersionDetails_Click));
+        footer.Children.Add(CreateButton(FeedbackOpen_Click));
+        footer.Children.Add(CreateButton(VersionDetails_Click));
+        footer.Children.Add(CreateButton(FeedbackOpen_Click));
+        footer.Children.Add(CreateButton(RemoteSupportStop_Click));
+        DockPanel.SetDock(footer, Dock.Bottom);
+        workspace.Children.Add(footer);
+
+        // All three children share the Grid's single cell and overlap. The card area, added last,
+        // draws on top unless the others are made visible over it or it is collapsed.
+        SharedWorkspaceLayer.Children.Add(CustomerConfirmationHost);
+        SharedWorkspaceLayer.Children.Add(WorkforceWorkspace);
+        SharedWorkspaceLayer.Children.Add(CreateCardArea());
+        // A DockPanel lets its last child fill the remaining space, so SharedWorkspaceLayer has to
+        // be added after the top and bottom bars.
+        workspace.Children.Add(SharedWorkspaceLayer);
+
+        MainInteractionRoot.Children.Add(workspace);
+        return MainInteractionRoot;
+    }
+
+    private UIElement CreateCardArea()
+    {
+        var cardArea = new DockPanel();
+
+        var stickyHeader = new Grid();
+        stickyHeader.ColumnDefinitions.Add(new ColumnDefinition());
+        // The column definitions are fields so that code can resize them later. The sticky header
+        // and the body each get their own column, and each has its own button in column 1, so both
+        // columns have to be changed together to keep them aligned.
+        stickyHeader.ColumnDefinitions.Add(StickyOneScreenSaleColumn);
+        var stickyOtherVehiclesButton = CreateButton(OneScreenOtherVehicles_Click);
+        Grid.SetColumn(stickyOtherVehiclesButton, 1);
+        stickyHeader.Children.Add(stickyOtherVehiclesButton);
+        DockPanel.SetDock(stickyHeader, Dock.Top);
+        cardArea.Children.Add(stickyHeader);
+
+        var body = new Grid();
+        body.ColumnDefinitions.Add(new ColumnDefinition());
+        body.ColumnDefinitions.Add(BodyOneScreenSaleColumn);
+        var bodyOtherVehiclesButton = CreateButton(OneScreenOtherVehicles_Click);
+        Grid.SetColumn(bodyOtherVehiclesButton, 1);
+        body.Children.Add(bodyOtherVehiclesButton);
+        // The handler is attached before the control enters the tree, so the first layout pass
+        // already raises SizeChanged into it.
+        CardItemsControl.SizeChanged += CardItemsControl_SizeChanged;
+        // With no Grid.SetColumn call this stays in column 0, beside the button in column 1.
+        body.Children.Add(CardItemsControl);
+
+        // Only the body scrolls. The sticky header is docked outside the ScrollViewer, so it stays
+        // in view while the cards scroll.
+        CardScrollViewer.Content = body;
+        cardArea.Children.Add(CardScrollViewer);
+        return cardArea;
+    }
+
+    private void AddSupportOverlays()
+    {
+        AddOverlay(Overlay(RemoteScreenshotConsentOverlayRoot));
+        AddOverlay(Overlay(OneScreenStyleOverlayRoot, OneScreenStylePitProButton));
+    }
+
+    private void AddAutoDataOverlays()
+    {
+        AddOverlay(Overlay(AutoDataPreviewLegacyRoot));
+
+        // The nested overlays live inside AutoDataPreviewRoot's StackPanel rather than in
+        // ShellRoot. They are stacked vertically within it, not layered over the window, and they
+        // only show while AutoDataPreviewRoot is visible.
+        AddOverlay(Overlay(AutoDataPreviewRoot,
+            CreateComboBox(AutoDataPreviewVoidDropDown_SelectionChanged),
+            Overlay(AutoDataEnhancedServicesOverlayRoot),
+            Overlay(AutoDataLineOverlayRoot),
+            Overlay(AutoDataPaymentOverlayRoot),
+            Overlay(AutoDataTechOverlayRoot),
+            Overlay(AutoDataCustomerOverlayRoot,
+                AutoDataPreviewCustomerSearchBox,
+                AutoDataPreviewCustomerDraftNameBox),
+            Overlay(AutoDataVehicleFinderOverlayRoot,
+                AutoDataPreviewVehicleSearchBox,
+                CreateButton(AutoDataPreviewVehicleShowManual_Click),
+                AutoDataPreviewManualVinBox,
+                CreateButton(AutoDataPreviewVehicleDecodeVin_Click),
+                CreateVehicleSelectors(),
+                CreateButton(AutoDataPreviewVehicleShowSearch_Click),
+                CreateButton(AutoDataPreviewVehicleUseManual_Click))));
+
+        var feedbackThreads = new ListBox();
+        feedbackThreads.SelectionChanged += FeedbackThreadSelectionChanged;
+        AddOverlay(Overlay(FeedbackOverlayRoot,
+            CreateButton(FeedbackRefresh_Click),
+            CreateButton(FeedbackCancel_Click),
+            CreateButton(FeedbackNewThread_Click),
+            CreateButton(RemoteSupportRequest_Click),
+            CreateButton(RemoteSupportStop_Click),
+            feedbackThreads,
+            FeedbackMessageScrollViewer,
+            CreateButton(FeedbackSubmit_Click)));
+
+        AddOverlay(Overlay(SyncConflictOverlayRoot,
+            CreateButton(SyncConflictCancel_Click),
+            CreateButton(SyncConflictDiscard_Click),
+            CreateButton(SyncConflictRetry_Click)));
+    }
+
+    private void AddOrderAndStickerOverlays()
+    {
+        AddOverlay(Overlay(OpenOrderActionOverlayRoot, OpenOrderActionOpenButton));
+        AddOverlay(Overlay(StartNewOverlayRoot));
+        AddOverlay(Overlay(StickerIntervalOverlayRoot, StickerCustomMilesBox));
+        AddOverlay(Overlay(CustomStickerOverlayRoot));
+        AddOverlay(Overlay(PrintProfileOverlayRoot));
+        AddOverlay(Overlay(EnhancedStickerDesignerOverlayRoot,
+            StickerContentTemplateBox,
+            EnhancedStickerPreviewText));
+    }
+
+    private void AddStaffAndPaymentOverlays()
+    {
+        AddOverlay(Overlay(StaffSwitchOverlayRoot, StaffSwitchPinPasswordBox));
+        AddOverlay(Overlay(LoginBlockOverlayRoot));
+        AddOverlay(Overlay(FirstSetupTechOverlayRoot));
+        AddOverlay(Overlay(SettingsPinOverlayRoot, CashDrawerReasonTextBox, SettingsPinPasswordBox));
+        AddOverlay(Overlay(PaymentOverlayRoot));
+        AddOverlay(Overlay(OrderStaffOverlayRoot));
+        AddOverlay(Overlay(FleetSearchOverlayRoot));
+        AddOverlay(Overlay(ManualCardBrandOverlayRoot));
+        AddOverlay(Overlay(TerminalSelectionOverlayRoot));
+        AddOverlay(Overlay(TerminalProcessingOverlayRoot));
+        AddOverlay(Overlay(PrintProcessingOverlayRoot));
+        AddOverlay(Overlay(PrintErrorOverlayRoot));
+        AddOverlay(Overlay(CustomerInfoOverlayRoot));
+
+        // The double-click handler goes on the grid as a whole, so it also fires for clicks on
+        // headers or empty space, not only on rows.
+        SpecHistoryOrdersGrid.MouseDoubleClick += SpecHistoryOrdersGrid_MouseDoubleClick;
+        AddOverlay(Overlay(SpecOverlayRoot, SpecHistoryOrdersGrid));
+    }
+
+    private void AddInvoiceOverlays()
+    {
+        AddOverlay(Overlay(InvoiceEditOverlayRoot,
+            InvoiceEditPriceBox,
+            CreateButton(InvoiceEditCancel_Click),
+            CreateButton(InvoiceEditDelete_Click),
+            CreateButton(InvoiceEditSave_Click)));
+
+        AddOverlay(Overlay(PaidReceiptNotesOverlayRoot, PaidRecommendationFilterBox, PaidReceiptNotesBox));
+        AddOverlay(Overlay(ReceiptEmailOverlayRoot));
+        AddOverlay(Overlay(ReceiptEmailResultOverlayRoot));
+        AddOverlay(Overlay(ManufacturerRecommendationsOverlayRoot));
+        AddOverlay(Overlay(OilResetOverlayRoot));
+        AddOverlay(Overlay(NotesOverlayRoot));
+
+        AddOverlay(Overlay(CreateProductOverlayRoot,
+            CreateProductPartNumberBox,
+            CreateButton(CreateProductCancel_Click),
+            CreateButton(CreateProductSave_Click)));
+
+        AddOverlay(Overlay(CreateCustomServiceEntryOverlayRoot,
+            CreateButton(OpenPriceBookIconPicker_Click),
+            CreateCustomServiceEntryNameBox,
+            CreateButton(CreateCustomServiceEntryCancel_Click),
+            CreateButton(CreateCustomServiceEntrySave_Click)));
+
+        // The picker view is added directly, so it spans both rows like the other overlays and
+        // draws above every overlay added before it.
+        AddOverlay(PriceBookIconPickerRoot);
+
+        AddOverlay(Overlay(PricePromptOverlayRoot,
+            CreateButton(PricePromptMetric_Click),
+            CreateButton(PricePromptStraight_Click),
+            PricePromptQtyBox,
+            PricePromptUnitPriceBox,
+            PricePromptBaseQtyBox,
+            PricePromptBasePriceBox,
+            PricePromptExtraPriceBox,
+            PricePromptStockQuantityBox,
+            CreateButton(PricePromptCancel_Click),
+            CreateButton(PricePromptSave_Click)));
+
+        AddOverlay(Overlay(InvoiceActionsOverlayRoot));
+
+        AddOverlay(Overlay(CustomInvoiceItemOverlayRoot,
+            CustomInvoiceItemNameBox,
+            CustomInvoiceItemPriceBox,
+            CreateButton(CustomInvoiceItemCancel_Click),
+            CreateButton(CustomInvoiceItemSave_Click)));
+    }
+
+    private void AddShiftAndUpdateOverlays()
+    {
+        // The scrim is added before DiscountOverlayRoot so that it draws beneath the discount
+        // view.
+        AddOverlay(Overlay(DiscountOpenOrdersVisualScrim));
+        // Custom overlay views are added without Overlay(), so they keep whatever initial
+        // Visibility they set for themselves and are not wrapped in a Border.
+        AddOverlay(DiscountOverlayRoot);
+        AddOverlay(Overlay(ChoiceOverlayRoot));
+        AddOverlay(StoreShiftOverlayRoot);
+        AddOverlay(Overlay(TimeClockPromptOverlayRoot));
+        AddOverlay(CashEntryOverlayRoot);
+        AddOverlay(Overlay(ReportCustomRangeOverlayRoot));
+        AddOverlay(Overlay(ReportCostSettingsOverlayRoot));
+
+        AddOverlay(Overlay(OrderAdjustmentOverlayRoot,
+            CreateButton(OrderAdjustmentCancel_Click),
+            CreateButton(OrderAdjustmentSubmit_Click)));
+
+        AddOverlay(ReleaseDetailsOverlayRoot);
+        AddOverlay(Overlay(EodOpenOrdersOverlayRoot));
+        AddOverlay(UpdateStatusOverlayRoot);
+        AddOverlay(UpdateReadyOverlayRoot);
+        AddOverlay(EnvironmentSwitchOverlayRoot);
+    }
+
+    private void AddOneScreenOverlays()
+    {
+        AddOverlay(Overlay(OneScreenOdometerOverlayRoot,
+            OneScreenOdometerCompactBox,
+            CreateButton(OneScreenOdometerCancel_Click),
+            CreateButton(OneScreenOdometerContinue_Click),
+            OneScreenOdometerBox,
+            CreateButton(OneScreenOdometerPreviousPage_Click),
+            CreateButton(OneScreenOdometerNextPage_Click),
+            CreateButton(OneScreenOdometerCancel_Click),
+            CreateButton(OneScreenOdometerContinue_Click)));
+
+        AddOverlay(Overlay(OneScreenOdometerHistoryOverlayRoot));
+        AddOverlay(Overlay(OneScreenSaleDetailsOverlayRoot));
+
+        AddOverlay(Overlay(OneScreenPlateOverlayRoot,
+            OneScreenPlateStateBox,
+            OneScreenPlateBox,
+            CreateButton(OneScreenPlateCancel_Click),
+            CreateButton(OneScreenPlateSave_Click)));
+
+        // Preview events tunnel, so handlers on the Border receive text input and key presses from
+        // OneScreenVinBox and the buttons before those elements do. Marking an event handled here
+        // stops it from reaching the box.
+        OneScreenVinOverlayRoot.PreviewTextInput += OneScreenVinOverlay_PreviewTextInput;
+        OneScreenVinOverlayRoot.PreviewKeyDown += OneScreenVinOverlay_PreviewKeyDown;
+        AddOverlay(Overlay(OneScreenVinOverlayRoot,
+            OneScreenVinBox,
+            CreateButton(OneScreenVinCancel_Click),
+            CreateButton(OneScreenVinSave_Click)));
+
+        // WithClick is used for buttons held in fields so that other code can reach the same
+        // instance, for example to enable it or move focus to it. CreateButton's buttons are
+        // anonymous.
+        AddOverlay(Overlay(RequiredDriveChoiceOverlayRoot,
+            WithClick(RequiredDriveChoiceCancelButton, RequiredDriveChoiceCancel_Click)));
+
+        AddOverlay(Overlay(RequiredEngineChoiceOverlayRoot,
+            CreateButton(RequiredEngineChoiceCancel_Click)));
+
+        AddOverlay(Overlay(DriveChoiceOverlayRoot,
+            WithClick(DriveChoiceCancelButton, DriveChoiceCancel_Click),
+            WithClick(DriveChoiceNoButton, DriveChoiceNo_Click),
+            WithClick(DriveChoiceYesButton, DriveChoiceYes_Click)));
+
+        AddOverlay(Overlay(ManualOilCapacityOverlayRoot,
+            ManualOilCapacityBox,
+            CreateButton(ManualOilCapacityCancel_Click),
+            CreateButton(ManualOilCapacityContinue_Click)));
+
+        AddOverlay(Overlay(ServiceCategorySettingsOverlayRoot,
+            ServiceCategoryDisplayNameBox,
+            CreateButton(ServiceCategorySettingsCancel_Click),
+            CreateButton(ServiceCategorySettingsSave_Click)));
+
+        AddOverlay(Overlay(OneScreenFleetOverlayRoot,
+            Fill(OneScreenFleetDialog,
+                CreateButton(OneScreenFleetClose_Click),
+                OneScreenFleetSearchBox,
+                CreateButton(OneScreenFleetSearch_Click),
+                CreateButton(OneScreenFleetShowAdd_Click),
+                CreateButton(OneScreenFleetUse_Click),
+                OneScreenFleetCompanyNameBox,
+                CreateButton(OneScreenFleetShowSearch_Click),
+                CreateButton(OneScreenFleetSave_Click))));
+
+        AddOverlay(Overlay(OneScreenCustomerOverlayRoot,
+            Fill(OneScreenCustomerDialog,
+                CreateButton(OneScreenCustomerClose_Click),
+                OneScreenCustomerSearchBox,
+                CreateButton(OneScreenCustomerSearch_Click),
+                CreateButton(OneScreenCustomerShowAdd_Click),
+                CreateButton(OneScreenCustomerUse_Click),
+                OneScreenCustomerFirstNameBox,
+                OneScreenCustomerPhoneBox,
+                CreateButton(OneScreenCustomerShowSearch_Click),
+                CreateButton(OneScreenCustomerAdd_Click))));
+
+        AddOverlay(Overlay(OneScreenCustomerVehicleOverlayRoot,
+            Fill(OneScreenCustomerVehicleDialog,
+                CreateButton(OneScreenCustomerVehicleClose_Click),
+                OneScreenCustomerVehicleFilterBox,
+                CreateButton(OneScreenCustomerVehicleViewMore_Click),
+                CreateButton(OneScreenCustomerVehicleChooseAnother_Click),
+                CreateButton(OneScreenCustomerVehicleUse_Click))));
+
+        AddOverlay(Overlay(OneScreenVehicleOverlayRoot,
+            Fill(OneScreenVehicleDialog,
+                CreateButton(OneScreenVehicleClose_Click),
+                OneScreenVehicleSearchBox,
+                CreateButton(OneScreenVehicleSearch_Click),
+                CreateButton(OneScreenVehicleShowManual_Click),
+                CreateButton(OneScreenVehicleUse_Click),
+                OneScreenManualVinBox,
+                WithClick(OneScreenManualDecodeButton, OneScreenVehicleDecodeVin_Click),
+                CreateVehicleSelectors(),
+                CreateButton(OneScreenVehicleShowSearch_Click),
+                CreateButton(OneScreenVehicleUseManual_Click))));
+
+        AddOverlay(Overlay(QuickSaleVehicleOverlayRoot,
+            QuickSaleVehicleLookupInput,
+            CreateButton(QuickSaleWithoutVehicle_Click),
+            CreateButton(OneScreenManualVehicle_Click),
+            CreateButton(QuickSaleVehicleSearch_Click)));
+    }
+
+    private void AddSummaryAndStatusOverlays()
+    {
+        AddOverlay(Overlay(F1ServiceSummaryOverlayRoot,
+            CreateButton(F1ServiceSummaryPrint_Click),
+            CreateButton(F1ServiceSummaryClose_Click),
+            CreateButton(F1SalesBreakdown_Click),
+            CreateButton(F1TotalTransactionsBreakdown_Click),
+            WithClick(F1TransactionBreakdownCloseButton, F1TransactionBreakdownClose_Click),
+            CreateButton(F1TransactionBreakdownClose_Click)));
+
+        AddOverlay(FleetPaymentOverlayRoot);
+        AddOverlay(OrderPhotoOverlayRoot);
+        AddOverlay(RewardsOverlayRoot);
+        AddOverlay(RewardStatementPromptOverlayRoot);
+
+        // This Border is not kept in a field, so it can only be reached by walking ShellRoot's
+        // children or from its own buttons' handlers.
+        AddOverlay(Overlay(new Border(),
+            CreateButton(BarcodeScannerOverlayClose_Click),
+            CreateButton(BarcodeScannerOverlayClose_Click)));
+
+        AddOverlay(Overlay(VehicleFitmentLoadingOverlayRoot));
+        AddOverlay(BusyOverlayRoot);
+    }
+
+    /// <summary>
+    /// This builds new combo boxes on every call. Both the AutoData vehicle finder and the
+    /// one-screen vehicle dialog call it, and one element cannot sit in two panels. Both sets share
+    /// the OneScreenVehicle*_Changed handlers, so those handlers see events from either set.
+    /// </summary>
+    private StackPanel CreateVehicleSelectors()
+    {
+        var selectors = new StackPanel();
+        selectors.Children.Add(CreateComboBox(OneScreenVehicleYear_Changed));
+        selectors.Children.Add(CreateComboBox(OneScreenVehicleMake_Changed));
+        selectors.Children.Add(CreateComboBox(OneScreenVehicleModel_Changed));
+        selectors.Children.Add(CreateComboBox(OneScreenVehicleEngine_Changed));
+        return selectors;
+    }
+
+    private void AddOverlay(UIElement overlay)
+    {
+        // Spanning both rows lets each overlay cover the header as well as the workspace. Grid
+        // children with equal ZIndex draw in the order they were added, so the order of the
+        // Add*Overlays calls is the stacking order. BusyOverlayRoot, added last, sits above
+        // everything.
+        Grid.SetRowSpan(overlay, 2);
+        ShellRoot.Children.Add(overlay);
+    }
+
+    /// <summary>
+    /// Overlays start collapsed, so they take no space and no input until code sets them Visible.
+    /// An overlay nested inside another one is collapsed as well and needs its own Visibility
+    /// change besides its parent's.
+    /// </summary>
+    private static Border Overlay(Border overlay, params UIElement[] content)
+    {
+        Fill(overlay, content);
+        overlay.Visibility = Visibility.Collapsed;
+        return overlay;
+    }
+
+    /// <summary>
+    /// This replaces border.Child with a new StackPanel, so any existing child of the border is
+    /// dropped. Each element in content must not already have a parent, or the Add below throws.
+    /// </summary>
+    private static Border Fill(Border border, params UIElement[] content)
+    {
+        var body = new StackPanel();
+        foreach (var element in content)
+        {
+            body.Children.Add(element);
+        }
+
+        border.Child = body;
+        return border;
+    }
+
+    /// <summary>
+    /// Each call creates a new button that is reachable only through its handler's sender argument.
+    /// </summary>
+    private static Button CreateButton(RoutedEventHandler handler)
+    {
+        return WithClick(new Button(), handler);
+    }
+
+    private static Button WithClick(Button button, RoutedEventHandler handler)
+    {
+        button.Click += handler;
+        return button;
+    }
+
+    /// <summary>
+    /// SelectionChanged is attached before any items exist, so the handler must cope with an empty
+    /// control and a null selection.
+    /// </summary>
+    private static ComboBox CreateComboBox(SelectionChangedEventHandler handler)
+    {
+        var comboBox = new ComboBox();
+        comboBox.SelectionChanged += handler;
+        return comboBox;
+    }
+}

@@ -1,0 +1,8 @@
+using System.ComponentModel;
+using System.Windows;
+
+namespace MelreVo;
+
+public partial class PitPilotWindow : Window, INotifyPropertyChanged
+{
+}
