@@ -27,7 +27,7 @@ internal static class VehicleCreationPlateAssignment
         bool CurrentVehicleTarget(int? orderId) =>
             window.customerVehicleContextGuard.IsCurrent(selectionGeneration) &&
             VehicleCreationSelectionPolicy.MayAttach(orderId, window.activeOrderId, requestedVehicle, window.pendingDecodedVehicle, displayedSelection, window.selectedVehicle) &&
-            (BrimeVanWindow.HasSelectedCustomer(window.selectedCustomer) ? window.selectedCustomer!.Id : 0) == customerId;
+            (MainWindow.HasSelectedCustomer(window.selectedCustomer) ? window.selectedCustomer!.Id : 0) == customerId;
         if (!CurrentVehicleTarget(window.activeOrderId)) return null;
         // A draft order is materialized first so that the vehicle has a real order to attach to.
         // Materializing awaits, so the target is checked again afterwards.

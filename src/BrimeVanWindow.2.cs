@@ -6,7 +6,7 @@ using System.Windows.Media;
 
 namespace MelreVo;
 
-public partial class BrimeVanWindow : Window, INotifyPropertyChanged
+public partial class MainWindow : Window, INotifyPropertyChanged
 {
     public Visibility ScannedVinWorkflowOverlayVisibility =>
         showScannedVinWorkflowOverlay ? Visibility.Visible : Visibility.Collapsed;

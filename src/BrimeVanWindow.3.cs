@@ -14,7 +14,7 @@ using Orientation = System.Windows.Controls.Orientation;
 
 namespace MelreVo;
 
-public partial class BrimeVanWindow : Window, INotifyPropertyChanged
+public partial class MainWindow : Window, INotifyPropertyChanged
 {
     public string CreateCustomServiceEntryEditorTitle =>
         !priceBookEditorActive ? "Create Item" : !priceBookEditorExisting ? CreateCustomServiceEntryIsParent ? "Create Category" : "Create Item" : "Edit Price Book Entry";

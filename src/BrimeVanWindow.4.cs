@@ -6,7 +6,7 @@ namespace MelreVo;
 
 #nullable disable
 
-public partial class BrimeVanWindow
+public partial class MainWindow
 {
     public string OneScreenManualDecodeMessage
     {

@@ -17,7 +17,7 @@ using System.Windows.Controls;
 
 namespace MelreVo
 {
-    public partial class BrimeVanWindow : Window, INotifyPropertyChanged
+    public partial class MainWindow : Window, INotifyPropertyChanged
     {
         public System.Windows.Visibility ConfirmVehicleVinEntryVisibility => ConfirmVehicleVinEditable ? Visibility.Visible : Visibility.Collapsed;
         public string ConfirmVehiclePlateText

@@ -10,7 +10,7 @@ using QRCoder;
 
 namespace MelreVo;
 
-public partial class BrimeVanWindow
+public partial class MainWindow
 {
     public Visibility SettingsPinOverlayVisibility => showSettingsPinOverlay ? Visibility.Visible : Visibility.Collapsed;
     /// <summary>

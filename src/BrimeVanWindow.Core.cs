@@ -5,9 +5,9 @@ using System.Windows.Media;
 
 namespace MelreVo;
 
-public partial class BrimeVanWindow : Window, INotifyPropertyChanged
+public partial class MainWindow : Window, INotifyPropertyChanged
 {
-    private readonly ShellPropertyChangeTracker shellPropertyChangeTracker = new();
+    internal readonly ShellPropertyChangeTracker shellPropertyChangeTracker = new();
 
     /// <summary>
     /// These collections are get-only, so the bound views keep the same instance for the window's
@@ -71,9 +71,9 @@ public partial class BrimeVanWindow : Window, INotifyPropertyChanged
     /// <summary>
     /// Cancellation source for work tied to the window's lifetime.
     /// </summary>
-    private CancellationTokenSource lifetime = new();
-    private CashDrawerService cashDrawerService = new();
-    private TranslateTransform keyboardAvoidanceTransform = new();
+    internal CancellationTokenSource lifetime = new();
+    internal CashDrawerService cashDrawerService = new();
+    internal TranslateTransform keyboardAvoidanceTransform = new();
     public ObservableCollection<FeedbackThreadSummary> FeedbackThreads { get; } = new();
     public ObservableCollection<FeedbackMessage> FeedbackMessages { get; } = new();
     public ObservableCollection<OrderInspectionResult> PaidInspectionRows { get; } = new();
@@ -109,24 +109,24 @@ public partial class BrimeVanWindow : Window, INotifyPropertyChanged
     /// <summary>
     /// These are placeholder texts shown before any batch data has been loaded.
     /// </summary>
-    private string dejavooBatchTotalText = "Unavailable";
-    private string dejavooBatchTransactionCountText = "0";
-    private string dejavooBatchTerminalCountText = "0";
-    private string dejavooBatchRefreshedText = "Not refreshed";
-    private string dejavooBatchStatusText = "";
-    private string dejavooBatchEmptyTitle = "No open-batch transactions";
-    private string dejavooBatchEmptyMessage = "Dejavoo did not return any transactions in the current open batch.";
+    internal string dejavooBatchTotalText = "Unavailable";
+    internal string dejavooBatchTransactionCountText = "0";
+    internal string dejavooBatchTerminalCountText = "0";
+    internal string dejavooBatchRefreshedText = "Not refreshed";
+    internal string dejavooBatchStatusText = "";
+    internal string dejavooBatchEmptyTitle = "No open-batch transactions";
+    internal string dejavooBatchEmptyMessage = "Dejavoo did not return any transactions in the current open batch.";
 
     /// <summary>
     /// Starts empty rather than null, so code can enumerate it before any recommendations arrive.
     /// </summary>
-    private IReadOnlyList<ManufacturerMaintenanceRecommendation> odometerTimelineRecommendations = Array.Empty<ManufacturerMaintenanceRecommendation>();
-    private string odometerTimelinePreviousSource = "";
+    internal IReadOnlyList<ManufacturerMaintenanceRecommendation> odometerTimelineRecommendations = Array.Empty<ManufacturerMaintenanceRecommendation>();
+    internal string odometerTimelinePreviousSource = "";
     /// <summary>
     /// Built from empty inputs so the field is never null. Bindings get an empty timeline before
     /// any vehicle or recommendation is loaded.
     /// </summary>
-    private OdometerTimelineView odometerTimelineView = OdometerRecommendationTimeline.Build(
+    internal OdometerTimelineView odometerTimelineView = OdometerRecommendationTimeline.Build(
         null,
         null,
         "",
@@ -136,18 +136,18 @@ public partial class BrimeVanWindow : Window, INotifyPropertyChanged
     /// <summary>
     /// Page 0 of an empty card list, so the timeline pager has a valid page from the start.
     /// </summary>
-    private OdometerTimelinePage odometerTimelinePage = OdometerRecommendationTimeline.Paginate(Array.Empty<OdometerTimelineCard>(), 0);
+    internal OdometerTimelinePage odometerTimelinePage = OdometerRecommendationTimeline.Paginate(Array.Empty<OdometerTimelineCard>(), 0);
 
     /// <summary>
     /// Brushes are parsed once from hex colour strings and reused.
     /// </summary>
-    private Brush red = MainWindow.BrushFrom("#C91820");
-    private Brush green = MainWindow.BrushFrom("#0D9488");
-    private Brush blue = MainWindow.BrushFrom("#2563EB");
-    private Brush orange = MainWindow.BrushFrom("#F59E0B");
+    internal Brush red = MainWindow.BrushFrom("#C91820");
+    internal Brush green = MainWindow.BrushFrom("#0D9488");
+    internal Brush blue = MainWindow.BrushFrom("#2563EB");
+    internal Brush orange = MainWindow.BrushFrom("#F59E0B");
     private Brush amber = MainWindow.BrushFrom("#D97706");
-    private Brush purple = MainWindow.BrushFrom("#7C3AED");
-    private Brush slate = MainWindow.BrushFrom("#64748B");
+    internal Brush purple = MainWindow.BrushFrom("#7C3AED");
+    internal Brush slate = MainWindow.BrushFrom("#64748B");
     private Brush quoteActionBackground = MainWindow.BrushFrom("#E2E8F0");
     private Brush quoteActionBorder = MainWindow.BrushFrom("#94A3B8");
     private Brush quoteActionForeground = MainWindow.BrushFrom("#334155");
@@ -157,137 +157,137 @@ public partial class BrimeVanWindow : Window, INotifyPropertyChanged
     /// MinValue means no check has happened yet, so any elapsed-time comparison treats the first
     /// check as due.
     /// </summary>
-    private DateTimeOffset lastSubscriptionServerCheckUtc = DateTimeOffset.MinValue;
-    private string barcodeScannerSettingsFamily = "zebra";
-    private string barcodeScannerPendingVin = "";
-    private string lastBarcodeScannerVin = "";
-    private string pendingInvalidBarcodeScan = "";
-    private string invalidBarcodeScannedValue = "";
-    private string barcodeScannerOriginalText = "";
-    private string scannedVinWorkflowVin = "";
-    private string scannedVinWorkflowMessage = "";
+    internal DateTimeOffset lastSubscriptionServerCheckUtc = DateTimeOffset.MinValue;
+    internal string barcodeScannerSettingsFamily = "zebra";
+    internal string barcodeScannerPendingVin = "";
+    internal string lastBarcodeScannerVin = "";
+    internal string pendingInvalidBarcodeScan = "";
+    internal string invalidBarcodeScannedValue = "";
+    internal string barcodeScannerOriginalText = "";
+    internal string scannedVinWorkflowVin = "";
+    internal string scannedVinWorkflowMessage = "";
     private string subscriptionBannerText = "";
 
     /// <summary>
     /// The window opens on the menu screen.
     /// </summary>
-    private string currentScreen = "menu";
-    private string selectedViscosity = "";
-    private string selectedOilType = "Conventional";
+    internal string currentScreen = "menu";
+    internal string selectedViscosity = "";
+    internal string selectedOilType = "Conventional";
     /// <summary>
     /// Sticker oil intervals start from the policy defaults.
     /// </summary>
-    private StickerOilIntervalSettings stickerOilIntervals = StickerOilIntervalPolicy.Defaults;
+    internal StickerOilIntervalSettings stickerOilIntervals = StickerOilIntervalPolicy.Defaults;
     /// <summary>
     /// Sticker oil mappings start from the policy defaults.
     /// </summary>
-    private StickerOilMappingSettings stickerOilMappings = StickerOilMappingPolicy.Defaults;
+    internal StickerOilMappingSettings stickerOilMappings = StickerOilMappingPolicy.Defaults;
     /// <summary>
     /// Print state is keyed by an int, one entry per key; writing an existing key replaces its
     /// entry.
     /// </summary>
-    private Dictionary<int, StickerPrintState> stickerPrintStates = new();
-    private IReadOnlyList<ProductSummary> selectedPreferredOilFilters = Array.Empty<ProductSummary>();
-    private List<string> matchedOilViscosities = new();
-    private List<ProductSummary> oilViscosityProducts = new();
+    internal Dictionary<int, StickerPrintState> stickerPrintStates = new();
+    internal IReadOnlyList<ProductSummary> selectedPreferredOilFilters = Array.Empty<ProductSummary>();
+    internal List<string> matchedOilViscosities = new();
+    internal List<ProductSummary> oilViscosityProducts = new();
     /// <summary>
     /// Shown as the order number until a real number is assigned.
     /// </summary>
-    private string activeOrderNumber = "Draft";
-    private readonly CustomerVehicleContextGuard customerVehicleContextGuard = new();
+    internal string activeOrderNumber = "Draft";
+    internal readonly CustomerVehicleContextGuard customerVehicleContextGuard = new();
     private string oneScreenVehicleFitmentStateVin = "";
-    private IReadOnlyList<OrderSummary> selectedFleetPaymentOrders = Array.Empty<OrderSummary>();
-    private string fleetAccountPaymentMethod = "Cash";
-    private string vehicleLookupSource = "start";
-    private string pendingPlateLookup = "";
-    private string manualVehicleMake = "";
-    private string manualVehicleModel = "";
-    private string manualVehicleYear = "";
-    private string manualVehicleTrim = "";
-    private string manualVehicleEngine = "";
-    private List<VehicleCatalogOption> manualVehicleCatalogOptions = new();
-    private string manualVehicleCatalogStep = "";
-    private string manualVehicleCatalogLoadError = "";
-    private string vehicleProfileCompletionVin = "";
-    private string paymentEntry = "";
+    internal IReadOnlyList<OrderSummary> selectedFleetPaymentOrders = Array.Empty<OrderSummary>();
+    internal string fleetAccountPaymentMethod = "Cash";
+    internal string vehicleLookupSource = "start";
+    internal string pendingPlateLookup = "";
+    internal string manualVehicleMake = "";
+    internal string manualVehicleModel = "";
+    internal string manualVehicleYear = "";
+    internal string manualVehicleTrim = "";
+    internal string manualVehicleEngine = "";
+    internal List<VehicleCatalogOption> manualVehicleCatalogOptions = new();
+    internal string manualVehicleCatalogStep = "";
+    internal string manualVehicleCatalogLoadError = "";
+    internal string vehicleProfileCompletionVin = "";
+    internal string paymentEntry = "";
     /// <summary>
     /// Starts from the empty snapshot so payment totals can be read before any calculation has run.
     /// </summary>
-    private PaymentCalculationSnapshot paymentSnapshot = PaymentCalculationSnapshot.Empty;
-    private string paymentMethod = "Cash";
-    private string paymentFleetAccount = "";
+    internal PaymentCalculationSnapshot paymentSnapshot = PaymentCalculationSnapshot.Empty;
+    internal string paymentMethod = "Cash";
+    internal string paymentFleetAccount = "";
     /// <summary>
     /// The tax rate is a decimal fraction: 0.06 means 6%, so a taxable 25.00 line carries 1.50 tax.
     /// Keeping it decimal avoids binary rounding on money.
     /// </summary>
-    private decimal invoiceTaxRate = 0.06m;
-    private string orderDiscountIntentType = "";
+    internal decimal invoiceTaxRate = 0.06m;
+    internal string orderDiscountIntentType = "";
     /// <summary>
     /// Holds order ids, so adding the same order twice has no effect.
     /// </summary>
-    private readonly HashSet<int> locallyAuthoritativeInvoiceOrders = new();
+    internal readonly HashSet<int> locallyAuthoritativeInvoiceOrders = new();
     /// <summary>
     /// Only one invoice change may run at a time: the count starts at 1 with a maximum of 1. Every
     /// wait on this gate must release it in a finally block, or later invoice edits will wait
     /// forever.
     /// </summary>
-    private readonly SemaphoreSlim invoiceMutationGate = new(1, 1);
+    internal readonly SemaphoreSlim invoiceMutationGate = new(1, 1);
     /// <summary>
     /// The comparer is ordinal, so keys match exactly and case counts: "Oil" and "oil" are two
     /// separate entries.
     /// </summary>
-    private readonly HashSet<string> explicitManualInvoiceEdits = new(StringComparer.Ordinal);
-    private string orderDiscountLabel = "";
-    private List<ProductSummary> productPageProducts = new();
-    private List<ProductSummary> oilTypeProducts = new();
-    private string productPageSearchText = "";
-    private List<OpenOrderSummary> openOrderPageOrders = new();
+    internal readonly HashSet<string> explicitManualInvoiceEdits = new(StringComparer.Ordinal);
+    internal string orderDiscountLabel = "";
+    internal List<ProductSummary> productPageProducts = new();
+    internal List<ProductSummary> oilTypeProducts = new();
+    internal string productPageSearchText = "";
+    internal List<OpenOrderSummary> openOrderPageOrders = new();
     /// <summary>
     /// -1 means no open order is selected in the navigator.
     /// </summary>
-    private int openOrderNavigatorIndex = -1;
+    internal int openOrderNavigatorIndex = -1;
     /// <summary>
     /// MinValue marks the navigator as never refreshed.
     /// </summary>
-    private DateTimeOffset openOrderNavigatorRefreshedAt = DateTimeOffset.MinValue;
+    internal DateTimeOffset openOrderNavigatorRefreshedAt = DateTimeOffset.MinValue;
     /// <summary>
     /// MinValue means the manual drawer is not blocked at start, because every real time is later
     /// than this.
     /// </summary>
-    private DateTimeOffset manualCashDrawerBlockedUntil = DateTimeOffset.MinValue;
-    private List<OpenOrderSummary> quotePageOrders = new();
-    private List<CustomerSummary> customerSearchPageCustomers = new();
-    private List<ActionCard> settingsPageCards = new();
-    private List<ActionCard> serviceSelectionCards = new();
-    private string productPageItemId = "";
-    private string productPageScreen = "";
-    private string productPageHeader = "";
-    private string productPageTitle = "";
-    private string productPageSubtitle = "";
-    private string productPageCategory = "";
-    private List<ActionCard> customServiceNavigation = new();
-    private List<ActionCard> priceBookCustomNavigation = new();
-    private string priceBookEditorEntryId = "";
-    private string priceBookEditorParentId = "";
-    private bool priceBookEditorTaxable = true;
-    private string priceBookEditorIconKey = "category";
-    private string priceBookEditorContext = "Price Book";
-    private string selectedWiperBrandGroup = "";
-    private string selectedWiperPosition = "";
+    internal DateTimeOffset manualCashDrawerBlockedUntil = DateTimeOffset.MinValue;
+    internal List<OpenOrderSummary> quotePageOrders = new();
+    internal List<CustomerSummary> customerSearchPageCustomers = new();
+    internal List<ActionCard> settingsPageCards = new();
+    internal List<ActionCard> serviceSelectionCards = new();
+    internal string productPageItemId = "";
+    internal string productPageScreen = "";
+    internal string productPageHeader = "";
+    internal string productPageTitle = "";
+    internal string productPageSubtitle = "";
+    internal string productPageCategory = "";
+    internal List<ActionCard> customServiceNavigation = new();
+    internal List<ActionCard> priceBookCustomNavigation = new();
+    internal string priceBookEditorEntryId = "";
+    internal string priceBookEditorParentId = "";
+    internal bool priceBookEditorTaxable = true;
+    internal string priceBookEditorIconKey = "category";
+    internal string priceBookEditorContext = "Price Book";
+    internal string selectedWiperBrandGroup = "";
+    internal string selectedWiperPosition = "";
     /// <summary>
     /// Product grid starts with three columns.
     /// </summary>
-    private int productPageColumns = 3;
-    private List<ProductSummary> pricingCatalogItems = new();
-    private string pricingCatalogStage = "categories";
-    private string pricingSelectedCategory = "";
-    private string pricingSelectedCategoryName = "";
-    private string pricingSelectedViscosity = "";
-    private string pricingSelectedBrand = "";
+    internal int productPageColumns = 3;
+    internal List<ProductSummary> pricingCatalogItems = new();
+    internal string pricingCatalogStage = "categories";
+    internal string pricingSelectedCategory = "";
+    internal string pricingSelectedCategoryName = "";
+    internal string pricingSelectedViscosity = "";
+    internal string pricingSelectedBrand = "";
     /// <summary>
     /// Screen to go back to after a product is created.
     /// </summary>
-    private string createProductReturnScreen = "pricing-products";
+    internal string createProductReturnScreen = "pricing-products";
     private string createProductPartNumberText = "";
     private string createProductDescriptionText = "";
     private string createProductPriceText = "";
@@ -298,44 +298,44 @@ public partial class BrimeVanWindow : Window, INotifyPropertyChanged
     /// <summary>
     /// MinValue means no identification cache warm-up has been queued yet.
     /// </summary>
-    private DateTimeOffset lastVehicleIdentificationCacheWarmQueuedUtc = DateTimeOffset.MinValue;
+    internal DateTimeOffset lastVehicleIdentificationCacheWarmQueuedUtc = DateTimeOffset.MinValue;
     /// <summary>
     /// Screen to return to after payment unless another is set.
     /// </summary>
-    private string returnAfterPaymentScreen = "services";
-    private string closedOrderPeriod = "today";
-    private string transactionLedgerSummaryPeriod = "";
+    internal string returnAfterPaymentScreen = "services";
+    internal string closedOrderPeriod = "today";
+    internal string transactionLedgerSummaryPeriod = "";
     /// <summary>
     /// The dash is shown while no period total is known.
     /// </summary>
-    private string transactionLedgerPeriodTotal = "—";
-    private string transactionLedgerPeriodCount = "";
-    private IReadOnlyList<PaymentLineResult> selectedReprintPayments = Array.Empty<PaymentLineResult>();
+    internal string transactionLedgerPeriodTotal = "—";
+    internal string transactionLedgerPeriodCount = "";
+    internal IReadOnlyList<PaymentLineResult> selectedReprintPayments = Array.Empty<PaymentLineResult>();
     /// <summary>
     /// Orders shown per page of vehicle history.
     /// </summary>
-    private int vehicleOrderHistoryPageSize = 6;
-    private string vehicleOrderHistoryLocationName = "";
-    private string vehicleOrderHistoryLocationAddressLine1 = "";
-    private string vehicleOrderHistoryLocationAddressLine2 = "";
-    private string vehicleOrderHistoryLocationCity = "";
-    private string vehicleOrderHistoryLocationState = "";
-    private string vehicleOrderHistoryLocationPostalCode = "";
-    private string vehicleOrderHistoryLocationPhone = "";
-    private string vehicleOrderHistoryPaymentMethod = "";
-    private string vehicleOrderHistoryPaymentReference = "";
-    private string vehicleOrderHistoryClosedAt = "";
-    private string vehicleOrderHistoryReceiptNotes = "";
-    private IReadOnlyList<OrderRecommendationResult> vehicleOrderHistoryRecommendations = Array.Empty<OrderRecommendationResult>();
-    private string vehicleOrderHistoryCashierName = "";
-    private string vehicleOrderHistoryPitName = "";
-    private string pendingFocusId = "";
-    private string pendingFocusTitle = "";
+    internal int vehicleOrderHistoryPageSize = 6;
+    internal string vehicleOrderHistoryLocationName = "";
+    internal string vehicleOrderHistoryLocationAddressLine1 = "";
+    internal string vehicleOrderHistoryLocationAddressLine2 = "";
+    internal string vehicleOrderHistoryLocationCity = "";
+    internal string vehicleOrderHistoryLocationState = "";
+    internal string vehicleOrderHistoryLocationPostalCode = "";
+    internal string vehicleOrderHistoryLocationPhone = "";
+    internal string vehicleOrderHistoryPaymentMethod = "";
+    internal string vehicleOrderHistoryPaymentReference = "";
+    internal string vehicleOrderHistoryClosedAt = "";
+    internal string vehicleOrderHistoryReceiptNotes = "";
+    internal IReadOnlyList<OrderRecommendationResult> vehicleOrderHistoryRecommendations = Array.Empty<OrderRecommendationResult>();
+    internal string vehicleOrderHistoryCashierName = "";
+    internal string vehicleOrderHistoryPitName = "";
+    internal string pendingFocusId = "";
+    internal string pendingFocusTitle = "";
     /// <summary>
     /// All counts start at zero and the kind is "None", so the sync summary shows nothing pending
     /// before the first status arrives.
     /// </summary>
-    private SyncPendingSummary syncPendingSummary = new(0, 0, 0, 0, "None", 0, "");
+    internal SyncPendingSummary syncPendingSummary = new(0, 0, 0, 0, "None", 0, "");
     private string syncConflictNote = "";
 
     private string headerEyebrow = "Simplified View";
@@ -345,22 +345,22 @@ public partial class BrimeVanWindow : Window, INotifyPropertyChanged
     private string inputText = "";
     private string primaryButtonText = "Next";
     private string stationStatus = "";
-    private string currentBusinessName = "SyviDex POS";
-    private string currentLocationName = "";
-    private string currentLocationAddressLine1 = "";
-    private string currentLocationAddressLine2 = "";
-    private string currentLocationCity = "";
-    private string currentLocationState = "";
-    private string currentLocationPostalCode = "";
-    private string currentLocationPhone = "";
-    private string currentLocationTimezone = "";
-    private string currentUserRole = "tech";
-    private string currentUserName = "";
+    internal string currentBusinessName = "SyviDex POS";
+    internal string currentLocationName = "";
+    internal string currentLocationAddressLine1 = "";
+    internal string currentLocationAddressLine2 = "";
+    internal string currentLocationCity = "";
+    internal string currentLocationState = "";
+    internal string currentLocationPostalCode = "";
+    internal string currentLocationPhone = "";
+    internal string currentLocationTimezone = "";
+    internal string currentUserRole = "tech";
+    internal string currentUserName = "";
     private string footerLeft = "";
     private string shiftSummaryText = "";
     private string footerRight = "";
-    private string appVersionText = "";
-    private string printerSelectionReturnScreen = "";
+    internal string appVersionText = "";
+    internal string printerSelectionReturnScreen = "";
     private string staffSwitchPinText = "";
     /// <summary>
     /// The PIN is four digits, matching the length described in this message.
@@ -369,8 +369,8 @@ public partial class BrimeVanWindow : Window, INotifyPropertyChanged
     private string loginBlockTitle = "Sign-in unavailable";
     private string loginBlockMessage = "";
     private string loginBlockResolution = "";
-    private List<FirstSetupCreatedTech> firstSetupCreatedTechs = new();
-    private string firstSetupDrawerMessage = "SyviDex can detect supported drawer hardware without changing payment behavior.";
+    internal List<FirstSetupCreatedTech> firstSetupCreatedTechs = new();
+    internal string firstSetupDrawerMessage = "SyviDex can detect supported drawer hardware without changing payment behavior.";
     private string firstSetupTechNameText = "";
     private string firstSetupTechPinText = "";
     /// <summary>
@@ -385,7 +385,7 @@ public partial class BrimeVanWindow : Window, INotifyPropertyChanged
     private string cashReferenceText = "";
     private string cashNotesText = "";
     private string cashEntryError = "";
-    private string cashEntryType = "pay_in";
+    internal string cashEntryType = "pay_in";
     private string fleetNameText = "";
     private string fleetContactText = "";
     private string fleetSearchOverlayText = "";
@@ -394,25 +394,25 @@ public partial class BrimeVanWindow : Window, INotifyPropertyChanged
     private string choiceSubtitle = "";
     private string choiceExistingText = "";
     private string choiceNewText = "";
-    private string requiredEngineChoiceEyebrow = "VEHICLE FITMENT";
-    private string requiredEngineChoiceTitle = "Confirm engine variant";
-    private string requiredEngineChoicePrompt = "SyviDex found more than one catalog engine with the same size. Select the vehicle's exact fuel variant so oil capacity and product fitments are correct.";
-    private string requiredEngineChoiceCancelText = "Not sure — enter capacity manually";
-    private string missingEnginePromptDismissedKey = "";
+    internal string requiredEngineChoiceEyebrow = "VEHICLE FITMENT";
+    internal string requiredEngineChoiceTitle = "Confirm engine variant";
+    internal string requiredEngineChoicePrompt = "SyviDex found more than one catalog engine with the same size. Select the vehicle's exact fuel variant so oil capacity and product fitments are correct.";
+    internal string requiredEngineChoiceCancelText = "Not sure — enter capacity manually";
+    internal string missingEnginePromptDismissedKey = "";
     private string manualOilCapacityText = "";
     private string manualOilCapacityMessage = "";
-    private string driveChoiceEyebrow = "VEHICLE FITMENT";
-    private string driveChoiceTitle = "Choose vehicle drive type";
-    private string driveChoicePrompt = "";
-    private string driveChoiceYesText = "Yes";
-    private string driveChoiceNoText = "No";
-    private string driveChoiceCancelText = "Cancel";
-    private string requiredDriveChoiceVehicle = "";
-    private string requiredEngineChoiceVehicle = "";
-    private string serviceCategoryDisplayNameText = "";
-    private string productPageDefaultTitle = "";
-    private IReadOnlyList<InvoiceLine> selectedOriginalRecallInvoiceLines = Array.Empty<InvoiceLine>();
-    private IReadOnlyList<PaymentLineResult> selectedOriginalRecallPayments = Array.Empty<PaymentLineResult>();
+    internal string driveChoiceEyebrow = "VEHICLE FITMENT";
+    internal string driveChoiceTitle = "Choose vehicle drive type";
+    internal string driveChoicePrompt = "";
+    internal string driveChoiceYesText = "Yes";
+    internal string driveChoiceNoText = "No";
+    internal string driveChoiceCancelText = "Cancel";
+    internal string requiredDriveChoiceVehicle = "";
+    internal string requiredEngineChoiceVehicle = "";
+    internal string serviceCategoryDisplayNameText = "";
+    internal string productPageDefaultTitle = "";
+    internal IReadOnlyList<InvoiceLine> selectedOriginalRecallInvoiceLines = Array.Empty<InvoiceLine>();
+    internal IReadOnlyList<PaymentLineResult> selectedOriginalRecallPayments = Array.Empty<PaymentLineResult>();
     private string invoiceEditPriceText = "";
     private string invoiceEditQtyText = "";
     private string invoiceEditBaseQtyText = "";
@@ -434,18 +434,18 @@ public partial class BrimeVanWindow : Window, INotifyPropertyChanged
     /// <summary>
     /// Price prompts start in straight pricing mode.
     /// </summary>
-    private string pricePromptMode = "straight";
+    internal string pricePromptMode = "straight";
     private string pricePromptActionText = "Add Item";
     private bool pricePromptTaxable = true;
     private bool pricePromptActive = true;
-    private bool customInvoiceItemTaxable = true;
+    internal bool customInvoiceItemTaxable = true;
     private string customInvoiceItemNameText = "";
     private string customInvoiceItemQuantityText = "1";
     private string customInvoiceItemPriceText = "";
     private string customInvoiceItemMessage = "";
-    private string customInvoiceItemContext = "";
-    private string customInvoiceItemReturnScreen = "";
-    private string orderAdjustmentMode = "";
+    internal string customInvoiceItemContext = "";
+    internal string customInvoiceItemReturnScreen = "";
+    internal string orderAdjustmentMode = "";
     private string orderAdjustmentTitle = "";
     private string orderAdjustmentSubtitle = "";
     private string orderAdjustmentAmountText = "";
@@ -458,19 +458,19 @@ public partial class BrimeVanWindow : Window, INotifyPropertyChanged
     /// <summary>
     /// Screen to go back to after a refund.
     /// </summary>
-    private string refundReturnScreen = "reprint-detail";
+    internal string refundReturnScreen = "reprint-detail";
     private string settingsPinEntryText = "";
     private string settingsPinMessage = "";
-    private string settingsPinPurpose = "settings";
-    private IReadOnlyList<string> storeDiscountReasons = Array.Empty<string>();
+    internal string settingsPinPurpose = "settings";
+    internal IReadOnlyList<string> storeDiscountReasons = Array.Empty<string>();
     /// <summary>
     /// Vehicle history opens in table view.
     /// </summary>
-    private string vehicleHistoryView = "table";
+    internal string vehicleHistoryView = "table";
     /// <summary>
     /// Coupons start out applied after tax.
     /// </summary>
-    private string orderDiscountCouponMode = "after_tax";
+    internal string orderDiscountCouponMode = "after_tax";
     private string specHeaderTitle = "";
     private string specHeaderSubtitle = "";
     private string specModalEyebrow = "SPECS";
@@ -481,53 +481,53 @@ public partial class BrimeVanWindow : Window, INotifyPropertyChanged
     private string specContentSubtitle = "";
     private string specDetailTitle = "";
     private string specDetailSubtitle = "";
-    private string activeSpecCardId = "spec-vehicle";
-    private readonly List<VehicleHistoryLine> currentSpecHistoryLines = new();
-    private string specHistoryModeTitle = "Completed orders";
-    private string specHistoryModeSubtitle = "Double-click an order to view invoice lines.";
+    internal string activeSpecCardId = "spec-vehicle";
+    internal readonly List<VehicleHistoryLine> currentSpecHistoryLines = new();
+    internal string specHistoryModeTitle = "Completed orders";
+    internal string specHistoryModeSubtitle = "Double-click an order to view invoice lines.";
     /// <summary>
     /// Initial filter selection; it must match the text of the all-categories entry in the filter
     /// list.
     /// </summary>
-    private string selectedSpecHistoryFilterCategory = "All categories";
+    internal string selectedSpecHistoryFilterCategory = "All categories";
     /// <summary>
     /// Initial filter selection; it must match the text of the all-items entry in the filter list.
     /// </summary>
-    private string selectedSpecHistoryFilterItem = "All items";
+    internal string selectedSpecHistoryFilterItem = "All items";
     private string openOrdersBlockActionMessage = "";
     private string timeClockPromptMessage = "";
     /// <summary>
     /// Default interval for the next sticker, in miles.
     /// </summary>
-    private int pendingStickerMiles = 3000;
+    internal int pendingStickerMiles = 3000;
     private string stickerCustomMilesText = "";
     private string stickerCustomViscosityText = "";
     private string notesEntryText = "";
     private string notesOverlayTitle = "";
     private string notesOverlaySubtitle = "";
     private string notesSelectedDetail = "";
-    private string notesVehicleKey = "";
-    private string selectedPaymentMethodType = "cash";
-    private ManualCardBrandWorkflow manualCardBrandWorkflow = new();
-    private OrderStaffWorkflow orderStaffWorkflow = new();
+    internal string notesVehicleKey = "";
+    internal string selectedPaymentMethodType = "cash";
+    internal ManualCardBrandWorkflow manualCardBrandWorkflow = new();
+    internal OrderStaffWorkflow orderStaffWorkflow = new();
     private string orderStaffMessage = "";
-    private string lastClosedOrderNumber = "";
+    internal string lastClosedOrderNumber = "";
     private string paidReceiptNotesText = "";
     private string paidPrivateCommentsText = "";
     private string paidReceiptNotesMessage = "";
     private string paidRecommendationFilterText = "";
-    private IReadOnlyList<InspectionChecklistItem> storeInspectionChecklist = Array.Empty<InspectionChecklistItem>();
-    private IReadOnlyList<OrderInspectionResult> selectedOrderInspectionResults = Array.Empty<OrderInspectionResult>();
-    private IReadOnlyList<RecommendationChecklistItem> storeRecommendationChecklist = Array.Empty<RecommendationChecklistItem>();
-    private IReadOnlyList<OrderRecommendationResult> selectedOrderRecommendations = Array.Empty<OrderRecommendationResult>();
-    private string selectedOrderPrivateComments = "";
-    private IReadOnlyList<OrderInspectionResult> vehicleOrderHistoryInspectionResults = Array.Empty<OrderInspectionResult>();
+    internal IReadOnlyList<InspectionChecklistItem> storeInspectionChecklist = Array.Empty<InspectionChecklistItem>();
+    internal IReadOnlyList<OrderInspectionResult> selectedOrderInspectionResults = Array.Empty<OrderInspectionResult>();
+    internal IReadOnlyList<RecommendationChecklistItem> storeRecommendationChecklist = Array.Empty<RecommendationChecklistItem>();
+    internal IReadOnlyList<OrderRecommendationResult> selectedOrderRecommendations = Array.Empty<OrderRecommendationResult>();
+    internal string selectedOrderPrivateComments = "";
+    internal IReadOnlyList<OrderInspectionResult> vehicleOrderHistoryInspectionResults = Array.Empty<OrderInspectionResult>();
     private string receiptEmailText = "";
     private string receiptEmailMessage = "";
-    private string receiptEmailSuggestedAddress = "";
-    private string receiptEmailResultStatus = "";
-    private string receiptEmailResultTitle = "";
-    private string receiptEmailResultMessage = "";
+    internal string receiptEmailSuggestedAddress = "";
+    internal string receiptEmailResultStatus = "";
+    internal string receiptEmailResultTitle = "";
+    internal string receiptEmailResultMessage = "";
     private string oilResetVehicle = "";
     private string oilResetTitle = "Oil-life reset procedure";
     private string oilResetSource = "";
@@ -572,33 +572,33 @@ public partial class BrimeVanWindow : Window, INotifyPropertyChanged
     /// <summary>
     /// Minutes to wait for a terminal payment response.
     /// </summary>
-    private int terminalPaymentTimeoutMinutes = 3;
+    internal int terminalPaymentTimeoutMinutes = 3;
     /// <summary>
     /// Processing timeout in minutes; it starts equal to the payment timeout.
     /// </summary>
-    private int terminalProcessingTimeoutMinutes = 3;
-    private string terminalProcessingRequestKey = "";
+    internal int terminalProcessingTimeoutMinutes = 3;
+    internal string terminalProcessingRequestKey = "";
     private string cashDrawerReasonText = "";
     /// <summary>
     /// Receipt count defaults to 2, in line with the preview text promising two receipts.
     /// </summary>
-    private int receiptCopies = 2;
-    private bool externalPlateVinEnabled = true;
-    private string receiptFinePrint = "";
-    private string receiptHeaderStyle = "standard";
-    private string supportPhone = "";
-    private string receiptSocialUrl = "";
-    private string oilCapacityRoundingStrategy = "exact";
-    private string oilSelectionSequence = "viscosity_first";
-    private string stickerDateStrategy = "auto";
-    private string storeWorkflowSignature = "";
-    private string oneScreenPlateRequiredContinuation = "";
+    internal int receiptCopies = 2;
+    internal bool externalPlateVinEnabled = true;
+    internal string receiptFinePrint = "";
+    internal string receiptHeaderStyle = "standard";
+    internal string supportPhone = "";
+    internal string receiptSocialUrl = "";
+    internal string oilCapacityRoundingStrategy = "exact";
+    internal string oilSelectionSequence = "viscosity_first";
+    internal string stickerDateStrategy = "auto";
+    internal string storeWorkflowSignature = "";
+    internal string oneScreenPlateRequiredContinuation = "";
 
     private string autoDataPreviewVehicleSearchText = "";
     private string autoDataPreviewVehicleSearchMessage = "Search saved vehicles by exact VIN or plate.";
     private string autoDataPreviewCustomerSearchText = "";
     private string autoDataPreviewCustomerSearchMessage = "Search saved customers by name, phone, or email.";
-    private string autoDataPreviewCustomerOverlayStep = "search";
+    internal string autoDataPreviewCustomerOverlayStep = "search";
     private string autoDataPreviewCustomerDraftName = "";
     private string autoDataPreviewCustomerDraftAccountNumber = "";
     private string autoDataPreviewCustomerDraftStreet = "";
@@ -607,13 +607,13 @@ public partial class BrimeVanWindow : Window, INotifyPropertyChanged
     /// <summary>
     /// The selected bay starts at 1, in step with the Bay1 naming of the text fields.
     /// </summary>
-    private int autoDataPreviewSelectedBay = 1;
+    internal int autoDataPreviewSelectedBay = 1;
     /// <summary>
     /// There is one state object per preview bay: fifteen entries, matching the Bay1 to Bay15 text
     /// fields below. If the number of bays changes, this array and those fields must change
     /// together.
     /// </summary>
-    private AutoDataPreviewBayState[] autoDataPreviewBayStates = { new(), new(), new(), new(), new(), new(), new(), new(), new(), new(), new(), new(), new(), new(), new() };
+    internal AutoDataPreviewBayState[] autoDataPreviewBayStates = { new(), new(), new(), new(), new(), new(), new(), new(), new(), new(), new(), new(), new(), new(), new() };
     private string autoDataPreviewCustomerName = "";
     private string autoDataPreviewAccountNumber = "";
     private string autoDataPreviewVin = "";
@@ -627,30 +627,30 @@ public partial class BrimeVanWindow : Window, INotifyPropertyChanged
     private string autoDataPreviewPhone = "";
     private string autoDataPreviewQuantity = "";
     private string autoDataPreviewLastFilter = "";
-    private string autoDataPreviewUpperTechName = "";
-    private string autoDataPreviewLowerTechName = "";
+    internal string autoDataPreviewUpperTechName = "";
+    internal string autoDataPreviewLowerTechName = "";
     private string autoDataPreviewTechMessage = "Choose the upper and lower tech for this preview bay.";
     private string autoDataPreviewLineQuantityText = "";
     private string autoDataPreviewLinePriceText = "";
     /// <summary>
     /// The preview payment entry starts at zero.
     /// </summary>
-    private string autoDataPreviewPaymentEntryText = "0.00";
-    private string autoDataPreviewPaymentMethod = "Cash";
+    internal string autoDataPreviewPaymentEntryText = "0.00";
+    internal string autoDataPreviewPaymentMethod = "Cash";
     /// <summary>
     /// The receipt count here matches the receiptCopies default of 2; keep both in step.
     /// </summary>
-    private string autoDataPreviewPaymentStatusText = "Done closes this bay order and prints two receipts.";
+    internal string autoDataPreviewPaymentStatusText = "Done closes this bay order and prints two receipts.";
     private string autoDataPreviewDiscountText = "0.00";
     private string autoDataPreviewCouponText = "0.00";
     /// <summary>
     /// Discounts start in dollar mode.
     /// </summary>
-    private string autoDataPreviewDiscountMode = "$";
+    internal string autoDataPreviewDiscountMode = "$";
     /// <summary>
     /// Coupons start in dollar mode.
     /// </summary>
-    private string autoDataPreviewCouponMode = "$";
+    internal string autoDataPreviewCouponMode = "$";
     private string autoDataPreviewBay1Text = "";
     private string autoDataPreviewBay2Text = "";
     private string autoDataPreviewBay3Text = "";
@@ -667,24 +667,24 @@ public partial class BrimeVanWindow : Window, INotifyPropertyChanged
     private string autoDataPreviewBay14Text = "";
     private string autoDataPreviewBay15Text = "";
 
-    private string oneScreenCustomerLastSearchText = "";
-    private string oneScreenCustomerDuplicateCheckFailedFingerprint = "";
-    private string oneScreenCustomerDuplicateNoMatchFingerprint = "";
-    private string oneScreenCustomerReviewedMatchesFingerprint = "";
-    private readonly GlobalVinScannerInput globalVinScannerInput = new();
-    private string pendingGlobalScannedVin = "";
-    private string globalVinScannerOriginalText = "";
+    internal string oneScreenCustomerLastSearchText = "";
+    internal string oneScreenCustomerDuplicateCheckFailedFingerprint = "";
+    internal string oneScreenCustomerDuplicateNoMatchFingerprint = "";
+    internal string oneScreenCustomerReviewedMatchesFingerprint = "";
+    internal readonly GlobalVinScannerInput globalVinScannerInput = new();
+    internal string pendingGlobalScannedVin = "";
+    internal string globalVinScannerOriginalText = "";
     public InvoiceFinderWorkflow InvoiceFinderScreen { get; } = new();
 
-    private readonly CurrentSpecFitmentCache currentSpecFitmentCache = new();
-    private string oneScreenOdometerRequiredContinuation = "";
-    private string oneScreenVehicleLastSearchText = "";
+    internal readonly CurrentSpecFitmentCache currentSpecFitmentCache = new();
+    internal string oneScreenOdometerRequiredContinuation = "";
+    internal string oneScreenVehicleLastSearchText = "";
     /// <summary>
     /// The argument is the allowed gap between keystrokes, in milliseconds, for this VIN scanner
     /// input buffer.
     /// </summary>
-    private readonly VinScannerInputBuffer oneScreenVinScannerInput = new(interKeyWindowMs: 120);
-    private string oneScreenIdentityEditMode = "";
+    internal readonly VinScannerInputBuffer oneScreenVinScannerInput = new(interKeyWindowMs: 120);
+    internal string oneScreenIdentityEditMode = "";
 
     private string oneScreenOdometerText = "";
     private string oneScreenOdometerMessage = "";
@@ -701,10 +701,10 @@ public partial class BrimeVanWindow : Window, INotifyPropertyChanged
     private string oneScreenManualVinText = "";
     private string oneScreenManualPlateText = "";
     private string oneScreenManualDecodeMessage = "";
-    private string oneScreenLastVisit = "";
-    private string oneScreenPreviousOdometers = "";
-    private string manufacturerRecommendationsStatus = "";
-    private string dismissedVehicleInsightsFingerprint = "";
+    internal string oneScreenLastVisit = "";
+    internal string oneScreenPreviousOdometers = "";
+    internal string manufacturerRecommendationsStatus = "";
+    internal string dismissedVehicleInsightsFingerprint = "";
     private string oneScreenCustomerVehicleFilterText = "";
     private string oneScreenCustomerSearchText = "";
     private string oneScreenNewCustomerFirstName = "";
@@ -715,7 +715,7 @@ public partial class BrimeVanWindow : Window, INotifyPropertyChanged
     private string oneScreenNewCustomerCity = "";
     private string oneScreenNewCustomerState = "";
     private string oneScreenNewCustomerPostalCode = "";
-    private string fleetProfileFormContext = "order";
+    internal string fleetProfileFormContext = "order";
     private string oneScreenFleetSearchText = "";
     private FleetAccountFormState oneScreenFleetForm = new();
     private string quickSaleVehicleLookupText = "";
@@ -732,8 +732,8 @@ public partial class BrimeVanWindow : Window, INotifyPropertyChanged
     private string customStickerPlateText = "";
     private string customStickerMessage = "";
 
-    private string printProfileMode = "documents";
-    private string printProfileReturnScreen = "settings";
+    internal string printProfileMode = "documents";
+    internal string printProfileReturnScreen = "settings";
     private string invoicePaperFormatText = "Automatic";
     private string receiptPaperFormatText = "Automatic";
     /// <summary>
@@ -770,25 +770,25 @@ public partial class BrimeVanWindow : Window, INotifyPropertyChanged
     /// <summary>
     /// MinValue means no touch input has been seen yet.
     /// </summary>
-    private DateTime lastTouchInputUtc = DateTime.MinValue;
-    private readonly ObservableCollection<ActionCard> currentSpecCards = new();
+    internal DateTime lastTouchInputUtc = DateTime.MinValue;
+    internal readonly ObservableCollection<ActionCard> currentSpecCards = new();
     /// <summary>
     /// Section names are matched without regard to case, so "Fluids" and "fluids" find the same
     /// rows.
     /// </summary>
-    private readonly Dictionary<string, IReadOnlyList<SpecDetailRow>> currentSpecSections = new(StringComparer.OrdinalIgnoreCase);
-    private string oilPricingSelectedType = "";
-    private string oilPricingSelectedViscosity = "";
+    internal readonly Dictionary<string, IReadOnlyList<SpecDetailRow>> currentSpecSections = new(StringComparer.OrdinalIgnoreCase);
+    internal string oilPricingSelectedType = "";
+    internal string oilPricingSelectedViscosity = "";
 
     /// <summary>
     /// The column count actually used by the layout, which can differ from the requested count
     /// below.
     /// </summary>
-    private int cardColumns = 1;
+    internal int cardColumns = 1;
     /// <summary>
     /// The column count asked for before the layout settles on the value above.
     /// </summary>
-    private int requestedCardColumns = 1;
+    internal int requestedCardColumns = 1;
     /// <summary>
     /// A fixed pixel GridLength, not Star or Auto, so the header height does not follow the
     /// content.

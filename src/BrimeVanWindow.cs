@@ -30,7 +30,7 @@ using Application = System.Windows.Application;
 
 namespace MelreVo;
 
-public partial class BrimeVanWindow : Window, INotifyPropertyChanged
+public partial class MainWindow : Window, INotifyPropertyChanged
 {
     /// <summary>
     /// The odometer timeline request counter is a long, so it can keep growing for the whole

@@ -21,10 +21,6 @@ public static class CashTransactionType
     }
 }
 
-public sealed record CashResult(
-    bool Ok,
-    string Message);
-
 public sealed record ReportRangeOption(
     string Key,
     string Label,

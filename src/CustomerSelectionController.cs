@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Threading;
-using MelreVo.Managed;
 
 namespace MelreVo;
 

@@ -9,7 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
 using Microsoft.Web.WebView2.Core;
-using MelreVo.Models;
 using MelreVo.Services;
 using QRCoder;
 

@@ -1,8 +1,4 @@
 using System.Windows;
-using MelreVo.Devices;
-using MelreVo.Diagnostics;
-using MelreVo.Reporting;
-using MelreVo.Sync;
 using MessageBox = global::System.Windows.MessageBox;
 using MessageBoxButton = global::System.Windows.MessageBoxButton;
 using MessageBoxResult = global::System.Windows.MessageBoxResult;

@@ -217,60 +217,6 @@ public sealed partial class LocalSecureStore
         }
     }
 
-    public async Task<OrderCreateResult> ApplyOfflineInvoiceBulkActionAsync(
-        int orderId,
-        string action,
-        CancellationToken cancellationToken = default)
-    {
-        // Every write in this partial class runs under the gate, and the finally block always
-        // releases it, even when the call throws.
-        await gate.WaitAsync(cancellationToken, nameof(ApplyOfflineInvoiceBulkActionAsync));
-        try
-        {
-            await using var connection = OpenConnection();
-            var order = await LoadOfflineOrderPayloadAsync(connection, orderId, cancellationToken)
-                ?? throw new InvalidOperationException("Offline order was not found.");
-            if (string.Equals(order.Status, "closed", StringComparison.OrdinalIgnoreCase))
-            {
-                throw new InvalidOperationException("Closed offline invoices are read-only.");
-            }
-            // A null action becomes empty and then fails as unsupported. Matching ignores case and
-            // surrounding spaces.
-            var normalizedAction = (action ?? string.Empty).Trim().ToLowerInvariant();
-            var items = normalizedAction switch
-            {
-                "clear" => [],
-                "make_untaxable" => order.Items.Select(item => item with { Taxable = false }).ToArray(),
-                "make_taxable" => order.Items.Select(item => item with { Taxable = true }).ToArray(),
-                _ => throw new InvalidOperationException("Unsupported invoice action."),
-            };
-            // Clearing also resets the discount and coupon, so no discount is left on an invoice
-            // with no items. The taxable actions keep the discount.
-            order = normalizedAction is "clear"
-                ? order with
-                {
-                    Items = items,
-                    Discount = 0m,
-                    DiscountLabel = "",
-                    CouponCode = "",
-                    DiscountIntentType = "",
-                    DiscountIntentValue = 0m,
-                    UpdatedUtc = DateTimeOffset.UtcNow,
-                }
-                : order with { Items = items, UpdatedUtc = DateTimeOffset.UtcNow };
-            // The payload is saved under the absolute order id, so a negative id and its positive
-            // form address the same row.
-            await SaveOfflineOrderPayloadAsync(connection, Math.Abs(orderId), order, cancellationToken);
-            await RecordSyncEventAsync(connection, "offline_invoice_bulk_action", new { local_order_key = order.LocalOrderKey, action = normalizedAction }, cancellationToken);
-            // The flag passed near the end is true only for clear.
-            return new OrderCreateResult(order.LocalOrderId, order.OrderNumber, OfflineOrderTotal(order), null, "Invoice updated.", "", null, "", normalizedAction is "clear", null);
-        }
-        finally
-        {
-            gate.Release();
-        }
-    }
-
     public async Task<OrderCreateResult> ApplyOfflineInvoiceAccountAssignmentAsync(
         int orderId,
         bool updateFleetAccount,

@@ -8,8 +8,6 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using IxraRen24.Authentication;
-using IxraRen24.Licensing;
 using Microsoft.Data.Sqlite;
 
 namespace MelreVo;
@@ -72,62 +70,6 @@ public sealed partial class LocalSecureStore
             update.Parameters.AddWithValue("$scope", scopeHash); update.Parameters.AddWithValue("$key", eventKey); update.Parameters.AddWithValue("$before", before);
             if (!terminalAuthorization) update.Parameters.AddWithValue("$payload", Protect(JsonSerializer.Serialize(entry with { RecallSession = response })));
             await update.ExecuteNonQueryAsync(cancellationToken);
-        }
-        finally { gate.Release(); }
-    }
-
-    /// <summary>Also accepts an existing unresolved intent. Only an authorized proof becomes final evidence.</summary>
-    public async Task<bool> ConfirmRecallEodProofAsync(VehicleCreationIntentScope scope, LocalEodAdjustment submitted, LocalRecallProof proof, CancellationToken cancellationToken)
-    {
-        // Without an authorized status and a non-empty payment proof, nothing is written.
-        if (proof.Session.Status != "authorized" || proof.Session.PaymentProof.Length == 0) return false;
-        // A Kind without the pending_recall_ prefix is used as the action as it stands.
-        var action = submitted.Kind.StartsWith("pending_recall_", StringComparison.Ordinal) ? submitted.Kind["pending_recall_".Length..] : submitted.Kind;
-        if (Convert.ToString(proof.Session.SessionId, System.Globalization.CultureInfo.InvariantCulture) != submitted.Reference) return false;
-        var final = submitted with { Kind = action, Reference = proof.Session.PaymentProof, Method = proof.Session.PaymentMethod, RecallSession = proof.Session };
-        // The key uses the action and the session id in submitted.Reference, matching the key the
-        // intent was staged under. The final entry stores the payment proof as Reference, so a
-        // second call with the final entry fails the session check above unless the proof text
-        // equals the session id.
-        var scopeHash = VehicleIntentScopeHash(scope); var eventKey = VehicleIntentHash($"recall-local:{action}:{submitted.Reference}");
-        var json = JsonSerializer.Serialize(final); var proofJson = Protect(JsonSerializer.Serialize(proof));
-        await gate.WaitAsync(cancellationToken, nameof(ConfirmRecallEodProofAsync));
-        try
-        {
-            await using var connection = OpenConnection();
-            await using var find = connection.CreateCommand();
-            find.CommandText = "SELECT encrypted_json FROM local_eod_adjustments WHERE scope_hash=$scope AND event_key=$key";
-            find.Parameters.AddWithValue("$scope", scopeHash); find.Parameters.AddWithValue("$key", eventKey);
-            if (await find.ExecuteScalarAsync(cancellationToken) is not string before) return false;
-            var current = JsonSerializer.Deserialize<LocalEodAdjustment>(Unprotect(before));
-            // Only Kind, LocalKey, Reference and Method are compared, so a row that
-            // SaveRecallEodObservationAsync has given a RecallSession still matches.
-            if (current?.Kind != submitted.Kind || current.LocalKey != submitted.LocalKey || current.Reference != submitted.Reference || current.Method != submitted.Method) return false;
-            await using var update = connection.CreateCommand();
-            update.CommandText = "UPDATE local_eod_adjustments SET encrypted_json=$payload WHERE scope_hash=$scope AND event_key=$key AND encrypted_json=$before";
-            update.Parameters.AddWithValue("$payload", Protect(json));
-            update.Parameters.AddWithValue("$scope", scopeHash); update.Parameters.AddWithValue("$key", eventKey); update.Parameters.AddWithValue("$before", before);
-            if (await update.ExecuteNonQueryAsync(cancellationToken) != 1) return false;
-            await using var proofUpdate = connection.CreateCommand();
-            proofUpdate.CommandText = "UPDATE local_authoritative_order_maps SET encrypted_proof_json=$proof WHERE scope_hash=$scope AND local_order_key=$key";
-            proofUpdate.Parameters.AddWithValue("$proof", proofJson); proofUpdate.Parameters.AddWithValue("$scope", scopeHash);
-            proofUpdate.Parameters.AddWithValue("$key", VehicleIntentHash("local:" + proof.LocalOrderKey));
-            if (await proofUpdate.ExecuteNonQueryAsync(cancellationToken) != 1) return false;
-            if (action == "authorize" && proof.Session.Sale.OrderKey != 0)
-            {
-                await using var backfill = connection.CreateCommand();
-                // Moves cash sales recorded under the server order key onto the local order key. A
-                // row qualifies only if method, amount, tax and the 'Fastlane stored proof'
-                // reference all match and its time equals the offline order's. offline_orders.id
-                // is the negated local_order_id, so local id -17 looks up order 17. Zero matching
-                // rows still lets the method return true.
-                backfill.CommandText = "UPDATE local_eod_sales SET order_key=$local,reference=$local WHERE scope_hash=$scope AND order_key=$server AND tender_method=$method AND reference='Fastlane stored proof' AND amount=$amount AND tax_amount=$tax AND occurred_utc=(SELECT occurred_utc FROM offline_orders WHERE id=-local_order_id)";
-                backfill.Parameters.AddWithValue("$local", proof.LocalOrderKey); backfill.Parameters.AddWithValue("$scope", scopeHash);
-                backfill.Parameters.AddWithValue("$server", VehicleIntentHash($"server:{proof.Session.Sale.OrderKey}")); backfill.Parameters.AddWithValue("$method", proof.Session.PaymentMethod);
-                backfill.Parameters.AddWithValue("$amount", proof.Session.Sale.Amount); backfill.Parameters.AddWithValue("$tax", proof.Session.Sale.TaxAmount);
-                await backfill.ExecuteNonQueryAsync(cancellationToken);
-            }
-            return true;
         }
         finally { gate.Release(); }
     }
@@ -229,37 +171,6 @@ public sealed partial class LocalSecureStore
             insert.Parameters.AddWithValue("$payload", Protect(JsonSerializer.Serialize(entry)));
             insert.Parameters.AddWithValue("$time", entry.OccurredUtc.ToString("O", System.Globalization.CultureInfo.InvariantCulture));
             await insert.ExecuteNonQueryAsync(cancellationToken); await transaction.CommitAsync(cancellationToken); return entry;
-        }
-        finally { gate.Release(); }
-    }
-
-    /// <summary>A matching wrapper proves the server accepted the request; stale pending wrappers remain refundable.</summary>
-    public async Task<bool> ConfirmEodReversalAsync(VehicleCreationIntentScope scope, LocalEodAdjustment pending, AdjustmentResult result, CancellationToken cancellationToken)
-    {
-        // Replace strips "pending_", so "pending_refund" matches a result of kind "refund". The
-        // result's idempotency key must be the request key the intent was staged with.
-        if (result.Kind != pending.Kind.Replace("pending_", "", StringComparison.Ordinal) || result.OrderId != pending.OrderId || result.ItemId != pending.ItemId || result.IdempotencyKey != pending.LocalKey) return false;
-        var scopeHash = VehicleIntentScopeHash(scope); var submitted = JsonSerializer.Serialize(pending); var eventKey = VehicleIntentHash("reversal-local:" + pending.LocalKey);
-        // Kind keeps its pending_ prefix. Only amount, NAmount, tax and allocations take the
-        // server's values, so an item refund staged with Amount 0 ends with the amount the server
-        // returned.
-        var confirmed = JsonSerializer.Serialize(pending with { Amount = result.Amount, NAmount = result.NAmount, TaxAmount = result.TaxAmount, Allocations = result.Allocations });
-        await gate.WaitAsync(cancellationToken, nameof(ConfirmEodReversalAsync));
-        try
-        {
-            await using var connection = OpenConnection();
-            await using var find = connection.CreateCommand();
-            find.CommandText = "SELECT encrypted_json FROM local_eod_adjustments WHERE scope_hash=$scope AND event_key=$key";
-            find.Parameters.AddWithValue("$scope", scopeHash); find.Parameters.AddWithValue("$key", eventKey);
-            // The stored row is compared against the caller's copy after a deserialize/serialize
-            // round trip, so it must still hold exactly what was staged. The update below also
-            // requires the ciphertext to be unchanged.
-            if (await find.ExecuteScalarAsync(cancellationToken) is not string current || JsonSerializer.Serialize(JsonSerializer.Deserialize<LocalEodAdjustment>(Unprotect(current))) != submitted) return false;
-            await using var update = connection.CreateCommand();
-            update.CommandText = "UPDATE local_eod_adjustments SET encrypted_json=$payload WHERE scope_hash=$scope AND event_key=$key AND encrypted_json=$before";
-            update.Parameters.AddWithValue("$payload", Protect(confirmed)); update.Parameters.AddWithValue("$scope", scopeHash);
-            update.Parameters.AddWithValue("$key", eventKey); update.Parameters.AddWithValue("$before", current);
-            return await update.ExecuteNonQueryAsync(cancellationToken) == 1;
         }
         finally { gate.Release(); }
     }

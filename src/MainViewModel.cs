@@ -1,9 +1,3 @@
-using MelreVo.Contracts;
-using MelreVo.Diagnostics;
-using MelreVo.Hardware.Contracts;
-using MelreVo.Inventory.Contracts;
-using MelreVo.Orders.Contracts;
-using MelreVo.Server.Contracts;
 
 namespace MelreVo;
 

@@ -31,7 +31,7 @@ using System.Windows.Controls;
 
 namespace MelreVo;
 
-public partial class MainWindow : BrimeVanWindow, IComponentConnector, IStyleConnector
+public partial class MainWindow : Window, INotifyPropertyChanged
 {
     /// <summary>
     /// These are the oil types offered by default, kept static so that controllers share one list.

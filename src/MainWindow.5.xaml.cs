@@ -4,7 +4,7 @@ using System.Windows.Controls.Primitives;
 
 namespace MelreVo;
 
-public partial class MainWindow : BrimeVanWindow
+public partial class MainWindow : Window, INotifyPropertyChanged
 {
     internal Grid ShellRoot = new();
     internal TextBlock HeaderLogoMonogram = new();

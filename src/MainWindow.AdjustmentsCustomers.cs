@@ -1,5 +1,4 @@
 using System.Globalization;
-using MelreVo.Flows;
 
 namespace MelreVo;
 

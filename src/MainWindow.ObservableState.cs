@@ -5,7 +5,7 @@ using System.Windows.Media;
 
 namespace MelreVo;
 
-public partial class PitPilotWindow
+public partial class MainWindow
 {
     public string OrderAdjustmentSubmitText
     {

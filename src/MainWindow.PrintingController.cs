@@ -21,9 +21,6 @@ using System.Windows.Xps;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using QRCoder;
-using CoreRecommendationIntent = MelreVo.RecommendationIntent;
-using CoreRecommendationLine = MelreVo.RecommendationLine;
-using CoreRecommendationResult = MelreVo.RecommendationResult;
 
 namespace MelreVo;
 

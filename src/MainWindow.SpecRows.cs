@@ -8,19 +8,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
-using MelreVo.Infrastructure;
-using MelreVo.Infrastructure.Caching;
-using MelreVo.Infrastructure.Platform;
-using MelreVo.Infrastructure.Security;
-using MelreVo.Infrastructure.Tax;
-using MelreVo.Infrastructure.Transport;
-using MelreVo.Infrastructure.Transport.Bookmarks;
-using MelreVo.Infrastructure.Updates;
-using MelreVo.Models;
-using MelreVo.Domain.Quantity;
-using MelreVo.Contracts;
-using MelreVo.Domain.Order;
-using MelreVo.Domain.Status;
 
 namespace MelreVo;
 

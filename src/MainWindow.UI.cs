@@ -17,7 +17,7 @@ using Microsoft.Web.WebView2.Core;
 
 namespace MelreVo
 {
-    public partial class PitPilotWindow : Window, INotifyPropertyChanged
+    public partial class MainWindow : Window, INotifyPropertyChanged
     {
         /// <summary>
         /// Zero counts as no order, the same as null, so only a positive or negative id gives a

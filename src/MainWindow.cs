@@ -5,7 +5,7 @@ using System.Net.NetworkInformation;
 using System.Windows;
 namespace MelreVo;
 
-public partial class MainWindow : BrimeVanWindow
+public partial class MainWindow : Window, INotifyPropertyChanged
 {
     /// <summary>
     /// Removal also needs the identifier section to be visible, so a vehicle that is selected but

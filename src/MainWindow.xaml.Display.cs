@@ -6,7 +6,7 @@ using System.Windows;
 
 namespace MelreVo;
 
-public partial class PitPilotWindow : Window, INotifyPropertyChanged
+public partial class MainWindow : Window, INotifyPropertyChanged
 {
     public string OneScreenSaleCustomerState =>
         HasSelectedCustomer(selectedCustomer) ? "CUSTOMER ATTACHED" : "WALK-IN CUSTOMER";

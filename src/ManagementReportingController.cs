@@ -8,7 +8,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Threading;
-using MelreVo.Models;
 
 namespace MelreVo;
 

@@ -1,15 +1,10 @@
 using System.IO;
 using System.Net.Http.Json;
-using MelreVo.Diagnostics;
-using MelreVo.POS;
-using MelreVo.Reporting;
 using MelreVo.Services;
-using MelreVo.Sync;
 using MessageBox = global::System.Windows.MessageBox;
 using MessageBoxButton = global::System.Windows.MessageBoxButton;
 using MessageBoxImage = global::System.Windows.MessageBoxImage;
 using MessageBoxResult = global::System.Windows.MessageBoxResult;
-using Path = global::System.IO.Path;
 
 namespace MelreVo;
 

@@ -10,7 +10,7 @@ public partial class ModernInvoiceIdentityStripView : UserControl
     /// the strip must read it through binding.
     /// </summary>
     public static readonly DependencyProperty HostProperty =
-        DependencyProperty.Register(nameof(Host), typeof(PitPilotWindow), typeof(ModernInvoiceIdentityStripView));
+        DependencyProperty.Register(nameof(Host), typeof(MainWindow), typeof(ModernInvoiceIdentityStripView));
 
     public ModernInvoiceIdentityStripView()
     {
@@ -21,9 +21,9 @@ public partial class ModernInvoiceIdentityStripView : UserControl
     /// Stays null until the parent window assigns or binds it; every binding through it must
     /// tolerate null.
     /// </summary>
-    public PitPilotWindow? Host
+    public MainWindow? Host
     {
-        get => (PitPilotWindow?)GetValue(HostProperty);
+        get => (MainWindow?)GetValue(HostProperty);
         set => SetValue(HostProperty, value);
     }
 }

@@ -10,7 +10,7 @@ public partial class ModernInvoiceOilGuideView : UserControl
     /// on Root.
     /// </summary>
     public static readonly DependencyProperty HostProperty =
-        DependencyProperty.Register(nameof(Host), typeof(PitPilotWindow), typeof(ModernInvoiceOilGuideView));
+        DependencyProperty.Register(nameof(Host), typeof(MainWindow), typeof(ModernInvoiceOilGuideView));
 
     public ModernInvoiceOilGuideView()
     {
@@ -20,9 +20,9 @@ public partial class ModernInvoiceOilGuideView : UserControl
     /// <summary>
     /// Null until the hosting window sets it, so the guide shows nothing until then.
     /// </summary>
-    public PitPilotWindow? Host
+    public MainWindow? Host
     {
-        get => (PitPilotWindow?)GetValue(HostProperty);
+        get => (MainWindow?)GetValue(HostProperty);
         set => SetValue(HostProperty, value);
     }
 }

@@ -10,7 +10,7 @@ public partial class ModernInvoicePaymentSummaryView : UserControl
     /// follow it themselves.
     /// </summary>
     public static readonly DependencyProperty HostProperty =
-        DependencyProperty.Register(nameof(Host), typeof(PitPilotWindow), typeof(ModernInvoicePaymentSummaryView));
+        DependencyProperty.Register(nameof(Host), typeof(MainWindow), typeof(ModernInvoicePaymentSummaryView));
 
     public ModernInvoicePaymentSummaryView()
     {
@@ -20,9 +20,9 @@ public partial class ModernInvoicePaymentSummaryView : UserControl
     /// <summary>
     /// Null until assigned, and bindings must allow for that before the window wires it up.
     /// </summary>
-    public PitPilotWindow? Host
+    public MainWindow? Host
     {
-        get => (PitPilotWindow?)GetValue(HostProperty);
+        get => (MainWindow?)GetValue(HostProperty);
         set => SetValue(HostProperty, value);
     }
 }

@@ -9,7 +9,7 @@ public partial class ModernInvoiceSnapshotView : UserControl
     /// Registered without defaults or callbacks, the same as the other invoice panels.
     /// </summary>
     public static readonly DependencyProperty HostProperty =
-        DependencyProperty.Register(nameof(Host), typeof(PitPilotWindow), typeof(ModernInvoiceSnapshotView));
+        DependencyProperty.Register(nameof(Host), typeof(MainWindow), typeof(ModernInvoiceSnapshotView));
 
     public ModernInvoiceSnapshotView()
     {
@@ -19,9 +19,9 @@ public partial class ModernInvoiceSnapshotView : UserControl
     /// <summary>
     /// Null until the owning window sets it, so every binding through it must tolerate null.
     /// </summary>
-    public PitPilotWindow? Host
+    public MainWindow? Host
     {
-        get => (PitPilotWindow?)GetValue(HostProperty);
+        get => (MainWindow?)GetValue(HostProperty);
         set => SetValue(HostProperty, value);
     }
 }

@@ -6,16 +6,16 @@ namespace MelreVo;
 public partial class ModernOpenOrdersSidebarView : UserControl
 {
     public static readonly DependencyProperty HostProperty =
-        DependencyProperty.Register(nameof(Host), typeof(PitPilotWindow), typeof(ModernOpenOrdersSidebarView));
+        DependencyProperty.Register(nameof(Host), typeof(MainWindow), typeof(ModernOpenOrdersSidebarView));
 
     public ModernOpenOrdersSidebarView()
     {
         InitializeComponent();
     }
 
-    public PitPilotWindow? Host
+    public MainWindow? Host
     {
-        get => (PitPilotWindow?)GetValue(HostProperty);
+        get => (MainWindow?)GetValue(HostProperty);
         set => SetValue(HostProperty, value);
     }
 }

@@ -663,7 +663,7 @@ internal static class OneScreenCustomerFleetController
         __mainWindow.selectedCustomer = selection;
         // Customers not yet saved on the server pass null, so context resolution does not look up
         // a local-only Id.
-        if (!await __mainWindow.ApplyCustomerContextForSelectionAsync(BrimeVanWindow.HasServerCustomer(__mainWindow.selectedCustomer) ? __mainWindow.selectedCustomer.Id : null, customerSelected: true, fallbackMessage: "customer selected"))
+        if (!await __mainWindow.ApplyCustomerContextForSelectionAsync(MainWindow.HasServerCustomer(__mainWindow.selectedCustomer) ? __mainWindow.selectedCustomer.Id : null, customerSelected: true, fallbackMessage: "customer selected"))
         {
             __mainWindow.selectedCustomer = priorCustomer;
             __mainWindow.selectedFleetAccount = priorFleetAccount;
@@ -683,7 +683,7 @@ internal static class OneScreenCustomerFleetController
             __mainWindow.RestoreCustomerSelectionResultMessage();
             return;
         }
-        if (BrimeVanWindow.HasServerCustomer(__mainWindow.selectedCustomer))
+        if (MainWindow.HasServerCustomer(__mainWindow.selectedCustomer))
         {
             await __mainWindow.LoadOneScreenCustomerVehicleChoicesAsync(__mainWindow.selectedCustomer.Id, __mainWindow.selectedCustomer.DisplayName, showPicker: true);
         }
@@ -1344,8 +1344,8 @@ internal static class OneScreenCustomerFleetController
 
         __mainWindow.selectedCustomer = savedCustomer;
         var customerResolved = wasEditing
-            ? await __mainWindow.ApplyCustomerContextPreservingVehicleAsync(BrimeVanWindow.HasServerCustomer(__mainWindow.selectedCustomer) ? __mainWindow.selectedCustomer.Id : null, "customer updated")
-            : await __mainWindow.ApplyCustomerContextForSelectionAsync(BrimeVanWindow.HasServerCustomer(__mainWindow.selectedCustomer) ? __mainWindow.selectedCustomer.Id : null, customerSelected: true, fallbackMessage: "customer added");
+            ? await __mainWindow.ApplyCustomerContextPreservingVehicleAsync(MainWindow.HasServerCustomer(__mainWindow.selectedCustomer) ? __mainWindow.selectedCustomer.Id : null, "customer updated")
+            : await __mainWindow.ApplyCustomerContextForSelectionAsync(MainWindow.HasServerCustomer(__mainWindow.selectedCustomer) ? __mainWindow.selectedCustomer.Id : null, customerSelected: true, fallbackMessage: "customer added");
         if (!customerResolved)
         {
             __mainWindow.selectedCustomer = priorCustomer;
@@ -1372,7 +1372,7 @@ internal static class OneScreenCustomerFleetController
         // picker, and a customer that exists only locally goes straight to the vehicle finder.
         if (!wasEditing)
         {
-            if (BrimeVanWindow.HasServerCustomer(__mainWindow.selectedCustomer))
+            if (MainWindow.HasServerCustomer(__mainWindow.selectedCustomer))
             {
                 await __mainWindow.LoadOneScreenCustomerVehicleChoicesAsync(__mainWindow.selectedCustomer.Id, __mainWindow.selectedCustomer.DisplayName, showPicker: true);
             }

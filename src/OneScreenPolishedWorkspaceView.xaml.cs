@@ -31,7 +31,7 @@ public partial class OneScreenPolishedWorkspaceView : UserControl, INotifyProper
 {
     internal const int ServicePageSize = 10;
     public static readonly DependencyProperty HostProperty =
-        DependencyProperty.Register(nameof(Host), typeof(PitPilotWindow), typeof(OneScreenPolishedWorkspaceView), new PropertyMetadata(null, OnHostChanged));
+        DependencyProperty.Register(nameof(Host), typeof(MainWindow), typeof(OneScreenPolishedWorkspaceView), new PropertyMetadata(null, OnHostChanged));
     private readonly RelayCommand previousPageCommand;
     private readonly RelayCommand nextPageCommand;
     private readonly List<PolishedServiceRow> allRows = new();
@@ -56,7 +56,7 @@ public partial class OneScreenPolishedWorkspaceView : UserControl, INotifyProper
 
     public ObservableCollection<PolishedServiceRow> VisibleServiceRows { get; } = new();
     public ObservableCollection<string> Categories { get; } = new();
-    public PitPilotWindow? Host { get => (PitPilotWindow?)GetValue(HostProperty); set => SetValue(HostProperty, value); }
+    public MainWindow? Host { get => (MainWindow?)GetValue(HostProperty); set => SetValue(HostProperty, value); }
     public ICommand PreviousPageCommand => previousPageCommand;
     public ICommand NextPageCommand => nextPageCommand;
     public bool IsRootServiceMode => Host is null || ModernOneScreenNavigationPolicy.IsRootScreen(Host.currentScreen);
@@ -147,7 +147,7 @@ public partial class OneScreenPolishedWorkspaceView : UserControl, INotifyProper
         var view = (OneScreenPolishedWorkspaceView)dependencyObject;
         // The old host is passed explicitly because Host already returns the new value here.
         // Handlers must be removed from the instance they were added to.
-        view.Unsubscribe((PitPilotWindow?)args.OldValue);
+        view.Unsubscribe((MainWindow?)args.OldValue);
         view.Subscribe();
         view.RebuildRows();
     }
@@ -167,7 +167,7 @@ public partial class OneScreenPolishedWorkspaceView : UserControl, INotifyProper
     }
 
     private void Unsubscribe() => Unsubscribe(Host);
-    private void Unsubscribe(PitPilotWindow? host)
+    private void Unsubscribe(MainWindow? host)
     {
         if (!subscribed || host is null) return;
         host.Cards.CollectionChanged -= Cards_CollectionChanged;
@@ -182,7 +182,7 @@ public partial class OneScreenPolishedWorkspaceView : UserControl, INotifyProper
     /// Only title, subtitle and visibility changes rebuild the rows; other host property changes
     /// are ignored.
     /// </summary>
-    private void Host_PropertyChanged(object? sender, PropertyChangedEventArgs e) { if (e.PropertyName is nameof(PitPilotWindow.ScreenTitle) or nameof(PitPilotWindow.ScreenSubtitle) or nameof(PitPilotWindow.PolishedOneScreenWorkspaceVisibility)) RebuildRows(); }
+    private void Host_PropertyChanged(object? sender, PropertyChangedEventArgs e) { if (e.PropertyName is nameof(MainWindow.ScreenTitle) or nameof(MainWindow.ScreenSubtitle) or nameof(MainWindow.PolishedOneScreenWorkspaceVisibility)) RebuildRows(); }
 
     private void RebuildRows()
     {

@@ -1383,7 +1383,7 @@ internal static class OneScreenVehicleIdentityController
             return 0;
         }
 
-        var contextCustomerId = BrimeVanWindow.HasServerCustomer(__mainWindow.selectedCustomer)
+        var contextCustomerId = MainWindow.HasServerCustomer(__mainWindow.selectedCustomer)
             ? __mainWindow.selectedCustomer!.Id
             : (int?)null;
         // A negative order id uses the selected customer, or else the vehicle's customer. A

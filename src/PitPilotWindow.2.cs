@@ -4,7 +4,7 @@ using System.Windows.Input;
 
 namespace MelreVo;
 
-public partial class PitPilotWindow
+public partial class MainWindow
 {
     /// <summary>
     /// Created lazily and cached; the can-execute check asks the controller with the same -1/+1

@@ -17,14 +17,10 @@ using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
-using PitPilot.Device;
-using PitPilot.Device.Printer;
-using PitPilot.Device.Scanner;
-using PitPilot.Device.ValorPay;
 
 namespace MelreVo;
 
-public partial class PitPilotWindow : Window, INotifyPropertyChanged
+public partial class MainWindow : Window, INotifyPropertyChanged
 {
     #region Shared Presentation State
     /// <summary>

@@ -4,7 +4,7 @@ using System.Windows;
 
 namespace MelreVo;
 
-public partial class PitPilotWindow
+public partial class MainWindow
 {
     public string CustomerPhone { get => CustomerFormScreen.Phone; set => CustomerFormScreen.Phone = value; }
     public bool CustomerPhoneInvalid => CustomerFormScreen.PhoneInvalid;

@@ -2,7 +2,7 @@ using System.Windows;
 
 namespace MelreVo;
 
-public partial class PitPilotWindow
+public partial class MainWindow
 {
     public string DiscountAmountText
     {

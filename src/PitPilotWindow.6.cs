@@ -3,7 +3,7 @@ using System.Windows;
 
 namespace MelreVo;
 
-public partial class PitPilotWindow
+public partial class MainWindow
 {
     /// <summary>
     /// Directory, bulk and oil screens are matched by exact screen ids; the workspace is visible

@@ -1,13 +1,11 @@
 using WINDOWS = System.Windows;
 using System.Windows;
 using System.Printing;
-using MelreVo.Controls;
-using MelreVo.Workflows;
 
 
 namespace MelreVo
 {
-    public partial class PitPilotWindow : WINDOWS.Window, System.ComponentModel.INotifyPropertyChanged
+    public partial class MainWindow : WINDOWS.Window, System.ComponentModel.INotifyPropertyChanged
     {
         /// <summary>
         /// Setting the text first reconfigures the discount screen with the current invoice

@@ -3,6 +3,6 @@ using System.Windows;
 
 namespace MelreVo;
 
-public partial class PitPilotWindow : Window, INotifyPropertyChanged
+public partial class MainWindow : Window, INotifyPropertyChanged
 {
 }

@@ -21,7 +21,7 @@ using Microsoft.Win32;
 
 namespace MelreVo;
 
-public partial class PitPilotWindow : Window, INotifyPropertyChanged
+public partial class MainWindow : Window, INotifyPropertyChanged
 {
     /// <summary>
     /// The mode string is compared with "$" and "%". Any other value highlights neither button, and

@@ -9,7 +9,7 @@ using System.Windows.Media;
 
 namespace MelreVo
 {
-public partial class PitPilotWindow : Window, System.ComponentModel.INotifyPropertyChanged
+public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyChanged
 {
     /// <summary>
     /// Every command starts as null! and is assigned from inside the assembly. Each one must be set

@@ -8,6 +8,7 @@ global using System.Data;
 global using System.Diagnostics;
 global using System.Globalization;
 global using System.IO;
+global using Path = System.IO.Path;
 global using System.IO.Compression;
 global using System.IO.Packaging;
 global using System.IO.Pipes;

@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Windows;
-using MelreVo.Models;
 using MelreVo.Services;
 
 namespace MelreVo;

@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using System.Windows.Media;
-using MelreVo.Models;
 using MelreVo.Services;
 
 namespace MelreVo;

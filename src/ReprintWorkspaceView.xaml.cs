@@ -8,8 +8,6 @@ using WpfMouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
 using WpfTextCompositionEventArgs = System.Windows.Input.TextCompositionEventArgs;
 using WpfKeyEventArgs = System.Windows.Input.KeyEventArgs;
 using WpfDataFormats = System.Windows.DataFormats;
-using WpfReceiptDesignerSurfaceType = MelreVo.ReceiptDesignerSurfaceType;
-using WpfReceiptLayoutNode = MelreVo.ReceiptLayoutNode;
 
 
 namespace MelreVo;

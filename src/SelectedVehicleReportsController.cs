@@ -97,7 +97,7 @@ internal static class SelectedVehicleReportsController
             report = await host.api.GetVehicleHistoryReportAsync(
                 vehicle.Id,
                 host.lifetime.Token,
-                BrimeVanWindow.HasServerCustomer(host.selectedCustomer) ? host.selectedCustomer!.Id : null);
+                MainWindow.HasServerCustomer(host.selectedCustomer) ? host.selectedCustomer!.Id : null);
         });
         // Null here means the busy scope did not finish the request, so no dialog is shown.
         if (report is null) return;

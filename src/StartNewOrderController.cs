@@ -165,17 +165,17 @@ internal static class StartNewOrderController
             int materializingVehicleId = ( __mainWindow.selectedVehicle?.Id ?? 0 );
             // A customer without a server id counts as 0 here. A customer that exists only in the
             // workspace still makes the order non-walk-in, through the workspace id below.
-            int materializingCustomerId = (BrimeVanWindow.HasServerCustomer( __mainWindow.selectedCustomer )
+            int materializingCustomerId = (MainWindow.HasServerCustomer( __mainWindow.selectedCustomer )
                         ? __mainWindow.selectedCustomer.Id
                         : 0);
             // The odometer is taken in order of preference: the explicit override, then the
             // vehicle's odometer, then the workflow entry, otherwise 0.
             int odometer = ( odometerOverride ?? (__mainWindow.selectedVehicle?.Odometer
                         ?? (__mainWindow.workflowOdometer ?? 0)));
-            int? materializingCustomerWorkspaceId = (BrimeVanWindow.HasSelectedCustomer( __mainWindow.selectedCustomer )
+            int? materializingCustomerWorkspaceId = (MainWindow.HasSelectedCustomer( __mainWindow.selectedCustomer )
                         ? __mainWindow.selectedCustomer.Id
                         : null);
-            int? materializingCustomerServerId = (BrimeVanWindow.HasServerCustomer( __mainWindow.selectedCustomer )
+            int? materializingCustomerServerId = (MainWindow.HasServerCustomer( __mainWindow.selectedCustomer )
                         ? __mainWindow.selectedCustomer.Id
                         : null);
             VehicleSummary materializingVehicle = __mainWindow.selectedVehicle;
@@ -212,7 +212,7 @@ internal static class StartNewOrderController
             if ( ( materializationGeneration != Interlocked.Read( in __mainWindow.oneScreenDraftGeneration )
                         || !__mainWindow.customerVehicleContextGuard.IsCurrent( materializationVehicleContext ) )
                         || ( materializingVehicleId != ( __mainWindow.selectedVehicle?.Id ?? 0 ) )
-                        || ( materializingCustomerId != (BrimeVanWindow.HasServerCustomer( __mainWindow.selectedCustomer )
+                        || ( materializingCustomerId != (MainWindow.HasServerCustomer( __mainWindow.selectedCustomer )
                                 ? __mainWindow.selectedCustomer.Id
                                 : 0) ) )
             {

@@ -420,4 +420,58 @@ internal static partial class StoreShiftController
             __mainWindow.FooterRight = $"Store shift unavailable: {ex.Message}";
         }
     }
+
+    internal static async Task PromptClockInIfNeededAsync(this MainWindow __mainWindow, string context, bool required = false, bool resumePaymentAfterClockInRequest = false)
+    {
+        // With no API client there is nothing to check, so no prompt is shown.
+        if (__mainWindow.api == null) return;
+        try
+        {
+            // A required prompt may interrupt any selling subview. Hide that
+            // underlying content before exposing the blocking clock-in modal;
+            // otherwise WebView2 receives pointer events that the modal does
+            // not consume, allowing visited tabs to appear usefully present
+            // beneath a supposedly blocking prompt.
+            if (required)
+            {
+                // Runs before the status call, so the panels close even when the cashier turns
+                // out to be clocked in already.
+                __mainWindow.CloseWorkspacePanelsForModal();
+            }
+            var status = await __mainWindow.api.GetTimeClockStatusAsync();
+            __mainWindow.currentTimeClockStatus = status;
+            if (!status.IsClockedIn)
+            {
+                __mainWindow.timeClockPromptRequired = required;
+                __mainWindow.resumePaymentAfterClockIn = resumePaymentAfterClockInRequest;
+                __mainWindow.TimeClockPromptMessage = context;
+                __mainWindow.showTimeClockPromptOverlay = true;
+                __mainWindow.RefreshTimeClockPromptOverlay();
+
+                // Automation and assistive technologies expect a direct dialog
+                // that contains the prompt controls. Do not wait for the attendance
+                // panel to open before exposing that hierarchy or focusing Yes.
+                if (__mainWindow.showTimeClockPromptOverlay)
+                {
+                    __mainWindow.FocusTimeClockPromptYesButton();
+                }
+
+                // The attendance panel is opened only for a required prompt outside the
+                // payment path, and only while More Services is showing.
+                if (__mainWindow.showTimeClockPromptOverlay
+                    && required
+                    && !__mainWindow.resumePaymentAfterClockIn
+                    && __mainWindow.showMoreServices)
+                {
+                    await __mainWindow.Services.OpenTimeClockAsync();
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+            // Any failure is shown only in the footer; the cashier is not blocked and no
+            // overlay opens.
+            __mainWindow.FooterRight = $"Time clock status was not confirmed: {ex.Message}";
+        }
+    }
 }

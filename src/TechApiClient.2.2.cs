@@ -1,66 +1,9 @@
 using System.Globalization;
-using PitPilot.Shared;
 
 namespace MelreVo;
 
 public sealed partial class TechApiClient : ITechApiClient
 {
-    public async Task<VehicleSummary> CompleteVehicleProfileAsync(VehicleSummary vehicle, string year, string make, string model, string? trim, string? engine, string? driveType, string? vin, CancellationToken cancellationToken)
-    {
-        var resolvedDriveType = string.IsNullOrWhiteSpace(driveType) ? vehicle.DriveType : driveType.Trim().ToUpperInvariant();
-        var resolvedVin = string.IsNullOrWhiteSpace(vin) ? vehicle.Vin : vin.Trim().ToUpperInvariant();
-        // The optimistic copy is what gets cached and returned if the server cannot be reached, so
-        // it is built up front with the profile already marked as confirmed.
-        var optimistic = vehicle with
-        {
-            DisplayName = string.Join(" ", new[] { year, make, model }.Where(value => !string.IsNullOrWhiteSpace(value))),
-            Year = year,
-            Make = make,
-            Model = model,
-            Trim = trim,
-            Engine = engine,
-            DriveType = resolvedDriveType,
-            Vin = resolvedVin,
-            RequiresProfileCompletion = false,
-            ProfileResolutionStatus = "confirmed",
-        };
-        try
-        {
-            // The raw vin argument is sent here, which may be blank or untrimmed, while driveType
-            // goes out already normalized.
-            var request = new { vehicleId = vehicle.Id, year, make, model, trim, engine, driveType = resolvedDriveType, vin };
-            var updated = await PostAsync<VehicleSummary>("complete_vehicle_profile", request, cancellationToken);
-            if (localStore is not null)
-            {
-                // The server has already accepted the profile at this point, so a cache failure is
-                // only logged; the server result is still returned.
-                try
-                {
-                    // CancellationToken.None keeps a late cancellation from leaving the local
-                    // cache out of step with a save that already succeeded.
-                    await localStore.ApplySavedVehicleProfileAsync(SnapshotScopeKey(), updated, CancellationToken.None);
-                    await localStore.CacheVehicleProfileAsync(updated, CancellationToken.None);
-                }
-                catch (Exception cacheFailure)
-                {
-                    FileLogger.Error("Vehicle profile saved on server, but local vehicle cache refresh failed.", cacheFailure);
-                }
-            }
-            return updated;
-        }
-        catch (Exception ex) when (IsOfflineReadyFailure(ex))
-        {
-            // Unlike the online branch, a failure writing the optimistic profile locally is not
-            // caught and reaches the caller.
-            if (localStore is not null)
-            {
-                await localStore.ApplySavedVehicleProfileAsync(SnapshotScopeKey(), optimistic, CancellationToken.None);
-                await localStore.CacheVehicleProfileAsync(optimistic, CancellationToken.None);
-            }
-            return optimistic;
-        }
-    }
-
     public async Task<OrderCreateResult> CreateOrderAsync(CustomerSummary customer, FleetAccountSummary? fleetAccount, int? odometer, CancellationToken cancellationToken)
     {
         var result = await PostAsync<OrderCreateResult>("create_order", BuildCreateOrderRequest(customer, fleetAccount, odometer), cancellationToken);
@@ -80,31 +23,6 @@ public sealed partial class TechApiClient : ITechApiClient
         return localStore is null
             ? null
             : await localStore.FindCustomerAsync(SnapshotScopeKey(), customerId, cancellationToken);
-    }
-
-    public async Task<VehicleSpecsResult> GetVehicleSpecsAsync(int vehicleId, CancellationToken cancellationToken)
-    {
-        try
-        {
-            var result = await GetAsync<VehicleSpecsResult>($"vehicle_specs?vehicleId={Uri.EscapeDataString(vehicleId.ToString(CultureInfo.InvariantCulture))}", cancellationToken);
-            // The flag is set on the client because the server payload is not relied on to carry
-            // it.
-            result.Success = true;
-            return result;
-        }
-        catch (Exception ex)
-        {
-            // Any failure, cancellation included, becomes a warning result instead of an
-            // exception, so the specs view can still render.
-            return new VehicleSpecsResult
-            {
-                Success = false,
-                Warnings = new[]
-                {
-                    new { title = "Vehicle specs unavailable", detail = ex.Message }
-                },
-            };
-        }
     }
 
     public async Task<LoginResult> LoginAsync(string pin, CancellationToken cancellationToken)

@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
-using SyviDexPOS.Native.Launcher.Services;
 
 namespace MelreVo;
 

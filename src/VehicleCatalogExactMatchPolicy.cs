@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using MelreVo.Services;
 
 namespace MelreVo;
 

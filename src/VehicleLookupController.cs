@@ -1,5 +1,4 @@
 using System.Windows;
-using MelreVo.Controls;
 
 namespace MelreVo;
 

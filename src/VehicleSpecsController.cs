@@ -712,7 +712,7 @@ internal static class VehicleSpecsController
             var rows = await __mainWindow.api.GetVehicleHistoryAsync(
                 __mainWindow.selectedVehicle.Id,
                 __mainWindow.lifetime.Token,
-                BrimeVanWindow.HasServerCustomer(__mainWindow.selectedCustomer)
+                MainWindow.HasServerCustomer(__mainWindow.selectedCustomer)
                     ? __mainWindow.selectedCustomer.Id
                     : null);
             // This rebuilds the filters and the order list from the fetched lines before the empty

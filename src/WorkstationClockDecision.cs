@@ -1,6 +1,5 @@
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using MelreVo.Diagnostics;
 using MessageBox = global::System.Windows.MessageBox;
 using MessageBoxButton = global::System.Windows.MessageBoxButton;
 using MessageBoxImage = global::System.Windows.MessageBoxImage;
