@@ -6,7 +6,8 @@ namespace MelreVo;
 /// setting needs a default to keep existing constructions compiling. Sticker sizes and offsets are
 /// in inches; by the defaults a 2.375 inch pitch less a 0.125 inch gap leaves 2.25 inches per
 /// sticker. The nullable override flags use null to mean no override was set, distinct from an
-/// explicit false. CashDrawer and BarcodeScanner default to null.
+/// explicit false. CashDrawer and BarcodeScanner default to null. RememberMe defaults to false, so
+/// the workstation account is not kept for automatic sign-in unless the settings file asks.
 /// </summary>
 public sealed record AppSettings(
     string BaseUrl,
@@ -65,5 +66,6 @@ public sealed record AppSettings(
     bool EnableOfflineTerminalPayment = false,
     bool EnableGiftCardPayment = false,
     string GraphicsRenderingMode = "automatic",
-    bool EnableOrderTeamAssignment = true
+    bool EnableOrderTeamAssignment = true,
+    bool RememberMe = false
 );

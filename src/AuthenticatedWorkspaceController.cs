@@ -8,14 +8,19 @@ namespace MelreVo;
 
 internal static class AuthenticatedWorkspaceController
 {
-    internal static async Task EnterAuthenticatedWorkspaceAsync(this MainWindow __mainWindow, bool startupServicesPrepared = false)
+    /// <summary>
+    /// showReadyMessage false keeps the footer message the caller wrote before entering, instead of
+    /// the first screen's own message.
+    /// </summary>
+    internal static async Task EnterAuthenticatedWorkspaceAsync(this MainWindow __mainWindow, bool startupServicesPrepared = false, bool showReadyMessage = true)
     {
+        var callerMessage = __mainWindow.FooterRight;
         // Callers that already loaded payment setup and store settings during startup pass true to
         // avoid loading them twice.
         if (!startupServicesPrepared)
         {
             await LoadPaymentSetupAsync(__mainWindow);
-            await Views.UpdateRewardsPreferencesController.RefreshStoreWorkflowSettingsAsync(__mainWindow);
+            await UpdateRewardsPreferencesController.RefreshStoreWorkflowSettingsAsync(__mainWindow);
         }
 
         // The first screen must be shown before the timers and background refreshes below start,
@@ -28,13 +33,17 @@ internal static class AuthenticatedWorkspaceController
         {
             MainMenuQuickSaleController.ShowMenu(__mainWindow);
         }
+        if (!showReadyMessage)
+        {
+            __mainWindow.FooterRight = callerMessage;
+        }
         CredentialUpdatesController.WarmVehicleIdentificationCache(__mainWindow);
         __mainWindow.syncTimer.Start();
         __mainWindow.subscriptionEnforcementTimer.Start();
         // The calls from here on are started without awaiting, so sign-in does not wait on network
         // work; each handles its own failures or runs in the background.
-        Views.UpdateRewardsPreferencesController.CheckSubscriptionEnforcementAsync(__mainWindow, true);
-        Views.UpdateRewardsPreferencesController.StartStoreMidnightLogoutMonitor(__mainWindow);
+        UpdateRewardsPreferencesController.CheckSubscriptionEnforcementAsync(__mainWindow, true);
+        UpdateRewardsPreferencesController.StartStoreMidnightLogoutMonitor(__mainWindow);
         StartCacheMaintenance(__mainWindow);
         __mainWindow.RefreshBackendVersionAsync();
         RefreshSyncPendingSummaryAsync(__mainWindow);

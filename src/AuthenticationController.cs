@@ -382,4 +382,28 @@ internal static class AuthenticationController
         }
         return Task.CompletedTask;
     }
+
+    /// <summary>
+    /// Sign-out from the header. A card payment that is still being confirmed keeps the session,
+    /// as a subscription lock does, so its terminal result is never lost. An open remote support
+    /// session is ended and a recall draft is let go; ResetSession then stops the timers, logs out
+    /// of the API and clears every order, payment and user field. The subscription and device
+    /// registration checks are not touched and run again at the next sign-in.
+    /// </summary>
+    internal static async Task LogoutAsync(this MainWindow __mainWindow)
+    {
+        if (__mainWindow.showTerminalProcessingOverlay || __mainWindow.paymentCompletionInProgress)
+        {
+            __mainWindow.FooterRight = "A card payment is still being confirmed. Sign out after the terminal result is shown.";
+            return;
+        }
+
+        if (__mainWindow.remoteSupportRequestId > 0)
+        {
+            await SupportController.StopRemoteSupportAsync(__mainWindow);
+        }
+        __mainWindow.activeOrderRecallSession = null;
+        NavigationController.ResetSession(__mainWindow);
+        __mainWindow.FooterRight = "Signed out.";
+    }
 }

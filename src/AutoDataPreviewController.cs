@@ -1091,10 +1091,10 @@ namespace MelreVo
                     {
                         new PaymentLineRequest(
                             PaymentMethodId: null,
-                            PaymentMethodName: methodName,
-                            PaymentMethodType: methodType,
+                            PaymentMethod: methodName,
+                            MethodType: methodType,
                             Amount: total,
-                            ReferenceNumber: clientToken)
+                            Reference: clientToken)
                     };
                     completedPayments = payments;
                     closeResult = await __mainWindow.financialCoordinator.CloseOrderWithPaymentsAsync(

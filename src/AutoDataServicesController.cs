@@ -271,7 +271,7 @@ namespace MelreVo
                 items.AddRange(products.Select(product => new AutoDataPreviewServiceMenuOption(
                     AutoDataPreviewLinePolicy.AutoDataPreviewProductMenuLabel(product, "Oil"),
                     "oil-product",
-                    isEnabled: product.InStock,
+                    highlight: product.InStock,
                     product: product,
                     category: "oil",
                     viscosity: normalizedViscosity)));

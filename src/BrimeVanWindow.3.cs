@@ -45,7 +45,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             // The stored value may be lower than the request. For example, a request for 4 columns
             // can resolve to 2 on a narrow shell, or to the card count when there are fewer cards.
             // Readers of CardColumns see the resolved number.
-            var actual = ResponsiveHelpersController.ResolveResponsiveCardColumns(Host, requestedCardColumns, Cards.Count, viewportWidth, shell, forArrangement: true);
+            var actual = ResponsiveHelpersController.ResolveResponsiveCardColumns(Host, requestedCardColumns, Cards.Count, viewportWidth, shell, preservePaginationCapacity: false);
             Set(ref cardColumns, actual);
         }
     }

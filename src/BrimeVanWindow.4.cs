@@ -735,7 +735,7 @@ public partial class MainWindow
 
     public double StickerPreviewHeight => PrinterSettingsController.StickerPreviewMetrics(Host).Height;
 
-    public System.Windows.Thickness StickerPreviewContentMargin => PrinterSettingsController.StickerPreviewMetrics(Host).ContentMargin;
+    public System.Windows.Thickness StickerPreviewContentMargin => PrinterSettingsController.StickerPreviewMetrics(Host).Margin;
 
     public System.Windows.Visibility StickerPreviewPreprintVisibility => StickerPreprinted
         ? System.Windows.Visibility.Visible

@@ -526,7 +526,7 @@ internal static class CardActionController
                     && !string.IsNullOrWhiteSpace(anotherVehiclePlate)
                     && !ProductNavigationPolicy.LooksLikeVin(anotherVehiclePlate))
                 {
-                    await VehicleLookupController.SearchVehiclesAsync(__mainWindow, anotherVehiclePlate, exactOnly: true);
+                    await VehicleLookupController.SearchVehiclesAsync(__mainWindow, anotherVehiclePlate, resolvePlate: true);
                 }
                 else
                 {
@@ -886,14 +886,14 @@ internal static class CardActionController
             case "reprint-page-prev" when __mainWindow.reprintPageIndex > 0:
                 __mainWindow.reprintPageIndex--;
                 __mainWindow.pendingFocusId = "reprint-page-prev";
-                await ReprintTransactionsController.SearchReprintOrdersAsync(__mainWindow, __mainWindow.lastReprintQuery, toggleRefunds: false);
+                await ReprintTransactionsController.SearchReprintOrdersAsync(__mainWindow, __mainWindow.lastReprintQuery, resetPage: false);
                 break;
             // Reprint results are paged on the server, so a page change re-runs the last query and
             // relies on the reprintHasNext flag instead of a local count.
             case "reprint-page-next" when __mainWindow.reprintHasNext:
                 __mainWindow.reprintPageIndex++;
                 __mainWindow.pendingFocusId = "reprint-page-next";
-                await ReprintTransactionsController.SearchReprintOrdersAsync(__mainWindow, __mainWindow.lastReprintQuery, toggleRefunds: false);
+                await ReprintTransactionsController.SearchReprintOrdersAsync(__mainWindow, __mainWindow.lastReprintQuery, resetPage: false);
                 break;
             case "manual-vehicle-page-prev" when __mainWindow.manualVehicleCatalogPageIndex > 0:
                 __mainWindow.manualVehicleCatalogPageIndex--;
@@ -1165,7 +1165,7 @@ internal static class CardActionController
                         PaymentEntryController.RestoreFleetCheckoutContext(__mainWindow));
                     if (missingFleetContext)
                     {
-                        CustomerFleetController.ShowFleetSearchOverlay(__mainWindow);
+                        __mainWindow.ShowFleetSearchOverlay();
                     }
                     else
                     {

@@ -774,7 +774,7 @@ internal static async System.Threading.Tasks.Task ShowFleetAccountDetailAsync(th
                 CanDelete = detail.CanDelete &&
                     (__mainWindow.currentUserRole is "admin" or "owner")
             };
-            __mainWindow.FleetAccountSummaryScreen.Load(detail, authoritative: true);
+            __mainWindow.FleetAccountSummaryScreen.Load(detail);
             if (__mainWindow.FleetAccountSummaryScreen.RequiresBackendPaging)
             {
                 await __mainWindow.LoadFleetInvoicePageAsync(reset: true);
@@ -831,8 +831,10 @@ internal static async System.Threading.Tasks.Task<bool> DeleteSelectedFleetAccou
         ShellPresentationController.RefreshShell(__mainWindow);
         return true;
     }
-internal static async System.Threading.Tasks.Task LoadFleetInvoicePageAsync(this MainWindow __mainWindow, bool reset)
+internal static async System.Threading.Tasks.Task LoadFleetInvoicePageAsync(this MainWindow __mainWindow, bool reset = false, bool refresh = false)
     {
+        // refresh is the views' name for reset.
+        reset |= refresh;
         var workflow = __mainWindow.FleetAccountSummaryScreen;
         var account = __mainWindow.selectedFleetAccount;
         if (account is null || !workflow.HasAuthoritativeDetail || !workflow.RequiresBackendPaging)
@@ -1023,6 +1025,40 @@ internal static void ShowLocalFleetAccountDetail(this MainWindow __mainWindow, F
             ? "Fleet account saved locally and pending sync."
             : "Showing the latest encrypted local account snapshot.";
         ShellPresentationController.RefreshShell(__mainWindow);
+    }
+/// <summary>
+/// Opens the payment overlay for the selected fleet account: a batch when invoices are selected,
+/// otherwise the selected invoice or, with none, an account receipt. The last method used is
+/// preselected.
+/// </summary>
+internal static void ShowFleetAccountPayment(this MainWindow __mainWindow)
+    {
+        if (__mainWindow.selectedFleetAccount is null)
+        {
+            __mainWindow.FooterRight = "Choose a fleet account first.";
+            return;
+        }
+
+        try
+        {
+            if (__mainWindow.selectedFleetPaymentOrders.Count > 0)
+            {
+                __mainWindow.FleetPaymentScreen.BeginBatch(__mainWindow.selectedFleetAccount, __mainWindow.selectedFleetPaymentOrders, __mainWindow.fleetAccountPaymentMethod);
+            }
+            else
+            {
+                __mainWindow.FleetPaymentScreen.Begin(__mainWindow.selectedFleetAccount, __mainWindow.selectedFleetOrder, __mainWindow.fleetAccountPaymentMethod);
+            }
+        }
+        catch (InvalidOperationException ex)
+        {
+            // A batch with nothing outstanding is refused and the overlay stays closed.
+            __mainWindow.FooterRight = ex.Message;
+            return;
+        }
+
+        __mainWindow.showFleetPaymentOverlay = true;
+        __mainWindow.OnPropertyChanged(nameof(MainWindow.FleetPaymentVisibility));
     }
 internal static async System.Threading.Tasks.Task SaveFleetAccountPaymentAsync(this MainWindow __mainWindow)
     {

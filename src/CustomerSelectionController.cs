@@ -283,12 +283,11 @@ internal static class CustomerSelectionController
                     targetCustomerId,
                     vehicle.Id,
                     vehicle.Odometer,
-                    updateVehicleOdometer: true,
+                    updateVehicleOwner: true,
                     fleetAccountId,
                     fleetAccountClientKey,
                     updateFleetAccount: true,
-                    persistCustomerAddress: false,
-                    previousVehicleCustomerId: vehicle.CustomerId);
+                    expectedVehicleCustomerId: vehicle.CustomerId);
                 contextSaved = true;
             });
         }
@@ -467,8 +466,7 @@ internal static class CustomerSelectionController
                     __mainWindow.selectedVehicle?.Id,
                     fleetAccountId: fleetAccountId,
                     fleetAccountClientKey: fleetAccountClientKey,
-                    updateFleetAccount: true,
-                    persistCustomerAddress: false);
+                    updateFleetAccount: true);
                 contextSaved = true;
             });
         }

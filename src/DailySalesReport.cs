@@ -31,4 +31,7 @@ public sealed record StockReportViewResult(bool Ok, string ViewerPath, int Expir
 
 public sealed record ReportCostSettings(decimal LaborCostPerHour, bool Configured, string Message);
 
-public sealed record SpecDetailRow(string Label, string Value, string Note);
+/// <summary>
+/// Note defaults to "", so a row may carry only a label and a value.
+/// </summary>
+public sealed record SpecDetailRow(string Label, string Value, string Note = "");

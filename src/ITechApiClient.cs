@@ -61,6 +61,12 @@ public interface ITechApiClient
 
     Task<LoginResult> LoginAsync(string username, string password, CancellationToken cancellationToken);
 
+    /// <summary>
+    /// rememberMe keeps the workstation account for automatic sign-in. By default it is not kept
+    /// and the sign-in is the plain one.
+    /// </summary>
+    Task<LoginResult> LoginAsync(string username, string password, bool rememberMe, CancellationToken cancellationToken) => LoginAsync(username, password, cancellationToken);
+
     Task<CarfaxConsentState> GetCarfaxConsentAsync(CancellationToken cancellationToken);
 
     Task<CarfaxConsentResult> AcceptCarfaxTermsAsync(CarfaxConsentState consent, CancellationToken cancellationToken);
@@ -81,7 +87,7 @@ public interface ITechApiClient
     /// </summary>
     Task<ManagerPinVerificationResult> VerifyManagerPinAsync(string pin, string purpose, CancellationToken cancellationToken, string drawerReasonCode = "", string drawerReasonNote = "");
 
-    Task<TimeClockStatus> GetTimeClockStatusAsync(CancellationToken cancellationToken);
+    Task<TimeClockStatus> GetTimeClockStatusAsync(CancellationToken cancellationToken = default);
 
     Task<TimeClockStatus> ClockInAsync(CancellationToken cancellationToken);
 
@@ -114,10 +120,10 @@ public interface ITechApiClient
     Task<OperationalSyncResult> SyncOperationalDataAsync(CancellationToken cancellationToken);
 
     /// <summary>
-    /// All three flags are optional. allowLegacyFallback is the only one that defaults to true, so
-    /// a caller must pass false to rule the fallback out.
+    /// All three flags are optional and default to false: customers and repair dates are refreshed
+    /// only when asked, and a full operational refresh only when forced.
     /// </summary>
-    Task<OperationalSyncResult> SyncAuthoritativeDataAsync(CancellationToken cancellationToken, bool forceRevision = false, bool explicitRepair = false, bool allowLegacyFallback = true);
+    Task<OperationalSyncResult> SyncAuthoritativeDataAsync(CancellationToken cancellationToken, bool refreshCustomers = false, bool refreshRepairDates = false, bool forceFullOperationalRefresh = false);
 
     Task<SyncPendingSummary> GetPendingSyncSummaryAsync(CancellationToken cancellationToken);
 
@@ -217,10 +223,10 @@ public interface ITechApiClient
     Task<OrderCloseoutDetails> GetAuthoritativeOrderCloseoutDetailsAsync(int orderId, CancellationToken cancellationToken);
 
     /// <summary>
-    /// Every option after cancellationToken defaults to off or null. Callers that pass only lookup,
-    /// state and the token get those defaults.
+    /// Every option after cancellationToken defaults to off or null, except includeOpenOrderStatus,
+    /// which is on. Callers that pass only lookup, state and the token get those defaults.
     /// </summary>
-    Task<IReadOnlyList<VehicleSummary>> SearchVehiclesAsync(string lookup, string state, CancellationToken cancellationToken, bool resolvePlate = false, int? fleetAccountId = null, bool requireFresh = false, bool savedOnly = false);
+    Task<IReadOnlyList<VehicleSummary>> SearchVehiclesAsync(string lookup, string state, CancellationToken cancellationToken, bool resolvePlate = false, int? fleetAccountId = null, bool requireFresh = false, bool savedOnly = false, bool includeOpenOrderStatus = true, bool allowHistory = false);
 
     Task<VehicleSummary> DecodeVehicleAsync(string vin, string plate, CancellationToken cancellationToken);
 
@@ -375,7 +381,7 @@ public interface ITechApiClient
     /// <summary>
     /// allBrands defaults to false.
     /// </summary>
-    Task<IReadOnlyList<ProductSummary>> GetFilterProductsAsync(string viscosity, int? vehicleId, CancellationToken cancellationToken, bool allBrands = false);
+    Task<IReadOnlyList<ProductSummary>> GetFilterProductsAsync(string viscosity, int? vehicleId, CancellationToken cancellationToken, bool allBrands = false, bool fast = true);
 
     Task<IReadOnlyList<ActionCard>> GetServiceCategoriesAsync(CancellationToken cancellationToken);
 
@@ -448,18 +454,18 @@ public interface ITechApiClient
     /// "". Inserting or reordering one silently rebinds positional callers of the same type, so
     /// callers should pass these by name.
     /// </summary>
-    Task<OrderCreateResult> AddItemAsync(int orderId, string name, decimal quantity, decimal price, bool taxable, string category, bool quantityLocked, bool priceLocked, CancellationToken cancellationToken, string pricingMode = "", string pricingDetail = "", decimal? baseQuarts = null, decimal? basePrice = null, decimal? extraQuartPrice = null, int? stockItemId = null, string productReference = "", bool persistEnteredPricing = false, string pricingBrand = "", string oilType = "", string viscosity = "", string receiptLabel = "", string clientMutationId = "");
+    Task<OrderCreateResult> AddItemAsync(int orderId, string name, decimal quantity, decimal price, bool taxable, string category, bool quantityLocked, bool priceLocked, CancellationToken cancellationToken, string pricingMode = "", string pricingDetail = "", decimal? baseQuarts = null, decimal? basePrice = null, decimal? extraQuartPrice = null, int? stockItemId = null, string productReference = "", bool persistEnteredPricing = false, string pricingBrand = "", string oilType = "", string viscosity = "", string receiptLabel = "", string clientMutationId = "", string listKey = "");
 
     /// <summary>
     /// queueOnConnectivityFailure defaults to true. A caller must pass false explicitly to opt out.
     /// </summary>
-    Task<OrderCreateResult> UpdateItemAsync(int orderId, int itemId, decimal quantity, decimal price, bool taxable, CancellationToken cancellationToken, string pricingMode = "", string pricingDetail = "", decimal? baseQuarts = null, decimal? basePrice = null, decimal? extraQuartPrice = null, bool persistEnteredPricing = false, string pricingBrand = "", string oilType = "", string viscosity = "", bool manualInvoiceEdit = false, bool queueOnConnectivityFailure = true);
+    Task<OrderCreateResult> UpdateItemAsync(int orderId, int itemId, decimal quantity, decimal price, bool taxable, CancellationToken cancellationToken, string pricingMode = "", string pricingDetail = "", decimal? baseQuarts = null, decimal? basePrice = null, decimal? extraQuartPrice = null, bool persistEnteredPricing = false, string pricingBrand = "", string oilType = "", string viscosity = "", bool manualInvoiceEdit = false, bool queueOnConnectivityFailure = true, bool reapplyRewards = false);
 
     /// <summary>
     /// The same ordering rule applies here. The optional flags follow cancellationToken, and
     /// queueOnConnectivityFailure again defaults to true.
     /// </summary>
-    Task<OrderCreateResult> UpdateMetricOilPackageAsync(int orderId, int itemId, decimal quantity, bool taxable, decimal baseQuarts, decimal basePrice, decimal extraQuartPrice, string pricingDetail, string pricingBrand, string oilType, string viscosity, CancellationToken cancellationToken, bool manualInvoiceEdit = false, bool queueOnConnectivityFailure = true);
+    Task<OrderCreateResult> UpdateMetricOilPackageAsync(int orderId, int itemId, decimal quantity, bool taxable, decimal baseQuarts, decimal basePrice, decimal extraQuartPrice, string pricingDetail, string pricingBrand, string oilType, string viscosity, CancellationToken cancellationToken, bool manualInvoiceEdit = false, bool queueOnConnectivityFailure = true, bool reapplyRewards = false);
 
     Task<OrderCreateResult> DeleteItemAsync(int orderId, int itemId, CancellationToken cancellationToken);
 
@@ -482,6 +488,12 @@ public interface ITechApiClient
     /// StartTerminalPaymentAsync require one.
     /// </summary>
     Task<PaymentResult> CloseOrderAsync(int orderId, string paymentMethod, string reference, int? terminalId, OrderStaffAssignment staff, CancellationToken cancellationToken, IReadOnlyList<InvoiceCloseItemSnapshot>? invoiceSnapshot = null);
+
+    /// <summary>
+    /// Closes the order with the tendered payment lines; change is what the cashier hands back from
+    /// totalTendered.
+    /// </summary>
+    Task<PaymentResult> CloseOrderAsync(int orderId, IReadOnlyList<PaymentLineRequest> payments, decimal change, decimal totalTendered, OrderStaffAssignment? staff, CancellationToken cancellationToken);
 
     Task<PaymentResult> CloseOrderWithPaymentsAsync(int orderId, IReadOnlyList<PaymentLineRequest> payments, string reference, OrderStaffAssignment staff, CancellationToken cancellationToken, IReadOnlyList<InvoiceCloseItemSnapshot>? invoiceSnapshot = null);
 
@@ -550,6 +562,17 @@ public interface ITechApiClient
     /// meaning no verified tax rate, unless the implementer supplies one.
     /// </summary>
     public decimal? VerifiedStoreTaxRate => null;
+
+    /// <summary>
+    /// False by default: completed card payments are then recorded by the close itself, and
+    /// RecordCardPaymentsAsync is not called.
+    /// </summary>
+    public bool SupportsConvergedPayments => false;
+
+    public Task<IReadOnlyList<PaymentResult>> RecordCardPaymentsAsync(int orderId, IReadOnlyList<PaymentLineRequest> payments, decimal change, decimal totalTendered, CancellationToken cancellationToken)
+    {
+        return Task.FromException<IReadOnlyList<PaymentResult>>(new InvalidOperationException("Card payments cannot be recorded before the close in this client."));
+    }
 
     public Task<StoreShiftStatus> GetLocalShiftStatusAsync(CancellationToken cancellationToken)
     {

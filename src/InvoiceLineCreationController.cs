@@ -159,7 +159,7 @@ namespace MelreVo
                 BasePrice = basePrice,
                 ExtraQuartPrice = extraQuartPrice,
                 PricingDetail = string.IsNullOrWhiteSpace(pricingDetail)
-                    ? InvoiceLinePolicy.BuildPricingDetail(category, qty, price)
+                    ? InvoiceLinePolicy.BuildPricingDetail(category, qty, price, null)
                     : pricingDetail
             };
             // Totals are invalidated before the line is inserted. The revision returned ties the
@@ -221,11 +221,19 @@ namespace MelreVo
             this MainWindow __mainWindow,
             ActionCard card,
             decimal qty,
-            string category,
+            string category = "",
             string telemetryPrefix = "",
             string wiperPosition = "",
-            bool applyVehicleCapacityRounding = false)
+            bool applyVehicleCapacityRounding = false,
+            string lineCategory = "",
+            string sourceScreen = "",
+            bool includedSpecificationText = false)
         {
+            // The oil-choice flow names the same inputs lineCategory and sourceScreen, and asks
+            // for capacity rounding when the quarts came from the vehicle's specification.
+            category = MainWindow.FirstNonBlank(category, lineCategory);
+            telemetryPrefix = MainWindow.FirstNonBlank(telemetryPrefix, sourceScreen);
+            applyVehicleCapacityRounding |= includedSpecificationText;
             var product = card.Payload as ProductSummary;
             string invoiceName = InvoiceLinePolicy.BuildName(
                 card.Title,
@@ -1090,6 +1098,61 @@ namespace MelreVo
             }
         }
 
+        /// <summary>
+        /// Asks for the price of an item that has none before it goes on the invoice. Oil opens in
+        /// base-plus-extra pricing. The result is null when the prompt is cancelled. The catalog
+        /// editors pass priceRequired: a price above $0.00 is then required (oil filters may stay
+        /// $0.00 when included free), the prompt opens as management pricing filled from the
+        /// product, and allowStockEdit adds the on-hand quantity (stock only for oil packages,
+        /// whose prices live in the Oil Price Book).
+        /// </summary>
+        internal static async Task<PricePromptResult?> ShowMissingPricePromptAsync(
+            this MainWindow __mainWindow,
+            string name,
+            decimal qty,
+            string category,
+            ProductSummary? product,
+            bool priceRequired = false,
+            bool allowStockEdit = false,
+            bool defaultMetric = true,
+            string title = "Price required",
+            string detail = "Enter the price to add this item to the invoice.",
+            bool active = true,
+            bool saveNow = false)
+        {
+            // A prompt still open from an earlier request is cancelled, so its caller is not left waiting.
+            __mainWindow.ResolvePricePrompt(null);
+            var normalizedCategory = MainWindow.NormalizeServiceCategory(category);
+            __mainWindow.pricePromptIsOil = normalizedCategory is "oil" or "engine_oil";
+            __mainWindow.pricePromptIsOilFilter = normalizedCategory == "oil_filter";
+            __mainWindow.pricePromptAllowsZero = !priceRequired || __mainWindow.pricePromptIsOilFilter;
+            __mainWindow.pricePromptIsManagementPricing = priceRequired;
+            __mainWindow.pricePromptManagesStock = allowStockEdit;
+            __mainWindow.pricePromptStockOnly = allowStockEdit && __mainWindow.pricePromptIsOil;
+            __mainWindow.pricePromptProduct = product;
+            __mainWindow.pricePromptMode = __mainWindow.pricePromptIsOil && defaultMetric ? "metric" : "straight";
+            // Only an editor shows the product's saved values; a missing price starts blank.
+            var saved = priceRequired ? product : null;
+            __mainWindow.PricePromptPriceLocked = saved?.PriceLocked ?? false;
+            __mainWindow.PricePromptTitle = title;
+            __mainWindow.PricePromptSubtitle = detail;
+            __mainWindow.PricePromptProductText = name;
+            __mainWindow.PricePromptQtyText = qty.ToString("0.##", CultureInfo.InvariantCulture);
+            __mainWindow.PricePromptPriceText = saved?.Price.ToString("0.00", CultureInfo.InvariantCulture) ?? "";
+            __mainWindow.PricePromptBaseQtyText = (product?.BaseQuarts ?? 5m).ToString("0.##", CultureInfo.InvariantCulture);
+            __mainWindow.PricePromptBasePriceText = saved?.BasePrice?.ToString("0.00", CultureInfo.InvariantCulture) ?? "";
+            __mainWindow.PricePromptExtraPriceText = saved?.ExtraQuartPrice?.ToString("0.00", CultureInfo.InvariantCulture) ?? "";
+            __mainWindow.PricePromptStockQuantityText = saved?.StockQuantity.ToString("0.##", CultureInfo.InvariantCulture) ?? "";
+            __mainWindow.PricePromptTaxable = product?.Taxable ?? true;
+            __mainWindow.PricePromptActive = active;
+            __mainWindow.PricePromptActionText = saveNow ? "Save" : "Add Item";
+            var source = new TaskCompletionSource<PricePromptResult>();
+            __mainWindow.pricePromptSource = source;
+            __mainWindow.RefreshPricePromptBindings();
+            _ = __mainWindow.Dispatcher.BeginInvoke(DispatcherPriority.Input, new Action(__mainWindow.FocusPricePromptInitialField));
+            return await source.Task;
+        }
+
         internal static void FocusPricePromptInitialField(this MainWindow __mainWindow)
         {
             if (__mainWindow.pricePromptStockOnly)
@@ -1195,10 +1258,10 @@ namespace MelreVo
 
                 // Metric oil is turned into an effective unit price for the whole quantity, and
                 // base and extra are kept so the package can be rebuilt later.
-                decimal unitPrice = OrderWorkflowMath.BasePlusExtraUnitPrice(qty, baseQty, basePrice, extraPrice);
+                decimal metricUnitPrice = OrderWorkflowMath.BasePlusExtraUnitPrice(qty, baseQty, basePrice, extraPrice);
                 string detail = $"Metric: {basePrice:C} up to {baseQty:0.##} qt + {extraPrice:C}/extra qt";
                 __mainWindow.ResolvePricePrompt(new PricePromptResult(
-                    qty, unitPrice, __mainWindow.PricePromptTaxable, "metric", detail, baseQty, basePrice, extraPrice,
+                    qty, metricUnitPrice, __mainWindow.PricePromptTaxable, "metric", detail, baseQty, basePrice, extraPrice,
                     __mainWindow.PricePromptActive, stockQuantityToSave, __mainWindow.PricePromptPriceLocked));
                 return;
             }
@@ -1223,9 +1286,9 @@ namespace MelreVo
                 : $"{qty:0.##} x {unitPrice:C}";
             __mainWindow.ResolvePricePrompt(new PricePromptResult(
                 qty, unitPrice, __mainWindow.PricePromptTaxable, __mainWindow.pricePromptIsOil ? "straight" : "unit", detail2,
-                active: __mainWindow.PricePromptActive,
-                stockQuantity: stockQuantityToSave,
-                priceLocked: __mainWindow.PricePromptPriceLocked));
+                Active: __mainWindow.PricePromptActive,
+                StockQuantity: stockQuantityToSave,
+                PriceLocked: __mainWindow.PricePromptPriceLocked));
         }
 
         internal static string BuildPricePromptCalculationText(this MainWindow __mainWindow)

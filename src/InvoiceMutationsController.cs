@@ -985,9 +985,7 @@ internal static class InvoiceMutationsController
                     method?.Name ?? methodName,
                     methodType,
                     collectedAmount,
-                    $"Order Recall {recall.SessionId}",
-                    Amount: collectedAmount,
-                    Validate: false);
+                    $"Order Recall {recall.SessionId}");
                 // This result is built only to drive the cash-drawer step; it is not sent to the
                 // server here.
                 var paymentResult = new PaymentResult(

@@ -62,6 +62,27 @@ public static class InvoicePricingAuthorityPolicy
     }
 
     /// <summary>
+    /// The local-store counterpart of AttachSavedIdentity: the answer must come from the expected
+    /// local order (a negative id) and name a local item (also negative), the returned item and
+    /// the top-level id agreeing. Its values are not compared, only its identity is attached.
+    /// </summary>
+    public static void AttachLocalSavedIdentity(InvoiceLine pending, OrderCreateResult result, int localOrderId)
+    {
+        ArgumentNullException.ThrowIfNull(pending);
+        ArgumentNullException.ThrowIfNull(result);
+
+        var itemId = result.Item?.ServerItemId ?? result.ItemId;
+        if (localOrderId >= 0 || result.OrderId != localOrderId ||
+            itemId is not < 0 || result.ItemId is < 0 && result.ItemId != itemId)
+        {
+            throw new InvalidDataException("The local invoice item identity did not match the local order response.");
+        }
+
+        pending.ServerItemId = itemId;
+        pending.PersistedLineTotal = result.Item?.PersistedLineTotal ?? result.ItemLineTotal;
+    }
+
+    /// <summary>
     /// Adopts the complete persisted row after a successful mutation. The
     /// pending row retains its stable local key; every persisted identity,
     /// display, pricing, tax, and receipt field returned by the server is

@@ -69,7 +69,7 @@ internal sealed class IsolatedPrintCoordinator
                         result));
                 // One failure drains everything still queued, so jobs enqueued after this point
                 // start a fresh batch and still run.
-                if (!result.Success)
+                if (!result.Submitted)
                 {
                     DiscardPendingJobsAfterFailure(job.JobId, result);
                 }
@@ -305,6 +305,11 @@ internal static class PrintWorkerHelper
 
     private static PrintWorkerResult Run(string[] args)
     {
+        // A status-only run (PrinterQueueDiagnostics) prints nothing: it reports the queue's
+        // PrintQueueStatus flags as an invariant integer at stage "status".
+        if (bool.TryParse(Value(args, "--print-status-only"), out var statusOnly) && statusOnly)
+            return ReadQueueStatus(Value(args, "--print-printer"));
+
         var packagePath = ValidateWorkerPath(
             RequiredValue(args, "--print-package"),
             ".xps");
@@ -377,6 +382,20 @@ internal static class PrintWorkerHelper
                 status,
                 ex.Message);
         }
+    }
+
+    private static PrintWorkerResult ReadQueueStatus(string configuredPrinter)
+    {
+        using var server = new LocalPrintServer();
+        using var queue = string.IsNullOrWhiteSpace(configuredPrinter)
+            ? LocalPrintServer.GetDefaultPrintQueue()
+            : server.GetPrintQueue(configuredPrinter.Trim());
+        queue.Refresh();
+        return new PrintWorkerResult(
+            true,
+            false,
+            "status",
+            ((int)queue.QueueStatus).ToString(CultureInfo.InvariantCulture));
     }
 
     internal static void ApplyPrintMedia(

@@ -16,7 +16,7 @@ internal static class KeyboardRoutingController
     /// Ignores selection-change events while another operation runs or when the selection was
     /// cleared to null.
     /// </summary>
-    public static void SelectAutoDataPreviewVehicle(MainWindow window, AutoDataVehicleOption? option)
+    public static void SelectAutoDataPreviewVehicle(MainWindow window, VehicleSummary? option)
     {
         if (window._operationInProgress || option is null)
         {
@@ -35,7 +35,7 @@ internal static class KeyboardRoutingController
     /// <summary>
     /// Same guards as vehicle selection: no action while busy or when the selection is cleared.
     /// </summary>
-    public static void SelectAutoDataPreviewCustomer(MainWindow window, AutoDataCustomerOption? option)
+    public static void SelectAutoDataPreviewCustomer(MainWindow window, CustomerSummary? option)
     {
         if (window._operationInProgress || option is null)
         {

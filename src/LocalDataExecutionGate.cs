@@ -212,6 +212,12 @@ public sealed class LocalDataExecutionGate
         }
 
         public Awaiter GetAwaiter() => new(gate, priority, cancellationToken, operation);
+
+        /// <summary>
+        /// Every grant already resumes on the thread pool, so the flag changes nothing and the same
+        /// wait is returned.
+        /// </summary>
+        public WaitAwaitable ConfigureAwait(bool continueOnCapturedContext) => this;
     }
 
     public sealed class Awaiter : ICriticalNotifyCompletion

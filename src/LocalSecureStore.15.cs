@@ -98,7 +98,7 @@ VALUES ($key, 'open', $serverOrderId, $payload, $createdUtc, $updatedUtc)
             CouponCode: request.CouponCode, DiscountCouponMode: request.DiscountCouponMode,
             DiscountIntentType: request.DiscountIntentType, DiscountIntentValue: request.DiscountIntentValue, FleetTaxExempt: request.FleetTaxExempt,
             OriginServerOrderId: request.OriginServerOrderId, TaxRate: request.TaxRate,
-            Evidence: OfflineShadowEvidencePolicy.Capture(request));
+            ShadowEvidence: OfflineShadowEvidencePolicy.Capture(request));
         await using var update = connection.CreateCommand();
         update.Transaction = transaction;
         update.CommandText = "UPDATE offline_orders SET encrypted_json = $payload WHERE id = $id";

@@ -125,7 +125,7 @@ public sealed partial class LocalSecureStore
             return snapshot?.Vehicles
                 .Where(vehicle => vehicle.Id != targetVehicleId
                     && string.Equals((vehicle.Plate ?? "").Trim(), plate, StringComparison.OrdinalIgnoreCase)
-                    && VehicleIdentityPolicy.NormalizeUsState(vehicle.State, "MI") == state)
+                    && VehicleIdentityPolicy.NormalizeUsState(vehicle.PlateState, "MI") == state)
                 .OrderBy(vehicle => vehicle.Id)
                 .ToArray() ?? Array.Empty<VehicleSummary>();
         }

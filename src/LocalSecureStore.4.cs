@@ -187,7 +187,7 @@ public sealed partial class LocalSecureStore
     /// Returns "" for anything that cannot identify a store: non-positive ids, a relative or
     /// non-HTTP(S) URL, or a URL with user info, a query or a fragment.
     /// </summary>
-    private static string ProtectAuthenticatedStoreIdentity(string baseUrl, LoginResult result)
+    private string ProtectAuthenticatedStoreIdentity(string baseUrl, LoginResult result)
     {
         if (result.BusinessId <= 0 || result.LocationId <= 0 ||
             !Uri.TryCreate(baseUrl?.Trim(), UriKind.Absolute, out var uri) ||
@@ -210,7 +210,7 @@ public sealed partial class LocalSecureStore
     /// Returns null for blank input, non-positive ids, a blank base URL or invalid JSON. Only JSON
     /// errors are turned into null here.
     /// </summary>
-    private static AuthenticatedStoreIdentity? ReadAuthenticatedStoreIdentity(string encrypted)
+    private AuthenticatedStoreIdentity? ReadAuthenticatedStoreIdentity(string encrypted)
     {
         if (string.IsNullOrWhiteSpace(encrypted)) return null;
         try
@@ -231,7 +231,7 @@ public sealed partial class LocalSecureStore
     /// when the incoming identity carries none, but never adopts a timezone from
     /// a different store.
     /// </summary>
-    private static string PreserveKnownStoreTimezone(string incomingEncoded, AuthenticatedStoreIdentity? current)
+    private string PreserveKnownStoreTimezone(string incomingEncoded, AuthenticatedStoreIdentity? current)
     {
         var incoming = ReadAuthenticatedStoreIdentity(incomingEncoded);
         // The incoming value is returned unchanged when it belongs to another store, already has a
@@ -327,7 +327,7 @@ public sealed partial class LocalSecureStore
         }
     }
 
-    private static LocalStoreShiftEntry DecodeLocalShift(string encrypted) =>
+    private LocalStoreShiftEntry DecodeLocalShift(string encrypted) =>
         JsonSerializer.Deserialize<LocalStoreShiftEntry>(Unprotect(encrypted)) ??
         throw new InvalidDataException("The saved shift could not be read.");
 
@@ -335,7 +335,7 @@ public sealed partial class LocalSecureStore
     /// The row with the highest id is the scope's current shift. Returns null when the scope has no
     /// journal rows. Passing the caller's transaction keeps this read inside it.
     /// </summary>
-    private static async Task<(long RowId, LocalStoreShiftEntry Entry)?> LatestLocalShiftAsync(
+    private async Task<(long RowId, LocalStoreShiftEntry Entry)?> LatestLocalShiftAsync(
         SqliteConnection connection,
         SqliteTransaction? transaction,
         string scopeHash,
@@ -560,10 +560,10 @@ public sealed partial class LocalSecureStore
                 localKey,
                 status,
                 actorId,
-                ClosedLocalRowNumber: null,
-                ServerProjectionShiftId: null,
+                CloseActorId: null,
+                OriginServerShiftId: null,
                 now.ToUniversalTime(),
-                CloseToken: null,
+                ClosedUtc: null,
                 Revision: 1);
             await using var insert = connection.CreateCommand();
             insert.Transaction = transaction;

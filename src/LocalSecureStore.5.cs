@@ -59,7 +59,7 @@ public sealed partial class LocalSecureStore
     /// currentPayments. This stops a second card request while an earlier approval is still
     /// unaccounted for. A null transaction reads outside any transaction.
     /// </summary>
-    private static async Task EnsureNoUnacknowledgedTerminalEvidenceAsync(SqliteConnection connection, SqliteTransaction? transaction, string scopeHash, int orderId, IReadOnlyList<PaymentLineRequest> currentPayments, CancellationToken cancellationToken)
+    private async Task EnsureNoUnacknowledgedTerminalEvidenceAsync(SqliteConnection connection, SqliteTransaction? transaction, string scopeHash, int orderId, IReadOnlyList<PaymentLineRequest> currentPayments, CancellationToken cancellationToken)
     {
         await using var earlier = connection.CreateCommand();
         earlier.Transaction = transaction;

@@ -54,11 +54,28 @@ internal static class LoginStartupController
 
     /// <summary>
     /// Each call takes a new generation number; only the latest call may show or clear the busy
-    /// state, so an older call finishing late cannot hide a newer call's indicator.
+    /// state, so an older call finishing late cannot hide a newer call's indicator. The named
+    /// options the callers use: rethrow is rethrowExceptions; showScrim and showGlobalProcessing
+    /// show the indicator at once; showOverlay false never shows it; allowWhileBlocked false
+    /// refuses to start while another busy operation holds the window; refreshShell republishes
+    /// the shell afterwards and showReady then reports the text as done; completeSignOutDuringSync
+    /// completes a subscription sign-out that was deferred while the work ran; and
+    /// offerLocalSignOutOnFailure offers the sign-in screen when the work fails.
     /// </summary>
-    internal static async Task WithBusyAsync(this MainWindow __mainWindow, string text, Func<Task> work, bool rethrowExceptions = false, bool deferWhileOperatorPrompt = false, bool showImmediately = false)
+    internal static async Task WithBusyAsync(this MainWindow __mainWindow, string text, Func<Task> work, bool rethrowExceptions = false, bool deferWhileOperatorPrompt = false, bool showImmediately = false,
+        bool rethrow = false, bool showScrim = false, bool showGlobalProcessing = false, bool showOverlay = true, bool allowWhileBlocked = true,
+        bool refreshShell = false, bool showReady = false, bool completeSignOutDuringSync = false, bool offerLocalSignOutOnFailure = false)
     {
+        if (!allowWhileBlocked && __mainWindow.isBusy)
+        {
+            __mainWindow.FooterRight = text + " is waiting: finish the current operation first.";
+            return;
+        }
+
+        rethrowExceptions |= rethrow;
+        showImmediately = showOverlay && (showImmediately || showScrim || showGlobalProcessing);
         int operationGeneration = ++__mainWindow.busyOperationGeneration;
+        bool succeeded = false;
 
         try
         {
@@ -74,7 +91,7 @@ internal static class LoginStartupController
             // flashing.
             Task workTask = work();
             // Longer operations reveal the loading indicator only after a 500ms delay.
-            while (!showImmediately && !workTask.IsCompleted && operationGeneration == __mainWindow.busyOperationGeneration)
+            while (showOverlay && !showImmediately && !workTask.IsCompleted && operationGeneration == __mainWindow.busyOperationGeneration)
             {
                 Task revealDelay = Task.Delay(500);
                 Task completedTask = await Task.WhenAny(workTask, revealDelay);
@@ -96,11 +113,20 @@ internal static class LoginStartupController
             }
 
             await workTask;
+            succeeded = true;
         }
         catch (Exception ex)
         {
             FileLogger.Error("Operation failed while busy. Text=" + text, ex);
             __mainWindow.FooterRight = ex.Message;
+            if (offerLocalSignOutOnFailure && __mainWindow.api?.IsOfflineMode == true)
+            {
+                SettingsWorkspaceController.ShowLoginBlockOverlay(
+                    __mainWindow,
+                    text + " could not finish",
+                    ex.Message,
+                    "Sign out on this workstation and sign in again once the connection is back.");
+            }
             // Matched by text prefix, so changing the busy text for registration also turns off
             // this overlay.
             if (text.StartsWith("Registering this PC", StringComparison.OrdinalIgnoreCase))
@@ -125,6 +151,21 @@ internal static class LoginStartupController
             }
             // Runs after every call, including superseded ones and failures.
             UpdateRewardsPreferencesController.TryShowPreparedUpdatePrompt(__mainWindow);
+        }
+
+        if (completeSignOutDuringSync && __mainWindow.subscriptionLogoutPending)
+        {
+            __mainWindow.EnforceSubscriptionLogout();
+        }
+
+        if (succeeded && showReady)
+        {
+            __mainWindow.FooterRight = text + " complete.";
+        }
+
+        if (refreshShell)
+        {
+            ShellPresentationController.RefreshShell(__mainWindow, false);
         }
     }
 

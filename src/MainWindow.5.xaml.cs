@@ -190,7 +190,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         // A Grid with no Background is only hit-tested where its children draw. Clicks therefore
         // land only on the rendered monogram text, not on the empty area of the logo.
         var logo = new Grid();
-        logo.MouseLeftButtonDown += HeaderLogo_MouseLeftButtonDown;
+        logo.MouseLeftButtonDown += this.HeaderLogo_MouseLeftButtonDown;
         logo.Children.Add(HeaderLogoMonogram);
         header.Children.Add(logo);
 
@@ -208,7 +208,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         var workspace = new DockPanel();
 
         var lookupBar = new StackPanel { Orientation = Orientation.Horizontal };
-        lookupBar.Children.Add(CreateButton(ServiceCategorySettings_Click));
+        lookupBar.Children.Add(CreateButton(this.ServiceCategorySettings_Click));
         lookupBar.Children.Add(VehicleLookupOdometerInput);
         // Docking to the top and bottom must be set before SharedWorkspaceLayer is added, so that
         // the bars claim their space first.
@@ -216,10 +216,10 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         workspace.Children.Add(lookupBar);
 
         var footer = new StackPanel { Orientation = Orientation.Horizontal };
-        footer.Children.Add(CreateButton(ShiftSummary_Click));
-        footer.Children.Add(CreateButton(VersionDetails_Click));
+        footer.Children.Add(CreateButton(this.ShiftSummary_Click));
+        footer.Children.Add(CreateButton(this.VersionDetails_Click));
         footer.Children.Add(CreateButton(FeedbackOpen_Click));
-        footer.Children.Add(CreateButton(VersionDetails_Click));
+        footer.Children.Add(CreateButton(this.VersionDetails_Click));
         footer.Children.Add(CreateButton(FeedbackOpen_Click));
         footer.Children.Add(CreateButton(RemoteSupportStop_Click));
         DockPanel.SetDock(footer, Dock.Bottom);
@@ -248,7 +248,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         // and the body each get their own column, and each has its own button in column 1, so both
         // columns have to be changed together to keep them aligned.
         stickyHeader.ColumnDefinitions.Add(StickyOneScreenSaleColumn);
-        var stickyOtherVehiclesButton = CreateButton(OneScreenOtherVehicles_Click);
+        var stickyOtherVehiclesButton = CreateButton(this.OneScreenOtherVehicles_Click);
         Grid.SetColumn(stickyOtherVehiclesButton, 1);
         stickyHeader.Children.Add(stickyOtherVehiclesButton);
         DockPanel.SetDock(stickyHeader, Dock.Top);
@@ -257,12 +257,12 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         var body = new Grid();
         body.ColumnDefinitions.Add(new ColumnDefinition());
         body.ColumnDefinitions.Add(BodyOneScreenSaleColumn);
-        var bodyOtherVehiclesButton = CreateButton(OneScreenOtherVehicles_Click);
+        var bodyOtherVehiclesButton = CreateButton(this.OneScreenOtherVehicles_Click);
         Grid.SetColumn(bodyOtherVehiclesButton, 1);
         body.Children.Add(bodyOtherVehiclesButton);
         // The handler is attached before the control enters the tree, so the first layout pass
         // already raises SizeChanged into it.
-        CardItemsControl.SizeChanged += CardItemsControl_SizeChanged;
+        CardItemsControl.SizeChanged += this.CardItemsControl_SizeChanged;
         // With no Grid.SetColumn call this stays in column 0, beside the button in column 1.
         body.Children.Add(CardItemsControl);
 
@@ -287,7 +287,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         // ShellRoot. They are stacked vertically within it, not layered over the window, and they
         // only show while AutoDataPreviewRoot is visible.
         AddOverlay(Overlay(AutoDataPreviewRoot,
-            CreateComboBox(AutoDataPreviewVoidDropDown_SelectionChanged),
+            CreateComboBox(this.AutoDataPreviewVoidDropDown_SelectionChanged),
             Overlay(AutoDataEnhancedServicesOverlayRoot),
             Overlay(AutoDataLineOverlayRoot),
             Overlay(AutoDataPaymentOverlayRoot),
@@ -297,12 +297,12 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 AutoDataPreviewCustomerDraftNameBox),
             Overlay(AutoDataVehicleFinderOverlayRoot,
                 AutoDataPreviewVehicleSearchBox,
-                CreateButton(AutoDataPreviewVehicleShowManual_Click),
+                CreateButton(this.AutoDataPreviewVehicleShowManual_Click),
                 AutoDataPreviewManualVinBox,
-                CreateButton(AutoDataPreviewVehicleDecodeVin_Click),
+                CreateButton(this.AutoDataPreviewVehicleDecodeVin_Click),
                 CreateVehicleSelectors(),
-                CreateButton(AutoDataPreviewVehicleShowSearch_Click),
-                CreateButton(AutoDataPreviewVehicleUseManual_Click))));
+                CreateButton(this.AutoDataPreviewVehicleShowSearch_Click),
+                CreateButton(this.AutoDataPreviewVehicleUseManual_Click))));
 
         var feedbackThreads = new ListBox();
         feedbackThreads.SelectionChanged += FeedbackThreadSelectionChanged;
@@ -317,7 +317,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             CreateButton(FeedbackSubmit_Click)));
 
         AddOverlay(Overlay(SyncConflictOverlayRoot,
-            CreateButton(SyncConflictCancel_Click),
+            CreateButton(this.SyncConflictCancel_Click),
             CreateButton(SyncConflictDiscard_Click),
             CreateButton(SyncConflictRetry_Click)));
     }
@@ -352,7 +352,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
         // The double-click handler goes on the grid as a whole, so it also fires for clicks on
         // headers or empty space, not only on rows.
-        SpecHistoryOrdersGrid.MouseDoubleClick += SpecHistoryOrdersGrid_MouseDoubleClick;
+        SpecHistoryOrdersGrid.MouseDoubleClick += this.SpecHistoryOrdersGrid_MouseDoubleClick;
         AddOverlay(Overlay(SpecOverlayRoot, SpecHistoryOrdersGrid));
     }
 
@@ -360,9 +360,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     {
         AddOverlay(Overlay(InvoiceEditOverlayRoot,
             InvoiceEditPriceBox,
-            CreateButton(InvoiceEditCancel_Click),
-            CreateButton(InvoiceEditDelete_Click),
-            CreateButton(InvoiceEditSave_Click)));
+            CreateButton(this.InvoiceEditCancel_Click),
+            CreateButton(this.InvoiceEditDelete_Click),
+            CreateButton(this.InvoiceEditSave_Click)));
 
         AddOverlay(Overlay(PaidReceiptNotesOverlayRoot, PaidRecommendationFilterBox, PaidReceiptNotesBox));
         AddOverlay(Overlay(ReceiptEmailOverlayRoot));
@@ -373,38 +373,38 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
         AddOverlay(Overlay(CreateProductOverlayRoot,
             CreateProductPartNumberBox,
-            CreateButton(CreateProductCancel_Click),
-            CreateButton(CreateProductSave_Click)));
+            CreateButton(this.CreateProductCancel_Click),
+            CreateButton(this.CreateProductSave_Click)));
 
         AddOverlay(Overlay(CreateCustomServiceEntryOverlayRoot,
             CreateButton(OpenPriceBookIconPicker_Click),
             CreateCustomServiceEntryNameBox,
-            CreateButton(CreateCustomServiceEntryCancel_Click),
-            CreateButton(CreateCustomServiceEntrySave_Click)));
+            CreateButton(this.CreateCustomServiceEntryCancel_Click),
+            CreateButton(this.CreateCustomServiceEntrySave_Click)));
 
         // The picker view is added directly, so it spans both rows like the other overlays and
         // draws above every overlay added before it.
         AddOverlay(PriceBookIconPickerRoot);
 
         AddOverlay(Overlay(PricePromptOverlayRoot,
-            CreateButton(PricePromptMetric_Click),
-            CreateButton(PricePromptStraight_Click),
+            CreateButton(this.PricePromptMetric_Click),
+            CreateButton(this.PricePromptStraight_Click),
             PricePromptQtyBox,
             PricePromptUnitPriceBox,
             PricePromptBaseQtyBox,
             PricePromptBasePriceBox,
             PricePromptExtraPriceBox,
             PricePromptStockQuantityBox,
-            CreateButton(PricePromptCancel_Click),
-            CreateButton(PricePromptSave_Click)));
+            CreateButton(this.PricePromptCancel_Click),
+            CreateButton(this.PricePromptSave_Click)));
 
         AddOverlay(Overlay(InvoiceActionsOverlayRoot));
 
         AddOverlay(Overlay(CustomInvoiceItemOverlayRoot,
             CustomInvoiceItemNameBox,
             CustomInvoiceItemPriceBox,
-            CreateButton(CustomInvoiceItemCancel_Click),
-            CreateButton(CustomInvoiceItemSave_Click)));
+            CreateButton(this.CustomInvoiceItemCancel_Click),
+            CreateButton(this.CustomInvoiceItemSave_Click)));
     }
 
     private void AddShiftAndUpdateOverlays()
@@ -423,8 +423,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         AddOverlay(Overlay(ReportCostSettingsOverlayRoot));
 
         AddOverlay(Overlay(OrderAdjustmentOverlayRoot,
-            CreateButton(OrderAdjustmentCancel_Click),
-            CreateButton(OrderAdjustmentSubmit_Click)));
+            CreateButton(this.OrderAdjustmentCancel_Click),
+            CreateButton(this.OrderAdjustmentSubmit_Click)));
 
         AddOverlay(ReleaseDetailsOverlayRoot);
         AddOverlay(Overlay(EodOpenOrdersOverlayRoot));
@@ -437,13 +437,13 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     {
         AddOverlay(Overlay(OneScreenOdometerOverlayRoot,
             OneScreenOdometerCompactBox,
-            CreateButton(OneScreenOdometerCancel_Click),
-            CreateButton(OneScreenOdometerContinue_Click),
+            CreateButton(this.OneScreenOdometerCancel_Click),
+            CreateButton(this.OneScreenOdometerContinue_Click),
             OneScreenOdometerBox,
             CreateButton(OneScreenOdometerPreviousPage_Click),
             CreateButton(OneScreenOdometerNextPage_Click),
-            CreateButton(OneScreenOdometerCancel_Click),
-            CreateButton(OneScreenOdometerContinue_Click)));
+            CreateButton(this.OneScreenOdometerCancel_Click),
+            CreateButton(this.OneScreenOdometerContinue_Click)));
 
         AddOverlay(Overlay(OneScreenOdometerHistoryOverlayRoot));
         AddOverlay(Overlay(OneScreenSaleDetailsOverlayRoot));
@@ -451,103 +451,103 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         AddOverlay(Overlay(OneScreenPlateOverlayRoot,
             OneScreenPlateStateBox,
             OneScreenPlateBox,
-            CreateButton(OneScreenPlateCancel_Click),
-            CreateButton(OneScreenPlateSave_Click)));
+            CreateButton(this.OneScreenPlateCancel_Click),
+            CreateButton(this.OneScreenPlateSave_Click)));
 
         // Preview events tunnel, so handlers on the Border receive text input and key presses from
         // OneScreenVinBox and the buttons before those elements do. Marking an event handled here
         // stops it from reaching the box.
-        OneScreenVinOverlayRoot.PreviewTextInput += OneScreenVinOverlay_PreviewTextInput;
-        OneScreenVinOverlayRoot.PreviewKeyDown += OneScreenVinOverlay_PreviewKeyDown;
+        OneScreenVinOverlayRoot.PreviewTextInput += this.OneScreenVinOverlay_PreviewTextInput;
+        OneScreenVinOverlayRoot.PreviewKeyDown += this.OneScreenVinOverlay_PreviewKeyDown;
         AddOverlay(Overlay(OneScreenVinOverlayRoot,
             OneScreenVinBox,
-            CreateButton(OneScreenVinCancel_Click),
-            CreateButton(OneScreenVinSave_Click)));
+            CreateButton(this.OneScreenVinCancel_Click),
+            CreateButton(this.OneScreenVinSave_Click)));
 
         // WithClick is used for buttons held in fields so that other code can reach the same
         // instance, for example to enable it or move focus to it. CreateButton's buttons are
         // anonymous.
         AddOverlay(Overlay(RequiredDriveChoiceOverlayRoot,
-            WithClick(RequiredDriveChoiceCancelButton, RequiredDriveChoiceCancel_Click)));
+            WithClick(RequiredDriveChoiceCancelButton, this.RequiredDriveChoiceCancel_Click)));
 
         AddOverlay(Overlay(RequiredEngineChoiceOverlayRoot,
-            CreateButton(RequiredEngineChoiceCancel_Click)));
+            CreateButton(this.RequiredEngineChoiceCancel_Click)));
 
         AddOverlay(Overlay(DriveChoiceOverlayRoot,
-            WithClick(DriveChoiceCancelButton, DriveChoiceCancel_Click),
-            WithClick(DriveChoiceNoButton, DriveChoiceNo_Click),
-            WithClick(DriveChoiceYesButton, DriveChoiceYes_Click)));
+            WithClick(DriveChoiceCancelButton, this.DriveChoiceCancel_Click),
+            WithClick(DriveChoiceNoButton, this.DriveChoiceNo_Click),
+            WithClick(DriveChoiceYesButton, this.DriveChoiceYes_Click)));
 
         AddOverlay(Overlay(ManualOilCapacityOverlayRoot,
             ManualOilCapacityBox,
-            CreateButton(ManualOilCapacityCancel_Click),
-            CreateButton(ManualOilCapacityContinue_Click)));
+            CreateButton(this.ManualOilCapacityCancel_Click),
+            CreateButton(this.ManualOilCapacityContinue_Click)));
 
         AddOverlay(Overlay(ServiceCategorySettingsOverlayRoot,
             ServiceCategoryDisplayNameBox,
-            CreateButton(ServiceCategorySettingsCancel_Click),
-            CreateButton(ServiceCategorySettingsSave_Click)));
+            CreateButton(this.ServiceCategorySettingsCancel_Click),
+            CreateButton(this.ServiceCategorySettingsSave_Click)));
 
         AddOverlay(Overlay(OneScreenFleetOverlayRoot,
             Fill(OneScreenFleetDialog,
-                CreateButton(OneScreenFleetClose_Click),
+                CreateButton(this.OneScreenFleetClose_Click),
                 OneScreenFleetSearchBox,
-                CreateButton(OneScreenFleetSearch_Click),
-                CreateButton(OneScreenFleetShowAdd_Click),
-                CreateButton(OneScreenFleetUse_Click),
+                CreateButton(this.OneScreenFleetSearch_Click),
+                CreateButton(this.OneScreenFleetShowAdd_Click),
+                CreateButton(this.OneScreenFleetUse_Click),
                 OneScreenFleetCompanyNameBox,
-                CreateButton(OneScreenFleetShowSearch_Click),
-                CreateButton(OneScreenFleetSave_Click))));
+                CreateButton(this.OneScreenFleetShowSearch_Click),
+                CreateButton(this.OneScreenFleetSave_Click))));
 
         AddOverlay(Overlay(OneScreenCustomerOverlayRoot,
             Fill(OneScreenCustomerDialog,
-                CreateButton(OneScreenCustomerClose_Click),
+                CreateButton(this.OneScreenCustomerClose_Click),
                 OneScreenCustomerSearchBox,
-                CreateButton(OneScreenCustomerSearch_Click),
-                CreateButton(OneScreenCustomerShowAdd_Click),
-                CreateButton(OneScreenCustomerUse_Click),
+                CreateButton(this.OneScreenCustomerSearch_Click),
+                CreateButton(this.OneScreenCustomerShowAdd_Click),
+                CreateButton(this.OneScreenCustomerUse_Click),
                 OneScreenCustomerFirstNameBox,
                 OneScreenCustomerPhoneBox,
-                CreateButton(OneScreenCustomerShowSearch_Click),
-                CreateButton(OneScreenCustomerAdd_Click))));
+                CreateButton(this.OneScreenCustomerShowSearch_Click),
+                CreateButton(this.OneScreenCustomerAdd_Click))));
 
         AddOverlay(Overlay(OneScreenCustomerVehicleOverlayRoot,
             Fill(OneScreenCustomerVehicleDialog,
-                CreateButton(OneScreenCustomerVehicleClose_Click),
+                CreateButton(this.OneScreenCustomerVehicleClose_Click),
                 OneScreenCustomerVehicleFilterBox,
-                CreateButton(OneScreenCustomerVehicleViewMore_Click),
-                CreateButton(OneScreenCustomerVehicleChooseAnother_Click),
-                CreateButton(OneScreenCustomerVehicleUse_Click))));
+                CreateButton(this.OneScreenCustomerVehicleViewMore_Click),
+                CreateButton(this.OneScreenCustomerVehicleChooseAnother_Click),
+                CreateButton(this.OneScreenCustomerVehicleUse_Click))));
 
         AddOverlay(Overlay(OneScreenVehicleOverlayRoot,
             Fill(OneScreenVehicleDialog,
-                CreateButton(OneScreenVehicleClose_Click),
+                CreateButton(this.OneScreenVehicleClose_Click),
                 OneScreenVehicleSearchBox,
-                CreateButton(OneScreenVehicleSearch_Click),
-                CreateButton(OneScreenVehicleShowManual_Click),
-                CreateButton(OneScreenVehicleUse_Click),
+                CreateButton(this.OneScreenVehicleSearch_Click),
+                CreateButton(this.OneScreenVehicleShowManual_Click),
+                CreateButton(this.OneScreenVehicleUse_Click),
                 OneScreenManualVinBox,
-                WithClick(OneScreenManualDecodeButton, OneScreenVehicleDecodeVin_Click),
+                WithClick(OneScreenManualDecodeButton, this.OneScreenVehicleDecodeVin_Click),
                 CreateVehicleSelectors(),
-                CreateButton(OneScreenVehicleShowSearch_Click),
-                CreateButton(OneScreenVehicleUseManual_Click))));
+                CreateButton(this.OneScreenVehicleShowSearch_Click),
+                CreateButton(this.OneScreenVehicleUseManual_Click))));
 
         AddOverlay(Overlay(QuickSaleVehicleOverlayRoot,
             QuickSaleVehicleLookupInput,
-            CreateButton(QuickSaleWithoutVehicle_Click),
-            CreateButton(OneScreenManualVehicle_Click),
-            CreateButton(QuickSaleVehicleSearch_Click)));
+            CreateButton(this.QuickSaleWithoutVehicle_Click),
+            CreateButton(this.OneScreenManualVehicle_Click),
+            CreateButton(this.QuickSaleVehicleSearch_Click)));
     }
 
     private void AddSummaryAndStatusOverlays()
     {
         AddOverlay(Overlay(F1ServiceSummaryOverlayRoot,
-            CreateButton(F1ServiceSummaryPrint_Click),
-            CreateButton(F1ServiceSummaryClose_Click),
-            CreateButton(F1SalesBreakdown_Click),
-            CreateButton(F1TotalTransactionsBreakdown_Click),
-            WithClick(F1TransactionBreakdownCloseButton, F1TransactionBreakdownClose_Click),
-            CreateButton(F1TransactionBreakdownClose_Click)));
+            CreateButton(this.F1ServiceSummaryPrint_Click),
+            CreateButton(this.F1ServiceSummaryClose_Click),
+            CreateButton(this.F1SalesBreakdown_Click),
+            CreateButton(this.F1TotalTransactionsBreakdown_Click),
+            WithClick(F1TransactionBreakdownCloseButton, this.F1TransactionBreakdownClose_Click),
+            CreateButton(this.F1TransactionBreakdownClose_Click)));
 
         AddOverlay(FleetPaymentOverlayRoot);
         AddOverlay(OrderPhotoOverlayRoot);
@@ -572,10 +572,10 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     private StackPanel CreateVehicleSelectors()
     {
         var selectors = new StackPanel();
-        selectors.Children.Add(CreateComboBox(OneScreenVehicleYear_Changed));
-        selectors.Children.Add(CreateComboBox(OneScreenVehicleMake_Changed));
-        selectors.Children.Add(CreateComboBox(OneScreenVehicleModel_Changed));
-        selectors.Children.Add(CreateComboBox(OneScreenVehicleEngine_Changed));
+        selectors.Children.Add(CreateComboBox(this.OneScreenVehicleYear_Changed));
+        selectors.Children.Add(CreateComboBox(this.OneScreenVehicleMake_Changed));
+        selectors.Children.Add(CreateComboBox(this.OneScreenVehicleModel_Changed));
+        selectors.Children.Add(CreateComboBox(this.OneScreenVehicleEngine_Changed));
         return selectors;
     }
 

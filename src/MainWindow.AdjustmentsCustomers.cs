@@ -82,7 +82,7 @@ internal static class AdjustmentsCustomersController
         __mainWindow.selectedRefundLine = null; __mainWindow.orderAdjustmentMode = "void"; __mainWindow.OrderAdjustmentTitle = "Void Order"; __mainWindow.OrderAdjustmentSubtitle = "Same-day only. This cancels the order without deleting the invoice history."; __mainWindow.OrderAdjustmentOriginalPaymentText = __mainWindow.CurrentAdjustmentOriginalPayment(); __mainWindow.OrderAdjustmentPaymentMethodText = "Original tender · " + __mainWindow.OrderAdjustmentOriginalPaymentText; __mainWindow.OrderAdjustmentTaxText = $"Includes {__mainWindow.orderTaxAmount:C} tax from the original sale."; __mainWindow.OrderAdjustmentAmountText = ""; __mainWindow.OrderAdjustmentPinText = ""; __mainWindow.OrderAdjustmentReasonText = ""; __mainWindow.OrderAdjustmentSubmitText = "Void Order"; __mainWindow.showOrderAdjustment = true; InvoiceMutationsController.RefreshOrderAdjustmentBindings(__mainWindow);
     }
 
-    internal static void ShowRefundOverlay(this MainWindow __mainWindow, InvoiceLine? line)
+    internal static void ShowRefundOverlay(this MainWindow __mainWindow, InvoiceLine? line = null)
     {
         if ((__mainWindow.activeOrderId ?? 0) <= 0 || !__mainWindow.activeOrderClosed || OrderHistoryPresentation.IsVoidedOrderStatus(__mainWindow.selectedReprintOrder?.Status))
         {

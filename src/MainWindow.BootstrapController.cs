@@ -141,7 +141,7 @@ internal static partial class BootstrapController
             RoutedEventArgs e)
         {
             await __mainWindow.ReleaseInformationScreen.RefreshAsync();
-            __mainWindow.ReleaseInformationScreen.Open();
+            await __mainWindow.ReleaseInformationScreen.OpenAsync();
         }
 
         internal static void ReleaseDetailsClose_Click(this MainWindow __mainWindow,

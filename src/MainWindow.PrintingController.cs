@@ -55,8 +55,10 @@ internal static class PrintingController
         }
         return details;
     }
-    internal static bool PrintDocument(this MainWindow __mainWindow, IDocumentPaginatorSource document, string title, string printerKind = "invoice", string? paperFormat = null, StickerMediaProfile? customMedia = null)
+    internal static bool PrintDocument(this MainWindow __mainWindow, IDocumentPaginatorSource document, string title, string printerKind = "invoice", string? paperFormat = null, StickerMediaProfile? customMedia = null, StickerMediaProfile? mediaProfile = null)
     {
+        // mediaProfile is the sticker callers' name for customMedia.
+        customMedia ??= mediaProfile;
         if (printerKind == "sticker" && document is FixedDocument candidate && candidate.Pages.Count > 0 && Equals((candidate.Pages[0].Child as FrameworkElement)?.Tag, "sticker-overflow"))
         {
             __mainWindow.FooterRight = "Sticker not printed: content exceeds the printable area. Adjust the design or explicitly enable Fit whole sticker in Settings.";
@@ -800,7 +802,7 @@ internal static class PrintingController
         headerGroup.Rows.Add(headerRow);
         var business = new Paragraph { Margin = new Thickness(0) };
         business.Inlines.Add(new Run(ReceiptDocumentsController.PrintBusinessName(__mainWindow)) { FontSize = 26, FontWeight = FontWeights.Bold });
-        ReceiptDocumentsController.AppendPrintLocationLines(__mainWindow, business, muted, includeBold: true, includeEmail: true, gapPoints: 12, textPoints: 10.0);
+        ReceiptDocumentsController.AppendPrintLocationLines(__mainWindow, business, muted, startWithBreak: true, includeStation: true, locationFontSize: 12, detailFontSize: 10.0);
         headerRow.Cells.Add(new TableCell(business));
         var receiptInfo = new Paragraph { Margin = new Thickness(0), TextAlignment = TextAlignment.Right };
         receiptInfo.Inlines.Add(new Run(title) { FontSize = 24, FontWeight = FontWeights.Bold, Foreground = accent });
@@ -894,7 +896,7 @@ internal static class PrintingController
 
         ReceiptDocumentElements.AddFullPageCustomerSignature(document, "I acknowledge the adjustment and returned-payment details shown on this receipt.", accent, border, ink, muted);
         document.Blocks.Add(new Paragraph(new Run("This document records an adjustment to the original sale and tender.")) { TextAlignment = TextAlignment.Center, Foreground = muted, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 18, 0, 0) });
-        ReceiptDocumentsController.AddReceiptSocialQr(__mainWindow, document, centered: false, border, muted);
+        ReceiptDocumentsController.AddReceiptSocialQr(__mainWindow, document, thermal: false, border, muted);
         ReceiptDocumentsController.AddFullPageReceiptFinePrint(__mainWindow, document, border, muted);
         return document;
     }
@@ -930,7 +932,7 @@ internal static class PrintingController
             TextAlignment = TextAlignment.Center,
             Margin = new Thickness(0, 0, 0, 5)
         };
-        ReceiptDocumentsController.AppendPrintLocationLines(__mainWindow, businessLocation, Brushes.Black, includeBold: false, includeEmail: false, gapPoints: 10, textPoints: 9.0);
+        ReceiptDocumentsController.AppendPrintLocationLines(__mainWindow, businessLocation, Brushes.Black, startWithBreak: false, includeStation: false, locationFontSize: 10, detailFontSize: 9.0);
         document.Blocks.Add(businessLocation);
         document.Blocks.Add(new Paragraph(new Run(title))
         {
@@ -955,10 +957,10 @@ internal static class PrintingController
             __mainWindow.selectedRefundLine?.Name
                 ?? (result.AdjustmentType == "void" ? "Full order void" : "Custom refund"));
         ReceiptDocumentElements.AddReceiptLine(document, "Tax included", result.TaxAmount.ToString("C"));
-        ReceiptDocumentElements.AddReceiptLine(document, title.Replace(" RECEIPT", "") + " TOTAL", result.Total.ToString("C"), emphasize: true);
+        ReceiptDocumentElements.AddReceiptLine(document, title.Replace(" RECEIPT", "") + " TOTAL", result.Total.ToString("C"), bold: true);
         if (result.CashDrawerAmount > 0)
         {
-            ReceiptDocumentElements.AddReceiptLine(document, "Cash from drawer", result.CashDrawerAmount.ToString("C"), emphasize: true);
+            ReceiptDocumentElements.AddReceiptLine(document, "Cash from drawer", result.CashDrawerAmount.ToString("C"), bold: true);
         }
         if (!string.IsNullOrWhiteSpace(result.Reason))
         {
@@ -986,7 +988,7 @@ internal static class PrintingController
             Margin = new Thickness(0, 6, 0, 0)
         });
         ReceiptDocumentsController.AddReceiptSocialQr(
-            __mainWindow, document, centered: true, Brushes.Black, Brushes.Black);
+            __mainWindow, document, thermal: true, Brushes.Black, Brushes.Black);
         ReceiptDocumentsController.AddThermalReceiptFinePrint(__mainWindow, document);
         return document;
     }
@@ -1050,7 +1052,7 @@ internal static class PrintingController
 
         var business = new Paragraph { Margin = new Thickness(0), Padding = new Thickness(0, 2, 0, 2) };
         business.Inlines.Add(new Run(ReceiptDocumentsController.PrintBusinessName(__mainWindow)) { FontSize = 23, FontWeight = FontWeights.Bold, Foreground = ink });
-        ReceiptDocumentsController.AppendPrintLocationLines(__mainWindow, business, muted, includeBold: true, includeEmail: true, gapPoints: 10.5, textPoints: 8.5);
+        ReceiptDocumentsController.AppendPrintLocationLines(__mainWindow, business, muted, startWithBreak: true, includeStation: true, locationFontSize: 10.5, detailFontSize: 8.5);
         headerRow.Cells.Add(new TableCell(business) { Padding = new Thickness(0, 0, 20, 0) });
 
         var info = new Paragraph { Margin = new Thickness(0), TextAlignment = TextAlignment.Right };
@@ -1092,7 +1094,7 @@ internal static class PrintingController
                         ? "Odometer " + currentOdometer.ToString("N0", CultureInfo.CurrentCulture)
                         : "")
             ]);
-        detailRow.Cells.Add(ReceiptDocumentElements.NewFullPageInfoCell("CUSTOMER & VEHICLE", customerDetails, surface, border, ink, muted, showLabel: true));
+        detailRow.Cells.Add(ReceiptDocumentElements.NewFullPageInfoCell("CUSTOMER & VEHICLE", customerDetails, surface, border, ink, muted));
         var orderDetails = new[]
         {
             "Order " + __mainWindow.CurrentPrintOrderNumber(),
@@ -1102,7 +1104,7 @@ internal static class PrintingController
             "Pit " + MainWindow.FirstNonBlank(pitName, "Not recorded"),
             "Station " + MainWindow.FirstNonBlank(__mainWindow.settings.StationName, Environment.MachineName)
         };
-        detailRow.Cells.Add(ReceiptDocumentElements.NewFullPageInfoCell("DOCUMENT DETAILS", orderDetails, accentSoft, border, ink, muted, showLabel: true));
+        detailRow.Cells.Add(ReceiptDocumentElements.NewFullPageInfoCell("DOCUMENT DETAILS", orderDetails, accentSoft, border, ink, muted));
         document.Blocks.Add(details);
 
         document.Blocks.Add(new Paragraph(new Run("SERVICES & PRODUCTS"))
@@ -1187,8 +1189,7 @@ internal static class PrintingController
                 accentSoft,
                 border,
                 ink,
-                muted,
-                showLabel: true));
+                muted));
             commentGroup.Rows.Add(commentRow);
             document.Blocks.Add(commentTable);
         }

@@ -127,8 +127,10 @@ internal static partial class ProductPageController
         ((__mainWindow)).RenderCurrentProductPage();
     }
 
-    internal static void RenderCurrentProductPage(this MainWindow __mainWindow, bool resetFocus = true)
+    internal static void RenderCurrentProductPage(this MainWindow __mainWindow, bool resetFocus = true, bool showImmediately = false)
     {
+        // Showing the page immediately is the full refresh that resetFocus also asks for.
+        resetFocus |= showImmediately;
         // The wiper choosers take over the product page and return early. The checks run in this
         // order because the position chooser only applies once a brand group is chosen, or when
         // brand groups do not apply at all.
@@ -456,6 +458,31 @@ internal static partial class ProductPageController
             : availableBottledProducts.Where(product => ProductMatchesSearchTerms(product, terms)).ToArray();
     }
 
+    internal static IReadOnlyList<ProductSummary> MatchingProductPageProducts(this MainWindow __mainWindow)
+    {
+        return ((__mainWindow)).AvailableProductPageProducts()
+            .Where(product => ((__mainWindow)).MatchesProductPageSearch(product))
+            .ToArray();
+    }
+
+    /// <summary>
+    /// In the grouped oil view the bulk products stay as direct tiles beside the Bottled Oil group.
+    /// </summary>
+    internal static IReadOnlyList<ProductSummary> MatchingDirectOilBrandProducts(this MainWindow __mainWindow)
+    {
+        return ((__mainWindow)).AvailableProductPageProducts()
+            .Where(product => OilSupplyTypePolicy.FromProduct(product) == "bulk")
+            .Where(product => ((__mainWindow)).MatchesProductPageSearch(product))
+            .ToArray();
+    }
+
+    internal static IReadOnlyList<ProductSummary> FilteredOilTypeProducts(this MainWindow __mainWindow)
+    {
+        return __mainWindow.oilTypeProducts
+            .Where(product => ((__mainWindow)).MatchesProductPageSearch(product))
+            .ToArray();
+    }
+
     internal static IReadOnlyList<ProductSummary> FilteredProductPageProducts(this MainWindow __mainWindow)
     {
         if (!((__mainWindow)).UsesBottledOilProductGroup())
@@ -685,8 +712,10 @@ internal static partial class ProductPageController
         }
     }
 
-    internal static async Task AddCustomerProvidedServiceAsync(this MainWindow __mainWindow, ActionCard card, bool isOil)
+    internal static async Task AddCustomerProvidedServiceAsync(this MainWindow __mainWindow, ActionCard card, bool isOil = false, bool oil = false)
     {
+        // oil is the card router's name for isOil.
+        isOil |= oil;
         var serviceProduct = card.Payload as ProductSummary ?? ProductNavigationPolicy.CustomerProvidedChargeFallback(isOil);
         // Negative prices are clamped to zero, so the owner charge is never negative.
         var ownerCharge = Math.Max(0m, serviceProduct.Price);
@@ -702,10 +731,7 @@ internal static partial class ProductPageController
             serviceProduct.Taxable,
             $"Customer supplies {(isOil ? "engine oil" : "oil filter")} · owner service charge {ownerCharge:C} · no inventory used",
             isOil ? "customer-provided-oil" : "customer-provided-filter",
-            serviceLine: false,
-            serviceDisposition: "fee",
-            productId: serviceProduct.Id,
-            supportTypeName: isOil ? "Customer Provided" : "",
+            productReference: serviceProduct.Id,
             viscosity: isOil ? __mainWindow.selectedViscosity : "");
         // After customer-supplied oil, the flow goes on to filter selection. After a filter, it
         // goes to payment in quick sale, and back to service selection otherwise.

@@ -156,6 +156,65 @@ internal static partial class StickerPrintingController
         __mainWindow.CustomStickerOilText = options.FirstOrDefault() ?? "";
     }
 
+    /// <summary>
+    /// Opens the interval choice. A mandatory choice comes from the paid-order follow-up, which
+    /// continues once the sticker is printed or the choice is cancelled.
+    /// </summary>
+    internal static void ShowStickerIntervalOverlay(this MainWindow __mainWindow, bool mandatory = false)
+    {
+        __mainWindow.resumePaidFollowUpAfterSticker = mandatory;
+        __mainWindow.showStickerCustomMiles = false;
+        __mainWindow.StickerCustomMilesText = "";
+        __mainWindow.showStickerIntervalOverlay = true;
+        __mainWindow.OnPropertyChanged(nameof(MainWindow.StickerCustomMilesVisibility));
+        __mainWindow.OnPropertyChanged(nameof(MainWindow.StickerIntervalOverlayVisibility));
+    }
+
+    /// <summary>
+    /// With restorePayment a cancelled choice hands control back to the payment flow that opened
+    /// it: a waiting paid-order follow-up finishes instead of stopping at the sticker.
+    /// </summary>
+    internal static void CloseStickerIntervalOverlay(this MainWindow __mainWindow, bool restorePayment)
+    {
+        bool resumeFollowUp = __mainWindow.resumePaidFollowUpAfterSticker;
+        __mainWindow.showStickerIntervalOverlay = false;
+        __mainWindow.showStickerCustomMiles = false;
+        __mainWindow.selectingStickerIntervalBeforePayment = false;
+        __mainWindow.resumePaidFollowUpAfterSticker = false;
+        __mainWindow.OnPropertyChanged(nameof(MainWindow.StickerCustomMilesVisibility));
+        __mainWindow.OnPropertyChanged(nameof(MainWindow.StickerIntervalOverlayVisibility));
+        if (restorePayment && resumeFollowUp)
+            __mainWindow.FinishPaidOrderFollowUp();
+    }
+
+    /// <summary>
+    /// Opens the custom sticker form filled from the selected vehicle, with the next service one
+    /// default interval ahead.
+    /// </summary>
+    internal static void ShowCustomStickerOverlay(this MainWindow __mainWindow)
+    {
+        var vehicle = __mainWindow.selectedVehicle;
+        __mainWindow.CustomStickerYearText = vehicle?.Year ?? "";
+        __mainWindow.CustomStickerMakeText = vehicle?.Make ?? "";
+        __mainWindow.CustomStickerModelText = vehicle?.Model ?? "";
+        __mainWindow.CustomStickerEngineText = vehicle?.Engine ?? "";
+        __mainWindow.CustomStickerPlateText = vehicle?.Plate ?? "";
+        __mainWindow.CustomStickerNextMileageText = vehicle?.Odometer is > 0
+            ? (vehicle.Odometer.Value + __mainWindow.pendingStickerMiles).ToString(CultureInfo.InvariantCulture)
+            : "";
+        __mainWindow.CustomStickerDueDateText = DateTime.Today.AddMonths(__mainWindow.StickerDateMonths(__mainWindow.pendingStickerMiles)).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
+        __mainWindow.PopulateCustomStickerOilOptions(null);
+        __mainWindow.CustomStickerMessage = "";
+        __mainWindow.showCustomStickerOverlay = true;
+        __mainWindow.OnPropertyChanged(nameof(MainWindow.CustomStickerOverlayVisibility));
+    }
+
+    internal static void CloseCustomStickerOverlay(this MainWindow __mainWindow)
+    {
+        __mainWindow.showCustomStickerOverlay = false;
+        __mainWindow.OnPropertyChanged(nameof(MainWindow.CustomStickerOverlayVisibility));
+    }
+
     internal static void SelectStickerInterval(this MainWindow __mainWindow, object? parameter)
     {
         string selected = Convert.ToString(parameter, CultureInfo.InvariantCulture) ?? "";

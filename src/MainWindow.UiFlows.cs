@@ -410,8 +410,8 @@ internal static class ServiceNavigationController
                 "Choose a valid service tier, or open Bottled Oil to compare configured brands and prices.",
                 "oil-product",
                 oilProducts,
-                productColumns: 3,
-                serviceCategory: "oil");
+                columns: 3,
+                category: "oil");
             renderTimer.Stop();
             __mainWindow.ReportUiIfSlow(
                 "oil-products",
@@ -465,8 +465,8 @@ internal static class ServiceNavigationController
                         : "Preferred oil filter brands are shown. Choose a vehicle to apply fitment matches; unverified cards stay gray."),
                 "filter-product",
                 displayFilterProducts,
-                productColumns: 3,
-                serviceCategory: "oil_filter");
+                columns: 3,
+                category: "oil_filter");
             __mainWindow.QueueDisplayedFitmentAudit("oil_filter", displayFilterProducts);
             renderTimer.Stop();
             __mainWindow.ReportUiIfSlow(
@@ -554,7 +554,7 @@ internal static class ServiceNavigationController
         // The page is laid out again after the first layout pass, once the real viewport sizes are
         // known.
         ScheduleServicePageViewportRefresh(__mainWindow);
-        OpenOrderRibbonController.RefreshOpenOrderNavigatorAsync(__mainWindow, showOffscreenOnly: false);
+        OpenOrderRibbonController.RefreshOpenOrderNavigatorAsync(__mainWindow);
     }
 
 
@@ -781,10 +781,15 @@ internal static class ServiceNavigationController
     }
 
 
+    /// <summary>
+    /// With render false the product list is reloaded in place without the full shell refresh, so
+    /// focus and the current footer stay as they are.
+    /// </summary>
     internal static async Task ShowServiceProductsAsync(
         this MainWindow __mainWindow,
         ActionCard service,
-        bool preserveCustomNavigation = false)
+        bool preserveCustomNavigation = false,
+        bool render = true)
     {
         // A service counts as custom if the card says so, if its product payload carries a custom
         // category id, or if the caller is keeping the existing custom navigation.
@@ -842,11 +847,11 @@ internal static class ServiceNavigationController
                         : "Verified matches are first. Gray ‚ö†Ô∏è cards require manual fitment verification."),
                 "service-product",
                 products,
-                productColumns: 3,
-                serviceCategory: requestedCategory);
+                columns: 3,
+                category: requestedCategory);
             __mainWindow.QueueDisplayedFitmentAudit(requestedCategory, products);
         });
-        __mainWindow.RefreshShell();
+        if (render) __mainWindow.RefreshShell();
     }
 
 

@@ -54,7 +54,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     private async void ApplySelectedRegularRewards(object? _)
         => await TrackUiActionAsync(
             "reward-regular-apply",
-            () => UpdateRewardsPreferencesController.ApplyRegularRewardAsync(this));
+            () => UpdateRewardsPreferencesController.ApplyCurrentRewardAsync(this));
 
     /// <summary>
     /// Applying needs reward status that allows it, a saved order (id above 0) and no rewards
@@ -68,7 +68,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     private async void RemoveSelectedRegularRewards(object? _)
         => await TrackUiActionAsync(
             "reward-regular-remove",
-            () => UpdateRewardsPreferencesController.RemoveRegularRewardAsync(this));
+            () => UpdateRewardsPreferencesController.UnapplyCurrentRewardAsync(this));
 
     /// <summary>
     /// Removal is offered only when the status says a reward is already applied on a saved order.
@@ -90,7 +90,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     /// </summary>
     private async void ReuseLastVehicleService(object? _)
         => await UiCommandSafety.RunAsync(
-            ReuseLastVehicleServiceAsync,
+            this.ReuseOneScreenLastServiceAsync,
             exception => HandleOneScreenHistoryLinkFailure("Re-use", exception));
 
     /// <summary>
@@ -125,7 +125,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     /// </summary>
     private async void OpenVehicleVisitHistory(object? _)
         => await UiCommandSafety.RunAsync(
-            () => TrackUiActionAsync("vehicle-visit-history", OpenVehicleVisitHistoryAsync),
+            () => TrackUiActionAsync("vehicle-visit-history", this.OpenSelectedVehicleHistoryAsync),
             exception => HandleOneScreenHistoryLinkFailure("History", exception));
 
     private bool CanOpenVehicleVisitHistory(object? _)
@@ -163,21 +163,6 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         return CanEditActiveInvoice();
     }
 
-    private async void SaveEditedInvoiceLine(object? _)
-    {
-        // Saving goes through the safety runner so errors are reported as a line-save failure; the
-        // recovery step then rebuilds availability and re-queries commands so buttons do not stay
-        // stuck.
-        await UiCommandSafety.RunAsync(
-            () => TrackUiActionAsync("invoice-line-save", () => InvoiceMutationsController.SaveInvoiceLineAsync(this)),
-            exception => InvoiceMutationsController.ReportInvoiceMutationError(this, "Line could not be saved", exception),
-            recoverInteractionState: () =>
-            {
-                PostSaleCollectionController.RefreshAvailability(this);
-                CommandManager.InvalidateRequerySuggested();
-            });
-    }
-
     private bool CanSaveEditedInvoiceLine(object? _)
     {
         if (!showInvoiceEdit)
@@ -207,27 +192,6 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
     private bool CanCheckoutActiveOrder(object? _)
         => HasActiveOrderOrOneScreenDraft() && !activeOrderClosed;
-
-    private async void OnSaveAndCheckout(object? _)
-    {
-        // On checkout failure the payment tray is rebuilt and commands re-queried, so the screen
-        // returns to a usable payment state.
-        await UiCommandSafety.RunAsync(
-            () => TrackUiActionAsync("invoice-checkout", CheckoutCurrentOrderAsync),
-            exception => PaymentEntryController.ReportCheckoutError(this, exception),
-            recoverInteractionState: () =>
-            {
-                RebuildPaymentMethodTray();
-                CommandManager.InvalidateRequerySuggested();
-            });
-    }
-
-    private async void ReopenClosedOrder(object? _)
-    {
-        await UiCommandSafety.RunAsync(
-            () => TrackUiActionAsync("order-reopen", ReopenCurrentOrderAsync),
-            exception => PaymentEntryController.ReportReopenError(this, exception));
-    }
 
     private void MarkAllGoodConfirmed(object? _)
     {
@@ -305,21 +269,6 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         TrackUiAction("duplicate-cancel", () => InvoiceLineCreationController.ResolveDuplicateChoice(this, DuplicateChoice.Cancel));
     }
 
-    /// <summary>
-    /// A failure is reported through the scanner error path, under the retail shop price message.
-    /// </summary>
-    private async void ConfirmOclMarginReduction(object? _)
-    {
-        await UiCommandSafety.RunAsync(
-            () => TrackUiActionAsync("invoice-margin-reduction-confirm", () => InvoiceMutationsController.ConfirmOclMarginReductionAsync(this)),
-            exception => InvoiceMutationsController.ReportSelectedScannerError(this, "Retail Shop Price could not be added", exception),
-            recoverInteractionState: () =>
-            {
-                PostSaleCollectionController.RefreshAvailability(this);
-                CommandManager.InvalidateRequerySuggested();
-            });
-    }
-
     private void SwitchUser(object? _)
     {
         TrackUiAction("switch-user", () => SettingsWorkspaceController.ShowStaffSwitchOverlay(this, false));
@@ -332,43 +281,12 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     {
         await TrackUiActionAsync(
             "switch-user",
-            () => SettingsWorkspaceController.SubmitStaffSwitchOverlayAsync(this));
+            () => SettingsWorkspaceController.SwitchStaffUserAsync(this));
     }
 
     private void CancelStaffSwitchOverlay(object? _)
     {
         TrackUiAction("switch-user-cancel", () => SettingsWorkspaceController.CloseStaffSwitchOverlay(this));
-    }
-
-    private async void AddAdditionalPaymentMethod(object? _)
-    {
-        await TrackUiActionAsync(
-            "payment-add-method",
-            () => PaymentEntryController.AddAdditionalPaymentMethodAsync(this));
-    }
-
-    private async void RedistributePaymentBalances(object? _)
-    {
-        // Only command re-query is needed for recovery here; the split proposal changes no payment
-        // tray state.
-        await UiCommandSafety.RunAsync(
-            () => TrackUiActionAsync("payment-redistribute", OpenInstantSplitProposalAsync),
-            exception => PaymentEntryController.ReportInstantSplitError(this, exception),
-            recoverInteractionState: () => CommandManager.InvalidateRequerySuggested());
-    }
-
-    private async void SavePaymentChange(object? _)
-    {
-        await TrackUiActionAsync(
-            "payment-save-change",
-            () => PaymentEntryController.SavePaymentChangeAsync(this));
-    }
-
-    private async void ConfirmPartialCheckout(object? _)
-    {
-        await UiCommandSafety.RunAsync(
-            () => TrackUiActionAsync("invoice-partial-checkout-confirm", () => PaymentEntryController.ConfirmPartialCheckoutAsync(this)),
-            exception => PaymentEntryController.ReportPartialCheckoutError(this, exception));
     }
 
     private void Quit(object? _)
@@ -391,31 +309,14 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         await TrackUiActionAsync("reprint-period", async () => await ReprintTransactionsController.SelectReprintPeriodAsync(this, parameter?.ToString() ?? "all"));
     }
 
-    private async void OpenReprintCalendar(object? _)
-    {
-        await ReprintTransactionsController.ShowReprintPeriodCalendarAsync(this);
-    }
-
-    private async void ApplyReprintDateRange(object? _)
-    {
-        await ReprintTransactionsController.ApplyReprintPeriodCalendarAsync(this);
-    }
-
     private void ComputerAdminPinChanged(object? parameter)
     {
-        TrackUiAction("workforce-pin-open", () => ToolsManagementController.OpenWorkforcePin(this, parameter));
+        TrackUiAction("workforce-pin-open", () => { if (parameter is WorkforceUserSummary user) WorkforceScreen.OpenPin(user); });
     }
 
     private void ComputerAdminManagePersonnel(object? parameter)
     {
-        TrackUiAction("workforce-status-open", () => ToolsManagementController.OpenWorkforceStatus(this, parameter));
-    }
-
-    private async void ComputersAdminItemSelected(object? parameter)
-    {
-        await UiCommandSafety.RunAsync(
-            () => TrackUiActionAsync("management-computers-open", OpenComputersManagementAsync),
-            exception => ToolsManagementController.ReportComputersManagementLoadFailure(this, exception));
+        TrackUiAction("workforce-status-open", () => { if (parameter is WorkforceUserSummary user) WorkforceScreen.OpenStatus(user); });
     }
 
     /// <summary>

@@ -356,8 +356,8 @@ internal static class ManagementReportingController
                     method.Method,
                     method.Total.ToString("C"),
                     $"{method.Orders} order(s)",
-                    visual.Brush,
-                    visual.Glyph));
+                    visual.Accent,
+                    visual.Icon));
             }
         }
         else

@@ -10,7 +10,9 @@ namespace MelreVo;
 
 /// <summary>
 /// Result of prompting for a missing engine. ContextChanged means the vehicle or order changed
-/// while the prompt was open.
+/// while the prompt was open; ActiveOrderChanged names the same outcome. EditorOpened means the
+/// prompt was left open for the operator, and OpenOrderUpdateFailed that the engine was saved but
+/// the open order could not follow it.
 /// </summary>
 internal enum MissingEngineResolutionOutcome
 {
@@ -19,5 +21,8 @@ internal enum MissingEngineResolutionOutcome
     Dismissed,
     Saved,
     ContextChanged,
-    Failed
+    Failed,
+    EditorOpened,
+    OpenOrderUpdateFailed,
+    ActiveOrderChanged = ContextChanged
 }

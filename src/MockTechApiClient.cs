@@ -36,10 +36,10 @@ public sealed partial class MockTechApiClient : ITechApiClient
             false,
             "",
             0L,
-            true,
-            false,
-            false,
-            false,
+            autoPrintReceipt,
+            autoPrintSticker,
+            oneScreenOrder,
+            showCustomSticker,
             false,
             false,
             "",
@@ -60,7 +60,7 @@ public sealed partial class MockTechApiClient : ITechApiClient
             2,
             false,
             true,
-            false,
+            !SubscriptionPaid,
             "",
             "exact",
             "auto",
@@ -76,17 +76,24 @@ public sealed partial class MockTechApiClient : ITechApiClient
             "after_tax",
             "standard",
             null,
-            true));
+            SubscriptionPaid));
     }
 
+    /// <summary>
+    /// The store stays locked for an unpaid subscription until a test marks it paid.
+    /// </summary>
     public Task<SubscriptionStateResult> GetSubscriptionStateAsync(CancellationToken cancellationToken)
         => Task.FromResult(new SubscriptionStateResult(
-            Active: true,
-            ServiceMode: "untracked",
-            UntrackedOverage: false,
-            TrackedOverage: false,
-            UntrackedVehiclesRemaining: 0,
-            TrackedVehiclesRemaining: 10));
+            Ok: true,
+            Status: SubscriptionPaid ? "active" : "locked",
+            IsBounced: false,
+            IsLocked: !SubscriptionPaid,
+            DaysInBounced: 0,
+            MaxBounceDays: 0,
+            DaysRemaining: SubscriptionPaid ? null : 0,
+            LockAt: "",
+            BannerMessage: "",
+            Message: SubscriptionPaid ? "The subscription is paid." : "The subscription payment has not been completed."));
 
     public Task<BusinessBrandingState> GetBusinessBrandingAsync(CancellationToken cancellationToken)
         => Task.FromResult(new BusinessBrandingState());
@@ -130,7 +137,7 @@ public sealed partial class MockTechApiClient : ITechApiClient
         => Task.FromResult(new CarfaxConsentResult(true, "Terms accepted in isolated test mode."));
 
     public Task<CarfaxConsentState> GetCarfaxConsentAsync(CancellationToken cancellationToken)
-        => Task.FromResult(new CarfaxConsentState());
+        => Task.FromResult(new CarfaxConsentState(false, "", "", "", "", false, false));
 
     public Task<LoginResult> SwitchUserByPinAsync(string pin, CancellationToken cancellationToken)
         => Task.FromResult(new LoginResult(true, "mock", "PIN User", "tech", "Demo", "Demo", "User switched."));
@@ -293,7 +300,7 @@ public sealed partial class MockTechApiClient : ITechApiClient
     /// </summary>
     public Task<FirstSetupTechResult> CreateFirstSetupTechAsync(string name, string pin, CancellationToken cancellationToken)
         => Task.FromResult(new FirstSetupTechResult(
-            Success: true,
+            Ok: true,
             UserId: 101,
             Name: string.IsNullOrWhiteSpace(name) ? "Demo Technician" : name.Trim(),
             Username: "482731",

@@ -418,7 +418,7 @@ static class NavigationController
                     __mainWindow.OnPropertyChanged(nameof(__mainWindow.ProductPageSearchText));
                     __mainWindow.RenderCurrentProductPage(true);
                 }
-                else if (__mainWindow.IsWiperPositionChooser() && __mainWindow.SupportsSterlingWiperBrandGroups())
+                else if (__mainWindow.IsWiperPositionChooser() && __mainWindow.SupportsJalberelWiperBrandGroups())
                 {
                     __mainWindow.selectedWiperBrandGroup = "";
                     __mainWindow.productPageIndex = 0;

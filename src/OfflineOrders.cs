@@ -8,8 +8,12 @@ public sealed record OfflineVehicleOrderDraft(int LocalVehicleId, VehicleSummary
 public sealed record LocalShiftRetryReservation(
     string State,
     int Attempts,
-    DateTimeOffset? NextAttemptUtc);
+    DateTimeOffset? NextAttemptUtc = null);
 
+/// <summary>
+/// ServerProjectionOrdinal starts at 0 and moves on by one each time the server acknowledges the
+/// open shift; NextSaleServerOrdinal is the ordinal that acknowledgement records.
+/// </summary>
 public sealed record LocalStoreShiftEntry(
     string LocalKey,
     StoreShiftStatus Status,
@@ -18,7 +22,11 @@ public sealed record LocalStoreShiftEntry(
     long? OriginServerShiftId,
     DateTimeOffset OpenedUtc,
     DateTimeOffset? ClosedUtc,
-    int Revision = 1);
+    int Revision = 1)
+{
+    public int ServerProjectionOrdinal { get; init; }
+    public int NextSaleServerOrdinal => ServerProjectionOrdinal + 1;
+}
 
 /// <summary>
 /// Observation is optional and defaults to null, so evidence can exist before any terminal result

@@ -663,7 +663,7 @@ internal static class OneScreenCustomerFleetController
         __mainWindow.selectedCustomer = selection;
         // Customers not yet saved on the server pass null, so context resolution does not look up
         // a local-only Id.
-        if (!await __mainWindow.ApplyCustomerContextForSelectionAsync(MainWindow.HasServerCustomer(__mainWindow.selectedCustomer) ? __mainWindow.selectedCustomer.Id : null, customerSelected: true, fallbackMessage: "customer selected"))
+        if (!await __mainWindow.ApplyCustomerContextForSelectionAsync(MainWindow.HasServerCustomer(__mainWindow.selectedCustomer) ? __mainWindow.selectedCustomer.Id : null, reason: "customer selected"))
         {
             __mainWindow.selectedCustomer = priorCustomer;
             __mainWindow.selectedFleetAccount = priorFleetAccount;
@@ -1345,7 +1345,7 @@ internal static class OneScreenCustomerFleetController
         __mainWindow.selectedCustomer = savedCustomer;
         var customerResolved = wasEditing
             ? await __mainWindow.ApplyCustomerContextPreservingVehicleAsync(MainWindow.HasServerCustomer(__mainWindow.selectedCustomer) ? __mainWindow.selectedCustomer.Id : null, "customer updated")
-            : await __mainWindow.ApplyCustomerContextForSelectionAsync(MainWindow.HasServerCustomer(__mainWindow.selectedCustomer) ? __mainWindow.selectedCustomer.Id : null, customerSelected: true, fallbackMessage: "customer added");
+            : await __mainWindow.ApplyCustomerContextForSelectionAsync(MainWindow.HasServerCustomer(__mainWindow.selectedCustomer) ? __mainWindow.selectedCustomer.Id : null, reason: "customer added");
         if (!customerResolved)
         {
             __mainWindow.selectedCustomer = priorCustomer;

@@ -208,7 +208,7 @@ public partial class OneScreenPolishedWorkspaceView : UserControl, INotifyProper
             }
             // The root screen prefers the dedicated service list when the host has one and falls
             // back to the host's current cards otherwise.
-            var cards = rootScreen && Host.serviceSelectionCards.Count > 0 ? Host.serviceSelectionCards : Host.Cards;
+            IEnumerable<ActionCard> cards = rootScreen && Host.serviceSelectionCards.Count > 0 ? Host.serviceSelectionCards : Host.Cards;
             var allCards = cards.ToArray();
             // Pager cards are kept aside to drive guided previous/next and are excluded from the
             // rows below, together with spacers and hidden cards.

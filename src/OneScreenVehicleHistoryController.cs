@@ -31,12 +31,19 @@ internal static class OneScreenVehicleHistoryController
     }
 
 
-    internal static async Task LoadOneScreenVehicleLastServiceAsync(this MainWindow __mainWindow, int vehicleId, bool reuseOpenOrderDetails = false)
+    /// <summary>
+    /// retainExistingOnFailure keeps the history already on screen when the reload fails, and
+    /// showPanel false skips loading the vehicle insights panel afterwards.
+    /// </summary>
+    internal static async Task LoadOneScreenVehicleLastServiceAsync(this MainWindow __mainWindow, int vehicleId, bool reuseOpenOrderDetails = false, bool showPanel = true, bool retainExistingOnFailure = false)
     {
         var context = OpenOrderVehicleContext.Capture(__mainWindow);
         if (context.VehicleId != vehicleId) return;
 
-        ClearOneScreenVehicleLastService(__mainWindow);
+        if (retainExistingOnFailure)
+            Interlocked.Increment(ref __mainWindow.oneScreenHistoryRequestGeneration);
+        else
+            ClearOneScreenVehicleLastService(__mainWindow);
         if (vehicleId <= 0) return;
 
         // Read after the clear above, because the clear bumped the generation. Reading it first
@@ -67,7 +74,7 @@ internal static class OneScreenVehicleHistoryController
             // order. A reused copy is already there, and an offline answer should not stand in for
             // the real history when the order is reopened.
             if (cachedHistory is null && orderDetails is not null
-                && __mainWindow.api.ConnectionState == BackendRouteController.BackendConnectionState.Online)
+                && __mainWindow.api.ConnectionState == NativeConnectionState.Online)
             {
                 // Reopening the same order should not repeat the same request.
                 orderDetails.History = history;
@@ -134,7 +141,7 @@ internal static class OneScreenVehicleHistoryController
 
         // Vehicle insights are deliberately secondary to history. A failed
         // previous-visit lookup cannot hide the insights loaded next.
-        if (IsCurrentOneScreenHistory(__mainWindow, requestGeneration, context))
+        if (showPanel && IsCurrentOneScreenHistory(__mainWindow, requestGeneration, context))
             await LoadVehicleInsightsAsync(__mainWindow, vehicleId, reuseOpenOrderDetails);
     }
 
@@ -209,7 +216,7 @@ internal static class OneScreenVehicleHistoryController
 
                 // Do not remember a probable offline/cached lookup as a clean
                 // "no insights" answer for the rest of this order.
-                if (__mainWindow.api.ConnectionState == BackendRouteController.BackendConnectionState.Online)
+                if (__mainWindow.api.ConnectionState == NativeConnectionState.Online)
                     orderDetails?.RememberInsights(insights);
             }
             // An empty result leaves the cleared state set at the top of the method. The same
@@ -237,14 +244,17 @@ internal static class OneScreenVehicleHistoryController
     }
 
 
-    internal static void ResetVehicleInsightsState(this MainWindow __mainWindow, bool preserveDismissal = false)
+    internal static void ResetVehicleInsightsState(this MainWindow __mainWindow, bool preserveDismissal = false, bool clearOrderIntent = true, bool showPanel = false, bool showUnavailable = false)
     {
         // Bumping the generation makes any insights load still in flight drop its result.
         Interlocked.Increment(ref __mainWindow.vehicleInsightsRequestGeneration);
         __mainWindow.vehicleInsightsSnapshot = null;
-        __mainWindow.showVehicleInsightsDrawer = false;
+        // showPanel (or showUnavailable, for a context whose insights cannot load) leaves the
+        // drawer open with the empty state; clearOrderIntent false keeps the order the insights
+        // belong to.
+        __mainWindow.showVehicleInsightsDrawer = showPanel || showUnavailable;
         __mainWindow.vehicleInsightsVehicleId = 0;
-        __mainWindow.vehicleInsightsOrderId = null;
+        if (clearOrderIntent) __mainWindow.vehicleInsightsOrderId = null;
         // Keeping the dismissal means the drawer stays closed if the same vehicle, order and
         // content are loaded again.
         if (!preserveDismissal) __mainWindow.dismissedVehicleInsightsFingerprint = "";

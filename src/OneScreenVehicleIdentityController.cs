@@ -365,7 +365,7 @@ internal static class OneScreenVehicleIdentityController
                         plate,
                         state,
                         fleetAccountId: fleetAccountId,
-                        vehicleIdentifierValue: identifierValue,
+                        identifierValue: identifierValue,
                         isDealerPlate: __mainWindow.OneScreenPlateIsDealer);
                 });
             }
@@ -1335,8 +1335,8 @@ internal static class OneScreenVehicleIdentityController
         var result = await __mainWindow.vehicleInvoiceCleanupCoordinator.RemoveAsync(
             orderId,
             __mainWindow.InvoiceLines.ToArray(),
-            isCurrent: () => __mainWindow.activeOrderId == orderId,
-            removeCurrentLine: line => __mainWindow.InvoiceLines.Remove(line));
+            isOrderStillActive: () => __mainWindow.activeOrderId == orderId,
+            removeLocalLine: line => __mainWindow.InvoiceLines.Remove(line));
         // When aborted, it reports 0 failures and leaves the totals and history caches as they
         // are.
         if (result.Aborted)
@@ -1413,11 +1413,11 @@ internal static class OneScreenVehicleIdentityController
             initialCustomerId,
             vehicle.Id,
             currentOdometer,
-            verifyVehicleOwnership: orderId > 0 && vehicle.CustomerId <= 0 || verifyVehicleOwner,
+            updateVehicleOwner: orderId > 0 && vehicle.CustomerId <= 0 || verifyVehicleOwner,
             fleetAccountId: fleetAccountId,
-            fleetPricingStoreKey: __mainWindow.selectedFleetAccount?.ClientKey ?? "",
-            updateFleetPricingContext: orderId < 0 || fleetAccountId is > 0,
-            expectedCustomerId: verifyVehicleOwner ? vehicle.CustomerId : null);
+            fleetAccountClientKey: __mainWindow.selectedFleetAccount?.ClientKey ?? "",
+            updateFleetAccount: orderId < 0 || fleetAccountId is > 0,
+            expectedVehicleCustomerId: verifyVehicleOwner ? vehicle.CustomerId : null);
         await __mainWindow.RefreshVisibleOrderMirrorAfterConfirmedAsync(orderId);
 
         // Lines are removed only when a vehicle is being replaced and the context is still

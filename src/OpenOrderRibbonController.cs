@@ -162,9 +162,14 @@ internal static class OpenOrderRibbonController
         (window.NextOpenOrderCommand as RelayCommand)?.RaiseCanExecuteChanged();
     }
 
+    /// <summary>
+    /// The refresh never writes the footer, so a caller asking to preserve the current message
+    /// always has it kept.
+    /// </summary>
     internal static async Task RefreshOpenOrderNavigatorAsync(
         this MainWindow window,
-        bool force = false)
+        bool force = false,
+        bool preserveCurrentMessage = false)
     {
         int orderId = window.activeOrderId ?? 0;
         if (!window.oneScreenOrderEnabled

@@ -105,7 +105,7 @@ internal static class OpenOrdersController
             __mainWindow.blue);
     }
 
-    internal static async Task LoadQuotesAsync(this MainWindow __mainWindow, string query)
+    internal static async Task LoadQuotesAsync(this MainWindow __mainWindow, string query = "")
     {
         // A null query searches the same as an empty one. The trimmed text is echoed back into the
         // input box.

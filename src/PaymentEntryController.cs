@@ -476,7 +476,11 @@ internal static partial class PaymentEntryController
     /// Quotes and closed orders are refused here as well as at entry, because this is reachable
     /// from other paths.
     /// </summary>
-    internal static void ShowPayment(this MainWindow __mainWindow, bool resetFocus = true)
+    /// <summary>
+    /// refreshTotals re-raises the payment totals after the screen is built, for a caller that has
+    /// just changed the invoice.
+    /// </summary>
+    internal static void ShowPayment(this MainWindow __mainWindow, bool resetFocus = true, bool refreshTotals = false)
     {
         if (__mainWindow.activeOrderIsQuote)
         {
@@ -508,6 +512,10 @@ internal static partial class PaymentEntryController
         __mainWindow.showInvoice = true;
         __mainWindow.Cards.Clear();
         __mainWindow.BuildPaymentMethodCards();
+        if (refreshTotals)
+        {
+            ScopedRefreshController.RefreshPaymentState(__mainWindow);
+        }
         ShellPresentationController.RefreshShell(__mainWindow, resetFocus);
     }
 

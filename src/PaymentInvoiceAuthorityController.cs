@@ -212,8 +212,10 @@ internal static class PaymentInvoiceAuthorityController
         }
     }
 
-    internal static async Task<bool> LoadOrderTotalsAsync(this MainWindow mainWindow, int orderId, long? expectedInvoiceRevision = null, bool allowWithManualState = false)
+    internal static async Task<bool> LoadOrderTotalsAsync(this MainWindow mainWindow, int orderId, long? expectedInvoiceRevision = null, bool allowWithManualState = false, bool force = false)
     {
+        // A forced load replaces the totals even while manual edits are on the invoice.
+        allowWithManualState |= force;
         // A visible invoice owns checkout when it is already locally authoritative or carries
         // manual edits. Adding it to the set keeps that ownership for later loads.
         bool visibleInvoiceOwnsCheckout = mainWindow.activeOrderId == orderId &&

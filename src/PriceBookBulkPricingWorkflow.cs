@@ -85,14 +85,14 @@ public sealed class PriceBookBulkPricingWorkflow : ObservableViewModel
     /// clean. HasError is cleared before IsLoading is set, so the error panel hides before the
     /// spinner shows.
     /// </summary>
-    public void BeginLoading(string title, bool serviceChargeMode)
+    public void BeginLoading(string title, bool isServiceCharges)
     {
         IsSaving = false;
         IsDeleting = false;
         ClearRows();
         TitleText = title;
-        IsServiceChargeMode = serviceChargeMode;
-        SummaryText = serviceChargeMode
+        IsServiceChargeMode = isServiceCharges;
+        SummaryText = isServiceCharges
             ? "Edit the four location service charges together."
             : "Only products from this location's selected preferred brands are shown.";
         StatusText = "Loading Price Book items…";

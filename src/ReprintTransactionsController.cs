@@ -85,8 +85,14 @@ internal static class ReprintTransactionsController
         return height > 0 && height < 650 ? 5 : height > 0 && height < 850 ? 8 : 12;
     }
 
-    internal static async Task ShowTodayClosedOrdersAsync(this MainWindow window, bool resetPage)
+    /// <summary>
+    /// fromUser marks a period the operator picked, which counts as activity; with
+    /// preserveCurrentMessage the footer shown before the reload is put back afterwards.
+    /// </summary>
+    internal static async Task ShowTodayClosedOrdersAsync(this MainWindow window, bool resetPage = true, bool preserveCurrentMessage = false, bool fromUser = false)
     {
+        if (fromUser) window.RecordUserActivity();
+        var footer = window.FooterRight;
         // The flag records that details were opened from the ledger. ShowReprintOrderAsync uses it
         // to choose the "Sale Details" header.
         window.reprintReturnToTodayClosedOrders = true;
@@ -152,6 +158,7 @@ internal static class ReprintTransactionsController
 
             window.RenderTodayClosedOrders(orders, period);
         });
+        if (preserveCurrentMessage) window.FooterRight = footer;
         window.RefreshShell(true);
     }
 
@@ -341,8 +348,10 @@ internal static class ReprintTransactionsController
     internal static async Task SearchReprintOrdersAsync(
     this MainWindow window,
     string query,
-    bool resetPage = true)
+    bool resetPage = true,
+    bool preserveCurrentMessage = false)
     {
+        var footer = window.FooterRight;
         await window.WithBusyAsync("Searching orders", async () =>
         {
             var result = await window.ReprintSearchScreen.SearchAsync(
@@ -364,6 +373,7 @@ internal static class ReprintTransactionsController
 
             window.ScreenSubtitle = result.Subtitle;
         });
+        if (preserveCurrentMessage) window.FooterRight = footer;
         window.RefreshShell(true);
     }
 

@@ -5,7 +5,8 @@ namespace MelreVo;
 
 /// <summary>
 /// Payments is null when none are given, and PaymentStatus defaults to "approved" even when Ok is
-/// false.
+/// false. ClosedAtUtc is null when the server did not report the close time, and Error when it
+/// gave no error text.
 /// </summary>
 public sealed record PaymentResult(
     bool Ok, string Message, decimal Total, string PaymentMethod = "", string Reference = "",
@@ -13,5 +14,6 @@ public sealed record PaymentResult(
     string PaymentStatus = "approved",
     IReadOnlyList<PaymentLineResult> Payments = null, string CashierName = "", string PitName = "", OrderIdentitySummary Identity = null,
     bool AutoEmailReceiptEnabled = false, bool AutoEmailReceiptSent = false,
-    string AutoEmailReceiptEmail = "", string AutoEmailReceiptMessage = ""
+    string AutoEmailReceiptEmail = "", string AutoEmailReceiptMessage = "",
+    DateTimeOffset? ClosedAtUtc = null, string? Error = null
 );

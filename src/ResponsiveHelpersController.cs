@@ -77,7 +77,7 @@ internal static class ResponsiveHelpersController
             int itemCount,
             double width,
             ResponsiveShellLayout responsive,
-            bool preservePaginationCapacity
+            bool preservePaginationCapacity = false
         )
         {
             // The "menu" and "open" screens ignore the requested count. Menu uses 2 columns at 900

@@ -138,10 +138,10 @@ internal static class SelectedVehicleReportsController
             window,
             location,
             window.slate,
-            bold: false,
-            inline: true,
-            firstFontSize: 12,
-            laterFontSize: 10);
+            startWithBreak: false,
+            includeStation: true,
+            locationFontSize: 12,
+            detailFontSize: 10);
         document.Blocks.Add(location);
         MainWindow.AddReportTable(
             document,

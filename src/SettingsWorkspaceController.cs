@@ -96,7 +96,7 @@ internal static class SettingsWorkspaceController
         }
         window.Cards.Add(ProductPageController.MenuCard(window, "settings-printer-drawer", "Cash Drawer", window.settings.CashDrawer is { Enabled: true } ? "Configured on this PC · model, connection and Test Open. Payment is never blocked by the drawer." : "Optional · disabled on this PC. Set up a supported drawer and Test Open.", window.settings.CashDrawer is { Enabled: true } ? "Enabled" : "Disabled", window.purple, "\uE8C7"));
         var scannerCard = BarcodeScannerController.SettingsCard(window);
-        window.Cards.Add(ProductPageController.MenuCard(window, "settings-barcode-scanner", "Barcode Scanner", scannerCard.Description, scannerCard.Value, scannerCard.Accent, "\uE8B7"));
+        window.Cards.Add(ProductPageController.MenuCard(window, "settings-barcode-scanner", "Barcode Scanner", scannerCard.description, scannerCard.meta, scannerCard.tone, "\uE8B7"));
         if (PaymentEntryController.ActiveValorTerminals(window).Count > 0)
         {
             window.Cards.Add(ProductPageController.MenuCard(window, "settings-card-terminal", "Card Terminal", FirstDeviceSetupController.CurrentStationTerminalLabel(window), "Dejavoo", window.red, "\uE8C7"));

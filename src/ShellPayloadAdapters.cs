@@ -158,8 +158,14 @@ internal static class VehicleNotesTimingController
             !window.activeOrderIsQuote;
     }
 
-    internal static void SetActiveOrderOpenedAt(this MainWindow window, int orderId, string? value, bool fallbackToCurrentTime)
+    /// <summary>
+    /// A newly created order (overwrite, or applyToPresentedVehicle for the order shown in the
+    /// preview) takes the current time when the server sent none. montrealAlreadyConverted marks a
+    /// value already written in store time, which is then read in the store's zone.
+    /// </summary>
+    internal static void SetActiveOrderOpenedAt(this MainWindow window, int orderId, string? value, bool fallbackToCurrentTime = false, bool overwrite = false, bool applyToPresentedVehicle = false, bool montrealAlreadyConverted = false)
     {
+        fallbackToCurrentTime |= overwrite || applyToPresentedVehicle;
         DateTimeOffset? openedAt = null;
         // Invariant culture is tried before the current one. AssumeLocal reads values with no
         // offset as local time.
@@ -168,6 +174,11 @@ internal static class VehicleNotesTimingController
              DateTimeOffset.TryParse(value, CultureInfo.CurrentCulture, DateTimeStyles.AllowWhiteSpaces | DateTimeStyles.AssumeLocal, out parsed)))
         {
             openedAt = parsed;
+            if (montrealAlreadyConverted)
+            {
+                var storeZone = MainWindow.ResolveStoreTimeZone(window.currentLocationTimezone);
+                openedAt = new DateTimeOffset(parsed.DateTime, storeZone.GetUtcOffset(parsed.DateTime));
+            }
         }
 
         if (openedAt is null && fallbackToCurrentTime)

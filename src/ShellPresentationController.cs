@@ -8,6 +8,138 @@ namespace MelreVo;
 /// <summary>Routes layout and property notifications away from unchanged display inputs.</summary>
 internal static class ShellPresentationController
 {
+    /// <summary>
+    /// Width kept free beside the card grid for the pagination column, the same allowance the
+    /// main card area subtracts.
+    /// </summary>
+    internal const double DefaultPaginationReservedWidth = 26;
+
+    /// <summary>
+    /// The window's own bindable properties, read once. Commands are left out; they are re-queried
+    /// through refreshCommands.
+    /// </summary>
+    private static readonly string[] ShellPropertyNames = typeof(MainWindow)
+        .GetProperties(BindingFlags.Instance | BindingFlags.Public)
+        .Where(property => property.DeclaringType == typeof(MainWindow)
+            && property.GetIndexParameters().Length == 0
+            && !typeof(System.Windows.Input.ICommand).IsAssignableFrom(property.PropertyType))
+        .Select(property => property.Name)
+        .ToArray();
+
+    /// <summary>
+    /// Republishes the shell after a screen or state change. Every bindable property is raised
+    /// inside one change-diff scope, so values that did not change since they were last announced
+    /// are suppressed; the layout metrics are recalculated and the offline status chip follows the
+    /// connection state. resetFocus (with focusActiveWorkflow) moves keyboard focus to the first
+    /// control of the new screen, and resetViewport scrolls the cards back to the top unless
+    /// preserveScroll keeps the position. force, redraw, forceRecard and the other force flags
+    /// announce every value again; invalidateLayout (and force or redraw) recalculate the layout
+    /// even when its inputs look unchanged. includeRows false leaves the row collections alone,
+    /// refreshProductPage false leaves the product search bindings alone, clearFooter empties the
+    /// footer first, refreshCommands re-queries every command and playCue sounds the notice cue.
+    /// </summary>
+    internal static void RefreshShell(
+        this MainWindow __mainWindow,
+        bool resetFocus = true,
+        bool focusActiveWorkflow = true,
+        bool resetViewport = true,
+        bool preserveScroll = false,
+        bool force = false,
+        bool redraw = false,
+        bool forceRecard = false,
+        bool invalidateLayout = false,
+        bool forceInputVisibilityRefresh = false,
+        bool forceCatalogImageRefresh = false,
+        bool refreshCommands = false,
+        bool refreshProductPage = true,
+        bool includeRows = true,
+        bool clearFooter = false,
+        bool playCue = false)
+    {
+        if (clearFooter)
+        {
+            __mainWindow.FooterRight = "";
+        }
+
+        if (force || redraw || forceRecard || forceInputVisibilityRefresh || forceCatalogImageRefresh)
+        {
+            __mainWindow.InvalidateShellRefreshSnapshot();
+        }
+
+        if (force || redraw || invalidateLayout)
+        {
+            __mainWindow.lastShellLayoutRefreshKey = null;
+        }
+
+        __mainWindow.BeginShellRefreshDiff();
+        try
+        {
+            foreach (string propertyName in ShellPropertyNames)
+            {
+                if (!refreshProductPage && propertyName.StartsWith("ProductSearch", StringComparison.Ordinal))
+                {
+                    continue;
+                }
+
+                if (!includeRows && IsRowCollection(propertyName))
+                {
+                    continue;
+                }
+
+                __mainWindow.OnPropertyChanged(propertyName);
+            }
+
+            RefreshLayoutMetrics(__mainWindow);
+            __mainWindow.UpdateOfflineStatusAnimation();
+        }
+        finally
+        {
+            __mainWindow.EndShellRefreshDiff();
+        }
+
+        if (refreshCommands)
+        {
+            foreach (var command in CommandProperties.Select(property => property.GetValue(__mainWindow)).OfType<RelayCommand>())
+            {
+                command.RaiseCanExecuteChanged();
+            }
+
+            System.Windows.Input.CommandManager.InvalidateRequerySuggested();
+        }
+
+        if (resetViewport && !preserveScroll)
+        {
+            __mainWindow.CardScrollViewer?.ScrollToTop();
+        }
+
+        if (resetFocus && focusActiveWorkflow)
+        {
+            // Queued at Input priority, after the new screen's layout, so the first control of the
+            // new screen receives focus.
+            _ = __mainWindow.Dispatcher.BeginInvoke(
+                System.Windows.Threading.DispatcherPriority.Input,
+                new Action(() => KeyboardFocusController.FocusFirstInteractiveControl(__mainWindow)));
+        }
+
+        if (playCue)
+        {
+            System.Media.SystemSounds.Asterisk.Play();
+        }
+    }
+
+    private static readonly PropertyInfo[] CommandProperties = typeof(MainWindow)
+        .GetProperties(BindingFlags.Instance | BindingFlags.Public)
+        .Where(property => typeof(System.Windows.Input.ICommand).IsAssignableFrom(property.PropertyType))
+        .ToArray();
+
+    private static bool IsRowCollection(string propertyName)
+    {
+        var property = typeof(MainWindow).GetProperty(propertyName, BindingFlags.Instance | BindingFlags.Public);
+        return property is not null
+            && property.PropertyType != typeof(string)
+            && typeof(System.Collections.IEnumerable).IsAssignableFrom(property.PropertyType);
+    }
+
     // Skips recalculation when the captured screen, viewport and card inputs are unchanged.
     internal static void RefreshLayoutMetrics(this MainWindow __mainWindow)
     {

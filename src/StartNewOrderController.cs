@@ -524,7 +524,7 @@ internal static class StartNewOrderController
         __mainWindow.orderStaffWorkflow.ClearSelection();
     }
 
-    internal static void ResetActiveWorkflowState( this MainWindow __mainWindow, bool clearInvoice )
+    internal static void ResetActiveWorkflowState( this MainWindow __mainWindow, bool clearInvoice = true, bool discardEmptyOneScreenDraft = false, bool showHome = false )
     {
         BeginActiveOrderWorkspaceTransition( __mainWindow );
         // The draft generation is raised here as well. Any reset, including a delete or a
@@ -633,11 +633,17 @@ internal static class StartNewOrderController
         __mainWindow.paidOrderFollowUpCompleted = false;
         __mainWindow.paidOrderHasOilService = false;
         // When false, the invoice lines and the order discount are kept, and only the workflow and
-        // selection state is reset.
-        if ( clearInvoice )
+        // selection state is reset. Discarding an empty one-screen draft drops its lines the same
+        // way, since an unsaved draft has nothing on the server.
+        if ( clearInvoice || discardEmptyOneScreenDraft )
         {
             __mainWindow.InvoiceLines.Clear();
             PaymentEntryController.ClearOrderDiscount( __mainWindow );
+        }
+        // showHome returns to the technician menu once the state is clear.
+        if ( showHome )
+        {
+            MainMenuQuickSaleController.ShowMenu( __mainWindow );
         }
     }
 }

@@ -17,8 +17,10 @@ internal static class SyncOperationsController
     /// When showResult is true (the manual path), settings, branding and the checklist are reloaded
     /// and the footer reports the outcome. Otherwise only the sync runs and failures stay silent.
     /// </summary>
-    internal static async Task RunBackgroundSyncAsync(this MainWindow __mainWindow, bool showResult)
+    internal static async Task RunBackgroundSyncAsync(this MainWindow __mainWindow, bool showResult = false, bool announce = false)
     {
+                   // announce is the other callers' name for showResult.
+                   showResult |= announce;
                    if (__mainWindow.isSyncing || __mainWindow.api == null || !__mainWindow.api.IsAuthenticated)
                    {
                        return;

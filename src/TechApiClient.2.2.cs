@@ -34,7 +34,7 @@ public sealed partial class TechApiClient : ITechApiClient
             // is cleared, so nothing runs with an empty session.
             if (result.Success)
             {
-                if (result.Tech is null)
+                if (string.IsNullOrWhiteSpace(result.Token))
                 {
                     Logout();
                     result.Success = false;
@@ -76,7 +76,7 @@ public sealed partial class TechApiClient : ITechApiClient
     {
         try
         {
-            var recommendations = await GetAsync<ManufacturerMaintenanceRecommendation[]>($"vehicle_recommendations?vehicleId={Uri.EscapeDataString(vehicleId.ToString(CultureInfo.InvariantCulture))}", cancellationToken);
+            var recommendations = await GetAsync<ManufacturerMaintenanceRecommendation[]>($"vehicle_recommendations&vehicle_id={Uri.EscapeDataString(vehicleId.ToString(CultureInfo.InvariantCulture))}", cancellationToken);
             // A null body from the server is returned as an empty list, as are all errors.
             return recommendations ?? Array.Empty<ManufacturerMaintenanceRecommendation>();
         }

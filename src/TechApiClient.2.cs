@@ -123,7 +123,7 @@ public sealed partial class TechApiClient : ITechApiClient
         }
 
         var completedSales = await localStore.LoadCompletedEodSalesAsync(scope, cancellationToken);
-        var orders = await localStore.ResolveEodOrderReferencesAsync(scope, completedSales, cancellationToken);
+        var orders = await localStore.ResolveEodOrderReferencesAsync(completedSales, scope, cancellationToken);
         var adjustments = await localStore.LoadEodAdjustmentsAsync(scope, cancellationToken);
         var reportTime = DateTimeOffset.Now;
         var shiftHistory = await localStore.LoadLocalStoreShiftHistoryAsync(scope, cancellationToken);

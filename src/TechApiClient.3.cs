@@ -29,7 +29,7 @@ public sealed partial class TechApiClient : ITechApiClient
 		// commands.
 		var checkoutOrder = checkoutOrderId is < 0 && localStore is not null
 			? (await localStore.LoadPendingOfflineOrdersAsync(cancellationToken)).FirstOrDefault(
-				row => row.OriginServerOrderId == checkoutOrderId.Value)
+				row => row.LocalOrderId == checkoutOrderId.Value)
 			: null;
 		// The recovery steps below run only on a full pass with a local store. A checkout-scoped
 		// pass skips them.
@@ -659,13 +659,10 @@ public sealed partial class TechApiClient : ITechApiClient
 									[
 										new PaymentLineRequest(
 											PaymentMethodId: null,
-											Method: originOrder.PaymentMethod,
-											NormalizedMethod: "cash",
+											PaymentMethod: originOrder.PaymentMethod,
+											MethodType: "cash",
 											Amount: OfflineOrderAccounting.Calculate(originOrder).Total,
-											TransactionReference: originOrder.PaymentReference,
-											CashierUserId: null,
-											IsPriceInclusive: true,
-											RedeemPitPoints: null)
+											Reference: originOrder.PaymentReference)
 									];
 								}
 								if (OfflineShadowReplayPolicy.HasIntegratedTerminalTender(paymentLines))

@@ -98,7 +98,7 @@ public sealed class TerminalPaymentCoordinator
                         payment = payment.AttemptId > 0
                             ? await financial.GetTerminalPaymentStatusAsync(orderId, payment.AttemptId, waitCancellationToken)
                             : await financial.GetTerminalPaymentStatusByRequestAsync(
-                                orderId, terminal.Id, requestKey, allowRemoteRedispatch: true, waitCancellationToken);
+                                orderId, terminal.Id, requestKey, lookupOnly: false, waitCancellationToken);
                     }
                     catch (OperationCanceledException)
                     {
@@ -293,7 +293,7 @@ public sealed class TerminalPaymentCoordinator
             orderId,
             terminal.Id,
             requestKey,
-            allowRemoteRedispatch: true,
+            lookupOnly: false,
             cancellationToken);
     }
 

@@ -332,6 +332,15 @@ internal static class ToolsManagementController
         }
     }
 
+    internal static void OpenShiftCorrection(this MainWindow window, ShiftLedgerRow row)
+    {
+        // A refused row keeps the editor closed; its reason is shown on the screen and the footer.
+        if (!window.ShiftsScreen.OpenCorrectionEditor(row))
+        {
+            window.FooterRight = window.ShiftsScreen.ManagementMessage;
+        }
+    }
+
     internal static void CloseShiftCorrection(this MainWindow window)
     {
         window.ShiftsScreen.CloseCorrectionEditor();

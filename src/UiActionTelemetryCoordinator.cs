@@ -134,6 +134,13 @@ public sealed class UiActionTelemetryCoordinator
             : "card";
     }
 
+    public static string PaymentPadAction(object? parameter)
+    {
+        return parameter is string key && !string.IsNullOrWhiteSpace(key)
+            ? $"payment-pad:{key}"
+            : "payment-pad";
+    }
+
     public static string ChildAction(string? telemetryPrefix, string childAction) =>
         string.IsNullOrWhiteSpace(telemetryPrefix)
             ? childAction

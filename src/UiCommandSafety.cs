@@ -28,9 +28,14 @@ public static class UiCommandSafety
         }
     }
 
+    /// <summary>
+    /// After a failure has been reported, recoverInteractionState puts the screen back into a
+    /// usable state, for example by re-querying the commands.
+    /// </summary>
     public static async Task<bool> RunAsync(
         Func<Task> action,
-        Action<Exception> onFailure)
+        Action<Exception> onFailure,
+        Action? recoverInteractionState = null)
     {
         try
         {
@@ -40,6 +45,7 @@ public static class UiCommandSafety
         catch (Exception exception)
         {
             onFailure(exception);
+            recoverInteractionState?.Invoke();
             return false;
         }
     }

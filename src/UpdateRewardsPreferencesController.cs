@@ -10,8 +10,10 @@ namespace MelreVo;
 
 internal static class UpdateRewardsPreferencesController
 {
-    internal static async Task CheckForUpdateAsync(this MainWindow __mainWindow, bool background)
+    internal static async Task CheckForUpdateAsync(this MainWindow __mainWindow, bool background = false, bool silent = false)
     {
+        // A silent check is a background check.
+        background |= silent;
         await __mainWindow.updateCoordinator.CheckAsync(background);
     }
 

@@ -95,7 +95,8 @@ internal static class VehicleFitmentController
             && (saved.Layout.Length == 0 || candidate.Layout.Length == 0
                 || string.Equals(saved.Layout, candidate.Layout, StringComparison.OrdinalIgnoreCase));
     }
-    internal static async Task<MissingEngineResolutionOutcome> TryResolveMissingSelectedVehicleEngineAsync(this MainWindow __mainWindow, VehicleSummary vehicle, int? orderId, bool force = false)
+    internal static async Task<MissingEngineResolutionOutcome> TryResolveMissingSelectedVehicleEngineAsync(this MainWindow __mainWindow, VehicleSummary vehicle, int? orderId, bool force = false,
+        bool startPendingOnly = false, bool persistToOrder = true)
     {
         // This is the inverse of the correction path: it runs only when the saved engine is blank.
         if (vehicle.Id <= 0 || !string.IsNullOrWhiteSpace(vehicle.Engine)
@@ -149,60 +150,74 @@ internal static class VehicleFitmentController
         if (!ContextIsCurrent())
             return MissingEngineResolutionOutcome.ContextChanged;
 
-        var chosen = await __mainWindow.ShowRequiredEngineChoiceAsync(vehicle, choices,
+        var pick = __mainWindow.ShowRequiredEngineChoiceAsync(vehicle, choices,
             "VEHICLE DETAILS",
             "Choose this vehicle's engine",
             "PitPro found catalog engines for "
             + ProductNavigationPolicy.CompactJoin(new[] { vehicle.Year, vehicle.Make, vehicle.Model })
             + ". Choose the exact engine shown on the vehicle or emissions label. Nothing is guessed, and work can continue if you are not sure.",
             "Not sure — leave engine blank");
-        if (chosen is null)
+        // startPendingOnly opens the prompt and returns at once; the operator's choice is then
+        // saved when the prompt closes.
+        if (startPendingOnly)
         {
-            __mainWindow.missingEnginePromptDismissedKey = contextKey;
-            __mainWindow.FooterRight = "Engine was left blank. Work can continue; choose Engine Edit when the exact variant is known.";
-            return MissingEngineResolutionOutcome.Dismissed;
+            _ = CompleteAsync();
+            return MissingEngineResolutionOutcome.EditorOpened;
         }
-        // Rechecked after the overlay closes, because the user may have switched vehicle or order
-        // while it was open.
-        if (!ContextIsCurrent())
-            return MissingEngineResolutionOutcome.ContextChanged;
+        return await CompleteAsync();
 
-        try
+        async Task<MissingEngineResolutionOutcome> CompleteAsync()
         {
-            var updated = await __mainWindow.api.ConfirmMissingVehicleEngineAsync(vehicle, chosen, __mainWindow.lifetime.Token);
-            // The engine is already saved at this point. If the user moved to another vehicle or
-            // order, only the on-screen update is skipped.
+            var chosen = await pick;
+            if (chosen is null)
+            {
+                __mainWindow.missingEnginePromptDismissedKey = contextKey;
+                __mainWindow.FooterRight = "Engine was left blank. Work can continue; choose Engine Edit when the exact variant is known.";
+                return MissingEngineResolutionOutcome.Dismissed;
+            }
+            // Rechecked after the overlay closes, because the user may have switched vehicle or order
+            // while it was open.
             if (!ContextIsCurrent())
                 return MissingEngineResolutionOutcome.ContextChanged;
-            var confirmed = updated with
+
+            try
             {
-                Odometer = vehicle.Odometer,
-                CustomerId = vehicle.CustomerId > 0 ? vehicle.CustomerId : updated.CustomerId,
-                CustomerName = MainWindow.FirstNonBlank(updated.CustomerName, vehicle.CustomerName),
-                Plate = MainWindow.FirstNonBlank(updated.Plate, vehicle.Plate),
-                PlateState = MainWindow.FirstNonBlank(updated.PlateState, vehicle.PlateState),
-                Engine = chosen.Engine
-            };
-            // selectedVehicle is set before the ribbon update and RefreshShell so both read the
-            // confirmed engine.
-            __mainWindow.selectedVehicle = confirmed;
-            if (orderId is > 0)
-                __mainWindow.UpdateOpenOrderRibbonAfterVehicleIdentityEdit(orderId.Value, confirmed);
-            // Clears the dismissal so a later blank engine on this or another vehicle can prompt
-            // again.
-            __mainWindow.missingEnginePromptDismissedKey = "";
-            __mainWindow.ApplySavedDriveToCustomerVehicleChoices(confirmed);
-            __mainWindow.FooterRight = "Engine saved as " + chosen.EngineDisplayTitle + ". Vehicle fitments are refreshing.";
-            __mainWindow.RefreshShell(false);
-            return MissingEngineResolutionOutcome.Saved;
-        }
-        catch (Exception ex)
-        {
-            FileLogger.Warning($"Missing vehicle engine could not be saved. VehicleId={vehicle.Id}; Engine={chosen.Engine}; Reason={ex.Message}");
-            // A failed save is recorded like a dismissal so the prompt does not reopen on its own.
-            __mainWindow.missingEnginePromptDismissedKey = contextKey;
-            __mainWindow.FooterRight = "Engine was not changed. Work can continue; try Engine Edit again.";
-            return MissingEngineResolutionOutcome.Failed;
+                var updated = await __mainWindow.api.ConfirmMissingVehicleEngineAsync(vehicle, chosen, __mainWindow.lifetime.Token);
+                // The engine is already saved at this point. If the user moved to another vehicle or
+                // order, only the on-screen update is skipped.
+                if (!ContextIsCurrent())
+                    return MissingEngineResolutionOutcome.ContextChanged;
+                var confirmed = updated with
+                {
+                    Odometer = vehicle.Odometer,
+                    CustomerId = vehicle.CustomerId > 0 ? vehicle.CustomerId : updated.CustomerId,
+                    CustomerName = MainWindow.FirstNonBlank(updated.CustomerName, vehicle.CustomerName),
+                    Plate = MainWindow.FirstNonBlank(updated.Plate, vehicle.Plate),
+                    PlateState = MainWindow.FirstNonBlank(updated.PlateState, vehicle.PlateState),
+                    Engine = chosen.Engine
+                };
+                // selectedVehicle is set before the ribbon update and RefreshShell so both read the
+                // confirmed engine.
+                __mainWindow.selectedVehicle = confirmed;
+                // persistToOrder false leaves the open order's ribbon as it is.
+                if (persistToOrder && orderId is > 0)
+                    __mainWindow.UpdateOpenOrderRibbonAfterVehicleIdentityEdit(orderId.Value, confirmed);
+                // Clears the dismissal so a later blank engine on this or another vehicle can prompt
+                // again.
+                __mainWindow.missingEnginePromptDismissedKey = "";
+                __mainWindow.ApplySavedDriveToCustomerVehicleChoices(confirmed);
+                __mainWindow.FooterRight = "Engine saved as " + chosen.EngineDisplayTitle + ". Vehicle fitments are refreshing.";
+                __mainWindow.RefreshShell(false);
+                return MissingEngineResolutionOutcome.Saved;
+            }
+            catch (Exception ex)
+            {
+                FileLogger.Warning($"Missing vehicle engine could not be saved. VehicleId={vehicle.Id}; Engine={chosen.Engine}; Reason={ex.Message}");
+                // A failed save is recorded like a dismissal so the prompt does not reopen on its own.
+                __mainWindow.missingEnginePromptDismissedKey = contextKey;
+                __mainWindow.FooterRight = "Engine was not changed. Work can continue; try Engine Edit again.";
+                return MissingEngineResolutionOutcome.Failed;
+            }
         }
 
     }
@@ -286,10 +301,17 @@ internal static class VehicleFitmentController
     /// The result is true for yes, false for no and null for cancel. The comparison panel is
     /// optional.
     /// </summary>
+    /// <summary>
+    /// neutralText and cancelLabel are the other callers' names for cancelText; a subtitle is
+    /// shown as the first line of the prompt.
+    /// </summary>
     internal static Task<bool?> ShowDriveChoiceAsync(this MainWindow __mainWindow, string prompt, string yesText, string noText,
         string eyebrow = "VEHICLE FITMENT", string title = "Choose vehicle drive type",
-        MainWindow.DriveChoiceComparison? comparison = null, string cancelText = "Cancel")
+        MainWindow.DriveChoiceComparison? comparison = null, string cancelText = "Cancel",
+        string? subtitle = null, string? neutralText = null, string? cancelLabel = null)
     {
+        cancelText = neutralText ?? cancelLabel ?? cancelText;
+        if (!string.IsNullOrWhiteSpace(subtitle)) prompt = subtitle + Environment.NewLine + Environment.NewLine + prompt;
         __mainWindow.driveChoiceNoticeMode = false;
         __mainWindow.driveChoiceEyebrow = eyebrow;
         __mainWindow.driveChoiceTitle = title;

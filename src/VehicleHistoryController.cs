@@ -6,7 +6,7 @@ namespace MelreVo;
 
 internal static class VehicleHistoryController
 {
-    internal static async Task ShowCustomerVehicleOrderHistoryAsync(this MainWindow __mainWindow, VehicleSummary vehicle, bool resetPage)
+    internal static async Task ShowCustomerVehicleOrderHistoryAsync(this MainWindow __mainWindow, VehicleSummary vehicle, bool resetPage = true)
     {
         var customer = __mainWindow.selectedCustomer;
         if (customer is null || customer.Id <= 0)

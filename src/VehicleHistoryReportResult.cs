@@ -8,4 +8,5 @@ public sealed record VehicleHistoryReportResult(
     string Plate,
     string Vin,
     string GeneratedAt,
-    IReadOnlyList<VehicleHistoryReportVisit> Visits);
+    IReadOnlyList<VehicleHistoryReportVisit> Visits,
+    int VehicleId = 0);

@@ -220,7 +220,7 @@ internal static class VehicleSpecsController
             {
                 orderDetailsEntry?.RememberOilSpecs(
                     specs,
-                    hasLibraryMatch: __mainWindow.selectedQuarts > 0 && __mainWindow.matchedOilViscosities.Count > 0);
+                    hasCapacityAndViscosity: __mainWindow.selectedQuarts > 0 && __mainWindow.matchedOilViscosities.Count > 0);
             }
             if (!autoDataPreviewBay.HasValue && __mainWindow.selectedVehicle?.Id == vehicleId)
             {
@@ -323,7 +323,7 @@ internal static class VehicleSpecsController
     internal static long BeginVehicleOilSpecContextTransition(
         this MainWindow __mainWindow,
         int vehicleId,
-        bool preserveInvoiceSelection)
+        bool preserveInvoiceSelection = false)
     {
         // Does nothing for a non-positive id or a vehicle that is no longer selected. It then
         // returns the current context generation without incrementing it, so callers still get a
@@ -914,6 +914,16 @@ internal static class VehicleSpecsController
         (__mainWindow.SpecHistoryViewAllItemsCommand as RelayCommand)?.RaiseCanExecuteChanged();
         (__mainWindow.SpecHistoryFilterOrdersCommand as RelayCommand)?.RaiseCanExecuteChanged();
         (__mainWindow.SpecHistoryClearFilterCommand as RelayCommand)?.RaiseCanExecuteChanged();
+    }
+
+    /// <summary>
+    /// Fills the spec cards and sections from the catalog answer and opens the modal on the
+    /// requested card.
+    /// </summary>
+    internal static void BuildSpecModalFromNativeSpecs(this MainWindow __mainWindow, VehicleSpecsResult specs, string activeCardId)
+    {
+        __mainWindow.LoadSpecCardsAndSections(specs);
+        __mainWindow.OpenSpecsModal(specs.Vehicle, ProductNavigationPolicy.CompactJoin(specs.Plate, specs.Vin), activeCardId);
     }
 
     internal static void OpenSpecsModal(this MainWindow __mainWindow, string vehicleTitle, string vehicleIdentity, string activeCardId)

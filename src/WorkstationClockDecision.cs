@@ -15,7 +15,7 @@ namespace MelreVo;
 /// Choice offered at startup when the workstation clock is off. Skipping applies only to the
 /// current launch.
 /// </summary>
-internal enum WorkstationClockDecision
+public enum WorkstationClockDecision
 {
     Exit,
     SkipForThisStartup,

@@ -292,10 +292,10 @@ internal static class GlobalVinScannerController
         {
             await window.TrackUiActionAsync("global-vin-scan", async () =>
             {
-                window.ShowVehicleLookup("start", showBackButton: false);
+                window.ShowVehicleLookup("start");
                 window.InputText = vin;
                 window.FooterRight = "VIN " + vin + " scanned. Searching saved vehicles…";
-                await window.SearchVehiclesAsync(vin, stayInLookup: false);
+                await window.SearchVehiclesAsync(vin);
             });
         }
         catch (OperationCanceledException)

@@ -1,0 +1,115 @@
+namespace MelreVo;
+
+/// <summary>
+/// One report period's totals as the server sends them, or as the local ledger rebuilds them.
+/// Lists are null when a section is absent. The trailing local-ledger and end-of-day evidence
+/// fields default to false and zero, so a plain server summary carries no local warnings.
+/// </summary>
+public sealed record ShiftSummary(
+    decimal DrawerCash,
+    int ServedVehicles,
+    int OilChanges,
+    int OpenOrders,
+    decimal SalesTotal,
+    IReadOnlyList<PaymentMethodTotal>? PaymentMethods,
+    decimal Subtotal,
+    decimal TaxCollected,
+    decimal AverageTicket,
+    int LineItems,
+    decimal CashSales,
+    decimal PayIn,
+    decimal PayOut,
+    decimal DrawerMovement,
+    decimal ExpectedCashAtClose,
+    IReadOnlyList<ItemUsageSummary>? ItemsUsed,
+    IReadOnlyList<CashMovementSummary>? CashMovements,
+    IReadOnlyList<OrderTimelineSummary>? Orders,
+    IReadOnlyList<UserSalesSummary>? UserSales,
+    string RangeKey,
+    string RangeLabel,
+    string RangeStart,
+    string RangeEnd,
+    decimal LaborTotalHours,
+    int OpenShiftCount,
+    IReadOnlyList<WorkforcePerformanceSummary>? Workforce,
+    IReadOnlyList<TimeClockEntrySummary>? TimeClockEntries,
+    bool TimeClockEntriesTruncated,
+    decimal GrossSales,
+    decimal Discounts,
+    decimal AverageInvoiceTicket,
+    decimal AverageAdjustedTicket,
+    int InvoiceCount,
+    int QuickSaleCount,
+    DailySalesReport? DailySalesReport,
+    decimal Refunds,
+    decimal AverageServiceMinutes,
+    decimal AverageCheckInCheckoutMinutes,
+    int GiftCardCount,
+    int BusinessShiftCount,
+    int OpenBusinessShiftCount,
+    decimal LaborHoursPerVehicle,
+    decimal LaborCostPerHour,
+    decimal LaborCost,
+    decimal LaborCostPercent,
+    decimal LaborCostPerVehicle,
+    bool LaborCostConfigured,
+    decimal PartsCost,
+    decimal PartsCostPercent,
+    decimal PartsCostPerVehicle,
+    decimal PartsCostCoveragePercent,
+    decimal OpeningCash,
+    decimal ClosingCash,
+    decimal OverShort,
+    decimal CashAccountBalance,
+    string? LastCheckedOutVehicle,
+    string? CurrentInServiceVehicle,
+    IReadOnlyList<BusinessShiftSummary>? BusinessShifts,
+    decimal CashCardSales,
+    decimal CashCardVoids,
+    decimal CashCardReturns,
+    decimal TotalTransactions,
+    IReadOnlyList<TransactionActivitySummary>? TransactionActivity,
+    bool IsOfflineLocalSummary,
+    bool IncludesLocalTransactions,
+    int LocalPendingTransactionCount,
+    IReadOnlyList<DrawerActivitySummary>? DrawerActivity,
+    IReadOnlyList<string>? EodReportSections,
+    IReadOnlyList<CategoryUsageSummary>? CategoryUsage,
+    IReadOnlyList<OilSupplyUsageSummary>? OilSupplyUsage,
+    bool IsLocalLedgerSummary = false,
+    bool LocalLedgerCoverageIncomplete = false,
+    int LocalUnconfirmedTerminalPayments = 0,
+    int LocalApprovedUnclosedTerminalPayments = 0,
+    bool LocalBusinessTimezoneUnknown = false,
+    int LocalUnconfirmedAdjustments = 0,
+    int LocalSalesWithUnknownCloseTime = 0,
+    bool LocalRecallDetailsIncomplete = false,
+    int LocalHistoricalCashEvidenceCount = 0,
+    bool EodBackendConfirmed = false,
+    int EodPendingLocalSales = 0,
+    int EodPendingLocalCashMovements = 0,
+    bool EodLocalStateUnknown = false);
+
+/// <summary>
+/// Sales attributed to one staff member in the period; AverageTicket is Sales over Orders as the
+/// builder worked it out.
+/// </summary>
+public sealed record UserSalesSummary(
+    int UserId,
+    string UserName,
+    string Role,
+    int Orders,
+    decimal Sales,
+    decimal AverageTicket);
+
+/// <summary>
+/// One staff member's clocked shifts and hours beside the sales attributed to them in the period.
+/// </summary>
+public sealed record WorkforcePerformanceSummary(
+    string UserName,
+    string Role,
+    bool IsClockedIn,
+    int Shifts,
+    decimal Hours,
+    int Orders,
+    decimal Sales);
