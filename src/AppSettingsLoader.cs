@@ -20,7 +20,13 @@ public static class AppSettingsLoader
 
     private static readonly object FileGate = new();
 
-    public static AppSettings Load() => Load(App.RuntimeProfile);
+    /// <summary>
+    /// A --runtime-url address serves this run only: it takes BaseUrl's place in what Load returns,
+    /// and Save keeps the stored address instead.
+    /// </summary>
+    public static AppSettings Load() => App.RuntimeBaseUrlOverride == ""
+        ? Load(App.RuntimeProfile)
+        : Load(App.RuntimeProfile) with { BaseUrl = App.RuntimeBaseUrlOverride };
 
     /// <summary>
     /// Failures are logged and never thrown, since settings are saved from many screens; the
@@ -30,7 +36,9 @@ public static class AppSettingsLoader
     {
         try
         {
-            Save(App.RuntimeProfile, settings);
+            Save(App.RuntimeProfile, App.RuntimeBaseUrlOverride == ""
+                ? settings
+                : settings with { BaseUrl = Load(App.RuntimeProfile).BaseUrl });
         }
         catch (Exception exception)
         {

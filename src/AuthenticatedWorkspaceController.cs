@@ -40,6 +40,7 @@ internal static class AuthenticatedWorkspaceController
         CredentialUpdatesController.WarmVehicleIdentificationCache(__mainWindow);
         __mainWindow.syncTimer.Start();
         __mainWindow.subscriptionEnforcementTimer.Start();
+        __mainWindow.stationBroadcastTimer.Start();
         // The calls from here on are started without awaiting, so sign-in does not wait on network
         // work; each handles its own failures or runs in the background.
         UpdateRewardsPreferencesController.CheckSubscriptionEnforcementAsync(__mainWindow, true);

@@ -16,6 +16,17 @@ public partial class MainWindow
         appVersionText = BootstrapController.FormatAppVersion();
         InitializeComponent();
         DataContext = this;
+        // These overlays bind to their own workflow rather than to the window.
+        FleetPaymentOverlayRoot.DataContext = FleetPaymentScreen;
+        PriceBookIconPickerRoot.DataContext = PriceBookIconPickerScreen;
+        EnvironmentSwitchOverlayRoot.DataContext = EnvironmentSwitchScreen;
+        // An entry in one discount field clears or derives the other two inside the workflow, so
+        // the window's fields follow it.
+        DiscountScreen.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName is nameof(DiscountWorkflow.AmountText) or nameof(DiscountWorkflow.PercentText) or nameof(DiscountWorkflow.TargetTotalText))
+                OnPropertyChanged("Discount" + e.PropertyName);
+        };
 
         telemetryMonitor = new WpfTelemetryMonitor(GetApiForSupport, GetCurrentScreenForSupport);
         this.ConfigureBackendClients();

@@ -629,6 +629,7 @@ static class NavigationController
         __mainWindow.preparedServiceSelectionCards = null;
         __mainWindow.syncTimer.Stop();
         __mainWindow.subscriptionEnforcementTimer.Stop();
+        __mainWindow.ResetStationBroadcast();
         __mainWindow.subscriptionBounced = false;
         __mainWindow.subscriptionLogoutPending = false;
         __mainWindow.subscriptionLockAt = null;
