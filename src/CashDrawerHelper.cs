@@ -29,7 +29,7 @@ internal static class CashDrawerHelper
         string resultPath;
         try
         {
-            resultPath = ValidateJobPath(Value(args, "--drawer-result"), ".result.json");
+            resultPath = ValidateJobPath(PrintWorkerHelper.Value(args, "--drawer-result"), ".result.json");
         }
         catch
         {
@@ -39,7 +39,7 @@ internal static class CashDrawerHelper
         CashDrawerResult result;
         try
         {
-            var settingsPath = ValidateJobPath(Value(args, "--drawer-settings"), ".settings.json");
+            var settingsPath = ValidateJobPath(PrintWorkerHelper.Value(args, "--drawer-settings"), ".settings.json");
             var settings = JsonSerializer.Deserialize<CashDrawerSettings>(File.ReadAllText(settingsPath), JsonOptions)
                 ?? throw new InvalidDataException("The cash drawer settings file was empty.");
             result = Open(settings);
@@ -215,17 +215,6 @@ internal static class CashDrawerHelper
             OutcomeUncertain = outcomeUncertain,
             Message = message
         };
-
-    private static string Value(string[] args, string name)
-    {
-        for (var i = 0; i < args.Length - 1; i++)
-        {
-            if (string.Equals(args[i], name, StringComparison.OrdinalIgnoreCase))
-                return args[i + 1];
-        }
-
-        return "";
-    }
 
     /// <summary>
     /// Only files inside the drawer job folder with the expected ending are accepted.

@@ -4,17 +4,14 @@ namespace MelreVo;
 
 public static class DiscountReasonPresentation
 {
-    private const int MaximumReasonLength = 80;
-
     /// <summary>
-    /// The store's discount reasons: spaces collapsed, blanks dropped, cut to 80 characters and
-    /// each kept once (ignoring case), in the store's order.
+    /// The store's discount reasons: spaces collapsed, blanks dropped and each kept once (ignoring
+    /// case), in the store's order.
     /// </summary>
     public static IReadOnlyList<string> Normalize(IEnumerable<string>? reasons) =>
         (reasons ?? [])
             .Select(reason => Regex.Replace(reason ?? "", @"\s+", " ").Trim())
             .Where(reason => reason.Length > 0)
-            .Select(reason => reason.Length > MaximumReasonLength ? reason[..MaximumReasonLength].TrimEnd() : reason)
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToArray();
 

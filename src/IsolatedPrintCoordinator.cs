@@ -450,7 +450,7 @@ internal static class PrintWorkerHelper
             "Missing required print-worker argument " + name + ".");
     }
 
-    private static string Value(string[] args, string name)
+    internal static string Value(string[] args, string name)
     {
         // The loop stops one element early, so a name given as the last argument, with no value
         // after it, reads as empty.

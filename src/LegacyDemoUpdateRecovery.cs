@@ -45,25 +45,7 @@ public static class LegacyDemoUpdateRecovery
 
             var scriptPath = Path.Combine(Path.GetTempPath(), "LegacyDemoUpdate-" + Environment.ProcessId.ToString(CultureInfo.InvariantCulture) + ".ps1");
             File.WriteAllText(scriptPath, UpdateService.ReplaceScript);
-            var startInfo = new ProcessStartInfo
-            {
-                FileName = UpdateService.PowerShellPath(),
-                UseShellExecute = false,
-                CreateNoWindow = true,
-                WindowStyle = ProcessWindowStyle.Hidden
-            };
-            foreach (var argument in new[]
-            {
-                "-NoProfile", "-ExecutionPolicy", "Bypass", "-File", scriptPath,
-                "-Source", stagedPath,
-                "-Target", processPath,
-                "-ProcessId", Environment.ProcessId.ToString(CultureInfo.InvariantCulture),
-                "-Arguments", string.Join(" ", arguments)
-            })
-            {
-                startInfo.ArgumentList.Add(argument);
-            }
-
+            var startInfo = UpdateService.ReplaceScriptStartInfo(scriptPath, stagedPath, processPath, string.Join(" ", arguments));
             if ((startProcess ?? Process.Start)(startInfo) is null)
             {
                 return false;

@@ -157,34 +157,24 @@ public sealed partial class LocalSecureStore
         DateTimeOffset.UtcNow.ToString("O", CultureInfo.InvariantCulture);
 
     /// <summary>
-    /// AES-GCM under the workspace key: Base64 of nonce, tag and ciphertext. Each call uses a new
-    /// nonce, so the same text never encrypts to the same value twice.
+    /// AES-GCM under key: nonce, tag and ciphertext in one array. Each call uses a new nonce, so
+    /// the same bytes never seal to the same value twice.
     /// </summary>
-    private string Protect(string value)
+    internal static byte[] Seal(byte[] key, byte[] plain)
     {
-        var key = dataKey ?? throw new InvalidOperationException("The local store has not been initialized.");
-        var plain = Encoding.UTF8.GetBytes(value ?? "");
         var output = new byte[NonceBytes + TagBytes + plain.Length];
         var nonce = output.AsSpan(0, NonceBytes);
         RandomNumberGenerator.Fill(nonce);
         using var aes = new AesGcm(key, TagBytes);
         aes.Encrypt(nonce, plain, output.AsSpan(NonceBytes + TagBytes), output.AsSpan(NonceBytes, TagBytes));
-        return Convert.ToBase64String(output);
+        return output;
     }
 
     /// <summary>
-    /// Reverses Protect. An empty column stays empty; text that is not Base64 throws
-    /// FormatException and a value sealed under another key or altered throws
-    /// CryptographicException.
+    /// Reverses Seal; bytes sealed under another key or altered throw CryptographicException.
     /// </summary>
-    private string Unprotect(string value)
+    internal static byte[] Open(byte[] key, byte[] sealedBytes)
     {
-        var key = dataKey ?? throw new InvalidOperationException("The local store has not been initialized.");
-        if (string.IsNullOrEmpty(value))
-        {
-            return "";
-        }
-        var sealedBytes = Convert.FromBase64String(value);
         if (sealedBytes.Length < NonceBytes + TagBytes)
         {
             throw new CryptographicException("The protected value is too short.");
@@ -196,7 +186,26 @@ public sealed partial class LocalSecureStore
             sealedBytes.AsSpan(NonceBytes + TagBytes),
             sealedBytes.AsSpan(NonceBytes, TagBytes),
             plain);
-        return Encoding.UTF8.GetString(plain);
+        return plain;
+    }
+
+    /// <summary>
+    /// Seal under the workspace key, as Base64 text.
+    /// </summary>
+    private string Protect(string value) =>
+        Convert.ToBase64String(Seal(
+            dataKey ?? throw new InvalidOperationException("The local store has not been initialized."),
+            Encoding.UTF8.GetBytes(value ?? "")));
+
+    /// <summary>
+    /// Reverses Protect. An empty column stays empty; text that is not Base64 throws
+    /// FormatException and a value sealed under another key or altered throws
+    /// CryptographicException.
+    /// </summary>
+    private string Unprotect(string value)
+    {
+        var key = dataKey ?? throw new InvalidOperationException("The local store has not been initialized.");
+        return string.IsNullOrEmpty(value) ? "" : Encoding.UTF8.GetString(Open(key, Convert.FromBase64String(value)));
     }
 
     /// <summary>An unreadable or blank protected date counts as long past.</summary>

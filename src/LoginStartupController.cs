@@ -60,7 +60,7 @@ internal static class LoginStartupController
     /// refuses to start while another busy operation holds the window; refreshShell republishes
     /// the shell afterwards and showReady then reports the text as done; completeSignOutDuringSync
     /// completes a subscription sign-out that was deferred while the work ran; and
-    /// offerLocalSignOutOnFailure offers the sign-in screen when the work fails.
+    /// offerLocalSignOutOnFailure, when the work fails offline, advises signing out and in again.
     /// </summary>
     internal static async Task WithBusyAsync(this MainWindow __mainWindow, string text, Func<Task> work, bool rethrowExceptions = false, bool deferWhileOperatorPrompt = false, bool showImmediately = false,
         bool rethrow = false, bool showScrim = false, bool showGlobalProcessing = false, bool showOverlay = true, bool allowWhileBlocked = true,

@@ -83,7 +83,12 @@ public partial class MainWindow
         GotKeyboardFocus += this.Window_GotKeyboardFocus;
         LostKeyboardFocus += this.Window_LostKeyboardFocus;
         Closed += HandleWindowClosed;
+        // The open order's elapsed time ticks only while the window is active.
+        Activated += HandleActiveOrderElapsedTick;
+        Deactivated += HandleActiveOrderElapsedTimerDisabled;
 
+        // The splash shows the business name and logo cached by the last sign-in.
+        this.ApplyCachedBusinessBranding();
         this.ShowSplash();
     }
 
@@ -325,7 +330,7 @@ public partial class MainWindow
         subscriptionEnforcementTimer = NewTimer(TimeSpan.FromMinutes(1), HandleSubscriptionCheckTick);
         f1DailySummaryRefreshTimer = NewTimer(TimeSpan.FromSeconds(60), F1DailySummaryTimer_Tick);
         // The open order's elapsed time is shown in minutes.
-        activeOrderElapsedTimer = NewTimer(TimeSpan.FromSeconds(30), HandleActiveOrderElapsedTick);
+        activeOrderElapsedTimer = NewTimer(TimeSpan.FromSeconds(30), OrderTimingTimer_Tick);
     }
 
     private DispatcherTimer NewTimer(TimeSpan interval, EventHandler tick)

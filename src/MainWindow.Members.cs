@@ -251,19 +251,6 @@ public partial class MainWindow
         OnPropertyChanged(nameof(StoreShiftEodPrintPromptVisibility));
     }
 
-    internal void OpenEnhancedStickerDesigner()
-    {
-        showEnhancedStickerDesignerOverlay = true;
-        this.NotifyPrintProfileChanged();
-        this.RefreshEnhancedStickerPreviewContent();
-    }
-
-    internal void CloseEnhancedStickerDesigner()
-    {
-        showEnhancedStickerDesignerOverlay = false;
-        this.NotifyPrintProfileChanged();
-    }
-
     internal void CloseReportCustomRange()
     {
         showReportCustomRange = false;

@@ -19,15 +19,24 @@ public sealed partial class MockTechApiClient : ITechApiClient
         }).ToArray();
 
     /// <summary>
-    /// A manager PIN is four digits, as the PIN screens take it; the approving manager is the
-    /// store owner of the workforce list.
+    /// The POS PINs set through the workforce screen, by user.
     /// </summary>
-    private static bool IsManagerPin(string? pin) =>
-        pin is { Length: 4 } && pin.All(char.IsAsciiDigit);
+    private readonly Dictionary<int, string> staffPins = [];
+
+    /// <summary>
+    /// The owner or admin of the workforce list whose POS PIN this is; until one has a PIN set, no
+    /// manager can approve.
+    /// </summary>
+    private WorkforceUserSummary? ManagerWithPin(string? pin) =>
+        GetOwnerWorkforceAsync(CancellationToken.None).Result.FirstOrDefault(user =>
+            (user.IsMainOwner || string.Equals(user.Role, "Admin", StringComparison.OrdinalIgnoreCase))
+            && staffPins.TryGetValue(user.UserId, out var saved) && saved == pin);
+
+    private bool IsManagerPin(string? pin) => ManagerWithPin(pin) is not null;
 
     public Task<ManagerPinVerificationResult> VerifyManagerPinAsync(string pin, string purpose, CancellationToken cancellationToken, string drawerReasonCode = "", string drawerReasonNote = "") =>
-        Task.FromResult(IsManagerPin(pin)
-            ? new ManagerPinVerificationResult(true, "Manager approved.", 1, "Demo Owner")
+        Task.FromResult(ManagerWithPin(pin) is { } manager
+            ? new ManagerPinVerificationResult(true, "Manager approved.", manager.UserId, manager.Name)
             : new ManagerPinVerificationResult(false, "The manager PIN is not correct."));
 
     /// <summary>
@@ -174,7 +183,7 @@ public sealed partial class MockTechApiClient : ITechApiClient
         return Task.FromResult(new AdjustmentResult(
             true,
             "Order voided.",
-            totals.Total - order.RefundedTotal,
+            totals.Total + order.RecallBalanceDelta - order.RefundedTotal,
             "void",
             order.Number,
             totals.Tax,

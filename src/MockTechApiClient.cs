@@ -282,7 +282,10 @@ public sealed partial class MockTechApiClient : ITechApiClient
         => Task.FromResult(new WorkforceMutationResult(true, $"{name} was created.", 9001));
 
     public Task<WorkforceMutationResult> SetWorkforceUserPinAsync(int userId, string pin, CancellationToken cancellationToken)
-        => Task.FromResult(new WorkforceMutationResult(true, "POS PIN updated.", userId));
+    {
+        staffPins[userId] = pin;
+        return Task.FromResult(new WorkforceMutationResult(true, "POS PIN updated.", userId));
+    }
 
     public Task<WorkforceMutationResult> SetWorkforceUserStatusAsync(int userId, bool enabled, CancellationToken cancellationToken)
         => Task.FromResult(new WorkforceMutationResult(true, enabled ? "User enabled." : "User disabled.", userId));

@@ -474,10 +474,7 @@ internal static partial class PaymentEntryController
 
     /// <summary>
     /// Quotes and closed orders are refused here as well as at entry, because this is reachable
-    /// from other paths.
-    /// </summary>
-    /// <summary>
-    /// refreshTotals re-raises the payment totals after the screen is built, for a caller that has
+    /// from other paths. refreshTotals re-raises the payment totals after the screen is built, for a caller that has
     /// just changed the invoice.
     /// </summary>
     internal static void ShowPayment(this MainWindow __mainWindow, bool resetFocus = true, bool refreshTotals = false)

@@ -41,5 +41,16 @@ internal static partial class PrinterSettingsController
         NotifyPrintProfileChanged(__mainWindow);
     }
 
-    internal static void CloseEnhancedStickerDesigner(this MainWindow __mainWindow) => __mainWindow.CloseEnhancedStickerDesigner();
+    internal static void OpenEnhancedStickerDesigner(this MainWindow __mainWindow)
+    {
+        __mainWindow.showEnhancedStickerDesignerOverlay = true;
+        NotifyPrintProfileChanged(__mainWindow);
+        __mainWindow.RefreshEnhancedStickerPreviewContent();
+    }
+
+    internal static void CloseEnhancedStickerDesigner(this MainWindow __mainWindow)
+    {
+        __mainWindow.showEnhancedStickerDesignerOverlay = false;
+        NotifyPrintProfileChanged(__mainWindow);
+    }
 }

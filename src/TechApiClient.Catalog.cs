@@ -341,7 +341,7 @@ public sealed partial class TechApiClient : ITechApiClient
             return;
         }
 
-        string[] areas = ["oil_pricing"];
+        string[] areas = ["products"];
         var deleted = await localStore.ClearCachedResponsesByAreasAsync(SnapshotScopeKey(), areas, cancellationToken);
         RaiseCacheAreasChanged(areas, deleted);
     }

@@ -192,21 +192,15 @@ public sealed partial class TechApiClient : ITechApiClient
         }, cancellationToken));
 
     public Task<VehicleSummary> CreateVehicleAsync(int customerId, string lookup, int? odometer, string licensePlate, string state, CancellationToken cancellationToken, VehicleSummary? manualVehicle = null, bool isWalkIn = false, bool isDealerPlate = false, IReadOnlyList<int>? confirmedVehicleIds = null) =>
-        PostVehicleAsync("create_vehicle", new
-        {
-            customerId,
-            lookup,
-            odometer,
-            licensePlate,
-            state,
-            manualVehicle,
-            isWalkIn,
-            isDealerPlate,
-            confirmedVehicleIds = confirmedVehicleIds ?? Array.Empty<int>(),
-            clientRequestKey = NewRequestKey("vehicle")
-        }, cancellationToken);
+        PostCreateVehicleAsync(null, customerId, lookup, odometer, licensePlate, state, cancellationToken, manualVehicle, isWalkIn, isDealerPlate, confirmedVehicleIds);
 
     public Task<VehicleSummary> CreateVehicleForOrderAsync(int orderId, int customerId, string lookup, int? odometer, string licensePlate, string state, CancellationToken cancellationToken, VehicleSummary? manualVehicle = null, bool isWalkIn = false, bool isDealerPlate = false, IReadOnlyList<int>? confirmedVehicleIds = null) =>
+        PostCreateVehicleAsync(orderId, customerId, lookup, odometer, licensePlate, state, cancellationToken, manualVehicle, isWalkIn, isDealerPlate, confirmedVehicleIds);
+
+    /// <summary>
+    /// A vehicle created outside an order sends a null order.
+    /// </summary>
+    private Task<VehicleSummary> PostCreateVehicleAsync(int? orderId, int customerId, string lookup, int? odometer, string licensePlate, string state, CancellationToken cancellationToken, VehicleSummary? manualVehicle, bool isWalkIn, bool isDealerPlate, IReadOnlyList<int>? confirmedVehicleIds) =>
         PostVehicleAsync("create_vehicle", new
         {
             orderId,

@@ -142,26 +142,7 @@ public sealed class UpdateService
         var scriptPath = Path.Combine(Path.GetTempPath(), "NativeUpdate-" + transactionId + ".ps1");
         await File.WriteAllTextAsync(scriptPath, ReplaceScript, cancellationToken);
 
-        var startInfo = new ProcessStartInfo
-        {
-            FileName = PowerShellPath(),
-            UseShellExecute = false,
-            CreateNoWindow = true,
-            WindowStyle = ProcessWindowStyle.Hidden
-        };
-        foreach (var argument in new[]
-        {
-            "-NoProfile", "-ExecutionPolicy", "Bypass", "-File", scriptPath,
-            "-Source", updatePath,
-            "-Target", currentPath,
-            "-ProcessId", Environment.ProcessId.ToString(CultureInfo.InvariantCulture),
-            "-Arguments", RelaunchArguments(transactionId)
-        })
-        {
-            startInfo.ArgumentList.Add(argument);
-        }
-
-        _ = Process.Start(startInfo) ?? throw new InvalidOperationException("Windows could not start the update installer.");
+        _ = Process.Start(ReplaceScriptStartInfo(scriptPath, updatePath, currentPath, RelaunchArguments(transactionId))) ?? throw new InvalidOperationException("Windows could not start the update installer.");
         FileLogger.Info("Native update installer started. Version=" + prepared.Manifest.Version + "; Transaction=" + transactionId);
     }
 
@@ -319,6 +300,34 @@ public sealed class UpdateService
             "v1.0",
             "powershell.exe");
         return File.Exists(path) ? path : "powershell.exe";
+    }
+
+    /// <summary>
+    /// Starts ReplaceScript (written to scriptPath) hidden, to put source in place of target once
+    /// this process has exited and start it with the given arguments.
+    /// </summary>
+    internal static ProcessStartInfo ReplaceScriptStartInfo(string scriptPath, string source, string target, string arguments)
+    {
+        var startInfo = new ProcessStartInfo
+        {
+            FileName = PowerShellPath(),
+            UseShellExecute = false,
+            CreateNoWindow = true,
+            WindowStyle = ProcessWindowStyle.Hidden
+        };
+        foreach (var argument in new[]
+        {
+            "-NoProfile", "-ExecutionPolicy", "Bypass", "-File", scriptPath,
+            "-Source", source,
+            "-Target", target,
+            "-ProcessId", Environment.ProcessId.ToString(CultureInfo.InvariantCulture),
+            "-Arguments", arguments
+        })
+        {
+            startInfo.ArgumentList.Add(argument);
+        }
+
+        return startInfo;
     }
 
     /// <summary>

@@ -299,10 +299,7 @@ internal static class VehicleFitmentController
     }
     /// <summary>
     /// The result is true for yes, false for no and null for cancel. The comparison panel is
-    /// optional.
-    /// </summary>
-    /// <summary>
-    /// neutralText and cancelLabel are the other callers' names for cancelText; a subtitle is
+    /// optional. neutralText and cancelLabel are the other callers' names for cancelText; a subtitle is
     /// shown as the first line of the prompt.
     /// </summary>
     internal static Task<bool?> ShowDriveChoiceAsync(this MainWindow __mainWindow, string prompt, string yesText, string noText,

@@ -265,13 +265,7 @@ public sealed class LocalSecureStoreTests : IDisposable
     private async Task SeedOrderAsync(OfflineOrderPayload order)
     {
         var dataKey = new StandInWorkspaceKeyProtector(key).Unprotect(await File.ReadAllBytesAsync(Path.Combine(folder, "workspace.key")));
-        var plain = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(order, new JsonSerializerOptions(JsonSerializerDefaults.Web)));
-        var sealedBytes = new byte[28 + plain.Length];
-        RandomNumberGenerator.Fill(sealedBytes.AsSpan(0, 12));
-        using (var aes = new AesGcm(dataKey, 16))
-        {
-            aes.Encrypt(sealedBytes.AsSpan(0, 12), plain, sealedBytes.AsSpan(28), sealedBytes.AsSpan(12, 16));
-        }
+        var sealedBytes = LocalSecureStore.Seal(dataKey, Encoding.UTF8.GetBytes(JsonSerializer.Serialize(order, new JsonSerializerOptions(JsonSerializerDefaults.Web))));
         await using var connection = new SqliteConnection("Data Source=" + Path.Combine(folder, "workspace.db"));
         connection.Open();
         await using var command = connection.CreateCommand();

@@ -50,6 +50,11 @@ public sealed class MockTechApiClientTests
         var closed = Assert.Single(await api.SearchOrdersAsync("closed_today", "", "today", 1, 8, None));
         Assert.Equal((order.OrderId, "closed", "Ana Reyes", "ABC1234", 137.79m, "Cash"), (closed.Id, closed.Status, closed.Customer, closed.Plate, closed.Total, closed.PaymentMethod));
         Assert.Equal(new TransactionPeriodSummary(137.79m, 1), await api.GetTransactionPeriodSummaryAsync("today", None));
+
+        // No manager approves until the owner's POS PIN is set on the workforce screen.
+        Assert.False((await api.VoidOrderAsync(order.OrderId, "1234", "Wrong car", "void-1", None)).Ok);
+        await api.SetWorkforceUserPinAsync(1, "1234", None);
+        Assert.Equal(137.79m, (await api.VoidOrderAsync(order.OrderId, "1234", "Wrong car", "void-1", None)).Total);
     }
 
     [Fact]

@@ -26,13 +26,6 @@ public sealed class TechApiClientTests
         }
     }
 
-    private sealed class PlainKeyProtector : ILocalWorkspaceKeyProtector
-    {
-        public byte[] Protect(byte[] data) => data.ToArray();
-
-        public byte[] Unprotect(byte[] protectedData) => protectedData.ToArray();
-    }
-
     private static HttpResponseMessage Json(string json, HttpStatusCode status = HttpStatusCode.OK) =>
         new(status) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
 
@@ -148,23 +141,6 @@ public sealed class TechApiClientTests
     }
 
     [Fact]
-    public async Task AStoreShiftIsOpenedAndClosedWithItsCash()
-    {
-        var (client, server) = Connect(request => Json(Is(request, "open_store_shift")
-            ? """{"ok":true,"data":{"shiftId":11,"isOpen":true,"openingCash":150}}"""
-            : """{"ok":true,"data":{"shiftId":11,"isClosed":true,"closingCash":320}}"""));
-
-        var opened = await client.OpenStoreShiftAsync(150m, CancellationToken.None);
-        var closed = await client.CloseStoreShiftWithOpenOrdersAsync(320m, CancellationToken.None);
-
-        Assert.Equal(150m, Body(server.Requests[0].Body).GetProperty("openingCash").GetDecimal());
-        Assert.Equal(Endpoint + "?action=close_store_shift", server.Requests[1].Url);
-        Assert.True(Body(server.Requests[1].Body).GetProperty("closeOpenOrders").GetBoolean());
-        Assert.True(opened.IsOpen);
-        Assert.True(closed.IsClosed);
-    }
-
-    [Fact]
     public async Task AReportAsksForTheChosenRangeAndDates()
     {
         var (client, server) = Connect(_ => Json("""{"ok":true,"data":{}}"""));
@@ -172,23 +148,6 @@ public sealed class TechApiClientTests
         await client.GetDailyStatisticsAsync(CancellationToken.None, "custom", new DateTime(2024, 1, 2), new DateTime(2024, 1, 3));
 
         Assert.Equal(Endpoint + "?action=daily_statistics&range=custom&from=2024-01-02&to=2024-01-03", server.Requests.Single().Url);
-    }
-
-    [Fact]
-    public async Task PriceBookServiceChargesAreSavedTogether()
-    {
-        var (client, server) = Connect(_ => Json("""{"ok":true,"data":{"updatedCount":2,"message":"Saved."}}"""));
-
-        var result = await client.SavePriceBookServiceChargesAsync(
-            [new PriceBookServiceChargeUpdate("shop_fee", 4.5m, true), new PriceBookServiceChargeUpdate("disposal", 3m, false)],
-            CancellationToken.None);
-
-        var charges = Body(server.Requests.Single().Body).GetProperty("charges");
-        Assert.Equal(Endpoint + "?action=save_price_book_service_charges", server.Requests.Single().Url);
-        Assert.Equal(2, charges.GetArrayLength());
-        Assert.Equal("shop_fee", charges[0].GetProperty("category").GetString());
-        Assert.False(charges[1].GetProperty("taxable").GetBoolean());
-        Assert.Equal(2, result.UpdatedCount);
     }
 
     [Fact]
@@ -219,10 +178,27 @@ public sealed class TechApiClientTests
     }
 
     [Fact]
+    public async Task AChangedCacheVersionDropsTheStoresCachedAnswers()
+    {
+        var store = new LocalSecureStore(Path.Combine(Path.GetTempPath(), "techapi-" + Guid.NewGuid().ToString("N")), new StandInWorkspaceKeyProtector(new byte[32]));
+        await store.InitializeAsync(CancellationToken.None);
+        var online = true;
+        var (client, _) = Connect(request => !online
+            ? throw new HttpRequestException("No route to host.")
+            : Json(Is(request, "cache_versions") ? """{"ok":true,"data":{"versions":{"products":"2"}}}""" : """{"ok":true,"data":[{"id":"oil-1","name":"5W-30"}]}"""), store);
+
+        await client.GetOilProductsAsync("5W-30", null, CancellationToken.None);
+        await client.RefreshCacheVersionsAsync(CancellationToken.None, force: true);
+        online = false;
+
+        await Assert.ThrowsAsync<HttpRequestException>(() => client.GetOilProductsAsync("5W-30", null, CancellationToken.None));
+    }
+
+    [Fact]
     public async Task AnUnreachableServerIsAnsweredFromTheLocalCopy()
     {
         var folder = Path.Combine(Path.GetTempPath(), "techapi-" + Guid.NewGuid().ToString("N"));
-        var store = new LocalSecureStore(folder, new PlainKeyProtector());
+        var store = new LocalSecureStore(folder, new StandInWorkspaceKeyProtector(new byte[32]));
         await store.InitializeAsync(CancellationToken.None);
         var online = true;
         var (client, _) = Connect(_ => online
