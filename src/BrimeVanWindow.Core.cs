@@ -547,10 +547,10 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     private string remoteSupportStatusTitle = "Remote Support";
     private string remoteSupportStatusMessage = "";
     private string remoteSupportAgentName = "SyviDex POS Support";
-    private string remoteScreenshotRequesterName = "Siteadmin";
-    private string remoteScreenshotDeviceName = "This workstation";
-    private string remoteScreenshotStationName = "SyviDex POS station";
-    private string remoteScreenshotMessage = "";
+    internal string remoteScreenshotRequesterName = "Siteadmin";
+    internal string remoteScreenshotDeviceName = "This workstation";
+    internal string remoteScreenshotStationName = "SyviDex POS station";
+    internal string remoteScreenshotMessage = "";
     private string printProcessingTitle = "Sending document to printer";
     private string printProcessingMessage = "SyviDex is checking the printer and submitting the document.";
     private string printErrorTitle = "Printing did not complete";

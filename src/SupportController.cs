@@ -378,6 +378,45 @@ internal static class SupportController
         }
     }
 
+    /// <summary>
+    /// Asks whether support wants a screenshot of this station. A pending request opens the consent
+    /// prompt with who asked; nothing is captured until the operator approves.
+    /// </summary>
+    internal static async Task PollRemoteScreenshotRequestAsync(this MainWindow __mainWindow)
+    {
+        if (__mainWindow.remoteScreenshotPollInFlight || __mainWindow.showRemoteScreenshotConsent
+            || __mainWindow.api == null || !__mainWindow.api.IsAuthenticated || __mainWindow.api.IsOfflineMode)
+        {
+            return;
+        }
+
+        __mainWindow.remoteScreenshotPollInFlight = true;
+        try
+        {
+            var status = await __mainWindow.api.PollRemoteScreenshotAsync(__mainWindow.lifetime.Token);
+            if (!status.Ok || !status.Pending || status.RequestId <= 0)
+            {
+                return;
+            }
+
+            __mainWindow.remoteScreenshotRequestId = status.RequestId;
+            __mainWindow.remoteScreenshotRequesterName = MainWindow.FirstNonBlank(status.RequesterName, __mainWindow.remoteScreenshotRequesterName);
+            __mainWindow.remoteScreenshotDeviceName = MainWindow.FirstNonBlank(status.DeviceName, __mainWindow.remoteScreenshotDeviceName);
+            __mainWindow.remoteScreenshotStationName = MainWindow.FirstNonBlank(status.StationName, __mainWindow.remoteScreenshotStationName);
+            __mainWindow.remoteScreenshotMessage = status.Message;
+            __mainWindow.showRemoteScreenshotConsent = true;
+            __mainWindow.NotifyRemoteScreenshotChanged();
+        }
+        catch (Exception exception) when (!__mainWindow.lifetime.IsCancellationRequested)
+        {
+            FileLogger.Warning("Remote screenshot request check skipped. Reason=" + exception.Message);
+        }
+        finally
+        {
+            __mainWindow.remoteScreenshotPollInFlight = false;
+        }
+    }
+
     internal static void NotifyRemoteScreenshotChanged(this MainWindow __mainWindow)
     {
         __mainWindow.OnPropertyChanged(nameof(MainWindow.RemoteScreenshotConsentVisibility));

@@ -60,6 +60,9 @@ internal static class SyncOperationsController
                        // from this cached value.
                        __mainWindow.syncPendingSummary = result.Pending;
                        await AuthenticatedWorkspaceController.RefreshShiftSummaryAsync(__mainWindow);
+                       // Support's log and screenshot requests are looked at once per sync run.
+                       await __mainWindow.ShipRequestedSupportLogsAsync();
+                       await __mainWindow.PollRemoteScreenshotRequestAsync();
 
                        // Skips the shell refresh on quiet background runs where nothing synced,
                        // failed or arrived.
