@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Data;
 
 namespace MelreVo;
 
@@ -230,6 +231,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         SharedWorkspaceLayer.Children.Add(CustomerConfirmationHost);
         SharedWorkspaceLayer.Children.Add(WorkforceWorkspace);
         SharedWorkspaceLayer.Children.Add(CreateCardArea());
+        AddWorkspaceViews();
         // A DockPanel lets its last child fill the remaining space, so SharedWorkspaceLayer has to
         // be added after the top and bottom bars.
         workspace.Children.Add(SharedWorkspaceLayer);
@@ -271,6 +273,14 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         CardScrollViewer.Content = body;
         cardArea.Children.Add(CardScrollViewer);
         return cardArea;
+    }
+
+    /// <summary>
+    /// The views that the screens show over the card area, each shown by its screen's Visibility
+    /// property and bound to its workflow or to the window.
+    /// </summary>
+    private void AddWorkspaceViews()
+    {
     }
 
     private void AddSupportOverlays()
@@ -641,4 +651,90 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         comboBox.SelectionChanged += handler;
         return comboBox;
     }
+
+    /// <summary>
+    /// A text that follows a property of the DataContext (the window, unless the element sits in
+    /// a view bound to a workflow).
+    /// </summary>
+    private static TextBlock BoundText(string path)
+    {
+        var text = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        text.SetBinding(TextBlock.TextProperty, path);
+        return text;
+    }
+
+    /// <summary>
+    /// Each keystroke is written to the property that the submit reads, so a command run by Enter
+    /// sees the text just typed.
+    /// </summary>
+    private static TextBox BoundInput(TextBox box, string path)
+    {
+        box.SetBinding(TextBox.TextProperty, new Binding(path) { Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
+        return box;
+    }
+
+    private static TextBox BoundInput(string path) => BoundInput(new TextBox(), path);
+
+    /// <summary>
+    /// Password is not a dependency property, so each change is copied into the property that the
+    /// handler reads.
+    /// </summary>
+    private static PasswordBox BoundSecret(PasswordBox box, Action<string> setValue)
+    {
+        box.PasswordChanged += (_, _) => setValue(box.Password);
+        return box;
+    }
+
+    /// <summary>
+    /// A labelled button bound to a command of the DataContext; its CanExecute enables it.
+    /// </summary>
+    private static Button CommandButton(string label, string commandPath, object? parameter = null)
+    {
+        var button = new Button { Content = label, CommandParameter = parameter };
+        button.SetBinding(ButtonBase.CommandProperty, commandPath);
+        return button;
+    }
+
+    private static Button Labelled(string label, Button button)
+    {
+        button.Content = label;
+        return button;
+    }
+
+    /// <summary>
+    /// The binding replaces whatever Visibility the element had, Overlay()'s Collapsed included.
+    /// </summary>
+    private static T ShownBy<T>(T element, string visibilityPath) where T : UIElement
+    {
+        BindingOperations.SetBinding(element, UIElement.VisibilityProperty, new Binding(visibilityPath));
+        return element;
+    }
+
+    /// <summary>
+    /// Lists ActionCards from a collection of the DataContext: each card is a button showing its
+    /// Title, Subtitle and Meta that runs the window's command with the card as parameter.
+    /// </summary>
+    private ItemsControl CardList(ItemsControl list, string itemsPath, string commandPath)
+    {
+        var button = new FrameworkElementFactory(typeof(Button));
+        button.SetBinding(ButtonBase.CommandProperty, new Binding(commandPath) { Source = this });
+        button.SetBinding(ButtonBase.CommandParameterProperty, new Binding());
+        button.SetBinding(UIElement.IsEnabledProperty, new Binding(nameof(ActionCard.Enabled)));
+        button.SetBinding(UIElement.VisibilityProperty, new Binding(nameof(ActionCard.CardVisibility)));
+        var texts = new FrameworkElementFactory(typeof(StackPanel));
+        foreach (var path in new[] { nameof(ActionCard.Title), nameof(ActionCard.Subtitle), nameof(ActionCard.Meta) })
+        {
+            var text = new FrameworkElementFactory(typeof(TextBlock));
+            text.SetBinding(TextBlock.TextProperty, new Binding(path));
+            texts.AppendChild(text);
+        }
+
+        button.AppendChild(texts);
+        list.ItemTemplate = new DataTemplate { VisualTree = button };
+        list.ItemsPanel = new ItemsPanelTemplate(new FrameworkElementFactory(typeof(WrapPanel)));
+        list.SetBinding(ItemsControl.ItemsSourceProperty, itemsPath);
+        return list;
+    }
+
+    private ItemsControl CardList(string itemsPath, string commandPath) => CardList(new ItemsControl(), itemsPath, commandPath);
 }
