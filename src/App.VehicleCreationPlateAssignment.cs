@@ -101,12 +101,17 @@ internal static class VehicleCreationPlateAssignment
         Func<bool>? remainsCurrent = null, int? recoveryOrderId = null)
     {
         VehicleSummary? created = null;
+        VehiclePlateReassignmentRequiredException? plateConflict = null;
         try
         {
+            // The busy wrapper keeps every failure to itself, so a plate conflict is carried out of
+            // it to reach the catch below.
             await LoginStartupController.WithBusyAsync(window, busyText, async () =>
             {
-                created = await window.customerVehicleCoordinator.CreateVehicleAsync(customerId, lookup, odometer, plate, state, requestedVehicle, isWalkIn, isDealerPlate, recoveryOrderId: recoveryOrderId);
+                try { created = await window.customerVehicleCoordinator.CreateVehicleAsync(customerId, lookup, odometer, plate, state, requestedVehicle, isWalkIn, isDealerPlate, recoveryOrderId: recoveryOrderId); }
+                catch (VehiclePlateReassignmentRequiredException conflict) { plateConflict = conflict; }
             });
+            if (plateConflict is not null) throw plateConflict;
             // A vehicle created while the selection changed is not returned.
             return remainsCurrent?.Invoke() == false ? null : created;
         }
@@ -130,12 +135,15 @@ internal static class VehicleCreationPlateAssignment
             }
             try
             {
+                plateConflict = null;
                 await LoginStartupController.WithBusyAsync(window, "Creating vehicle and moving plate", async () =>
                 {
                     // The retry passes the conflicting ids and uses the same normalized plate and
                     // state that the prompt showed.
-                    created = await window.customerVehicleCoordinator.CreateVehicleAsync(customerId, lookup, odometer, normalizedPlate, normalizedState, requestedVehicle, isWalkIn, isDealerPlate, conflict.ConflictingVehicleIds, recoveryOrderId);
+                    try { created = await window.customerVehicleCoordinator.CreateVehicleAsync(customerId, lookup, odometer, normalizedPlate, normalizedState, requestedVehicle, isWalkIn, isDealerPlate, conflict.ConflictingVehicleIds, recoveryOrderId); }
+                    catch (VehiclePlateReassignmentRequiredException changed) { plateConflict = changed; }
                 });
+                if (plateConflict is not null) throw plateConflict;
             }
             catch (VehiclePlateReassignmentRequiredException)
             {

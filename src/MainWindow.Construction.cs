@@ -20,6 +20,7 @@ public partial class MainWindow
         FleetPaymentOverlayRoot.DataContext = FleetPaymentScreen;
         PriceBookIconPickerRoot.DataContext = PriceBookIconPickerScreen;
         EnvironmentSwitchOverlayRoot.DataContext = EnvironmentSwitchScreen;
+        InvoiceFinderScreen.SearchRequested = this.SearchInvoiceFinderAsync;
         // An entry in one discount field clears or derives the other two inside the workflow, so
         // the window's fields follow it.
         DiscountScreen.PropertyChanged += (_, e) =>

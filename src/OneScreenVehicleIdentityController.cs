@@ -367,7 +367,7 @@ internal static class OneScreenVehicleIdentityController
                         fleetAccountId: fleetAccountId,
                         identifierValue: identifierValue,
                         isDealerPlate: __mainWindow.OneScreenPlateIsDealer);
-                });
+                }, rethrow: true);
             }
             catch (VehiclePlateReassignmentRequiredException exception)
             {
@@ -429,7 +429,7 @@ internal static class OneScreenVehicleIdentityController
                         fleetAccountId,
                         identifierValue,
                         __mainWindow.OneScreenPlateIsDealer);
-                });
+                }, rethrow: true);
             }
 
             // Final staleness check before any cached state is changed.

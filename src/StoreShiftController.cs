@@ -220,7 +220,7 @@ internal static partial class StoreShiftController
                     status = __mainWindow.storeShiftClosing
                         ? await __mainWindow.storeShiftCoordinator.CloseAsync(amount)
                         : await __mainWindow.storeShiftCoordinator.OpenAsync(amount);
-                });
+                }, rethrow: true);
             // With no status the overlay stays open and shows the footer text as its message.
             if (status == null)
             {
@@ -282,6 +282,12 @@ internal static partial class StoreShiftController
                 __mainWindow.ShowStoreShiftEodPrintPrompt();
             }
         }
+        catch (Exception ex) when (__mainWindow.storeShiftClosing && __mainWindow.forceCloseOpenOrdersOnShiftClose && IsStoreShiftOpenOrderBlock(ex))
+        {
+            // The store lets Close Shift void its open orders, so the refusal opens the open-orders
+            // block with that action.
+            await __mainWindow.ShowOpenOrdersBlockFromStoreShiftAsync();
+        }
         catch (Exception ex)
         {
             __mainWindow.StoreShiftMessage = ex.Message;
@@ -291,6 +297,36 @@ internal static partial class StoreShiftController
     internal static bool IsStoreShiftOpenOrderBlock(Exception exception)
     {
         return StoreShiftExecutionCoordinator.IsOpenOrderBlock(exception);
+    }
+
+    internal static async Task ShowOpenOrdersBlockFromStoreShiftAsync(this MainWindow __mainWindow)
+    {
+        try
+        {
+            var orders = await __mainWindow.storeShiftCoordinator.GetOpenOrdersAsync();
+            __mainWindow.eodOpenOrderCount = orders.Count;
+            __mainWindow.openOrdersBlockFromStoreShift = true;
+            __mainWindow.showEodOpenOrdersOverlay = true;
+            // The count comes from the server's list, which may also include offline orders
+            // with negative ids.
+            __mainWindow.OpenOrdersBlockActionMessage = "Close, void, or open Drawer / No Sale before ending the shift. You can return to Close Shift after clearing the order.";
+        }
+        catch (Exception exception)
+        {
+            // On failure the block is cleared so the Close action is not offered, and the
+            // reason is shown on the shift overlay.
+            __mainWindow.openOrdersBlockFromStoreShift = false;
+            __mainWindow.eodOpenOrderCount = 0;
+            __mainWindow.showEodOpenOrdersOverlay = false;
+            __mainWindow.StoreShiftMessage = $"Could not review open orders. Store shift is still open. {exception.Message}";
+        }
+        finally
+        {
+            // Raised in finally so visibility is refreshed whether the lookup worked or
+            // failed.
+            __mainWindow.OnPropertyChanged(nameof(MainWindow.EodOpenOrdersOverlayVisibility));
+            __mainWindow.OnPropertyChanged(nameof(MainWindow.CloseOpenOrdersAndShiftVisibility));
+        }
     }
 
     internal static async Task CloseOpenOrdersAndStoreShiftAsync(this MainWindow __mainWindow)

@@ -13,6 +13,13 @@ public class UpdateServiceTests
     private static readonly byte[] Build = Encoding.ASCII.GetBytes("new build");
     private static readonly string BuildSha256 = Convert.ToHexString(SHA256.HashData(Build));
 
+    [Fact]
+    public void TheProgramBuildsUnderTheNameThatItsUpdateCompletionLooksFor()
+    {
+        // UpdateService stages "<running exe>.update.exe"; App completes only IxraRen.update.exe.
+        Assert.Equal("IxraRen", typeof(UpdateService).Assembly.GetName().Name);
+    }
+
     [Theory]
     [InlineData("older", false)]
     [InlineData("same", false)]
