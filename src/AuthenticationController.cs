@@ -57,9 +57,12 @@ internal static class AuthenticationController
                     __mainWindow.FooterRight = __mainWindow.LoginFeedbackMessage;
                     return;
                 }
-                // The clock check runs before the result is classified. When it fails, neither
-                // branch below runs, and the workspace and consent dialog stay closed.
-                var workstationClockReady = await WorkstationClockGuard.EnsureValidAsync(result, __mainWindow, __mainWindow.lifetime.Token);
+                // The clock check runs only on a sign-in the server accepted, and, as in
+                // LoginAttemptCoordinator, neither offline (a cached server time) nor in UI tests.
+                // When it fails, neither branch below runs, and the workspace and consent dialog
+                // stay closed.
+                var workstationClockReady = !result.Success || __mainWindow.api.IsOfflineMode || App.IsUiAutomationTest
+                    || await WorkstationClockGuard.EnsureValidAsync(result, __mainWindow, __mainWindow.lifetime.Token);
 
                 if (workstationClockReady && !result.Success)
                 {
@@ -70,6 +73,7 @@ internal static class AuthenticationController
                 }
                 else if (workstationClockReady)
                 {
+                    SettingsWorkspaceController.ApplySignedInUser(__mainWindow, result);
                     // The consent record in the login response may be stale. It is checked again
                     // against the server before the user is prompted.
                     if (result.CarfaxConsent?.Required == true)
@@ -104,8 +108,10 @@ internal static class AuthenticationController
                 if (enterWorkspaceAfterSignIn)
                 {
                     // Startup runs before the consent dialog opens. The modal terms window then
-                    // appears over the workspace that is already loaded.
-                    await ContinueAuthenticatedStartupAsync(__mainWindow);
+                    // appears over the workspace that is already loaded. A required PIN change
+                    // comes first; saving the PIN continues startup.
+                    if (result.MustChangePin) SettingsWorkspaceController.ShowStaffPinChange(__mainWindow, required: true);
+                    else await ContinueAuthenticatedStartupAsync(__mainWindow);
                 }
                 if (pendingCarfaxConsent != null)
                 {

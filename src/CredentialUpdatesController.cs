@@ -48,11 +48,13 @@ internal static class CredentialUpdatesController
             __mainWindow.ApplyStoreStickerPreference(result.AutoPrintSticker);
             __mainWindow.ApplyLoginLocationProfile(result);
             // Cached with the new password, so a later offline login verifies against it and not
-            // the old one.
+            // the old one. As at sign-in, the account is kept for automatic sign-in only with
+            // RememberMe on.
             await __mainWindow.localStore.CacheLoginAsync(
                 __mainWindow.settings.BaseUrl,
                 __mainWindow.UsernameText,
                 __mainWindow.NewPasswordText,
+                __mainWindow.settings.RememberMe,
                 result,
                 __mainWindow.lifetime.Token);
             // All password fields are cleared only after the server and local cache both took the

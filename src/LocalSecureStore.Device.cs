@@ -139,14 +139,17 @@ public sealed partial class LocalSecureStore
     }
 
     /// <summary>
-    /// Keeps the account that signed in for automatic sign-in at this back-office address, and the
-    /// answer it got for offline sign-in with the same secret (password or PIN). Both are stored
-    /// protected; the offline entry is found only through a keyed hash of the secret.
+    /// Keeps the account that signed in for automatic sign-in at this back-office address when
+    /// rememberAccount is on, and the answer it got for offline sign-in with the same user name and
+    /// secret (password or PIN). Both are stored protected; the offline entry is found through a
+    /// keyed hash of the user name and holds a keyed hash of the secret, so a new secret replaces
+    /// the old one.
     /// </summary>
     public async Task CacheLoginAsync(
         string baseUrl,
         string username,
         string password,
+        bool rememberAccount,
         LoginResult result,
         CancellationToken cancellationToken)
     {
@@ -155,7 +158,7 @@ public sealed partial class LocalSecureStore
         {
             throw new ArgumentException("A back-office address and a password are required.");
         }
-        if (!string.IsNullOrWhiteSpace(username))
+        if (rememberAccount && !string.IsNullOrWhiteSpace(username))
         {
             await SavePreferenceAsync(
                 SavedLoginPreferenceKey(normalizedBaseUrl),
@@ -163,8 +166,8 @@ public sealed partial class LocalSecureStore
                 cancellationToken);
         }
         await SavePreferenceAsync(
-            OfflineLoginPreferenceKey(password),
-            JsonSerializer.Serialize(result),
+            OfflineLoginPreferenceKey(username),
+            JsonSerializer.Serialize(new OfflineLogin(OfflineLoginVerifier(username, password), result)),
             cancellationToken);
     }
 
@@ -184,20 +187,20 @@ public sealed partial class LocalSecureStore
     }
 
     /// <summary>
-    /// Signs in from the answer cached for this secret; null when none was cached or it was not a
-    /// successful sign-in.
+    /// Signs in from the answer cached for this user name and secret; null when none was cached,
+    /// the secret is not the last one cached for the name, or it was not a successful sign-in.
     /// </summary>
-    public async Task<LoginResult?> TryLoginOfflineAsync(string pin, CancellationToken cancellationToken)
+    public async Task<LoginResult?> TryLoginOfflineAsync(string username, string pin, CancellationToken cancellationToken)
     {
         if (string.IsNullOrEmpty(pin))
         {
             return null;
         }
-        var cached = await LoadPreferenceAsync(OfflineLoginPreferenceKey(pin), cancellationToken);
+        var cached = await LoadPreferenceAsync(OfflineLoginPreferenceKey(username), cancellationToken);
         return string.IsNullOrWhiteSpace(cached)
             ? null
-            : JsonSerializer.Deserialize<LoginResult>(cached) is { Success: true } result
-                ? result
+            : JsonSerializer.Deserialize<OfflineLogin>(cached) is { Result.Success: true } entry && entry.Verifier == OfflineLoginVerifier(username, pin)
+                ? entry.Result
                 : null;
     }
 
@@ -224,9 +227,14 @@ public sealed partial class LocalSecureStore
 
     private static string BroadcastPreferenceKey(string scopeKey) => "last-broadcast:" + NormalizeScopeKey(scopeKey);
 
-    private string OfflineLoginPreferenceKey(string secret)
+    private string OfflineLoginPreferenceKey(string username) => "offline-login:" + OfflineLoginVerifier(username, "");
+
+    /// <summary>A user name matches trimmed and in any case.</summary>
+    private string OfflineLoginVerifier(string username, string secret)
     {
         var key = dataKey ?? throw new InvalidOperationException("The local store has not been initialized.");
-        return "offline-login:" + Convert.ToHexString(HMACSHA256.HashData(key, Encoding.UTF8.GetBytes("offline-login|" + secret)));
+        return Convert.ToHexString(HMACSHA256.HashData(key, Encoding.UTF8.GetBytes("offline-login|" + username.Trim().ToLowerInvariant() + "|" + secret)));
     }
+
+    private sealed record OfflineLogin(string Verifier, LoginResult Result);
 }

@@ -783,25 +783,10 @@ internal static class SettingsWorkspaceController
             // staffSwitchRequiredAfterLogin to false.
             var completingLoginGate = window.staffSwitchRequiredAfterLogin;
             var result = await window.api.SwitchUserByPinAsync(window.StaffSwitchPinText, window.lifetime.Token);
-            // A blank business name keeps the current one rather than clearing it.
-            window.currentBusinessName = string.IsNullOrWhiteSpace(result.BusinessName) ? window.currentBusinessName : OrderInputPolicy.Uppercase(result.BusinessName.Trim());
-            // A blank role falls back to "tech". Roles are stored lowercased, and other code
-            // compares them against "admin" with plain equality.
-            window.currentUserRole = string.IsNullOrWhiteSpace(result.Role) ? "tech" : result.Role.Trim().ToLowerInvariant();
-            window.currentUserId = result.UserId;
-            window.currentUserName = result.UserName.Trim();
-            window.currentUserIsMainOwner = result.IsMainOwner;
-            window.ApplyLoginLocationProfile(result);
-            // Store preferences from the server are applied only online. In live preview, the
-            // locally saved override wins over the server value for receipts and stickers.
-            if (!window.api.IsOfflineMode)
-            {
-                window.ApplyStoreReceiptPreference(App.IsProductionLivePreview && window.settings.DeploymentPreviewAutoPrintReceiptOverride is { } receiptPreviewOverride ? receiptPreviewOverride : result.AutoPrintReceipt);
-            window.ApplyStoreWorkflowPreferences(result);
-                window.ApplyStoreStickerPreference(App.IsProductionLivePreview && window.settings.DeploymentPreviewAutoPrintStickerOverride is { } stickerPreviewOverride ? stickerPreviewOverride : result.AutoPrintSticker);
-            }
-            window.StationStatus = OrderInputPolicy.Uppercase(result.LocationName) + " / " + OrderInputPolicy.Uppercase(result.UserName);
-            window.FooterLeft = "Logged in as " + result.UserName;
+            // A refused PIN comes back as Success false; its message shows in the overlay below.
+            if (!result.Success)
+                throw new InvalidOperationException(result.Message);
+            window.ApplySignedInUser(result);
             window.FooterRight = result.Message;
             window.CloseStaffSwitchOverlay(force: true);
             // A normal switch resets the active workflow. During the login gate there is no
@@ -817,6 +802,33 @@ internal static class SettingsWorkspaceController
             await window.PromptClockInIfNeededAsync("Switch User completed.");
         }
         catch (Exception ex) { window.StaffSwitchMessage = ex.Message; }
+    }
+
+    /// <summary>
+    /// Applies an accepted sign-in or PIN switch answer: the business name, the user's role, id,
+    /// name and owner flag, the location profile, the store preferences and the station status.
+    /// </summary>
+    internal static void ApplySignedInUser(this MainWindow window, LoginResult result)
+    {
+        // A blank business name keeps the current one rather than clearing it.
+        window.currentBusinessName = string.IsNullOrWhiteSpace(result.BusinessName) ? window.currentBusinessName : OrderInputPolicy.Uppercase(result.BusinessName.Trim());
+        // A blank role falls back to "tech". Roles are stored lowercased, and other code
+        // compares them against "admin" with plain equality.
+        window.currentUserRole = string.IsNullOrWhiteSpace(result.Role) ? "tech" : result.Role.Trim().ToLowerInvariant();
+        window.currentUserId = result.UserId;
+        window.currentUserName = result.UserName.Trim();
+        window.currentUserIsMainOwner = result.IsMainOwner;
+        window.ApplyLoginLocationProfile(result);
+        // Store preferences from the server are applied only online. In live preview, the
+        // locally saved override wins over the server value for receipts and stickers.
+        if (!window.api.IsOfflineMode)
+        {
+            window.ApplyStoreReceiptPreference(App.IsProductionLivePreview && window.settings.DeploymentPreviewAutoPrintReceiptOverride is { } receiptPreviewOverride ? receiptPreviewOverride : result.AutoPrintReceipt);
+            window.ApplyStoreWorkflowPreferences(result);
+            window.ApplyStoreStickerPreference(App.IsProductionLivePreview && window.settings.DeploymentPreviewAutoPrintStickerOverride is { } stickerPreviewOverride ? stickerPreviewOverride : result.AutoPrintSticker);
+        }
+        window.StationStatus = OrderInputPolicy.Uppercase(result.LocationName) + " / " + OrderInputPolicy.Uppercase(result.UserName);
+        window.FooterLeft = "Logged in as " + result.UserName;
     }
 
     internal static void ShowLoginBlockOverlay(this MainWindow window, string title, string message, string resolution)
@@ -1018,8 +1030,9 @@ internal static class SettingsWorkspaceController
         ShellPresentationController.RefreshShell(window, true);
     }
     /// <summary>
-    /// When required is true, this is the first-sign-in PIN setup that SwitchStaffUserAsync opens
-    /// when the server reports MustChangePin. The flag records that this setup must be completed.
+    /// When required is true, this is the first-sign-in PIN setup that a sign-in or
+    /// SwitchStaffUserAsync opens when the server reports MustChangePin. The flag records that
+    /// this setup must be completed.
     /// </summary>
     internal static void ShowStaffPinChange(this MainWindow window, bool required = false)
     {

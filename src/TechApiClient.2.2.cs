@@ -57,8 +57,9 @@ public sealed partial class TechApiClient : ITechApiClient
         }
 
         // Reached after a server failure and also after a server sign-in that returned success
-        // false, so a locally cached PIN can still sign in then.
-        if (localStore is not null && await localStore.TryLoginOfflineAsync(pin, cancellationToken) is { Success: true } offline)
+        // false, so a locally cached PIN can still sign in then. A PIN carries no user name, so
+        // only an entry cached under a blank name matches it.
+        if (localStore is not null && await localStore.TryLoginOfflineAsync("", pin, cancellationToken) is { Success: true } offline)
         {
             await AfterSuccessfulLoginAsync(cancellationToken);
             return offline;

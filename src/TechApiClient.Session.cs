@@ -40,7 +40,7 @@ public sealed partial class TechApiClient : ITechApiClient
         catch (Exception ex) when (localStore is not null && !cancellationToken.IsCancellationRequested && IsOfflineReadyFailure(ex))
         {
             FileLogger.Warning("Server login unavailable. Attempting encrypted local login. Reason=" + ex.Message);
-            var offline = await localStore.TryLoginOfflineAsync(password, cancellationToken);
+            var offline = await localStore.TryLoginOfflineAsync(trimmedUsername, password, cancellationToken);
             if (offline is not { Success: true })
             {
                 throw;
@@ -85,9 +85,9 @@ public sealed partial class TechApiClient : ITechApiClient
         {
             try
             {
-                // The cached answer lets this password sign in offline later; only rememberMe
-                // keeps the account itself for automatic sign-in on this workstation.
-                await localStore.CacheLoginAsync(settings.BaseUrl, rememberMe ? trimmedUsername : "", password, result, CancellationToken.None);
+                // The cached answer lets this user name and password sign in offline later; only
+                // rememberMe keeps the account itself for automatic sign-in on this workstation.
+                await localStore.CacheLoginAsync(settings.BaseUrl, trimmedUsername, password, rememberMe, result, CancellationToken.None);
             }
             catch (Exception cacheEx)
             {

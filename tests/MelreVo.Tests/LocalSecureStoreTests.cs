@@ -241,12 +241,12 @@ public sealed class LocalSecureStoreTests : IDisposable
     public async Task CachedLoginFillsAutomaticSignInForItsAddressAndSignsInOfflineWithTheSameSecret()
     {
         var store = await OpenAsync();
-        await store.CacheLoginAsync(BaseUrl + "/", " tech1 ", "pw-123", new LoginResult(true, "token", "Tech One", "tech", "Lakeside Lube", "North", "Signed in."), CancellationToken.None);
+        await store.CacheLoginAsync(BaseUrl + "/", " tech1 ", "pw-123", true, new LoginResult(true, "token", "Tech One", "tech", "Lakeside Lube", "North", "Signed in."), CancellationToken.None);
 
         Assert.Equal(new SavedLoginCredentials("tech1", "pw-123"), await store.TryGetSavedLoginCredentialsAsync(BaseUrl, CancellationToken.None));
         Assert.Null(await store.TryGetSavedLoginCredentialsAsync("https://other.example.test", CancellationToken.None));
-        Assert.Equal("Tech One", (await store.TryLoginOfflineAsync("pw-123", CancellationToken.None))?.DisplayName);
-        Assert.Null(await store.TryLoginOfflineAsync("pw-124", CancellationToken.None));
+        Assert.Equal("Tech One", (await store.TryLoginOfflineAsync("tech1", "pw-123", CancellationToken.None))?.DisplayName);
+        Assert.Null(await store.TryLoginOfflineAsync("tech1", "pw-124", CancellationToken.None));
     }
 
     private static OfflineOrderShadowRequest ShadowRequest(int serverOrderId) => new(
