@@ -183,8 +183,17 @@ public sealed partial class MockTechApiClient : ITechApiClient
             .ToArray());
     }
 
+    /// <summary>
+    /// The "price_book_service_charges" stage lists every saved service charge, whatever category
+    /// is asked for.
+    /// </summary>
     public Task<IReadOnlyList<ProductSummary>> BrowsePricingCatalogAsync(string stage, string category, string viscosity, string brand, string query, CancellationToken cancellationToken)
     {
+        if (stage == "price_book_service_charges")
+        {
+            return Task.FromResult<IReadOnlyList<ProductSummary>>(catalog.Where(product => product.Id.StartsWith("service_charge:", StringComparison.Ordinal)).ToArray());
+        }
+
         var text = (query ?? "").Trim();
         return Task.FromResult<IReadOnlyList<ProductSummary>>(catalog
             .Where(product => string.IsNullOrWhiteSpace(category) || string.Equals(product.Category, category.Trim(), StringComparison.OrdinalIgnoreCase))
@@ -292,7 +301,7 @@ public sealed partial class MockTechApiClient : ITechApiClient
         }
 
         var parent = (parentCategoryId ?? "").Trim();
-        var id = string.IsNullOrWhiteSpace(entryId) ? (isParent ? "custom_" : "custom-service-") + NextId() : entryId.Trim();
+        var id = string.IsNullOrWhiteSpace(entryId) ? (isParent ? "custom_" : "owner_catalog:") + NextId() : entryId.Trim();
         if (isParent)
         {
             var category = categories.FirstOrDefault(row => row.Id == id);
@@ -399,6 +408,11 @@ public sealed partial class MockTechApiClient : ITechApiClient
 
             row.DirectPrice = charge.UnitPrice;
             row.DirectTaxable = charge.Taxable;
+            // The charge is also the category's product, so the service charge list and the
+            // invoice find it.
+            var product = Product("service_charge:" + row.Id, System.Globalization.CultureInfo.InvariantCulture.TextInfo.ToTitleCase(row.Title.Replace('_', ' ')), row.Id, charge.UnitPrice) with { Taxable = charge.Taxable };
+            catalog.RemoveAll(saved => saved.Id == product.Id);
+            catalog.Add(product);
             updated++;
         }
 

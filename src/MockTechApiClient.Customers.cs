@@ -54,15 +54,21 @@ public sealed partial class MockTechApiClient : ITechApiClient
         return (Row("Model year"), Row("Manufacturer"));
     }
 
+    /// <summary>
+    /// A customer matches by name, email, phone digits, or the plate or VIN of a vehicle they own.
+    /// </summary>
     public Task<IReadOnlyList<CustomerSummary>> SearchCustomersAsync(string query, CancellationToken cancellationToken)
     {
         var text = (query ?? "").Trim();
         var digits = new string(text.Where(char.IsAsciiDigit).ToArray());
+        var key = PlateKey(text);
         return Task.FromResult<IReadOnlyList<CustomerSummary>>(customers
             .Where(customer => text.Length == 0
                 || Has(customer.DisplayName, text)
                 || Has(customer.Email, text)
-                || (digits.Length >= 3 && new string(customer.Phone.Where(char.IsAsciiDigit).ToArray()).Contains(digits, StringComparison.Ordinal)))
+                || (digits.Length >= 3 && new string(customer.Phone.Where(char.IsAsciiDigit).ToArray()).Contains(digits, StringComparison.Ordinal))
+                || vehicles.Any(vehicle => vehicle.CustomerId == customer.Id && key.Length > 0
+                    && (PlateKey(vehicle.Plate) == key || Has(vehicle.Vin, key))))
             .OrderBy(customer => customer.DisplayName, StringComparer.OrdinalIgnoreCase)
             .ToArray());
     }
@@ -217,7 +223,8 @@ public sealed partial class MockTechApiClient : ITechApiClient
     }
 
     /// <summary>
-    /// The vehicle leaves the customer; its service history stays with it.
+    /// The vehicle leaves the customer, unless it has service history: then it stays and the
+    /// answer tells of the history.
     /// </summary>
     public Task<VehicleAssociationResult> DeleteCustomerVehicleAsync(int customerId, int vehicleId, CancellationToken cancellationToken)
     {
@@ -228,6 +235,11 @@ public sealed partial class MockTechApiClient : ITechApiClient
         }
 
         var history = orders.Values.Count(order => order.IsFinalized && order.VehicleId == vehicleId);
+        if (history > 0)
+        {
+            return Task.FromResult(new VehicleAssociationResult(false, vehicleId, customerId, "The vehicle has service history and stays with the customer.", true, history));
+        }
+
         SaveVehicle(vehicle with { CustomerId = 0, CustomerName = "" });
         return Task.FromResult(new VehicleAssociationResult(true, vehicleId, customerId, "The vehicle was removed from the customer.", history > 0, history));
     }
@@ -306,12 +318,16 @@ public sealed partial class MockTechApiClient : ITechApiClient
             throw new InvalidOperationException("Enter a complete 17-character VIN.");
         }
 
-        if (vehicles.Any(saved => saved.Id != vehicle.Id && string.Equals(saved.Vin, normalizedVin, StringComparison.OrdinalIgnoreCase)))
+        RefuseVinOfAnotherVehicle(vehicle.Id, normalizedVin);
+        return UpdateVehicle(vehicle, saved => saved with { Vin = normalizedVin });
+    }
+
+    private void RefuseVinOfAnotherVehicle(int vehicleId, string vin)
+    {
+        if (vin.Length > 0 && vehicles.Any(saved => saved.Id != vehicleId && string.Equals(saved.Vin, vin, StringComparison.OrdinalIgnoreCase)))
         {
             throw new InvalidOperationException("This VIN is already saved on another vehicle.");
         }
-
-        return UpdateVehicle(vehicle, saved => saved with { Vin = normalizedVin });
     }
 
     public Task<VehicleSummary> UpdateVehicleCarfaxReportingAsync(VehicleSummary vehicle, bool enabled, CancellationToken cancellationToken) =>
@@ -374,8 +390,10 @@ public sealed partial class MockTechApiClient : ITechApiClient
         });
     }
 
-    public Task<VehicleSummary> CompleteVehicleProfileAsync(VehicleSummary vehicle, string year, string make, string model, string trim, string engine, string driveType, string vin, CancellationToken cancellationToken) =>
-        UpdateVehicle(vehicle, saved => saved with
+    public Task<VehicleSummary> CompleteVehicleProfileAsync(VehicleSummary vehicle, string year, string make, string model, string trim, string engine, string driveType, string vin, CancellationToken cancellationToken)
+    {
+        RefuseVinOfAnotherVehicle(vehicle.Id, (vin ?? "").Trim());
+        return UpdateVehicle(vehicle, saved => saved with
         {
             DisplayName = VehicleName(year, make, model, trim, saved.DisplayName),
             Year = (year ?? "").Trim(),
@@ -387,6 +405,7 @@ public sealed partial class MockTechApiClient : ITechApiClient
             Vin = FirstText(vin, saved.Vin).ToUpperInvariant(),
             RequiresProfileCompletion = false
         });
+    }
 
     public Task<VehicleSummary> CompleteVehicleProfileAsync(VehicleSummary vehicle, string year, string make, string model, string trim, string engine, string vin, CancellationToken cancellationToken) =>
         CompleteVehicleProfileAsync(vehicle, year, make, model, trim, engine, FindVehicle(vehicle.Id).DriveType, vin, cancellationToken);
@@ -652,32 +671,78 @@ public sealed partial class MockTechApiClient : ITechApiClient
     }
 
     /// <summary>
-    /// No reward program is set up in the isolated back office; the customer's visits are still
-    /// counted from the closed orders.
+    /// The store's one reward program: a $10 discount earned every fifth closed visit.
+    /// </summary>
+    private static readonly RewardProgramSummary RewardProgram = new(1, "Visit Rewards", "$10 Reward Discount every 5 visits", 10m, "fixed_discount");
+
+    /// <summary>
+    /// The reward program each enrolled customer is in.
+    /// </summary>
+    private readonly Dictionary<int, RewardProgramSummary> rewardEnrollments = [];
+
+    /// <summary>
+    /// The customer's visits are counted from the closed orders; each reward earned is available
+    /// until an order of the customer takes it.
     /// </summary>
     private RewardStatus Rewards(int customerId, int orderId = 0)
     {
         var visits = orders.Values.Count(order => order.Status == "closed" && order.CustomerId == customerId);
-        const string message = "No reward program is set up for this store.";
-        return new RewardStatus(customerId, false, 0, null, visits, 0, 0, 0, false, message, false, false, message, [], OrderId: orderId,
-            OrderNumber: orderId > 0 && orders.TryGetValue(orderId, out var order) ? order.Number : "");
+        orders.TryGetValue(orderId, out var order);
+        if (!rewardEnrollments.TryGetValue(customerId, out var program))
+        {
+            const string message = "The customer is not enrolled in the reward program.";
+            return new RewardStatus(customerId, false, 0, null, visits, 5, 5, 0, false, message, false, false, message, [RewardProgram], OrderId: orderId,
+                OrderNumber: order?.Number ?? "");
+        }
+
+        var available = visits / 5 - orders.Values.Count(row => row.RewardApplied && row.CustomerId == customerId && row.Status != "void");
+        var applied = order?.RewardApplied == true;
+        var canApply = available > 0 && order is { Status: "open", RewardApplied: false };
+        var progress = visits % 5;
+        return new RewardStatus(customerId, true, customerId, program, visits, 5, 5 - progress, progress * 20, available > 0,
+            $"{progress} of 5 visits toward the next reward.", applied, canApply,
+            canApply ? "Apply the $10 reward to this invoice." : applied ? "The reward is applied to this invoice." : "No reward is available for this invoice.",
+            [RewardProgram], OrderId: orderId, OrderNumber: order?.Number ?? "", AvailableRewards: Math.Max(0, available), ProgressVisits: progress);
     }
 
     public Task<RewardStatus> GetRewardStatusAsync(int customerId, int? vehicleId, int? orderId, CancellationToken cancellationToken) =>
         Task.FromResult(Rewards(customerId, orderId ?? 0));
 
-    public Task<RewardStatus> EnrollRewardAsync(int customerId, int? vehicleId, int programId, bool replaceExisting, int? orderId, CancellationToken cancellationToken) =>
-        Task.FromException<RewardStatus>(new InvalidOperationException("The reward program was not found."));
-
-    public Task<RewardApplyResult> ApplyRewardAsync(int customerId, int? vehicleId, int orderId, CancellationToken cancellationToken)
+    public Task<RewardStatus> EnrollRewardAsync(int customerId, int? vehicleId, int programId, bool replaceExisting, int? orderId, CancellationToken cancellationToken)
     {
-        var order = FindOrder(orderId);
-        var status = Rewards(customerId, orderId);
-        return Task.FromResult(new RewardApplyResult(order.Id, order.Number, Totals(order).Total, status.ApplyMessage, status, order.InvoiceNumber));
+        FindCustomer(customerId);
+        rewardEnrollments[customerId] = programId == RewardProgram.Id
+            ? RewardProgram
+            : throw new InvalidOperationException("The reward program was not found.");
+        return Task.FromResult(Rewards(customerId, orderId ?? 0));
     }
 
+    /// <summary>
+    /// Applying takes an available reward as the order's discount; unapplying gives it back for a
+    /// later visit.
+    /// </summary>
+    private RewardApplyResult SetReward(int customerId, int orderId, bool apply)
+    {
+        var order = EditableOrder(orderId);
+        var status = Rewards(customerId, orderId);
+        if (apply ? !status.CanApply : !status.RewardApplied)
+        {
+            throw new InvalidOperationException(apply ? status.ApplyMessage : "No reward is applied to this invoice.");
+        }
+
+        order.RewardApplied = apply;
+        order.DiscountIntentType = apply ? "fixed" : "";
+        order.DiscountIntentValue = apply ? RewardProgram.RewardValue : 0m;
+        order.DiscountLabel = apply ? "Reward Discount" : "";
+        status = Rewards(customerId, orderId);
+        return new RewardApplyResult(order.Id, order.Number, Totals(order).Total, apply ? "Reward applied." : "Reward saved for a later visit.", status, order.InvoiceNumber);
+    }
+
+    public Task<RewardApplyResult> ApplyRewardAsync(int customerId, int? vehicleId, int orderId, CancellationToken cancellationToken) =>
+        Task.FromResult(SetReward(customerId, orderId, apply: true));
+
     public Task<RewardApplyResult> UnapplyRewardAsync(int customerId, int? vehicleId, int orderId, CancellationToken cancellationToken) =>
-        ApplyRewardAsync(customerId, vehicleId, orderId, cancellationToken);
+        Task.FromResult(SetReward(customerId, orderId, apply: false));
 
     public Task<RewardStatus> GetRewardVisitResultAsync(int orderId, CancellationToken cancellationToken) =>
         Task.FromResult(Rewards(FindOrder(orderId).CustomerId ?? 0, orderId));

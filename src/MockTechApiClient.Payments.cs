@@ -174,7 +174,7 @@ public sealed partial class MockTechApiClient : ITechApiClient
         var order = ClosedOrder(orderId);
         if (!IsManagerPin(managerPin))
         {
-            return Task.FromResult(new AdjustmentResult(false, "The manager PIN is not correct.", 0m));
+            throw new InvalidOperationException("The manager PIN is not correct.");
         }
 
         var totals = Totals(order);
@@ -205,14 +205,14 @@ public sealed partial class MockTechApiClient : ITechApiClient
         var order = ClosedOrder(orderId);
         if (!IsManagerPin(managerPin))
         {
-            return Task.FromResult(new AdjustmentResult(false, "The manager PIN is not correct.", 0m));
+            throw new InvalidOperationException("The manager PIN is not correct.");
         }
 
         var totals = Totals(order);
         var refund = Math.Min(amount, totals.Total + order.RecallBalanceDelta - order.RefundedTotal);
         if (refund <= 0m)
         {
-            return Task.FromResult(new AdjustmentResult(false, "Nothing is left to refund on this order.", 0m));
+            throw new InvalidOperationException("Nothing is left to refund on this order.");
         }
 
         if (itemId is { } lineId)
@@ -239,6 +239,11 @@ public sealed partial class MockTechApiClient : ITechApiClient
             NextId()));
     }
 
+    /// <summary>
+    /// The drawer's pay-ins and pay-outs, as the reports read them.
+    /// </summary>
+    private readonly List<(int Id, DateTime At, string Type, decimal Amount, string Notes)> cashMovements = [];
+
     public Task<CashResult> RecordCashAsync(string type, decimal amount, string category, string reference, string notes, CancellationToken cancellationToken)
     {
         if (amount <= 0m)
@@ -247,6 +252,7 @@ public sealed partial class MockTechApiClient : ITechApiClient
         }
 
         var id = NextId();
+        cashMovements.Add((id, DateTime.Now, string.Equals(type, "pay_out", StringComparison.OrdinalIgnoreCase) ? "pay_out" : "pay_in", amount, FirstText(notes, category)));
         return Task.FromResult(new CashResult(true, string.Equals(type, "pay_out", StringComparison.OrdinalIgnoreCase) ? "Pay out recorded." : "Pay in recorded.", id, "cash-" + id));
     }
 
@@ -319,7 +325,11 @@ public sealed partial class MockTechApiClient : ITechApiClient
     public Task<OrderRecallSession> StartOrderRecallAsync(int orderId, CancellationToken cancellationToken)
     {
         var order = ClosedOrder(orderId);
-        var items = order.Lines.Select((line, index) => new OrderRecallItem(
+        // An order recalled before starts from the lines of its last settled recall, so that with
+        // no change there is no difference.
+        var items = order.RecallSessionId > 0
+            ? FindRecall(order.RecallSessionId).Items.Select(item => item with { Id = NextId() }).ToArray()
+            : order.Lines.Select((line, index) => new OrderRecallItem(
             NextId(),
             line.ServerItemId,
             index + 1,

@@ -22,6 +22,23 @@ public sealed partial class MockTechApiClient : ITechApiClient
     private readonly List<VehicleSummary> vehicles = [];
     private readonly Dictionary<int, MockOrder> orders = [];
 
+    /// <summary>
+    /// The workforce user that the UI test sign-in is, and the one signed in now.
+    /// </summary>
+    private const int TestUserId = 2;
+    private int signedInUserId = TestUserId;
+
+    private readonly List<WorkforceUserSummary> workforce =
+    [
+        new WorkforceUserSummary(1, "Demo Owner", "admin", "Admin", 1, "Demo", true, false, true, true, "Not clocked in"),
+        new WorkforceUserSummary(2, "Demo Technician", "482731", "Tech", 1, "Demo", true, false, true, false, "Clocked in since 8:00 AM", true)
+    ];
+
+    /// <summary>
+    /// The time clock: one entry per shift of a workforce user, open until the user clocks out.
+    /// </summary>
+    private readonly List<(long Id, int UserId, DateTime In, DateTime? Out)> timecards = [];
+
     public MockTechApiClient(string uiTestRunId)
     {
         this.uiTestRunId = (uiTestRunId ?? "").Trim();
@@ -106,6 +123,7 @@ public sealed partial class MockTechApiClient : ITechApiClient
         public int RecallRevision { get; set; }
         public decimal RecallBalanceDelta { get; set; }
         public string RecallReason { get; set; } = "";
+        public bool RewardApplied { get; set; }
         public string Number => Id.ToString(System.Globalization.CultureInfo.InvariantCulture);
         public bool IsFinalized => OrderHistoryPresentation.IsFinalizedOrderStatus(Status);
     }

@@ -69,12 +69,12 @@ public sealed partial class MockTechApiClient : ITechApiClient
     /// The daily statistics are the shift summary of the range, with the store's labour cost
     /// setting.
     /// </summary>
-    public async Task<ShiftSummary> GetDailyStatisticsAsync(CancellationToken cancellationToken, string range = "today", DateTime? from = null, DateTime? to = null) =>
-        await GetShiftSummaryAsync(cancellationToken, range) with
+    public Task<ShiftSummary> GetDailyStatisticsAsync(CancellationToken cancellationToken, string range = "today", DateTime? from = null, DateTime? to = null) =>
+        Task.FromResult(Summary(range, from, to) with
         {
             LaborCostPerHour = reportCostSettings.LaborCostPerHour,
             LaborCostConfigured = reportCostSettings.Configured
-        };
+        });
 
     /// <summary>
     /// Today's closed orders by hour, service and time, beside the day's shift summary.
@@ -108,12 +108,11 @@ public sealed partial class MockTechApiClient : ITechApiClient
     }
 
     /// <summary>
-    /// The detail of a timecard of today's shift summary, with the orders its employee cashiered
-    /// that day.
+    /// The detail of a timecard of the time clock, with the orders its employee cashiered.
     /// </summary>
-    public async Task<EmployeeShiftDetail> GetEmployeeShiftDetailAsync(long timeClockId, CancellationToken cancellationToken)
+    public Task<EmployeeShiftDetail> GetEmployeeShiftDetailAsync(long timeClockId, CancellationToken cancellationToken)
     {
-        var entry = (await GetShiftSummaryAsync(cancellationToken, "today")).TimeClockEntries?.FirstOrDefault(row => row.Id == timeClockId)
+        var entry = timecards.Where(card => card.Id == timeClockId).Select(Timecard).FirstOrDefault()
             ?? throw new InvalidOperationException("The timecard was not found.");
         var cashiered = orders.Values
             .Where(order => order.Status == "closed" && string.Equals(order.CashierName, entry.UserName, StringComparison.OrdinalIgnoreCase))
@@ -125,7 +124,7 @@ public sealed partial class MockTechApiClient : ITechApiClient
         var gross = tenders.Sum(tender => tender.Total);
         var refunds = cashiered.Sum(order => order.RefundedTotal);
         var open = string.Equals(entry.Status, "Clocked In", StringComparison.OrdinalIgnoreCase);
-        return new EmployeeShiftDetail(
+        return Task.FromResult(new EmployeeShiftDetail(
             entry.Id,
             entry.UserId,
             entry.UserName,
@@ -147,7 +146,7 @@ public sealed partial class MockTechApiClient : ITechApiClient
             false,
             false,
             entry.ClockInAt,
-            entry.ClockOutAt);
+            entry.ClockOutAt));
     }
 
     private FeedbackThreadResult Thread(int feedbackId)

@@ -22,8 +22,9 @@ public sealed partial class MockTechApiClient : ITechApiClient
         }
 
         // Only this path sets the flag. The token carries the UI test run id, so tokens differ
-        // between test runs and demo mode.
+        // between test runs and demo mode. The test user is the roster's technician.
         isAuthenticated = true;
+        signedInUserId = TestUserId;
         // A blank or whitespace username is shown as "tech1".
         return Task.FromResult(new LoginResult(
             Success: true,
@@ -34,7 +35,7 @@ public sealed partial class MockTechApiClient : ITechApiClient
             TestLocationName,
             Message: IsUiTest ? "Isolated UI automation sign-in complete." : "Demo login",
             false,
-            "",
+            string.IsNullOrWhiteSpace(username) ? "tech1" : username,
             0L,
             autoPrintReceipt,
             autoPrintSticker,
@@ -45,12 +46,12 @@ public sealed partial class MockTechApiClient : ITechApiClient
             "",
             "",
             "",
-            101,
+            TestUserId,
             false,
             "MI",
             false,
             "America/Detroit",
-            "",
+            Now(),
             false,
             "100 Automation Way",
             "",
@@ -139,15 +140,24 @@ public sealed partial class MockTechApiClient : ITechApiClient
     public Task<CarfaxConsentState> GetCarfaxConsentAsync(CancellationToken cancellationToken)
         => Task.FromResult(new CarfaxConsentState(false, "", "", "", "", false, false));
 
+    /// <summary>
+    /// The PIN picks the active workforce user it was set for; any other PIN is refused.
+    /// </summary>
     public Task<LoginResult> SwitchUserByPinAsync(string pin, CancellationToken cancellationToken)
-        => Task.FromResult(new LoginResult(true, "mock", "PIN User", "tech", "Demo", "Demo", "User switched."));
+    {
+        var user = workforce.FirstOrDefault(user => user.IsActive && staffPins.TryGetValue(user.UserId, out var saved) && saved == pin)
+            ?? throw new InvalidOperationException("The PIN is not correct.");
+        signedInUserId = user.UserId;
+        return Task.FromResult(new LoginResult(true, "mock", user.Name, user.Role, TestBusinessName, TestLocationName, "User switched.",
+            user.IsMainOwner, user.Name, UserId: user.UserId, ServerLocalTime: Now()));
+    }
 
     public Task<StaffPinChangeResult> ChangeStaffPinAsync(string currentPin, string newPin, CancellationToken cancellationToken)
         => Task.FromResult(new StaffPinChangeResult(true, "Staff PIN updated."));
 
     /// <summary>
-    /// Only a flag is kept, so the clock-in time reported is the moment of this call, not the
-    /// moment ClockInAsync ran.
+    /// Only the flag is read here, so the clock-in time reported is the moment of this call, not
+    /// the moment ClockInAsync ran.
     /// </summary>
     public Task<TimeClockStatus> GetTimeClockStatusAsync(CancellationToken cancellationToken)
         => Task.FromResult(isClockedIn
@@ -157,14 +167,55 @@ public sealed partial class MockTechApiClient : ITechApiClient
     public Task<TimeClockStatus> ClockInAsync(CancellationToken cancellationToken)
     {
         isClockedIn = true;
+        ClockUser(signedInUserId, clockIn: true);
         return Task.FromResult(new TimeClockStatus(true, DateTime.Now.ToString("s", System.Globalization.CultureInfo.InvariantCulture), 0m, 0m, "Clock-in recorded."));
     }
 
     public Task<TimeClockStatus> ClockOutAsync(CancellationToken cancellationToken)
     {
         isClockedIn = false;
-        // Clock-out always reports 0.25 hours, whatever time has passed since clock-in.
-        return Task.FromResult(new TimeClockStatus(false, "", 0m, 0.25m, "Clock-out recorded."));
+        // The hours are those of the timecard the clock-out closes.
+        return Task.FromResult(new TimeClockStatus(false, "", 0m, ClockUser(signedInUserId, clockIn: false), "Clock-out recorded."));
+    }
+
+    /// <summary>
+    /// Opens a timecard for the user (unless one is open) or closes the open one, giving its hours.
+    /// </summary>
+    private decimal ClockUser(int userId, bool clockIn)
+    {
+        var open = timecards.FindIndex(card => card.UserId == userId && card.Out is null);
+        if (clockIn || open < 0)
+        {
+            if (clockIn && open < 0)
+            {
+                timecards.Add((NextId(), userId, DateTime.Now, null));
+            }
+
+            return 0m;
+        }
+
+        timecards[open] = timecards[open] with { Out = DateTime.Now };
+        return Timecard(timecards[open]).Hours;
+    }
+
+    private TimeClockEntrySummary Timecard((long Id, int UserId, DateTime In, DateTime? Out) card)
+    {
+        var user = workforce.FirstOrDefault(row => row.UserId == card.UserId);
+        static string Day(DateTime at) => at.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+        static string Time(DateTime at) => at.ToString("h:mm tt", System.Globalization.CultureInfo.InvariantCulture);
+        return new TimeClockEntrySummary(
+            card.Id,
+            card.UserId,
+            user?.Name ?? "",
+            user?.Role ?? "",
+            Day(card.In),
+            Time(card.In),
+            card.Out is { } clockOut ? Time(clockOut) : "Open",
+            decimal.Round((decimal)((card.Out ?? DateTime.Now) - card.In).TotalHours, 2),
+            card.Out is null ? "Clocked In" : "Complete",
+            card.Out is { } outDay ? Day(outDay) : "",
+            card.In.ToString("s", System.Globalization.CultureInfo.InvariantCulture),
+            card.Out?.ToString("s", System.Globalization.CultureInfo.InvariantCulture) ?? "");
     }
 
     public Task<StoreShiftStatus> GetStoreShiftStatusAsync(CancellationToken cancellationToken)
@@ -251,11 +302,16 @@ public sealed partial class MockTechApiClient : ITechApiClient
                 "",
                 message);
 
+    /// <summary>
+    /// The roster as kept: a PIN counts as set once one is saved, and the clock status is that of
+    /// the user's open timecard.
+    /// </summary>
     public Task<IReadOnlyList<WorkforceUserSummary>> GetOwnerWorkforceAsync(CancellationToken cancellationToken)
-        => Task.FromResult<IReadOnlyList<WorkforceUserSummary>>([
-            new WorkforceUserSummary(1, "Demo Owner", "admin", "Admin", 1, "Demo", true, false, true, true, "Not clocked in"),
-            new WorkforceUserSummary(2, "Demo Technician", "482731", "Tech", 1, "Demo", true, false, true, false, "Clocked in since 8:00 AM", true)
-        ]);
+        => Task.FromResult<IReadOnlyList<WorkforceUserSummary>>(workforce.Select(user => user with
+        {
+            PinConfigured = staffPins.ContainsKey(user.UserId),
+            ClockStatus = timecards.Where(card => card.UserId == user.UserId && card.Out is null).Select(card => "Clocked in since " + card.In.ToString("h:mm tt", System.Globalization.CultureInfo.InvariantCulture)).FirstOrDefault() ?? "Not clocked in"
+        }).ToArray());
 
     /// <summary>
     /// Only the mode picks the message. No clock state or workforce data changes.
@@ -275,11 +331,19 @@ public sealed partial class MockTechApiClient : ITechApiClient
     }
 
     /// <summary>
-    /// The id is always 9001. The new user never appears in GetOwnerWorkforceAsync, which returns a
-    /// fixed list.
+    /// The new user joins the roster, with the POS PIN when one is given.
     /// </summary>
     public Task<WorkforceMutationResult> CreateWorkforceUserAsync(string name, string role, string username, string temporaryPassword, string? pin, CancellationToken cancellationToken)
-        => Task.FromResult(new WorkforceMutationResult(true, $"{name} was created.", 9001));
+    {
+        var id = NextId();
+        workforce.Add(new WorkforceUserSummary(id, (name ?? "").Trim(), (username ?? "").Trim(), (role ?? "").Trim(), 1, TestLocationName, false, false, true, false, ""));
+        if (!string.IsNullOrWhiteSpace(pin))
+        {
+            staffPins[id] = pin;
+        }
+
+        return Task.FromResult(new WorkforceMutationResult(true, $"{name} was created.", id));
+    }
 
     public Task<WorkforceMutationResult> SetWorkforceUserPinAsync(int userId, string pin, CancellationToken cancellationToken)
     {
@@ -288,14 +352,25 @@ public sealed partial class MockTechApiClient : ITechApiClient
     }
 
     public Task<WorkforceMutationResult> SetWorkforceUserStatusAsync(int userId, bool enabled, CancellationToken cancellationToken)
-        => Task.FromResult(new WorkforceMutationResult(true, enabled ? "User enabled." : "User disabled.", userId));
+    {
+        var index = workforce.FindIndex(user => user.UserId == userId);
+        if (index < 0)
+        {
+            throw new InvalidOperationException("The user was not found.");
+        }
 
+        workforce[index] = workforce[index] with { IsActive = enabled };
+        return Task.FromResult(new WorkforceMutationResult(true, enabled ? "User enabled." : "User disabled.", userId));
+    }
+
+    /// <summary>
+    /// The active users of the roster; the signed-in one is marked.
+    /// </summary>
     public Task<IReadOnlyList<OrderStaffSummary>> GetOrderStaffAsync(CancellationToken cancellationToken)
-        => Task.FromResult<IReadOnlyList<OrderStaffSummary>>(
-        [
-            new OrderStaffSummary(1, "Demo Owner", "Admin", true),
-            new OrderStaffSummary(2, "Demo Technician", "Tech", false)
-        ]);
+        => Task.FromResult<IReadOnlyList<OrderStaffSummary>>(workforce
+            .Where(user => user.IsActive)
+            .Select(user => new OrderStaffSummary(user.UserId, user.Name, user.Role, user.UserId == signedInUserId))
+            .ToArray());
 
     /// <summary>
     /// The name is trimmed, and a blank name falls back to "Demo Technician". The username and
@@ -366,122 +441,150 @@ public sealed partial class MockTechApiClient : ITechApiClient
         => Task.FromResult(false);
 
     /// <summary>
-    /// The range only changes the returned range key and label. Every range gets the same sample
-    /// figures, lists and timecards.
+    /// Whether a date falls in a report range: the order-list periods, "last_week", "last_month",
+    /// "ytd", or "custom" between the dates given; any other range is today.
     /// </summary>
-    public Task<ShiftSummary> GetShiftSummaryAsync(CancellationToken cancellationToken, string range = "today")
+    private static bool InReportRange(DateTime date, string range, DateTime? from, DateTime? to)
     {
-        // These three totals sum to 569.44, which is passed on as the payment total. Cash plus
-        // card alone is 412.64, the figure that appears twice near the end of the summary.
-        IReadOnlyList<PaymentMethodTotal> paymentMethods =
-        [
-            new("Cash", "cash", 2, 327.69m),
-            new("Card", "card", 1, 84.95m),
-            new("Fleet Account", "fleet", 1, 156.80m)
-        ];
+        var today = DateTime.Today;
+        var weekStart = today.AddDays(-(int)today.DayOfWeek);
+        var monthStart = today.AddDays(1 - today.Day);
+        return range switch
+        {
+            "yesterday" or "current_week" or "current_month" => InPeriod(date, range),
+            "last_week" => date.Date >= weekStart.AddDays(-7) && date.Date < weekStart,
+            "last_month" => date.Date >= monthStart.AddMonths(-1) && date.Date < monthStart,
+            "ytd" => date.Year == today.Year,
+            "custom" => date.Date >= (from ?? today).Date && date.Date <= (to ?? today).Date,
+            _ => date.Date == today
+        };
+    }
+
+    public Task<ShiftSummary> GetShiftSummaryAsync(CancellationToken cancellationToken, string range = "today") =>
+        Task.FromResult(Summary(range, null, null));
+
+    /// <summary>
+    /// The report of a range, worked out from the orders closed or voided in it (with their
+    /// payments, refunds and recall differences), the drawer's pay-ins and pay-outs and the
+    /// timecards opened in it. Sales are net of refunds, as the period summary counts them.
+    /// </summary>
+    private ShiftSummary Summary(string range, DateTime? from, DateTime? to)
+    {
+        var invariant = System.Globalization.CultureInfo.InvariantCulture;
         var normalizedRange = string.IsNullOrWhiteSpace(range) ? "today" : range.Trim();
         // Underscores become spaces before title casing in the current culture, so "last_7_days"
         // becomes "Last 7 Days". ToTitleCase leaves all-capital words such as "YTD" unchanged.
         var rangeLabel = System.Globalization.CultureInfo.CurrentCulture.TextInfo.ToTitleCase(normalizedRange.Replace('_', ' '));
-        // The clocked-in count matches Status against "Clocked In", ignoring case. A new open
-        // entry must use that text to be counted. Hours add up to 7.58 + 2.25 = 9.83.
-        IReadOnlyList<TimeClockEntrySummary> timecards =
-        [
-            new TimeClockEntrySummary(1, 4, "ALEX MORGAN", "Advisor", "10/11/2026", "6:41 PM", "2:17 AM", 7.58m, "Complete", "10/12/2026"),
-            new TimeClockEntrySummary(2, 7, "TAYLOR", "Tech", "10/12/2026", "8:07 AM", "Open", 2.25m, "Clocked In", "")
-        ];
-
-        // Only the payment total, timecard hours and clocked-in count are worked out from the
-        // lists above. Every other amount is fixed, so editing a list does not update it.
-        return Task.FromResult(
-            new ShiftSummary(
-                263.69m,
-                4,
-                0,
-                3,
-                paymentMethods.Sum(method => method.Total),
-                paymentMethods,
-                0m,
-                0m,
-                0m,
-                0,
-                0m,
-                0m,
-                0m,
-                0m,
-                0m,
-                null,
-                null,
-                new[]
-                {
-                    new OrderTimelineSummary("10:42 AM", "1042", "2021 Chevrolet Equinox", "Walk-In", "Closed", 119.95m, "10/13/2026"),
-                    new OrderTimelineSummary("11:18 AM", "1043", "2020 Buick Enclave", "JORDAN REYES", "Closed", 207.98m, "10/13/2026")
-                },
-                null,
-                normalizedRange,
-                rangeLabel,
-                "",
-                "",
-                timecards.Sum(entry => entry.Hours),
-                timecards.Count(entry => string.Equals(entry.Status, "Clocked In", StringComparison.OrdinalIgnoreCase)),
-                null,
-                timecards,
-                false,
-                0m,
-                0m,
-                0m,
-                0m,
-                0,
-                0,
-                null,
-                0m,
-                0m,
-                0m,
-                0,
-                0,
-                0,
-                0m,
-                0m,
-                0m,
-                0m,
-                0m,
-                false,
-                0m,
-                0m,
-                0m,
-                0m,
-                0m,
-                0m,
-                0m,
-                0m,
-                "",
-                "",
-                null,
-                412.64m,
-                0m,
-                0m,
-                412.64m,
-                new[]
-                {
-                    new TransactionActivitySummary("10/13/2026", "11:18 AM", "Card Sale", 84.95m),
-                    new TransactionActivitySummary("10/13/2026", "10:42 AM", "Cash Sale", 327.69m)
-                },
-                false,
-                false,
-                0,
-                null,
-                null,
-                new[]
-                {
-                    new CategoryUsageSummary("oil_filter", "Oil Filters", 4, 79.80m, "units"),
-                    new CategoryUsageSummary("engine_air_filter", "Air Filters", 2, 54.00m, "units"),
-                    new CategoryUsageSummary("cabin_air_filter", "Cabin Air Filters", 1, 39.95m, "units"),
-                    new CategoryUsageSummary("engine_oil", "Oil Used", 21.5m, 298.50m, "qt")
-                },
-                new[]
-                {
-                    new OilSupplyUsageSummary("bottled", "Bottled Oil", 1, 5.5m, 109.95m),
-                    new OilSupplyUsageSummary("bulk", "Bulk / Non-bottled Oil", 3, 16m, 188.55m)
-                }));
+        bool InRange(DateTime? at) => at is { } date && InReportRange(date, normalizedRange, from, to);
+        decimal Net(MockOrder order) => Totals(order).Total + order.RecallBalanceDelta - order.RefundedTotal;
+        static bool CashOrCard(PaymentLineRequest payment) => payment.MethodType.ToLowerInvariant() is "cash" or "card";
+        var closed = orders.Values.Where(order => order.Status == "closed" && InRange(order.ClosedAt)).OrderBy(order => order.ClosedAt).ToArray();
+        var voided = orders.Values.Where(order => order.Status == "void" && InRange(order.VoidedAt)).ToArray();
+        var sales = closed.Sum(Net);
+        var refunds = closed.Sum(order => order.RefundedTotal);
+        var cashSales = closed.Sum(CashPaid) - closed.Sum(order => Math.Min(order.RefundedTotal, CashPaid(order)));
+        var movements = cashMovements.Where(movement => InRange(movement.At)).ToArray();
+        var payIn = movements.Where(movement => movement.Type == "pay_in").Sum(movement => movement.Amount);
+        var payOut = movements.Where(movement => movement.Type == "pay_out").Sum(movement => movement.Amount);
+        var drawer = cashSales + payIn - payOut;
+        var average = closed.Length == 0 ? 0m : decimal.Round(sales / closed.Length, 2);
+        var lines = closed.SelectMany(order => order.Lines).ToArray();
+        IReadOnlyList<TimeClockEntrySummary> timecardsInRange = timecards.Where(card => InRange(card.In)).Select(Timecard).ToArray();
+        var paid = closed.Concat(voided).SelectMany(order => order.Payments.Select(payment => (Order: order, Payment: payment))).ToArray();
+        var cashCardSales = paid.Where(row => CashOrCard(row.Payment)).Sum(row => row.Payment.Amount);
+        var cashCardVoids = paid.Where(row => row.Order.Status == "void" && CashOrCard(row.Payment)).Sum(row => row.Payment.Amount);
+        return new ShiftSummary(
+            drawer,
+            closed.Count(order => order.VehicleId is not null),
+            closed.Count(order => order.Lines.Any(line => ReportCategoryUsagePolicy.NormalizeCode(line.Category, line.Name) == "engine_oil")),
+            orders.Values.Count(order => order.Status == "open"),
+            sales,
+            closed.SelectMany(order => order.Payments.Select(payment => (order.Id, payment)))
+                .GroupBy(row => (row.payment.PaymentMethod, row.payment.MethodType))
+                .Select(method => new PaymentMethodTotal(method.Key.PaymentMethod, method.Key.MethodType, method.Select(row => row.Id).Distinct().Count(), method.Sum(row => row.payment.Amount)))
+                .ToArray(),
+            closed.Sum(order => Totals(order).Subtotal),
+            closed.Sum(order => Totals(order).Tax),
+            average,
+            lines.Length,
+            cashSales,
+            payIn,
+            payOut,
+            drawer,
+            drawer,
+            lines.GroupBy(line => line.Name).Select(item => new ItemUsageSummary(item.Key, item.Sum(line => line.Quantity), item.Sum(line => line.LineTotal))).ToArray(),
+            movements.Select(movement => new CashMovementSummary(movement.At.ToString("h:mm tt", invariant), movement.Type, movement.Amount, movement.Notes)).ToArray(),
+            closed.Concat(voided)
+                .OrderBy(order => order.ClosedAt)
+                .Select(order => new OrderTimelineSummary(
+                    order.ClosedAt!.Value.ToString("h:mm tt", invariant),
+                    FirstText(order.InvoiceNumber, order.Number),
+                    VehicleOf(order)?.DisplayName ?? "",
+                    CustomerName(order),
+                    order.Status == "void" ? "Void" : "Closed",
+                    Net(order),
+                    order.ClosedAt.Value.ToString("MM/dd/yyyy", invariant)))
+                .ToArray(),
+            null,
+            normalizedRange,
+            rangeLabel,
+            "",
+            "",
+            timecardsInRange.Sum(entry => entry.Hours),
+            timecardsInRange.Count(entry => string.Equals(entry.Status, "Clocked In", StringComparison.OrdinalIgnoreCase)),
+            null,
+            timecardsInRange,
+            false,
+            sales + refunds,
+            closed.Sum(order => Totals(order).Discount),
+            average,
+            average,
+            closed.Length,
+            closed.Count(order => order.IsQuickSale),
+            null,
+            refunds,
+            0m,
+            0m,
+            0,
+            0,
+            0,
+            0m,
+            0m,
+            0m,
+            0m,
+            0m,
+            false,
+            0m,
+            0m,
+            0m,
+            0m,
+            0m,
+            0m,
+            0m,
+            0m,
+            "",
+            "",
+            null,
+            cashCardSales,
+            cashCardVoids,
+            refunds,
+            cashCardSales - cashCardVoids - refunds,
+            paid.OrderByDescending(row => row.Order.ClosedAt)
+                .Select(row => new TransactionActivitySummary(
+                    row.Order.ClosedAt!.Value.ToString("MM/dd/yyyy", invariant),
+                    row.Order.ClosedAt.Value.ToString("h:mm tt", invariant),
+                    row.Payment.PaymentMethod + " Sale",
+                    row.Payment.Amount))
+                .ToArray(),
+            false,
+            false,
+            0,
+            null,
+            null,
+            lines.GroupBy(line => ReportCategoryUsagePolicy.NormalizeCode(line.Category, line.Name))
+                .OrderBy(category => ReportCategoryUsagePolicy.Rank(category.Key))
+                .Select(category => new CategoryUsageSummary(category.Key, ReportCategoryUsagePolicy.Label(category.Key), category.Sum(line => line.Quantity), category.Sum(line => line.LineTotal), ReportCategoryUsagePolicy.Unit(category.Key)))
+                .ToArray(),
+            null);
     }
 }

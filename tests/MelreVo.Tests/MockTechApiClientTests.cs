@@ -52,7 +52,7 @@ public sealed class MockTechApiClientTests
         Assert.Equal(new TransactionPeriodSummary(137.79m, 1), await api.GetTransactionPeriodSummaryAsync("today", None));
 
         // No manager approves until the owner's POS PIN is set on the workforce screen.
-        Assert.False((await api.VoidOrderAsync(order.OrderId, "1234", "Wrong car", "void-1", None)).Ok);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => api.VoidOrderAsync(order.OrderId, "1234", "Wrong car", "void-1", None));
         await api.SetWorkforceUserPinAsync(1, "1234", None);
         Assert.Equal(137.79m, (await api.VoidOrderAsync(order.OrderId, "1234", "Wrong car", "void-1", None)).Total);
     }
@@ -67,5 +67,145 @@ public sealed class MockTechApiClientTests
         Assert.False(refused.Success);
         Assert.Equal("The UI test username or password is incorrect.", refused.Message);
         Assert.False(api.IsAuthenticated);
+    }
+
+    private static readonly OrderStaffAssignment Staff = new(2, "Demo Technician", 2, "Demo Technician");
+
+    /// <summary>
+    /// One order of a single taxed line, paid in full with the method named.
+    /// </summary>
+    private static async Task<(int OrderId, decimal Total)> SaleAsync(MockTechApiClient api, decimal price, string method, int? customerId = null)
+    {
+        var order = await api.CreateQuickOrderAsync(null, None, customerId is { } id ? await api.GetCustomerAsync(id, None) : null);
+        var total = (await api.AddItemAsync(order.OrderId, "Service", 1m, price, true, "coolant_flush", false, false, None)).Total;
+        Assert.True((await api.CloseOrderAsync(order.OrderId, [new PaymentLineRequest(null, method, method.ToLowerInvariant(), total, "")], 0m, total, Staff, None)).Ok);
+        return (order.OrderId, total);
+    }
+
+    [Fact]
+    public async Task TheShiftSummaryIsWorkedOutFromTheOrdersCashMovementsAndTimecards()
+    {
+        var api = new MockTechApiClient("run-7");
+        await api.LoginAsync("tech1", "tech1", None);
+        await api.ClockInAsync(None);
+        await SaleAsync(api, 79.98m, "Cash");
+        await SaleAsync(api, 29.00m, "Card");
+        await api.RecordCashAsync("pay_in", 20m, "change", "", "Float", None);
+
+        var summary = await api.GetShiftSummaryAsync(None, "today");
+
+        Assert.Equal((115.52m, 2, 20m, 104.78m), (summary.SalesTotal, summary.InvoiceCount, summary.PayIn, summary.DrawerCash));
+        Assert.Equal([("Cash", 84.78m), ("Card", 30.74m)], summary.PaymentMethods!.Select(method => (method.Method, method.Total)));
+        Assert.Equal(["5001", "5002"], summary.Orders!.Select(order => order.OrderNumber));
+        var timecard = Assert.Single(summary.TimeClockEntries!);
+        Assert.Equal(("Demo Technician", "Clocked In"), (timecard.UserName, timecard.Status));
+        var detail = await api.GetEmployeeShiftDetailAsync(timecard.Id, None);
+        Assert.Equal((2, 115.52m), (detail.OrderCount, detail.GrossPayments));
+    }
+
+    [Fact]
+    public async Task AWrongManagerPinOnARefundIsThrownAndRefundsNothing()
+    {
+        var api = new MockTechApiClient("run-7");
+        var financial = new OrderFinancialCoordinator(() => api, None);
+        var (orderId, _) = await SaleAsync(api, 50m, "Cash");
+        await api.SetWorkforceUserPinAsync(1, "1234", None);
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => financial.RefundAsync(orderId, null, 10m, "9999", "Comeback"));
+
+        Assert.Equal(0m, Assert.Single(await api.SearchOrdersAsync("closed_today", "", "today", 1, 8, None)).RefundedTotal);
+    }
+
+    [Fact]
+    public async Task ASecondRecallOfARecalledOrderWithNoChangeHasNoDifference()
+    {
+        var api = new MockTechApiClient("run-7");
+        var (orderId, _) = await SaleAsync(api, 100m, "Cash");
+        await api.SetWorkforceUserPinAsync(1, "1234", None);
+        var first = await api.StartOrderRecallAsync(orderId, None);
+        first = await api.UpdateOrderRecallAsync(first.SessionId, first.Version, [first.Items[0] with { UnitPrice = 95m }], None);
+        await api.AuthorizeOrderRecallAsync(first.SessionId, "1234", "Price match", None);
+        await api.RefundOrderRecallAsync(first.SessionId, "1234", "recall-1", None);
+
+        var second = await api.StartOrderRecallAsync(orderId, None);
+
+        Assert.Equal((0m, "none", 100.70m), (second.BalanceDelta, second.SettlementDirection, second.RevisedTotal));
+    }
+
+    [Fact]
+    public async Task AnEnrolledCustomerEarnsAppliesAndGivesBackTheReward()
+    {
+        var api = new MockTechApiClient("run-7");
+        var customer = await api.CreateCustomerAsync("Ana", "Reyes", "313-555-0142", "", "", None);
+        var program = Assert.Single((await api.GetRewardStatusAsync(customer.Id, null, null, None)).Programs);
+        Assert.True((await api.EnrollRewardAsync(customer.Id, null, program.Id, false, null, None)).Enrolled);
+        for (var visit = 0; visit < 5; visit++)
+        {
+            await SaleAsync(api, 50m, "Cash", customer.Id);
+        }
+
+        var order = await api.CreateQuickOrderAsync(null, None, customer);
+        var total = (await api.AddItemAsync(order.OrderId, "Service", 1m, 50m, true, "coolant_flush", false, false, None)).Total;
+        Assert.True((await api.GetRewardStatusAsync(customer.Id, null, order.OrderId, None)).CanApply);
+
+        var applied = await api.ApplyRewardAsync(customer.Id, null, order.OrderId, None);
+        Assert.Equal((total - 10m, true, 0), (applied.Total, applied.RewardStatus.RewardApplied, applied.RewardStatus.AvailableRewards));
+        var unapplied = await api.UnapplyRewardAsync(customer.Id, null, order.OrderId, None);
+        Assert.Equal((total, true, 1), (unapplied.Total, unapplied.RewardStatus.CanApply, unapplied.RewardStatus.AvailableRewards));
+    }
+
+    [Fact]
+    public async Task CustomersAreFoundByTheirVehiclesAndAVehicleKeepsItsHistoryAndVin()
+    {
+        var api = new MockTechApiClient("run-7");
+        var customer = await api.CreateCustomerAsync("Ana", "Reyes", "313-555-0142", "", "", None);
+        var vehicle = await api.CreateVehicleAsync(customer.Id, "1HGCM82633A004352", 42000, "ABC1234", "MI", None);
+        var other = await api.CreateVehicleAsync(customer.Id, "XYZ987", 1000, "", "MI", None);
+        Assert.Equal(customer.Id, Assert.Single(await api.SearchCustomersAsync("abc-1234", None)).Id);
+        Assert.Equal(customer.Id, Assert.Single(await api.SearchCustomersAsync("A004352", None)).Id);
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => api.CompleteVehicleProfileAsync(other, "2003", "Honda", "Accord", "", "", "", "1HGCM82633A004352", None));
+
+        var order = await api.StartOrderAsync(vehicle.Id, customer.Id, 42000, false, null, None);
+        await api.AddItemAsync(order.OrderId, "Service", 1m, 50m, true, "coolant_flush", false, false, None);
+        await api.CloseOrderAsync(order.OrderId, [new PaymentLineRequest(null, "Cash", "cash", 53m, "")], 0m, 53m, Staff, None);
+        var kept = await api.DeleteCustomerVehicleAsync(customer.Id, vehicle.Id, None);
+        Assert.True(kept.HasServiceHistory);
+        Assert.Contains(await api.GetCustomerVehiclesAsync(customer.Id, None), owned => owned.Id == vehicle.Id);
+    }
+
+    [Fact]
+    public async Task TheStaffRosterFollowsTheWorkforceAndTheSignedInUserIsOnIt()
+    {
+        var api = new MockTechApiClient("run-7");
+        var staff = new OrderStaffWorkflow();
+        var login = await api.LoginAsync("tech1", "tech1", None);
+        Assert.Equal("tech1", login.UserName);
+        Assert.True(DateTime.TryParse(login.ServerLocalTime, System.Globalization.CultureInfo.InvariantCulture, out _));
+        staff.SetRoster(await api.GetOrderStaffAsync(None));
+        staff.PrepareAutomaticSelection(login.UserId);
+        Assert.True(staff.IsComplete);
+
+        var created = await api.CreateWorkforceUserAsync("Sam Lee", "Tech", "sam", "Temp!2345", "5678", None);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => api.SwitchUserByPinAsync("0000", None));
+        Assert.Equal((created.UserId, "Sam Lee"), ((await api.SwitchUserByPinAsync("5678", None)).UserId, (await api.GetOrderStaffAsync(None)).Single(user => user.IsCurrentUser).Name));
+
+        await api.SetWorkforceUserStatusAsync(created.UserId, false, None);
+        Assert.False((await api.GetOwnerWorkforceAsync(None)).Single(user => user.UserId == created.UserId).IsActive);
+        Assert.DoesNotContain(await api.GetOrderStaffAsync(None), user => user.UserId == created.UserId);
+    }
+
+    [Fact]
+    public async Task SavedServiceChargesAreListedAgainAndACustomEntryCanBeDeleted()
+    {
+        var api = new MockTechApiClient("run-7");
+        await api.SavePriceBookServiceChargesAsync([new PriceBookServiceChargeUpdate("shop_service_fee", 4.99m, true)], None);
+        await api.SavePriceBookServiceChargesAsync([new PriceBookServiceChargeUpdate("shop_service_fee", 5.99m, true), new PriceBookServiceChargeUpdate("skid_plate_removal", 15m, false)], None);
+        var charges = await api.BrowsePricingCatalogAsync("price_book_service_charges", "shop_service_fee", "", "", "", None);
+        Assert.Equal([("shop_service_fee", 5.99m), ("skid_plate_removal", 15m)], charges.Select(charge => (charge.Category, charge.Price)));
+
+        var entry = await api.SavePriceBookEntryAsync("", "oil_change", false, "Brake Check", 20m, true, "", None);
+        Assert.Matches("^owner_catalog:[1-9][0-9]*$", entry.Id);
+        Assert.True((await api.DeletePriceBookProductAsync(entry.Id, None)).Deleted);
     }
 }
