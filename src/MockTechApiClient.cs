@@ -184,13 +184,13 @@ public sealed partial class MockTechApiClient : ITechApiClient
     private decimal ClockUser(int userId, bool clockIn)
     {
         var open = timecards.FindIndex(card => card.UserId == userId && card.Out is null);
+        if (clockIn && open < 0)
+        {
+            timecards.Add((NextId(), userId, DateTime.Now, null));
+        }
+
         if (clockIn || open < 0)
         {
-            if (clockIn && open < 0)
-            {
-                timecards.Add((NextId(), userId, DateTime.Now, null));
-            }
-
             return 0m;
         }
 
