@@ -285,63 +285,327 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
     private void AddSupportOverlays()
     {
-        AddOverlay(Overlay(RemoteScreenshotConsentOverlayRoot));
-        AddOverlay(Overlay(OneScreenStyleOverlayRoot, OneScreenStylePitProButton));
+        AddOverlay(ShownBy(Overlay(RemoteScreenshotConsentOverlayRoot,
+            new TextBlock { Text = "Support asks for a screenshot of this screen" },
+            BoundText(nameof(RemoteScreenshotRequesterName)),
+            BoundText(nameof(RemoteScreenshotDeviceName)),
+            BoundText(nameof(RemoteScreenshotStationName)),
+            BoundText(nameof(RemoteScreenshotMessage)),
+            CommandButton("Allow", nameof(RemoteScreenshotApproveCommand)),
+            CommandButton("Deny", nameof(RemoteScreenshotDenyCommand))), nameof(RemoteScreenshotConsentVisibility)));
+        AddOverlay(ShownBy(Overlay(OneScreenStyleOverlayRoot,
+            new TextBlock { Text = "Choose the one-screen style" },
+            BoundTo(Labelled("Standard", OneScreenStylePitProButton), ButtonBase.CommandProperty, nameof(OneScreenStyleSyviDexCommand)),
+            CommandButton("Preview", nameof(OneScreenStyleAutoDataCommand)),
+            CommandButton("Cancel", nameof(OneScreenStyleCancelCommand))), nameof(OneScreenStyleOverlayVisibility)));
     }
 
     private void AddAutoDataOverlays()
     {
+        // No property shows the legacy layout; AutoDataOneScreenPreviewVisibility shows the
+        // preview below.
         AddOverlay(Overlay(AutoDataPreviewLegacyRoot));
+
+        // The handler voids the sale on "Current sale" and turns the choice back to the first item.
+        var voidDropDown = CreateComboBox(this.AutoDataPreviewVoidDropDown_SelectionChanged);
+        voidDropDown.Items.Add(new ComboBoxItem { Content = "Void" });
+        voidDropDown.Items.Add(new ComboBoxItem { Content = "Current sale" });
+        voidDropDown.SelectedIndex = 0;
+
+        var bays = new WrapPanel();
+        var bayTexts = new[]
+        {
+            nameof(AutoDataPreviewBay1DisplayText), nameof(AutoDataPreviewBay2DisplayText), nameof(AutoDataPreviewBay3DisplayText),
+            nameof(AutoDataPreviewBay4DisplayText), nameof(AutoDataPreviewBay5DisplayText), nameof(AutoDataPreviewBay6DisplayText),
+            nameof(AutoDataPreviewBay7DisplayText), nameof(AutoDataPreviewBay8DisplayText), nameof(AutoDataPreviewBay9DisplayText),
+            nameof(AutoDataPreviewBay10DisplayText), nameof(AutoDataPreviewBay11DisplayText), nameof(AutoDataPreviewBay12DisplayText),
+            nameof(AutoDataPreviewBay13DisplayText), nameof(AutoDataPreviewBay14DisplayText), nameof(AutoDataPreviewBay15DisplayText),
+        };
+        for (var bay = 1; bay <= bayTexts.Length; bay++)
+        {
+            var bayButton = BoundTo(CommandButton("", nameof(AutoDataPreviewBayCommand), bay.ToString()), ContentControl.ContentProperty, bayTexts[bay - 1]);
+            // Bays 7 to 15 show only while the extra bays are in use.
+            bays.Children.Add(bay > 6 ? ShownBy(bayButton, nameof(AutoDataPreviewExtraBayVisibility)) : bayButton);
+        }
+
+        var services = new WrapPanel();
+        foreach (var service in new[] { "Oil Change", "Oil Filter", "Air Filter", "Cabin Air Filter", "Wiper Blades", "Fuel Filter", "PCV Valve", "Belt", "Spark Plug / Plug", "Fluids", "Shop Service Fee" })
+        {
+            services.Children.Add(CommandButton(service, nameof(AutoDataPreviewServiceCommand), service));
+        }
+
+        var paymentMethods = new WrapPanel();
+        foreach (var method in new[] { "Cash", "Card", "Fleet", "Check" })
+        {
+            paymentMethods.Children.Add(CommandButton(method, nameof(AutoDataPreviewPaymentMethodCommand), method));
+        }
+
+        var paymentPad = new WrapPanel();
+        foreach (var key in new[] { "1", "2", "3", "4", "5", "6", "7", "8", "9", "0", "00" })
+        {
+            paymentPad.Children.Add(CommandButton(key, nameof(AutoDataPreviewPaymentPadCommand), key));
+        }
+
+        paymentPad.Children.Add(CommandButton("Back", nameof(AutoDataPreviewPaymentPadCommand), "back"));
+        paymentPad.Children.Add(CommandButton("Clear", nameof(AutoDataPreviewPaymentPadCommand), "clear"));
+        paymentPad.Children.Add(CommandButton("Exact", nameof(AutoDataPreviewPaymentPadCommand), "exact"));
 
         // The nested overlays live inside AutoDataPreviewRoot's StackPanel rather than in
         // ShellRoot. They are stacked vertically within it, not layered over the window, and they
         // only show while AutoDataPreviewRoot is visible.
-        AddOverlay(Overlay(AutoDataPreviewRoot,
-            CreateComboBox(this.AutoDataPreviewVoidDropDown_SelectionChanged),
-            Overlay(AutoDataEnhancedServicesOverlayRoot),
-            Overlay(AutoDataLineOverlayRoot),
-            Overlay(AutoDataPaymentOverlayRoot),
-            Overlay(AutoDataTechOverlayRoot),
-            Overlay(AutoDataCustomerOverlayRoot,
-                AutoDataPreviewCustomerSearchBox,
-                AutoDataPreviewCustomerDraftNameBox),
-            Overlay(AutoDataVehicleFinderOverlayRoot,
-                AutoDataPreviewVehicleSearchBox,
-                CreateButton(this.AutoDataPreviewVehicleShowManual_Click),
-                AutoDataPreviewManualVinBox,
-                CreateButton(this.AutoDataPreviewVehicleDecodeVin_Click),
-                CreateVehicleSelectors(),
-                CreateButton(this.AutoDataPreviewVehicleShowSearch_Click),
-                CreateButton(this.AutoDataPreviewVehicleUseManual_Click))));
+        AddOverlay(ShownBy(Overlay(AutoDataPreviewRoot,
+            CommandButton("Back", nameof(AutoDataPreviewBackCommand)),
+            voidDropDown,
+            BoundText(nameof(AutoDataPreviewDateText)),
+            BoundText(nameof(AutoDataPreviewClockText)),
+            bays,
+            BoundText(nameof(AutoDataPreviewActiveBayText)),
+            BoundTo(CommandButton("", nameof(AutoDataPreviewCustomerCommand)), ContentControl.ContentProperty, nameof(AutoDataPreviewCustomerDisplayName)),
+            BoundTo(CommandButton("", nameof(AutoDataPreviewVehicleFinderCommand)), ContentControl.ContentProperty, nameof(AutoDataPreviewCarIdDisplayName)),
+            new TextBlock { Text = "Account" }, BoundInput(nameof(AutoDataPreviewAccountNumber)),
+            new TextBlock { Text = "Phone" }, BoundInput(nameof(AutoDataPreviewPhone)),
+            new TextBlock { Text = "Street" }, BoundInput(nameof(AutoDataPreviewStreet)),
+            new TextBlock { Text = "Zip" }, BoundInput(nameof(AutoDataPreviewZip)),
+            new TextBlock { Text = "VIN" }, BoundInput(nameof(AutoDataPreviewVin)),
+            new TextBlock { Text = "Plate" }, BoundInput(nameof(AutoDataPreviewPlateNumber)),
+            new TextBlock { Text = "Mileage" }, BoundInput(nameof(AutoDataPreviewMileage)),
+            new TextBlock { Text = "Inspect" }, BoundInput(nameof(AutoDataPreviewInspect)),
+            new TextBlock { Text = "Last oil" }, BoundInput(nameof(AutoDataPreviewLastOil)),
+            new TextBlock { Text = "Quantity" }, BoundInput(nameof(AutoDataPreviewQuantity)),
+            new TextBlock { Text = "Last filter" }, BoundInput(nameof(AutoDataPreviewLastFilter)),
+            CommandButton("Techs", nameof(AutoDataPreviewTechsCommand)),
+            BoundText(nameof(AutoDataPreviewUpperTechDisplay)),
+            BoundText(nameof(AutoDataPreviewLowerTechDisplay)),
+            BoundTo(CommandButton("", nameof(AutoDataPreviewEnhancedSelectionsCommand)), ContentControl.ContentProperty, nameof(AutoDataPreviewEnhancedSelectionsText)),
+            ShownBy(BoundTo(BoundTo(ListOf(new ComboBox(), nameof(AutoDataPreviewServiceMenuItems), nameof(AutoDataPreviewServiceMenuOption.Label)),
+                Selector.SelectedItemProperty, nameof(AutoDataPreviewServiceMenuSelection)),
+                ComboBox.IsDropDownOpenProperty, nameof(AutoDataPreviewServicesDropDownOpen)), nameof(AutoDataPreviewServicesComboVisibility)),
+            ShownBy(CommandButton("Services", nameof(AutoDataPreviewEnhancedServicesOpenCommand)), nameof(AutoDataPreviewEnhancedServicesButtonVisibility)),
+            services,
+            ListOf(new ItemsControl(), nameof(AutoDataPreviewInvoiceLines), nameof(AutoDataPreviewInvoiceLine.Product), nameof(AutoDataPreviewLineEditCommand)),
+            new TextBlock { Text = "Manage line" },
+            ListOf(new ItemsControl(), nameof(AutoDataPreviewInvoiceLines), nameof(AutoDataPreviewInvoiceLine.LineNumber), nameof(AutoDataPreviewLineManageCommand)),
+            new TextBlock { Text = "Discount" }, BoundInput(nameof(AutoDataPreviewDiscountText)),
+            CommandButton("$", nameof(AutoDataPreviewDiscountModeCommand), "$"),
+            CommandButton("%", nameof(AutoDataPreviewDiscountModeCommand), "%"),
+            new TextBlock { Text = "Coupon" }, BoundInput(nameof(AutoDataPreviewCouponText)),
+            CommandButton("$", nameof(AutoDataPreviewCouponModeCommand), "$"),
+            CommandButton("%", nameof(AutoDataPreviewCouponModeCommand), "%"),
+            new TextBlock { Text = "Total" }, BoundText(nameof(AutoDataPreviewInvoiceTotalText)),
+            CommandButton("Pay", nameof(AutoDataPreviewPaymentCommand)),
+            ShownBy(Overlay(AutoDataEnhancedServicesOverlayRoot,
+                BoundText(nameof(AutoDataPreviewEnhancedServicesTitle)),
+                BoundText(nameof(AutoDataPreviewEnhancedServicesSubtitle)),
+                ListOf(new ItemsControl(), nameof(AutoDataPreviewEnhancedServiceItems), nameof(AutoDataPreviewServiceMenuOption.Label), nameof(AutoDataPreviewEnhancedServiceCommand)),
+                CommandButton("Close", nameof(AutoDataPreviewEnhancedServicesCloseCommand))), nameof(AutoDataEnhancedServicesOverlayVisibility)),
+            ShownBy(Overlay(AutoDataLineOverlayRoot,
+                BoundText(nameof(AutoDataPreviewLineOverlayTitle)),
+                BoundText(nameof(AutoDataPreviewLineOverlayProduct)),
+                new TextBlock { Text = "Quantity" }, BoundInput(nameof(AutoDataPreviewLineQuantityText)),
+                new TextBlock { Text = "Price" }, BoundInput(nameof(AutoDataPreviewLinePriceText)),
+                BoundTo(CommandButton("", nameof(AutoDataPreviewLineTaxableCommand)), ContentControl.ContentProperty, nameof(AutoDataPreviewLineTaxableText)),
+                CommandButton("Delete", nameof(AutoDataPreviewLineDeleteCommand)),
+                CommandButton("Cancel", nameof(AutoDataPreviewLineCancelCommand)),
+                CommandButton("Save", nameof(AutoDataPreviewLineSaveCommand))), nameof(AutoDataLineOverlayVisibility)),
+            ShownBy(Overlay(AutoDataPaymentOverlayRoot,
+                new TextBlock { Text = "Due" }, BoundText(nameof(AutoDataPreviewPaymentDueText)),
+                new TextBlock { Text = "Tendered" }, BoundText(nameof(AutoDataPreviewPaymentTenderedText)),
+                new TextBlock { Text = "Remaining" }, BoundText(nameof(AutoDataPreviewPaymentRemainingText)),
+                new TextBlock { Text = "Change" }, BoundText(nameof(AutoDataPreviewPaymentChangeText)),
+                BoundText(nameof(AutoDataPreviewPaymentMethodText)),
+                paymentMethods,
+                BoundInput(nameof(AutoDataPreviewPaymentEntryText)),
+                paymentPad,
+                BoundText(nameof(AutoDataPreviewPaymentStatusText)),
+                BoundTo(CommandButton("", nameof(AutoDataPreviewPaymentCompleteCommand)), ContentControl.ContentProperty, nameof(AutoDataPreviewPaymentActionText)),
+                CommandButton("Cancel", nameof(AutoDataPreviewPaymentCancelCommand))), nameof(AutoDataPaymentOverlayVisibility)),
+            ShownBy(Overlay(AutoDataTechOverlayRoot,
+                BoundText(nameof(AutoDataPreviewTechMessage)),
+                new TextBlock { Text = "Upper" }, BoundText(nameof(AutoDataPreviewUpperTechDisplay)),
+                CardList(nameof(AutoDataPreviewUpperTechCards), nameof(AutoDataPreviewUpperTechCommand)),
+                new TextBlock { Text = "Lower" }, BoundText(nameof(AutoDataPreviewLowerTechDisplay)),
+                CardList(nameof(AutoDataPreviewLowerTechCards), nameof(AutoDataPreviewLowerTechCommand)),
+                CommandButton("Clear", nameof(AutoDataPreviewTechClearCommand)),
+                CommandButton("Done", nameof(AutoDataPreviewTechDoneCommand))), nameof(AutoDataTechOverlayVisibility)),
+            ShownBy(Overlay(AutoDataCustomerOverlayRoot,
+                BoundText(nameof(AutoDataPreviewCustomerOverlayTitle)),
+                BoundText(nameof(AutoDataPreviewCustomerOverlaySubtitle)),
+                ShownBy(Fill(new Border(),
+                    BoundInput(AutoDataPreviewCustomerSearchBox, nameof(AutoDataPreviewCustomerSearchText)),
+                    CommandButton("Search", nameof(AutoDataPreviewCustomerSearchCommand)),
+                    ShownBy(new TextBlock { Text = "Searching..." }, nameof(AutoDataPreviewCustomerSearchSpinnerVisibility)),
+                    BoundText(nameof(AutoDataPreviewCustomerSearchMessage)),
+                    BoundTo(ListOf(new ListBox(), nameof(AutoDataPreviewCustomerResults), nameof(CustomerSummary.DisplayName)), Selector.SelectedItemProperty, nameof(AutoDataPreviewCustomerSelection)),
+                    CommandButton("Choose", nameof(AutoDataPreviewCustomerSelectCommand)),
+                    CommandButton("Add New Customer", nameof(AutoDataPreviewCustomerAddCommand)),
+                    CommandButton("Walk-in", nameof(AutoDataPreviewCustomerWalkInCommand))), nameof(AutoDataPreviewCustomerSearchStepVisibility)),
+                ShownBy(Fill(new Border(),
+                    BoundText(nameof(AutoDataPreviewCustomerEditCaption)),
+                    new TextBlock { Text = "Name" }, BoundInput(AutoDataPreviewCustomerDraftNameBox, nameof(AutoDataPreviewCustomerDraftName)),
+                    new TextBlock { Text = "Account" }, BoundInput(nameof(AutoDataPreviewCustomerDraftAccountNumber)),
+                    new TextBlock { Text = "Street" }, BoundInput(nameof(AutoDataPreviewCustomerDraftStreet)),
+                    new TextBlock { Text = "Zip" }, BoundInput(nameof(AutoDataPreviewCustomerDraftZip)),
+                    new TextBlock { Text = "Phone" }, BoundInput(nameof(AutoDataPreviewCustomerDraftPhone)),
+                    CommandButton("Back", nameof(AutoDataPreviewCustomerBackCommand)),
+                    CommandButton("Use Customer", nameof(AutoDataPreviewCustomerSaveCommand))), nameof(AutoDataPreviewCustomerEditStepVisibility)),
+                CommandButton("Cancel", nameof(AutoDataPreviewCustomerCancelCommand))), nameof(AutoDataCustomerOverlayVisibility)),
+            ShownBy(Overlay(AutoDataVehicleFinderOverlayRoot,
+                BoundText(nameof(AutoDataPreviewVehicleFinderTitle)),
+                BoundText(nameof(AutoDataPreviewVehicleFinderSubtitle)),
+                ShownBy(Fill(new Border(),
+                    BoundInput(AutoDataPreviewVehicleSearchBox, nameof(AutoDataPreviewVehicleSearchText)),
+                    CommandButton("Search", nameof(AutoDataPreviewVehicleSearchCommand)),
+                    ShownBy(new TextBlock { Text = "Searching..." }, nameof(AutoDataPreviewVehicleSearchSpinnerVisibility)),
+                    BoundText(nameof(AutoDataPreviewVehicleSearchMessage)),
+                    BoundTo(ListOf(new ListBox(), nameof(AutoDataPreviewVehicleResults), nameof(VehicleSummary.DisplayName)), Selector.SelectedItemProperty, nameof(AutoDataPreviewVehicleSelection)),
+                    CommandButton("Choose", nameof(AutoDataPreviewVehicleSelectCommand)),
+                    Labelled("Create Vehicle", CreateButton(this.AutoDataPreviewVehicleShowManual_Click))), nameof(AutoDataPreviewVehicleSearchVisibility)),
+                ShownBy(Fill(new Border(),
+                    new TextBlock { Text = "VIN" }, BoundInput(AutoDataPreviewManualVinBox, nameof(OneScreenManualVinText)),
+                    Labelled("Decode VIN", CreateButton(this.AutoDataPreviewVehicleDecodeVin_Click)),
+                    new TextBlock { Text = "Plate" }, BoundInput(nameof(OneScreenManualPlateText)),
+                    BoundText(nameof(OneScreenManualDecodeMessage)),
+                    CreateVehicleSelectors(),
+                    Labelled("Back to Search", CreateButton(this.AutoDataPreviewVehicleShowSearch_Click)),
+                    Labelled("Use Vehicle", CreateButton(this.AutoDataPreviewVehicleUseManual_Click))), nameof(AutoDataPreviewVehicleManualVisibility)),
+                CommandButton("Cancel", nameof(AutoDataPreviewVehicleCancelCommand))), nameof(AutoDataVehicleFinderOverlayVisibility))),
+            nameof(AutoDataOneScreenPreviewVisibility)));
 
-        var feedbackThreads = new ListBox();
+        // A refill of the list re-raises the selection, which the handler tells apart; a two-way
+        // SelectedItem would set the thread before the handler could load it.
+        var feedbackThreads = ListOf(new ListBox(), nameof(FeedbackThreads), nameof(FeedbackThreadSummary.Subject));
         feedbackThreads.SelectionChanged += FeedbackThreadSelectionChanged;
-        AddOverlay(Overlay(FeedbackOverlayRoot,
-            CreateButton(FeedbackRefresh_Click),
-            CreateButton(FeedbackCancel_Click),
-            CreateButton(FeedbackNewThread_Click),
-            CreateButton(RemoteSupportRequest_Click),
-            CreateButton(RemoteSupportStop_Click),
+        FeedbackMessageScrollViewer.Content = ListOf(new ItemsControl(), nameof(FeedbackMessages), nameof(FeedbackMessage.Body));
+        AddOverlay(ShownBy(Overlay(FeedbackOverlayRoot,
+            BoundText(nameof(FeedbackLinkText)),
+            Labelled("Refresh", CreateButton(FeedbackRefresh_Click)),
+            Labelled("Close", CreateButton(FeedbackCancel_Click)),
+            Labelled("New Conversation", CreateButton(FeedbackNewThread_Click)),
+            BoundTo(BoundTo(CreateButton(RemoteSupportRequest_Click), ContentControl.ContentProperty, nameof(RemoteSupportButtonText)), UIElement.IsEnabledProperty, nameof(RemoteSupportCanRequest)),
+            ShownBy(Fill(new Border(),
+                BoundText(nameof(RemoteSupportStatusTitle)),
+                BoundText(nameof(RemoteSupportStatusMessage)),
+                ShownBy(BoundText(nameof(RemoteSupportAgentName)), nameof(RemoteSupportSharingVisibility)),
+                BoundText(nameof(RemoteSupportCountdownText)),
+                Labelled("Stop Remote Support", CreateButton(RemoteSupportStop_Click))), nameof(RemoteSupportPanelVisibility)),
             feedbackThreads,
-            FeedbackMessageScrollViewer,
-            CreateButton(FeedbackSubmit_Click)));
+            BoundText(nameof(FeedbackConversationTitle)),
+            BoundText(nameof(FeedbackConversationMeta)),
+            ShownBy(FeedbackMessageScrollViewer, nameof(FeedbackMessagesVisibility)),
+            ShownBy(Fill(new Border(),
+                new TextBlock { Text = "Subject" }, BoundInput(nameof(FeedbackSubject)),
+                new TextBlock { Text = "Category" },
+                BoundTo(ListOf(new ComboBox(), nameof(FeedbackCategories), ""), Selector.SelectedItemProperty, nameof(FeedbackCategory))), nameof(FeedbackNewConversationVisibility)),
+            BoundInput(new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap }, nameof(FeedbackText)),
+            BoundText(nameof(FeedbackStatusMessage)),
+            BoundTo(BoundTo(CreateButton(FeedbackSubmit_Click), ContentControl.ContentProperty, nameof(FeedbackSendText)), UIElement.IsEnabledProperty, nameof(FeedbackCanSend))), nameof(FeedbackVisibility)));
 
-        AddOverlay(Overlay(SyncConflictOverlayRoot,
-            CreateButton(this.SyncConflictCancel_Click),
-            CreateButton(SyncConflictDiscard_Click),
-            CreateButton(SyncConflictRetry_Click)));
+        AddOverlay(ShownBy(Overlay(SyncConflictOverlayRoot,
+            BoundText(nameof(SyncConflictTitle)),
+            BoundText(nameof(SyncConflictMessage)),
+            BoundText(nameof(SyncConflictPayload)),
+            new TextBlock { Text = "Note" }, BoundInput(nameof(SyncConflictNote)),
+            Labelled("Cancel", CreateButton(this.SyncConflictCancel_Click)),
+            Labelled("Discard", CreateButton(SyncConflictDiscard_Click)),
+            Labelled("Retry", CreateButton(SyncConflictRetry_Click))), nameof(SyncConflictVisibility)));
     }
 
     private void AddOrderAndStickerOverlays()
     {
-        AddOverlay(Overlay(OpenOrderActionOverlayRoot, OpenOrderActionOpenButton));
-        AddOverlay(Overlay(StartNewOverlayRoot));
-        AddOverlay(Overlay(StickerIntervalOverlayRoot, StickerCustomMilesBox));
-        AddOverlay(Overlay(CustomStickerOverlayRoot));
-        AddOverlay(Overlay(PrintProfileOverlayRoot));
-        AddOverlay(Overlay(EnhancedStickerDesignerOverlayRoot,
-            StickerContentTemplateBox,
-            EnhancedStickerPreviewText));
+        AddOverlay(ShownBy(Overlay(OpenOrderActionOverlayRoot,
+            BoundText(nameof(OpenOrderActionOrderNumber)),
+            BoundText(nameof(OpenOrderActionIdentity)),
+            BoundText(nameof(OpenOrderActionMeta)),
+            BoundTo(Labelled("Open", OpenOrderActionOpenButton), ButtonBase.CommandProperty, nameof(OpenOrderActionOpenCommand)),
+            CommandButton("Delete", nameof(OpenOrderActionDeleteCommand)),
+            CommandButton("Close", nameof(OpenOrderActionCloseCommand))), nameof(OpenOrderActionOverlayVisibility)));
+        AddOverlay(ShownBy(Overlay(StartNewOverlayRoot,
+            new TextBlock { Text = "Start New" },
+            CommandButton("Keep Current Order", nameof(StartNewKeepCommand)),
+            CommandButton("Delete Current Order", nameof(StartNewDeleteCommand)),
+            CommandButton("Cancel", nameof(StartNewCancelCommand))), nameof(StartNewOverlayVisibility)));
+        AddOverlay(ShownBy(Overlay(StickerIntervalOverlayRoot,
+            new TextBlock { Text = "Sticker interval" },
+            CommandButton("3,000 miles", nameof(StickerIntervalCommand), "3000"),
+            CommandButton("4,000 miles", nameof(StickerIntervalCommand), "4000"),
+            CommandButton("5,000 miles", nameof(StickerIntervalCommand), "5000"),
+            CommandButton("Custom", nameof(StickerIntervalCommand), "custom"),
+            ShownBy(Fill(new Border(),
+                new TextBlock { Text = "Miles" }, BoundInput(StickerCustomMilesBox, nameof(StickerCustomMilesText)),
+                new TextBlock { Text = "Viscosity" }, BoundInput(nameof(StickerCustomViscosityText)),
+                CommandButton("Print", nameof(StickerPrintCommand))), nameof(StickerCustomMilesVisibility)),
+            CommandButton("Cancel", nameof(StickerCancelCommand))), nameof(StickerIntervalOverlayVisibility)));
+        AddOverlay(ShownBy(Overlay(CustomStickerOverlayRoot,
+            new TextBlock { Text = "Custom sticker" },
+            new TextBlock { Text = "Next mileage" }, BoundInput(nameof(CustomStickerNextMileageText)),
+            new TextBlock { Text = "Due date" }, BoundInput(nameof(CustomStickerDueDateText)),
+            new TextBlock { Text = "Oil" },
+            BoundTo(ListOf(new ComboBox { IsEditable = true }, nameof(CustomStickerOilOptions), ""), ComboBox.TextProperty, nameof(CustomStickerOilText)),
+            new TextBlock { Text = "Filter" }, BoundInput(nameof(CustomStickerFilterText)),
+            new TextBlock { Text = "Year" }, BoundInput(nameof(CustomStickerYearText)),
+            new TextBlock { Text = "Make" }, BoundInput(nameof(CustomStickerMakeText)),
+            new TextBlock { Text = "Model" }, BoundInput(nameof(CustomStickerModelText)),
+            new TextBlock { Text = "Engine" }, BoundInput(nameof(CustomStickerEngineText)),
+            new TextBlock { Text = "Plate" }, BoundInput(nameof(CustomStickerPlateText)),
+            BoundText(nameof(CustomStickerMessage)),
+            CommandButton("Cancel", nameof(CustomStickerCancelCommand)),
+            CommandButton("Print", nameof(CustomStickerPrintCommand))), nameof(CustomStickerOverlayVisibility)));
+        AddOverlay(ShownBy(Overlay(PrintProfileOverlayRoot,
+            BoundText(nameof(PrintProfileEyebrow)),
+            BoundText(nameof(PrintProfileTitle)),
+            BoundText(nameof(PrintProfileSubtitle)),
+            BoundText(nameof(PrintProfileDetectedPrinter)),
+            ShownBy(Fill(new Border(),
+                new TextBlock { Text = "Invoice paper" },
+                BoundTo(ListOf(new ComboBox(), nameof(PrintPaperOptions), ""), Selector.SelectedItemProperty, nameof(InvoicePaperFormatText)),
+                new TextBlock { Text = "Receipt paper" },
+                BoundTo(ListOf(new ComboBox(), nameof(PrintPaperOptions), ""), Selector.SelectedItemProperty, nameof(ReceiptPaperFormatText))), nameof(PrintDocumentProfileVisibility)),
+            ShownBy(Fill(new Border(),
+                new TextBlock { Text = "Label width (in)" }, BoundInput(nameof(StickerWidthText)),
+                new TextBlock { Text = "Label height (in)" }, BoundInput(nameof(StickerHeightText)),
+                new TextBlock { Text = "Gap (in)" }, BoundInput(nameof(StickerGapText)),
+                new TextBlock { Text = "Top margin (in)" }, BoundInput(nameof(StickerContentTopText)),
+                new TextBlock { Text = "Right margin (in)" }, BoundInput(nameof(StickerMarginRightText)),
+                new TextBlock { Text = "Bottom margin (in)" }, BoundInput(nameof(StickerMarginBottomText)),
+                new TextBlock { Text = "Left margin (in)" }, BoundInput(nameof(StickerMarginLeftText)),
+                new TextBlock { Text = "Offset X (in)" }, BoundInput(nameof(StickerOffsetXText)),
+                new TextBlock { Text = "Offset Y (in)" }, BoundInput(nameof(StickerOffsetYText)),
+                new TextBlock { Text = "Font size (pt)" }, BoundInput(nameof(StickerFontSizeText)),
+                BoundTo(new CheckBox { Content = "Bold" }, ToggleButton.IsCheckedProperty, nameof(StickerBold)),
+                BoundTo(new CheckBox { Content = "Preprinted labels" }, ToggleButton.IsCheckedProperty, nameof(StickerPreprinted)),
+                BoundTo(new CheckBox { Content = "Upside down" }, ToggleButton.IsCheckedProperty, nameof(StickerUpsideDown)),
+                CommandButton("Design Sticker", nameof(OpenEnhancedStickerDesignerCommand))), nameof(PrintStickerProfileVisibility)),
+            BoundText(nameof(PrintProfileMessage)),
+            CommandButton("Cancel", nameof(PrintProfileCancelCommand)),
+            CommandButton("Save and Test", nameof(PrintProfileTestCommand)),
+            CommandButton("Save", nameof(PrintProfileSaveCommand))), nameof(PrintProfileOverlayVisibility)));
+
+        var stickerVariables = new WrapPanel();
+        foreach (var variable in new[] { "next_mileage", "next_date", "oil", "filter", "vehicle", "vehicle_compact", "year", "make", "model", "engine", "plate", "vin", "vin_short", "current_mileage", "business", "location", "barcode" })
+        {
+            stickerVariables.Children.Add(CommandButton(variable, nameof(InsertStickerVariableCommand), "{{" + variable + "}}"));
+        }
+
+        // The template has one line per sticker row, and the preview is drawn at the sticker's
+        // own size.
+        StickerContentTemplateBox.AcceptsReturn = true;
+        EnhancedStickerPreviewText.SetBinding(WidthProperty, nameof(StickerPreviewWidth));
+        EnhancedStickerPreviewText.SetBinding(HeightProperty, nameof(StickerPreviewHeight));
+        AddOverlay(ShownBy(Overlay(EnhancedStickerDesignerOverlayRoot,
+            new TextBlock { Text = "Sticker designer" },
+            stickerVariables,
+            BoundInput(StickerContentTemplateBox, nameof(StickerContentTemplate)),
+            CommandButton("Bold", nameof(ApplyStickerSelectionBoldCommand)),
+            new TextBlock { Text = "Section font size (pt)" }, BoundInput(nameof(StickerSectionFontSizeText)),
+            CommandButton("Apply Size", nameof(ApplyStickerSelectionSizeCommand)),
+            new TextBlock { Text = "Character limit" }, BoundInput(nameof(StickerCutCharactersText)),
+            CommandButton("Apply Limit", nameof(ApplyStickerSelectionCutCommand)),
+            BoundTo(new CheckBox { Content = "Fit whole sticker" }, ToggleButton.IsCheckedProperty, nameof(StickerAllowAutoFit)),
+            BoundText(nameof(StickerLayoutMessage)),
+            EnhancedStickerPreviewText,
+            BoundText(nameof(PrintProfileMessage)),
+            CommandButton("Close", nameof(CloseEnhancedStickerDesignerCommand)),
+            CommandButton("Save", nameof(SaveEnhancedStickerDesignerCommand))), nameof(EnhancedStickerDesignerOverlayVisibility)));
     }
 
     private void AddStaffAndPaymentOverlays()
@@ -551,27 +815,105 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
     private void AddSummaryAndStatusOverlays()
     {
-        AddOverlay(Overlay(F1ServiceSummaryOverlayRoot,
-            CreateButton(this.F1ServiceSummaryPrint_Click),
-            CreateButton(this.F1ServiceSummaryClose_Click),
-            CreateButton(this.F1SalesBreakdown_Click),
-            CreateButton(this.F1TotalTransactionsBreakdown_Click),
-            WithClick(F1TransactionBreakdownCloseButton, this.F1TransactionBreakdownClose_Click),
-            CreateButton(this.F1TransactionBreakdownClose_Click)));
+        // The breakdown shows the workflow that the sales and transactions buttons open.
+        var breakdown = Fill(new Border(),
+            BoundText(nameof(F1TransactionBreakdownWorkflow.Kind)),
+            BoundTo(new DataGrid { IsReadOnly = true }, ItemsControl.ItemsSourceProperty, nameof(F1TransactionBreakdownWorkflow.Summary) + "." + nameof(ShiftSummary.PaymentMethods)),
+            Labelled("✕", WithClick(F1TransactionBreakdownCloseButton, this.F1TransactionBreakdownClose_Click)),
+            Labelled("Back", CreateButton(this.F1TransactionBreakdownClose_Click)));
+        breakdown.SetBinding(DataContextProperty, nameof(F1TransactionBreakdownScreen));
+        breakdown.SetBinding(VisibilityProperty, new Binding(nameof(F1TransactionBreakdownWorkflow.IsOpen)) { Converter = new BooleanToVisibilityConverter() });
+        AddOverlay(ShownBy(Overlay(F1ServiceSummaryOverlayRoot,
+            BoundText(nameof(F1DayStoreText)),
+            BoundText(nameof(F1DayStatusText)),
+            new TextBlock { Text = "Drawer cash" }, BoundText(nameof(F1DrawerCashText)),
+            new TextBlock { Text = "Vehicles served" }, BoundText(nameof(F1ServedVehiclesText)),
+            new TextBlock { Text = "Oil changes" }, BoundText(nameof(F1OilChangesText)),
+            new TextBlock { Text = "Open orders" }, BoundText(nameof(F1OpenOrdersText)),
+            new TextBlock { Text = "Average ticket" }, BoundText(nameof(F1AverageTicketText)),
+            new TextBlock { Text = "Average check-in to checkout" }, BoundText(nameof(F1AverageCheckInCheckoutText)),
+            new TextBlock { Text = "Last checked out" }, BoundText(nameof(F1LastCheckedOutVehicleText)),
+            new TextBlock { Text = "In service now" }, BoundText(nameof(F1CurrentInServiceVehicleText)),
+            Labelled("Print", CreateButton(this.F1ServiceSummaryPrint_Click)),
+            Labelled("Close", CreateButton(this.F1ServiceSummaryClose_Click)),
+            new TextBlock { Text = "Sales" },
+            BoundTo(CreateButton(this.F1SalesBreakdown_Click), ContentControl.ContentProperty, nameof(F1SalesTotalText)),
+            new TextBlock { Text = "Total transactions" },
+            BoundTo(CreateButton(this.F1TotalTransactionsBreakdown_Click), ContentControl.ContentProperty, nameof(F1TotalTransactionsText)),
+            breakdown), nameof(F1ServiceSummaryVisibility)));
 
+        // The fleet payment view binds to its workflow; its own Visibility follows the window.
+        FleetPaymentOverlayRoot.SetBinding(DataContextProperty, nameof(FleetPaymentScreen));
+        FleetPaymentOverlayRoot.SetBinding(VisibilityProperty, new Binding(nameof(FleetPaymentVisibility)) { Source = this });
+        FleetPaymentOverlayRoot.CancelRequested += (_, _) => CloseFleetAccountPayment();
+        FleetPaymentOverlayRoot.SubmitRequested += async (_, _) => await this.SaveFleetAccountPaymentAsync();
         AddOverlay(FleetPaymentOverlayRoot);
+        // The photo view binds its own Visibility to OrderPhotoOverlayVisibility.
         AddOverlay(OrderPhotoOverlayRoot);
-        AddOverlay(RewardsOverlayRoot);
-        AddOverlay(RewardStatementPromptOverlayRoot);
+        AddOverlay(ShownBy(RewardsOverlayRoot, nameof(RewardsOverlayVisibility)));
+        AddOverlay(ShownBy(RewardStatementPromptOverlayRoot, nameof(RewardStatementPromptVisibility)));
+
+        // The broadcast code fills the fallback text and puts the HTML view in the host, which
+        // needs a height of its own inside the overlay's StackPanel.
+        StationBroadcastHtmlHost.MinHeight = 240;
+        AddOverlay(ShownBy(Overlay(new Border(),
+            BoundText(nameof(StationBroadcastTitle)),
+            StationBroadcastFallbackText,
+            StationBroadcastHtmlHost,
+            BoundTo(CreateButton((_, _) => ExecuteCloseBroadcast(null)), ContentControl.ContentProperty, nameof(StationBroadcastCloseText))), nameof(StationBroadcastOverlayVisibility)));
 
         // This Border is not kept in a field, so it can only be reached by walking ShellRoot's
-        // children or from its own buttons' handlers.
-        AddOverlay(Overlay(new Border(),
-            CreateButton(BarcodeScannerOverlayClose_Click),
-            CreateButton(BarcodeScannerOverlayClose_Click)));
+        // children or from its own buttons' handlers. It holds the invalid-scan warning and the
+        // scanned VIN progress, each shown by its own property; with both collapsed the Border,
+        // which has no background, takes no input.
+        AddOverlay(Fill(new Border(),
+            ShownBy(Fill(new Border(),
+                new TextBlock { Text = "The scanned barcode is not a VIN" },
+                BoundText(nameof(InvalidBarcodeScannedValue)),
+                Labelled("Close", CreateButton(BarcodeScannerOverlayClose_Click))), nameof(InvalidBarcodeScanOverlayVisibility)),
+            ShownBy(Fill(new Border(),
+                BoundText(nameof(ScannedVinWorkflowVin)),
+                BoundText(nameof(ScannedVinWorkflowMessage)),
+                ShownBy(new TextBlock { Text = "Working..." }, nameof(ScannedVinWorkflowProgressVisibility)),
+                ShownBy(Labelled("Close", CreateButton(BarcodeScannerOverlayClose_Click)), nameof(ScannedVinWorkflowErrorVisibility))), nameof(ScannedVinWorkflowOverlayVisibility))));
 
-        AddOverlay(Overlay(VehicleFitmentLoadingOverlayRoot));
-        AddOverlay(BusyOverlayRoot);
+        AddOverlay(ShownBy(Overlay(VehicleFitmentLoadingOverlayRoot,
+            new TextBlock { Text = "Loading vehicle fitment..." }), nameof(VehicleFitmentLoadingOverlayVisibility)));
+        BusyOverlayRoot.SetBinding(DataContextProperty, nameof(ApplicationStatusScreen));
+        AddOverlay(ShownBy(BusyOverlayRoot, nameof(ApplicationStatusWorkflow.BusyVisibility)));
+    }
+
+    /// <summary>
+    /// Binds one more property of an element (a button's label, command or enabled state, a check
+    /// box or a selection) to a path of its DataContext, in the property's default binding mode.
+    /// </summary>
+    private static T BoundTo<T>(T element, DependencyProperty property, string path) where T : FrameworkElement
+    {
+        element.SetBinding(property, path);
+        return element;
+    }
+
+    /// <summary>
+    /// Lists a collection of the DataContext by one property of its items; with a command, each
+    /// item is a button that runs the window's command with the item as parameter.
+    /// </summary>
+    private T ListOf<T>(T list, string itemsPath, string displayPath, string? commandPath = null) where T : ItemsControl
+    {
+        if (commandPath is null)
+        {
+            list.DisplayMemberPath = displayPath;
+        }
+        else
+        {
+            var button = new FrameworkElementFactory(typeof(Button));
+            button.SetBinding(ContentControl.ContentProperty, new Binding(displayPath));
+            button.SetBinding(ButtonBase.CommandProperty, new Binding(commandPath) { Source = this });
+            button.SetBinding(ButtonBase.CommandParameterProperty, new Binding());
+            list.ItemTemplate = new DataTemplate { VisualTree = button };
+        }
+
+        list.SetBinding(ItemsControl.ItemsSourceProperty, itemsPath);
+        return list;
     }
 
     /// <summary>
