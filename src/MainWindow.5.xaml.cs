@@ -346,75 +346,399 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
     private void AddStaffAndPaymentOverlays()
     {
-        AddOverlay(Overlay(StaffSwitchOverlayRoot, StaffSwitchPinPasswordBox));
-        AddOverlay(Overlay(LoginBlockOverlayRoot));
-        AddOverlay(Overlay(FirstSetupTechOverlayRoot));
-        AddOverlay(Overlay(SettingsPinOverlayRoot, CashDrawerReasonTextBox, SettingsPinPasswordBox));
-        AddOverlay(Overlay(PaymentOverlayRoot));
-        AddOverlay(Overlay(OrderStaffOverlayRoot));
-        AddOverlay(Overlay(FleetSearchOverlayRoot));
-        AddOverlay(Overlay(ManualCardBrandOverlayRoot));
-        AddOverlay(Overlay(TerminalSelectionOverlayRoot));
-        AddOverlay(Overlay(TerminalProcessingOverlayRoot));
-        AddOverlay(Overlay(PrintProcessingOverlayRoot));
-        AddOverlay(Overlay(PrintErrorOverlayRoot));
-        AddOverlay(Overlay(CustomerInfoOverlayRoot));
+        AddOverlay(ShownBy(Overlay(StaffSwitchOverlayRoot,
+            BoundText(nameof(StaffSwitchTitle)),
+            BoundText(nameof(StaffSwitchMessage)),
+            ClearedWith(BoundSecret(StaffSwitchPinPasswordBox, value => StaffSwitchPinText = value), nameof(StaffSwitchPinText), () => StaffSwitchPinText),
+            Bound(CommandButton("Switch User", nameof(StaffSwitchSubmitCommand)), ContentControl.ContentProperty, nameof(StaffSwitchSubmitText)),
+            ShownBy(CommandButton("Cancel", nameof(StaffSwitchCancelCommand)), nameof(StaffSwitchCancelVisibility))),
+            nameof(StaffSwitchOverlayVisibility)));
+        AddOverlay(ShownBy(Overlay(LoginBlockOverlayRoot,
+            BoundText(nameof(LoginBlockTitle)),
+            BoundText(nameof(LoginBlockMessage)),
+            BoundText(nameof(LoginBlockResolution)),
+            CommandButton("Close", nameof(LoginBlockDismissCommand))),
+            nameof(LoginBlockOverlayVisibility)));
+        AddOverlay(ShownBy(Overlay(FirstSetupTechOverlayRoot,
+            new TextBlock { Text = "Create Technician" },
+            BoundText(nameof(FirstSetupTechMessage)),
+            ShownBy(Fill(new Border(),
+                new TextBlock { Text = "Name" },
+                BoundInput(nameof(FirstSetupTechNameText)),
+                new TextBlock { Text = "4-Digit PIN" },
+                BoundInput(nameof(FirstSetupTechPinText))), nameof(FirstSetupTechFormVisibility)),
+            ShownBy(BoundText(nameof(FirstSetupTechCredentials)), nameof(FirstSetupTechCreatedVisibility)),
+            Bound(CommandButton("Create Technician", nameof(FirstSetupTechPrimaryCommand)), ContentControl.ContentProperty, nameof(FirstSetupTechPrimaryText)),
+            Bound(CommandButton("Cancel", nameof(FirstSetupTechSecondaryCommand)), ContentControl.ContentProperty, nameof(FirstSetupTechSecondaryText))),
+            nameof(FirstSetupTechOverlayVisibility)));
+        AddOverlay(ShownBy(Overlay(SettingsPinOverlayRoot,
+            BoundText(nameof(SettingsPinEyebrow)),
+            BoundText(nameof(SettingsPinTitle)),
+            BoundText(nameof(SettingsPinMessage)),
+            ShownBy(BoundInput(CashDrawerReasonTextBox, nameof(CashDrawerReasonText)), nameof(CashDrawerReasonVisibility)),
+            ClearedWith(BoundSecret(SettingsPinPasswordBox, value => SettingsPinEntryText = value), nameof(SettingsPinEntryText), () => SettingsPinEntryText),
+            Bound(CommandButton("Unlock", nameof(SettingsPinSubmitCommand)), ContentControl.ContentProperty, nameof(SettingsPinSubmitText)),
+            CommandButton("Cancel", nameof(SettingsPinCancelCommand))),
+            nameof(SettingsPinOverlayVisibility)));
+
+        var paymentPad = new WrapPanel();
+        foreach (var key in new[] { "1", "2", "3", "4", "5", "6", "7", "8", "9", ".", "0" })
+        {
+            paymentPad.Children.Add(CommandButton(key, nameof(PaymentPadCommand), "pay-digit-" + key));
+        }
+
+        paymentPad.Children.Add(CommandButton("Backspace", nameof(PaymentPadCommand), "pay-backspace"));
+        paymentPad.Children.Add(CommandButton("Clear", nameof(PaymentPadCommand), "pay-clear"));
+        paymentPad.Children.Add(CommandButton("Exact", nameof(PaymentPadCommand), "pay-exact"));
+        AddOverlay(ShownBy(Overlay(PaymentOverlayRoot,
+            BoundText(nameof(ScreenTitle)),
+            CommandButton("Back", nameof(BackCommand)),
+            CardList(nameof(PaymentMethodCards), nameof(PaymentPadCommand)),
+            BoundText(nameof(PaymentMethodText)),
+            new TextBlock { Text = "Due" },
+            BoundText(nameof(PaymentDueText)),
+            new TextBlock { Text = "Tendered" },
+            BoundText(nameof(PaymentTenderedText)),
+            new TextBlock { Text = "Remaining" },
+            BoundText(nameof(PaymentRemainingText)),
+            new TextBlock { Text = "Change" },
+            BoundText(nameof(PaymentChangeText)),
+            ShownBy(BoundText(nameof(PaymentAppliedText)), nameof(PendingPaymentVisibility)),
+            new TextBlock { Text = "Amount" },
+            BoundText(nameof(PaymentEntryText)),
+            paymentPad,
+            Bound(CommandButton("Complete", nameof(PaymentPadCommand), "pay-complete"), ContentControl.ContentProperty, nameof(PaymentActionText))),
+            nameof(PaymentOverlayVisibility)));
+        AddOverlay(ShownBy(Overlay(OrderStaffOverlayRoot,
+            new TextBlock { Text = "Cashier" },
+            CardList(nameof(CashierStaffCards), nameof(CashierStaffCommand)),
+            new TextBlock { Text = "Pit Technician" },
+            CardList(nameof(PitStaffCards), nameof(PitStaffCommand)),
+            BoundText(nameof(OrderStaffMessage)),
+            CommandButton("Cancel", nameof(OrderStaffCancelCommand)),
+            CommandButton("Continue", nameof(OrderStaffContinueCommand))),
+            nameof(OrderStaffOverlayVisibility)));
+        AddOverlay(ShownBy(Overlay(FleetSearchOverlayRoot,
+            new TextBlock { Text = "Fleet Account" },
+            BoundInput(nameof(FleetSearchOverlayText)),
+            CommandButton("Search", nameof(FleetOverlaySearchCommand)),
+            CardList(nameof(FleetOverlayCards), nameof(CardCommand)),
+            CommandButton("Close", nameof(FleetOverlayCloseCommand))),
+            nameof(FleetSearchOverlayVisibility)));
+        AddOverlay(ShownBy(Overlay(ManualCardBrandOverlayRoot,
+            new TextBlock { Text = "Card Type" },
+            CardList(nameof(ManualCardBrandCards), nameof(CardCommand)),
+            CommandButton("Close", nameof(ManualCardBrandOverlayCloseCommand))),
+            nameof(ManualCardBrandOverlayVisibility)));
+        AddOverlay(ShownBy(Overlay(TerminalSelectionOverlayRoot,
+            new TextBlock { Text = "Card Terminal" },
+            CardList(nameof(TerminalOverlayCards), nameof(CardCommand)),
+            CommandButton("Close", nameof(TerminalOverlayCloseCommand))),
+            nameof(TerminalSelectionOverlayVisibility)));
+        AddOverlay(ShownBy(Overlay(TerminalProcessingOverlayRoot,
+            BoundText(nameof(TerminalProcessingEyebrow)),
+            BoundText(nameof(TerminalProcessingTitle)),
+            BoundText(nameof(TerminalProcessingMessage)),
+            ShownBy(new ProgressBar { IsIndeterminate = true }, nameof(TerminalProcessingAnimationVisibility)),
+            BoundText(nameof(TerminalProcessingCountdownText)),
+            ShownBy(BoundText(nameof(TerminalProcessingFailureText)), nameof(TerminalProcessingFailureVisibility)),
+            ShownBy(BoundText(nameof(TerminalProcessingInstructionText)), nameof(TerminalProcessingInstructionVisibility)),
+            Bound(CommandButton("Cancel", nameof(TerminalPaymentCancelCommand)), UIElement.IsEnabledProperty, nameof(TerminalProcessingCancelEnabled)),
+            ShownBy(Bound(CommandButton("Back to Payment", nameof(TerminalPaymentCancelCommand)), ContentControl.ContentProperty, nameof(TerminalProcessingActionText)), nameof(TerminalProcessingActionVisibility))),
+            nameof(TerminalProcessingOverlayVisibility)));
+        AddOverlay(ShownBy(Overlay(PrintProcessingOverlayRoot,
+            BoundText(nameof(PrintProcessingTitle)),
+            BoundText(nameof(PrintProcessingMessage)),
+            new ProgressBar { IsIndeterminate = true }),
+            nameof(PrintProcessingOverlayVisibility)));
+        AddOverlay(ShownBy(Overlay(PrintErrorOverlayRoot,
+            BoundText(nameof(PrintErrorTitle)),
+            BoundText(nameof(PrintErrorMessage)),
+            CommandButton("Close", nameof(PrintErrorCloseCommand))),
+            nameof(PrintErrorOverlayVisibility)));
+        // The printer status overlay keeps no field, like the barcode scanner overlay.
+        AddOverlay(ShownBy(Overlay(new Border(),
+            BoundText(nameof(PrinterStatusTitle)),
+            BoundText(nameof(PrinterStatusMessage))),
+            nameof(PrinterStatusOverlayVisibility)));
+        AddOverlay(ShownBy(Overlay(CustomerInfoOverlayRoot,
+            BoundText(nameof(CustomerInfoName)),
+            BoundText(nameof(CustomerInfoPhone)),
+            BoundText(nameof(CustomerInfoEmail)),
+            BoundText(nameof(CustomerInfoAddress)),
+            CommandButton("Close", nameof(CloseCustomerInfoCommand))),
+            nameof(CustomerInfoVisibility)));
 
         // The double-click handler goes on the grid as a whole, so it also fires for clicks on
         // headers or empty space, not only on rows.
         SpecHistoryOrdersGrid.MouseDoubleClick += this.SpecHistoryOrdersGrid_MouseDoubleClick;
-        AddOverlay(Overlay(SpecOverlayRoot, SpecHistoryOrdersGrid));
+        SpecHistoryOrdersGrid.IsReadOnly = true;
+        // An order's lines open on double-click; as a column they would only show a type name.
+        SpecHistoryOrdersGrid.AutoGeneratingColumn += (_, e) => e.Cancel = e.PropertyName == nameof(VehicleHistoryOrderRow.Lines);
+        AddOverlay(ShownBy(Overlay(SpecOverlayRoot,
+            BoundText(nameof(SpecModalEyebrow)),
+            BoundText(nameof(SpecModalTitle)),
+            BoundText(nameof(SpecModalSubtitle)),
+            BoundText(nameof(SpecHeaderTitle)),
+            CommandButton("Close", nameof(CloseSpecCommand)),
+            ShownBy(CardList(nameof(CurrentSpecCards), nameof(CardCommand)), nameof(SpecCardsVisibility)),
+            ShownBy(new ProgressBar { IsIndeterminate = true }, nameof(SpecDetailLoadingVisibility)),
+            ShownBy(Fill(new Border(),
+                BoundText(nameof(SpecContentEyebrow)),
+                BoundText(nameof(SpecContentTitle)),
+                BoundText(nameof(SpecDetailTitle)),
+                BoundText(nameof(SpecDetailSubtitle)),
+                ShownBy(Bound(new Image(), Image.SourceProperty, nameof(SpecImageSource)), nameof(SpecImageVisibility)),
+                ShownBy(Bound(new DataGrid { IsReadOnly = true }, ItemsControl.ItemsSourceProperty, nameof(SpecDetailRows)), nameof(SpecRowsVisibility)),
+                ShownBy(BoundText(nameof(SpecContentSubtitle)), nameof(SpecTextVisibility))), nameof(SpecDetailContentVisibility)),
+            ShownBy(Fill(new Border(),
+                BoundText(nameof(SpecHistoryModeTitle)),
+                BoundText(nameof(SpecHistoryModeSubtitle)),
+                ShownBy(Fill(new Border(),
+                    CommandButton("View All Items", nameof(SpecHistoryViewAllItemsCommand)),
+                    CommandButton("Filter", nameof(SpecHistoryFilterOrdersCommand))), nameof(SpecHistoryOrderToolbarVisibility)),
+                ShownBy(Fill(new Border(),
+                    Bound(Bound(new ComboBox(), ItemsControl.ItemsSourceProperty, nameof(SpecHistoryFilterCategories)), Selector.SelectedItemProperty, nameof(SelectedSpecHistoryFilterCategory)),
+                    Bound(Bound(new ComboBox(), ItemsControl.ItemsSourceProperty, nameof(SpecHistoryFilterItems)), Selector.SelectedItemProperty, nameof(SelectedSpecHistoryFilterItem)),
+                    CommandButton("Clear Filter", nameof(SpecHistoryClearFilterCommand))), nameof(SpecHistoryFilterPanelVisibility)),
+                ShownBy(Bound(SpecHistoryOrdersGrid, ItemsControl.ItemsSourceProperty, nameof(SpecHistoryOrderRows)), nameof(SpecHistoryOrdersVisibility)),
+                ShownBy(CommandButton("Back", nameof(SpecHistoryBackCommand)), nameof(SpecHistoryBackVisibility)),
+                ShownBy(Bound(new DataGrid { IsReadOnly = true }, ItemsControl.ItemsSourceProperty, nameof(SpecHistoryRows)), nameof(SpecHistoryLinesVisibility))), nameof(SpecHistoryVisibility))),
+            nameof(SpecDetailVisibility)));
     }
 
     private void AddInvoiceOverlays()
     {
-        AddOverlay(Overlay(InvoiceEditOverlayRoot,
-            InvoiceEditPriceBox,
-            CreateButton(this.InvoiceEditCancel_Click),
-            CreateButton(this.InvoiceEditDelete_Click),
-            CreateButton(this.InvoiceEditSave_Click)));
+        AddOverlay(ShownBy(Overlay(InvoiceEditOverlayRoot,
+            BoundText(nameof(InvoiceEditTitle)),
+            new TextBlock { Text = "Quantity" },
+            Bound(BoundInput(nameof(InvoiceEditQtyText)), TextBoxBase.IsReadOnlyProperty, nameof(InvoiceEditQuantityReadOnly)),
+            ShownBy(Fill(new Border(),
+                new TextBlock { Text = "Unit Price" },
+                Bound(BoundInput(InvoiceEditPriceBox, nameof(InvoiceEditPriceText)), TextBoxBase.IsReadOnlyProperty, nameof(InvoiceEditPriceReadOnly))), nameof(InvoiceEditStraightVisibility)),
+            ShownBy(Fill(new Border(),
+                new TextBlock { Text = "Base Quarts" },
+                BoundInput(nameof(InvoiceEditBaseQtyText)),
+                new TextBlock { Text = "Base Price" },
+                BoundInput(nameof(InvoiceEditBasePriceText)),
+                new TextBlock { Text = "Extra Quart Price" },
+                BoundInput(nameof(InvoiceEditExtraPriceText))), nameof(InvoiceEditMetricVisibility)),
+            ShownBy(CommandButton("Unlock Price", nameof(InvoiceEditPriceUnlockCommand)), nameof(InvoiceEditPriceLockVisibility)),
+            ShownBy(new TextBlock { Text = "Price unlocked for this invoice" }, nameof(InvoiceEditPriceOverrideActiveVisibility)),
+            Bound(new CheckBox { Content = "Taxable" }, ToggleButton.IsCheckedProperty, nameof(InvoiceEditTaxable)),
+            Labelled("Cancel", CreateButton(this.InvoiceEditCancel_Click)),
+            Labelled("Delete", CreateButton(this.InvoiceEditDelete_Click)),
+            Labelled("Save", CreateButton(this.InvoiceEditSave_Click))),
+            nameof(InvoiceEditVisibility)));
 
-        AddOverlay(Overlay(PaidReceiptNotesOverlayRoot, PaidRecommendationFilterBox, PaidReceiptNotesBox));
-        AddOverlay(Overlay(ReceiptEmailOverlayRoot));
-        AddOverlay(Overlay(ReceiptEmailResultOverlayRoot));
-        AddOverlay(Overlay(ManufacturerRecommendationsOverlayRoot));
-        AddOverlay(Overlay(OilResetOverlayRoot));
-        AddOverlay(Overlay(NotesOverlayRoot));
+        var inspectionRows = Bound(new DataGrid { IsReadOnly = true }, ItemsControl.ItemsSourceProperty, nameof(PaidInspectionRows));
+        var inspectionActions = new WrapPanel();
+        foreach (var (label, command) in new[] { ("Good", nameof(InspectionGoodCommand)), ("Needs Attention", nameof(InspectionAttentionCommand)), ("Not Applicable", nameof(InspectionNotApplicableCommand)) })
+        {
+            // Each outcome applies to the row selected in the checklist.
+            var button = CommandButton(label, command);
+            button.SetBinding(ButtonBase.CommandParameterProperty, new Binding(nameof(DataGrid.SelectedItem)) { Source = inspectionRows });
+            inspectionActions.Children.Add(button);
+        }
 
-        AddOverlay(Overlay(CreateProductOverlayRoot,
-            CreateProductPartNumberBox,
-            CreateButton(this.CreateProductCancel_Click),
-            CreateButton(this.CreateProductSave_Click)));
+        AddOverlay(ShownBy(Overlay(PaidReceiptNotesOverlayRoot,
+            BoundText(nameof(PaidReceiptNotesEyebrow)),
+            BoundText(nameof(PaidReceiptNotesTitle)),
+            ShownBy(Fill(new Border(),
+                inspectionRows,
+                inspectionActions,
+                ShownBy(CommandButton("All Good", nameof(InspectionAllGoodCommand)), nameof(PaidInspectionAllGoodVisibility))), nameof(PaidInspectionVisibility)),
+            ShownBy(Fill(new Border(),
+                new TextBlock { Text = "Recommendations" },
+                BoundInput(PaidRecommendationFilterBox, nameof(PaidRecommendationFilterText)),
+                Bound(new DataGrid(), ItemsControl.ItemsSourceProperty, nameof(FilteredPaidRecommendationRows)),
+                ShownBy(new TextBlock { Text = "No matches" }, nameof(PaidRecommendationNoMatchesVisibility))), nameof(PaidRecommendationsVisibility)),
+            new TextBlock { Text = "Receipt Notes" },
+            BoundInput(PaidReceiptNotesBox, nameof(PaidReceiptNotesText)),
+            new TextBlock { Text = "Private Comments" },
+            BoundInput(nameof(PaidPrivateCommentsText)),
+            BoundText(nameof(PaidReceiptNotesMessage)),
+            Bound(CommandButton("Save & Continue", nameof(SavePaidReceiptNotesCommand)), ContentControl.ContentProperty, nameof(PaidReceiptNotesPrimaryText)),
+            Bound(CommandButton("Skip", nameof(SkipPaidReceiptNotesCommand)), ContentControl.ContentProperty, nameof(PaidReceiptNotesSecondaryText))),
+            nameof(PaidReceiptNotesVisibility)));
+        AddOverlay(ShownBy(Overlay(ReceiptEmailOverlayRoot,
+            new TextBlock { Text = "Email Receipt" },
+            BoundInput(nameof(ReceiptEmailText)),
+            BoundText(nameof(ReceiptEmailMessage)),
+            ShownBy(new ProgressBar { IsIndeterminate = true }, nameof(ReceiptEmailSendingVisibility)),
+            CommandButton("Cancel", nameof(CancelReceiptEmailCommand)),
+            CommandButton("Send", nameof(SendReceiptEmailCommand))),
+            nameof(ReceiptEmailVisibility)));
+        AddOverlay(ShownBy(Overlay(ReceiptEmailResultOverlayRoot,
+            BoundText(nameof(ReceiptEmailResultIcon)),
+            BoundText(nameof(ReceiptEmailResultTitle)),
+            BoundText(nameof(ReceiptEmailResultMessage)),
+            BoundText(nameof(ReceiptEmailResultStatus)),
+            CommandButton("OK", nameof(DismissReceiptEmailResultCommand))),
+            nameof(ReceiptEmailResultVisibility)));
+        AddOverlay(ShownBy(Overlay(ManufacturerRecommendationsOverlayRoot,
+            BoundText(nameof(ManufacturerRecommendationsVehicleText)),
+            ShownBy(BoundText(nameof(ManufacturerRecommendationsStatusText)), nameof(ManufacturerRecommendationsStatusVisibility)),
+            ShownBy(Fill(new Border(),
+                BoundText(nameof(ManufacturerRecommendationsSummaryText)),
+                Bound(new DataGrid { IsReadOnly = true }, ItemsControl.ItemsSourceProperty, nameof(ManufacturerRecommendations))), nameof(ManufacturerRecommendationsListVisibility)),
+            CommandButton("Close", nameof(CloseManufacturerRecommendationsCommand))),
+            nameof(ManufacturerRecommendationsOverlayVisibility)));
+        AddOverlay(ShownBy(Overlay(OilResetOverlayRoot,
+            BoundText(nameof(OilResetTitle)),
+            BoundText(nameof(OilResetVehicle)),
+            BoundText(nameof(OilResetSource)),
+            BoundText(nameof(OilResetProcedure)),
+            ShownBy(BoundText(nameof(OilResetNotes)), nameof(OilResetNotesVisibility)),
+            ShownBy(BoundText(nameof(OilResetWarning)), nameof(OilResetWarningVisibility)),
+            BoundText(nameof(OilResetMessage)),
+            CommandButton("Close", nameof(CloseOilResetCommand))),
+            nameof(OilResetVisibility)));
+        // The paid oil-reset panel sits in a corner of the payment-complete screen, beside its
+        // cards rather than over them, so it is not an overlay and keeps no field.
+        AddOverlay(ShownBy(Fill(new Border { HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom },
+            BoundText(nameof(OilResetTitle)),
+            BoundText(nameof(OilResetVehicle)),
+            BoundText(nameof(OilResetMessage)),
+            CommandButton("Oil Reset", nameof(OpenPaidOilResetCommand)),
+            CommandButton("Dismiss", nameof(DismissPaidOilResetCommand))),
+            nameof(PaidOilResetVisibility)));
+        AddOverlay(ShownBy(Overlay(NotesOverlayRoot,
+            BoundText(nameof(NotesOverlayTitle)),
+            BoundText(nameof(NotesOverlaySubtitle)),
+            CardList(nameof(VehicleNoteCards), nameof(CardCommand)),
+            ShownBy(BoundText(nameof(NotesSelectedDetail)), nameof(NotesSelectedDetailVisibility)),
+            CardList(nameof(NoteTemplateCards), nameof(CardCommand)),
+            BoundInput(nameof(NotesEntryText)),
+            CommandButton("Close", nameof(CloseNotesCommand)),
+            CommandButton("Save", nameof(SaveNotesCommand))),
+            nameof(NotesOverlayVisibility)));
 
-        AddOverlay(Overlay(CreateCustomServiceEntryOverlayRoot,
-            CreateButton(OpenPriceBookIconPicker_Click),
-            CreateCustomServiceEntryNameBox,
-            CreateButton(this.CreateCustomServiceEntryCancel_Click),
-            CreateButton(this.CreateCustomServiceEntrySave_Click)));
+        var createProductBrands = new ComboBox { DisplayMemberPath = nameof(PreferredBrandOption.Name) };
+        AddOverlay(ShownBy(Overlay(CreateProductOverlayRoot,
+            new TextBlock { Text = "Create Product" },
+            BoundText(nameof(CreateProductContextText)),
+            new TextBlock { Text = "Part Number" },
+            BoundInput(CreateProductPartNumberBox, nameof(CreateProductPartNumberText)),
+            new TextBlock { Text = "Description" },
+            BoundInput(nameof(CreateProductDescriptionText)),
+            new TextBlock { Text = "Brand" },
+            Bound(Bound(createProductBrands, ItemsControl.ItemsSourceProperty, nameof(CreateProductBrandOptions)), Selector.SelectedItemProperty, nameof(CreateProductBrandSelection)),
+            new TextBlock { Text = "Price" },
+            BoundInput(nameof(CreateProductPriceText)),
+            BoundText(nameof(CreateProductMessage)),
+            Labelled("Cancel", CreateButton(this.CreateProductCancel_Click)),
+            Bound(Bound(Labelled("Create", CreateButton(this.CreateProductSave_Click)), ContentControl.ContentProperty, nameof(CreateProductSubmitText)), UIElement.IsEnabledProperty, nameof(CreateProductCanSubmit))),
+            nameof(CreateProductVisibility)));
+
+        AddOverlay(ShownBy(Overlay(CreateCustomServiceEntryOverlayRoot,
+            BoundText(nameof(CreateCustomServiceEntryEditorTitle)),
+            BoundText(nameof(CreateCustomServiceEntryContext)),
+            ShownBy(Bound(Bound(new CheckBox { Content = "Category" }, ToggleButton.IsCheckedProperty, nameof(CreateCustomServiceEntryIsParent)), UIElement.IsEnabledProperty, nameof(CreateCustomServiceEntryTypeEnabled)), nameof(CreateCustomServiceEntryTypeSelectorVisibility)),
+            ShownBy(Fill(new Border(),
+                BoundText(nameof(CreateCustomServiceEntryTypeLabel)),
+                BoundText(nameof(CreateCustomServiceEntryTypeDescription))), nameof(CreateCustomServiceEntryTypeSummaryVisibility)),
+            ShownBy(Fill(new Border(),
+                BoundText(nameof(CreateCustomServiceEntryIconName)),
+                Labelled("Choose Icon", CreateButton(OpenPriceBookIconPicker_Click))), nameof(CreateCustomServiceEntryIconVisibility)),
+            new TextBlock { Text = "Name" },
+            BoundInput(CreateCustomServiceEntryNameBox, nameof(CreateCustomServiceEntryNameText)),
+            // The hint reads for both modes; one of the two is shown at a time.
+            ShownBy(BoundText(nameof(CreateCustomServiceEntryNameHint)), nameof(CreateCustomServiceEntryLegacyHintVisibility)),
+            ShownBy(BoundText(nameof(CreateCustomServiceEntryNameHint)), nameof(CreateCustomServiceEntryPriceBookHintVisibility)),
+            ShownBy(Fill(new Border(),
+                new TextBlock { Text = "Price" },
+                Bound(BoundInput(nameof(CreateCustomServiceEntryPriceText)), UIElement.IsEnabledProperty, nameof(CreateCustomServiceEntryPriceEnabled))), nameof(CreateCustomServiceEntryPriceVisibility)),
+            BoundText(nameof(CreateCustomServiceEntryMessage)),
+            Labelled("Cancel", CreateButton(this.CreateCustomServiceEntryCancel_Click)),
+            Bound(Labelled("Create", CreateButton(this.CreateCustomServiceEntrySave_Click)), ContentControl.ContentProperty, nameof(CreateCustomServiceEntrySubmitText))),
+            nameof(CreateCustomServiceEntryVisibility)));
 
         // The picker view is added directly, so it spans both rows like the other overlays and
         // draws above every overlay added before it.
         AddOverlay(PriceBookIconPickerRoot);
 
-        AddOverlay(Overlay(PricePromptOverlayRoot,
-            CreateButton(this.PricePromptMetric_Click),
-            CreateButton(this.PricePromptStraight_Click),
-            PricePromptQtyBox,
-            PricePromptUnitPriceBox,
-            PricePromptBaseQtyBox,
-            PricePromptBasePriceBox,
-            PricePromptExtraPriceBox,
-            PricePromptStockQuantityBox,
-            CreateButton(this.PricePromptCancel_Click),
-            CreateButton(this.PricePromptSave_Click)));
+        AddOverlay(ShownBy(Overlay(PricePromptOverlayRoot,
+            BoundText(nameof(PricePromptEyebrow)),
+            BoundText(nameof(PricePromptTitle)),
+            BoundText(nameof(PricePromptSubtitle)),
+            BoundText(nameof(PricePromptProductText)),
+            ShownBy(Fill(new Border(),
+                Bound(Labelled("Base + Extra", CreateButton(this.PricePromptMetric_Click)), ContentControl.ContentProperty, nameof(PricePromptMetricButtonText)),
+                Bound(Labelled("Straight Per Qt", CreateButton(this.PricePromptStraight_Click)), ContentControl.ContentProperty, nameof(PricePromptStraightButtonText))), nameof(PricePromptOilVisibility)),
+            ShownBy(Fill(new Border(),
+                BoundText(nameof(PricePromptQtyLabel)),
+                BoundInput(PricePromptQtyBox, nameof(PricePromptQtyText)),
+                ShownBy(Fill(new Border(),
+                    BoundText(nameof(PricePromptPriceLabel)),
+                    BoundInput(PricePromptUnitPriceBox, nameof(PricePromptPriceText))), nameof(PricePromptStraightVisibility)),
+                ShownBy(Fill(new Border(),
+                    new TextBlock { Text = "Base Quarts" },
+                    BoundInput(PricePromptBaseQtyBox, nameof(PricePromptBaseQtyText)),
+                    new TextBlock { Text = "Base Price" },
+                    BoundInput(PricePromptBasePriceBox, nameof(PricePromptBasePriceText)),
+                    new TextBlock { Text = "Extra Quart Price" },
+                    BoundInput(PricePromptExtraPriceBox, nameof(PricePromptExtraPriceText))), nameof(PricePromptMetricVisibility)),
+                BoundText(nameof(PricePromptCalculationText))), nameof(PricePromptPricingVisibility)),
+            ShownBy(Fill(new Border(),
+                new TextBlock { Text = "Quantity On Hand" },
+                BoundInput(PricePromptStockQuantityBox, nameof(PricePromptStockQuantityText))), nameof(PricePromptStockVisibility)),
+            ShownBy(Bound(new CheckBox { Content = "Price Locked" }, ToggleButton.IsCheckedProperty, nameof(PricePromptPriceLocked)), nameof(PricePromptStockLockVisibility)),
+            ShownBy(Bound(new CheckBox { Content = "Active" }, ToggleButton.IsCheckedProperty, nameof(PricePromptActive)), nameof(PricePromptActiveVisibility)),
+            Bound(new CheckBox { Content = "Taxable" }, ToggleButton.IsCheckedProperty, nameof(PricePromptTaxable)),
+            Labelled("Cancel", CreateButton(this.PricePromptCancel_Click)),
+            Bound(Labelled("Save", CreateButton(this.PricePromptSave_Click)), ContentControl.ContentProperty, nameof(PricePromptActionText))),
+            nameof(PricePromptVisibility)));
 
-        AddOverlay(Overlay(InvoiceActionsOverlayRoot));
+        AddOverlay(ShownBy(Overlay(InvoiceActionsOverlayRoot,
+            new TextBlock { Text = "Invoice Actions" },
+            BoundText(nameof(InvoiceActionsItemCountText)),
+            BoundText(nameof(InvoiceTaxBulkTitle)),
+            BoundText(nameof(InvoiceTaxBulkDescription)),
+            Bound(CommandButton("Make All Untaxable", nameof(MakeInvoiceUntaxableCommand)), ContentControl.ContentProperty, nameof(InvoiceTaxBulkButtonText)),
+            CommandButton("Close", nameof(CloseInvoiceActionsCommand))),
+            nameof(InvoiceActionsVisibility)));
 
-        AddOverlay(Overlay(CustomInvoiceItemOverlayRoot,
-            CustomInvoiceItemNameBox,
-            CustomInvoiceItemPriceBox,
-            CreateButton(this.CustomInvoiceItemCancel_Click),
-            CreateButton(this.CustomInvoiceItemSave_Click)));
+        AddOverlay(ShownBy(Overlay(CustomInvoiceItemOverlayRoot,
+            new TextBlock { Text = "Custom Item" },
+            BoundText(nameof(CustomInvoiceItemContext)),
+            new TextBlock { Text = "Name" },
+            BoundInput(CustomInvoiceItemNameBox, nameof(CustomInvoiceItemNameText)),
+            new TextBlock { Text = "Quantity" },
+            BoundInput(nameof(CustomInvoiceItemQuantityText)),
+            new TextBlock { Text = "Unit Price" },
+            BoundInput(CustomInvoiceItemPriceBox, nameof(CustomInvoiceItemPriceText)),
+            BoundText(nameof(CustomInvoiceItemTotalText)),
+            BoundText(nameof(CustomInvoiceItemMessage)),
+            Labelled("Cancel", CreateButton(this.CustomInvoiceItemCancel_Click)),
+            Labelled("Add", CreateButton(this.CustomInvoiceItemSave_Click))),
+            nameof(CustomInvoiceItemVisibility)));
+    }
+
+    /// <summary>
+    /// Binds one more property of an element to the DataContext: a label, an enabled or checked
+    /// state, a list or its selection.
+    /// </summary>
+    private static T Bound<T>(T element, DependencyProperty property, string path) where T : FrameworkElement
+    {
+        element.SetBinding(property, path);
+        return element;
+    }
+
+    /// <summary>
+    /// A PasswordBox cannot follow a binding, so when the code empties the property that the box
+    /// feeds (an overlay opening or closing), the box is emptied too.
+    /// </summary>
+    private PasswordBox ClearedWith(PasswordBox box, string propertyName, Func<string> value)
+    {
+        PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == propertyName && value().Length == 0)
+            {
+                box.Clear();
+            }
+        };
+        return box;
     }
 
     private void AddShiftAndUpdateOverlays()

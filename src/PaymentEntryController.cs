@@ -1013,7 +1013,7 @@ internal static partial class PaymentEntryController
     /// </summary>
     internal static async Task OnPaymentPadAsync(this MainWindow __mainWindow, object? parameter)
     {
-        var id = parameter?.ToString() ?? "";
+        var id = (parameter as ActionCard)?.Id ?? parameter?.ToString() ?? "";
         switch (id)
         {
             case "pay-cash":
