@@ -696,6 +696,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             BoundText(nameof(InvoiceTaxBulkTitle)),
             BoundText(nameof(InvoiceTaxBulkDescription)),
             Bound(CommandButton("Make All Untaxable", nameof(MakeInvoiceUntaxableCommand)), ContentControl.ContentProperty, nameof(InvoiceTaxBulkButtonText)),
+            CommandButton("Clear Invoice", nameof(ClearInvoiceCommand)),
             CommandButton("Close", nameof(CloseInvoiceActionsCommand))),
             nameof(InvoiceActionsVisibility)));
 
