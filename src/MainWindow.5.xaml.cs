@@ -371,15 +371,6 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             Bound(CommandButton("Create Technician", nameof(FirstSetupTechPrimaryCommand)), ContentControl.ContentProperty, nameof(FirstSetupTechPrimaryText)),
             Bound(CommandButton("Cancel", nameof(FirstSetupTechSecondaryCommand)), ContentControl.ContentProperty, nameof(FirstSetupTechSecondaryText))),
             nameof(FirstSetupTechOverlayVisibility)));
-        AddOverlay(ShownBy(Overlay(SettingsPinOverlayRoot,
-            BoundText(nameof(SettingsPinEyebrow)),
-            BoundText(nameof(SettingsPinTitle)),
-            BoundText(nameof(SettingsPinMessage)),
-            ShownBy(BoundInput(CashDrawerReasonTextBox, nameof(CashDrawerReasonText)), nameof(CashDrawerReasonVisibility)),
-            ClearedWith(BoundSecret(SettingsPinPasswordBox, value => SettingsPinEntryText = value), nameof(SettingsPinEntryText), () => SettingsPinEntryText),
-            Bound(CommandButton("Unlock", nameof(SettingsPinSubmitCommand)), ContentControl.ContentProperty, nameof(SettingsPinSubmitText)),
-            CommandButton("Cancel", nameof(SettingsPinCancelCommand))),
-            nameof(SettingsPinOverlayVisibility)));
 
         var paymentPad = new WrapPanel();
         foreach (var key in new[] { "1", "2", "3", "4", "5", "6", "7", "8", "9", ".", "0" })
@@ -714,6 +705,18 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             Labelled("Cancel", CreateButton(this.CustomInvoiceItemCancel_Click)),
             Labelled("Add", CreateButton(this.CustomInvoiceItemSave_Click))),
             nameof(CustomInvoiceItemVisibility)));
+
+        // The manager PIN is asked over the open invoice editor (a price override), so it is added
+        // after the invoice overlays to draw above them.
+        AddOverlay(ShownBy(Overlay(SettingsPinOverlayRoot,
+            BoundText(nameof(SettingsPinEyebrow)),
+            BoundText(nameof(SettingsPinTitle)),
+            BoundText(nameof(SettingsPinMessage)),
+            ShownBy(BoundInput(CashDrawerReasonTextBox, nameof(CashDrawerReasonText)), nameof(CashDrawerReasonVisibility)),
+            ClearedWith(BoundSecret(SettingsPinPasswordBox, value => SettingsPinEntryText = value), nameof(SettingsPinEntryText), () => SettingsPinEntryText),
+            Bound(CommandButton("Unlock", nameof(SettingsPinSubmitCommand)), ContentControl.ContentProperty, nameof(SettingsPinSubmitText)),
+            CommandButton("Cancel", nameof(SettingsPinCancelCommand))),
+            nameof(SettingsPinOverlayVisibility)));
     }
 
     /// <summary>
