@@ -867,11 +867,12 @@ public partial class MainWindow
         f1DailySummary?.CurrentInServiceVehicle,
         "No vehicle in service");
 
-    public System.Windows.Visibility CustomerFormVisibility => showCustomerForm
+    // Nothing sets the show flags true, so the screens that fill these forms show them too.
+    public System.Windows.Visibility CustomerFormVisibility => showCustomerForm || currentScreen is "customer-add" or "customer-review"
         ? System.Windows.Visibility.Visible
         : System.Windows.Visibility.Collapsed;
 
-    public System.Windows.Visibility VehicleFormVisibility => showVehicleForm
+    public System.Windows.Visibility VehicleFormVisibility => showVehicleForm || currentScreen == "new-vehicle"
         ? System.Windows.Visibility.Visible
         : System.Windows.Visibility.Collapsed;
 

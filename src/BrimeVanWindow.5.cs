@@ -222,7 +222,7 @@ namespace MelreVo
         }
         public string FirstSetupTechPrimaryText => firstSetupTechCreated ? "Create Another" : "Create Technician";
         public string FirstSetupTechSecondaryText => firstSetupTechCreated ? "Done Adding" : "Cancel";
-        public Visibility PasswordFormVisibility => showPasswordForm ? Visibility.Visible : Visibility.Collapsed;
+        public Visibility PasswordFormVisibility => showPasswordForm || currentScreen is "password-update" or "password-required" or "staff-pin" or "staff-pin-required" ? Visibility.Visible : Visibility.Collapsed;
         /// <summary>
         /// Both "staff-pin" and "staff-pin-required" use the PIN wording; any other screen uses
         /// password wording, with "password-required" getting its own variant.

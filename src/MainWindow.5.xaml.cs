@@ -281,6 +281,126 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     /// </summary>
     private void AddWorkspaceViews()
     {
+        // The banner and the open-order strip take a row of their own above the shared cell, so
+        // they never cover the first row of cards.
+        SharedWorkspaceLayer.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        SharedWorkspaceLayer.RowDefinitions.Add(new RowDefinition());
+        foreach (UIElement child in SharedWorkspaceLayer.Children)
+        {
+            Grid.SetRow(child, 1);
+        }
+
+        var topBar = new StackPanel();
+        topBar.Children.Add(ShownBy(BoundText(nameof(SubscriptionBannerText)), nameof(SubscriptionBannerVisibility)));
+        topBar.Children.Add(ShownBy(new OpenOrdersStrip(), nameof(LegacyHeaderOperationsStripVisibility)));
+        SharedWorkspaceLayer.Children.Add(topBar);
+
+        // Inserted first so that it draws beneath everything else in the cell.
+        var watermark = new Image { Opacity = 0.08, MaxWidth = 480, IsHitTestVisible = false };
+        watermark.SetBinding(Image.SourceProperty, nameof(BusinessLogoSource));
+        Grid.SetRow(watermark, 1);
+        SharedWorkspaceLayer.Children.Insert(0, ShownBy(watermark, nameof(WorkspaceWatermarkVisibility)));
+
+        // The confirmation forms sit at the bottom, below the cards that carry their Next and
+        // Change actions.
+        CustomerConfirmationHost.VerticalAlignment = VerticalAlignment.Bottom;
+        Hosted(CustomerConfirmationHost, nameof(CustomerConfirmVisibility), nameof(CustomerFormScreen));
+        ShownBy(WorkforceWorkspace, nameof(WorkforceVisibility));
+        BoundSecret(WorkforceWorkspace.WorkforcePinBox, value => WorkforceScreen.Pin = value);
+        BoundSecret(WorkforceWorkspace.WorkforceConfirmPinBox, value => WorkforceScreen.ConfirmPin = value);
+
+        var securityForm = new SecurityFormView();
+        BoundSecret(securityForm.CurrentSecretBox, value => CurrentPasswordText = value);
+        BoundSecret(securityForm.NewSecretBox, value => NewPasswordText = value);
+        BoundSecret(securityForm.ConfirmSecretBox, value => ConfirmPasswordText = value);
+
+        var reports = new StackPanel();
+        reports.Children.Add(OptionList(nameof(ReportRanges), nameof(ReportRangeCommand)));
+        reports.Children.Add(BoundText($"{nameof(ReportScreen)}.{nameof(ReportWorkflow.StatusText)}"));
+        reports.Children.Add(CommandButton("Print Report", nameof(PrintManagerReportCommand)));
+        reports.Children.Add(ShownBy(CommandButton("Cost Settings", nameof(ReportCostSettingsCommand)), nameof(ReportCostSettingsAccessVisibility)));
+        foreach (var rowsPath in new[] { nameof(ReportFinancialRows), nameof(ReportOperationalRows), nameof(ReportPaymentMethods) })
+        {
+            var rows = new DataGrid { IsReadOnly = true };
+            rows.SetBinding(ItemsControl.ItemsSourceProperty, rowsPath);
+            reports.Children.Add(rows);
+        }
+
+        var batchRows = new DataGrid { IsReadOnly = true };
+        batchRows.SetBinding(ItemsControl.ItemsSourceProperty, nameof(DejavooBatchRows));
+        var dejavooBatch = new StackPanel();
+        foreach (var textPath in new[] { nameof(DejavooBatchTotalText), nameof(DejavooBatchTransactionCountText), nameof(DejavooBatchTerminalCountText), nameof(DejavooBatchRefreshedText) })
+        {
+            dejavooBatch.Children.Add(BoundText(textPath));
+        }
+
+        dejavooBatch.Children.Add(ShownBy(BoundText(nameof(DejavooBatchStatusText)), nameof(DejavooBatchStatusVisibility)));
+        var batchEmpty = new StackPanel();
+        batchEmpty.Children.Add(BoundText(nameof(DejavooBatchEmptyTitle)));
+        batchEmpty.Children.Add(BoundText(nameof(DejavooBatchEmptyMessage)));
+        dejavooBatch.Children.Add(ShownBy(batchEmpty, nameof(DejavooBatchEmptyVisibility)));
+        dejavooBatch.Children.Add(batchRows);
+
+        // Photos of a closed order show under whatever the history-detail screen draws above them.
+        var orderPhotos = new OrderPhotosPanelView() { VerticalAlignment = VerticalAlignment.Bottom };
+
+        foreach (var view in new UIElement[]
+        {
+            ShownBy(new SettingsWorkspaceView(), nameof(SettingsWorkspaceVisibility)),
+            new ToolsWorkspaceView(),
+            new ReprintWorkspaceView(),
+            Hosted(new InvoiceFinderView(), nameof(InvoiceFinderVisibility), nameof(InvoiceFinderScreen)),
+            Hosted(new SyncStatusView(), nameof(SyncStatusVisibility), nameof(SyncStatusScreen)),
+            ShownBy(new TransactionsView(), nameof(TransactionLedgerVisibility)),
+            Hosted(new ShiftsView(), nameof(ShiftsVisibility), nameof(ShiftsScreen)),
+            Hosted(new EmployeeShiftDetailView(), nameof(EmployeeShiftDetailVisibility), nameof(EmployeeShiftDetailScreen)),
+            Hosted(new PriceBookBulkPricingView(), nameof(PriceBookBulkVisibility), nameof(PriceBookBulkPricingScreen)),
+            Hosted(new PriceBookOilPricingView(), nameof(PriceBookOilVisibility), nameof(PriceBookOilPricingScreen)),
+            Hosted(new FleetAccountDirectoryView(), nameof(FleetAccountDirectoryVisibility), nameof(FleetAccountDirectoryScreen)),
+            Hosted(new FleetAccountSummaryView(), nameof(FleetAccountSummaryVisibility), nameof(FleetAccountSummaryScreen)),
+            Hosted(new FleetAccountWorkspaceView(), nameof(FleetAccountWorkspaceVisibility), nameof(FleetAccountWorkspaceScreen)),
+            Hosted(new CustomerFormView(), nameof(CustomerFormVisibility), nameof(CustomerFormScreen)),
+            ShownBy(new VehicleFormView(), nameof(VehicleFormVisibility)),
+            ShownBy(new VehicleConfirmationView() { VerticalAlignment = VerticalAlignment.Bottom }, nameof(VehicleConfirmVisibility)),
+            ShownBy(securityForm, nameof(PasswordFormVisibility)),
+            ShownBy(new ScrollViewer { Content = reports }, nameof(ReportAnalyticsVisibility)),
+            ShownBy(new ScrollViewer { Content = dejavooBatch }, nameof(DejavooBatchVisibility)),
+            ShownBy(orderPhotos, nameof(OrderHistoryInlinePhotosVisibility)),
+        })
+        {
+            Grid.SetRow(view, 1);
+            SharedWorkspaceLayer.Children.Add(view);
+        }
+    }
+
+    /// <summary>
+    /// A view bound to one of the window's workflows: the DataContext is the workflow, so the
+    /// Visibility binding names the window as its source.
+    /// </summary>
+    private T Hosted<T>(T view, string visibilityPath, string screenPath) where T : FrameworkElement
+    {
+        view.SetBinding(DataContextProperty, new Binding(screenPath) { Source = this });
+        view.SetBinding(VisibilityProperty, new Binding(visibilityPath) { Source = this });
+        return view;
+    }
+
+    /// <summary>
+    /// Lists ReportRangeOptions as buttons showing their Label that run the window's command with
+    /// their Key.
+    /// </summary>
+    private ItemsControl OptionList(string itemsPath, string commandPath)
+    {
+        var button = new FrameworkElementFactory(typeof(Button));
+        button.SetBinding(ContentControl.ContentProperty, new Binding(nameof(ReportRangeOption.Label)));
+        button.SetBinding(ButtonBase.CommandProperty, new Binding(commandPath) { Source = this });
+        button.SetBinding(ButtonBase.CommandParameterProperty, new Binding(nameof(ReportRangeOption.Key)));
+        var list = new ItemsControl
+        {
+            ItemTemplate = new DataTemplate { VisualTree = button },
+            ItemsPanel = new ItemsPanelTemplate(new FrameworkElementFactory(typeof(WrapPanel))),
+        };
+        list.SetBinding(ItemsControl.ItemsSourceProperty, itemsPath);
+        return list;
     }
 
     private void AddSupportOverlays()
