@@ -341,6 +341,53 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         dejavooBatch.Children.Add(ShownBy(batchEmpty, nameof(DejavooBatchEmptyVisibility)));
         dejavooBatch.Children.Add(batchRows);
 
+        var obd2 = new StackPanel();
+        foreach (var textPath in new[] { nameof(Obd2CodeText), nameof(Obd2SystemText), nameof(Obd2TitleText), nameof(Obd2DescriptionText), nameof(Obd2EstimateText), nameof(Obd2CausesText), nameof(Obd2SymptomsText), nameof(Obd2RelatedText) })
+        {
+            obd2.Children.Add(BoundText(textPath));
+        }
+
+        obd2.Children.Add(CommandButton("Print", nameof(Obd2PrintCommand)));
+
+        // The price book directory: its status, its category actions and its rows, each running
+        // the window's card command with the row's action.
+        var priceBook = new StackPanel();
+        priceBook.Children.Add(BoundText(nameof(PriceBookWorkspaceWorkflow.StatusText)));
+        priceBook.Children.Add(ShownBy(BoundText(nameof(PriceBookWorkspaceWorkflow.EmptyTitle)), nameof(PriceBookWorkspaceWorkflow.EmptyVisibility)));
+        foreach (var (actionPath, visibilityPath) in new[]
+        {
+            (nameof(PriceBookWorkspaceWorkflow.CreateCategoryAction), nameof(PriceBookWorkspaceWorkflow.RootActionVisibility)),
+            (nameof(PriceBookWorkspaceWorkflow.EditCategoryAction), nameof(PriceBookWorkspaceWorkflow.CustomActionVisibility)),
+            (nameof(PriceBookWorkspaceWorkflow.CreateSubcategoryAction), nameof(PriceBookWorkspaceWorkflow.CustomActionVisibility)),
+            (nameof(PriceBookWorkspaceWorkflow.CreateItemAction), nameof(PriceBookWorkspaceWorkflow.CustomActionVisibility)),
+        })
+        {
+            var action = ShownBy(new Button(), visibilityPath);
+            action.SetBinding(ContentControl.ContentProperty, $"{actionPath}.{nameof(ActionCard.Title)}");
+            action.SetBinding(ButtonBase.CommandProperty, new Binding(nameof(CardCommand)) { Source = this });
+            action.SetBinding(ButtonBase.CommandParameterProperty, actionPath);
+            priceBook.Children.Add(action);
+        }
+
+        var row = new FrameworkElementFactory(typeof(Button));
+        row.SetBinding(ButtonBase.CommandProperty, new Binding(nameof(CardCommand)) { Source = this });
+        row.SetBinding(ButtonBase.CommandParameterProperty, new Binding(nameof(PriceBookRow.Action)));
+        var rowTexts = new FrameworkElementFactory(typeof(StackPanel));
+        foreach (var path in new[] { $"{nameof(PriceBookRow.Action)}.{nameof(ActionCard.Title)}", nameof(PriceBookRow.SourceLabel), nameof(PriceBookRow.PriceText) })
+        {
+            var text = new FrameworkElementFactory(typeof(TextBlock));
+            text.SetBinding(TextBlock.TextProperty, new Binding(path));
+            rowTexts.AppendChild(text);
+        }
+
+        row.AppendChild(rowTexts);
+        var priceBookRows = new ItemsControl { ItemTemplate = new DataTemplate { VisualTree = row } };
+        priceBookRows.SetBinding(ItemsControl.ItemsSourceProperty, nameof(PriceBookWorkspaceWorkflow.Rows));
+        priceBook.Children.Add(priceBookRows);
+
+        // The finder's search buttons and Enter run the window's search through this.
+        InvoiceFinderScreen.SearchRequested = this.SearchInvoiceFinderAsync;
+
         // Photos of a closed order show under whatever the history-detail screen draws above them.
         var orderPhotos = new OrderPhotosPanelView() { VerticalAlignment = VerticalAlignment.Bottom };
 
@@ -354,6 +401,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             ShownBy(new TransactionsView(), nameof(TransactionLedgerVisibility)),
             Hosted(new ShiftsView(), nameof(ShiftsVisibility), nameof(ShiftsScreen)),
             Hosted(new EmployeeShiftDetailView(), nameof(EmployeeShiftDetailVisibility), nameof(EmployeeShiftDetailScreen)),
+            Hosted(new ScrollViewer { Content = priceBook }, nameof(PriceBookDirectoryVisibility), nameof(PriceBookWorkspaceScreen)),
             Hosted(new PriceBookBulkPricingView(), nameof(PriceBookBulkVisibility), nameof(PriceBookBulkPricingScreen)),
             Hosted(new PriceBookOilPricingView(), nameof(PriceBookOilVisibility), nameof(PriceBookOilPricingScreen)),
             Hosted(new FleetAccountDirectoryView(), nameof(FleetAccountDirectoryVisibility), nameof(FleetAccountDirectoryScreen)),
@@ -365,6 +413,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             ShownBy(securityForm, nameof(PasswordFormVisibility)),
             ShownBy(new ScrollViewer { Content = reports }, nameof(ReportAnalyticsVisibility)),
             ShownBy(new ScrollViewer { Content = dejavooBatch }, nameof(DejavooBatchVisibility)),
+            ShownBy(new ScrollViewer { Content = obd2 }, nameof(Obd2FormVisibility)),
             ShownBy(orderPhotos, nameof(OrderHistoryInlinePhotosVisibility)),
         })
         {
