@@ -385,9 +385,6 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         priceBookRows.SetBinding(ItemsControl.ItemsSourceProperty, nameof(PriceBookWorkspaceWorkflow.Rows));
         priceBook.Children.Add(priceBookRows);
 
-        // The finder's search buttons and Enter run the window's search through this.
-        InvoiceFinderScreen.SearchRequested = this.SearchInvoiceFinderAsync;
-
         // Photos of a closed order show under whatever the history-detail screen draws above them.
         var orderPhotos = new OrderPhotosPanelView() { VerticalAlignment = VerticalAlignment.Bottom };
 
