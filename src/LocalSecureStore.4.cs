@@ -432,18 +432,33 @@ public sealed partial class LocalSecureStore
             }
             await using var update = connection.CreateCommand();
             update.Transaction = transaction;
+            if (stored.Status.IsOpen && projectedServerShiftId is <= 0)
+            {
+                // An open shift acknowledgement refuses a non-positive server shift id and rolls
+                // back.
+                await transaction.RollbackAsync(cancellationToken);
+                return false;
+            }
             if (stored.Status.IsOpen)
             {
-                // An open shift acknowledgement needs a positive server shift id. A non-positive
-                // one is refused and rolled back.
-                if (projectedServerShiftId is <= 0)
-                {
-                    await transaction.RollbackAsync(cancellationToken);
-                    return false;
-                }
                 // The ordinal the server confirmed is kept on the stored entry, which is
                 // re-encrypted and written back below.
                 stored = stored with { ServerProjectionOrdinal = acknowledged.NextSaleServerOrdinal };
+                update.CommandText =
+                    "UPDATE local_store_shift_journal SET encrypted_json=$json,updated_utc=$now,synced_revision=MAX(synced_revision,$revision) " +
+                    "WHERE id=$id AND scope_hash=$scope";
+            }
+            else if (stored.Revision == acknowledged.Revision)
+            {
+                // A closed shift is archived only when the acknowledged revision is the stored
+                // one.
+                update.CommandText =
+                    "UPDATE local_store_shift_journal SET state='closed',updated_utc=$now,synced_revision=MAX(synced_revision,$revision) WHERE id=$id AND scope_hash=$scope";
+            }
+            // Either acknowledgement moves synced_revision forward, so the event is not sent
+            // again, and keeps the server's shift id when it names one.
+            if (projectedServerShiftId is > 0)
+            {
                 await using var projection = connection.CreateCommand();
                 projection.Transaction = transaction;
                 // Keeps at most one server mapping per local shift; a later acknowledgement
@@ -454,22 +469,13 @@ public sealed partial class LocalSecureStore
                     "server_shift_id=$server,server_row_number=$number,updated_utc=$now";
                 projection.Parameters.AddWithValue("$scope", scopeHash);
                 projection.Parameters.AddWithValue("$key", acknowledged.LocalKey);
-                projection.Parameters.AddWithValue("$server", projectedServerShiftId!.Value);
+                projection.Parameters.AddWithValue("$server", projectedServerShiftId.Value);
                 projection.Parameters.AddWithValue("$number", acknowledged.NextSaleServerOrdinal);
                 projection.Parameters.AddWithValue("$now", UtcNow());
                 await projection.ExecuteNonQueryAsync(cancellationToken);
-                update.CommandText =
-                    "UPDATE local_store_shift_journal SET encrypted_json=$json,updated_utc=$now " +
-                    "WHERE id=$id AND scope_hash=$scope";
-            }
-            else if (stored.Revision == acknowledged.Revision)
-            {
-                // A closed shift is archived only when the acknowledged revision is the stored
-                // one.
-                update.CommandText =
-                    "UPDATE local_store_shift_journal SET state='closed',updated_utc=$now WHERE id=$id AND scope_hash=$scope";
             }
             update.Parameters.AddWithValue("$id", current.Value.RowId);
+            update.Parameters.AddWithValue("$revision", acknowledged.Revision);
             update.Parameters.AddWithValue("$scope", scopeHash);
             update.Parameters.AddWithValue("$json", Protect(JsonSerializer.Serialize(stored)));
             update.Parameters.AddWithValue("$now", UtcNow());

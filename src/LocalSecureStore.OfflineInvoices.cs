@@ -330,4 +330,46 @@ public sealed partial class LocalSecureStore
             gate.Release();
         }
     }
+
+    /// <summary>
+    /// Closes an open local order with its payment lines and staff; the replay sends the closed
+    /// order to the server with these lines.
+    /// </summary>
+    public async Task<PaymentResult> CloseOfflineOrderAsync(
+        int orderId,
+        IReadOnlyList<PaymentLineRequest> payments,
+        OrderStaffAssignment? staff,
+        CancellationToken cancellationToken = default)
+    {
+        await gate.WaitAsync(cancellationToken, nameof(CloseOfflineOrderAsync));
+        try
+        {
+            await using var connection = OpenConnection();
+            var order = await LoadOfflineOrderPayloadAsync(connection, orderId, cancellationToken)
+                ?? throw new InvalidOperationException("Offline order was not found.");
+            if (!string.Equals(order.Status, "open", StringComparison.OrdinalIgnoreCase))
+                throw new InvalidOperationException("The order is no longer open.");
+            var now = DateTimeOffset.UtcNow;
+            var closed = order with
+            {
+                Status = "closed",
+                PaymentMethod = payments.FirstOrDefault()?.PaymentMethod ?? "",
+                PaymentReference = payments.FirstOrDefault()?.Reference ?? "",
+                PaymentLines = payments.ToArray(),
+                CashierUserId = staff?.CashierUserId ?? order.CashierUserId,
+                CashierName = staff?.CashierName ?? order.CashierName,
+                PitUserId = staff?.PitUserId ?? order.PitUserId,
+                PitName = staff?.PitName ?? order.PitName,
+                ClosedAtUtc = now,
+                UpdatedUtc = now
+            };
+            await SaveOfflineOrderPayloadAsync(connection, Math.Abs(orderId), closed, cancellationToken);
+            await RecordSyncEventAsync(connection, "offline_order_closed", new { closed.LocalOrderKey }, cancellationToken);
+            return new PaymentResult(true, "Sale saved on this workstation. It syncs when the server is back.", OfflineOrderTotal(closed), closed.PaymentMethod, closed.PaymentReference, ClosedAtUtc: now);
+        }
+        finally
+        {
+            gate.Release();
+        }
+    }
 }

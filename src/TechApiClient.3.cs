@@ -40,11 +40,12 @@ public sealed partial class TechApiClient : ITechApiClient
 			try
 			{
 				await ReplayLocalShiftEventsAsync(cancellationToken);
+				await ReplayLocalCashMovementsAsync(cancellationToken);
 			}
 			catch (Exception exception) when (exception is not OperationCanceledException ||
 				                                  !cancellationToken.IsCancellationRequested)
 			{
-				FileLogger.Warning($"Local shift evidence remains pending: {exception.Message}");
+				FileLogger.Warning($"Local shift or cash evidence remains pending: {exception.Message}");
 			}
 			try
 			{

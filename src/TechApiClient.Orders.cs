@@ -49,21 +49,21 @@ public sealed partial class TechApiClient : ITechApiClient
         GetListAsync<OrderSummary>(OrderSearchAction(mode, query, period, page, pageSize), cancellationToken);
 
     /// <summary>
-    /// Reads only the local copy of an earlier search; nothing is sent. No copy gives an empty
-    /// list.
+    /// Reads only the local copy of an earlier search; nothing is sent. No copy gives null, so
+    /// the caller asks the server.
     /// </summary>
     public async Task<IReadOnlyList<OrderSummary>> TryGetCachedSearchOrdersAsync(string mode, string query, string period, int page, int pageSize, CancellationToken cancellationToken)
     {
         if (localStore is null)
         {
-            return Array.Empty<OrderSummary>();
+            return null!;
         }
 
         var action = OrderSearchAction(mode, query, period, page, pageSize);
         var cached = await localStore.TryGetCachedResponseAsync(action, await ProfileKeyForActionAsync(action, cancellationToken), cancellationToken);
         if (string.IsNullOrWhiteSpace(cached))
         {
-            return Array.Empty<OrderSummary>();
+            return null!;
         }
 
         using var document = JsonDocument.Parse(cached);

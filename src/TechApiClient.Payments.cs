@@ -47,8 +47,13 @@ public sealed partial class TechApiClient : ITechApiClient
             invoiceSnapshot
         }, cancellationToken);
 
+    /// <summary>
+    /// A local order is closed in its own saved copy with these payment lines; the replay sends it.
+    /// </summary>
     public Task<PaymentResult> CloseOrderAsync(int orderId, IReadOnlyList<PaymentLineRequest> payments, decimal change, decimal totalTendered, OrderStaffAssignment? staff, CancellationToken cancellationToken) =>
-        PostAsync<PaymentResult>("close_order", new
+        orderId < 0
+            ? RequireLocalStore().CloseOfflineOrderAsync(orderId, payments, staff, cancellationToken)
+            : PostAsync<PaymentResult>("close_order", new
         {
             orderId,
             payments,

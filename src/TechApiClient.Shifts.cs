@@ -210,6 +210,40 @@ public sealed partial class TechApiClient : ITechApiClient
         }
     }
 
+    /// <summary>
+    /// Sends the pay ins and pay outs saved offline, oldest first, and records the server's
+    /// transaction id on each; one the server refuses stays unconfirmed for the next sync.
+    /// </summary>
+    private async Task ReplayLocalCashMovementsAsync(CancellationToken cancellationToken)
+    {
+        var scope = CurrentEodScopeOrNull();
+        if (localStore is null || scope is null || isOfflineMode)
+        {
+            return;
+        }
+
+        foreach (var movement in (await localStore.LoadEodAdjustmentsAsync(scope, cancellationToken)).Where(entry => entry.Kind is "pay_in" or "pay_out" && entry.ServerId == 0))
+        {
+            var result = await PostAsync<CashResult>("record_cash", new
+            {
+                type = movement.Kind,
+                amount = movement.Amount,
+                category = movement.Category,
+                reference = movement.Reference,
+                notes = movement.Note,
+                clientRequestKey = movement.LocalKey
+            }, cancellationToken);
+            if (result.Ok && result.TransactionId > 0)
+            {
+                await localStore.ConfirmLocalCashMovementAsync(scope, movement, result.TransactionId, cancellationToken);
+            }
+            else
+            {
+                FileLogger.Warning("Local cash movement was refused and stays pending. Reason=" + result.Message);
+            }
+        }
+    }
+
     public Task<ShiftSummary> GetShiftSummaryAsync(CancellationToken cancellationToken, string range = "today") =>
         LoadShiftSummaryAsync(Action("shift_summary", ("range", range)), cancellationToken);
 
