@@ -37,6 +37,31 @@ public sealed partial class LocalSecureStore
             command.Parameters.AddWithValue("$payload", Protect(payloadJson));
             command.Parameters.AddWithValue("$now", UtcNow());
             await command.ExecuteNonQueryAsync(cancellationToken);
+            // The command's queue position is its write revision, which an offline copy's
+            // watermark is compared with.
+            await using var revision = connection.CreateCommand();
+            revision.CommandText = "INSERT INTO outbox_write_revisions (outbox_id, revision) VALUES (last_insert_rowid(), last_insert_rowid())";
+            await revision.ExecuteNonQueryAsync(cancellationToken);
+        }
+        finally
+        {
+            gate.Release();
+        }
+    }
+
+    /// <summary>
+    /// The highest write revision queued so far, 0 when nothing was queued: every queued command
+    /// at or below it came before the capture.
+    /// </summary>
+    public async Task<long> CaptureOutboxWatermarkAsync(CancellationToken cancellationToken)
+    {
+        await gate.WaitAsync(cancellationToken, nameof(CaptureOutboxWatermarkAsync));
+        try
+        {
+            await using var connection = OpenConnection();
+            await using var command = connection.CreateCommand();
+            command.CommandText = "SELECT COALESCE(MAX(revision), 0) FROM outbox_write_revisions";
+            return Convert.ToInt64(await command.ExecuteScalarAsync(cancellationToken), System.Globalization.CultureInfo.InvariantCulture);
         }
         finally
         {

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.Json;
 
 namespace MelreVo;
 
@@ -239,6 +240,47 @@ public sealed partial class TechApiClient : ITechApiClient
         return saved;
     }
 
+    /// <summary>
+    /// A new vehicle for a local order is saved as that order's vehicle creation draft under the
+    /// vehicle's customer; the replay creates it on the server before the order. It comes back
+    /// with its local (negative) id.
+    /// </summary>
+    public async Task<VehicleSummary> SaveOfflineVehicleForOrderAsync(int orderId, VehicleSummary vehicle, CancellationToken cancellationToken)
+    {
+        var store = RequireLocalStore();
+        var scope = CurrentEodScopeOrNull()
+            ?? throw new InvalidOperationException("Sign in to this store before a vehicle can be saved offline.");
+        var customerReference = vehicle.CustomerId switch
+        {
+            > 0 => "server:" + vehicle.CustomerId.ToString(CultureInfo.InvariantCulture),
+            < 0 => "local:" + (await store.FindCustomerAsync(SnapshotScopeKey(), vehicle.CustomerId, cancellationToken))?.ClientKey,
+            _ => "walkin"
+        };
+        var draft = await store.AttachOfflineVehicleDraftAsync(orderId, vehicle, scope, cancellationToken, NewRequestKey("vehicle"), customerReference);
+        return draft.Vehicle with { Id = draft.LocalVehicleId };
+    }
+
+    /// <summary>
+    /// The vehicle saved offline for a local order, from the order's creation draft; null when the
+    /// order holds no such vehicle.
+    /// </summary>
+    public async Task<VehicleSummary> GetOfflineOrderVehicleAsync(int orderId, CancellationToken cancellationToken)
+    {
+        if (localStore is null || CurrentEodScopeOrNull() is not { } scope ||
+            await localStore.LoadOfflineOrderAsync(orderId, cancellationToken) is not { VehicleId: < 0 } order)
+        {
+            return null!;
+        }
+
+        var orderKey = order.OriginServerOrderId is > 0
+            ? "server:" + order.OriginServerOrderId.Value.ToString(CultureInfo.InvariantCulture)
+            : "local:" + order.LocalOrderKey;
+        var draft = (await localStore.LoadVehicleCreationDraftsAsync(scope, orderKey, cancellationToken))
+            .Select(intent => JsonSerializer.Deserialize<OfflineVehicleOrderDraft>(intent.DraftJson))
+            .FirstOrDefault(saved => saved?.LocalVehicleId == order.VehicleId);
+        return draft is null ? null! : draft.Vehicle with { Id = draft.LocalVehicleId };
+    }
+
     public Task<VehicleSummary> UpdateVehicleVinAsync(VehicleSummary vehicle, string vin, CancellationToken cancellationToken) =>
         PostVehicleAsync("update_vehicle_vin", new { vehicleId = vehicle.Id, vin = vin.Trim().ToUpperInvariant() }, cancellationToken);
 
@@ -256,10 +298,12 @@ public sealed partial class TechApiClient : ITechApiClient
 
     /// <summary>
     /// A plate that other vehicles of the business carry is refused with the conflicting ids;
-    /// the retry names them in confirmedVehicleIds to move the plate.
+    /// the retry names them in confirmedVehicleIds to move the plate. When the server cannot be
+    /// reached the saved vehicle takes the plate and the change is queued for the replay.
     /// </summary>
-    public Task<VehicleSummary> UpdateVehiclePlateAsync(VehicleSummary vehicle, string plate, string state, CancellationToken cancellationToken, IReadOnlyList<int>? confirmedVehicleIds = null, int? fleetAccountId = null, string? identifierValue = null, bool isDealerPlate = false) =>
-        PostVehicleAsync("update_vehicle_plate", new
+    public async Task<VehicleSummary> UpdateVehiclePlateAsync(VehicleSummary vehicle, string plate, string state, CancellationToken cancellationToken, IReadOnlyList<int>? confirmedVehicleIds = null, int? fleetAccountId = null, string? identifierValue = null, bool isDealerPlate = false)
+    {
+        var body = new
         {
             vehicleId = vehicle.Id,
             plate = plate.Trim().ToUpperInvariant(),
@@ -268,7 +312,20 @@ public sealed partial class TechApiClient : ITechApiClient
             fleetAccountId,
             identifierValue,
             isDealerPlate
-        }, cancellationToken);
+        };
+        try
+        {
+            return await PostVehicleAsync("update_vehicle_plate", body, cancellationToken);
+        }
+        catch (Exception ex) when (localStore is not null && !cancellationToken.IsCancellationRequested && IsConnectivityFailure(ex))
+        {
+            var local = vehicle with { Plate = body.plate, PlateState = body.state, IsDealerPlate = isDealerPlate };
+            await localStore.ApplySavedVehicleProfileAsync(SnapshotScopeKey(), local, cancellationToken);
+            await EnqueueOutboxAsync("update_vehicle_plate", "vehicle", vehicle.Id.ToString(CultureInfo.InvariantCulture), body, cancellationToken);
+            FileLogger.Warning("Plate change saved locally; it syncs when the server is back. Reason=" + ex.Message);
+            return local;
+        }
+    }
 
     public Task<VehicleSummary> CompleteVehicleProfileAsync(VehicleSummary vehicle, string year, string make, string model, string trim, string engine, string vin, CancellationToken cancellationToken) =>
         CompleteVehicleProfileAsync(vehicle, year, make, model, trim, engine, vehicle.DriveType, vin, cancellationToken);

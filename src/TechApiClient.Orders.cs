@@ -188,7 +188,7 @@ public sealed partial class TechApiClient : ITechApiClient
                 cancellationToken);
         }
 
-        return PostAsync<OrderCreateResult>("attach_order_context", new
+        return PostOrQueueOrderChangeAsync("attach_order_context", orderId, new
         {
             orderId,
             customerId,
@@ -207,7 +207,7 @@ public sealed partial class TechApiClient : ITechApiClient
         FetchUncachedPayloadAsync<OrderPriceImpactResult>(Action("order_price_impact", ("order_id", orderId)), cancellationToken);
 
     public Task<OrderCreateResult> AddItemAsync(int orderId, string name, decimal quantity, decimal price, bool taxable, string category, bool quantityLocked, bool priceLocked, CancellationToken cancellationToken, string pricingMode = "", string pricingDetail = "", decimal? baseQuarts = null, decimal? basePrice = null, decimal? extraQuartPrice = null, int? stockItemId = null, string productReference = "", bool persistEnteredPricing = false, string pricingBrand = "", string oilType = "", string viscosity = "", string receiptLabel = "", string clientMutationId = "", string listKey = "") =>
-        PostAsync<OrderCreateResult>("add_item", new
+        PostOrQueueOrderChangeAsync("add_item", orderId, new
         {
             orderId,
             name,
@@ -235,10 +235,11 @@ public sealed partial class TechApiClient : ITechApiClient
 
     /// <summary>
     /// A failure propagates: the screen keeps the visible invoice in a local copy of the order
-    /// when the server cannot be reached.
+    /// when the server cannot be reached. The change is queued for the replay unless the caller
+    /// opts out.
     /// </summary>
     public Task<OrderCreateResult> UpdateItemAsync(int orderId, int itemId, decimal quantity, decimal price, bool taxable, CancellationToken cancellationToken, string pricingMode = "", string pricingDetail = "", decimal? baseQuarts = null, decimal? basePrice = null, decimal? extraQuartPrice = null, bool persistEnteredPricing = false, string pricingBrand = "", string oilType = "", string viscosity = "", bool manualInvoiceEdit = false, bool queueOnConnectivityFailure = true, bool reapplyRewards = false) =>
-        PostAsync<OrderCreateResult>("update_item", new
+        PostOrQueueOrderChangeAsync("update_item", orderId, new
         {
             orderId,
             itemId,
@@ -257,7 +258,7 @@ public sealed partial class TechApiClient : ITechApiClient
             manualInvoiceEdit,
             reapplyRewards,
             clientMutationId = NewRequestKey("update-item")
-        }, cancellationToken);
+        }, cancellationToken, queueOnConnectivityFailure);
 
     public Task<OrderCreateResult> UpdateMetricOilPackageAsync(int orderId, int itemId, decimal quantity, bool taxable, decimal baseQuarts, decimal basePrice, decimal extraQuartPrice, string pricingDetail, string pricingBrand, string oilType, string viscosity, CancellationToken cancellationToken, bool manualInvoiceEdit = false, bool queueOnConnectivityFailure = true, bool reapplyRewards = false)
     {
@@ -278,7 +279,7 @@ public sealed partial class TechApiClient : ITechApiClient
                 cancellationToken);
         }
 
-        return PostAsync<OrderCreateResult>("update_metric_oil_package", new
+        return PostOrQueueOrderChangeAsync("update_metric_oil_package", orderId, new
         {
             orderId,
             itemId,
@@ -294,14 +295,14 @@ public sealed partial class TechApiClient : ITechApiClient
             manualInvoiceEdit,
             reapplyRewards,
             clientMutationId = NewRequestKey("update-metric-oil")
-        }, cancellationToken);
+        }, cancellationToken, queueOnConnectivityFailure);
     }
 
     public Task<OrderCreateResult> DeleteItemAsync(int orderId, int itemId, CancellationToken cancellationToken) =>
-        PostAsync<OrderCreateResult>("delete_item", new { orderId, itemId, clientMutationId = NewRequestKey("delete-item") }, cancellationToken);
+        PostOrQueueOrderChangeAsync("delete_item", orderId, new { orderId, itemId, clientMutationId = NewRequestKey("delete-item") }, cancellationToken);
 
     public Task<OrderCreateResult> DeleteMetricOilPackageAsync(int orderId, int itemId, CancellationToken cancellationToken) =>
-        PostAsync<OrderCreateResult>("delete_metric_oil_package", new { orderId, itemId, clientMutationId = NewRequestKey("delete-metric-oil") }, cancellationToken);
+        PostOrQueueOrderChangeAsync("delete_metric_oil_package", orderId, new { orderId, itemId, clientMutationId = NewRequestKey("delete-metric-oil") }, cancellationToken);
 
     public Task<OrderCreateResult> ApplyInvoiceBulkActionAsync(int orderId, string action, CancellationToken cancellationToken) =>
         orderId < 0
@@ -338,12 +339,12 @@ public sealed partial class TechApiClient : ITechApiClient
     public Task<OrderCreateResult> ApplyDiscountAsync(int orderId, decimal amount, decimal percent, string couponCode, string label, string reason, CancellationToken cancellationToken) =>
         orderId < 0
             ? RequireLocalStore().ApplyOfflineDiscountAsync(orderId, percent, amount, couponCode, label, reason, cancellationToken)
-            : PostAsync<OrderCreateResult>("apply_discount", new { orderId, amount, percent, couponCode, label, reason }, cancellationToken);
+            : PostOrQueueOrderChangeAsync("apply_discount", orderId, new { orderId, amount, percent, couponCode, label, reason, clientMutationId = NewRequestKey("apply-discount") }, cancellationToken, commandType: "apply_discount_idempotent");
 
     public Task<OrderCreateResult> RemoveDiscountAsync(int orderId, CancellationToken cancellationToken) =>
         orderId < 0
             ? RequireLocalStore().RemoveOfflineDiscountAsync(orderId, cancellationToken)
-            : PostAsync<OrderCreateResult>("remove_discount", new { orderId }, cancellationToken);
+            : PostOrQueueOrderChangeAsync("remove_discount", orderId, new { orderId, clientMutationId = NewRequestKey("remove-discount") }, cancellationToken, commandType: "remove_discount_idempotent");
 
     public Task<AdjustmentResult> VoidOrderAsync(int orderId, string managerPin, string reason, string clientRequestKey, CancellationToken cancellationToken) =>
         PostReversalAsync("void_order", "void", orderId, null, 0m, reason, clientRequestKey, new { orderId, managerPin, reason, clientRequestKey }, cancellationToken);
@@ -447,6 +448,26 @@ public sealed partial class TechApiClient : ITechApiClient
         localStore is not null && CurrentEodScopeOrNull() is { } scope
             ? await localStore.FindAuthoritativeLocalOrderIdAsync(orderId, scope, cancellationToken)
             : null;
+
+    /// <summary>
+    /// Sends a change of a server order. When the server cannot be reached the same request is
+    /// queued under the order (as commandType, by default the action) for the replay, and the
+    /// failure still reaches the caller, which keeps the visible invoice in a local copy whose
+    /// watermark then covers the queued change.
+    /// </summary>
+    private async Task<OrderCreateResult> PostOrQueueOrderChangeAsync(string action, int orderId, object body, CancellationToken cancellationToken, bool queueOnConnectivityFailure = true, string? commandType = null)
+    {
+        try
+        {
+            return await PostAsync<OrderCreateResult>(action, body, cancellationToken);
+        }
+        catch (Exception ex) when (queueOnConnectivityFailure && localStore is not null && orderId > 0 &&
+                                   !cancellationToken.IsCancellationRequested && IsConnectivityFailure(ex))
+        {
+            await EnqueueOutboxAsync(commandType ?? action, "order", orderId.ToString(CultureInfo.InvariantCulture), body, cancellationToken);
+            throw;
+        }
+    }
 
     private LocalSecureStore RequireLocalStore() =>
         localStore ?? throw new InvalidOperationException("This order is kept on the workstation, but no local store is open.");

@@ -268,6 +268,12 @@ public sealed partial class TechApiClient : ITechApiClient
     public Task<TransactionPeriodSummary> GetTransactionPeriodSummaryAsync(string period, CancellationToken cancellationToken) =>
         FetchPayloadAsync<TransactionPeriodSummary>(Action("transaction_period_summary", ("period", period)), cancellationToken);
 
+    /// <summary>
+    /// The server's short-lived viewer link of a products-sold web report.
+    /// </summary>
+    public Task<StockReportViewResult> CreateStockReportViewAsync(string reportType, CancellationToken cancellationToken) =>
+        PostAsync<StockReportViewResult>("create_stock_report_view", new { reportType }, cancellationToken);
+
     public Task StageTerminalEodSaleAsync(LocalEodTerminalIntent intent, CancellationToken cancellationToken) =>
         localStore is not null && CurrentEodScopeOrNull() is { } scope
             ? localStore.StageTerminalEodSaleAsync(scope, intent, cancellationToken)

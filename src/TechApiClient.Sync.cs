@@ -79,6 +79,28 @@ public sealed partial class TechApiClient : ITechApiClient
         RequireLocalStore().CreateOfflineShadowOrderAsync(request, cancellationToken);
 
     /// <summary>
+    /// The write revision of the last queued command; an offline copy made now counts the
+    /// commands at or below it as already shown. Null without a local store.
+    /// </summary>
+    public async Task<long?> CaptureOrderOutboxWatermarkAsync(CancellationToken cancellationToken) =>
+        localStore is null ? null : await localStore.CaptureOutboxWatermarkAsync(cancellationToken);
+
+    /// <summary>
+    /// Keeps the visible state of a server order, with the change about to be sent, in the local
+    /// response cache under that order.
+    /// </summary>
+    public async Task PersistVisibleOrderMirrorAsync(VisibleOrderMirror mirror, CancellationToken cancellationToken)
+    {
+        if (localStore is null)
+        {
+            return;
+        }
+
+        var action = Action("visible_order_mirror", ("order_id", mirror.Order.OriginServerOrderId));
+        await localStore.CacheResponseAsync(action, await ProfileKeyForActionAsync(action, cancellationToken), JsonSerializer.Serialize(mirror, jsonOptions), TimeSpan.FromDays(365), cancellationToken);
+    }
+
+    /// <summary>
     /// A local order can be paid once it is open and none of its server order's queued context
     /// changes is still waiting.
     /// </summary>

@@ -157,6 +157,23 @@ public sealed partial class TechApiClient : ITechApiClient
         document.Dispose();
         return vehicleSpecs;
     }
+    /// <summary>
+    /// Fetches the vehicle's service snapshot and keeps each of its sections in the local response
+    /// cache under the section's own request, so those requests answer while the server is away.
+    /// </summary>
+    public async Task WarmVehicleServiceSnapshotAsync(int vehicleId, CancellationToken cancellationToken)
+    {
+        if (localStore is null)
+        {
+            return;
+        }
+
+        var snapshot = await FetchUncachedPayloadAsync<VehicleServiceSnapshotResult>(Action("vehicle_service_snapshot", ("vehicle_id", vehicleId)), cancellationToken);
+        foreach (var section in snapshot.Sections ?? [])
+        {
+            await localStore.CacheResponseAsync(section.Action, await ProfileKeyForActionAsync(section.Action, cancellationToken), JsonSerializer.Serialize(new { ok = true, data = section.Data }), TimeSpan.FromDays(365), cancellationToken);
+        }
+    }
     private async Task<VehicleSummary?> GetLocalVehicleAsync(int vehicleId, CancellationToken cancellationToken)
     {
         var snapshot = await LoadLocalSnapshotAsync(cancellationToken);
