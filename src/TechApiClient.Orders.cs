@@ -171,13 +171,14 @@ public sealed partial class TechApiClient : ITechApiClient
 
     /// <summary>
     /// A local order takes the new customer, vehicle, mileage or fleet account in its own saved
-    /// copy.
+    /// copy. For a server order that cannot be reached the change is queued for the replay and
+    /// answered locally, so the screen keeps it.
     /// </summary>
-    public Task<OrderCreateResult> AttachOrderContextAsync(int orderId, int? customerId, int? vehicleId, CancellationToken cancellationToken, int? odometer = null, bool updateVehicleOwner = false, int? fleetAccountId = null, string fleetAccountClientKey = "", bool updateFleetAccount = false, bool clearVehicle = false, int? expectedVehicleCustomerId = null)
+    public async Task<OrderCreateResult> AttachOrderContextAsync(int orderId, int? customerId, int? vehicleId, CancellationToken cancellationToken, int? odometer = null, bool updateVehicleOwner = false, int? fleetAccountId = null, string fleetAccountClientKey = "", bool updateFleetAccount = false, bool clearVehicle = false, int? expectedVehicleCustomerId = null)
     {
         if (orderId < 0)
         {
-            return RequireLocalStore().ApplyOfflineInvoiceAccountAssignmentAsync(
+            return await RequireLocalStore().ApplyOfflineInvoiceAccountAssignmentAsync(
                 orderId,
                 updateFleetAccount,
                 fleetAccountId,
@@ -188,7 +189,7 @@ public sealed partial class TechApiClient : ITechApiClient
                 cancellationToken);
         }
 
-        return PostOrQueueOrderChangeAsync("attach_order_context", orderId, new
+        var body = new
         {
             orderId,
             customerId,
@@ -200,7 +201,17 @@ public sealed partial class TechApiClient : ITechApiClient
             updateFleetAccount,
             clearVehicle,
             expectedVehicleCustomerId
-        }, cancellationToken);
+        };
+        try
+        {
+            return await PostAsync<OrderCreateResult>("attach_order_context", body, cancellationToken);
+        }
+        catch (Exception ex) when (localStore is not null && !cancellationToken.IsCancellationRequested && IsConnectivityFailure(ex))
+        {
+            await EnqueueOutboxAsync("attach_order_context", "order", orderId.ToString(CultureInfo.InvariantCulture), body, cancellationToken);
+            FileLogger.Warning("Order context saved locally; it syncs when the server is back. Reason=" + ex.Message);
+            return new OrderCreateResult(orderId, "", 0m, Message: "Saved on this workstation. It syncs when the server is back.");
+        }
     }
 
     public Task<OrderPriceImpactResult> GetOrderPriceImpactAsync(int orderId, CancellationToken cancellationToken) =>

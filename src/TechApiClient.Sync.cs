@@ -160,6 +160,9 @@ public sealed partial class TechApiClient : ITechApiClient
             return false;
         }
 
+        // The server order's queued line changes that the copy's watermark proves it already
+        // shows are settled first, so they are not sent again once the copy is retired.
+        await localStore.MarkProvenShadowCommandsCapturedAsync(new ServerProfile(), order, cancellationToken);
         return await localStore.RetireSyncedOpenShadowAsync(order, cancellationToken);
     }
 

@@ -115,7 +115,6 @@ public sealed class OfflineClientTests : IDisposable
 
         await Assert.ThrowsAsync<HttpRequestException>(() => client.UpdateItemAsync(42, 9, 2m, 10m, true, CancellationToken.None));
         await Assert.ThrowsAsync<HttpRequestException>(() => client.UpdateItemAsync(42, 9, 3m, 10m, true, CancellationToken.None, queueOnConnectivityFailure: false));
-        var watermark = await client.CaptureOrderOutboxWatermarkAsync(CancellationToken.None);
         down = false;
         await client.ReplayPendingSyncAsync(CancellationToken.None);
         await client.ReplayPendingSyncAsync(CancellationToken.None);
@@ -123,7 +122,23 @@ public sealed class OfflineClientTests : IDisposable
         var sent = Assert.Single(Sent("update_item"));
         Assert.Equal(42, sent.GetProperty("orderId").GetInt32());
         Assert.Equal(2m, sent.GetProperty("quantity").GetDecimal());
-        Assert.Equal(1, watermark);
+    }
+
+    [Fact]
+    public async Task QueuedItemChangeThatTheHandedOffCopyShowsIsSettledNotSentAgain()
+    {
+        var (client, store) = await SignInAsync();
+        down = true;
+
+        await Assert.ThrowsAsync<HttpRequestException>(() => client.UpdateItemAsync(42, 9, 1m, 30m, false, CancellationToken.None));
+        var watermark = await client.CaptureOrderOutboxWatermarkAsync(CancellationToken.None);
+        var local = await client.CreateOfflineShadowOrderAsync(ServerOrder42() with { SnapshotOutboxWatermark = watermark }, CancellationToken.None);
+        var settled = await store.MarkProvenShadowCommandsCapturedAsync(new ServerProfile(), local, CancellationToken.None);
+        down = false;
+        await client.ReplayPendingSyncAsync(CancellationToken.None);
+
+        Assert.Equal(1, settled);
+        Assert.Empty(Sent("update_item"));
     }
 
     [Fact]
