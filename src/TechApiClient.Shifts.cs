@@ -224,22 +224,25 @@ public sealed partial class TechApiClient : ITechApiClient
 
         foreach (var movement in (await localStore.LoadEodAdjustmentsAsync(scope, cancellationToken)).Where(entry => entry.Kind is "pay_in" or "pay_out" && entry.ServerId == 0))
         {
-            var result = await PostAsync<CashResult>("record_cash", new
+            try
             {
-                type = movement.Kind,
-                amount = movement.Amount,
-                category = movement.Category,
-                reference = movement.Reference,
-                notes = movement.Note,
-                clientRequestKey = movement.LocalKey
-            }, cancellationToken);
-            if (result.Ok && result.TransactionId > 0)
-            {
-                await localStore.ConfirmLocalCashMovementAsync(scope, movement, result.TransactionId, cancellationToken);
+                var result = await PostAsync<CashResult>("record_cash", new
+                {
+                    type = movement.Kind,
+                    amount = movement.Amount,
+                    category = movement.Category,
+                    reference = movement.Reference,
+                    notes = movement.Note,
+                    clientRequestKey = movement.LocalKey
+                }, cancellationToken);
+                if (!result.Ok || !await localStore.ConfirmLocalCashMovementAsync(scope, movement, result.TransactionId, cancellationToken))
+                {
+                    throw new InvalidOperationException(result.Message);
+                }
             }
-            else
+            catch (Exception ex) when (ex is not OperationCanceledException && !IsConnectivityFailure(ex) && !IsNativeAuthFailure(ex))
             {
-                FileLogger.Warning("Local cash movement was refused and stays pending. Reason=" + result.Message);
+                FileLogger.Warning("Local cash movement was refused and stays pending. Reason=" + ex.Message);
             }
         }
     }
