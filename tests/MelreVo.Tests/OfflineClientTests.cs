@@ -50,6 +50,9 @@ public sealed class OfflineClientTests : IDisposable
                 "local_shift_event" => """{"saved":true,"projected":true,"serverShiftId":9}""",
                 "close_order" => """{"ok":true,"message":"","total":30}""",
                 "update_item" => """{"orderId":42,"orderNumber":"A-42","total":20}""",
+                "attach_order_context" => """{"orderId":42,"orderNumber":"A-42","total":20}""",
+                "update_vehicle_plate" => """{"id":7,"displayName":"2018 Honda Civic","plate":"NEW123","vin":"","customerName":"Bo"}""",
+                "vehicle_service_snapshot" => """{"vehicleId":7,"generatedAt":"","sections":[{"action":"vehicle_specs&vehicle_id=7","data":{"vehicle":"2018 Honda Civic","plate":"ABC123"}}]}""",
                 _ => "{}"
             };
             return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("""{"ok":true,"data":""" + data + "}", Encoding.UTF8, "application/json") };
@@ -173,6 +176,37 @@ public sealed class OfflineClientTests : IDisposable
         Assert.True(saved.Id < 0);
         Assert.Equal(saved.Id, restored.Id);
         Assert.Equal("ABC123", restored.Plate);
+    }
+
+    [Fact]
+    public async Task OrderContextAndPlateChangedWhileDownAreKeptAndSentWhenUp()
+    {
+        var (client, _) = await SignInAsync();
+        down = true;
+
+        var context = await client.AttachOrderContextAsync(42, 5, 7, CancellationToken.None);
+        var vehicle = await client.UpdateVehiclePlateAsync(new VehicleSummary(7, "2018 Honda Civic", "ABC123", "", "Bo", null), "new123", "mi", CancellationToken.None);
+        down = false;
+        await client.ReplayPendingSyncAsync(CancellationToken.None);
+        await client.ReplayPendingSyncAsync(CancellationToken.None);
+
+        Assert.Equal(42, context.OrderId);
+        Assert.Equal("NEW123", vehicle.Plate);
+        Assert.Equal(7, Assert.Single(Sent("attach_order_context")).GetProperty("vehicleId").GetInt32());
+        Assert.Equal("NEW123", Assert.Single(Sent("update_vehicle_plate")).GetProperty("plate").GetString());
+    }
+
+    [Fact]
+    public async Task WarmedServiceSnapshotAnswersTheVehicleSpecsWhileDown()
+    {
+        var (client, _) = await SignInAsync();
+
+        await client.WarmVehicleServiceSnapshotAsync(7, CancellationToken.None);
+        down = true;
+        var specs = await client.GetVehicleSpecsAsync(7, CancellationToken.None);
+
+        Assert.True(specs.FromLocalResponseCache);
+        Assert.Equal("2018 Honda Civic", specs.Vehicle);
     }
 
     [Fact]
