@@ -49,21 +49,21 @@ public sealed partial class TechApiClient : ITechApiClient
         GetListAsync<OrderSummary>(OrderSearchAction(mode, query, period, page, pageSize), cancellationToken);
 
     /// <summary>
-    /// Reads only the local copy of an earlier search; nothing is sent. No copy gives an empty
-    /// list.
+    /// Reads only the local copy of an earlier search; nothing is sent. No copy gives null, so
+    /// the caller asks the server.
     /// </summary>
     public async Task<IReadOnlyList<OrderSummary>> TryGetCachedSearchOrdersAsync(string mode, string query, string period, int page, int pageSize, CancellationToken cancellationToken)
     {
         if (localStore is null)
         {
-            return Array.Empty<OrderSummary>();
+            return null!;
         }
 
         var action = OrderSearchAction(mode, query, period, page, pageSize);
         var cached = await localStore.TryGetCachedResponseAsync(action, await ProfileKeyForActionAsync(action, cancellationToken), cancellationToken);
         if (string.IsNullOrWhiteSpace(cached))
         {
-            return Array.Empty<OrderSummary>();
+            return null!;
         }
 
         using var document = JsonDocument.Parse(cached);
@@ -171,13 +171,14 @@ public sealed partial class TechApiClient : ITechApiClient
 
     /// <summary>
     /// A local order takes the new customer, vehicle, mileage or fleet account in its own saved
-    /// copy.
+    /// copy. For a server order that cannot be reached the change is queued for the replay and
+    /// answered locally, so the screen keeps it.
     /// </summary>
-    public Task<OrderCreateResult> AttachOrderContextAsync(int orderId, int? customerId, int? vehicleId, CancellationToken cancellationToken, int? odometer = null, bool updateVehicleOwner = false, int? fleetAccountId = null, string fleetAccountClientKey = "", bool updateFleetAccount = false, bool clearVehicle = false, int? expectedVehicleCustomerId = null)
+    public async Task<OrderCreateResult> AttachOrderContextAsync(int orderId, int? customerId, int? vehicleId, CancellationToken cancellationToken, int? odometer = null, bool updateVehicleOwner = false, int? fleetAccountId = null, string fleetAccountClientKey = "", bool updateFleetAccount = false, bool clearVehicle = false, int? expectedVehicleCustomerId = null)
     {
         if (orderId < 0)
         {
-            return RequireLocalStore().ApplyOfflineInvoiceAccountAssignmentAsync(
+            return await RequireLocalStore().ApplyOfflineInvoiceAccountAssignmentAsync(
                 orderId,
                 updateFleetAccount,
                 fleetAccountId,
@@ -188,7 +189,7 @@ public sealed partial class TechApiClient : ITechApiClient
                 cancellationToken);
         }
 
-        return PostAsync<OrderCreateResult>("attach_order_context", new
+        var body = new
         {
             orderId,
             customerId,
@@ -200,14 +201,24 @@ public sealed partial class TechApiClient : ITechApiClient
             updateFleetAccount,
             clearVehicle,
             expectedVehicleCustomerId
-        }, cancellationToken);
+        };
+        try
+        {
+            return await PostAsync<OrderCreateResult>("attach_order_context", body, cancellationToken);
+        }
+        catch (Exception ex) when (localStore is not null && !cancellationToken.IsCancellationRequested && IsConnectivityFailure(ex))
+        {
+            await EnqueueOutboxAsync("attach_order_context", "order", orderId.ToString(CultureInfo.InvariantCulture), body, cancellationToken);
+            FileLogger.Warning("Order context saved locally; it syncs when the server is back. Reason=" + ex.Message);
+            return new OrderCreateResult(orderId, "", 0m, Message: "Saved on this workstation. It syncs when the server is back.");
+        }
     }
 
     public Task<OrderPriceImpactResult> GetOrderPriceImpactAsync(int orderId, CancellationToken cancellationToken) =>
         FetchUncachedPayloadAsync<OrderPriceImpactResult>(Action("order_price_impact", ("order_id", orderId)), cancellationToken);
 
     public Task<OrderCreateResult> AddItemAsync(int orderId, string name, decimal quantity, decimal price, bool taxable, string category, bool quantityLocked, bool priceLocked, CancellationToken cancellationToken, string pricingMode = "", string pricingDetail = "", decimal? baseQuarts = null, decimal? basePrice = null, decimal? extraQuartPrice = null, int? stockItemId = null, string productReference = "", bool persistEnteredPricing = false, string pricingBrand = "", string oilType = "", string viscosity = "", string receiptLabel = "", string clientMutationId = "", string listKey = "") =>
-        PostAsync<OrderCreateResult>("add_item", new
+        PostOrQueueOrderChangeAsync("add_item", orderId, new
         {
             orderId,
             name,
@@ -235,10 +246,11 @@ public sealed partial class TechApiClient : ITechApiClient
 
     /// <summary>
     /// A failure propagates: the screen keeps the visible invoice in a local copy of the order
-    /// when the server cannot be reached.
+    /// when the server cannot be reached. The change is queued for the replay unless the caller
+    /// opts out.
     /// </summary>
     public Task<OrderCreateResult> UpdateItemAsync(int orderId, int itemId, decimal quantity, decimal price, bool taxable, CancellationToken cancellationToken, string pricingMode = "", string pricingDetail = "", decimal? baseQuarts = null, decimal? basePrice = null, decimal? extraQuartPrice = null, bool persistEnteredPricing = false, string pricingBrand = "", string oilType = "", string viscosity = "", bool manualInvoiceEdit = false, bool queueOnConnectivityFailure = true, bool reapplyRewards = false) =>
-        PostAsync<OrderCreateResult>("update_item", new
+        PostOrQueueOrderChangeAsync("update_item", orderId, new
         {
             orderId,
             itemId,
@@ -257,7 +269,7 @@ public sealed partial class TechApiClient : ITechApiClient
             manualInvoiceEdit,
             reapplyRewards,
             clientMutationId = NewRequestKey("update-item")
-        }, cancellationToken);
+        }, cancellationToken, queueOnConnectivityFailure);
 
     public Task<OrderCreateResult> UpdateMetricOilPackageAsync(int orderId, int itemId, decimal quantity, bool taxable, decimal baseQuarts, decimal basePrice, decimal extraQuartPrice, string pricingDetail, string pricingBrand, string oilType, string viscosity, CancellationToken cancellationToken, bool manualInvoiceEdit = false, bool queueOnConnectivityFailure = true, bool reapplyRewards = false)
     {
@@ -278,7 +290,7 @@ public sealed partial class TechApiClient : ITechApiClient
                 cancellationToken);
         }
 
-        return PostAsync<OrderCreateResult>("update_metric_oil_package", new
+        return PostOrQueueOrderChangeAsync("update_metric_oil_package", orderId, new
         {
             orderId,
             itemId,
@@ -294,14 +306,14 @@ public sealed partial class TechApiClient : ITechApiClient
             manualInvoiceEdit,
             reapplyRewards,
             clientMutationId = NewRequestKey("update-metric-oil")
-        }, cancellationToken);
+        }, cancellationToken, queueOnConnectivityFailure);
     }
 
     public Task<OrderCreateResult> DeleteItemAsync(int orderId, int itemId, CancellationToken cancellationToken) =>
-        PostAsync<OrderCreateResult>("delete_item", new { orderId, itemId, clientMutationId = NewRequestKey("delete-item") }, cancellationToken);
+        PostOrQueueOrderChangeAsync("delete_item", orderId, new { orderId, itemId, clientMutationId = NewRequestKey("delete-item") }, cancellationToken);
 
     public Task<OrderCreateResult> DeleteMetricOilPackageAsync(int orderId, int itemId, CancellationToken cancellationToken) =>
-        PostAsync<OrderCreateResult>("delete_metric_oil_package", new { orderId, itemId, clientMutationId = NewRequestKey("delete-metric-oil") }, cancellationToken);
+        PostOrQueueOrderChangeAsync("delete_metric_oil_package", orderId, new { orderId, itemId, clientMutationId = NewRequestKey("delete-metric-oil") }, cancellationToken);
 
     public Task<OrderCreateResult> ApplyInvoiceBulkActionAsync(int orderId, string action, CancellationToken cancellationToken) =>
         orderId < 0
@@ -338,12 +350,12 @@ public sealed partial class TechApiClient : ITechApiClient
     public Task<OrderCreateResult> ApplyDiscountAsync(int orderId, decimal amount, decimal percent, string couponCode, string label, string reason, CancellationToken cancellationToken) =>
         orderId < 0
             ? RequireLocalStore().ApplyOfflineDiscountAsync(orderId, percent, amount, couponCode, label, reason, cancellationToken)
-            : PostAsync<OrderCreateResult>("apply_discount", new { orderId, amount, percent, couponCode, label, reason }, cancellationToken);
+            : PostOrQueueOrderChangeAsync("apply_discount", orderId, new { orderId, amount, percent, couponCode, label, reason, clientMutationId = NewRequestKey("apply-discount") }, cancellationToken, commandType: "apply_discount_idempotent");
 
     public Task<OrderCreateResult> RemoveDiscountAsync(int orderId, CancellationToken cancellationToken) =>
         orderId < 0
             ? RequireLocalStore().RemoveOfflineDiscountAsync(orderId, cancellationToken)
-            : PostAsync<OrderCreateResult>("remove_discount", new { orderId }, cancellationToken);
+            : PostOrQueueOrderChangeAsync("remove_discount", orderId, new { orderId, clientMutationId = NewRequestKey("remove-discount") }, cancellationToken, commandType: "remove_discount_idempotent");
 
     public Task<AdjustmentResult> VoidOrderAsync(int orderId, string managerPin, string reason, string clientRequestKey, CancellationToken cancellationToken) =>
         PostReversalAsync("void_order", "void", orderId, null, 0m, reason, clientRequestKey, new { orderId, managerPin, reason, clientRequestKey }, cancellationToken);
@@ -447,6 +459,26 @@ public sealed partial class TechApiClient : ITechApiClient
         localStore is not null && CurrentEodScopeOrNull() is { } scope
             ? await localStore.FindAuthoritativeLocalOrderIdAsync(orderId, scope, cancellationToken)
             : null;
+
+    /// <summary>
+    /// Sends a change of a server order. When the server cannot be reached the same request is
+    /// queued under the order (as commandType, by default the action) for the replay, and the
+    /// failure still reaches the caller, which keeps the visible invoice in a local copy whose
+    /// watermark then covers the queued change.
+    /// </summary>
+    private async Task<OrderCreateResult> PostOrQueueOrderChangeAsync(string action, int orderId, object body, CancellationToken cancellationToken, bool queueOnConnectivityFailure = true, string? commandType = null)
+    {
+        try
+        {
+            return await PostAsync<OrderCreateResult>(action, body, cancellationToken);
+        }
+        catch (Exception ex) when (queueOnConnectivityFailure && localStore is not null && orderId > 0 &&
+                                   !cancellationToken.IsCancellationRequested && IsConnectivityFailure(ex))
+        {
+            await EnqueueOutboxAsync(commandType ?? action, "order", orderId.ToString(CultureInfo.InvariantCulture), body, cancellationToken);
+            throw;
+        }
+    }
 
     private LocalSecureStore RequireLocalStore() =>
         localStore ?? throw new InvalidOperationException("This order is kept on the workstation, but no local store is open.");

@@ -210,6 +210,43 @@ public sealed partial class TechApiClient : ITechApiClient
         }
     }
 
+    /// <summary>
+    /// Sends the pay ins and pay outs saved offline, oldest first, and records the server's
+    /// transaction id on each; one the server refuses stays unconfirmed for the next sync.
+    /// </summary>
+    private async Task ReplayLocalCashMovementsAsync(CancellationToken cancellationToken)
+    {
+        var scope = CurrentEodScopeOrNull();
+        if (localStore is null || scope is null || isOfflineMode)
+        {
+            return;
+        }
+
+        foreach (var movement in (await localStore.LoadEodAdjustmentsAsync(scope, cancellationToken)).Where(entry => entry.Kind is "pay_in" or "pay_out" && entry.ServerId == 0))
+        {
+            try
+            {
+                var result = await PostAsync<CashResult>("record_cash", new
+                {
+                    type = movement.Kind,
+                    amount = movement.Amount,
+                    category = movement.Category,
+                    reference = movement.Reference,
+                    notes = movement.Note,
+                    clientRequestKey = movement.LocalKey
+                }, cancellationToken);
+                if (!result.Ok || !await localStore.ConfirmLocalCashMovementAsync(scope, movement, result.TransactionId, cancellationToken))
+                {
+                    throw new InvalidOperationException(result.Message);
+                }
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException && !IsConnectivityFailure(ex) && !IsNativeAuthFailure(ex))
+            {
+                FileLogger.Warning("Local cash movement was refused and stays pending. Reason=" + ex.Message);
+            }
+        }
+    }
+
     public Task<ShiftSummary> GetShiftSummaryAsync(CancellationToken cancellationToken, string range = "today") =>
         LoadShiftSummaryAsync(Action("shift_summary", ("range", range)), cancellationToken);
 
@@ -233,6 +270,12 @@ public sealed partial class TechApiClient : ITechApiClient
 
     public Task<TransactionPeriodSummary> GetTransactionPeriodSummaryAsync(string period, CancellationToken cancellationToken) =>
         FetchPayloadAsync<TransactionPeriodSummary>(Action("transaction_period_summary", ("period", period)), cancellationToken);
+
+    /// <summary>
+    /// The server's short-lived viewer link of a products-sold web report.
+    /// </summary>
+    public Task<StockReportViewResult> CreateStockReportViewAsync(string reportType, CancellationToken cancellationToken) =>
+        PostAsync<StockReportViewResult>("create_stock_report_view", new { reportType }, cancellationToken);
 
     public Task StageTerminalEodSaleAsync(LocalEodTerminalIntent intent, CancellationToken cancellationToken) =>
         localStore is not null && CurrentEodScopeOrNull() is { } scope
