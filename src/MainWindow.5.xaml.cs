@@ -172,6 +172,11 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         Grid.SetRow(WorkspaceSurface, 1);
         ShellRoot.Children.Add(WorkspaceSurface);
 
+        // The splash binds its own Visibility to SplashVisibility and covers the shell beneath the
+        // overlays. The backdrop dims the window while a visit history dialog is open over it.
+        AddOverlay(new SplashView());
+        AddOverlay(ShownBy(new Border { Background = new SolidColorBrush(Color.FromArgb(96, 0, 0, 0)) }, nameof(VisitHistoryBackdropVisibility)));
+
         AddSupportOverlays();
         AddAutoDataOverlays();
         AddOrderAndStickerOverlays();
@@ -195,48 +200,123 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         logo.Children.Add(HeaderLogoMonogram);
         header.Children.Add(logo);
 
+        header.Children.Add(new StackPanel { Children = { BoundText(nameof(HeaderEyebrow)), BoundText(nameof(HeaderTitle)) } });
+        header.Children.Add(ShownBy(new StackPanel { Children = { BoundText(nameof(ScreenTitle)), BoundText(nameof(ScreenSubtitle)) } }, nameof(HeaderCenterVisibility)));
+        header.Children.Add(ShownBy(CommandButton("Back", nameof(BackCommand)), nameof(BackVisibility)));
+        header.Children.Add(ShownBy(CommandButton("Home", nameof(HomeCommand)), nameof(HomeVisibility)));
+        header.Children.Add(ShownBy(CommandButton("Start New", nameof(StartNewCommand)), nameof(StartNewVisibility)));
+        header.Children.Add(ShownBy(BoundLabel(CommandButton("", nameof(SyncCommand)), nameof(SyncButtonText)), nameof(SetupNavigationVisibility)));
+        header.Children.Add(ShownBy(CommandButton("Settings", nameof(SettingsCommand)), nameof(SetupNavigationVisibility)));
+        header.Children.Add(ShownBy(CommandButton("Update", nameof(UpdateCommand)), nameof(UpdateVisibility)));
+        // The open-order tabs, the drawer and the sticker sit in the operations strip of the
+        // one-screen services screen.
+        header.Children.Add(ShownBy(new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Children =
+            {
+                new OpenOrdersStrip(),
+                BoundLabel(CommandButton("", nameof(HeaderOpenDrawerCommand)), nameof(HeaderOpenDrawerText)),
+                ShownBy(CommandButton("Custom Sticker", nameof(HeaderCustomStickerCommand)), nameof(CustomStickerActionVisibility)),
+            },
+        }, nameof(LegacyHeaderOperationsStripVisibility)));
+
+        HeaderMoreToggle.Content = "More";
         header.Children.Add(HeaderMoreToggle);
-        return header;
+        var more = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Children =
+            {
+                ShownBy(BoundLabel(CommandButton("", nameof(SupportCommand)), nameof(SupportPhoneDisplay)), nameof(SupportPhoneVisibility)),
+                CommandButton("Switch User", nameof(SwitchUserCommand)),
+                CommandButton("Sign Out", nameof(LogoutCommand)),
+                CommandButton("Quit", nameof(QuitCommand)),
+            },
+        };
+        more.SetBinding(VisibilityProperty, new Binding(nameof(ToggleButton.IsChecked)) { Source = HeaderMoreToggle, Converter = new BooleanToVisibilityConverter() });
+        header.Children.Add(more);
+
+        // The modern one-screen workspace brings its own header in place of this one.
+        return new StackPanel
+        {
+            Children =
+            {
+                ShownBy(header, nameof(LegacyShellHeaderVisibility)),
+                ShownBy(new ModernOneScreenHeaderView(), nameof(ModernOneScreenShellVisibility)),
+                ShownBy(BoundText(nameof(SubscriptionBannerText)), nameof(SubscriptionBannerVisibility)),
+            },
+        };
     }
 
     private UIElement CreateMainInteraction()
     {
         MainInteractionRoot.ColumnDefinitions.Add(new ColumnDefinition());
-        // InvoiceRailColumn is a field so its width can be set elsewhere. Nothing is placed in it
-        // here, and the workspace occupies column 0.
+        // InvoiceRailColumn is a field so its width can be set elsewhere. The invoice rail is placed
+        // in it, and the workspace occupies column 0.
         MainInteractionRoot.ColumnDefinitions.Add(InvoiceRailColumn);
 
         var workspace = new DockPanel();
 
         var lookupBar = new StackPanel { Orientation = Orientation.Horizontal };
-        lookupBar.Children.Add(CreateButton(this.ServiceCategorySettings_Click));
-        lookupBar.Children.Add(VehicleLookupOdometerInput);
+        lookupBar.Children.Add(ShownBy(Labelled("Category Settings", CreateButton(this.ServiceCategorySettings_Click)), nameof(ServiceCategorySettingsButtonVisibility)));
+        lookupBar.Children.Add(ShownBy(new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Children =
+            {
+                BoundText(nameof(InputLabel)),
+                BoundInput(nameof(InputText)),
+                new TextBlock { Text = "Odometer" },
+                BoundInput(VehicleLookupOdometerInput, nameof(VehicleLookupOdometerText)),
+                ShownBy(new TextBlock { Text = "Check the odometer" }, nameof(VehicleLookupOdometerErrorVisibility)),
+                BoundLabel(CommandButton("", nameof(PrimaryCommand)), nameof(PrimaryButtonText)),
+            },
+        }, nameof(VehicleLookupInputVisibility)));
+        lookupBar.Children.Add(CreateInputRow());
         // Docking to the top and bottom must be set before SharedWorkspaceLayer is added, so that
         // the bars claim their space first.
         DockPanel.SetDock(lookupBar, Dock.Top);
         workspace.Children.Add(lookupBar);
 
+        // The full and the compact footer take turns; the modern one-screen workspace brings its
+        // own footer in place of both.
         var footer = new StackPanel { Orientation = Orientation.Horizontal };
-        footer.Children.Add(CreateButton(this.ShiftSummary_Click));
-        footer.Children.Add(CreateButton(this.VersionDetails_Click));
-        footer.Children.Add(CreateButton(FeedbackOpen_Click));
-        footer.Children.Add(CreateButton(this.VersionDetails_Click));
-        footer.Children.Add(CreateButton(FeedbackOpen_Click));
-        footer.Children.Add(CreateButton(RemoteSupportStop_Click));
+        var fullFooter = new StackPanel { Orientation = Orientation.Horizontal };
+        fullFooter.Children.Add(BoundLabel(CreateButton(this.ShiftSummary_Click), nameof(ShiftSummaryText)));
+        fullFooter.Children.Add(BoundLabel(CreateButton(this.VersionDetails_Click), nameof(VersionStatusText)));
+        fullFooter.Children.Add(BoundLabel(CreateButton(FeedbackOpen_Click), nameof(FeedbackLinkText)));
+        fullFooter.Children.Add(BoundText(nameof(FooterLeft)));
+        fullFooter.Children.Add(BoundText(nameof(StationStatus)));
+        fullFooter.Children.Add(BoundText(nameof(ConnectionStatusText)));
+        fullFooter.Children.Add(BoundText(nameof(FooterRight)));
+        footer.Children.Add(ShownBy(fullFooter, nameof(LegacyFullFooterVisibility)));
+        var compactFooter = new StackPanel { Orientation = Orientation.Horizontal };
+        compactFooter.Children.Add(BoundLabel(CreateButton(this.VersionDetails_Click), nameof(VersionStatusText)));
+        compactFooter.Children.Add(BoundLabel(CreateButton(FeedbackOpen_Click), nameof(FeedbackLinkText)));
+        compactFooter.Children.Add(BoundText(nameof(FooterRight)));
+        footer.Children.Add(ShownBy(compactFooter, nameof(LegacyCompactFooterVisibility)));
+        footer.Children.Add(ShownBy(Labelled("Stop Sharing", CreateButton(RemoteSupportStop_Click)), nameof(RemoteSupportSharingVisibility)));
+        footer.Children.Add(ShownBy(new ModernOneScreenFooterView(), nameof(ModernOneScreenShellVisibility)));
         DockPanel.SetDock(footer, Dock.Bottom);
         workspace.Children.Add(footer);
 
-        // All three children share the Grid's single cell and overlap. The card area, added last,
-        // draws on top unless the others are made visible over it or it is collapsed.
+        // All children share the Grid's single cell and overlap. A child added later draws on top
+        // of the earlier ones while it is visible, so each is shown only by its screen's Visibility.
         SharedWorkspaceLayer.Children.Add(CustomerConfirmationHost);
         SharedWorkspaceLayer.Children.Add(WorkforceWorkspace);
         SharedWorkspaceLayer.Children.Add(CreateCardArea());
+        SharedWorkspaceLayer.Children.Add(ShownBy(new OneScreenPolishedWorkspaceView { Host = this }, nameof(PolishedOneScreenWorkspaceVisibility)));
+        SharedWorkspaceLayer.Children.Add(ShownBy(new LoginDeviceView(), nameof(LoginVisibility)));
         AddWorkspaceViews();
         // A DockPanel lets its last child fill the remaining space, so SharedWorkspaceLayer has to
         // be added after the top and bottom bars.
         workspace.Children.Add(SharedWorkspaceLayer);
 
         MainInteractionRoot.Children.Add(workspace);
+        var invoiceRail = CreateInvoiceRail();
+        Grid.SetColumn(invoiceRail, 1);
+        MainInteractionRoot.Children.Add(invoiceRail);
         return MainInteractionRoot;
     }
 
@@ -250,29 +330,204 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         // and the body each get their own column, and each has its own button in column 1, so both
         // columns have to be changed together to keep them aligned.
         stickyHeader.ColumnDefinitions.Add(StickyOneScreenSaleColumn);
-        var stickyOtherVehiclesButton = CreateButton(this.OneScreenOtherVehicles_Click);
-        Grid.SetColumn(stickyOtherVehiclesButton, 1);
-        stickyHeader.Children.Add(stickyOtherVehiclesButton);
+        stickyHeader.Children.Add(CreateOneScreenOrderBanner());
+        var stickyOtherVehiclesButton = ShownBy(Labelled("Other Vehicles", CreateButton(this.OneScreenOtherVehicles_Click)), nameof(OneScreenOtherVehiclesVisibility));
+        var saleContext = CreateOneScreenSaleContext(stickyOtherVehiclesButton);
+        Grid.SetColumn(saleContext, 1);
+        stickyHeader.Children.Add(saleContext);
         DockPanel.SetDock(stickyHeader, Dock.Top);
         cardArea.Children.Add(stickyHeader);
 
         var body = new Grid();
         body.ColumnDefinitions.Add(new ColumnDefinition());
         body.ColumnDefinitions.Add(BodyOneScreenSaleColumn);
-        var bodyOtherVehiclesButton = CreateButton(this.OneScreenOtherVehicles_Click);
+        var bodyOtherVehiclesButton = ShownBy(Labelled("Other Vehicles", CreateButton(this.OneScreenOtherVehicles_Click)), nameof(OneScreenOtherVehiclesVisibility));
         Grid.SetColumn(bodyOtherVehiclesButton, 1);
         body.Children.Add(bodyOtherVehiclesButton);
         // The handler is attached before the control enters the tree, so the first layout pass
         // already raises SizeChanged into it.
         CardItemsControl.SizeChanged += this.CardItemsControl_SizeChanged;
         // With no Grid.SetColumn call this stays in column 0, beside the button in column 1.
-        body.Children.Add(CardItemsControl);
+        body.Children.Add(ShownBy(CardList(CardItemsControl, nameof(Cards), nameof(CardCommand)), nameof(LegacyCardsVisibility)));
 
         // Only the body scrolls. The sticky header is docked outside the ScrollViewer, so it stays
         // in view while the cards scroll.
         CardScrollViewer.Content = body;
-        cardArea.Children.Add(CardScrollViewer);
+        cardArea.Children.Add(ShownBy(CardScrollViewer, nameof(CardScrollViewerVisibility)));
         return cardArea;
+    }
+
+    /// <summary>
+    /// The standard input and the product search; the vehicle lookup has its own row in the lookup
+    /// bar, so at most one of the three shows.
+    /// </summary>
+    private UIElement CreateInputRow()
+    {
+        var standard = new StackPanel { Orientation = Orientation.Horizontal };
+        standard.Children.Add(BoundText(nameof(InputLabel)));
+        standard.Children.Add(BoundInput(nameof(InputText)));
+        standard.Children.Add(BoundLabel(CommandButton("", nameof(PrimaryCommand)), nameof(PrimaryButtonText)));
+        var productSearch = new StackPanel { Orientation = Orientation.Horizontal };
+        productSearch.Children.Add(BoundText(nameof(ProductSearchLabel)));
+        productSearch.Children.Add(BoundInput(nameof(ProductPageSearchText)));
+        productSearch.Children.Add(BoundText(nameof(ProductSearchResultText)));
+        return ShownBy(new StackPanel { Children = { ShownBy(standard, nameof(StandardInputVisibility)), ShownBy(productSearch, nameof(ProductSearchInputVisibility)) } }, nameof(InputVisibility));
+    }
+
+    /// <summary>
+    /// The order banner above the one-screen cards: the sale, the open-order navigator, the
+    /// vehicle's reports and highlights, and the oil weather choice of the viscosity screen.
+    /// </summary>
+    private UIElement CreateOneScreenOrderBanner()
+    {
+        var navigator = new StackPanel { Orientation = Orientation.Horizontal };
+        navigator.Children.Add(CommandButton("Previous", nameof(PreviousOpenOrderCommand)));
+        navigator.Children.Add(BoundText(nameof(OpenOrderNavigatorPositionText)));
+        navigator.Children.Add(CommandButton("Next", nameof(NextOpenOrderCommand)));
+        var vehicleTools = new StackPanel { Orientation = Orientation.Horizontal };
+        vehicleTools.Children.Add(CommandButton("Specs", nameof(VehicleSpecsCommand)));
+        vehicleTools.Children.Add(CommandButton("History", nameof(VehicleHistoryCommand)));
+        vehicleTools.Children.Add(CommandButton("Visit History", nameof(VehicleVisitHistoryCommand)));
+        vehicleTools.Children.Add(CommandButton("Sale Details", nameof(OneScreenSaleDetailsCommand)));
+        vehicleTools.Children.Add(ShownBy(BoundLabel(CommandButton("", nameof(OpenManufacturerRecommendationsCommand)), nameof(ManufacturerRecommendationsBadgeText)), nameof(ManufacturerRecommendationsBadgeVisibility)));
+        vehicleTools.Children.Add(CommandButton("Oil Reset", nameof(OpenVehicleOilResetCommand)));
+        vehicleTools.Children.Add(CommandButton("All Services", nameof(AllServicesCommand)));
+        vehicleTools.Children.Add(ShownBy(BoundLabel(CommandButton("", nameof(OpenVehicleInsightsCommand)), nameof(VehicleInsightsReopenBadgeText)), nameof(LegacyVehicleInsightsReopenVisibility)));
+        vehicleTools.Children.Add(ShownBy(CommandButton("Highlights", nameof(OpenVehicleInsightsCommand)), nameof(ModernVehicleHighlightsTriggerVisibility)));
+        var insights = new StackPanel();
+        insights.Children.Add(BoundText(nameof(VehicleInsightsVisitText)));
+        insights.Children.Add(ShownBy(BoundText(nameof(VehicleInsightsRecommendationCountText)), nameof(VehicleInsightsRecommendationsVisibility)));
+        insights.Children.Add(ShownBy(BoundText(nameof(VehicleInsightsPrivateComments)), nameof(VehicleInsightsPrivateCommentsVisibility)));
+        insights.Children.Add(CommandButton("Close", nameof(CloseVehicleInsightsCommand)));
+        var weather = new StackPanel { Orientation = Orientation.Horizontal };
+        weather.Children.Add(CommandButton("Normal", nameof(OilNormalWeatherCommand)));
+        weather.Children.Add(CommandButton("Extreme", nameof(OilExtremeWeatherCommand)));
+        weather.Children.Add(BoundText(nameof(OilWeatherHint)));
+
+        var banner = new StackPanel();
+        banner.Children.Add(ShownBy(new StackPanel { Children = { BoundText(nameof(OneScreenSaleType)), BoundText(nameof(OneScreenSaleSummary)) } }, nameof(LegacyOneScreenOrderBannerVisibility)));
+        banner.Children.Add(ShownBy(navigator, nameof(OpenOrderNavigatorVisibility)));
+        banner.Children.Add(ShownBy(vehicleTools, nameof(OneScreenOrderBannerVisibility)));
+        // The legacy drawer and the modern highlights panel show the same vehicle insights.
+        banner.Children.Add(ShownBy(insights, nameof(VehicleInsightsDrawerVisibility)));
+        banner.Children.Add(ShownBy(new StackPanel
+        {
+            Children = { BoundText(nameof(VehicleInsightsVisitText)), ShownBy(BoundText(nameof(VehicleInsightsPrivateComments)), nameof(ModernVehicleHighlightsDetailVisibility)), CommandButton("Close", nameof(CloseVehicleInsightsCommand)) },
+        }, nameof(ModernVehicleHighlightsPanelVisibility)));
+        banner.Children.Add(ShownBy(new TextBlock { Text = "Services" }, nameof(OneScreenServiceSectionVisibility)));
+        banner.Children.Add(ShownBy(weather, nameof(OilWeatherToggleVisibility)));
+        return banner;
+    }
+
+    /// <summary>
+    /// The one-screen sale context beside the cards: the customer, the vehicle and their actions.
+    /// </summary>
+    private StackPanel CreateOneScreenSaleContext(Button otherVehiclesButton)
+    {
+        var context = new StackPanel();
+        context.Children.Add(BoundText(nameof(OneScreenCustomerTitle)));
+        context.Children.Add(BoundText(nameof(OneScreenCustomerDetail)));
+        context.Children.Add(CommandButton("Customer", nameof(OneScreenCustomerCommand)));
+        context.Children.Add(ShownBy(CommandButton("Customer Info", nameof(OneScreenCustomerInfoCommand)), nameof(OneScreenCustomerInfoVisibility)));
+        context.Children.Add(CommandButton("Fleet Account", nameof(OneScreenFleetAccountCommand)));
+        context.Children.Add(BoundText(nameof(OneScreenRewardsText)));
+        context.Children.Add(BoundLabel(CommandButton("", nameof(OneScreenRewardsCommand)), nameof(OneScreenRewardsActionText)));
+        context.Children.Add(BoundText(nameof(OneScreenVehicleTitle)));
+        context.Children.Add(BoundLabel(CommandButton("", nameof(OneScreenVehicleCommand)), nameof(OneScreenVehicleSearchButtonText)));
+        context.Children.Add(CommandButton("Edit Vehicle", nameof(OneScreenVehicleIdentityCommand)));
+        context.Children.Add(BoundText(nameof(OneScreenVehiclePlateText)));
+        context.Children.Add(CommandButton("Plate", nameof(OneScreenVehiclePlateCommand)));
+        context.Children.Add(BoundText(nameof(OneScreenVehicleVinText)));
+        context.Children.Add(ShownBy(BoundText(nameof(OneScreenVehicleVinReviewText)), nameof(OneScreenVehicleVinReviewVisibility)));
+        context.Children.Add(ShownBy(CommandButton("VIN", nameof(OneScreenVehicleVinCommand)), nameof(OneScreenVehicleVinActionVisibility)));
+        context.Children.Add(BoundText(nameof(OneScreenVehicleEngineText)));
+        context.Children.Add(ShownBy(BoundLabel(CommandButton("", nameof(OneScreenVehicleIdentifierCommand)), nameof(OneScreenVehicleIdentifierText)), nameof(OneScreenVehicleIdentifierVisibility)));
+        context.Children.Add(BoundLabel(CommandButton("", nameof(OneScreenVehicleInfoCommand)), nameof(OneScreenVehicleOdometerText)));
+        context.Children.Add(ShownBy(BoundLabel(CommandButton("", nameof(OneScreenCarfaxMileageReportingCommand)), nameof(OneScreenCarfaxMileageReportingText)), nameof(OneScreenCarfaxMileageReportingVisibility)));
+        context.Children.Add(otherVehiclesButton);
+        return ShownBy(context, nameof(OneScreenExpandedSaleContextVisibility));
+    }
+
+    /// <summary>
+    /// The invoice rail: the order's context, its lines (each runs InvoiceLineCommand with the
+    /// line), the totals and the invoice's commands.
+    /// </summary>
+    private UIElement CreateInvoiceRail()
+    {
+        var rail = new StackPanel();
+        rail.Children.Add(ShownBy(new StackPanel { Children = { BoundText(nameof(InvoiceDocumentLabel)), BoundText(nameof(InvoiceNumber)) } }, nameof(LegacyInvoiceVisibility)));
+        rail.Children.Add(ShownBy(new StackPanel { Children = { BoundText(nameof(PolishedInvoiceStatusText)), BoundText(nameof(PolishedInvoiceItemCountText)) } }, nameof(ModernOneScreenShellVisibility)));
+        rail.Children.Add(ShownBy(new TextBlock { Text = "Read only" }, nameof(InvoiceReadOnlyVisibility)));
+        rail.Children.Add(ShownBy(new StackPanel { Children = { BoundText(nameof(ActiveOrderCheckInTimeText)), BoundText(nameof(ActiveOrderElapsedText)) } }, nameof(ActiveOpenOrderTimingVisibility)));
+        rail.Children.Add(ShownBy(new StackPanel { Children = { BoundText(nameof(ClosedOrderCheckInTimeText)), BoundText(nameof(ClosedOrderCheckOutTimeText)) } }, nameof(ClosedOrderTimingVisibility)));
+        rail.Children.Add(ShownBy(new StackPanel
+        {
+            Children =
+            {
+                BoundText(nameof(InvoiceContextVehicle)),
+                BoundText(nameof(InvoiceContextCustomer)),
+                BoundText(nameof(InvoiceContextDetail)),
+                ShownBy(CommandButton("Customer", nameof(InvoiceCustomerInfoCommand)), nameof(InvoiceContextActionVisibility)),
+            },
+        }, nameof(InvoiceContextVisibility)));
+        rail.Children.Add(ShownBy(BoundText(nameof(InvoiceOilSpecText)), nameof(InvoiceOilSpecVisibility)));
+        rail.Children.Add(ShownBy(BoundText(nameof(InvoiceFilterAllowanceText)), nameof(InvoiceFilterAllowanceVisibility)));
+        rail.Children.Add(ShownBy(BoundText(nameof(InvoicePreferredOilFilterText)), nameof(InvoicePreferredOilFilterVisibility)));
+        rail.Children.Add(InvoiceLineList());
+        rail.Children.Add(BoundText(nameof(InvoiceSubtotalText)));
+        rail.Children.Add(ShownBy(new StackPanel { Children = { BoundText(nameof(InvoiceDiscountLabel)), BoundText(nameof(InvoiceDiscountText)) } }, nameof(DiscountSummaryVisibility)));
+        rail.Children.Add(BoundText(nameof(PolishedInvoiceTaxText)));
+        rail.Children.Add(BoundText(nameof(InvoiceTotalText)));
+        rail.Children.Add(ShownBy(BoundText(nameof(PaymentAppliedText)), nameof(PendingPaymentVisibility)));
+        rail.Children.Add(ShownBy(new StackPanel
+        {
+            Children =
+            {
+                CommandButton("Discount", nameof(DiscountCommand)),
+                ShownBy(CommandButton("Remove Discount", nameof(RemoveDiscountCommand)), nameof(RemoveDiscountVisibility)),
+                BoundLabel(CommandButton("", nameof(MakeInvoiceUntaxableCommand)), nameof(InvoiceTaxBulkButtonText)),
+                CommandButton("Clear Invoice", nameof(ClearInvoiceCommand)),
+                CommandButton("Invoice Actions", nameof(OpenInvoiceActionsCommand)),
+            },
+        }, nameof(InvoiceMutableActionsVisibility)));
+        rail.Children.Add(BoundLabel(CommandButton("", nameof(CouponOrStickerCommand)), nameof(CouponOrStickerActionText)));
+        rail.Children.Add(ShownBy(BoundText(nameof(InvoiceDiscountText)), nameof(CouponCheckoutDiscountSummaryVisibility)));
+        rail.Children.Add(BoundLabel(CommandButton("", nameof(QuoteCommand)), nameof(InvoiceQuoteActionText)));
+        rail.Children.Add(ShownBy(CommandButton("Print Quote", nameof(PrintQuoteCommand)), nameof(QuotePrintActionVisibility)));
+        rail.Children.Add(BoundLabel(CommandButton("", nameof(PaymentCommand)), nameof(InvoicePaymentActionText)));
+        return ShownBy(new ScrollViewer { Content = rail }, nameof(InvoiceVisibility));
+    }
+
+    /// <summary>
+    /// Each invoice line is a button showing its name, quantity and total that runs
+    /// InvoiceLineCommand with the line as parameter.
+    /// </summary>
+    private ItemsControl InvoiceLineList()
+    {
+        var button = new FrameworkElementFactory(typeof(Button));
+        button.SetBinding(ButtonBase.CommandProperty, new Binding(nameof(InvoiceLineCommand)) { Source = this });
+        button.SetBinding(ButtonBase.CommandParameterProperty, new Binding());
+        var texts = new FrameworkElementFactory(typeof(StackPanel));
+        foreach (var path in new[] { nameof(InvoiceLine.DisplayName), nameof(InvoiceLine.Quantity), nameof(InvoiceLine.LineTotal) })
+        {
+            var text = new FrameworkElementFactory(typeof(TextBlock));
+            text.SetBinding(TextBlock.TextProperty, new Binding(path) { StringFormat = path == nameof(InvoiceLine.LineTotal) ? "C" : null });
+            texts.AppendChild(text);
+        }
+
+        button.AppendChild(texts);
+        var list = new ItemsControl { ItemTemplate = new DataTemplate { VisualTree = button } };
+        list.SetBinding(ItemsControl.ItemsSourceProperty, nameof(InvoiceLines));
+        return list;
+    }
+
+    /// <summary>
+    /// Labels a button with a text property of the DataContext.
+    /// </summary>
+    private static Button BoundLabel(Button button, string path)
+    {
+        button.SetBinding(ContentControl.ContentProperty, path);
+        return button;
     }
 
     /// <summary>

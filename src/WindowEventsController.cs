@@ -64,6 +64,16 @@ internal static class WindowEventsController
         {
             NavigationController.NavigateBack(__mainWindow);
         }
+        else if (e.Key == Key.Enter)
+        {
+            e.Handled = __mainWindow.ActivateFocusedStep();
+        }
+        // On the payment screen the digits, the decimal point and Backspace enter the amount,
+        // unless a text box has the focus and takes them itself.
+        else if (__mainWindow.currentScreen == "payment-pos" && !KeyboardFocusController.IsTextEntryFocused())
+        {
+            e.Handled = __mainWindow.TryHandlePaymentKey(e.Key);
+        }
     }
 
     /// <summary>
