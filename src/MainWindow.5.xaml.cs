@@ -169,6 +169,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         ShellRoot.Children.Add(CreateHeader());
 
         WorkspaceSurface.Child = CreateMainInteraction();
+        WorkspaceSurface.SetBinding(Border.BackgroundProperty, nameof(WorkspaceBackgroundBrush));
         Grid.SetRow(WorkspaceSurface, 1);
         ShellRoot.Children.Add(WorkspaceSurface);
 
@@ -306,7 +307,6 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         SharedWorkspaceLayer.Children.Add(CustomerConfirmationHost);
         SharedWorkspaceLayer.Children.Add(WorkforceWorkspace);
         SharedWorkspaceLayer.Children.Add(CreateCardArea());
-        SharedWorkspaceLayer.Children.Add(ShownBy(new OneScreenPolishedWorkspaceView { Host = this }, nameof(PolishedOneScreenWorkspaceVisibility)));
         SharedWorkspaceLayer.Children.Add(ShownBy(new LoginDeviceView(), nameof(LoginVisibility)));
         AddWorkspaceViews();
         // A DockPanel lets its last child fill the remaining space, so SharedWorkspaceLayer has to
@@ -349,6 +349,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         CardItemsControl.SizeChanged += this.CardItemsControl_SizeChanged;
         // With no Grid.SetColumn call this stays in column 0, beside the button in column 1.
         body.Children.Add(ShownBy(CardList(CardItemsControl, nameof(Cards), nameof(CardCommand)), nameof(LegacyCardsVisibility)));
+        // The modern one-screen workspace lists the same cards as service rows in their place,
+        // beside the sale context.
+        body.Children.Add(ShownBy(new OneScreenPolishedWorkspaceView { Host = this }, nameof(PolishedOneScreenWorkspaceVisibility)));
 
         // Only the body scrolls. The sticky header is docked outside the ScrollViewer, so it stays
         // in view while the cards scroll.
@@ -375,8 +378,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     }
 
     /// <summary>
-    /// The order banner above the one-screen cards: the sale, the open-order navigator, the
-    /// vehicle's reports and highlights, and the oil weather choice of the viscosity screen.
+    /// The banner above the cards: the one-screen sale, the open-order navigator, the vehicle's
+    /// reports and highlights, the oil weather choice of the viscosity screen and the oil-life
+    /// reset offered once an oil change is paid.
     /// </summary>
     private UIElement CreateOneScreenOrderBanner()
     {
@@ -416,6 +420,11 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         }, nameof(ModernVehicleHighlightsPanelVisibility)));
         banner.Children.Add(ShownBy(new TextBlock { Text = "Services" }, nameof(OneScreenServiceSectionVisibility)));
         banner.Children.Add(ShownBy(weather, nameof(OilWeatherToggleVisibility)));
+        banner.Children.Add(ShownBy(new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Children = { CommandButton("Oil-Life Reset", nameof(OpenPaidOilResetCommand)), CommandButton("Dismiss", nameof(DismissPaidOilResetCommand)) },
+        }, nameof(PaidOilResetVisibility)));
         return banner;
     }
 
