@@ -198,6 +198,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         // land only on the rendered monogram text, not on the empty area of the logo.
         var logo = new Grid();
         logo.MouseLeftButtonDown += this.HeaderLogo_MouseLeftButtonDown;
+        HeaderLogoMonogram.SetBinding(TextBlock.TextProperty, nameof(BusinessDisplayTitle));
         logo.Children.Add(HeaderLogoMonogram);
         header.Children.Add(logo);
 
@@ -332,7 +333,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         stickyHeader.ColumnDefinitions.Add(StickyOneScreenSaleColumn);
         stickyHeader.Children.Add(CreateOneScreenOrderBanner());
         var stickyOtherVehiclesButton = ShownBy(Labelled("Other Vehicles", CreateButton(this.OneScreenOtherVehicles_Click)), nameof(OneScreenOtherVehiclesVisibility));
-        var saleContext = CreateOneScreenSaleContext(stickyOtherVehiclesButton);
+        var saleContext = CreateOneScreenSaleContext(stickyOtherVehiclesButton, nameof(OneScreenExpandedSaleContextVisibility));
         Grid.SetColumn(saleContext, 1);
         stickyHeader.Children.Add(saleContext);
         DockPanel.SetDock(stickyHeader, Dock.Top);
@@ -429,9 +430,10 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     }
 
     /// <summary>
-    /// The one-screen sale context beside the cards: the customer, the vehicle and their actions.
+    /// The one-screen sale context: the customer, the vehicle and their actions. It sits beside the
+    /// cards, or at the top of the invoice rail when a narrow window compacts the layout.
     /// </summary>
-    private StackPanel CreateOneScreenSaleContext(Button otherVehiclesButton)
+    private StackPanel CreateOneScreenSaleContext(Button otherVehiclesButton, string visibilityPath)
     {
         var context = new StackPanel();
         context.Children.Add(BoundText(nameof(OneScreenCustomerTitle)));
@@ -454,7 +456,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         context.Children.Add(BoundLabel(CommandButton("", nameof(OneScreenVehicleInfoCommand)), nameof(OneScreenVehicleOdometerText)));
         context.Children.Add(ShownBy(BoundLabel(CommandButton("", nameof(OneScreenCarfaxMileageReportingCommand)), nameof(OneScreenCarfaxMileageReportingText)), nameof(OneScreenCarfaxMileageReportingVisibility)));
         context.Children.Add(otherVehiclesButton);
-        return ShownBy(context, nameof(OneScreenExpandedSaleContextVisibility));
+        return ShownBy(context, visibilityPath);
     }
 
     /// <summary>
@@ -467,6 +469,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         rail.Children.Add(ShownBy(new StackPanel { Children = { BoundText(nameof(InvoiceDocumentLabel)), BoundText(nameof(InvoiceNumber)) } }, nameof(LegacyInvoiceVisibility)));
         rail.Children.Add(ShownBy(new StackPanel { Children = { BoundText(nameof(PolishedInvoiceStatusText)), BoundText(nameof(PolishedInvoiceItemCountText)) } }, nameof(ModernOneScreenShellVisibility)));
         rail.Children.Add(ShownBy(new TextBlock { Text = "Read only" }, nameof(InvoiceReadOnlyVisibility)));
+        rail.Children.Add(CreateOneScreenSaleContext(ShownBy(Labelled("Other Vehicles", CreateButton(this.OneScreenOtherVehicles_Click)), nameof(OneScreenOtherVehiclesVisibility)), nameof(OneScreenCompactInvoiceSaleVisibility)));
         rail.Children.Add(ShownBy(new StackPanel { Children = { BoundText(nameof(ActiveOrderCheckInTimeText)), BoundText(nameof(ActiveOrderElapsedText)) } }, nameof(ActiveOpenOrderTimingVisibility)));
         rail.Children.Add(ShownBy(new StackPanel { Children = { BoundText(nameof(ClosedOrderCheckInTimeText)), BoundText(nameof(ClosedOrderCheckOutTimeText)) } }, nameof(ClosedOrderTimingVisibility)));
         rail.Children.Add(ShownBy(new StackPanel
@@ -483,10 +486,10 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         rail.Children.Add(ShownBy(BoundText(nameof(InvoiceFilterAllowanceText)), nameof(InvoiceFilterAllowanceVisibility)));
         rail.Children.Add(ShownBy(BoundText(nameof(InvoicePreferredOilFilterText)), nameof(InvoicePreferredOilFilterVisibility)));
         rail.Children.Add(InvoiceLineList());
-        rail.Children.Add(BoundText(nameof(InvoiceSubtotalText)));
-        rail.Children.Add(ShownBy(new StackPanel { Children = { BoundText(nameof(InvoiceDiscountLabel)), BoundText(nameof(InvoiceDiscountText)) } }, nameof(DiscountSummaryVisibility)));
-        rail.Children.Add(BoundText(nameof(PolishedInvoiceTaxText)));
-        rail.Children.Add(BoundText(nameof(InvoiceTotalText)));
+        rail.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Children = { new TextBlock { Text = "Subtotal " }, BoundText(nameof(InvoiceSubtotalText)) } });
+        rail.Children.Add(ShownBy(new StackPanel { Orientation = Orientation.Horizontal, Children = { BoundText(nameof(InvoiceDiscountLabel)), BoundText(nameof(InvoiceDiscountText)) } }, nameof(DiscountSummaryVisibility)));
+        rail.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Children = { new TextBlock { Text = "Tax " }, BoundText(nameof(PolishedInvoiceTaxText)) } });
+        rail.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Children = { new TextBlock { Text = "Total " }, BoundText(nameof(InvoiceTotalText)) } });
         rail.Children.Add(ShownBy(BoundText(nameof(PaymentAppliedText)), nameof(PendingPaymentVisibility)));
         rail.Children.Add(ShownBy(new StackPanel
         {
