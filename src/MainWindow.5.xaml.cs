@@ -305,6 +305,10 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
         // All children share the Grid's single cell and overlap. A child added later draws on top
         // of the earlier ones while it is visible, so each is shown only by its screen's Visibility.
+        // These two hosts may take their workflow as DataContext, so their Visibility reads the
+        // window itself.
+        CustomerConfirmationHost.SetBinding(VisibilityProperty, new Binding(nameof(CustomerConfirmVisibility)) { Source = this });
+        WorkforceWorkspace.SetBinding(VisibilityProperty, new Binding(nameof(WorkforceVisibility)) { Source = this });
         SharedWorkspaceLayer.Children.Add(CustomerConfirmationHost);
         SharedWorkspaceLayer.Children.Add(WorkforceWorkspace);
         SharedWorkspaceLayer.Children.Add(CreateCardArea());
