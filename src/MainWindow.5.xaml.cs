@@ -300,6 +300,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         footer.Children.Add(ShownBy(compactFooter, nameof(LegacyCompactFooterVisibility)));
         footer.Children.Add(ShownBy(Labelled("Stop Sharing", CreateButton(RemoteSupportStop_Click)), nameof(RemoteSupportSharingVisibility)));
         footer.Children.Add(ShownBy(new ModernOneScreenFooterView(), nameof(ModernOneScreenShellVisibility)));
+        // The footer comes before the workspace in the visual tree, so its buttons take no keyboard
+        // focus; otherwise autofocus and Enter would press them ahead of the screen's own steps.
+        footer.Resources.Add(typeof(Button), new Style(typeof(Button)) { Setters = { new Setter(FocusableProperty, false) } });
         DockPanel.SetDock(footer, Dock.Bottom);
         workspace.Children.Add(footer);
 
