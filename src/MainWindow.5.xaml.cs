@@ -308,10 +308,6 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
         // All children share the Grid's single cell and overlap. A child added later draws on top
         // of the earlier ones while it is visible, so each is shown only by its screen's Visibility.
-        // These two hosts may take their workflow as DataContext, so their Visibility reads the
-        // window itself.
-        CustomerConfirmationHost.SetBinding(VisibilityProperty, new Binding(nameof(CustomerConfirmVisibility)) { Source = this });
-        WorkforceWorkspace.SetBinding(VisibilityProperty, new Binding(nameof(WorkforceVisibility)) { Source = this });
         SharedWorkspaceLayer.Children.Add(CustomerConfirmationHost);
         SharedWorkspaceLayer.Children.Add(WorkforceWorkspace);
         SharedWorkspaceLayer.Children.Add(CreateCardArea());
@@ -555,24 +551,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     /// </summary>
     private void AddWorkspaceViews()
     {
-        // The banner and the open-order strip take a row of their own above the shared cell, so
-        // they never cover the first row of cards.
-        SharedWorkspaceLayer.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        SharedWorkspaceLayer.RowDefinitions.Add(new RowDefinition());
-        foreach (UIElement child in SharedWorkspaceLayer.Children)
-        {
-            Grid.SetRow(child, 1);
-        }
-
-        var topBar = new StackPanel();
-        topBar.Children.Add(ShownBy(BoundText(nameof(SubscriptionBannerText)), nameof(SubscriptionBannerVisibility)));
-        topBar.Children.Add(ShownBy(new OpenOrdersStrip(), nameof(LegacyHeaderOperationsStripVisibility)));
-        SharedWorkspaceLayer.Children.Add(topBar);
-
         // Inserted first so that it draws beneath everything else in the cell.
         var watermark = new Image { Opacity = 0.08, MaxWidth = 480, IsHitTestVisible = false };
         watermark.SetBinding(Image.SourceProperty, nameof(BusinessLogoSource));
-        Grid.SetRow(watermark, 1);
         SharedWorkspaceLayer.Children.Insert(0, ShownBy(watermark, nameof(WorkspaceWatermarkVisibility)));
 
         // The confirmation forms sit at the bottom, below the cards that carry their Next and
@@ -688,7 +669,6 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             ShownBy(orderPhotos, nameof(OrderHistoryInlinePhotosVisibility)),
         })
         {
-            Grid.SetRow(view, 1);
             SharedWorkspaceLayer.Children.Add(view);
         }
     }
