@@ -311,7 +311,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         SharedWorkspaceLayer.Children.Add(CustomerConfirmationHost);
         SharedWorkspaceLayer.Children.Add(WorkforceWorkspace);
         SharedWorkspaceLayer.Children.Add(CreateCardArea());
-        SharedWorkspaceLayer.Children.Add(ShownBy(new LoginDeviceView(), nameof(LoginVisibility)));
+        var login = new LoginDeviceView();
+        ClearedWith(BoundSecret(login.LoginPasswordBox, value => PasswordText = value), LoginScreen, nameof(LoginWorkflow.Password), () => PasswordText);
+        SharedWorkspaceLayer.Children.Add(ShownBy(login, nameof(LoginVisibility)));
         AddWorkspaceViews();
         // A DockPanel lets its last child fill the remaining space, so SharedWorkspaceLayer has to
         // be added after the top and bottom bars.
@@ -561,13 +563,13 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         CustomerConfirmationHost.VerticalAlignment = VerticalAlignment.Bottom;
         Hosted(CustomerConfirmationHost, nameof(CustomerConfirmVisibility), nameof(CustomerFormScreen));
         ShownBy(WorkforceWorkspace, nameof(WorkforceVisibility));
-        BoundSecret(WorkforceWorkspace.WorkforcePinBox, value => WorkforceScreen.Pin = value);
-        BoundSecret(WorkforceWorkspace.WorkforceConfirmPinBox, value => WorkforceScreen.ConfirmPin = value);
+        ClearedWith(BoundSecret(WorkforceWorkspace.WorkforcePinBox, value => WorkforceScreen.Pin = value), WorkforceScreen, nameof(WorkforceWorkflow.Pin), () => WorkforceScreen.Pin);
+        ClearedWith(BoundSecret(WorkforceWorkspace.WorkforceConfirmPinBox, value => WorkforceScreen.ConfirmPin = value), WorkforceScreen, nameof(WorkforceWorkflow.ConfirmPin), () => WorkforceScreen.ConfirmPin);
 
         var securityForm = new SecurityFormView();
-        BoundSecret(securityForm.CurrentSecretBox, value => CurrentPasswordText = value);
-        BoundSecret(securityForm.NewSecretBox, value => NewPasswordText = value);
-        BoundSecret(securityForm.ConfirmSecretBox, value => ConfirmPasswordText = value);
+        ClearedWith(BoundSecret(securityForm.CurrentSecretBox, value => CurrentPasswordText = value), SecurityScreen, nameof(SecurityWorkflow.CurrentSecret), () => CurrentPasswordText);
+        ClearedWith(BoundSecret(securityForm.NewSecretBox, value => NewPasswordText = value), SecurityScreen, nameof(SecurityWorkflow.NewSecret), () => NewPasswordText);
+        ClearedWith(BoundSecret(securityForm.ConfirmSecretBox, value => ConfirmPasswordText = value), SecurityScreen, nameof(SecurityWorkflow.ConfirmSecret), () => ConfirmPasswordText);
 
         var reports = new StackPanel();
         reports.Children.Add(OptionList(nameof(ReportRanges), nameof(ReportRangeCommand)));
@@ -1033,8 +1035,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         AddOverlay(ShownBy(Overlay(StaffSwitchOverlayRoot,
             BoundText(nameof(StaffSwitchTitle)),
             BoundText(nameof(StaffSwitchMessage)),
-            ClearedWith(BoundSecret(StaffSwitchPinPasswordBox, value => StaffSwitchPinText = value), nameof(StaffSwitchPinText), () => StaffSwitchPinText),
-            Bound(CommandButton("Switch User", nameof(StaffSwitchSubmitCommand)), ContentControl.ContentProperty, nameof(StaffSwitchSubmitText)),
+            ClearedWith(BoundSecret(StaffSwitchPinPasswordBox, value => StaffSwitchPinText = value), this, nameof(StaffSwitchPinText), () => StaffSwitchPinText),
+            BoundTo(CommandButton("Switch User", nameof(StaffSwitchSubmitCommand)), ContentControl.ContentProperty, nameof(StaffSwitchSubmitText)),
             ShownBy(CommandButton("Cancel", nameof(StaffSwitchCancelCommand)), nameof(StaffSwitchCancelVisibility))),
             nameof(StaffSwitchOverlayVisibility)));
         AddOverlay(ShownBy(Overlay(LoginBlockOverlayRoot,
@@ -1052,8 +1054,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 new TextBlock { Text = "4-Digit PIN" },
                 BoundInput(nameof(FirstSetupTechPinText))), nameof(FirstSetupTechFormVisibility)),
             ShownBy(BoundText(nameof(FirstSetupTechCredentials)), nameof(FirstSetupTechCreatedVisibility)),
-            Bound(CommandButton("Create Technician", nameof(FirstSetupTechPrimaryCommand)), ContentControl.ContentProperty, nameof(FirstSetupTechPrimaryText)),
-            Bound(CommandButton("Cancel", nameof(FirstSetupTechSecondaryCommand)), ContentControl.ContentProperty, nameof(FirstSetupTechSecondaryText))),
+            BoundTo(CommandButton("Create Technician", nameof(FirstSetupTechPrimaryCommand)), ContentControl.ContentProperty, nameof(FirstSetupTechPrimaryText)),
+            BoundTo(CommandButton("Cancel", nameof(FirstSetupTechSecondaryCommand)), ContentControl.ContentProperty, nameof(FirstSetupTechSecondaryText))),
             nameof(FirstSetupTechOverlayVisibility)));
 
         var paymentPad = new WrapPanel();
@@ -1082,7 +1084,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             new TextBlock { Text = "Amount" },
             BoundText(nameof(PaymentEntryText)),
             paymentPad,
-            Bound(CommandButton("Complete", nameof(PaymentPadCommand), "pay-complete"), ContentControl.ContentProperty, nameof(PaymentActionText))),
+            BoundTo(CommandButton("Complete", nameof(PaymentPadCommand), "pay-complete"), ContentControl.ContentProperty, nameof(PaymentActionText))),
             nameof(PaymentOverlayVisibility)));
         AddOverlay(ShownBy(Overlay(OrderStaffOverlayRoot,
             new TextBlock { Text = "Cashier" },
@@ -1118,8 +1120,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             BoundText(nameof(TerminalProcessingCountdownText)),
             ShownBy(BoundText(nameof(TerminalProcessingFailureText)), nameof(TerminalProcessingFailureVisibility)),
             ShownBy(BoundText(nameof(TerminalProcessingInstructionText)), nameof(TerminalProcessingInstructionVisibility)),
-            Bound(CommandButton("Cancel", nameof(TerminalPaymentCancelCommand)), UIElement.IsEnabledProperty, nameof(TerminalProcessingCancelEnabled)),
-            ShownBy(Bound(CommandButton("Back to Payment", nameof(TerminalPaymentCancelCommand)), ContentControl.ContentProperty, nameof(TerminalProcessingActionText)), nameof(TerminalProcessingActionVisibility))),
+            BoundTo(CommandButton("Cancel", nameof(TerminalPaymentCancelCommand)), UIElement.IsEnabledProperty, nameof(TerminalProcessingCancelEnabled)),
+            ShownBy(BoundTo(CommandButton("Back to Payment", nameof(TerminalPaymentCancelCommand)), ContentControl.ContentProperty, nameof(TerminalProcessingActionText)), nameof(TerminalProcessingActionVisibility))),
             nameof(TerminalProcessingOverlayVisibility)));
         AddOverlay(ShownBy(Overlay(PrintProcessingOverlayRoot,
             BoundText(nameof(PrintProcessingTitle)),
@@ -1163,8 +1165,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 BoundText(nameof(SpecContentTitle)),
                 BoundText(nameof(SpecDetailTitle)),
                 BoundText(nameof(SpecDetailSubtitle)),
-                ShownBy(Bound(new Image(), Image.SourceProperty, nameof(SpecImageSource)), nameof(SpecImageVisibility)),
-                ShownBy(Bound(new DataGrid { IsReadOnly = true }, ItemsControl.ItemsSourceProperty, nameof(SpecDetailRows)), nameof(SpecRowsVisibility)),
+                ShownBy(BoundTo(new Image(), Image.SourceProperty, nameof(SpecImageSource)), nameof(SpecImageVisibility)),
+                ShownBy(BoundTo(new DataGrid { IsReadOnly = true }, ItemsControl.ItemsSourceProperty, nameof(SpecDetailRows)), nameof(SpecRowsVisibility)),
                 ShownBy(BoundText(nameof(SpecContentSubtitle)), nameof(SpecTextVisibility))), nameof(SpecDetailContentVisibility)),
             ShownBy(Fill(new Border(),
                 BoundText(nameof(SpecHistoryModeTitle)),
@@ -1173,12 +1175,12 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     CommandButton("View All Items", nameof(SpecHistoryViewAllItemsCommand)),
                     CommandButton("Filter", nameof(SpecHistoryFilterOrdersCommand))), nameof(SpecHistoryOrderToolbarVisibility)),
                 ShownBy(Fill(new Border(),
-                    Bound(Bound(new ComboBox(), ItemsControl.ItemsSourceProperty, nameof(SpecHistoryFilterCategories)), Selector.SelectedItemProperty, nameof(SelectedSpecHistoryFilterCategory)),
-                    Bound(Bound(new ComboBox(), ItemsControl.ItemsSourceProperty, nameof(SpecHistoryFilterItems)), Selector.SelectedItemProperty, nameof(SelectedSpecHistoryFilterItem)),
+                    BoundTo(BoundTo(new ComboBox(), ItemsControl.ItemsSourceProperty, nameof(SpecHistoryFilterCategories)), Selector.SelectedItemProperty, nameof(SelectedSpecHistoryFilterCategory)),
+                    BoundTo(BoundTo(new ComboBox(), ItemsControl.ItemsSourceProperty, nameof(SpecHistoryFilterItems)), Selector.SelectedItemProperty, nameof(SelectedSpecHistoryFilterItem)),
                     CommandButton("Clear Filter", nameof(SpecHistoryClearFilterCommand))), nameof(SpecHistoryFilterPanelVisibility)),
-                ShownBy(Bound(SpecHistoryOrdersGrid, ItemsControl.ItemsSourceProperty, nameof(SpecHistoryOrderRows)), nameof(SpecHistoryOrdersVisibility)),
+                ShownBy(BoundTo(SpecHistoryOrdersGrid, ItemsControl.ItemsSourceProperty, nameof(SpecHistoryOrderRows)), nameof(SpecHistoryOrdersVisibility)),
                 ShownBy(CommandButton("Back", nameof(SpecHistoryBackCommand)), nameof(SpecHistoryBackVisibility)),
-                ShownBy(Bound(new DataGrid { IsReadOnly = true }, ItemsControl.ItemsSourceProperty, nameof(SpecHistoryRows)), nameof(SpecHistoryLinesVisibility))), nameof(SpecHistoryVisibility))),
+                ShownBy(BoundTo(new DataGrid { IsReadOnly = true }, ItemsControl.ItemsSourceProperty, nameof(SpecHistoryRows)), nameof(SpecHistoryLinesVisibility))), nameof(SpecHistoryVisibility))),
             nameof(SpecDetailVisibility)));
     }
 
@@ -1187,10 +1189,10 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         AddOverlay(ShownBy(Overlay(InvoiceEditOverlayRoot,
             BoundText(nameof(InvoiceEditTitle)),
             new TextBlock { Text = "Quantity" },
-            Bound(BoundInput(nameof(InvoiceEditQtyText)), TextBoxBase.IsReadOnlyProperty, nameof(InvoiceEditQuantityReadOnly)),
+            BoundTo(BoundInput(nameof(InvoiceEditQtyText)), TextBoxBase.IsReadOnlyProperty, nameof(InvoiceEditQuantityReadOnly)),
             ShownBy(Fill(new Border(),
                 new TextBlock { Text = "Unit Price" },
-                Bound(BoundInput(InvoiceEditPriceBox, nameof(InvoiceEditPriceText)), TextBoxBase.IsReadOnlyProperty, nameof(InvoiceEditPriceReadOnly))), nameof(InvoiceEditStraightVisibility)),
+                BoundTo(BoundInput(InvoiceEditPriceBox, nameof(InvoiceEditPriceText)), TextBoxBase.IsReadOnlyProperty, nameof(InvoiceEditPriceReadOnly))), nameof(InvoiceEditStraightVisibility)),
             ShownBy(Fill(new Border(),
                 new TextBlock { Text = "Base Quarts" },
                 BoundInput(nameof(InvoiceEditBaseQtyText)),
@@ -1200,13 +1202,13 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 BoundInput(nameof(InvoiceEditExtraPriceText))), nameof(InvoiceEditMetricVisibility)),
             ShownBy(CommandButton("Unlock Price", nameof(InvoiceEditPriceUnlockCommand)), nameof(InvoiceEditPriceLockVisibility)),
             ShownBy(new TextBlock { Text = "Price unlocked for this invoice" }, nameof(InvoiceEditPriceOverrideActiveVisibility)),
-            Bound(new CheckBox { Content = "Taxable" }, ToggleButton.IsCheckedProperty, nameof(InvoiceEditTaxable)),
+            BoundTo(new CheckBox { Content = "Taxable" }, ToggleButton.IsCheckedProperty, nameof(InvoiceEditTaxable)),
             Labelled("Cancel", CreateButton(this.InvoiceEditCancel_Click)),
             Labelled("Delete", CreateButton(this.InvoiceEditDelete_Click)),
             Labelled("Save", CreateButton(this.InvoiceEditSave_Click))),
             nameof(InvoiceEditVisibility)));
 
-        var inspectionRows = Bound(new DataGrid { IsReadOnly = true }, ItemsControl.ItemsSourceProperty, nameof(PaidInspectionRows));
+        var inspectionRows = BoundTo(new DataGrid { IsReadOnly = true }, ItemsControl.ItemsSourceProperty, nameof(PaidInspectionRows));
         var inspectionActions = new WrapPanel();
         foreach (var (label, command) in new[] { ("Good", nameof(InspectionGoodCommand)), ("Needs Attention", nameof(InspectionAttentionCommand)), ("Not Applicable", nameof(InspectionNotApplicableCommand)) })
         {
@@ -1226,15 +1228,15 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             ShownBy(Fill(new Border(),
                 new TextBlock { Text = "Recommendations" },
                 BoundInput(PaidRecommendationFilterBox, nameof(PaidRecommendationFilterText)),
-                Bound(new DataGrid(), ItemsControl.ItemsSourceProperty, nameof(FilteredPaidRecommendationRows)),
+                BoundTo(new DataGrid(), ItemsControl.ItemsSourceProperty, nameof(FilteredPaidRecommendationRows)),
                 ShownBy(new TextBlock { Text = "No matches" }, nameof(PaidRecommendationNoMatchesVisibility))), nameof(PaidRecommendationsVisibility)),
             new TextBlock { Text = "Receipt Notes" },
             BoundInput(PaidReceiptNotesBox, nameof(PaidReceiptNotesText)),
             new TextBlock { Text = "Private Comments" },
             BoundInput(nameof(PaidPrivateCommentsText)),
             BoundText(nameof(PaidReceiptNotesMessage)),
-            Bound(CommandButton("Save & Continue", nameof(SavePaidReceiptNotesCommand)), ContentControl.ContentProperty, nameof(PaidReceiptNotesPrimaryText)),
-            Bound(CommandButton("Skip", nameof(SkipPaidReceiptNotesCommand)), ContentControl.ContentProperty, nameof(PaidReceiptNotesSecondaryText))),
+            BoundTo(CommandButton("Save & Continue", nameof(SavePaidReceiptNotesCommand)), ContentControl.ContentProperty, nameof(PaidReceiptNotesPrimaryText)),
+            BoundTo(CommandButton("Skip", nameof(SkipPaidReceiptNotesCommand)), ContentControl.ContentProperty, nameof(PaidReceiptNotesSecondaryText))),
             nameof(PaidReceiptNotesVisibility)));
         AddOverlay(ShownBy(Overlay(ReceiptEmailOverlayRoot,
             new TextBlock { Text = "Email Receipt" },
@@ -1256,7 +1258,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             ShownBy(BoundText(nameof(ManufacturerRecommendationsStatusText)), nameof(ManufacturerRecommendationsStatusVisibility)),
             ShownBy(Fill(new Border(),
                 BoundText(nameof(ManufacturerRecommendationsSummaryText)),
-                Bound(new DataGrid { IsReadOnly = true }, ItemsControl.ItemsSourceProperty, nameof(ManufacturerRecommendations))), nameof(ManufacturerRecommendationsListVisibility)),
+                BoundTo(new DataGrid { IsReadOnly = true }, ItemsControl.ItemsSourceProperty, nameof(ManufacturerRecommendations))), nameof(ManufacturerRecommendationsListVisibility)),
             CommandButton("Close", nameof(CloseManufacturerRecommendationsCommand))),
             nameof(ManufacturerRecommendationsOverlayVisibility)));
         AddOverlay(ShownBy(Overlay(OilResetOverlayRoot,
@@ -1298,18 +1300,18 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             new TextBlock { Text = "Description" },
             BoundInput(nameof(CreateProductDescriptionText)),
             new TextBlock { Text = "Brand" },
-            Bound(Bound(createProductBrands, ItemsControl.ItemsSourceProperty, nameof(CreateProductBrandOptions)), Selector.SelectedItemProperty, nameof(CreateProductBrandSelection)),
+            BoundTo(BoundTo(createProductBrands, ItemsControl.ItemsSourceProperty, nameof(CreateProductBrandOptions)), Selector.SelectedItemProperty, nameof(CreateProductBrandSelection)),
             new TextBlock { Text = "Price" },
             BoundInput(nameof(CreateProductPriceText)),
             BoundText(nameof(CreateProductMessage)),
             Labelled("Cancel", CreateButton(this.CreateProductCancel_Click)),
-            Bound(Bound(Labelled("Create", CreateButton(this.CreateProductSave_Click)), ContentControl.ContentProperty, nameof(CreateProductSubmitText)), UIElement.IsEnabledProperty, nameof(CreateProductCanSubmit))),
+            BoundTo(BoundTo(Labelled("Create", CreateButton(this.CreateProductSave_Click)), ContentControl.ContentProperty, nameof(CreateProductSubmitText)), UIElement.IsEnabledProperty, nameof(CreateProductCanSubmit))),
             nameof(CreateProductVisibility)));
 
         AddOverlay(ShownBy(Overlay(CreateCustomServiceEntryOverlayRoot,
             BoundText(nameof(CreateCustomServiceEntryEditorTitle)),
             BoundText(nameof(CreateCustomServiceEntryContext)),
-            ShownBy(Bound(Bound(new CheckBox { Content = "Category" }, ToggleButton.IsCheckedProperty, nameof(CreateCustomServiceEntryIsParent)), UIElement.IsEnabledProperty, nameof(CreateCustomServiceEntryTypeEnabled)), nameof(CreateCustomServiceEntryTypeSelectorVisibility)),
+            ShownBy(BoundTo(BoundTo(new CheckBox { Content = "Category" }, ToggleButton.IsCheckedProperty, nameof(CreateCustomServiceEntryIsParent)), UIElement.IsEnabledProperty, nameof(CreateCustomServiceEntryTypeEnabled)), nameof(CreateCustomServiceEntryTypeSelectorVisibility)),
             ShownBy(Fill(new Border(),
                 BoundText(nameof(CreateCustomServiceEntryTypeLabel)),
                 BoundText(nameof(CreateCustomServiceEntryTypeDescription))), nameof(CreateCustomServiceEntryTypeSummaryVisibility)),
@@ -1323,10 +1325,10 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             ShownBy(BoundText(nameof(CreateCustomServiceEntryNameHint)), nameof(CreateCustomServiceEntryPriceBookHintVisibility)),
             ShownBy(Fill(new Border(),
                 new TextBlock { Text = "Price" },
-                Bound(BoundInput(nameof(CreateCustomServiceEntryPriceText)), UIElement.IsEnabledProperty, nameof(CreateCustomServiceEntryPriceEnabled))), nameof(CreateCustomServiceEntryPriceVisibility)),
+                BoundTo(BoundInput(nameof(CreateCustomServiceEntryPriceText)), UIElement.IsEnabledProperty, nameof(CreateCustomServiceEntryPriceEnabled))), nameof(CreateCustomServiceEntryPriceVisibility)),
             BoundText(nameof(CreateCustomServiceEntryMessage)),
             Labelled("Cancel", CreateButton(this.CreateCustomServiceEntryCancel_Click)),
-            Bound(Labelled("Create", CreateButton(this.CreateCustomServiceEntrySave_Click)), ContentControl.ContentProperty, nameof(CreateCustomServiceEntrySubmitText))),
+            BoundTo(Labelled("Create", CreateButton(this.CreateCustomServiceEntrySave_Click)), ContentControl.ContentProperty, nameof(CreateCustomServiceEntrySubmitText))),
             nameof(CreateCustomServiceEntryVisibility)));
 
         // The picker view is added directly, so it spans both rows like the other overlays and
@@ -1339,8 +1341,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             BoundText(nameof(PricePromptSubtitle)),
             BoundText(nameof(PricePromptProductText)),
             ShownBy(Fill(new Border(),
-                Bound(Labelled("Base + Extra", CreateButton(this.PricePromptMetric_Click)), ContentControl.ContentProperty, nameof(PricePromptMetricButtonText)),
-                Bound(Labelled("Straight Per Qt", CreateButton(this.PricePromptStraight_Click)), ContentControl.ContentProperty, nameof(PricePromptStraightButtonText))), nameof(PricePromptOilVisibility)),
+                BoundTo(Labelled("Base + Extra", CreateButton(this.PricePromptMetric_Click)), ContentControl.ContentProperty, nameof(PricePromptMetricButtonText)),
+                BoundTo(Labelled("Straight Per Qt", CreateButton(this.PricePromptStraight_Click)), ContentControl.ContentProperty, nameof(PricePromptStraightButtonText))), nameof(PricePromptOilVisibility)),
             ShownBy(Fill(new Border(),
                 BoundText(nameof(PricePromptQtyLabel)),
                 BoundInput(PricePromptQtyBox, nameof(PricePromptQtyText)),
@@ -1358,11 +1360,11 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             ShownBy(Fill(new Border(),
                 new TextBlock { Text = "Quantity On Hand" },
                 BoundInput(PricePromptStockQuantityBox, nameof(PricePromptStockQuantityText))), nameof(PricePromptStockVisibility)),
-            ShownBy(Bound(new CheckBox { Content = "Price Locked" }, ToggleButton.IsCheckedProperty, nameof(PricePromptPriceLocked)), nameof(PricePromptStockLockVisibility)),
-            ShownBy(Bound(new CheckBox { Content = "Active" }, ToggleButton.IsCheckedProperty, nameof(PricePromptActive)), nameof(PricePromptActiveVisibility)),
-            Bound(new CheckBox { Content = "Taxable" }, ToggleButton.IsCheckedProperty, nameof(PricePromptTaxable)),
+            ShownBy(BoundTo(new CheckBox { Content = "Price Locked" }, ToggleButton.IsCheckedProperty, nameof(PricePromptPriceLocked)), nameof(PricePromptStockLockVisibility)),
+            ShownBy(BoundTo(new CheckBox { Content = "Active" }, ToggleButton.IsCheckedProperty, nameof(PricePromptActive)), nameof(PricePromptActiveVisibility)),
+            BoundTo(new CheckBox { Content = "Taxable" }, ToggleButton.IsCheckedProperty, nameof(PricePromptTaxable)),
             Labelled("Cancel", CreateButton(this.PricePromptCancel_Click)),
-            Bound(Labelled("Save", CreateButton(this.PricePromptSave_Click)), ContentControl.ContentProperty, nameof(PricePromptActionText))),
+            BoundTo(Labelled("Save", CreateButton(this.PricePromptSave_Click)), ContentControl.ContentProperty, nameof(PricePromptActionText))),
             nameof(PricePromptVisibility)));
 
         AddOverlay(ShownBy(Overlay(InvoiceActionsOverlayRoot,
@@ -1370,7 +1372,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             BoundText(nameof(InvoiceActionsItemCountText)),
             BoundText(nameof(InvoiceTaxBulkTitle)),
             BoundText(nameof(InvoiceTaxBulkDescription)),
-            Bound(CommandButton("Make All Untaxable", nameof(MakeInvoiceUntaxableCommand)), ContentControl.ContentProperty, nameof(InvoiceTaxBulkButtonText)),
+            BoundTo(CommandButton("Make All Untaxable", nameof(MakeInvoiceUntaxableCommand)), ContentControl.ContentProperty, nameof(InvoiceTaxBulkButtonText)),
             CommandButton("Clear Invoice", nameof(ClearInvoiceCommand)),
             CommandButton("Close", nameof(CloseInvoiceActionsCommand))),
             nameof(InvoiceActionsVisibility)));
@@ -1397,29 +1399,19 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             BoundText(nameof(SettingsPinTitle)),
             BoundText(nameof(SettingsPinMessage)),
             ShownBy(BoundInput(CashDrawerReasonTextBox, nameof(CashDrawerReasonText)), nameof(CashDrawerReasonVisibility)),
-            ClearedWith(BoundSecret(SettingsPinPasswordBox, value => SettingsPinEntryText = value), nameof(SettingsPinEntryText), () => SettingsPinEntryText),
-            Bound(CommandButton("Unlock", nameof(SettingsPinSubmitCommand)), ContentControl.ContentProperty, nameof(SettingsPinSubmitText)),
+            ClearedWith(BoundSecret(SettingsPinPasswordBox, value => SettingsPinEntryText = value), this, nameof(SettingsPinEntryText), () => SettingsPinEntryText),
+            BoundTo(CommandButton("Unlock", nameof(SettingsPinSubmitCommand)), ContentControl.ContentProperty, nameof(SettingsPinSubmitText)),
             CommandButton("Cancel", nameof(SettingsPinCancelCommand))),
             nameof(SettingsPinOverlayVisibility)));
-    }
-
-    /// <summary>
-    /// Binds one more property of an element to the DataContext: a label, an enabled or checked
-    /// state, a list or its selection.
-    /// </summary>
-    private static T Bound<T>(T element, DependencyProperty property, string path) where T : FrameworkElement
-    {
-        element.SetBinding(property, path);
-        return element;
     }
 
     /// <summary>
     /// A PasswordBox cannot follow a binding, so when the code empties the property that the box
     /// feeds (an overlay opening or closing), the box is emptied too.
     /// </summary>
-    private PasswordBox ClearedWith(PasswordBox box, string propertyName, Func<string> value)
+    private static PasswordBox ClearedWith(PasswordBox box, INotifyPropertyChanged source, string propertyName, Func<string> value)
     {
-        PropertyChanged += (_, e) =>
+        source.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName == propertyName && value().Length == 0)
             {
