@@ -421,23 +421,69 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     {
         // The scrim is added before DiscountOverlayRoot so that it draws beneath the discount
         // view.
-        AddOverlay(Overlay(DiscountOpenOrdersVisualScrim));
+        AddOverlay(ShownBy(Overlay(DiscountOpenOrdersVisualScrim), nameof(DiscountOverlayVisibility)));
         // Custom overlay views are added without Overlay(), so they keep whatever initial
         // Visibility they set for themselves and are not wrapped in a Border.
         AddOverlay(DiscountOverlayRoot);
-        AddOverlay(Overlay(ChoiceOverlayRoot));
+        AddOverlay(ShownBy(Overlay(ChoiceOverlayRoot,
+            BoundText(nameof(ChoiceEyebrow)),
+            BoundText(nameof(ChoiceTitle)),
+            BoundText(nameof(ChoiceSubtitle)),
+            BoundText(nameof(ChoiceExistingText)),
+            BoundText(nameof(ChoiceNewText)),
+            CommandButton("Replace", nameof(ChoiceReplaceCommand)),
+            CommandButton("Keep Both", nameof(ChoiceKeepBothCommand)),
+            CommandButton("Cancel", nameof(ChoiceCancelCommand))), nameof(ChoiceOverlayVisibility)));
         AddOverlay(StoreShiftOverlayRoot);
-        AddOverlay(Overlay(TimeClockPromptOverlayRoot));
+        AddOverlay(ShownBy(Overlay(TimeClockPromptOverlayRoot,
+            BoundText(nameof(TimeClockPromptTitle)),
+            BoundText(nameof(TimeClockPromptGuidance)),
+            BoundText(nameof(TimeClockPromptMessage)),
+            CommandButton("Yes", nameof(TimeClockPromptYesCommand)),
+            ShownBy(CommandButton("No", nameof(TimeClockPromptNoCommand)), nameof(TimeClockPromptNoVisibility))),
+            nameof(TimeClockPromptOverlayVisibility)));
         AddOverlay(CashEntryOverlayRoot);
-        AddOverlay(Overlay(ReportCustomRangeOverlayRoot));
-        AddOverlay(Overlay(ReportCostSettingsOverlayRoot));
+        AddOverlay(ShownBy(Overlay(ReportCustomRangeOverlayRoot,
+            new TextBlock { Text = "From" },
+            Bound(new DatePicker(), DatePicker.SelectedDateProperty, nameof(ReportCustomFromDate)),
+            new TextBlock { Text = "To" },
+            Bound(new DatePicker(), DatePicker.SelectedDateProperty, nameof(ReportCustomToDate)),
+            BoundText(nameof(ReportCustomRangeError)),
+            CommandButton("Cancel", nameof(ReportCustomRangeCancelCommand)),
+            CommandButton("Apply", nameof(ReportCustomRangeApplyCommand))), nameof(ReportCustomRangeVisibility)));
+        AddOverlay(ShownBy(Overlay(ReportCostSettingsOverlayRoot,
+            new TextBlock { Text = "Hourly labor cost ($)" },
+            BoundInput(nameof(ReportLaborCostRateText)),
+            CommandButton("Cancel", nameof(ReportCostSettingsCancelCommand)),
+            CommandButton("Save", nameof(ReportCostSettingsSaveCommand))), nameof(ReportCostSettingsVisibility)));
 
-        AddOverlay(Overlay(OrderAdjustmentOverlayRoot,
-            CreateButton(this.OrderAdjustmentCancel_Click),
-            CreateButton(this.OrderAdjustmentSubmit_Click)));
+        AddOverlay(ShownBy(Overlay(OrderAdjustmentOverlayRoot,
+            BoundText(nameof(OrderAdjustmentTitle)),
+            BoundText(nameof(OrderAdjustmentSubtitle)),
+            BoundText(nameof(OrderAdjustmentOriginalPaymentText)),
+            BoundText(nameof(OrderAdjustmentPaymentMethodText)),
+            BoundText(nameof(OrderAdjustmentTaxText)),
+            ShownBy(new StackPanel { Children = { new TextBlock { Text = "Refund amount" }, BoundInput(nameof(OrderAdjustmentAmountText)) } },
+                nameof(OrderAdjustmentAmountVisibility)),
+            new TextBlock { Text = "Reason" },
+            BoundInput(nameof(OrderAdjustmentReasonText)),
+            new TextBlock { Text = "Manager PIN" },
+            BoundSecret(new PasswordBox(), value => OrderAdjustmentPinText = value),
+            Labelled("Cancel", CreateButton(this.OrderAdjustmentCancel_Click)),
+            Bound(CreateButton(this.OrderAdjustmentSubmit_Click), ContentControl.ContentProperty, nameof(OrderAdjustmentSubmitText))),
+            nameof(OrderAdjustmentVisibility)));
 
-        AddOverlay(ReleaseDetailsOverlayRoot);
-        AddOverlay(Overlay(EodOpenOrdersOverlayRoot));
+        ReleaseDetailsOverlayRoot.CloseRequested += (_, e) => this.ReleaseDetailsClose_Click(this, e);
+        ReleaseDetailsOverlayRoot.CopyRequested += (_, e) => this.ReleaseDetailsCopy_Click(this, e);
+        AddOverlay(ShownBy(ReleaseDetailsOverlayRoot, nameof(ReleaseDetailsVisibility)));
+        AddOverlay(ShownBy(Overlay(EodOpenOrdersOverlayRoot,
+            BoundText(nameof(OpenOrdersBlockEyebrow)),
+            BoundText(nameof(OpenOrdersBlockTitle)),
+            BoundText(nameof(EodOpenOrdersMessage)),
+            BoundText(nameof(OpenOrdersBlockActionMessage)),
+            CommandButton("Show Open Orders", nameof(ShowOpenOrdersFromEodCommand)),
+            ShownBy(CommandButton("Void Open Orders and Close Shift", nameof(CloseOpenOrdersAndShiftCommand)), nameof(CloseOpenOrdersAndShiftVisibility))),
+            nameof(EodOpenOrdersOverlayVisibility)));
         AddOverlay(UpdateStatusOverlayRoot);
         AddOverlay(UpdateReadyOverlayRoot);
         AddOverlay(EnvironmentSwitchOverlayRoot);
@@ -445,108 +491,246 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
     private void AddOneScreenOverlays()
     {
-        AddOverlay(Overlay(OneScreenOdometerOverlayRoot,
-            OneScreenOdometerCompactBox,
-            CreateButton(this.OneScreenOdometerCancel_Click),
-            CreateButton(this.OneScreenOdometerContinue_Click),
-            OneScreenOdometerBox,
-            CreateButton(OneScreenOdometerPreviousPage_Click),
-            CreateButton(OneScreenOdometerNextPage_Click),
-            CreateButton(this.OneScreenOdometerCancel_Click),
-            CreateButton(this.OneScreenOdometerContinue_Click)));
+        // The compact box serves when the odometer timeline is off; with it on, the full box, the
+        // timeline cards and their pager show instead.
+        AddOverlay(ShownBy(Overlay(OneScreenOdometerOverlayRoot,
+            BoundText(nameof(OneScreenOdometerEyebrow)),
+            BoundText(nameof(OneScreenOdometerTitle)),
+            BoundText(nameof(OneScreenOdometerVehicle)),
+            BoundText(nameof(OneScreenPreviousOdometersText)),
+            ShownBy(CommandButton("Mileage History", nameof(OneScreenOdometerHistoryCommand)), nameof(OneScreenOdometerHistoryActionVisibility)),
+            BoundText(nameof(OneScreenOdometerMessage)),
+            ShownBy(new StackPanel { Children = {
+                BoundInput(OneScreenOdometerCompactBox, nameof(OneScreenOdometerText)),
+                Bound(CreateButton(this.OneScreenOdometerCancel_Click), ContentControl.ContentProperty, nameof(OneScreenOdometerCancelText)),
+                Bound(CreateButton(this.OneScreenOdometerContinue_Click), ContentControl.ContentProperty, nameof(OneScreenOdometerPrimaryText)) } },
+                nameof(OdometerTimelineFallbackVisibility)),
+            ShownBy(new StackPanel { Children = {
+                BoundInput(OneScreenOdometerBox, nameof(OneScreenOdometerText)),
+                BoundText(nameof(OdometerTimelineHeading)),
+                BoundText(nameof(OdometerTimelineSummary)),
+                BoundText(nameof(OdometerTimelinePrevious)),
+                BoundText(nameof(OdometerTimelineCurrent)),
+                BoundText(nameof(OdometerTimelineNext)),
+                ShownBy(ItemRows(nameof(OdometerTimelineCards), null, nameof(OdometerTimelineCard.Service), nameof(OdometerTimelineCard.Action),
+                    nameof(OdometerTimelineCard.Milestone), nameof(OdometerTimelineCard.CompactStatus)), nameof(OdometerTimelineCardsVisibility)),
+                ShownBy(new TextBlock { Text = "No maintenance is due for this vehicle." }, nameof(OdometerTimelineEmptyVisibility)),
+                ShownBy(new StackPanel { Orientation = Orientation.Horizontal, Children = {
+                    Labelled("Previous", CreateButton(OneScreenOdometerPreviousPage_Click)),
+                    BoundText(nameof(OdometerTimelinePageCaption)),
+                    Labelled("Next", CreateButton(OneScreenOdometerNextPage_Click)) } }, nameof(OdometerTimelinePagerVisibility)),
+                Bound(CreateButton(this.OneScreenOdometerCancel_Click), ContentControl.ContentProperty, nameof(OneScreenOdometerCancelText)),
+                Bound(CreateButton(this.OneScreenOdometerContinue_Click), ContentControl.ContentProperty, nameof(OneScreenOdometerPrimaryText)) } },
+                nameof(OdometerTimelineFeatureVisibility))),
+            nameof(OneScreenOdometerOverlayVisibility)));
 
-        AddOverlay(Overlay(OneScreenOdometerHistoryOverlayRoot));
-        AddOverlay(Overlay(OneScreenSaleDetailsOverlayRoot));
+        AddOverlay(ShownBy(Overlay(OneScreenOdometerHistoryOverlayRoot,
+            BoundText(nameof(OneScreenOdometerHistoryTitle)),
+            BoundText(nameof(OneScreenOdometerHistoryCountText)),
+            ItemRows(nameof(OneScreenPreviousOdometerRows), null, nameof(OneScreenOdometerReadingRow.Date),
+                nameof(OneScreenOdometerReadingRow.Mileage), nameof(OneScreenOdometerReadingRow.InvoiceNumber)),
+            CommandButton("Close", nameof(CloseOneScreenOdometerHistoryCommand))), nameof(OneScreenOdometerHistoryOverlayVisibility)));
+        AddOverlay(ShownBy(Overlay(OneScreenSaleDetailsOverlayRoot,
+            BoundText(nameof(OneScreenSaleType)),
+            BoundText(nameof(OneScreenSaleSummary)),
+            BoundText(nameof(OneScreenSaleCustomerState)),
+            BoundText(nameof(OneScreenSaleVehicleState)),
+            CommandButton("Close", nameof(CloseOneScreenSaleDetailsCommand))), nameof(OneScreenSaleDetailsOverlayVisibility)));
 
-        AddOverlay(Overlay(OneScreenPlateOverlayRoot,
-            OneScreenPlateStateBox,
-            OneScreenPlateBox,
-            CreateButton(this.OneScreenPlateCancel_Click),
-            CreateButton(this.OneScreenPlateSave_Click)));
+        AddOverlay(ShownBy(Overlay(OneScreenPlateOverlayRoot,
+            BoundText(nameof(OneScreenPlateEyebrow)),
+            BoundText(nameof(OneScreenPlateTitle)),
+            BoundText(nameof(OneScreenPlateVehicle)),
+            new TextBlock { Text = "State" },
+            Choices(OneScreenPlateStateBox, nameof(StateOptions), nameof(OneScreenPlateStateText)),
+            new TextBlock { Text = "License plate" },
+            BoundInput(OneScreenPlateBox, nameof(OneScreenPlateText)),
+            ShownBy(Bound(new CheckBox { Content = "Dealer plate" }, ToggleButton.IsCheckedProperty, nameof(OneScreenPlateIsDealer)), nameof(DealerPlateOptionVisibility)),
+            ShownBy(new StackPanel { Children = { BoundText(nameof(OneScreenVehicleIdentifierLabel)), BoundInput(nameof(OneScreenVehicleIdentifierText)) } },
+                nameof(OneScreenVehicleIdentifierVisibility)),
+            BoundText(nameof(OneScreenPlateMessage)),
+            ShownBy(Labelled("Cancel", CreateButton(this.OneScreenPlateCancel_Click)), nameof(OneScreenPlateCancelVisibility)),
+            Labelled("Save", CreateButton(this.OneScreenPlateSave_Click))), nameof(OneScreenPlateOverlayVisibility)));
 
         // Preview events tunnel, so handlers on the Border receive text input and key presses from
         // OneScreenVinBox and the buttons before those elements do. Marking an event handled here
         // stops it from reaching the box.
         OneScreenVinOverlayRoot.PreviewTextInput += this.OneScreenVinOverlay_PreviewTextInput;
         OneScreenVinOverlayRoot.PreviewKeyDown += this.OneScreenVinOverlay_PreviewKeyDown;
-        AddOverlay(Overlay(OneScreenVinOverlayRoot,
-            OneScreenVinBox,
-            CreateButton(this.OneScreenVinCancel_Click),
-            CreateButton(this.OneScreenVinSave_Click)));
+        AddOverlay(ShownBy(Overlay(OneScreenVinOverlayRoot,
+            new TextBlock { Text = "Vehicle VIN" },
+            BoundText(nameof(OneScreenVinVehicle)),
+            BoundInput(OneScreenVinBox, nameof(OneScreenVinText)),
+            BoundText(nameof(OneScreenVinMessage)),
+            Labelled("Cancel", CreateButton(this.OneScreenVinCancel_Click)),
+            Labelled("Save VIN", CreateButton(this.OneScreenVinSave_Click))), nameof(OneScreenVinOverlayVisibility)));
 
         // WithClick is used for buttons held in fields so that other code can reach the same
         // instance, for example to enable it or move focus to it. CreateButton's buttons are
         // anonymous.
-        AddOverlay(Overlay(RequiredDriveChoiceOverlayRoot,
-            WithClick(RequiredDriveChoiceCancelButton, this.RequiredDriveChoiceCancel_Click)));
+        AddOverlay(ShownBy(Overlay(RequiredDriveChoiceOverlayRoot,
+            new TextBlock { Text = "Choose the vehicle's drive type" },
+            BoundText(nameof(RequiredDriveChoiceVehicle)),
+            ItemRows(nameof(RequiredDriveChoices), this.RequiredDriveChoice_Click),
+            Labelled("Cancel", WithClick(RequiredDriveChoiceCancelButton, this.RequiredDriveChoiceCancel_Click))),
+            nameof(RequiredDriveChoiceOverlayVisibility)));
 
-        AddOverlay(Overlay(RequiredEngineChoiceOverlayRoot,
-            CreateButton(this.RequiredEngineChoiceCancel_Click)));
+        AddOverlay(ShownBy(Overlay(RequiredEngineChoiceOverlayRoot,
+            BoundText(nameof(RequiredEngineChoiceEyebrow)),
+            BoundText(nameof(RequiredEngineChoiceTitle)),
+            BoundText(nameof(RequiredEngineChoicePrompt)),
+            BoundText(nameof(RequiredEngineChoiceVehicle)),
+            ItemRows(nameof(RequiredEngineChoices), this.RequiredEngineChoice_Click, nameof(VehicleCatalogOption.EngineDisplayTitle)),
+            Bound(CreateButton(this.RequiredEngineChoiceCancel_Click), ContentControl.ContentProperty, nameof(RequiredEngineChoiceCancelText))),
+            nameof(RequiredEngineChoiceOverlayVisibility)));
 
-        AddOverlay(Overlay(DriveChoiceOverlayRoot,
-            WithClick(DriveChoiceCancelButton, this.DriveChoiceCancel_Click),
-            WithClick(DriveChoiceNoButton, this.DriveChoiceNo_Click),
-            WithClick(DriveChoiceYesButton, this.DriveChoiceYes_Click)));
+        // In notice mode only the Yes button (reading OK) shows.
+        AddOverlay(ShownBy(Overlay(DriveChoiceOverlayRoot,
+            BoundText(nameof(DriveChoiceEyebrow)),
+            BoundText(nameof(DriveChoiceTitle)),
+            BoundText(nameof(DriveChoicePrompt)),
+            ShownBy(new StackPanel { Children = {
+                BoundText(nameof(DriveChoiceCustomerName)),
+                BoundText(nameof(DriveChoiceCustomerPhone)),
+                BoundText(nameof(DriveChoiceCustomerEmail)),
+                BoundText(nameof(DriveChoiceCustomerAddress)),
+                BoundText(nameof(DriveChoiceVehicleName)),
+                BoundText(nameof(DriveChoiceVehiclePlate)),
+                BoundText(nameof(DriveChoiceVehicleVin)),
+                BoundText(nameof(DriveChoiceVehicleCustomer)) } }, nameof(DriveChoiceComparisonVisibility)),
+            ShownBy(new StackPanel { Children = {
+                Bound(WithClick(DriveChoiceCancelButton, this.DriveChoiceCancel_Click), ContentControl.ContentProperty, nameof(DriveChoiceCancelText)),
+                Bound(WithClick(DriveChoiceNoButton, this.DriveChoiceNo_Click), ContentControl.ContentProperty, nameof(DriveChoiceNoText)) } },
+                nameof(DriveChoiceSecondaryActionsVisibility)),
+            Bound(WithClick(DriveChoiceYesButton, this.DriveChoiceYes_Click), ContentControl.ContentProperty, nameof(DriveChoiceYesText))),
+            nameof(DriveChoiceOverlayVisibility)));
 
-        AddOverlay(Overlay(ManualOilCapacityOverlayRoot,
-            ManualOilCapacityBox,
-            CreateButton(this.ManualOilCapacityCancel_Click),
-            CreateButton(this.ManualOilCapacityContinue_Click)));
+        AddOverlay(ShownBy(Overlay(ManualOilCapacityOverlayRoot,
+            new TextBlock { Text = "Oil capacity (quarts)" },
+            BoundInput(ManualOilCapacityBox, nameof(ManualOilCapacityText)),
+            BoundText(nameof(ManualOilCapacityMessage)),
+            Labelled("Cancel", CreateButton(this.ManualOilCapacityCancel_Click)),
+            Labelled("Continue", CreateButton(this.ManualOilCapacityContinue_Click))), nameof(ManualOilCapacityOverlayVisibility)));
 
-        AddOverlay(Overlay(ServiceCategorySettingsOverlayRoot,
-            ServiceCategoryDisplayNameBox,
-            CreateButton(this.ServiceCategorySettingsCancel_Click),
-            CreateButton(this.ServiceCategorySettingsSave_Click)));
+        AddOverlay(ShownBy(Overlay(ServiceCategorySettingsOverlayRoot,
+            new TextBlock { Text = "Category name" },
+            BoundInput(ServiceCategoryDisplayNameBox, nameof(ServiceCategoryDisplayNameText)),
+            BoundText(nameof(ServiceCategorySettingsDefaultText)),
+            Bound(new CheckBox { Content = "Hide this category" }, ToggleButton.IsCheckedProperty, nameof(ServiceCategoryHidden)),
+            Labelled("Cancel", CreateButton(this.ServiceCategorySettingsCancel_Click)),
+            Labelled("Save", CreateButton(this.ServiceCategorySettingsSave_Click))), nameof(ServiceCategorySettingsOverlayVisibility)));
 
-        AddOverlay(Overlay(OneScreenFleetOverlayRoot,
+        var fleetForm = nameof(OneScreenFleetForm) + ".";
+        AddOverlay(ShownBy(Overlay(OneScreenFleetOverlayRoot,
             Fill(OneScreenFleetDialog,
-                CreateButton(this.OneScreenFleetClose_Click),
-                OneScreenFleetSearchBox,
-                CreateButton(this.OneScreenFleetSearch_Click),
-                CreateButton(this.OneScreenFleetShowAdd_Click),
-                CreateButton(this.OneScreenFleetUse_Click),
-                OneScreenFleetCompanyNameBox,
-                CreateButton(this.OneScreenFleetShowSearch_Click),
-                CreateButton(this.OneScreenFleetSave_Click))));
+                BoundText(nameof(OneScreenFleetModalTitle)),
+                Labelled("Close", CreateButton(this.OneScreenFleetClose_Click)),
+                ShownBy(new StackPanel { Children = {
+                    BoundInput(OneScreenFleetSearchBox, nameof(OneScreenFleetSearchText)),
+                    Labelled("Search", CreateButton(this.OneScreenFleetSearch_Click)),
+                    Choices(new ListBox(), nameof(OneScreenFleetResults), nameof(OneScreenFleetSelection), nameof(FleetAccountSummary.Name)),
+                    Labelled("Add Fleet", CreateButton(this.OneScreenFleetShowAdd_Click)),
+                    Labelled("Use Fleet", CreateButton(this.OneScreenFleetUse_Click)) } }, nameof(OneScreenFleetSearchVisibility)),
+                ShownBy(new StackPanel { Children = {
+                    new TextBlock { Text = "Company name" },
+                    BoundInput(OneScreenFleetCompanyNameBox, fleetForm + nameof(FleetAccountFormState.CompanyName)),
+                    new TextBlock { Text = "Contact" },
+                    BoundInput(fleetForm + nameof(FleetAccountFormState.PrimaryContactName)),
+                    new TextBlock { Text = "Phone" },
+                    BoundInput(fleetForm + nameof(FleetAccountFormState.Phone)),
+                    new TextBlock { Text = "Email" },
+                    BoundInput(fleetForm + nameof(FleetAccountFormState.Email)),
+                    Labelled("Back to Search", CreateButton(this.OneScreenFleetShowSearch_Click)),
+                    Bound(CreateButton(this.OneScreenFleetSave_Click), ContentControl.ContentProperty, nameof(OneScreenFleetFormPrimaryText)) } },
+                    nameof(OneScreenFleetFormVisibility)))), nameof(OneScreenFleetOverlayVisibility)));
 
-        AddOverlay(Overlay(OneScreenCustomerOverlayRoot,
+        AddOverlay(ShownBy(Overlay(OneScreenCustomerOverlayRoot,
             Fill(OneScreenCustomerDialog,
-                CreateButton(this.OneScreenCustomerClose_Click),
-                OneScreenCustomerSearchBox,
-                CreateButton(this.OneScreenCustomerSearch_Click),
-                CreateButton(this.OneScreenCustomerShowAdd_Click),
-                CreateButton(this.OneScreenCustomerUse_Click),
-                OneScreenCustomerFirstNameBox,
-                OneScreenCustomerPhoneBox,
-                CreateButton(this.OneScreenCustomerShowSearch_Click),
-                CreateButton(this.OneScreenCustomerAdd_Click))));
+                BoundText(nameof(OneScreenCustomerModalTitle)),
+                Labelled("Close", CreateButton(this.OneScreenCustomerClose_Click)),
+                ShownBy(new StackPanel { Children = {
+                    BoundInput(OneScreenCustomerSearchBox, nameof(OneScreenCustomerSearchText)),
+                    Labelled("Search", CreateButton(this.OneScreenCustomerSearch_Click)),
+                    ShownBy(new TextBlock { Text = "Searching..." }, nameof(OneScreenCustomerSearchSpinnerVisibility)),
+                    ShownBy(new TextBlock { Text = "No customers found." }, nameof(OneScreenCustomerNoResultsVisibility)),
+                    Choices(new ListBox(), nameof(OneScreenCustomerResults), nameof(OneScreenCustomerSelection), nameof(CustomerSummary.DisplayName)),
+                    Bound(CreateButton(this.OneScreenCustomerShowAdd_Click), ContentControl.ContentProperty, nameof(OneScreenCustomerManualActionText)),
+                    Labelled("Use Customer", CreateButton(this.OneScreenCustomerUse_Click)) } }, nameof(OneScreenCustomerSearchVisibility)),
+                ShownBy(new StackPanel { Children = {
+                    BoundText(nameof(OneScreenCustomerFormEyebrow)),
+                    new TextBlock { Text = "First name" },
+                    BoundInput(OneScreenCustomerFirstNameBox, nameof(OneScreenNewCustomerFirstName)),
+                    new TextBlock { Text = "Last name" },
+                    BoundInput(nameof(OneScreenNewCustomerLastName)),
+                    new TextBlock { Text = "Phone" },
+                    BoundInput(OneScreenCustomerPhoneBox, nameof(OneScreenNewCustomerPhone)),
+                    ShownBy(new TextBlock { Text = "Enter a complete 10-digit phone number, or leave it blank." }, nameof(OneScreenCustomerPhoneValidationVisibility)),
+                    new TextBlock { Text = "Email" },
+                    BoundInput(nameof(OneScreenNewCustomerEmail)),
+                    new TextBlock { Text = "Address" },
+                    BoundInput(nameof(OneScreenNewCustomerAddress)),
+                    new TextBlock { Text = "City" },
+                    BoundInput(nameof(OneScreenNewCustomerCity)),
+                    new TextBlock { Text = "State" },
+                    BoundInput(nameof(OneScreenNewCustomerState)),
+                    new TextBlock { Text = "ZIP code" },
+                    BoundInput(nameof(OneScreenNewCustomerPostalCode)),
+                    Bound(new CheckBox { Content = "Email receipts automatically" }, ToggleButton.IsCheckedProperty, nameof(OneScreenNewCustomerAutoEmailReceipt)),
+                    Bound(CreateButton(this.OneScreenCustomerShowSearch_Click), ContentControl.ContentProperty, nameof(OneScreenCustomerFormBackText)),
+                    Bound(CreateButton(this.OneScreenCustomerAdd_Click), ContentControl.ContentProperty, nameof(OneScreenCustomerFormPrimaryText)) } },
+                    nameof(OneScreenCustomerAddVisibility)))), nameof(OneScreenCustomerOverlayVisibility)));
 
-        AddOverlay(Overlay(OneScreenCustomerVehicleOverlayRoot,
+        AddOverlay(ShownBy(Overlay(OneScreenCustomerVehicleOverlayRoot,
             Fill(OneScreenCustomerVehicleDialog,
-                CreateButton(this.OneScreenCustomerVehicleClose_Click),
-                OneScreenCustomerVehicleFilterBox,
-                CreateButton(this.OneScreenCustomerVehicleViewMore_Click),
-                CreateButton(this.OneScreenCustomerVehicleChooseAnother_Click),
-                CreateButton(this.OneScreenCustomerVehicleUse_Click))));
+                new TextBlock { Text = "Choose the customer's vehicle" },
+                ShownBy(Labelled("Close", CreateButton(this.OneScreenCustomerVehicleClose_Click)), nameof(OneScreenCustomerVehicleCloseVisibility)),
+                BoundInput(OneScreenCustomerVehicleFilterBox, nameof(OneScreenCustomerVehicleFilterText)),
+                BoundText(nameof(OneScreenCustomerVehicleFilterStatusText)),
+                ShownBy(new TextBlock { Text = "No vehicles match." }, nameof(OneScreenCustomerVehicleFilterEmptyVisibility)),
+                Choices(new ListBox(), nameof(OneScreenCustomerVehicleChoicesView), nameof(OneScreenCustomerVehicleSelection), nameof(OneScreenCustomerVehicleChoice.Title)),
+                ShownBy(Labelled("View More", CreateButton(this.OneScreenCustomerVehicleViewMore_Click)), nameof(OneScreenCustomerVehicleViewMoreVisibility)),
+                Labelled("Delete Vehicle", CreateButton(this.OneScreenCustomerVehicleDelete_Click)),
+                Labelled("Choose Another Vehicle", CreateButton(this.OneScreenCustomerVehicleChooseAnother_Click)),
+                Labelled("Use Vehicle", CreateButton(this.OneScreenCustomerVehicleUse_Click)))), nameof(OneScreenCustomerVehicleOverlayVisibility)));
 
-        AddOverlay(Overlay(OneScreenVehicleOverlayRoot,
+        // The finder's search reads the quick-sale lookup text and the vehicle state, as the
+        // quick-sale lookup does.
+        AddOverlay(ShownBy(Overlay(OneScreenVehicleOverlayRoot,
             Fill(OneScreenVehicleDialog,
-                CreateButton(this.OneScreenVehicleClose_Click),
-                OneScreenVehicleSearchBox,
-                CreateButton(this.OneScreenVehicleSearch_Click),
-                CreateButton(this.OneScreenVehicleShowManual_Click),
-                CreateButton(this.OneScreenVehicleUse_Click),
-                OneScreenManualVinBox,
-                WithClick(OneScreenManualDecodeButton, this.OneScreenVehicleDecodeVin_Click),
-                CreateVehicleSelectors(),
-                CreateButton(this.OneScreenVehicleShowSearch_Click),
-                CreateButton(this.OneScreenVehicleUseManual_Click))));
+                BoundText(nameof(OneScreenVehicleTitle)),
+                Labelled("Close", CreateButton(this.OneScreenVehicleClose_Click)),
+                ShownBy(new StackPanel { Children = {
+                    new TextBlock { Text = "VIN or plate" },
+                    BoundInput(OneScreenVehicleSearchBox, nameof(QuickSaleVehicleLookupText)),
+                    Choices(new ComboBox(), nameof(StateOptions), nameof(VehicleStateText)),
+                    Labelled("Search", CreateButton(this.OneScreenVehicleSearch_Click)),
+                    ShownBy(new TextBlock { Text = "Searching..." }, nameof(OneScreenVehicleSearchSpinnerVisibility)),
+                    ShownBy(BoundText(nameof(OneScreenVehicleNoResultsMessage)), nameof(OneScreenVehicleNoResultsVisibility)),
+                    Choices(new ListBox(), nameof(OneScreenVehicleResults), nameof(OneScreenVehicleSelection), nameof(VehicleSummary.DisplayName)),
+                    Bound(CreateButton(this.OneScreenVehicleShowManual_Click), ContentControl.ContentProperty, nameof(OneScreenVehicleManualActionText)),
+                    Labelled("Use Vehicle", CreateButton(this.OneScreenVehicleUse_Click)) } }, nameof(OneScreenVehicleSearchVisibility)),
+                ShownBy(new StackPanel { Children = {
+                    new TextBlock { Text = "VIN" },
+                    BoundInput(OneScreenManualVinBox, nameof(OneScreenManualVinText)),
+                    Labelled("Decode VIN", WithClick(OneScreenManualDecodeButton, this.OneScreenVehicleDecodeVin_Click)),
+                    BoundText(nameof(OneScreenManualDecodeMessage)),
+                    CreateVehicleSelectors(),
+                    new TextBlock { Text = "License plate" },
+                    BoundInput(nameof(OneScreenManualPlateText)),
+                    Choices(new ComboBox(), nameof(StateOptions), nameof(VehicleStateText)),
+                    ShownBy(Bound(new CheckBox { Content = "Dealer plate" }, ToggleButton.IsCheckedProperty, nameof(OneScreenManualPlateIsDealer)), nameof(DealerPlateOptionVisibility)),
+                    Labelled("Back to Search", CreateButton(this.OneScreenVehicleShowSearch_Click)),
+                    Labelled("Use Vehicle", CreateButton(this.OneScreenVehicleUseManual_Click)) } }, nameof(OneScreenVehicleManualVisibility)))),
+            nameof(OneScreenVehicleOverlayVisibility)));
 
-        AddOverlay(Overlay(QuickSaleVehicleOverlayRoot,
-            QuickSaleVehicleLookupInput,
-            CreateButton(this.QuickSaleWithoutVehicle_Click),
-            CreateButton(this.OneScreenManualVehicle_Click),
-            CreateButton(this.QuickSaleVehicleSearch_Click)));
+        AddOverlay(ShownBy(Overlay(QuickSaleVehicleOverlayRoot,
+            new TextBlock { Text = "VIN or plate" },
+            BoundInput(QuickSaleVehicleLookupInput, nameof(QuickSaleVehicleLookupText)),
+            Choices(new ComboBox(), nameof(StateOptions), nameof(VehicleStateText)),
+            BoundText(nameof(QuickSaleVehicleLookupMessage)),
+            Labelled("Continue Without Vehicle", CreateButton(this.QuickSaleWithoutVehicle_Click)),
+            ShownBy(Labelled("Enter Vehicle Manually", CreateButton(this.OneScreenManualVehicle_Click)), nameof(OneScreenManualVehicleVisibility)),
+            Labelled("Search", CreateButton(this.QuickSaleVehicleSearch_Click))), nameof(QuickSaleVehicleOverlayVisibility)));
     }
 
     private void AddSummaryAndStatusOverlays()
@@ -578,15 +762,68 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     /// This builds new combo boxes on every call. Both the AutoData vehicle finder and the
     /// one-screen vehicle dialog call it, and one element cannot sit in two panels. Both sets share
     /// the OneScreenVehicle*_Changed handlers, so those handlers see events from either set.
+    /// Each selection is written to its property before SelectionChanged runs the handler, which
+    /// reads it. The drive list has no handler: the manual save reads its selection.
     /// </summary>
     private StackPanel CreateVehicleSelectors()
     {
         var selectors = new StackPanel();
-        selectors.Children.Add(CreateComboBox(this.OneScreenVehicleYear_Changed));
-        selectors.Children.Add(CreateComboBox(this.OneScreenVehicleMake_Changed));
-        selectors.Children.Add(CreateComboBox(this.OneScreenVehicleModel_Changed));
-        selectors.Children.Add(CreateComboBox(this.OneScreenVehicleEngine_Changed));
+        selectors.Children.Add(Choices(CreateComboBox(this.OneScreenVehicleYear_Changed), nameof(OneScreenVehicleYears), nameof(OneScreenVehicleYear), nameof(VehicleCatalogOption.Title)));
+        selectors.Children.Add(Choices(CreateComboBox(this.OneScreenVehicleMake_Changed), nameof(OneScreenVehicleMakes), nameof(OneScreenVehicleMake), nameof(VehicleCatalogOption.Title)));
+        selectors.Children.Add(Choices(CreateComboBox(this.OneScreenVehicleModel_Changed), nameof(OneScreenVehicleModels), nameof(OneScreenVehicleModel), nameof(VehicleCatalogOption.Title)));
+        selectors.Children.Add(Choices(CreateComboBox(this.OneScreenVehicleEngine_Changed), nameof(OneScreenVehicleEngines), nameof(OneScreenVehicleEngine), nameof(VehicleCatalogOption.EngineDisplayTitle)));
+        selectors.Children.Add(Choices(new ComboBox(), nameof(OneScreenVehicleDrives), nameof(OneScreenVehicleDrive), nameof(VehicleCatalogOption.Title)));
         return selectors;
+    }
+
+    /// <summary>
+    /// Binds one property of an element to a path of the DataContext in the property's default
+    /// mode (two-way for IsChecked, SelectedItem and SelectedDate).
+    /// </summary>
+    private static T Bound<T>(T element, DependencyProperty property, string path) where T : FrameworkElement
+    {
+        element.SetBinding(property, path);
+        return element;
+    }
+
+    /// <summary>
+    /// A list or combo box over a collection of the DataContext whose selection is written back
+    /// to the property that its handler or submit reads.
+    /// </summary>
+    private static T Choices<T>(T selector, string itemsPath, string selectedPath, string? displayPath = null) where T : Selector
+    {
+        selector.DisplayMemberPath = displayPath;
+        return Bound(Bound(selector, ItemsControl.ItemsSourceProperty, itemsPath), Selector.SelectedItemProperty, selectedPath);
+    }
+
+    /// <summary>
+    /// One row of texts per item of a collection (the item itself when no path is given). With a
+    /// handler each row is a button that carries its item in Tag, as the choice handlers expect.
+    /// </summary>
+    private static ItemsControl ItemRows(string itemsPath, RoutedEventHandler? handler, params string[] paths)
+    {
+        var texts = new FrameworkElementFactory(typeof(StackPanel));
+        texts.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+        foreach (var path in paths.DefaultIfEmpty(""))
+        {
+            var text = new FrameworkElementFactory(typeof(TextBlock));
+            text.SetBinding(TextBlock.TextProperty, path.Length == 0 ? new Binding() : new Binding(path));
+            text.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 0, 12, 0));
+            texts.AppendChild(text);
+        }
+
+        var row = texts;
+        if (handler != null)
+        {
+            row = new FrameworkElementFactory(typeof(Button));
+            row.SetBinding(FrameworkElement.TagProperty, new Binding());
+            row.AddHandler(ButtonBase.ClickEvent, handler);
+            row.AppendChild(texts);
+        }
+
+        var list = new ItemsControl { ItemTemplate = new DataTemplate { VisualTree = row } };
+        list.SetBinding(ItemsControl.ItemsSourceProperty, itemsPath);
+        return list;
     }
 
     private void AddOverlay(UIElement overlay)

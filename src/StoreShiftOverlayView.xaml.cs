@@ -6,7 +6,7 @@ public partial class StoreShiftOverlayView : UserControl
 {
     public StoreShiftOverlayView()
     {
-        // Loads the markup, which holds only the named root border.
+        // Loads the markup: the shift form in the named root border and the end-of-day print prompt.
         InitializeComponent();
     }
 }
