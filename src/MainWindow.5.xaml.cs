@@ -457,6 +457,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             CommandButton("Cancel", nameof(ReportCostSettingsCancelCommand)),
             CommandButton("Save", nameof(ReportCostSettingsSaveCommand))), nameof(ReportCostSettingsVisibility)));
 
+        // The box is emptied whenever the overlay shows or hides, as opening it clears the PIN.
+        var adjustmentPin = BoundSecret(new PasswordBox(), value => OrderAdjustmentPinText = value);
+        OrderAdjustmentOverlayRoot.IsVisibleChanged += (_, _) => adjustmentPin.Clear();
         AddOverlay(ShownBy(Overlay(OrderAdjustmentOverlayRoot,
             BoundText(nameof(OrderAdjustmentTitle)),
             BoundText(nameof(OrderAdjustmentSubtitle)),
@@ -468,7 +471,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             new TextBlock { Text = "Reason" },
             BoundInput(nameof(OrderAdjustmentReasonText)),
             new TextBlock { Text = "Manager PIN" },
-            BoundSecret(new PasswordBox(), value => OrderAdjustmentPinText = value),
+            adjustmentPin,
             Labelled("Cancel", CreateButton(this.OrderAdjustmentCancel_Click)),
             Bound(CreateButton(this.OrderAdjustmentSubmit_Click), ContentControl.ContentProperty, nameof(OrderAdjustmentSubmitText))),
             nameof(OrderAdjustmentVisibility)));
@@ -516,9 +519,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     nameof(OdometerTimelineCard.Milestone), nameof(OdometerTimelineCard.CompactStatus)), nameof(OdometerTimelineCardsVisibility)),
                 ShownBy(new TextBlock { Text = "No maintenance is due for this vehicle." }, nameof(OdometerTimelineEmptyVisibility)),
                 ShownBy(new StackPanel { Orientation = Orientation.Horizontal, Children = {
-                    Labelled("Previous", CreateButton(OneScreenOdometerPreviousPage_Click)),
+                    Bound(Labelled("Previous", CreateButton(OneScreenOdometerPreviousPage_Click)), IsEnabledProperty, nameof(OdometerTimelineCanPageBack)),
                     BoundText(nameof(OdometerTimelinePageCaption)),
-                    Labelled("Next", CreateButton(OneScreenOdometerNextPage_Click)) } }, nameof(OdometerTimelinePagerVisibility)),
+                    Bound(Labelled("Next", CreateButton(OneScreenOdometerNextPage_Click)), IsEnabledProperty, nameof(OdometerTimelineCanPageForward)) } }, nameof(OdometerTimelinePagerVisibility)),
                 Bound(CreateButton(this.OneScreenOdometerCancel_Click), ContentControl.ContentProperty, nameof(OneScreenOdometerCancelText)),
                 Bound(CreateButton(this.OneScreenOdometerContinue_Click), ContentControl.ContentProperty, nameof(OneScreenOdometerPrimaryText)) } },
                 nameof(OdometerTimelineFeatureVisibility))),
@@ -550,7 +553,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 nameof(OneScreenVehicleIdentifierVisibility)),
             BoundText(nameof(OneScreenPlateMessage)),
             ShownBy(Labelled("Cancel", CreateButton(this.OneScreenPlateCancel_Click)), nameof(OneScreenPlateCancelVisibility)),
-            Labelled("Save", CreateButton(this.OneScreenPlateSave_Click))), nameof(OneScreenPlateOverlayVisibility)));
+            Bound(Labelled("Save", CreateButton(this.OneScreenPlateSave_Click)), IsEnabledProperty, nameof(OneScreenPlateCanEdit))),
+            nameof(OneScreenPlateOverlayVisibility)));
 
         // Preview events tunnel, so handlers on the Border receive text input and key presses from
         // OneScreenVinBox and the buttons before those elements do. Marking an event handled here
@@ -654,8 +658,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     ShownBy(new TextBlock { Text = "Searching..." }, nameof(OneScreenCustomerSearchSpinnerVisibility)),
                     ShownBy(new TextBlock { Text = "No customers found." }, nameof(OneScreenCustomerNoResultsVisibility)),
                     Choices(new ListBox(), nameof(OneScreenCustomerResults), nameof(OneScreenCustomerSelection), nameof(CustomerSummary.DisplayName)),
-                    Bound(CreateButton(this.OneScreenCustomerShowAdd_Click), ContentControl.ContentProperty, nameof(OneScreenCustomerManualActionText)),
-                    Labelled("Use Customer", CreateButton(this.OneScreenCustomerUse_Click)) } }, nameof(OneScreenCustomerSearchVisibility)),
+                    Bound(Bound(CreateButton(this.OneScreenCustomerShowAdd_Click), ContentControl.ContentProperty, nameof(OneScreenCustomerManualActionText)),
+                        IsEnabledProperty, nameof(OneScreenCustomerCanOpenManual)),
+                    Bound(Labelled("Use Customer", CreateButton(this.OneScreenCustomerUse_Click)), IsEnabledProperty, nameof(OneScreenCustomerCanUseSelection)) } }, nameof(OneScreenCustomerSearchVisibility)),
                 ShownBy(new StackPanel { Children = {
                     BoundText(nameof(OneScreenCustomerFormEyebrow)),
                     new TextBlock { Text = "First name" },
@@ -677,7 +682,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     BoundInput(nameof(OneScreenNewCustomerPostalCode)),
                     Bound(new CheckBox { Content = "Email receipts automatically" }, ToggleButton.IsCheckedProperty, nameof(OneScreenNewCustomerAutoEmailReceipt)),
                     Bound(CreateButton(this.OneScreenCustomerShowSearch_Click), ContentControl.ContentProperty, nameof(OneScreenCustomerFormBackText)),
-                    Bound(CreateButton(this.OneScreenCustomerAdd_Click), ContentControl.ContentProperty, nameof(OneScreenCustomerFormPrimaryText)) } },
+                    Bound(Bound(CreateButton(this.OneScreenCustomerAdd_Click), ContentControl.ContentProperty, nameof(OneScreenCustomerFormPrimaryText)),
+                        IsEnabledProperty, nameof(OneScreenCustomerCanSubmitForm)) } },
                     nameof(OneScreenCustomerAddVisibility)))), nameof(OneScreenCustomerOverlayVisibility)));
 
         AddOverlay(ShownBy(Overlay(OneScreenCustomerVehicleOverlayRoot,
@@ -707,8 +713,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     ShownBy(new TextBlock { Text = "Searching..." }, nameof(OneScreenVehicleSearchSpinnerVisibility)),
                     ShownBy(BoundText(nameof(OneScreenVehicleNoResultsMessage)), nameof(OneScreenVehicleNoResultsVisibility)),
                     Choices(new ListBox(), nameof(OneScreenVehicleResults), nameof(OneScreenVehicleSelection), nameof(VehicleSummary.DisplayName)),
-                    Bound(CreateButton(this.OneScreenVehicleShowManual_Click), ContentControl.ContentProperty, nameof(OneScreenVehicleManualActionText)),
-                    Labelled("Use Vehicle", CreateButton(this.OneScreenVehicleUse_Click)) } }, nameof(OneScreenVehicleSearchVisibility)),
+                    Bound(Bound(CreateButton(this.OneScreenVehicleShowManual_Click), ContentControl.ContentProperty, nameof(OneScreenVehicleManualActionText)),
+                        IsEnabledProperty, nameof(OneScreenVehicleCanOpenManual)),
+                    Bound(Labelled("Use Vehicle", CreateButton(this.OneScreenVehicleUse_Click)), IsEnabledProperty, nameof(OneScreenVehicleCanUseSelection)) } }, nameof(OneScreenVehicleSearchVisibility)),
                 ShownBy(new StackPanel { Children = {
                     new TextBlock { Text = "VIN" },
                     BoundInput(OneScreenManualVinBox, nameof(OneScreenManualVinText)),
@@ -773,6 +780,15 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         selectors.Children.Add(Choices(CreateComboBox(this.OneScreenVehicleModel_Changed), nameof(OneScreenVehicleModels), nameof(OneScreenVehicleModel), nameof(VehicleCatalogOption.Title)));
         selectors.Children.Add(Choices(CreateComboBox(this.OneScreenVehicleEngine_Changed), nameof(OneScreenVehicleEngines), nameof(OneScreenVehicleEngine), nameof(VehicleCatalogOption.EngineDisplayTitle)));
         selectors.Children.Add(Choices(new ComboBox(), nameof(OneScreenVehicleDrives), nameof(OneScreenVehicleDrive), nameof(VehicleCatalogOption.Title)));
+        // Typing in a selector filters its list; leaving it restores the full list and the label
+        // of the selection.
+        foreach (ComboBox combo in selectors.Children)
+        {
+            combo.IsEditable = true;
+            combo.AddHandler(TextBoxBase.TextChangedEvent, new TextChangedEventHandler(this.VehicleCatalogComboBox_TextChanged));
+            combo.LostKeyboardFocus += this.VehicleCatalogComboBox_LostKeyboardFocus;
+        }
+
         return selectors;
     }
 
