@@ -453,7 +453,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             CommandButton("Apply", nameof(ReportCustomRangeApplyCommand))), nameof(ReportCustomRangeVisibility)));
         AddOverlay(ShownBy(Overlay(ReportCostSettingsOverlayRoot,
             new TextBlock { Text = "Hourly labor cost ($)" },
-            BoundInput(nameof(ReportLaborCostRateText)),
+            // The window's rate property raises no change notice, so the box follows the report workflow.
+            BoundInput(nameof(ReportScreen) + "." + nameof(ReportWorkflow.LaborCostRateText)),
             CommandButton("Cancel", nameof(ReportCostSettingsCancelCommand)),
             CommandButton("Save", nameof(ReportCostSettingsSaveCommand))), nameof(ReportCostSettingsVisibility)));
 
@@ -700,7 +701,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 Labelled("Use Vehicle", CreateButton(this.OneScreenCustomerVehicleUse_Click)))), nameof(OneScreenCustomerVehicleOverlayVisibility)));
 
         // The finder's search reads the quick-sale lookup text and the vehicle state, as the
-        // quick-sale lookup does.
+        // quick-sale lookup does. VehicleStateText raises no change notice, so the state lists
+        // follow the vehicle form workflow that holds it.
+        var vehicleState = nameof(VehicleFormScreen) + "." + nameof(VehicleFormWorkflow.State);
         AddOverlay(ShownBy(Overlay(OneScreenVehicleOverlayRoot,
             Fill(OneScreenVehicleDialog,
                 BoundText(nameof(OneScreenVehicleTitle)),
@@ -708,7 +711,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 ShownBy(new StackPanel { Children = {
                     new TextBlock { Text = "VIN or plate" },
                     BoundInput(OneScreenVehicleSearchBox, nameof(QuickSaleVehicleLookupText)),
-                    Choices(new ComboBox(), nameof(StateOptions), nameof(VehicleStateText)),
+                    Choices(new ComboBox(), nameof(StateOptions), vehicleState),
                     Labelled("Search", CreateButton(this.OneScreenVehicleSearch_Click)),
                     ShownBy(new TextBlock { Text = "Searching..." }, nameof(OneScreenVehicleSearchSpinnerVisibility)),
                     ShownBy(BoundText(nameof(OneScreenVehicleNoResultsMessage)), nameof(OneScreenVehicleNoResultsVisibility)),
@@ -724,7 +727,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     CreateVehicleSelectors(),
                     new TextBlock { Text = "License plate" },
                     BoundInput(nameof(OneScreenManualPlateText)),
-                    Choices(new ComboBox(), nameof(StateOptions), nameof(VehicleStateText)),
+                    Choices(new ComboBox(), nameof(StateOptions), vehicleState),
                     ShownBy(Bound(new CheckBox { Content = "Dealer plate" }, ToggleButton.IsCheckedProperty, nameof(OneScreenManualPlateIsDealer)), nameof(DealerPlateOptionVisibility)),
                     Labelled("Back to Search", CreateButton(this.OneScreenVehicleShowSearch_Click)),
                     Labelled("Use Vehicle", CreateButton(this.OneScreenVehicleUseManual_Click)) } }, nameof(OneScreenVehicleManualVisibility)))),
@@ -733,7 +736,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         AddOverlay(ShownBy(Overlay(QuickSaleVehicleOverlayRoot,
             new TextBlock { Text = "VIN or plate" },
             BoundInput(QuickSaleVehicleLookupInput, nameof(QuickSaleVehicleLookupText)),
-            Choices(new ComboBox(), nameof(StateOptions), nameof(VehicleStateText)),
+            Choices(new ComboBox(), nameof(StateOptions), vehicleState),
             BoundText(nameof(QuickSaleVehicleLookupMessage)),
             Labelled("Continue Without Vehicle", CreateButton(this.QuickSaleWithoutVehicle_Click)),
             ShownBy(Labelled("Enter Vehicle Manually", CreateButton(this.OneScreenManualVehicle_Click)), nameof(OneScreenManualVehicleVisibility)),
