@@ -570,46 +570,6 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             Labelled("Cancel", CreateButton(this.OneScreenVinCancel_Click)),
             Labelled("Save VIN", CreateButton(this.OneScreenVinSave_Click))), nameof(OneScreenVinOverlayVisibility)));
 
-        // WithClick is used for buttons held in fields so that other code can reach the same
-        // instance, for example to enable it or move focus to it. CreateButton's buttons are
-        // anonymous.
-        AddOverlay(ShownBy(Overlay(RequiredDriveChoiceOverlayRoot,
-            new TextBlock { Text = "Choose the vehicle's drive type" },
-            BoundText(nameof(RequiredDriveChoiceVehicle)),
-            ItemRows(nameof(RequiredDriveChoices), this.RequiredDriveChoice_Click),
-            Labelled("Cancel", WithClick(RequiredDriveChoiceCancelButton, this.RequiredDriveChoiceCancel_Click))),
-            nameof(RequiredDriveChoiceOverlayVisibility)));
-
-        AddOverlay(ShownBy(Overlay(RequiredEngineChoiceOverlayRoot,
-            BoundText(nameof(RequiredEngineChoiceEyebrow)),
-            BoundText(nameof(RequiredEngineChoiceTitle)),
-            BoundText(nameof(RequiredEngineChoicePrompt)),
-            BoundText(nameof(RequiredEngineChoiceVehicle)),
-            ItemRows(nameof(RequiredEngineChoices), this.RequiredEngineChoice_Click, nameof(VehicleCatalogOption.EngineDisplayTitle)),
-            Bound(CreateButton(this.RequiredEngineChoiceCancel_Click), ContentControl.ContentProperty, nameof(RequiredEngineChoiceCancelText))),
-            nameof(RequiredEngineChoiceOverlayVisibility)));
-
-        // In notice mode only the Yes button (reading OK) shows.
-        AddOverlay(ShownBy(Overlay(DriveChoiceOverlayRoot,
-            BoundText(nameof(DriveChoiceEyebrow)),
-            BoundText(nameof(DriveChoiceTitle)),
-            BoundText(nameof(DriveChoicePrompt)),
-            ShownBy(new StackPanel { Children = {
-                BoundText(nameof(DriveChoiceCustomerName)),
-                BoundText(nameof(DriveChoiceCustomerPhone)),
-                BoundText(nameof(DriveChoiceCustomerEmail)),
-                BoundText(nameof(DriveChoiceCustomerAddress)),
-                BoundText(nameof(DriveChoiceVehicleName)),
-                BoundText(nameof(DriveChoiceVehiclePlate)),
-                BoundText(nameof(DriveChoiceVehicleVin)),
-                BoundText(nameof(DriveChoiceVehicleCustomer)) } }, nameof(DriveChoiceComparisonVisibility)),
-            ShownBy(new StackPanel { Children = {
-                Bound(WithClick(DriveChoiceCancelButton, this.DriveChoiceCancel_Click), ContentControl.ContentProperty, nameof(DriveChoiceCancelText)),
-                Bound(WithClick(DriveChoiceNoButton, this.DriveChoiceNo_Click), ContentControl.ContentProperty, nameof(DriveChoiceNoText)) } },
-                nameof(DriveChoiceSecondaryActionsVisibility)),
-            Bound(WithClick(DriveChoiceYesButton, this.DriveChoiceYes_Click), ContentControl.ContentProperty, nameof(DriveChoiceYesText))),
-            nameof(DriveChoiceOverlayVisibility)));
-
         AddOverlay(ShownBy(Overlay(ManualOilCapacityOverlayRoot,
             new TextBlock { Text = "Oil capacity (quarts)" },
             BoundInput(ManualOilCapacityBox, nameof(ManualOilCapacityText)),
@@ -741,6 +701,48 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             Labelled("Continue Without Vehicle", CreateButton(this.QuickSaleWithoutVehicle_Click)),
             ShownBy(Labelled("Enter Vehicle Manually", CreateButton(this.OneScreenManualVehicle_Click)), nameof(OneScreenManualVehicleVisibility)),
             Labelled("Search", CreateButton(this.QuickSaleVehicleSearch_Click))), nameof(QuickSaleVehicleOverlayVisibility)));
+
+        // The drive and engine prompts open while the vehicle dialogs are still shown, so they
+        // are added after them to draw on top.
+        // WithClick is used for buttons held in fields so that other code can reach the same
+        // instance, for example to enable it or move focus to it. CreateButton's buttons are
+        // anonymous.
+        AddOverlay(ShownBy(Overlay(RequiredDriveChoiceOverlayRoot,
+            new TextBlock { Text = "Choose the vehicle's drive type" },
+            BoundText(nameof(RequiredDriveChoiceVehicle)),
+            ItemRows(nameof(RequiredDriveChoices), this.RequiredDriveChoice_Click),
+            Labelled("Cancel", WithClick(RequiredDriveChoiceCancelButton, this.RequiredDriveChoiceCancel_Click))),
+            nameof(RequiredDriveChoiceOverlayVisibility)));
+
+        AddOverlay(ShownBy(Overlay(RequiredEngineChoiceOverlayRoot,
+            BoundText(nameof(RequiredEngineChoiceEyebrow)),
+            BoundText(nameof(RequiredEngineChoiceTitle)),
+            BoundText(nameof(RequiredEngineChoicePrompt)),
+            BoundText(nameof(RequiredEngineChoiceVehicle)),
+            ItemRows(nameof(RequiredEngineChoices), this.RequiredEngineChoice_Click, nameof(VehicleCatalogOption.EngineDisplayTitle)),
+            Bound(CreateButton(this.RequiredEngineChoiceCancel_Click), ContentControl.ContentProperty, nameof(RequiredEngineChoiceCancelText))),
+            nameof(RequiredEngineChoiceOverlayVisibility)));
+
+        // In notice mode only the Yes button (reading OK) shows.
+        AddOverlay(ShownBy(Overlay(DriveChoiceOverlayRoot,
+            BoundText(nameof(DriveChoiceEyebrow)),
+            BoundText(nameof(DriveChoiceTitle)),
+            BoundText(nameof(DriveChoicePrompt)),
+            ShownBy(new StackPanel { Children = {
+                BoundText(nameof(DriveChoiceCustomerName)),
+                BoundText(nameof(DriveChoiceCustomerPhone)),
+                BoundText(nameof(DriveChoiceCustomerEmail)),
+                BoundText(nameof(DriveChoiceCustomerAddress)),
+                BoundText(nameof(DriveChoiceVehicleName)),
+                BoundText(nameof(DriveChoiceVehiclePlate)),
+                BoundText(nameof(DriveChoiceVehicleVin)),
+                BoundText(nameof(DriveChoiceVehicleCustomer)) } }, nameof(DriveChoiceComparisonVisibility)),
+            ShownBy(new StackPanel { Children = {
+                Bound(WithClick(DriveChoiceCancelButton, this.DriveChoiceCancel_Click), ContentControl.ContentProperty, nameof(DriveChoiceCancelText)),
+                Bound(WithClick(DriveChoiceNoButton, this.DriveChoiceNo_Click), ContentControl.ContentProperty, nameof(DriveChoiceNoText)) } },
+                nameof(DriveChoiceSecondaryActionsVisibility)),
+            Bound(WithClick(DriveChoiceYesButton, this.DriveChoiceYes_Click), ContentControl.ContentProperty, nameof(DriveChoiceYesText))),
+            nameof(DriveChoiceOverlayVisibility)));
     }
 
     private void AddSummaryAndStatusOverlays()
