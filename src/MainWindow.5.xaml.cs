@@ -479,7 +479,10 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
         ReleaseDetailsOverlayRoot.CloseRequested += (_, e) => this.ReleaseDetailsClose_Click(this, e);
         ReleaseDetailsOverlayRoot.CopyRequested += (_, e) => this.ReleaseDetailsCopy_Click(this, e);
-        AddOverlay(ShownBy(ReleaseDetailsOverlayRoot, nameof(ReleaseDetailsVisibility)));
+        // ReleaseInformationScreen is created after the DataContext is set, so the first read can
+        // fail; the fallback keeps the view hidden until the workflow reports its visibility.
+        ReleaseDetailsOverlayRoot.SetBinding(VisibilityProperty, new Binding(nameof(ReleaseDetailsVisibility)) { FallbackValue = Visibility.Collapsed });
+        AddOverlay(ReleaseDetailsOverlayRoot);
         AddOverlay(ShownBy(Overlay(EodOpenOrdersOverlayRoot,
             BoundText(nameof(OpenOrdersBlockEyebrow)),
             BoundText(nameof(OpenOrdersBlockTitle)),
@@ -654,7 +657,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 BoundInput(OneScreenCustomerVehicleFilterBox, nameof(OneScreenCustomerVehicleFilterText)),
                 BoundText(nameof(OneScreenCustomerVehicleFilterStatusText)),
                 ShownBy(new TextBlock { Text = "No vehicles match." }, nameof(OneScreenCustomerVehicleFilterEmptyVisibility)),
-                Choices(new ListBox(), nameof(OneScreenCustomerVehicleChoicesView), nameof(OneScreenCustomerVehicleSelection), nameof(OneScreenCustomerVehicleChoice.Title)),
+                // The list shows the collection's default view, the filtered
+                // OneScreenCustomerVehicleChoicesView, which is assigned only after the DataContext.
+                Choices(new ListBox(), nameof(OneScreenCustomerVehicleChoices), nameof(OneScreenCustomerVehicleSelection), nameof(OneScreenCustomerVehicleChoice.Title)),
                 ShownBy(Labelled("View More", CreateButton(this.OneScreenCustomerVehicleViewMore_Click)), nameof(OneScreenCustomerVehicleViewMoreVisibility)),
                 Labelled("Delete Vehicle", CreateButton(this.OneScreenCustomerVehicleDelete_Click)),
                 Labelled("Choose Another Vehicle", CreateButton(this.OneScreenCustomerVehicleChooseAnother_Click)),
