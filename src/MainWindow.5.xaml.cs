@@ -525,7 +525,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 ShownBy(new StackPanel { Orientation = Orientation.Horizontal, Children = {
                     Bound(Labelled("Previous", CreateButton(OneScreenOdometerPreviousPage_Click)), IsEnabledProperty, nameof(OdometerTimelineCanPageBack)),
                     BoundText(nameof(OdometerTimelinePageCaption)),
-                    Bound(Labelled("Next", CreateButton(OneScreenOdometerNextPage_Click)), IsEnabledProperty, nameof(OdometerTimelineCanPageForward)) } }, nameof(OdometerTimelinePagerVisibility)),
+                    Bound(Labelled("Next", CreateButton(OneScreenOdometerNextPage_Click)), IsEnabledProperty, nameof(OdometerTimelineCanPageForward)) } },
+                    nameof(OdometerTimelinePagerVisibility)),
                 Bound(CreateButton(this.OneScreenOdometerCancel_Click), ContentControl.ContentProperty, nameof(OneScreenOdometerCancelText)),
                 Bound(CreateButton(this.OneScreenOdometerContinue_Click), ContentControl.ContentProperty, nameof(OneScreenOdometerPrimaryText)) } },
                 nameof(OdometerTimelineFeatureVisibility))),
@@ -624,7 +625,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     Choices(new ListBox(), nameof(OneScreenCustomerResults), nameof(OneScreenCustomerSelection), nameof(CustomerSummary.DisplayName)),
                     Bound(Bound(CreateButton(this.OneScreenCustomerShowAdd_Click), ContentControl.ContentProperty, nameof(OneScreenCustomerManualActionText)),
                         IsEnabledProperty, nameof(OneScreenCustomerCanOpenManual)),
-                    Bound(Labelled("Use Customer", CreateButton(this.OneScreenCustomerUse_Click)), IsEnabledProperty, nameof(OneScreenCustomerCanUseSelection)) } }, nameof(OneScreenCustomerSearchVisibility)),
+                    Bound(Labelled("Use Customer", CreateButton(this.OneScreenCustomerUse_Click)), IsEnabledProperty, nameof(OneScreenCustomerCanUseSelection)) } },
+                    nameof(OneScreenCustomerSearchVisibility)),
                 ShownBy(new StackPanel { Children = {
                     BoundText(nameof(OneScreenCustomerFormEyebrow)),
                     new TextBlock { Text = "First name" },
@@ -683,7 +685,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     Choices(new ListBox(), nameof(OneScreenVehicleResults), nameof(OneScreenVehicleSelection), nameof(VehicleSummary.DisplayName)),
                     Bound(Bound(CreateButton(this.OneScreenVehicleShowManual_Click), ContentControl.ContentProperty, nameof(OneScreenVehicleManualActionText)),
                         IsEnabledProperty, nameof(OneScreenVehicleCanOpenManual)),
-                    Bound(Labelled("Use Vehicle", CreateButton(this.OneScreenVehicleUse_Click)), IsEnabledProperty, nameof(OneScreenVehicleCanUseSelection)) } }, nameof(OneScreenVehicleSearchVisibility)),
+                    Bound(Labelled("Use Vehicle", CreateButton(this.OneScreenVehicleUse_Click)), IsEnabledProperty, nameof(OneScreenVehicleCanUseSelection)) } },
+                    nameof(OneScreenVehicleSearchVisibility)),
                 ShownBy(new StackPanel { Children = {
                     new TextBlock { Text = "VIN" },
                     BoundInput(OneScreenManualVinBox, nameof(OneScreenManualVinText)),
@@ -785,10 +788,14 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     private StackPanel CreateVehicleSelectors()
     {
         var selectors = new StackPanel();
-        selectors.Children.Add(Choices(CreateComboBox(this.OneScreenVehicleYear_Changed), nameof(OneScreenVehicleYears), nameof(OneScreenVehicleYear), nameof(VehicleCatalogOption.Title)));
-        selectors.Children.Add(Choices(CreateComboBox(this.OneScreenVehicleMake_Changed), nameof(OneScreenVehicleMakes), nameof(OneScreenVehicleMake), nameof(VehicleCatalogOption.Title)));
-        selectors.Children.Add(Choices(CreateComboBox(this.OneScreenVehicleModel_Changed), nameof(OneScreenVehicleModels), nameof(OneScreenVehicleModel), nameof(VehicleCatalogOption.Title)));
-        selectors.Children.Add(Choices(CreateComboBox(this.OneScreenVehicleEngine_Changed), nameof(OneScreenVehicleEngines), nameof(OneScreenVehicleEngine), nameof(VehicleCatalogOption.EngineDisplayTitle)));
+        selectors.Children.Add(Choices(CreateComboBox(this.OneScreenVehicleYear_Changed),
+            nameof(OneScreenVehicleYears), nameof(OneScreenVehicleYear), nameof(VehicleCatalogOption.Title)));
+        selectors.Children.Add(Choices(CreateComboBox(this.OneScreenVehicleMake_Changed),
+            nameof(OneScreenVehicleMakes), nameof(OneScreenVehicleMake), nameof(VehicleCatalogOption.Title)));
+        selectors.Children.Add(Choices(CreateComboBox(this.OneScreenVehicleModel_Changed),
+            nameof(OneScreenVehicleModels), nameof(OneScreenVehicleModel), nameof(VehicleCatalogOption.Title)));
+        selectors.Children.Add(Choices(CreateComboBox(this.OneScreenVehicleEngine_Changed),
+            nameof(OneScreenVehicleEngines), nameof(OneScreenVehicleEngine), nameof(VehicleCatalogOption.EngineDisplayTitle)));
         selectors.Children.Add(Choices(new ComboBox(), nameof(OneScreenVehicleDrives), nameof(OneScreenVehicleDrive), nameof(VehicleCatalogOption.Title)));
         // Typing in a selector filters its list; leaving it restores the full list and the label
         // of the selection.
