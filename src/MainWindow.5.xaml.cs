@@ -1425,6 +1425,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     {
         // The scrim is added before DiscountOverlayRoot so that it draws beneath the discount
         // view.
+        DiscountOpenOrdersVisualScrim.Background = new SolidColorBrush(Color.FromArgb(96, 0, 0, 0));
         AddOverlay(ShownBy(Overlay(DiscountOpenOrdersVisualScrim), nameof(DiscountOverlayVisibility)));
         // Custom overlay views are added without Overlay(), so they keep whatever initial
         // Visibility they set for themselves and are not wrapped in a Border.
@@ -1449,9 +1450,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         AddOverlay(CashEntryOverlayRoot);
         AddOverlay(ShownBy(Overlay(ReportCustomRangeOverlayRoot,
             new TextBlock { Text = "From" },
-            Bound(new DatePicker(), DatePicker.SelectedDateProperty, nameof(ReportCustomFromDate)),
+            BoundTo(new DatePicker(), DatePicker.SelectedDateProperty, nameof(ReportCustomFromDate)),
             new TextBlock { Text = "To" },
-            Bound(new DatePicker(), DatePicker.SelectedDateProperty, nameof(ReportCustomToDate)),
+            BoundTo(new DatePicker(), DatePicker.SelectedDateProperty, nameof(ReportCustomToDate)),
             BoundText(nameof(ReportCustomRangeError)),
             CommandButton("Cancel", nameof(ReportCustomRangeCancelCommand)),
             CommandButton("Apply", nameof(ReportCustomRangeApplyCommand))), nameof(ReportCustomRangeVisibility)));
@@ -1478,7 +1479,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             new TextBlock { Text = "Manager PIN" },
             adjustmentPin,
             Labelled("Cancel", CreateButton(this.OrderAdjustmentCancel_Click)),
-            Bound(CreateButton(this.OrderAdjustmentSubmit_Click), ContentControl.ContentProperty, nameof(OrderAdjustmentSubmitText))),
+            BoundTo(CreateButton(this.OrderAdjustmentSubmit_Click), ContentControl.ContentProperty, nameof(OrderAdjustmentSubmitText))),
             nameof(OrderAdjustmentVisibility)));
 
         ReleaseDetailsOverlayRoot.CloseRequested += (_, e) => this.ReleaseDetailsClose_Click(this, e);
@@ -1513,8 +1514,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             BoundText(nameof(OneScreenOdometerMessage)),
             ShownBy(new StackPanel { Children = {
                 BoundInput(OneScreenOdometerCompactBox, nameof(OneScreenOdometerText)),
-                Bound(CreateButton(this.OneScreenOdometerCancel_Click), ContentControl.ContentProperty, nameof(OneScreenOdometerCancelText)),
-                Bound(CreateButton(this.OneScreenOdometerContinue_Click), ContentControl.ContentProperty, nameof(OneScreenOdometerPrimaryText)) } },
+                BoundTo(CreateButton(this.OneScreenOdometerCancel_Click), ContentControl.ContentProperty, nameof(OneScreenOdometerCancelText)),
+                BoundTo(CreateButton(this.OneScreenOdometerContinue_Click), ContentControl.ContentProperty, nameof(OneScreenOdometerPrimaryText)) } },
                 nameof(OdometerTimelineFallbackVisibility)),
             ShownBy(new StackPanel { Children = {
                 BoundInput(OneScreenOdometerBox, nameof(OneScreenOdometerText)),
@@ -1527,12 +1528,12 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     nameof(OdometerTimelineCard.Milestone), nameof(OdometerTimelineCard.CompactStatus)), nameof(OdometerTimelineCardsVisibility)),
                 ShownBy(new TextBlock { Text = "No maintenance is due for this vehicle." }, nameof(OdometerTimelineEmptyVisibility)),
                 ShownBy(new StackPanel { Orientation = Orientation.Horizontal, Children = {
-                    Bound(Labelled("Previous", CreateButton(OneScreenOdometerPreviousPage_Click)), IsEnabledProperty, nameof(OdometerTimelineCanPageBack)),
+                    BoundTo(Labelled("Previous", CreateButton(OneScreenOdometerPreviousPage_Click)), IsEnabledProperty, nameof(OdometerTimelineCanPageBack)),
                     BoundText(nameof(OdometerTimelinePageCaption)),
-                    Bound(Labelled("Next", CreateButton(OneScreenOdometerNextPage_Click)), IsEnabledProperty, nameof(OdometerTimelineCanPageForward)) } },
+                    BoundTo(Labelled("Next", CreateButton(OneScreenOdometerNextPage_Click)), IsEnabledProperty, nameof(OdometerTimelineCanPageForward)) } },
                     nameof(OdometerTimelinePagerVisibility)),
-                Bound(CreateButton(this.OneScreenOdometerCancel_Click), ContentControl.ContentProperty, nameof(OneScreenOdometerCancelText)),
-                Bound(CreateButton(this.OneScreenOdometerContinue_Click), ContentControl.ContentProperty, nameof(OneScreenOdometerPrimaryText)) } },
+                BoundTo(CreateButton(this.OneScreenOdometerCancel_Click), ContentControl.ContentProperty, nameof(OneScreenOdometerCancelText)),
+                BoundTo(CreateButton(this.OneScreenOdometerContinue_Click), ContentControl.ContentProperty, nameof(OneScreenOdometerPrimaryText)) } },
                 nameof(OdometerTimelineFeatureVisibility))),
             nameof(OneScreenOdometerOverlayVisibility)));
 
@@ -1557,12 +1558,12 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             Choices(OneScreenPlateStateBox, nameof(StateOptions), nameof(OneScreenPlateStateText)),
             new TextBlock { Text = "License plate" },
             BoundInput(OneScreenPlateBox, nameof(OneScreenPlateText)),
-            ShownBy(Bound(new CheckBox { Content = "Dealer plate" }, ToggleButton.IsCheckedProperty, nameof(OneScreenPlateIsDealer)), nameof(DealerPlateOptionVisibility)),
+            ShownBy(BoundTo(new CheckBox { Content = "Dealer plate" }, ToggleButton.IsCheckedProperty, nameof(OneScreenPlateIsDealer)), nameof(DealerPlateOptionVisibility)),
             ShownBy(new StackPanel { Children = { BoundText(nameof(OneScreenVehicleIdentifierLabel)), BoundInput(nameof(OneScreenVehicleIdentifierText)) } },
                 nameof(OneScreenVehicleIdentifierVisibility)),
             BoundText(nameof(OneScreenPlateMessage)),
             ShownBy(Labelled("Cancel", CreateButton(this.OneScreenPlateCancel_Click)), nameof(OneScreenPlateCancelVisibility)),
-            Bound(Labelled("Save", CreateButton(this.OneScreenPlateSave_Click)), IsEnabledProperty, nameof(OneScreenPlateCanEdit))),
+            BoundTo(Labelled("Save", CreateButton(this.OneScreenPlateSave_Click)), IsEnabledProperty, nameof(OneScreenPlateCanEdit))),
             nameof(OneScreenPlateOverlayVisibility)));
 
         // Preview events tunnel, so handlers on the Border receive text input and key presses from
@@ -1589,7 +1590,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             new TextBlock { Text = "Category name" },
             BoundInput(ServiceCategoryDisplayNameBox, nameof(ServiceCategoryDisplayNameText)),
             BoundText(nameof(ServiceCategorySettingsDefaultText)),
-            Bound(new CheckBox { Content = "Hide this category" }, ToggleButton.IsCheckedProperty, nameof(ServiceCategoryHidden)),
+            BoundTo(new CheckBox { Content = "Hide this category" }, ToggleButton.IsCheckedProperty, nameof(ServiceCategoryHidden)),
             Labelled("Cancel", CreateButton(this.ServiceCategorySettingsCancel_Click)),
             Labelled("Save", CreateButton(this.ServiceCategorySettingsSave_Click))), nameof(ServiceCategorySettingsOverlayVisibility)));
 
@@ -1614,7 +1615,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     new TextBlock { Text = "Email" },
                     BoundInput(fleetForm + nameof(FleetAccountFormState.Email)),
                     Labelled("Back to Search", CreateButton(this.OneScreenFleetShowSearch_Click)),
-                    Bound(CreateButton(this.OneScreenFleetSave_Click), ContentControl.ContentProperty, nameof(OneScreenFleetFormPrimaryText)) } },
+                    BoundTo(CreateButton(this.OneScreenFleetSave_Click), ContentControl.ContentProperty, nameof(OneScreenFleetFormPrimaryText)) } },
                     nameof(OneScreenFleetFormVisibility)))), nameof(OneScreenFleetOverlayVisibility)));
 
         AddOverlay(ShownBy(Overlay(OneScreenCustomerOverlayRoot,
@@ -1627,9 +1628,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     ShownBy(new TextBlock { Text = "Searching..." }, nameof(OneScreenCustomerSearchSpinnerVisibility)),
                     ShownBy(new TextBlock { Text = "No customers found." }, nameof(OneScreenCustomerNoResultsVisibility)),
                     Choices(new ListBox(), nameof(OneScreenCustomerResults), nameof(OneScreenCustomerSelection), nameof(CustomerSummary.DisplayName)),
-                    Bound(Bound(CreateButton(this.OneScreenCustomerShowAdd_Click), ContentControl.ContentProperty, nameof(OneScreenCustomerManualActionText)),
+                    BoundTo(BoundTo(CreateButton(this.OneScreenCustomerShowAdd_Click), ContentControl.ContentProperty, nameof(OneScreenCustomerManualActionText)),
                         IsEnabledProperty, nameof(OneScreenCustomerCanOpenManual)),
-                    Bound(Labelled("Use Customer", CreateButton(this.OneScreenCustomerUse_Click)), IsEnabledProperty, nameof(OneScreenCustomerCanUseSelection)) } },
+                    BoundTo(Labelled("Use Customer", CreateButton(this.OneScreenCustomerUse_Click)), IsEnabledProperty, nameof(OneScreenCustomerCanUseSelection)) } },
                     nameof(OneScreenCustomerSearchVisibility)),
                 ShownBy(new StackPanel { Children = {
                     BoundText(nameof(OneScreenCustomerFormEyebrow)),
@@ -1650,9 +1651,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     BoundInput(nameof(OneScreenNewCustomerState)),
                     new TextBlock { Text = "ZIP code" },
                     BoundInput(nameof(OneScreenNewCustomerPostalCode)),
-                    Bound(new CheckBox { Content = "Email receipts automatically" }, ToggleButton.IsCheckedProperty, nameof(OneScreenNewCustomerAutoEmailReceipt)),
-                    Bound(CreateButton(this.OneScreenCustomerShowSearch_Click), ContentControl.ContentProperty, nameof(OneScreenCustomerFormBackText)),
-                    Bound(Bound(CreateButton(this.OneScreenCustomerAdd_Click), ContentControl.ContentProperty, nameof(OneScreenCustomerFormPrimaryText)),
+                    BoundTo(new CheckBox { Content = "Email receipts automatically" }, ToggleButton.IsCheckedProperty, nameof(OneScreenNewCustomerAutoEmailReceipt)),
+                    BoundTo(CreateButton(this.OneScreenCustomerShowSearch_Click), ContentControl.ContentProperty, nameof(OneScreenCustomerFormBackText)),
+                    BoundTo(BoundTo(CreateButton(this.OneScreenCustomerAdd_Click), ContentControl.ContentProperty, nameof(OneScreenCustomerFormPrimaryText)),
                         IsEnabledProperty, nameof(OneScreenCustomerCanSubmitForm)) } },
                     nameof(OneScreenCustomerAddVisibility)))), nameof(OneScreenCustomerOverlayVisibility)));
 
@@ -1687,9 +1688,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     ShownBy(new TextBlock { Text = "Searching..." }, nameof(OneScreenVehicleSearchSpinnerVisibility)),
                     ShownBy(BoundText(nameof(OneScreenVehicleNoResultsMessage)), nameof(OneScreenVehicleNoResultsVisibility)),
                     Choices(new ListBox(), nameof(OneScreenVehicleResults), nameof(OneScreenVehicleSelection), nameof(VehicleSummary.DisplayName)),
-                    Bound(Bound(CreateButton(this.OneScreenVehicleShowManual_Click), ContentControl.ContentProperty, nameof(OneScreenVehicleManualActionText)),
+                    BoundTo(BoundTo(CreateButton(this.OneScreenVehicleShowManual_Click), ContentControl.ContentProperty, nameof(OneScreenVehicleManualActionText)),
                         IsEnabledProperty, nameof(OneScreenVehicleCanOpenManual)),
-                    Bound(Labelled("Use Vehicle", CreateButton(this.OneScreenVehicleUse_Click)), IsEnabledProperty, nameof(OneScreenVehicleCanUseSelection)) } },
+                    BoundTo(Labelled("Use Vehicle", CreateButton(this.OneScreenVehicleUse_Click)), IsEnabledProperty, nameof(OneScreenVehicleCanUseSelection)) } },
                     nameof(OneScreenVehicleSearchVisibility)),
                 ShownBy(new StackPanel { Children = {
                     new TextBlock { Text = "VIN" },
@@ -1700,7 +1701,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     new TextBlock { Text = "License plate" },
                     BoundInput(nameof(OneScreenManualPlateText)),
                     Choices(new ComboBox(), nameof(StateOptions), vehicleState),
-                    ShownBy(Bound(new CheckBox { Content = "Dealer plate" }, ToggleButton.IsCheckedProperty, nameof(OneScreenManualPlateIsDealer)), nameof(DealerPlateOptionVisibility)),
+                    ShownBy(BoundTo(new CheckBox { Content = "Dealer plate" }, ToggleButton.IsCheckedProperty, nameof(OneScreenManualPlateIsDealer)), nameof(DealerPlateOptionVisibility)),
                     Labelled("Back to Search", CreateButton(this.OneScreenVehicleShowSearch_Click)),
                     Labelled("Use Vehicle", CreateButton(this.OneScreenVehicleUseManual_Click)) } }, nameof(OneScreenVehicleManualVisibility)))),
             nameof(OneScreenVehicleOverlayVisibility)));
@@ -1732,7 +1733,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             BoundText(nameof(RequiredEngineChoicePrompt)),
             BoundText(nameof(RequiredEngineChoiceVehicle)),
             ItemRows(nameof(RequiredEngineChoices), this.RequiredEngineChoice_Click, nameof(VehicleCatalogOption.EngineDisplayTitle)),
-            Bound(CreateButton(this.RequiredEngineChoiceCancel_Click), ContentControl.ContentProperty, nameof(RequiredEngineChoiceCancelText))),
+            BoundTo(CreateButton(this.RequiredEngineChoiceCancel_Click), ContentControl.ContentProperty, nameof(RequiredEngineChoiceCancelText))),
             nameof(RequiredEngineChoiceOverlayVisibility)));
 
         // In notice mode only the Yes button (reading OK) shows.
@@ -1750,10 +1751,10 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 BoundText(nameof(DriveChoiceVehicleVin)),
                 BoundText(nameof(DriveChoiceVehicleCustomer)) } }, nameof(DriveChoiceComparisonVisibility)),
             ShownBy(new StackPanel { Children = {
-                Bound(WithClick(DriveChoiceCancelButton, this.DriveChoiceCancel_Click), ContentControl.ContentProperty, nameof(DriveChoiceCancelText)),
-                Bound(WithClick(DriveChoiceNoButton, this.DriveChoiceNo_Click), ContentControl.ContentProperty, nameof(DriveChoiceNoText)) } },
+                BoundTo(WithClick(DriveChoiceCancelButton, this.DriveChoiceCancel_Click), ContentControl.ContentProperty, nameof(DriveChoiceCancelText)),
+                BoundTo(WithClick(DriveChoiceNoButton, this.DriveChoiceNo_Click), ContentControl.ContentProperty, nameof(DriveChoiceNoText)) } },
                 nameof(DriveChoiceSecondaryActionsVisibility)),
-            Bound(WithClick(DriveChoiceYesButton, this.DriveChoiceYes_Click), ContentControl.ContentProperty, nameof(DriveChoiceYesText))),
+            BoundTo(WithClick(DriveChoiceYesButton, this.DriveChoiceYes_Click), ContentControl.ContentProperty, nameof(DriveChoiceYesText))),
             nameof(DriveChoiceOverlayVisibility)));
     }
 
@@ -1892,23 +1893,13 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Binds one property of an element to a path of the DataContext in the property's default
-    /// mode (two-way for IsChecked, SelectedItem and SelectedDate).
-    /// </summary>
-    private static T Bound<T>(T element, DependencyProperty property, string path) where T : FrameworkElement
-    {
-        element.SetBinding(property, path);
-        return element;
-    }
-
-    /// <summary>
     /// A list or combo box over a collection of the DataContext whose selection is written back
     /// to the property that its handler or submit reads.
     /// </summary>
     private static T Choices<T>(T selector, string itemsPath, string selectedPath, string? displayPath = null) where T : Selector
     {
         selector.DisplayMemberPath = displayPath;
-        return Bound(Bound(selector, ItemsControl.ItemsSourceProperty, itemsPath), Selector.SelectedItemProperty, selectedPath);
+        return BoundTo(BoundTo(selector, ItemsControl.ItemsSourceProperty, itemsPath), Selector.SelectedItemProperty, selectedPath);
     }
 
     /// <summary>
@@ -1954,11 +1945,13 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     /// <summary>
     /// Overlays start collapsed, so they take no space and no input until code sets them Visible.
     /// An overlay nested inside another one is collapsed as well and needs its own Visibility
-    /// change besides its parent's.
+    /// change besides its parent's. Unless it has a background of its own, a shown overlay is
+    /// opaque, so what lies beneath neither shows through nor takes its clicks.
     /// </summary>
     private static Border Overlay(Border overlay, params UIElement[] content)
     {
         Fill(overlay, content);
+        overlay.Background ??= Brushes.White;
         overlay.Visibility = Visibility.Collapsed;
         return overlay;
     }
