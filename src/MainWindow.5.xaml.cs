@@ -621,7 +621,12 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         {
             var action = ShownBy(new Button(), visibilityPath);
             action.SetBinding(ContentControl.ContentProperty, $"{actionPath}.{nameof(ActionCard.Title)}");
-            action.SetBinding(ButtonBase.CommandProperty, new Binding(nameof(CardCommand)) { Source = this });
+            // A Source of this would be read at once, before CreateCommands sets CardCommand; the
+            // window is looked up once the button is in the tree, after construction.
+            action.SetBinding(ButtonBase.CommandProperty, new Binding("DataContext." + nameof(CardCommand))
+            {
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor, typeof(Window), 1),
+            });
             action.SetBinding(ButtonBase.CommandParameterProperty, actionPath);
             priceBook.Children.Add(action);
         }

@@ -37,6 +37,8 @@ internal static class ShellPresentationController
     /// even when its inputs look unchanged. includeRows false leaves the row collections alone,
     /// refreshProductPage false leaves the product search bindings alone, clearFooter empties the
     /// footer first, refreshCommands re-queries every command and playCue sounds the notice cue.
+    /// Commands are re-queried by default: a RelayCommand is not re-queried by WPF on its own, so
+    /// the buttons bound to it follow the screen only through this.
     /// </summary>
     internal static void RefreshShell(
         this MainWindow __mainWindow,
@@ -50,7 +52,7 @@ internal static class ShellPresentationController
         bool invalidateLayout = false,
         bool forceInputVisibilityRefresh = false,
         bool forceCatalogImageRefresh = false,
-        bool refreshCommands = false,
+        bool refreshCommands = true,
         bool refreshProductPage = true,
         bool includeRows = true,
         bool clearFooter = false,

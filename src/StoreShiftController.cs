@@ -326,6 +326,10 @@ internal static partial class StoreShiftController
             // failed.
             __mainWindow.OnPropertyChanged(nameof(MainWindow.EodOpenOrdersOverlayVisibility));
             __mainWindow.OnPropertyChanged(nameof(MainWindow.CloseOpenOrdersAndShiftVisibility));
+            // The overlay's texts follow the same flag and count.
+            __mainWindow.OnPropertyChanged(nameof(MainWindow.OpenOrdersBlockEyebrow));
+            __mainWindow.OnPropertyChanged(nameof(MainWindow.OpenOrdersBlockTitle));
+            __mainWindow.OnPropertyChanged(nameof(MainWindow.EodOpenOrdersMessage));
         }
     }
 
@@ -406,6 +410,8 @@ internal static partial class StoreShiftController
             __mainWindow.currentStoreShiftStatus = status;
             __mainWindow.StoreShiftScreen.UpdateStatus(status);
             __mainWindow.currentTimeClockStatus = null;
+            // The shift form under the block closes as after a normal close.
+            __mainWindow.showStoreShiftOverlay = false;
             __mainWindow.showEodOpenOrdersOverlay = false;
             __mainWindow.openOrdersBlockFromStoreShift = false;
             __mainWindow.eodOpenOrderCount = 0;
