@@ -313,6 +313,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         SharedWorkspaceLayer.Children.Add(CreateCardArea());
         var login = new LoginDeviceView();
         ClearedWith(BoundSecret(login.LoginPasswordBox, value => PasswordText = value), LoginScreen, nameof(LoginWorkflow.Password), () => PasswordText);
+        // A failed sign-in sets the workflow's feedback outside any shell refresh, so the window's
+        // LoginFeedback* copies that the form reads follow the workflow's change notices.
+        LoginScreen.PropertyChanged += (_, e) => OnPropertyChanged("Login" + e.PropertyName);
         SharedWorkspaceLayer.Children.Add(ShownBy(login, nameof(LoginVisibility)));
         AddWorkspaceViews();
         // A DockPanel lets its last child fill the remaining space, so SharedWorkspaceLayer has to
@@ -1067,9 +1070,11 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         paymentPad.Children.Add(CommandButton("Backspace", nameof(PaymentPadCommand), "pay-backspace"));
         paymentPad.Children.Add(CommandButton("Clear", nameof(PaymentPadCommand), "pay-clear"));
         paymentPad.Children.Add(CommandButton("Exact", nameof(PaymentPadCommand), "pay-exact"));
+        // The payment screen's autofocus takes its first button, which Enter then presses, so
+        // Complete comes first and Back last.
         AddOverlay(ShownBy(Overlay(PaymentOverlayRoot,
             BoundText(nameof(ScreenTitle)),
-            CommandButton("Back", nameof(BackCommand)),
+            BoundTo(CommandButton("Complete", nameof(PaymentPadCommand), "pay-complete"), ContentControl.ContentProperty, nameof(PaymentActionText)),
             CardList(nameof(PaymentMethodCards), nameof(PaymentPadCommand)),
             BoundText(nameof(PaymentMethodText)),
             new TextBlock { Text = "Due" },
@@ -1084,7 +1089,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             new TextBlock { Text = "Amount" },
             BoundText(nameof(PaymentEntryText)),
             paymentPad,
-            BoundTo(CommandButton("Complete", nameof(PaymentPadCommand), "pay-complete"), ContentControl.ContentProperty, nameof(PaymentActionText))),
+            CommandButton("Back", nameof(BackCommand))),
             nameof(PaymentOverlayVisibility)));
         AddOverlay(ShownBy(Overlay(OrderStaffOverlayRoot,
             new TextBlock { Text = "Cashier" },
@@ -1579,12 +1584,14 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             Labelled("Cancel", CreateButton(this.OneScreenVinCancel_Click)),
             Labelled("Save VIN", CreateButton(this.OneScreenVinSave_Click))), nameof(OneScreenVinOverlayVisibility)));
 
+        // On a screen without the input row, Enter in the capacity box presses the prompt's first
+        // button, so Continue comes first.
         AddOverlay(ShownBy(Overlay(ManualOilCapacityOverlayRoot,
             new TextBlock { Text = "Oil capacity (quarts)" },
             BoundInput(ManualOilCapacityBox, nameof(ManualOilCapacityText)),
             BoundText(nameof(ManualOilCapacityMessage)),
-            Labelled("Cancel", CreateButton(this.ManualOilCapacityCancel_Click)),
-            Labelled("Continue", CreateButton(this.ManualOilCapacityContinue_Click))), nameof(ManualOilCapacityOverlayVisibility)));
+            Labelled("Continue", CreateButton(this.ManualOilCapacityContinue_Click)),
+            Labelled("Cancel", CreateButton(this.ManualOilCapacityCancel_Click))), nameof(ManualOilCapacityOverlayVisibility)));
 
         AddOverlay(ShownBy(Overlay(ServiceCategorySettingsOverlayRoot,
             new TextBlock { Text = "Category name" },
