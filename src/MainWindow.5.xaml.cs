@@ -624,7 +624,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         {
             var action = ShownBy(new Button(), visibilityPath);
             action.SetBinding(ContentControl.ContentProperty, $"{actionPath}.{nameof(ActionCard.Title)}");
-            action.SetBinding(ButtonBase.CommandProperty, new Binding(nameof(CardCommand)) { Source = this });
+            // A binding with the window as its Source would read CardCommand at once, before the
+            // constructor creates the commands; the ancestor lookup waits until the tree is built.
+            action.SetBinding(ButtonBase.CommandProperty, new Binding("DataContext." + nameof(CardCommand)) { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor, typeof(Window), 1) });
             action.SetBinding(ButtonBase.CommandParameterProperty, actionPath);
             priceBook.Children.Add(action);
         }
