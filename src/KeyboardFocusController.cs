@@ -128,8 +128,10 @@ namespace MelreVo
             }
             // When no focused button could fire, login runs LoginCommand, a modal input runs
             // PrimaryCommand, and other screens press the first enabled, visible button among the
-            // targets.
-            if (__mainWindow.currentScreen == "login")
+            // targets. An open overlay owns Enter, so it presses the overlay's first button
+            // rather than signing in again or repeating the screen's step.
+            var overlayOpen = __mainWindow.IsModalOverlayActive();
+            if (__mainWindow.currentScreen == "login" && !overlayOpen)
             {
                 if (__mainWindow.LoginCommand.CanExecute(null))
                 {
@@ -137,7 +139,7 @@ namespace MelreVo
                     return true;
                 }
             }
-            else if (__mainWindow.showInput)
+            else if (__mainWindow.showInput && !overlayOpen)
             {
                 if (__mainWindow.PrimaryCommand.CanExecute(null))
                 {

@@ -1311,8 +1311,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             new TextBlock { Text = "Price" },
             BoundInput(nameof(CreateProductPriceText)),
             BoundText(nameof(CreateProductMessage)),
-            Labelled("Cancel", CreateButton(this.CreateProductCancel_Click)),
-            BoundTo(BoundTo(Labelled("Create", CreateButton(this.CreateProductSave_Click)), ContentControl.ContentProperty, nameof(CreateProductSubmitText)), UIElement.IsEnabledProperty, nameof(CreateProductCanSubmit))),
+            // Enter in a field presses the form's first enabled button, so Create comes first.
+            BoundTo(BoundTo(Labelled("Create", CreateButton(this.CreateProductSave_Click)), ContentControl.ContentProperty, nameof(CreateProductSubmitText)), UIElement.IsEnabledProperty, nameof(CreateProductCanSubmit)),
+            Labelled("Cancel", CreateButton(this.CreateProductCancel_Click))),
             nameof(CreateProductVisibility)));
 
         AddOverlay(ShownBy(Overlay(CreateCustomServiceEntryOverlayRoot,
@@ -1586,8 +1587,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             Labelled("Cancel", CreateButton(this.OneScreenVinCancel_Click)),
             Labelled("Save VIN", CreateButton(this.OneScreenVinSave_Click))), nameof(OneScreenVinOverlayVisibility)));
 
-        // On a screen without the input row, Enter in the capacity box presses the prompt's first
-        // button, so Continue comes first.
+        // Enter in the capacity box presses the prompt's first button, so Continue comes first.
         AddOverlay(ShownBy(Overlay(ManualOilCapacityOverlayRoot,
             new TextBlock { Text = "Oil capacity (quarts)" },
             BoundInput(ManualOilCapacityBox, nameof(ManualOilCapacityText)),
@@ -1715,14 +1715,16 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     Labelled("Use Vehicle", CreateButton(this.OneScreenVehicleUseManual_Click)) } }, nameof(OneScreenVehicleManualVisibility)))),
             nameof(OneScreenVehicleOverlayVisibility)));
 
+        // Enter in the lookup box presses the prompt's first button, so Search comes first.
         AddOverlay(ShownBy(Overlay(QuickSaleVehicleOverlayRoot,
             new TextBlock { Text = "VIN or plate" },
             BoundInput(QuickSaleVehicleLookupInput, nameof(QuickSaleVehicleLookupText)),
             Choices(new ComboBox(), nameof(StateOptions), vehicleState),
             BoundText(nameof(QuickSaleVehicleLookupMessage)),
+            Labelled("Search", CreateButton(this.QuickSaleVehicleSearch_Click)),
             Labelled("Continue Without Vehicle", CreateButton(this.QuickSaleWithoutVehicle_Click)),
-            ShownBy(Labelled("Enter Vehicle Manually", CreateButton(this.OneScreenManualVehicle_Click)), nameof(OneScreenManualVehicleVisibility)),
-            Labelled("Search", CreateButton(this.QuickSaleVehicleSearch_Click))), nameof(QuickSaleVehicleOverlayVisibility)));
+            ShownBy(Labelled("Enter Vehicle Manually", CreateButton(this.OneScreenManualVehicle_Click)), nameof(OneScreenManualVehicleVisibility))),
+            nameof(QuickSaleVehicleOverlayVisibility)));
 
         // The drive and engine prompts open while the vehicle dialogs are still shown, so they
         // are added after them to draw on top.
