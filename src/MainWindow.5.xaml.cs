@@ -313,6 +313,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         SharedWorkspaceLayer.Children.Add(CreateCardArea());
         var login = new LoginDeviceView();
         ClearedWith(BoundSecret(login.LoginPasswordBox, value => PasswordText = value), LoginScreen, nameof(LoginWorkflow.Password), () => PasswordText);
+        // A failed sign-in sets the workflow's feedback outside any shell refresh, so the window's
+        // LoginFeedback* copies that the form reads follow the workflow's change notices.
+        LoginScreen.PropertyChanged += (_, e) => OnPropertyChanged("Login" + e.PropertyName);
         SharedWorkspaceLayer.Children.Add(ShownBy(login, nameof(LoginVisibility)));
         AddWorkspaceViews();
         // A DockPanel lets its last child fill the remaining space, so SharedWorkspaceLayer has to
@@ -621,12 +624,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         {
             var action = ShownBy(new Button(), visibilityPath);
             action.SetBinding(ContentControl.ContentProperty, $"{actionPath}.{nameof(ActionCard.Title)}");
-            // A Source of this would be read at once, before CreateCommands sets CardCommand; the
-            // window is looked up once the button is in the tree, after construction.
-            action.SetBinding(ButtonBase.CommandProperty, new Binding("DataContext." + nameof(CardCommand))
-            {
-                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor, typeof(Window), 1),
-            });
+            // A binding with the window as its Source would read CardCommand at once, before the
+            // constructor creates the commands; the ancestor lookup waits until the tree is built.
+            action.SetBinding(ButtonBase.CommandProperty, new Binding("DataContext." + nameof(CardCommand)) { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor, typeof(Window), 1) });
             action.SetBinding(ButtonBase.CommandParameterProperty, actionPath);
             priceBook.Children.Add(action);
         }
@@ -1072,9 +1072,11 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         paymentPad.Children.Add(CommandButton("Backspace", nameof(PaymentPadCommand), "pay-backspace"));
         paymentPad.Children.Add(CommandButton("Clear", nameof(PaymentPadCommand), "pay-clear"));
         paymentPad.Children.Add(CommandButton("Exact", nameof(PaymentPadCommand), "pay-exact"));
+        // The payment screen's autofocus takes its first button, which Enter then presses, so
+        // Complete comes first and Back last.
         AddOverlay(ShownBy(Overlay(PaymentOverlayRoot,
             BoundText(nameof(ScreenTitle)),
-            CommandButton("Back", nameof(BackCommand)),
+            BoundTo(CommandButton("Complete", nameof(PaymentPadCommand), "pay-complete"), ContentControl.ContentProperty, nameof(PaymentActionText)),
             CardList(nameof(PaymentMethodCards), nameof(PaymentPadCommand)),
             BoundText(nameof(PaymentMethodText)),
             new TextBlock { Text = "Due" },
@@ -1089,7 +1091,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             new TextBlock { Text = "Amount" },
             BoundText(nameof(PaymentEntryText)),
             paymentPad,
-            BoundTo(CommandButton("Complete", nameof(PaymentPadCommand), "pay-complete"), ContentControl.ContentProperty, nameof(PaymentActionText))),
+            CommandButton("Back", nameof(BackCommand))),
             nameof(PaymentOverlayVisibility)));
         AddOverlay(ShownBy(Overlay(OrderStaffOverlayRoot,
             new TextBlock { Text = "Cashier" },
@@ -1309,8 +1311,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             new TextBlock { Text = "Price" },
             BoundInput(nameof(CreateProductPriceText)),
             BoundText(nameof(CreateProductMessage)),
-            Labelled("Cancel", CreateButton(this.CreateProductCancel_Click)),
-            BoundTo(BoundTo(Labelled("Create", CreateButton(this.CreateProductSave_Click)), ContentControl.ContentProperty, nameof(CreateProductSubmitText)), UIElement.IsEnabledProperty, nameof(CreateProductCanSubmit))),
+            // Enter in a field presses the form's first enabled button, so Create comes first.
+            BoundTo(BoundTo(Labelled("Create", CreateButton(this.CreateProductSave_Click)), ContentControl.ContentProperty, nameof(CreateProductSubmitText)), UIElement.IsEnabledProperty, nameof(CreateProductCanSubmit)),
+            Labelled("Cancel", CreateButton(this.CreateProductCancel_Click))),
             nameof(CreateProductVisibility)));
 
         AddOverlay(ShownBy(Overlay(CreateCustomServiceEntryOverlayRoot,
@@ -1584,12 +1587,13 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             Labelled("Cancel", CreateButton(this.OneScreenVinCancel_Click)),
             Labelled("Save VIN", CreateButton(this.OneScreenVinSave_Click))), nameof(OneScreenVinOverlayVisibility)));
 
+        // Enter in the capacity box presses the prompt's first button, so Continue comes first.
         AddOverlay(ShownBy(Overlay(ManualOilCapacityOverlayRoot,
             new TextBlock { Text = "Oil capacity (quarts)" },
             BoundInput(ManualOilCapacityBox, nameof(ManualOilCapacityText)),
             BoundText(nameof(ManualOilCapacityMessage)),
-            Labelled("Cancel", CreateButton(this.ManualOilCapacityCancel_Click)),
-            Labelled("Continue", CreateButton(this.ManualOilCapacityContinue_Click))), nameof(ManualOilCapacityOverlayVisibility)));
+            Labelled("Continue", CreateButton(this.ManualOilCapacityContinue_Click)),
+            Labelled("Cancel", CreateButton(this.ManualOilCapacityCancel_Click))), nameof(ManualOilCapacityOverlayVisibility)));
 
         AddOverlay(ShownBy(Overlay(ServiceCategorySettingsOverlayRoot,
             new TextBlock { Text = "Category name" },
@@ -1711,14 +1715,16 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     Labelled("Use Vehicle", CreateButton(this.OneScreenVehicleUseManual_Click)) } }, nameof(OneScreenVehicleManualVisibility)))),
             nameof(OneScreenVehicleOverlayVisibility)));
 
+        // Enter in the lookup box presses the prompt's first button, so Search comes first.
         AddOverlay(ShownBy(Overlay(QuickSaleVehicleOverlayRoot,
             new TextBlock { Text = "VIN or plate" },
             BoundInput(QuickSaleVehicleLookupInput, nameof(QuickSaleVehicleLookupText)),
             Choices(new ComboBox(), nameof(StateOptions), vehicleState),
             BoundText(nameof(QuickSaleVehicleLookupMessage)),
+            Labelled("Search", CreateButton(this.QuickSaleVehicleSearch_Click)),
             Labelled("Continue Without Vehicle", CreateButton(this.QuickSaleWithoutVehicle_Click)),
-            ShownBy(Labelled("Enter Vehicle Manually", CreateButton(this.OneScreenManualVehicle_Click)), nameof(OneScreenManualVehicleVisibility)),
-            Labelled("Search", CreateButton(this.QuickSaleVehicleSearch_Click))), nameof(QuickSaleVehicleOverlayVisibility)));
+            ShownBy(Labelled("Enter Vehicle Manually", CreateButton(this.OneScreenManualVehicle_Click)), nameof(OneScreenManualVehicleVisibility))),
+            nameof(QuickSaleVehicleOverlayVisibility)));
 
         // The drive and engine prompts open while the vehicle dialogs are still shown, so they
         // are added after them to draw on top.

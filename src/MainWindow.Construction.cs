@@ -15,7 +15,6 @@ public partial class MainWindow
         settings = AppSettingsLoader.Load();
         appVersionText = BootstrapController.FormatAppVersion();
         InitializeComponent();
-        DataContext = this;
         // These overlays bind to their own workflow rather than to the window.
         FleetPaymentOverlayRoot.DataContext = FleetPaymentScreen;
         PriceBookIconPickerRoot.DataContext = PriceBookIconPickerScreen;
@@ -76,6 +75,9 @@ public partial class MainWindow
         CreateTimers();
         this.ConfigureStationBroadcastTimers();
 
+        // The bindings read the window once it becomes their DataContext, so it is set only when
+        // the commands and the workflows assigned above exist: the commands raise no change notice.
+        DataContext = this;
         Loaded += this.Window_Loaded;
         KeyDown += this.Window_KeyDown;
         // A keyboard-wedge VIN scan is recognised before the focused control handles its keys.
