@@ -122,8 +122,9 @@ internal static class AdjustmentsCustomersController
 
     internal static void ShowAddCustomer(this MainWindow __mainWindow)
     {
-        // A null id and a cleared review flag make SaveCustomerAsync take the create path.
-        __mainWindow.editingCustomerId = null; __mainWindow.customerEditReturnToVehicles = false;
+        // A null id and a cleared review flag make SaveCustomerAsync take the create path. The
+        // pending id is cleared too, so a refused save leaves Add Vehicle no earlier customer.
+        __mainWindow.editingCustomerId = null; __mainWindow.customerEditReturnToVehicles = false; __mainWindow.pendingCustomerId = null;
         __mainWindow.currentScreen = "customer-add"; __mainWindow.HeaderTitle = "Add Customer"; __mainWindow.ScreenTitle = "Customer information"; __mainWindow.ScreenSubtitle = CustomerFleetController.IsCustomerSelectionForWorkOrder(__mainWindow) ? "This customer will be attached to the selected vehicle." : "Enter the minimum customer details, then add the vehicle.";
         __mainWindow.CustomerFirstName = ""; __mainWindow.CustomerLastName = ""; __mainWindow.CustomerPhone = ""; __mainWindow.CustomerEmail = ""; __mainWindow.CustomerAddress = ""; __mainWindow.CustomerCity = ""; __mainWindow.CustomerState = __mainWindow.DefaultStateCode; __mainWindow.CustomerPostalCode = ""; __mainWindow.CustomerAutoEmailReceipt = false;
         __mainWindow.PrimaryButtonText = "Save"; __mainWindow.showInput = false; __mainWindow.showInvoice = false; __mainWindow.CardColumns = 2; __mainWindow.Cards.Clear(); ShellPresentationController.RefreshShell(__mainWindow, true);

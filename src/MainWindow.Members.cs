@@ -379,10 +379,22 @@ public partial class MainWindow
     /// Payment needs an open store shift and a clocked-in cashier. A shift that must still be
     /// opened shows the Open Shift overlay and payment resumes once it is open; a cashier who is
     /// not clocked in gets the required clock-in prompt, and payment resumes after clocking in.
+    /// A shift status that cannot be read requires the open, as at startup.
     /// </summary>
     internal async Task<bool> EnsurePaymentAttendanceReadyAsync()
     {
-        var shift = await api.GetPaymentShiftStatusAsync(lifetime.Token);
+        StoreShiftStatus shift;
+        try
+        {
+            shift = await api.GetPaymentShiftStatusAsync(lifetime.Token);
+        }
+        catch (Exception ex)
+        {
+            resumePaymentAfterStoreShiftOpen = true;
+            StoreShiftController.OpenUnverifiedStoreShiftOverlay(this, "before payment", ex);
+            return false;
+        }
+
         currentStoreShiftStatus = shift;
         if (shift.RequiresOpen)
         {

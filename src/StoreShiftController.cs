@@ -35,16 +35,25 @@ internal static partial class StoreShiftController
         }
         catch (Exception ex)
         {
-            FileLogger.Warning($"Store shift status could not be verified during startup. Reason={ex.Message}");
             // When the status cannot be read, the open is treated as required rather than letting
             // work start without a known shift.
             __mainWindow.enterWorkspaceAfterStoreShiftDecline = true;
-            OpenStoreShiftOverlay(__mainWindow, closing: false, required: true);
-            __mainWindow.StoreShiftMessage = "PitPro POS could not verify today’s store shift. Starting cash has not been submitted.";
+            OpenUnverifiedStoreShiftOverlay(__mainWindow, "during startup", ex);
             return false;
         }
 
         return true;
+    }
+
+    /// <summary>
+    /// A store shift status that could not be read shows the required Open Shift overlay, which
+    /// says so.
+    /// </summary>
+    internal static void OpenUnverifiedStoreShiftOverlay(this MainWindow __mainWindow, string when, Exception ex)
+    {
+        FileLogger.Warning($"Store shift status could not be verified {when}. Reason={ex.Message}");
+        OpenStoreShiftOverlay(__mainWindow, closing: false, required: true);
+        __mainWindow.StoreShiftMessage = "PitPro POS could not verify today’s store shift. Starting cash has not been submitted.";
     }
 
     internal static void CloseStoreShiftOverlay(this MainWindow __mainWindow)

@@ -532,6 +532,21 @@ public sealed partial class TechApiClient : ITechApiClient
 						item.PayloadJson,
 						item.RetryCount + 1,
 						CancellationToken.None);
+					// A refused oil price leaves the local price book, unless a later save replaced
+					// it, so the counter stops selling at it.
+					if (item.CommandType.Equals("save_oil_pricing_rule", StringComparison.OrdinalIgnoreCase) &&
+					    OilPricingBook() is { } book)
+					{
+						using var refused = JsonDocument.Parse(item.PayloadJson);
+						var eventId = refused.RootElement.GetProperty("syncEventId").GetString();
+						var rule = (await book.LoadAsync(SnapshotScopeKey(), CancellationToken.None))
+							.FirstOrDefault(saved => saved.EventId == eventId);
+						if (rule is not null &&
+						    await book.RollbackRejectedAsync(SnapshotScopeKey(), rule, null, CancellationToken.None))
+						{
+							await InvalidateLocalOilResponsesAsync(CancellationToken.None);
+						}
+					}
 				}
 			}
 		}

@@ -81,12 +81,13 @@ public sealed partial class TechApiClient : ITechApiClient
 
     /// <summary>
     /// Oil prices saved on this workstation and not yet synced are applied over the listed
-    /// prices, so the counter sells at the price the manager just set.
+    /// prices, so the counter sells at the price the manager just set. A fleet account's list
+    /// keeps the server's fleet prices.
     /// </summary>
     private async Task<IReadOnlyList<ProductSummary>> GetOilListAsync(string action, decimal? quarts, CancellationToken cancellationToken)
     {
         var products = await GetListAsync<ProductSummary>(action, cancellationToken);
-        return OilPricingBook() is { } book
+        return OilPricingBook() is { } book && InvoicePricingAuthorityPolicy.AllowsLocalOilOverlay(pricingFleetAccountId)
             ? await book.ApplyAsync(SnapshotScopeKey(), products, quarts, cancellationToken)
             : products;
     }

@@ -43,6 +43,11 @@ public sealed class OfflineClientTests : IDisposable
                 test.posts.Add((action, JsonDocument.Parse(await request.Content.ReadAsStringAsync(cancellationToken)).RootElement));
             }
 
+            if (action == "save_oil_pricing_rule")
+            {
+                return new HttpResponseMessage(HttpStatusCode.UnprocessableEntity) { Content = new StringContent("""{"ok":false,"error":"Below the floor price."}""", Encoding.UTF8, "application/json") };
+            }
+
             var data = action switch
             {
                 "login" => """{"success":true,"token":"T-1","displayName":"Ana","role":"tech","businessName":"B","locationName":"L","message":"","userId":7,"businessId":11,"locationId":22}""",
@@ -52,6 +57,8 @@ public sealed class OfflineClientTests : IDisposable
                 "update_item" => """{"orderId":42,"orderNumber":"A-42","total":20}""",
                 "attach_order_context" => """{"orderId":42,"orderNumber":"A-42","total":20}""",
                 "update_vehicle_plate" => """{"id":7,"displayName":"2018 Honda Civic","plate":"NEW123","vin":"","customerName":"Bo"}""",
+                "admin_oil_pricing_settings" => """{"locationId":22,"locationName":"L","targets":[],"oilTypes":[],"viscosities":[],"rules":[]}""",
+                "oil_products" => """[{"id":"oil-1","name":"Mobil Synthetic 5W-30","detail":"","meta":"","price":40,"inStock":true,"fitmentVerified":true,"brand":"Mobil","oilType":"Synthetic","viscosity":"5W-30"}]""",
                 "vehicle_service_snapshot" => """{"vehicleId":7,"generatedAt":"","sections":[{"action":"vehicle_specs&vehicle_id=7","data":{"vehicle":"2018 Honda Civic","plate":"ABC123"}}]}""",
                 _ => "{}"
             };
@@ -69,6 +76,20 @@ public sealed class OfflineClientTests : IDisposable
         posts.Clear();
         return (client, store);
     }
+
+    /// <summary>Signed in, with a $9/qt price for the listed oil saved while the back office was down.</summary>
+    private async Task<TechApiClient> SaveOilPriceWhileDownAsync()
+    {
+        var (client, _) = await SignInAsync();
+        await client.GetOilPricingAdminAsync(CancellationToken.None);
+        down = true;
+        await client.SaveOilPricingRuleAsync(0, "Mobil", "Mobil", "Synthetic", "5W-30", "per_quart", 9m, 0m, 0m, 0m, true, true, CancellationToken.None);
+        down = false;
+        return client;
+    }
+
+    private static async Task<decimal> OilPriceAsync(TechApiClient client) =>
+        Assert.Single(await client.GetOilProductsAsync("5W-30", 5m, CancellationToken.None)).Price;
 
     private IEnumerable<JsonElement> Sent(string action) => posts.Where(post => post.Action == action).Select(post => post.Body);
 
@@ -207,6 +228,29 @@ public sealed class OfflineClientTests : IDisposable
 
         Assert.True(specs.FromLocalResponseCache);
         Assert.Equal("2018 Honda Civic", specs.Vehicle);
+    }
+
+    [Fact]
+    public async Task AFleetAccountsOilListKeepsTheServersPriceOverTheLocalOilPrice()
+    {
+        var client = await SaveOilPriceWhileDownAsync();
+
+        var shopPrice = await OilPriceAsync(client);
+        client.SetPricingFleetAccount(3);
+
+        Assert.Equal(9m, shopPrice);
+        Assert.Equal(40m, await OilPriceAsync(client));
+    }
+
+    [Fact]
+    public async Task AnOilPriceSavedWhileDownThatTheServerRefusesIsNoLongerSold()
+    {
+        var client = await SaveOilPriceWhileDownAsync();
+
+        await client.ReplayPendingSyncAsync(CancellationToken.None);
+
+        Assert.Equal(9m, Assert.Single(Sent("save_oil_pricing_rule")).GetProperty("perQuartPrice").GetDecimal());
+        Assert.Equal(40m, await OilPriceAsync(client));
     }
 
     [Fact]
