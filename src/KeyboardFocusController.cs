@@ -333,6 +333,8 @@ namespace MelreVo
             AddModal(__mainWindow.SpecDetailVisibility == Visibility.Visible, __mainWindow.SpecOverlayRoot);
             // The payment screen is treated as a modal root whenever it is the current screen.
             AddModal(__mainWindow.currentScreen == "payment-pos", __mainWindow.PaymentOverlayRoot);
+            // The station broadcast draws above the screens and the overlays it waits for.
+            AddModal(__mainWindow.showStationBroadcastOverlay, __mainWindow.StationBroadcastOverlayRoot);
 
             // The topmost open modal wins: highest ZIndex first, then, on a tie, the one
             // registered later in the list above. With no modal open, focus falls back to

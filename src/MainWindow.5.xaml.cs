@@ -1812,7 +1812,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         // The broadcast code fills the fallback text and puts the HTML view in the host, which
         // needs a height of its own inside the overlay's StackPanel.
         StationBroadcastHtmlHost.MinHeight = 240;
-        AddOverlay(ShownBy(Overlay(new Border(),
+        AddOverlay(ShownBy(Overlay(StationBroadcastOverlayRoot,
             BoundText(nameof(StationBroadcastTitle)),
             StationBroadcastFallbackText,
             StationBroadcastHtmlHost,

@@ -80,8 +80,9 @@ public partial class MainWindow
         DataContext = this;
         Loaded += this.Window_Loaded;
         KeyDown += this.Window_KeyDown;
-        // A keyboard-wedge VIN scan is recognised before the focused control handles its keys.
-        PreviewKeyDown += (_, e) => this.TryHandleGlobalVinScannerKey(e);
+        // A keyboard-wedge VIN scan is recognised before the focused control handles its keys;
+        // a key that the dedicated scanner claims is swallowed first.
+        PreviewKeyDown += (_, e) => _ = BarcodeScannerController.TrySuppressForegroundKey(this, e) || this.TryHandleGlobalVinScannerKey(e);
         PreviewTouchDown += this.Window_PreviewTouchDown;
         GotKeyboardFocus += this.Window_GotKeyboardFocus;
         LostKeyboardFocus += this.Window_LostKeyboardFocus;
@@ -105,7 +106,7 @@ public partial class MainWindow
         OilNormalWeatherCommand = new RelayCommand(ExecuteOilWeatherNormal, CanExecuteOilWeatherNormal);
         OilExtremeWeatherCommand = new RelayCommand(ExecuteOilWeatherExtreme, CanExecuteOilWeatherExtreme);
         BackCommand = new RelayCommand(_ => TrackUiAction("back", this.NavigateBack), CanExecuteNavigateBack);
-        HomeCommand = new RelayCommand(_ => TrackUiAction("home", this.ShowMenu), CanExecuteAuthenticatedNavigation);
+        HomeCommand = new RelayCommand(_ => TrackUiAction("home", this.ShowTechnicianMenu), CanExecuteAuthenticatedNavigation);
         SyncCommand = new RelayCommand(async _ => await TrackUiActionAsync("sync-now", this.RunManualSyncAsync), CanExecuteManualSync);
         SupportCommand = new RelayCommand(ExecuteSupportCall, CanExecuteSupportCall);
         SettingsCommand = new RelayCommand(_ => TrackUiAction("settings", this.RequestSettingsAccess), CanExecuteAuthenticatedNavigation);

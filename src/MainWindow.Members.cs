@@ -114,6 +114,7 @@ public partial class MainWindow
     /// </summary>
     internal TextBlock StationBroadcastFallbackText = new() { TextWrapping = TextWrapping.Wrap };
     internal Grid StationBroadcastHtmlHost = new();
+    internal Border StationBroadcastOverlayRoot = new();
     internal string businessDisplayTitle = "PitPro POS";
     private string printerStatusTitle = "";
     private string printerStatusMessage = "";

@@ -643,7 +643,7 @@ internal static class StartNewOrderController
         // showHome returns to the technician menu once the state is clear.
         if ( showHome )
         {
-            MainMenuQuickSaleController.ShowMenu( __mainWindow );
+            MainMenuQuickSaleController.ShowTechnicianMenu( __mainWindow );
         }
     }
 }

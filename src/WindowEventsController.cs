@@ -64,15 +64,49 @@ internal static class WindowEventsController
         {
             NavigationController.NavigateBack(__mainWindow);
         }
+        // Enter in the vehicle or customer dialog's search box runs that search rather than the
+        // dialog's first button.
+        else if (e.Key == Key.Enter && __mainWindow.IsOneScreenVehicleSearchInputFocused())
+        {
+            __mainWindow.SearchOneScreenVehicleFromEnter();
+            e.Handled = true;
+        }
+        else if (e.Key == Key.Enter && __mainWindow.IsOneScreenCustomerSearchInputFocused())
+        {
+            __mainWindow.OneScreenCustomerSearch_Click(sender, new RoutedEventArgs());
+            e.Handled = true;
+        }
         else if (e.Key == Key.Enter)
         {
             e.Handled = __mainWindow.ActivateFocusedStep();
+        }
+        // Tab and Shift+Tab cycle through the targets of the open overlay, or of the workspace when
+        // none is open. There Shift+Tab from the first target (or from outside the workspace, as
+        // in the header) is left to WPF, so the header's buttons stay reachable.
+        else if (e.Key == Key.Tab)
+        {
+            var forward = !Keyboard.Modifiers.HasFlag(ModifierKeys.Shift);
+            if (forward || __mainWindow.IsModalOverlayActive() || !__mainWindow.IsAtFirstKeyboardTarget())
+            {
+                __mainWindow.MoveKeyboardFocus(forward);
+                e.Handled = true;
+            }
+        }
+        // PageDown and PageUp press the Next and Previous pager buttons.
+        else if (e.Key is Key.PageDown or Key.PageUp)
+        {
+            e.Handled = __mainWindow.TryActivateNavigationShortcut(e.Key == Key.PageDown);
         }
         // On the payment screen the digits, the decimal point and Backspace enter the amount,
         // unless a text box has the focus and takes them itself.
         else if (__mainWindow.currentScreen == "payment-pos" && !KeyboardFocusController.IsTextEntryFocused())
         {
             e.Handled = __mainWindow.TryHandlePaymentKey(e.Key);
+        }
+        // The AutoData preview's payment pad takes the digits, Backspace and Delete the same way.
+        else if (__mainWindow.showAutoDataPaymentOverlay && !KeyboardFocusController.IsTextEntryFocused())
+        {
+            e.Handled = __mainWindow.TryHandleAutoDataPreviewPaymentKey(e.Key);
         }
     }
 
@@ -199,6 +233,7 @@ internal static class WindowEventsController
                __mainWindow.showNotesOverlay ||
                __mainWindow.showFeedback ||
                __mainWindow.showSyncConflict ||
+               __mainWindow.showStationBroadcastOverlay ||
                __mainWindow.SpecDetailVisibility == Visibility.Visible ||
                __mainWindow.currentScreen == "payment-pos";
     }
