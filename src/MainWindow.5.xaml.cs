@@ -932,9 +932,10 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             BoundText(nameof(SyncConflictMessage)),
             BoundText(nameof(SyncConflictPayload)),
             new TextBlock { Text = "Note" }, BoundInput(nameof(SyncConflictNote)),
-            Labelled("Cancel", CreateButton(this.SyncConflictCancel_Click)),
+            // Enter in the note box presses the overlay's first button, so Retry comes first.
+            Labelled("Retry", CreateButton(SyncConflictRetry_Click)),
             Labelled("Discard", CreateButton(SyncConflictDiscard_Click)),
-            Labelled("Retry", CreateButton(SyncConflictRetry_Click))), nameof(SyncConflictVisibility)));
+            Labelled("Cancel", CreateButton(this.SyncConflictCancel_Click))), nameof(SyncConflictVisibility)));
     }
 
     private void AddOrderAndStickerOverlays()
@@ -975,8 +976,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             new TextBlock { Text = "Engine" }, BoundInput(nameof(CustomStickerEngineText)),
             new TextBlock { Text = "Plate" }, BoundInput(nameof(CustomStickerPlateText)),
             BoundText(nameof(CustomStickerMessage)),
-            CommandButton("Cancel", nameof(CustomStickerCancelCommand)),
-            CommandButton("Print", nameof(CustomStickerPrintCommand))), nameof(CustomStickerOverlayVisibility)));
+            CommandButton("Print", nameof(CustomStickerPrintCommand)),
+            CommandButton("Cancel", nameof(CustomStickerCancelCommand))), nameof(CustomStickerOverlayVisibility)));
         AddOverlay(ShownBy(Overlay(PrintProfileOverlayRoot,
             BoundText(nameof(PrintProfileEyebrow)),
             BoundText(nameof(PrintProfileTitle)),
@@ -1193,7 +1194,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
     private void AddInvoiceOverlays()
     {
-        AddOverlay(ShownBy(Overlay(InvoiceEditOverlayRoot,
+        AddOverlay(ShownBy(Overlay(InvoiceEditOverlayRoot, SubmitFirst(
+            Labelled("Save", CreateButton(this.InvoiceEditSave_Click)),
             BoundText(nameof(InvoiceEditTitle)),
             new TextBlock { Text = "Quantity" },
             BoundTo(BoundInput(nameof(InvoiceEditQtyText)), TextBoxBase.IsReadOnlyProperty, nameof(InvoiceEditQuantityReadOnly)),
@@ -1211,8 +1213,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             ShownBy(new TextBlock { Text = "Price unlocked for this invoice" }, nameof(InvoiceEditPriceOverrideActiveVisibility)),
             BoundTo(new CheckBox { Content = "Taxable" }, ToggleButton.IsCheckedProperty, nameof(InvoiceEditTaxable)),
             Labelled("Cancel", CreateButton(this.InvoiceEditCancel_Click)),
-            Labelled("Delete", CreateButton(this.InvoiceEditDelete_Click)),
-            Labelled("Save", CreateButton(this.InvoiceEditSave_Click))),
+            Labelled("Delete", CreateButton(this.InvoiceEditDelete_Click)))),
             nameof(InvoiceEditVisibility)));
 
         var inspectionRows = BoundTo(new DataGrid { IsReadOnly = true }, ItemsControl.ItemsSourceProperty, nameof(PaidInspectionRows));
@@ -1225,7 +1226,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             inspectionActions.Children.Add(button);
         }
 
-        AddOverlay(ShownBy(Overlay(PaidReceiptNotesOverlayRoot,
+        AddOverlay(ShownBy(Overlay(PaidReceiptNotesOverlayRoot, SubmitFirst(new StackPanel { Children = {
+                BoundTo(CommandButton("Save & Continue", nameof(SavePaidReceiptNotesCommand)), ContentControl.ContentProperty, nameof(PaidReceiptNotesPrimaryText)),
+                BoundTo(CommandButton("Skip", nameof(SkipPaidReceiptNotesCommand)), ContentControl.ContentProperty, nameof(PaidReceiptNotesSecondaryText)) } },
             BoundText(nameof(PaidReceiptNotesEyebrow)),
             BoundText(nameof(PaidReceiptNotesTitle)),
             ShownBy(Fill(new Border(),
@@ -1241,17 +1244,15 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             BoundInput(PaidReceiptNotesBox, nameof(PaidReceiptNotesText)),
             new TextBlock { Text = "Private Comments" },
             BoundInput(nameof(PaidPrivateCommentsText)),
-            BoundText(nameof(PaidReceiptNotesMessage)),
-            BoundTo(CommandButton("Save & Continue", nameof(SavePaidReceiptNotesCommand)), ContentControl.ContentProperty, nameof(PaidReceiptNotesPrimaryText)),
-            BoundTo(CommandButton("Skip", nameof(SkipPaidReceiptNotesCommand)), ContentControl.ContentProperty, nameof(PaidReceiptNotesSecondaryText))),
+            BoundText(nameof(PaidReceiptNotesMessage)))),
             nameof(PaidReceiptNotesVisibility)));
         AddOverlay(ShownBy(Overlay(ReceiptEmailOverlayRoot,
             new TextBlock { Text = "Email Receipt" },
             BoundInput(nameof(ReceiptEmailText)),
             BoundText(nameof(ReceiptEmailMessage)),
             ShownBy(new ProgressBar { IsIndeterminate = true }, nameof(ReceiptEmailSendingVisibility)),
-            CommandButton("Cancel", nameof(CancelReceiptEmailCommand)),
-            CommandButton("Send", nameof(SendReceiptEmailCommand))),
+            CommandButton("Send", nameof(SendReceiptEmailCommand)),
+            CommandButton("Cancel", nameof(CancelReceiptEmailCommand))),
             nameof(ReceiptEmailVisibility)));
         AddOverlay(ShownBy(Overlay(ReceiptEmailResultOverlayRoot,
             BoundText(nameof(ReceiptEmailResultIcon)),
@@ -1287,15 +1288,15 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             CommandButton("Oil Reset", nameof(OpenPaidOilResetCommand)),
             CommandButton("Dismiss", nameof(DismissPaidOilResetCommand))),
             nameof(PaidOilResetVisibility)));
-        AddOverlay(ShownBy(Overlay(NotesOverlayRoot,
+        AddOverlay(ShownBy(Overlay(NotesOverlayRoot, SubmitFirst(
+            CommandButton("Save", nameof(SaveNotesCommand)),
             BoundText(nameof(NotesOverlayTitle)),
             BoundText(nameof(NotesOverlaySubtitle)),
             CardList(nameof(VehicleNoteCards), nameof(CardCommand)),
             ShownBy(BoundText(nameof(NotesSelectedDetail)), nameof(NotesSelectedDetailVisibility)),
             CardList(nameof(NoteTemplateCards), nameof(CardCommand)),
             BoundInput(nameof(NotesEntryText)),
-            CommandButton("Close", nameof(CloseNotesCommand)),
-            CommandButton("Save", nameof(SaveNotesCommand))),
+            CommandButton("Close", nameof(CloseNotesCommand)))),
             nameof(NotesOverlayVisibility)));
 
         var createProductBrands = new ComboBox { DisplayMemberPath = nameof(PreferredBrandOption.Name) };
@@ -1316,7 +1317,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             Labelled("Cancel", CreateButton(this.CreateProductCancel_Click))),
             nameof(CreateProductVisibility)));
 
-        AddOverlay(ShownBy(Overlay(CreateCustomServiceEntryOverlayRoot,
+        AddOverlay(ShownBy(Overlay(CreateCustomServiceEntryOverlayRoot, SubmitFirst(
+            BoundTo(Labelled("Create", CreateButton(this.CreateCustomServiceEntrySave_Click)), ContentControl.ContentProperty, nameof(CreateCustomServiceEntrySubmitText)),
             BoundText(nameof(CreateCustomServiceEntryEditorTitle)),
             BoundText(nameof(CreateCustomServiceEntryContext)),
             ShownBy(BoundTo(BoundTo(new CheckBox { Content = "Category" }, ToggleButton.IsCheckedProperty, nameof(CreateCustomServiceEntryIsParent)), UIElement.IsEnabledProperty, nameof(CreateCustomServiceEntryTypeEnabled)), nameof(CreateCustomServiceEntryTypeSelectorVisibility)),
@@ -1335,15 +1337,15 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 new TextBlock { Text = "Price" },
                 BoundTo(BoundInput(nameof(CreateCustomServiceEntryPriceText)), UIElement.IsEnabledProperty, nameof(CreateCustomServiceEntryPriceEnabled))), nameof(CreateCustomServiceEntryPriceVisibility)),
             BoundText(nameof(CreateCustomServiceEntryMessage)),
-            Labelled("Cancel", CreateButton(this.CreateCustomServiceEntryCancel_Click)),
-            BoundTo(Labelled("Create", CreateButton(this.CreateCustomServiceEntrySave_Click)), ContentControl.ContentProperty, nameof(CreateCustomServiceEntrySubmitText))),
+            Labelled("Cancel", CreateButton(this.CreateCustomServiceEntryCancel_Click)))),
             nameof(CreateCustomServiceEntryVisibility)));
 
         // The picker view is added directly, so it spans both rows like the other overlays and
         // draws above every overlay added before it.
         AddOverlay(PriceBookIconPickerRoot);
 
-        AddOverlay(ShownBy(Overlay(PricePromptOverlayRoot,
+        AddOverlay(ShownBy(Overlay(PricePromptOverlayRoot, SubmitFirst(
+            BoundTo(Labelled("Save", CreateButton(this.PricePromptSave_Click)), ContentControl.ContentProperty, nameof(PricePromptActionText)),
             BoundText(nameof(PricePromptEyebrow)),
             BoundText(nameof(PricePromptTitle)),
             BoundText(nameof(PricePromptSubtitle)),
@@ -1371,8 +1373,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             ShownBy(BoundTo(new CheckBox { Content = "Price Locked" }, ToggleButton.IsCheckedProperty, nameof(PricePromptPriceLocked)), nameof(PricePromptStockLockVisibility)),
             ShownBy(BoundTo(new CheckBox { Content = "Active" }, ToggleButton.IsCheckedProperty, nameof(PricePromptActive)), nameof(PricePromptActiveVisibility)),
             BoundTo(new CheckBox { Content = "Taxable" }, ToggleButton.IsCheckedProperty, nameof(PricePromptTaxable)),
-            Labelled("Cancel", CreateButton(this.PricePromptCancel_Click)),
-            BoundTo(Labelled("Save", CreateButton(this.PricePromptSave_Click)), ContentControl.ContentProperty, nameof(PricePromptActionText))),
+            Labelled("Cancel", CreateButton(this.PricePromptCancel_Click)))),
             nameof(PricePromptVisibility)));
 
         AddOverlay(ShownBy(Overlay(InvoiceActionsOverlayRoot,
@@ -1396,8 +1397,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             BoundInput(CustomInvoiceItemPriceBox, nameof(CustomInvoiceItemPriceText)),
             BoundText(nameof(CustomInvoiceItemTotalText)),
             BoundText(nameof(CustomInvoiceItemMessage)),
-            Labelled("Cancel", CreateButton(this.CustomInvoiceItemCancel_Click)),
-            Labelled("Add", CreateButton(this.CustomInvoiceItemSave_Click))),
+            Labelled("Add", CreateButton(this.CustomInvoiceItemSave_Click)),
+            Labelled("Cancel", CreateButton(this.CustomInvoiceItemCancel_Click))),
             nameof(CustomInvoiceItemVisibility)));
 
         // The manager PIN is asked over the open invoice editor (a price override), so it is added
@@ -1468,8 +1469,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             new TextBlock { Text = "Hourly labor cost ($)" },
             // The window's rate property raises no change notice, so the box follows the report workflow.
             BoundInput(nameof(ReportScreen) + "." + nameof(ReportWorkflow.LaborCostRateText)),
-            CommandButton("Cancel", nameof(ReportCostSettingsCancelCommand)),
-            CommandButton("Save", nameof(ReportCostSettingsSaveCommand))), nameof(ReportCostSettingsVisibility)));
+            CommandButton("Save", nameof(ReportCostSettingsSaveCommand)),
+            CommandButton("Cancel", nameof(ReportCostSettingsCancelCommand))), nameof(ReportCostSettingsVisibility)));
 
         // The box is emptied whenever the overlay shows or hides, as opening it clears the PIN.
         var adjustmentPin = BoundSecret(new PasswordBox(), value => OrderAdjustmentPinText = value);
@@ -1486,8 +1487,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             BoundInput(nameof(OrderAdjustmentReasonText)),
             new TextBlock { Text = "Manager PIN" },
             adjustmentPin,
-            Labelled("Cancel", CreateButton(this.OrderAdjustmentCancel_Click)),
-            BoundTo(CreateButton(this.OrderAdjustmentSubmit_Click), ContentControl.ContentProperty, nameof(OrderAdjustmentSubmitText))),
+            BoundTo(CreateButton(this.OrderAdjustmentSubmit_Click), ContentControl.ContentProperty, nameof(OrderAdjustmentSubmitText)),
+            Labelled("Cancel", CreateButton(this.OrderAdjustmentCancel_Click))),
             nameof(OrderAdjustmentVisibility)));
 
         ReleaseDetailsOverlayRoot.CloseRequested += (_, e) => this.ReleaseDetailsClose_Click(this, e);
@@ -1558,7 +1559,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             BoundText(nameof(OneScreenSaleVehicleState)),
             CommandButton("Close", nameof(CloseOneScreenSaleDetailsCommand))), nameof(OneScreenSaleDetailsOverlayVisibility)));
 
-        AddOverlay(ShownBy(Overlay(OneScreenPlateOverlayRoot,
+        AddOverlay(ShownBy(Overlay(OneScreenPlateOverlayRoot, SubmitFirst(
+            BoundTo(Labelled("Save", CreateButton(this.OneScreenPlateSave_Click)), IsEnabledProperty, nameof(OneScreenPlateCanEdit)),
             BoundText(nameof(OneScreenPlateEyebrow)),
             BoundText(nameof(OneScreenPlateTitle)),
             BoundText(nameof(OneScreenPlateVehicle)),
@@ -1570,8 +1572,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             ShownBy(new StackPanel { Children = { BoundText(nameof(OneScreenVehicleIdentifierLabel)), BoundInput(nameof(OneScreenVehicleIdentifierText)) } },
                 nameof(OneScreenVehicleIdentifierVisibility)),
             BoundText(nameof(OneScreenPlateMessage)),
-            ShownBy(Labelled("Cancel", CreateButton(this.OneScreenPlateCancel_Click)), nameof(OneScreenPlateCancelVisibility)),
-            BoundTo(Labelled("Save", CreateButton(this.OneScreenPlateSave_Click)), IsEnabledProperty, nameof(OneScreenPlateCanEdit))),
+            ShownBy(Labelled("Cancel", CreateButton(this.OneScreenPlateCancel_Click)), nameof(OneScreenPlateCancelVisibility)))),
             nameof(OneScreenPlateOverlayVisibility)));
 
         // Preview events tunnel, so handlers on the Border receive text input and key presses from
@@ -1595,19 +1596,18 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             Labelled("Continue", CreateButton(this.ManualOilCapacityContinue_Click)),
             Labelled("Cancel", CreateButton(this.ManualOilCapacityCancel_Click))), nameof(ManualOilCapacityOverlayVisibility)));
 
-        AddOverlay(ShownBy(Overlay(ServiceCategorySettingsOverlayRoot,
+        AddOverlay(ShownBy(Overlay(ServiceCategorySettingsOverlayRoot, SubmitFirst(
+            Labelled("Save", CreateButton(this.ServiceCategorySettingsSave_Click)),
             new TextBlock { Text = "Category name" },
             BoundInput(ServiceCategoryDisplayNameBox, nameof(ServiceCategoryDisplayNameText)),
             BoundText(nameof(ServiceCategorySettingsDefaultText)),
             BoundTo(new CheckBox { Content = "Hide this category" }, ToggleButton.IsCheckedProperty, nameof(ServiceCategoryHidden)),
-            Labelled("Cancel", CreateButton(this.ServiceCategorySettingsCancel_Click)),
-            Labelled("Save", CreateButton(this.ServiceCategorySettingsSave_Click))), nameof(ServiceCategorySettingsOverlayVisibility)));
+            Labelled("Cancel", CreateButton(this.ServiceCategorySettingsCancel_Click)))), nameof(ServiceCategorySettingsOverlayVisibility)));
 
         var fleetForm = nameof(OneScreenFleetForm) + ".";
         AddOverlay(ShownBy(Overlay(OneScreenFleetOverlayRoot,
             Fill(OneScreenFleetDialog,
                 BoundText(nameof(OneScreenFleetModalTitle)),
-                Labelled("Close", CreateButton(this.OneScreenFleetClose_Click)),
                 ShownBy(new StackPanel { Children = {
                     BoundInput(OneScreenFleetSearchBox, nameof(OneScreenFleetSearchText)),
                     Labelled("Search", CreateButton(this.OneScreenFleetSearch_Click)),
@@ -1623,14 +1623,15 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     BoundInput(fleetForm + nameof(FleetAccountFormState.Phone)),
                     new TextBlock { Text = "Email" },
                     BoundInput(fleetForm + nameof(FleetAccountFormState.Email)),
-                    Labelled("Back to Search", CreateButton(this.OneScreenFleetShowSearch_Click)),
-                    BoundTo(CreateButton(this.OneScreenFleetSave_Click), ContentControl.ContentProperty, nameof(OneScreenFleetFormPrimaryText)) } },
-                    nameof(OneScreenFleetFormVisibility)))), nameof(OneScreenFleetOverlayVisibility)));
+                    BoundTo(CreateButton(this.OneScreenFleetSave_Click), ContentControl.ContentProperty, nameof(OneScreenFleetFormPrimaryText)),
+                    Labelled("Back to Search", CreateButton(this.OneScreenFleetShowSearch_Click)) } },
+                    nameof(OneScreenFleetFormVisibility)),
+                // Enter presses the dialog's first button, so Close follows Search and the form's save.
+                Labelled("Close", CreateButton(this.OneScreenFleetClose_Click)))), nameof(OneScreenFleetOverlayVisibility)));
 
         AddOverlay(ShownBy(Overlay(OneScreenCustomerOverlayRoot,
             Fill(OneScreenCustomerDialog,
                 BoundText(nameof(OneScreenCustomerModalTitle)),
-                Labelled("Close", CreateButton(this.OneScreenCustomerClose_Click)),
                 ShownBy(new StackPanel { Children = {
                     BoundInput(OneScreenCustomerSearchBox, nameof(OneScreenCustomerSearchText)),
                     Labelled("Search", CreateButton(this.OneScreenCustomerSearch_Click)),
@@ -1641,7 +1642,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                         IsEnabledProperty, nameof(OneScreenCustomerCanOpenManual)),
                     BoundTo(Labelled("Use Customer", CreateButton(this.OneScreenCustomerUse_Click)), IsEnabledProperty, nameof(OneScreenCustomerCanUseSelection)) } },
                     nameof(OneScreenCustomerSearchVisibility)),
-                ShownBy(new StackPanel { Children = {
+                ShownBy(SubmitFirst(
+                    BoundTo(BoundTo(CreateButton(this.OneScreenCustomerAdd_Click), ContentControl.ContentProperty, nameof(OneScreenCustomerFormPrimaryText)),
+                        IsEnabledProperty, nameof(OneScreenCustomerCanSubmitForm)),
                     BoundText(nameof(OneScreenCustomerFormEyebrow)),
                     new TextBlock { Text = "First name" },
                     BoundInput(OneScreenCustomerFirstNameBox, nameof(OneScreenNewCustomerFirstName)),
@@ -1661,13 +1664,14 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     new TextBlock { Text = "ZIP code" },
                     BoundInput(nameof(OneScreenNewCustomerPostalCode)),
                     BoundTo(new CheckBox { Content = "Email receipts automatically" }, ToggleButton.IsCheckedProperty, nameof(OneScreenNewCustomerAutoEmailReceipt)),
-                    BoundTo(CreateButton(this.OneScreenCustomerShowSearch_Click), ContentControl.ContentProperty, nameof(OneScreenCustomerFormBackText)),
-                    BoundTo(BoundTo(CreateButton(this.OneScreenCustomerAdd_Click), ContentControl.ContentProperty, nameof(OneScreenCustomerFormPrimaryText)),
-                        IsEnabledProperty, nameof(OneScreenCustomerCanSubmitForm)) } },
-                    nameof(OneScreenCustomerAddVisibility)))), nameof(OneScreenCustomerOverlayVisibility)));
+                    BoundTo(CreateButton(this.OneScreenCustomerShowSearch_Click), ContentControl.ContentProperty, nameof(OneScreenCustomerFormBackText))),
+                    nameof(OneScreenCustomerAddVisibility)),
+                // Enter presses the dialog's first button, so Close follows Search and the form's submit.
+                Labelled("Close", CreateButton(this.OneScreenCustomerClose_Click)))), nameof(OneScreenCustomerOverlayVisibility)));
 
         AddOverlay(ShownBy(Overlay(OneScreenCustomerVehicleOverlayRoot,
-            Fill(OneScreenCustomerVehicleDialog,
+            Fill(OneScreenCustomerVehicleDialog, SubmitFirst(
+                Labelled("Use Vehicle", CreateButton(this.OneScreenCustomerVehicleUse_Click)),
                 new TextBlock { Text = "Choose the customer's vehicle" },
                 ShownBy(Labelled("Close", CreateButton(this.OneScreenCustomerVehicleClose_Click)), nameof(OneScreenCustomerVehicleCloseVisibility)),
                 BoundInput(OneScreenCustomerVehicleFilterBox, nameof(OneScreenCustomerVehicleFilterText)),
@@ -1678,8 +1682,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 Choices(new ListBox(), nameof(OneScreenCustomerVehicleChoices), nameof(OneScreenCustomerVehicleSelection), nameof(OneScreenCustomerVehicleChoice.Title)),
                 ShownBy(Labelled("View More", CreateButton(this.OneScreenCustomerVehicleViewMore_Click)), nameof(OneScreenCustomerVehicleViewMoreVisibility)),
                 Labelled("Delete Vehicle", CreateButton(this.OneScreenCustomerVehicleDelete_Click)),
-                Labelled("Choose Another Vehicle", CreateButton(this.OneScreenCustomerVehicleChooseAnother_Click)),
-                Labelled("Use Vehicle", CreateButton(this.OneScreenCustomerVehicleUse_Click)))), nameof(OneScreenCustomerVehicleOverlayVisibility)));
+                Labelled("Choose Another Vehicle", CreateButton(this.OneScreenCustomerVehicleChooseAnother_Click))))), nameof(OneScreenCustomerVehicleOverlayVisibility)));
 
         // The finder's search reads the quick-sale lookup text and the vehicle state, as the
         // quick-sale lookup does. VehicleStateText raises no change notice, so the state lists
@@ -1688,7 +1691,6 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         AddOverlay(ShownBy(Overlay(OneScreenVehicleOverlayRoot,
             Fill(OneScreenVehicleDialog,
                 BoundText(nameof(OneScreenVehicleTitle)),
-                Labelled("Close", CreateButton(this.OneScreenVehicleClose_Click)),
                 ShownBy(new StackPanel { Children = {
                     new TextBlock { Text = "VIN or plate" },
                     BoundInput(OneScreenVehicleSearchBox, nameof(QuickSaleVehicleLookupText)),
@@ -1701,7 +1703,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                         IsEnabledProperty, nameof(OneScreenVehicleCanOpenManual)),
                     BoundTo(Labelled("Use Vehicle", CreateButton(this.OneScreenVehicleUse_Click)), IsEnabledProperty, nameof(OneScreenVehicleCanUseSelection)) } },
                     nameof(OneScreenVehicleSearchVisibility)),
-                ShownBy(new StackPanel { Children = {
+                ShownBy(SubmitFirst(
+                    Labelled("Use Vehicle", CreateButton(this.OneScreenVehicleUseManual_Click)),
                     new TextBlock { Text = "VIN" },
                     BoundInput(OneScreenManualVinBox, nameof(OneScreenManualVinText)),
                     Labelled("Decode VIN", WithClick(OneScreenManualDecodeButton, this.OneScreenVehicleDecodeVin_Click)),
@@ -1711,8 +1714,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     BoundInput(nameof(OneScreenManualPlateText)),
                     Choices(new ComboBox(), nameof(StateOptions), vehicleState),
                     ShownBy(BoundTo(new CheckBox { Content = "Dealer plate" }, ToggleButton.IsCheckedProperty, nameof(OneScreenManualPlateIsDealer)), nameof(DealerPlateOptionVisibility)),
-                    Labelled("Back to Search", CreateButton(this.OneScreenVehicleShowSearch_Click)),
-                    Labelled("Use Vehicle", CreateButton(this.OneScreenVehicleUseManual_Click)) } }, nameof(OneScreenVehicleManualVisibility)))),
+                    Labelled("Back to Search", CreateButton(this.OneScreenVehicleShowSearch_Click))), nameof(OneScreenVehicleManualVisibility)),
+                // Enter presses the dialog's first button, so Close follows Search and the manual form's Use Vehicle.
+                Labelled("Close", CreateButton(this.OneScreenVehicleClose_Click)))),
             nameof(OneScreenVehicleOverlayVisibility)));
 
         // Enter in the lookup box presses the prompt's first button, so Search comes first.
@@ -1981,6 +1985,18 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
         border.Child = body;
         return border;
+    }
+
+    /// <summary>
+    /// Enter in an open overlay presses its first button in visual-tree order, so a check box or
+    /// another action among the fields would come ahead of the submit. The submit is added first
+    /// and docked at the bottom, so it leads that order while it still draws beneath the form, as
+    /// the workspace's footer does.
+    /// </summary>
+    private static DockPanel SubmitFirst(UIElement submit, params UIElement[] form)
+    {
+        DockPanel.SetDock(submit, Dock.Bottom);
+        return new DockPanel { Children = { submit, Fill(new Border(), form) } };
     }
 
     /// <summary>
