@@ -515,6 +515,7 @@ public sealed partial class MockTechApiClient : ITechApiClient
         {
             OneScreenOrder = oneScreenOrder,
             ShowCustomSticker = showCustomSticker,
+            ForceCloseOpenOrdersOnShiftClose = ForceCloseOpenOrdersOnShiftClose,
             OilSelectionSequence = oilSelectionSequence,
             LocationPhone = "313-555-0100"
         });

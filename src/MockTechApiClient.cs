@@ -42,7 +42,7 @@ public sealed partial class MockTechApiClient : ITechApiClient
             oneScreenOrder,
             showCustomSticker,
             false,
-            false,
+            ForceCloseOpenOrdersOnShiftClose,
             "",
             "",
             "",
@@ -161,14 +161,14 @@ public sealed partial class MockTechApiClient : ITechApiClient
     /// </summary>
     public Task<TimeClockStatus> GetTimeClockStatusAsync(CancellationToken cancellationToken)
         => Task.FromResult(isClockedIn
-            ? new TimeClockStatus(true, DateTime.Now.ToString("s", System.Globalization.CultureInfo.InvariantCulture), 0m, 0m, "Clock-in active.")
+            ? new TimeClockStatus(true, ClockTime(DateTime.Now), 0m, 0m, "Clock-in active.")
             : new TimeClockStatus(false, "", 0m, 0m, "You are not clocked in."));
 
     public Task<TimeClockStatus> ClockInAsync(CancellationToken cancellationToken)
     {
         isClockedIn = true;
         ClockUser(signedInUserId, clockIn: true);
-        return Task.FromResult(new TimeClockStatus(true, DateTime.Now.ToString("s", System.Globalization.CultureInfo.InvariantCulture), 0m, 0m, "Clock-in recorded."));
+        return Task.FromResult(new TimeClockStatus(true, ClockTime(DateTime.Now), 0m, 0m, "Clock-in recorded."));
     }
 
     public Task<TimeClockStatus> ClockOutAsync(CancellationToken cancellationToken)
@@ -214,93 +214,135 @@ public sealed partial class MockTechApiClient : ITechApiClient
             decimal.Round((decimal)((card.Out ?? DateTime.Now) - card.In).TotalHours, 2),
             card.Out is null ? "Clocked In" : "Complete",
             card.Out is { } outDay ? Day(outDay) : "",
-            card.In.ToString("s", System.Globalization.CultureInfo.InvariantCulture),
-            card.Out?.ToString("s", System.Globalization.CultureInfo.InvariantCulture) ?? "");
+            ClockTime(card.In),
+            card.Out is { } rawOut ? ClockTime(rawOut) : "");
     }
 
-    public Task<StoreShiftStatus> GetStoreShiftStatusAsync(CancellationToken cancellationToken)
-        => Task.FromResult(MockStoreShift("The store shift is open."));
+    /// <summary>
+    /// A raw clock time in the canonical form the time clock's screens read back and a timecard
+    /// correction sends, e.g. "2026-12-15 08:00:00".
+    /// </summary>
+    private const string ClockTimeFormat = "yyyy-MM-dd HH:mm:ss";
+
+    private static string ClockTime(DateTime at) => at.ToString(ClockTimeFormat, System.Globalization.CultureInfo.InvariantCulture);
 
     /// <summary>
-    /// Payment shift status is the same sample store shift.
+    /// The store's drawer shift: none until the first Open Shift, then the latest one opened, open
+    /// until Close Shift records the counted drawer.
+    /// </summary>
+    private (int Id, decimal OpeningCash, DateTime OpenedAt, string OpenedBy, decimal? ClosingCash, DateTime? ClosedAt, string ClosedBy)? storeShift;
+
+    private bool StoreShiftOpen => storeShift is { ClosedAt: null };
+
+    /// <summary>
+    /// The store's setting that lets Close Shift void the open orders that refuse it, so the
+    /// program offers that from its open-orders block.
+    /// </summary>
+    private const bool ForceCloseOpenOrdersOnShiftClose = true;
+
+    public Task<StoreShiftStatus> GetStoreShiftStatusAsync(CancellationToken cancellationToken)
+        => Task.FromResult(StoreShift(
+            storeShift is null ? "Open Shift is required before work begins."
+            : StoreShiftOpen ? "The store shift is open."
+            : "The store shift is closed."));
+
+    /// <summary>
+    /// Payment shift status is the same store shift.
     /// </summary>
     public Task<StoreShiftStatus> GetPaymentShiftStatusAsync(CancellationToken cancellationToken)
         => GetStoreShiftStatusAsync(cancellationToken);
 
     /// <summary>
-    /// Opening cash overrides both opening and expected cash on the fresh sample shift. The result
-    /// is not stored.
+    /// A new shift opens with the cash counted into the drawer, unless one is open already.
     /// </summary>
     public Task<StoreShiftStatus> OpenStoreShiftAsync(decimal openingCash, CancellationToken cancellationToken)
     {
-        var status = MockStoreShift("Open Shift completed.");
-        return Task.FromResult(status with
+        if (StoreShiftOpen)
         {
-            OpeningCash = openingCash,
-            ExpectedCash = openingCash
-        });
+            throw new InvalidOperationException("The store shift is already open.");
+        }
+
+        storeShift = (NextId(), openingCash, DateTime.Now, SignedInName(), null, null, "");
+        return Task.FromResult(StoreShift("Open Shift completed."));
     }
 
-    /// <summary>
-    /// OverShort is closing cash minus the ExpectedCash fixed in MockStoreShift. No shift state is
-    /// kept, so an amount given to OpenStoreShiftAsync never reaches this. Closing 20 below
-    /// ExpectedCash gives -20.
-    /// </summary>
     public Task<StoreShiftStatus> CloseStoreShiftAsync(decimal closingCash, CancellationToken cancellationToken)
-    {
-        var status = MockStoreShift("Close Shift completed.");
-        return Task.FromResult(status with
-        {
-            IsOpen = false,
-            IsClosed = true,
-            ClosingCash = closingCash,
-            OverShort = closingCash - status.ExpectedCash,
-            ClosedAt = DateTime.Now.ToString("s", System.Globalization.CultureInfo.InvariantCulture)
-        });
-    }
+        => Task.FromResult(CloseStoreShift(closingCash, closeOpenOrders: false));
 
-    /// <summary>
-    /// This matches CloseStoreShiftAsync except for the message. No orders are touched.
-    /// </summary>
     public Task<StoreShiftStatus> CloseStoreShiftWithOpenOrdersAsync(decimal closingCash, CancellationToken cancellationToken)
-    {
-        var status = MockStoreShift("Close Shift completed. Unpaid open orders were voided and preserved in audit history.");
-        return Task.FromResult(status with
-        {
-            IsOpen = false,
-            IsClosed = true,
-            ClosingCash = closingCash,
-            OverShort = closingCash - status.ExpectedCash,
-            ClosedAt = DateTime.Now.ToString("s", System.Globalization.CultureInfo.InvariantCulture)
-        });
-    }
+        => Task.FromResult(CloseStoreShift(closingCash, closeOpenOrders: true));
 
     /// <summary>
-    /// Each call builds a new open shift for today's local date, starting at 06:00 today. Nothing
-    /// carries over between calls.
+    /// Closes the open shift with the counted drawer. Open orders refuse the close, in the words
+    /// the program tells that refusal by, unless the close is to void them; quotes stay.
     /// </summary>
-    private static StoreShiftStatus MockStoreShift(string message)
-        => new(
-                1,
-                DateTime.Now.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
-                "Main Location",
-                "06:00",
-                "23:00",
-                true,
-                false,
-                false,
-                true,
-                false,
-                150m,
-                420m,
-                null,
-                0m,
-                DateTime.Today.AddHours(6)
-                    .ToString("s", System.Globalization.CultureInfo.InvariantCulture),
-                "",
-                "Shop Admin",
-                "",
-                message);
+    private StoreShiftStatus CloseStoreShift(decimal closingCash, bool closeOpenOrders)
+    {
+        if (storeShift is not { ClosedAt: null } shift)
+        {
+            throw new InvalidOperationException("No store shift is open.");
+        }
+
+        var openOrders = orders.Values.Where(order => order.Status == "open").ToArray();
+        if (openOrders.Length > 0 && !closeOpenOrders)
+        {
+            throw new InvalidOperationException($"Close or void the {openOrders.Length} open order(s) before closing the store shift.");
+        }
+
+        foreach (var order in openOrders)
+        {
+            order.Status = "void";
+            order.VoidedAt = DateTime.Now;
+        }
+
+        storeShift = shift with { ClosingCash = closingCash, ClosedAt = DateTime.Now, ClosedBy = SignedInName() };
+        return StoreShift(openOrders.Length > 0
+            ? "Close Shift completed. Unpaid open orders were voided and preserved in audit history."
+            : "Close Shift completed.");
+    }
+
+    private string SignedInName() => workforce.FirstOrDefault(user => user.UserId == signedInUserId)?.Name ?? "";
+
+    /// <summary>
+    /// The shift as kept. Expected cash is the opening cash, plus the cash paid (less cash
+    /// refunds) on orders closed during the shift, plus its pay-ins, less its pay-outs; OverShort
+    /// is the counted drawer less that, once closed. With no open shift, one must be opened.
+    /// </summary>
+    private StoreShiftStatus StoreShift(string message)
+    {
+        var invariant = System.Globalization.CultureInfo.InvariantCulture;
+        if (storeShift is not { } shift)
+        {
+            return new StoreShiftStatus(0, DateTime.Today.ToString("yyyy-MM-dd", invariant), TestLocationName, "06:00", "23:00",
+                false, false, true, false, true, 0m, 0m, null, null, "", "", "", "", message);
+        }
+
+        bool During(DateTime? at) => at >= shift.OpenedAt && (shift.ClosedAt is null || at <= shift.ClosedAt);
+        var expectedCash = shift.OpeningCash
+            + orders.Values.Where(order => order.Status == "closed" && During(order.ClosedAt)).Sum(order => CashPaid(order) - Math.Min(order.RefundedTotal, CashPaid(order)))
+            + cashMovements.Where(movement => During(movement.At)).Sum(movement => movement.Type == "pay_out" ? -movement.Amount : movement.Amount);
+        var open = shift.ClosedAt is null;
+        return new StoreShiftStatus(
+            shift.Id,
+            shift.OpenedAt.ToString("yyyy-MM-dd", invariant),
+            TestLocationName,
+            "06:00",
+            "23:00",
+            open,
+            !open,
+            !open,
+            open,
+            !open,
+            shift.OpeningCash,
+            expectedCash,
+            shift.ClosingCash,
+            shift.ClosingCash - expectedCash,
+            shift.OpenedAt.ToString("s", invariant),
+            shift.ClosedAt?.ToString("s", invariant) ?? "",
+            shift.OpenedBy,
+            shift.ClosedBy,
+            message);
+    }
 
     /// <summary>
     /// The roster as kept: a PIN counts as set once one is saved, and the clock status is that of
@@ -314,10 +356,16 @@ public sealed partial class MockTechApiClient : ITechApiClient
         }).ToArray());
 
     /// <summary>
-    /// Only the mode picks the message. No clock state or workforce data changes.
+    /// Only the mode picks the message. A correction also puts the times sent on the timecard;
+    /// the clock modes change no clock state or workforce data.
     /// </summary>
     public Task<WorkforceMutationResult> ManageEmployeeTimeClockAsync(EmployeeTimeClockManagementRequest request, CancellationToken cancellationToken)
     {
+        if (request.Mode == "correct")
+        {
+            CorrectTimecard(request);
+        }
+
         var message = request.Mode switch
         {
             "clock_in" => "Demo technician clocked in.",
@@ -328,6 +376,32 @@ public sealed partial class MockTechApiClient : ITechApiClient
         // Success must list the same modes as the switch above. Otherwise a known mode could
         // report failure, or an unknown one success.
         return Task.FromResult(new WorkforceMutationResult(request.Mode is "clock_in" or "clock_out" or "correct", message, request.UserId));
+    }
+
+    /// <summary>
+    /// The times come in the canonical raw form, with the raw times the editor was opened from; a
+    /// timecard that no longer has those times is refused, as it was changed meanwhile.
+    /// </summary>
+    private void CorrectTimecard(EmployeeTimeClockManagementRequest request)
+    {
+        var index = timecards.FindIndex(card => card.Id == request.TimeClockId && card.UserId == request.UserId);
+        if (index < 0)
+        {
+            throw new InvalidOperationException("The timecard was not found.");
+        }
+
+        var loaded = Timecard(timecards[index]);
+        if (loaded.ClockInAt != request.ExpectedClockInAt || loaded.ClockOutAt != request.ExpectedClockOutAt)
+        {
+            throw new InvalidOperationException("The timecard was changed since it was loaded. Refresh the shifts and try again.");
+        }
+
+        static DateTime Parse(string raw) => DateTime.ParseExact(raw, ClockTimeFormat, System.Globalization.CultureInfo.InvariantCulture);
+        timecards[index] = timecards[index] with
+        {
+            In = Parse(request.ClockInAt),
+            Out = string.IsNullOrEmpty(request.ClockOutAt) ? null : Parse(request.ClockOutAt)
+        };
     }
 
     /// <summary>
@@ -460,6 +534,22 @@ public sealed partial class MockTechApiClient : ITechApiClient
         };
     }
 
+    /// <summary>
+    /// The daily sales report of the closed orders: their lines grouped, counted and totalled by
+    /// the same code that groups the workstation's own local sales.
+    /// </summary>
+    private DailySalesReport DailySales(IEnumerable<MockOrder> closed) =>
+        OfflineReportSummaryReconciler.MergeDailySales(
+            null,
+            closed.Select(order => new OfflineReportSummaryReconciler.LocalOrderRow(
+                new OfflineOrderPayload(order.Id, order.Number, order.IsQuickSale ? "quick" : "", order.VehicleId, order.CustomerId, order.Odometer, order.Number, "", "", order.Status, "", "", order.OpenedAt, order.ClosedAt!.Value,
+                    order.Lines.Select(line => new OfflineOrderItemPayload(0, line.Name, line.Category, line.Quantity, line.UnitPrice, line.Taxable, line.QuantityLocked)).ToArray(),
+                    order.IsWalkIn,
+                    ClosedAtUtc: order.ClosedAt),
+                Totals(order))).ToArray(),
+            DateTime.Today,
+            TimeZoneInfo.Local);
+
     public Task<ShiftSummary> GetShiftSummaryAsync(CancellationToken cancellationToken, string range = "today") =>
         Task.FromResult(Summary(range, null, null));
 
@@ -517,13 +607,13 @@ public sealed partial class MockTechApiClient : ITechApiClient
             closed.Concat(voided)
                 .OrderBy(order => order.ClosedAt)
                 .Select(order => new OrderTimelineSummary(
-                    order.ClosedAt!.Value.ToString("h:mm tt", invariant),
+                    (order.ClosedAt ?? order.VoidedAt)!.Value.ToString("h:mm tt", invariant),
                     FirstText(order.InvoiceNumber, order.Number),
                     VehicleOf(order)?.DisplayName ?? "",
                     CustomerName(order),
                     order.Status == "void" ? "Void" : "Closed",
                     Net(order),
-                    order.ClosedAt.Value.ToString("MM/dd/yyyy", invariant)))
+                    (order.ClosedAt ?? order.VoidedAt)!.Value.ToString("MM/dd/yyyy", invariant)))
                 .ToArray(),
             null,
             normalizedRange,
@@ -541,7 +631,7 @@ public sealed partial class MockTechApiClient : ITechApiClient
             average,
             closed.Length,
             closed.Count(order => order.IsQuickSale),
-            null,
+            DailySales(closed),
             refunds,
             0m,
             0m,

@@ -324,7 +324,7 @@ public static class OfflineReportSummaryReconciler
         return (authoritative ?? []).Concat(localRows).ToArray();
     }
 
-    private static DailySalesReport MergeDailySales(
+    internal static DailySalesReport MergeDailySales(
         DailySalesReport? authoritative,
         IReadOnlyList<LocalOrderRow> local,
         DateTime date,
@@ -540,7 +540,7 @@ public static class OfflineReportSummaryReconciler
 
     private sealed record LocalTender(string Label, string Kind, decimal Amount);
 
-    private sealed record LocalOrderRow(
+    internal sealed record LocalOrderRow(
         OfflineOrderPayload Order,
         OrderTotalsResult Totals);
 }

@@ -104,6 +104,73 @@ public sealed class MockTechApiClientTests
     }
 
     [Fact]
+    public async Task TheDailySalesReportGroupsTheClosedOrdersLines()
+    {
+        var api = new MockTechApiClient("run-7");
+        await SaleAsync(api, 50m, "Cash");
+        await SaleAsync(api, 30m, "Card");
+
+        var report = (await api.GetShiftSummaryAsync(None, "today")).DailySalesReport!;
+
+        var group = Assert.Single(report.Groups);
+        Assert.Equal(("Coolant Flush", 2m, 2, 80m, 100m), (group.Description, group.Units, group.Tickets, group.Amount, group.SalesPercent));
+        Assert.Equal((2, 80m, 84.80m), (report.Tickets, report.LineSales, report.InvoiceTotal));
+    }
+
+    [Fact]
+    public async Task AnOpenTimecardOpensInEditTimesAndItsCorrectionIsKept()
+    {
+        var api = new MockTechApiClient("run-7");
+        var shifts = new ShiftsWorkflow();
+        await api.LoginAsync("tech1", "tech1", None);
+        await api.ClockInAsync(None);
+        await shifts.LoadAsync(api, "today", None);
+
+        Assert.True(shifts.OpenCorrectionEditor(Assert.Single(shifts.Rows, row => row.Id > 0)), shifts.ManagementMessage);
+        shifts.CorrectionClockInTime = "12:00 AM";
+        shifts.CorrectionReason = "Forgot to clock in";
+        var request = shifts.CreateCorrectionRequest(out var error);
+        Assert.True((await api.ManageEmployeeTimeClockAsync(request!, None)).Ok, error);
+        await shifts.LoadAsync(api, "today", None);
+
+        Assert.Equal(DateTime.Today.ToString("yyyy-MM-dd HH:mm:ss"), Assert.Single(shifts.Rows, row => row.Id > 0).ClockInAt);
+    }
+
+    [Fact]
+    public async Task CloseShiftIsRefusedWhileAnOrderIsOpenAndClosesOnceItIsPaid()
+    {
+        var api = new MockTechApiClient("run-7");
+        var shift = new StoreShiftExecutionCoordinator(() => api, None);
+        Assert.True((await shift.GetStatusAsync()).RequiresOpen);
+        Assert.True((await shift.OpenAsync(150m)).IsOpen);
+        var order = await api.CreateQuickOrderAsync(null, None);
+        var total = (await api.AddItemAsync(order.OrderId, "Service", 1m, 50m, true, "coolant_flush", false, false, None)).Total;
+
+        Assert.True(StoreShiftExecutionCoordinator.IsOpenOrderBlock(await Assert.ThrowsAsync<InvalidOperationException>(() => shift.CloseAsync(200m))));
+        Assert.True((await shift.GetStatusAsync()).IsOpen);
+
+        await api.CloseOrderAsync(order.OrderId, [new PaymentLineRequest(null, "Cash", "cash", total, "")], 0m, total, Staff, None);
+        var closed = await shift.CloseAsync(200m);
+        Assert.Equal((true, 203m, -3m), (closed.IsClosed, closed.ExpectedCash, closed.OverShort));
+        Assert.True((await shift.GetStatusAsync()).RequiresOpen);
+    }
+
+    [Fact]
+    public async Task ClosingTheShiftWithItsOpenOrdersVoidsThem()
+    {
+        var api = new MockTechApiClient("run-7");
+        var shift = new StoreShiftExecutionCoordinator(() => api, None);
+        await shift.OpenAsync(0m);
+        await api.CreateQuickOrderAsync(null, None);
+
+        var result = await shift.CloseWithOpenOrdersAsync(0m);
+
+        Assert.True(result.Status!.IsClosed);
+        Assert.Empty(await api.GetOpenOrdersAsync(None));
+        Assert.Equal("Void", Assert.Single((await api.GetShiftSummaryAsync(None, "today")).Orders!).Status);
+    }
+
+    [Fact]
     public async Task AWrongManagerPinOnARefundIsThrownAndRefundsNothing()
     {
         var api = new MockTechApiClient("run-7");
