@@ -1463,8 +1463,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             new TextBlock { Text = "To" },
             BoundTo(new DatePicker(), DatePicker.SelectedDateProperty, nameof(ReportCustomToDate)),
             BoundText(nameof(ReportCustomRangeError)),
-            CommandButton("Cancel", nameof(ReportCustomRangeCancelCommand)),
-            CommandButton("Apply", nameof(ReportCustomRangeApplyCommand))), nameof(ReportCustomRangeVisibility)));
+            CommandButton("Apply", nameof(ReportCustomRangeApplyCommand)),
+            CommandButton("Cancel", nameof(ReportCustomRangeCancelCommand))), nameof(ReportCustomRangeVisibility)));
         AddOverlay(ShownBy(Overlay(ReportCostSettingsOverlayRoot,
             new TextBlock { Text = "Hourly labor cost ($)" },
             // The window's rate property raises no change notice, so the box follows the report workflow.
@@ -1519,14 +1519,16 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             BoundText(nameof(OneScreenOdometerTitle)),
             BoundText(nameof(OneScreenOdometerVehicle)),
             BoundText(nameof(OneScreenPreviousOdometersText)),
-            ShownBy(CommandButton("Mileage History", nameof(OneScreenOdometerHistoryCommand)), nameof(OneScreenOdometerHistoryActionVisibility)),
             BoundText(nameof(OneScreenOdometerMessage)),
+            // Enter in the mileage box presses the prompt's first button, so Continue comes first
+            // and Mileage History follows the boxes.
             ShownBy(new StackPanel { Children = {
                 BoundInput(OneScreenOdometerCompactBox, nameof(OneScreenOdometerText)),
-                BoundTo(CreateButton(this.OneScreenOdometerCancel_Click), ContentControl.ContentProperty, nameof(OneScreenOdometerCancelText)),
-                BoundTo(CreateButton(this.OneScreenOdometerContinue_Click), ContentControl.ContentProperty, nameof(OneScreenOdometerPrimaryText)) } },
+                BoundTo(CreateButton(this.OneScreenOdometerContinue_Click), ContentControl.ContentProperty, nameof(OneScreenOdometerPrimaryText)),
+                BoundTo(CreateButton(this.OneScreenOdometerCancel_Click), ContentControl.ContentProperty, nameof(OneScreenOdometerCancelText)) } },
                 nameof(OdometerTimelineFallbackVisibility)),
-            ShownBy(new StackPanel { Children = {
+            ShownBy(SubmitFirst(
+                BoundTo(CreateButton(this.OneScreenOdometerContinue_Click), ContentControl.ContentProperty, nameof(OneScreenOdometerPrimaryText)),
                 BoundInput(OneScreenOdometerBox, nameof(OneScreenOdometerText)),
                 BoundText(nameof(OdometerTimelineHeading)),
                 BoundText(nameof(OdometerTimelineSummary)),
@@ -1541,9 +1543,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     BoundText(nameof(OdometerTimelinePageCaption)),
                     BoundTo(Labelled("Next", CreateButton(OneScreenOdometerNextPage_Click)), IsEnabledProperty, nameof(OdometerTimelineCanPageForward)) } },
                     nameof(OdometerTimelinePagerVisibility)),
-                BoundTo(CreateButton(this.OneScreenOdometerCancel_Click), ContentControl.ContentProperty, nameof(OneScreenOdometerCancelText)),
-                BoundTo(CreateButton(this.OneScreenOdometerContinue_Click), ContentControl.ContentProperty, nameof(OneScreenOdometerPrimaryText)) } },
-                nameof(OdometerTimelineFeatureVisibility))),
+                BoundTo(CreateButton(this.OneScreenOdometerCancel_Click), ContentControl.ContentProperty, nameof(OneScreenOdometerCancelText))),
+                nameof(OdometerTimelineFeatureVisibility)),
+            ShownBy(CommandButton("Mileage History", nameof(OneScreenOdometerHistoryCommand)), nameof(OneScreenOdometerHistoryActionVisibility))),
             nameof(OneScreenOdometerOverlayVisibility)));
 
         AddOverlay(ShownBy(Overlay(OneScreenOdometerHistoryOverlayRoot,
