@@ -463,6 +463,17 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         context.Children.Add(ShownBy(BoundLabel(CommandButton("", nameof(OneScreenVehicleIdentifierCommand)), nameof(OneScreenVehicleIdentifierText)), nameof(OneScreenVehicleIdentifierVisibility)));
         context.Children.Add(BoundLabel(CommandButton("", nameof(OneScreenVehicleInfoCommand)), nameof(OneScreenVehicleOdometerText)));
         context.Children.Add(ShownBy(BoundLabel(CommandButton("", nameof(OneScreenCarfaxMileageReportingCommand)), nameof(OneScreenCarfaxMileageReportingText)), nameof(OneScreenCarfaxMileageReportingVisibility)));
+        // The vehicle's last visit with its oil and filter; Re-use adds both again at today's prices.
+        context.Children.Add(ShownBy(new StackPanel
+        {
+            Children =
+            {
+                new TextBlock { Text = "Last visit" }, BoundText(nameof(OneScreenLastVisitText)),
+                new TextBlock { Text = "Last oil" }, BoundText(nameof(OneScreenLastOilText)),
+                new TextBlock { Text = "Last filter" }, BoundText(nameof(OneScreenLastFilterText)),
+                ShownBy(CommandButton("Re-use", nameof(OneScreenReuseLastServiceCommand)), nameof(OneScreenReuseVisibility)),
+            },
+        }, nameof(OneScreenLastServiceVisibility)));
         context.Children.Add(otherVehiclesButton);
         return ShownBy(context, visibilityPath);
     }
@@ -1159,6 +1170,23 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         SpecHistoryOrdersGrid.IsReadOnly = true;
         // An order's lines open on double-click; as a column they would only show a type name.
         SpecHistoryOrdersGrid.AutoGeneratingColumn += (_, e) => e.Cancel = e.PropertyName == nameof(VehicleHistoryOrderRow.Lines);
+        // A click on the inline diagram opens it in its own window.
+        var specImage = BoundTo(new Image(), Image.SourceProperty, nameof(SpecImageSource));
+        specImage.MouseLeftButtonUp += (_, _) => VehicleSpecsController.OpenSpecDiagramViewer(this);
+        // Part Fitments lists each category of verified parts under its name, each part in a row
+        // of ItemRows' template: brand, part number, position and name.
+        var parts = new FrameworkElementFactory(typeof(ItemsControl));
+        parts.SetValue(ItemsControl.ItemTemplateProperty, ItemRows(nameof(SpecFitmentGroup.Parts), null,
+            $"{nameof(SpecFitmentItem.Product)}.{nameof(ProductSummary.Brand)}", $"{nameof(SpecFitmentItem.Product)}.{nameof(ProductSummary.PartNumber)}",
+            $"{nameof(SpecFitmentItem.Product)}.{nameof(ProductSummary.Position)}", $"{nameof(SpecFitmentItem.Product)}.{nameof(ProductSummary.Name)}").ItemTemplate);
+        parts.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(nameof(SpecFitmentGroup.Parts)));
+        var category = new FrameworkElementFactory(typeof(TextBlock));
+        category.SetBinding(TextBlock.TextProperty, new Binding(nameof(SpecFitmentGroup.Category)));
+        var group = new FrameworkElementFactory(typeof(StackPanel));
+        group.AppendChild(category);
+        group.AppendChild(parts);
+        var fitmentGroups = new ItemsControl { ItemTemplate = new DataTemplate { VisualTree = group } };
+        fitmentGroups.SetBinding(ItemsControl.ItemsSourceProperty, nameof(SpecFitmentGroups));
         AddOverlay(ShownBy(Overlay(SpecOverlayRoot,
             BoundText(nameof(SpecModalEyebrow)),
             BoundText(nameof(SpecModalTitle)),
@@ -1172,9 +1200,13 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 BoundText(nameof(SpecContentTitle)),
                 BoundText(nameof(SpecDetailTitle)),
                 BoundText(nameof(SpecDetailSubtitle)),
-                ShownBy(BoundTo(new Image(), Image.SourceProperty, nameof(SpecImageSource)), nameof(SpecImageVisibility)),
+                ShownBy(specImage, nameof(SpecImageVisibility)),
                 ShownBy(BoundTo(new DataGrid { IsReadOnly = true }, ItemsControl.ItemsSourceProperty, nameof(SpecDetailRows)), nameof(SpecRowsVisibility)),
-                ShownBy(BoundText(nameof(SpecContentSubtitle)), nameof(SpecTextVisibility))), nameof(SpecDetailContentVisibility)),
+                ShownBy(BoundText(nameof(SpecContentSubtitle)), nameof(SpecTextVisibility)),
+                ShownBy(Fill(new Border(),
+                    BoundText(nameof(SpecContentSubtitle)),
+                    BoundTo(new DataGrid { IsReadOnly = true }, ItemsControl.ItemsSourceProperty, nameof(SpecFitmentFluidRows)),
+                    fitmentGroups), nameof(SpecFitmentsVisibility))), nameof(SpecDetailContentVisibility)),
             ShownBy(Fill(new Border(),
                 BoundText(nameof(SpecHistoryModeTitle)),
                 BoundText(nameof(SpecHistoryModeSubtitle)),
@@ -1961,7 +1993,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     /// </summary>
     private static Border Overlay(Border overlay, params UIElement[] content)
     {
-        Fill(overlay, content);
+        // The footer lies beneath the overlay, so the message that the code writes while the
+        // dialog is open shows at the dialog's foot.
+        Fill(overlay, [.. content, BoundText(nameof(FooterRight))]);
         overlay.Background ??= Brushes.White;
         overlay.Visibility = Visibility.Collapsed;
         return overlay;
