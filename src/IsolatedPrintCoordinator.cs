@@ -16,6 +16,7 @@ internal sealed class IsolatedPrintCoordinator
     private readonly WeakReference<MainWindow> owner;
     private readonly ConcurrentQueue<IsolatedPrintJob> jobs = new();
     private readonly SemaphoreSlim signal = new(0);
+    private readonly PrinterStatusNoticeTracker statusNotices = new();
 
     internal IsolatedPrintCoordinator(MainWindow owner, string printDirectory)
     {
@@ -73,8 +74,34 @@ internal sealed class IsolatedPrintCoordinator
                 {
                     DiscardPendingJobsAfterFailure(job.JobId, result);
                 }
+                else
+                {
+                    // The status read runs beside the queue, so the next job does not wait for it.
+                    _ = ShowPostSubmitStatusAsync(job.ConfiguredPrinter);
+                }
             }
         }
+    }
+
+    /// <summary>
+    /// Reads the queue once Windows has accepted a job and shows a jam, no paper, offline or toner
+    /// condition in the printer status overlay, once per printer state. An unknown status shows
+    /// nothing; a healthy one lets the same condition show again when it returns.
+    /// </summary>
+    private async Task ShowPostSubmitStatusAsync(string configuredPrinter)
+    {
+        var status = await PrinterQueueDiagnostics.ReadPostSubmitStatusAsync(configuredPrinter).ConfigureAwait(false);
+        if (status is not { } queueStatus)
+            return;
+
+        var notice = PrinterPostSubmitStatusPolicy.Evaluate(configuredPrinter, queueStatus);
+        // The tracker is only touched on the UI thread, so concurrent reads do not share it.
+        Application.Current?.Dispatcher.Invoke(() =>
+        {
+            var window = Application.Current.Windows.OfType<MainWindow>().FirstOrDefault(candidate => candidate.IsVisible);
+            if (window != null && statusNotices.ShouldShow(configuredPrinter, notice?.Issues ?? PrintQueueStatus.None))
+                window.ShowPrinterStatusOverlay(notice!.Title, notice.Message);
+        });
     }
 
     /// <summary>

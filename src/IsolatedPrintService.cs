@@ -114,6 +114,7 @@ internal static class IsolatedPrintService
     {
         if (result.Submitted)
         {
+            PrintOperationPresentationController.ClosePrintProcessingOverlay(window);
             window.FooterRight = CultureInfo.CurrentCulture.TextInfo.ToTitleCase(PrintFailurePresentation.DocumentName(printerKind)) + " sent to the printer.";
             FileLogger.Info($"Print job submitted. Job={jobId}; Kind={printerKind}; Title={title}");
         }

@@ -326,6 +326,7 @@ namespace MelreVo
             AddModal(__mainWindow.showTerminalProcessingOverlay, __mainWindow.TerminalProcessingOverlayRoot);
             AddModal(__mainWindow.showPrintProcessingOverlay, __mainWindow.PrintProcessingOverlayRoot);
             AddModal(__mainWindow.showPrintErrorOverlay, __mainWindow.PrintErrorOverlayRoot);
+            AddModal(__mainWindow.showPrinterStatusOverlay, __mainWindow.PrinterStatusOverlayRoot);
             AddModal(__mainWindow.showNotesOverlay, __mainWindow.NotesOverlayRoot);
             AddModal(__mainWindow.showFeedback, __mainWindow.FeedbackOverlayRoot);
             AddModal(__mainWindow.showSyncConflict, __mainWindow.SyncConflictOverlayRoot);

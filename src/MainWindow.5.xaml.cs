@@ -64,6 +64,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     internal Border TerminalProcessingOverlayRoot = new();
     internal Border PrintProcessingOverlayRoot = new();
     internal Border PrintErrorOverlayRoot = new();
+    internal Border PrinterStatusOverlayRoot = new();
     internal Border CustomerInfoOverlayRoot = new();
     internal Border SpecOverlayRoot = new();
     internal DataGrid SpecHistoryOrdersGrid = new();
@@ -223,11 +224,17 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             },
         }, nameof(LegacyHeaderOperationsStripVisibility)));
 
+        // A full header shows these buttons in its row; a compact one folds them behind More.
         HeaderMoreToggle.Content = "More";
-        header.Children.Add(HeaderMoreToggle);
+        header.Children.Add(ShownBy(HeaderMoreToggle, nameof(CompactHeaderNavigationVisibility)));
         var more = new StackPanel
         {
             Orientation = Orientation.Horizontal,
+            Style = new Style(typeof(StackPanel))
+            {
+                Setters = { new Setter(VisibilityProperty, new Binding(nameof(FullHeaderNavigationVisibility))) },
+                Triggers = { new DataTrigger { Binding = new Binding(nameof(ToggleButton.IsChecked)) { Source = HeaderMoreToggle }, Value = true, Setters = { new Setter(VisibilityProperty, Visibility.Visible) } } },
+            },
             Children =
             {
                 ShownBy(BoundLabel(CommandButton("", nameof(SupportCommand)), nameof(SupportPhoneDisplay)), nameof(SupportPhoneVisibility)),
@@ -236,7 +243,6 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 CommandButton("Quit", nameof(QuitCommand)),
             },
         };
-        more.SetBinding(VisibilityProperty, new Binding(nameof(ToggleButton.IsChecked)) { Source = HeaderMoreToggle, Converter = new BooleanToVisibilityConverter() });
         header.Children.Add(more);
 
         // The modern one-screen workspace brings its own header in place of this one.
@@ -777,9 +783,6 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         paymentPad.Children.Add(CommandButton("Clear", nameof(AutoDataPreviewPaymentPadCommand), "clear"));
         paymentPad.Children.Add(CommandButton("Exact", nameof(AutoDataPreviewPaymentPadCommand), "exact"));
 
-        // The nested overlays live inside AutoDataPreviewRoot's StackPanel rather than in
-        // ShellRoot. They are stacked vertically within it, not layered over the window, and they
-        // only show while AutoDataPreviewRoot is visible.
         AddOverlay(ShownBy(Overlay(AutoDataPreviewRoot,
             CommandButton("Back", nameof(AutoDataPreviewBackCommand)),
             voidDropDown,
@@ -819,7 +822,12 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             CommandButton("$", nameof(AutoDataPreviewCouponModeCommand), "$"),
             CommandButton("%", nameof(AutoDataPreviewCouponModeCommand), "%"),
             new TextBlock { Text = "Total" }, BoundText(nameof(AutoDataPreviewInvoiceTotalText)),
-            CommandButton("Pay", nameof(AutoDataPreviewPaymentCommand)),
+            CommandButton("Pay", nameof(AutoDataPreviewPaymentCommand))),
+            nameof(AutoDataOneScreenPreviewVisibility)));
+        // The preview's dialogs are layered over it like the window's other overlays, so each
+        // opens in view however long the preview is. Leaving the preview clears their flags.
+        foreach (var dialog in new UIElement[]
+        {
             ShownBy(Overlay(AutoDataEnhancedServicesOverlayRoot,
                 BoundText(nameof(AutoDataPreviewEnhancedServicesTitle)),
                 BoundText(nameof(AutoDataPreviewEnhancedServicesSubtitle)),
@@ -895,8 +903,11 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     CreateVehicleSelectors(),
                     Labelled("Back to Search", CreateButton(this.AutoDataPreviewVehicleShowSearch_Click)),
                     Labelled("Use Vehicle", CreateButton(this.AutoDataPreviewVehicleUseManual_Click))), nameof(AutoDataPreviewVehicleManualVisibility)),
-                CommandButton("Cancel", nameof(AutoDataPreviewVehicleCancelCommand))), nameof(AutoDataVehicleFinderOverlayVisibility))),
-            nameof(AutoDataOneScreenPreviewVisibility)));
+                CommandButton("Cancel", nameof(AutoDataPreviewVehicleCancelCommand))), nameof(AutoDataVehicleFinderOverlayVisibility)),
+        })
+        {
+            AddOverlay(dialog);
+        }
 
         // A refill of the list re-raises the selection, which the handler tells apart; a two-way
         // SelectedItem would set the thread before the handler could load it.
@@ -1140,10 +1151,10 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             BoundText(nameof(PrintErrorMessage)),
             CommandButton("Close", nameof(PrintErrorCloseCommand))),
             nameof(PrintErrorOverlayVisibility)));
-        // The printer status overlay keeps no field, like the barcode scanner overlay.
-        AddOverlay(ShownBy(Overlay(new Border(),
+        AddOverlay(ShownBy(Overlay(PrinterStatusOverlayRoot,
             BoundText(nameof(PrinterStatusTitle)),
-            BoundText(nameof(PrinterStatusMessage))),
+            BoundText(nameof(PrinterStatusMessage)),
+            CommandButton("Close", nameof(PrinterStatusCloseCommand))),
             nameof(PrinterStatusOverlayVisibility)));
         AddOverlay(ShownBy(Overlay(CustomerInfoOverlayRoot,
             BoundText(nameof(CustomerInfoName)),

@@ -151,6 +151,7 @@ public partial class MainWindow
         TerminalOverlayCloseCommand = new RelayCommand(_ => TrackUiAction("terminal-overlay-close", this.CloseTerminalSelectionOverlay));
         TerminalPaymentCancelCommand = new RelayCommand(async _ => await TrackUiActionAsync("terminal-payment-cancel", this.CancelActiveTerminalPaymentAsync));
         PrintErrorCloseCommand = new RelayCommand(_ => TrackUiAction("print-error-close", this.ClosePrintErrorOverlay));
+        PrinterStatusCloseCommand = new RelayCommand(_ => TrackUiAction("printer-status-close", this.ClosePrinterStatusOverlay));
         CashierStaffCommand = new RelayCommand(ExecuteOrderCashierSelect);
         PitStaffCommand = new RelayCommand(ExecuteOrderPitSelect);
         OrderStaffContinueCommand = new RelayCommand(async _ => await TrackUiActionAsync("order-staff-continue", this.ContinueAfterOrderStaffAsync));

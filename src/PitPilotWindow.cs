@@ -25,6 +25,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
     public ICommand TerminalOverlayCloseCommand { get; internal set; } = null!;
     public ICommand TerminalPaymentCancelCommand { get; internal set; } = null!;
     public ICommand PrintErrorCloseCommand { get; internal set; } = null!;
+    public ICommand PrinterStatusCloseCommand { get; internal set; } = null!;
     public ICommand CashierStaffCommand { get; internal set; } = null!;
     public ICommand PitStaffCommand { get; internal set; } = null!;
     public ICommand OrderStaffContinueCommand { get; internal set; } = null!;

@@ -196,6 +196,7 @@ internal static class WindowEventsController
                __mainWindow.showTerminalProcessingOverlay ||
                __mainWindow.showPrintProcessingOverlay ||
                __mainWindow.showPrintErrorOverlay ||
+               __mainWindow.showPrinterStatusOverlay ||
                __mainWindow.showNotesOverlay ||
                __mainWindow.showFeedback ||
                __mainWindow.showSyncConflict ||
