@@ -337,9 +337,10 @@ namespace MelreVo
             // The station broadcast draws above the screens and the overlays it waits for.
             AddModal(__mainWindow.showStationBroadcastOverlay, __mainWindow.StationBroadcastOverlayRoot);
 
-            // The topmost open modal wins: highest ZIndex first, then, on a tie, the one
-            // registered later in the list above. With no modal open, focus falls back to
-            // MainInteractionRoot, or to the window itself if that is null.
+            // The topmost open modal wins: highest ZIndex first, which AddOverlay sets to each
+            // window overlay's drawing rank; only roots outside that stack (the workforce editor,
+            // ZIndex 0 in its workspace) tie, and then the one registered later above wins. With
+            // no modal open, focus falls back to MainInteractionRoot, or to the window itself.
             FrameworkElement root = modalRoots
                 .OrderByDescending(candidate => Panel.GetZIndex(candidate.Element))
                 .ThenByDescending(candidate => candidate.Sequence)

@@ -1163,11 +1163,6 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             BoundText(nameof(PrintErrorMessage)),
             CommandButton("Close", nameof(PrintErrorCloseCommand))),
             nameof(PrintErrorOverlayVisibility)));
-        AddOverlay(ShownBy(Overlay(PrinterStatusOverlayRoot,
-            BoundText(nameof(PrinterStatusTitle)),
-            BoundText(nameof(PrinterStatusMessage)),
-            CommandButton("Close", nameof(PrinterStatusCloseCommand))),
-            nameof(PrinterStatusOverlayVisibility)));
         AddOverlay(ShownBy(Overlay(CustomerInfoOverlayRoot,
             BoundText(nameof(CustomerInfoName)),
             BoundText(nameof(CustomerInfoPhone)),
@@ -1857,6 +1852,12 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         AddOverlay(OrderPhotoOverlayRoot);
         AddOverlay(ShownBy(RewardsOverlayRoot, nameof(RewardsOverlayVisibility)));
         AddOverlay(ShownBy(RewardStatementPromptOverlayRoot, nameof(RewardStatementPromptVisibility)));
+        // A print can start from any dialog beneath, so its printer status notice draws above them.
+        AddOverlay(ShownBy(Overlay(PrinterStatusOverlayRoot,
+            BoundText(nameof(PrinterStatusTitle)),
+            BoundText(nameof(PrinterStatusMessage)),
+            CommandButton("Close", nameof(PrinterStatusCloseCommand))),
+            nameof(PrinterStatusOverlayVisibility)));
 
         // The broadcast code fills the fallback text and puts the HTML view in the host, which
         // needs a height of its own inside the overlay's StackPanel.
@@ -1994,11 +1995,12 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
     private void AddOverlay(UIElement overlay)
     {
-        // Spanning both rows lets each overlay cover the header as well as the workspace. Grid
-        // children with equal ZIndex draw in the order they were added, so the order of the
-        // Add*Overlays calls is the stacking order. BusyOverlayRoot, added last, sits above
-        // everything.
+        // Spanning both rows lets each overlay cover the header as well as the workspace. The order
+        // of the Add*Overlays calls is the stacking order: each overlay takes its rank in it as
+        // ZIndex, which draws it and lets GetKeyboardTargets give Enter and Tab to the topmost
+        // open one. BusyOverlayRoot, added last, sits above everything.
         Grid.SetRowSpan(overlay, 2);
+        Panel.SetZIndex(overlay, ShellRoot.Children.Count);
         ShellRoot.Children.Add(overlay);
     }
 

@@ -109,6 +109,7 @@ internal static class OverlayLifecycleController
         _mainWindow.showTerminalProcessingOverlay = false;
         _mainWindow.showPrintProcessingOverlay = false;
         _mainWindow.showPrintErrorOverlay = false;
+        _mainWindow.showPrinterStatusOverlay = false;
         _mainWindow.showNotesOverlay = false;
         _mainWindow.showFeedback = false;
         _mainWindow.feedbackRefreshTimer.Stop();
