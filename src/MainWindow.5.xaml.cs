@@ -362,8 +362,14 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         // The handler is attached before the control enters the tree, so the first layout pass
         // already raises SizeChanged into it.
         CardItemsControl.SizeChanged += this.CardItemsControl_SizeChanged;
-        // With no Grid.SetColumn call this stays in column 0, beside the button in column 1.
-        body.Children.Add(ShownBy(CardList(CardItemsControl, nameof(Cards), nameof(CardCommand)), nameof(LegacyCardsVisibility)));
+        // With no Grid.SetColumn call this stays in column 0, beside the button in column 1. The
+        // services pager sits under the cards, in the row that their paged layout keeps for it.
+        var servicePager = new StackPanel { Orientation = Orientation.Horizontal };
+        servicePager.Children.Add(CommandButton("Previous", nameof(ServicePreviousPageCommand)));
+        servicePager.Children.Add(BoundText(nameof(ServicePaginationPageText)));
+        servicePager.Children.Add(BoundText(nameof(ServicePaginationRangeText)));
+        servicePager.Children.Add(CommandButton("Next", nameof(ServiceNextPageCommand)));
+        body.Children.Add(ShownBy(new StackPanel { Children = { CardList(CardItemsControl, nameof(Cards), nameof(CardCommand)), ShownBy(servicePager, nameof(ServicePaginationVisibility)) } }, nameof(LegacyCardsVisibility)));
         // The modern one-screen workspace lists the same cards as service rows in their place,
         // beside the sale context.
         body.Children.Add(ShownBy(new OneScreenPolishedWorkspaceView { Host = this }, nameof(PolishedOneScreenWorkspaceVisibility)));
