@@ -24,6 +24,7 @@ internal static class SelectedVehicleReportsController
             return;
         }
 
+        ActionCard? openedCard = null;
         await LoginStartupController.WithBusyAsync(window, "Loading vehicle specs", async () =>
         {
             VehicleSpecsResult specs = await window.api.GetVehicleSpecsAsync(
@@ -33,8 +34,14 @@ internal static class SelectedVehicleReportsController
                 window,
                 specs,
                 activeCardId ?? "spec-fitments");
+            openedCard = window.currentSpecCards.FirstOrDefault(card => card.IsSelected);
         });
         ShellPresentationController.RefreshShell(window, true);
+        // Opening on Part Fitments loads its parts as a click on that card does.
+        if (openedCard?.Id == "spec-fitments")
+        {
+            await VehicleSpecsController.ShowVehicleSpecDetailAsync(window, openedCard);
+        }
     }
 
     internal static async Task ShowSelectedVehicleHistoryAsync(this MainWindow window)

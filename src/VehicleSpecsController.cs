@@ -125,8 +125,9 @@ internal static class VehicleSpecsController
             __mainWindow.currentSpecSections["spec-oil"] = oilRows;
         }
 
-        // Each load starts with no image, no history and the card list visible.
+        // Each load starts with no image, no parts, no history and the card list visible.
         __mainWindow.RefreshSpecFitmentFluidRows();
+        __mainWindow.SpecFitmentGroups.Clear();
         __mainWindow.SpecImageSource = null;
         __mainWindow.isSpecDetailLoading = false;
         __mainWindow.showSpecHistory = false;
@@ -638,11 +639,15 @@ internal static class VehicleSpecsController
     {
         if (card.Id == "spec-fitments")
         {
+            __mainWindow.showSpecHistory = false;
+            __mainWindow.ResetSpecHistoryState(clearFetchedRows: false);
             __mainWindow.OpenSpecsModal(__mainWindow.selectedVehicle?.DisplayName ?? "Vehicle", ProductNavigationPolicy.CompactJoin(__mainWindow.selectedVehicle?.Plate, __mainWindow.selectedVehicle?.Vin), card.Id);
             await __mainWindow.WithSpecDetailLoadingAsync(() => __mainWindow.LoadSpecFitmentsIntoModalAsync());
         }
         else if (card.Id is "spec-service-map" or "spec-chassis-map")
         {
+            __mainWindow.showSpecHistory = false;
+            __mainWindow.ResetSpecHistoryState(clearFetchedRows: false);
             __mainWindow.OpenSpecsModal(__mainWindow.SpecHeaderTitle, __mainWindow.SpecHeaderSubtitle, card.Id);
             // "spec-chassis-map" requests the "chassis" diagram and every other card here requests
             // "engine".
