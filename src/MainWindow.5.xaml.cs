@@ -794,7 +794,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         paymentPad.Children.Add(CommandButton("Clear", nameof(AutoDataPreviewPaymentPadCommand), "clear"));
         paymentPad.Children.Add(CommandButton("Exact", nameof(AutoDataPreviewPaymentPadCommand), "exact"));
 
-        AddOverlay(ShownBy(Overlay(AutoDataPreviewRoot,
+        AddOverlay(ShownBy(Scrolled(Overlay(AutoDataPreviewRoot,
             CommandButton("Back", nameof(AutoDataPreviewBackCommand)),
             voidDropDown,
             BoundText(nameof(AutoDataPreviewDateText)),
@@ -833,7 +833,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             CommandButton("$", nameof(AutoDataPreviewCouponModeCommand), "$"),
             CommandButton("%", nameof(AutoDataPreviewCouponModeCommand), "%"),
             new TextBlock { Text = "Total" }, BoundText(nameof(AutoDataPreviewInvoiceTotalText)),
-            CommandButton("Pay", nameof(AutoDataPreviewPaymentCommand))),
+            CommandButton("Pay", nameof(AutoDataPreviewPaymentCommand)))),
             nameof(AutoDataOneScreenPreviewVisibility)));
         // The preview's dialogs are layered over it like the window's other overlays, so each
         // opens in view however long the preview is. Leaving the preview clears their flags.
@@ -873,7 +873,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 CardList(nameof(AutoDataPreviewLowerTechCards), nameof(AutoDataPreviewLowerTechCommand)),
                 CommandButton("Clear", nameof(AutoDataPreviewTechClearCommand)),
                 CommandButton("Done", nameof(AutoDataPreviewTechDoneCommand))), nameof(AutoDataTechOverlayVisibility)),
-            ShownBy(Overlay(AutoDataCustomerOverlayRoot,
+            ShownBy(Scrolled(Overlay(AutoDataCustomerOverlayRoot,
                 BoundText(nameof(AutoDataPreviewCustomerOverlayTitle)),
                 BoundText(nameof(AutoDataPreviewCustomerOverlaySubtitle)),
                 ShownBy(Fill(new Border(),
@@ -894,8 +894,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     new TextBlock { Text = "Phone" }, BoundInput(nameof(AutoDataPreviewCustomerDraftPhone)),
                     CommandButton("Back", nameof(AutoDataPreviewCustomerBackCommand)),
                     CommandButton("Use Customer", nameof(AutoDataPreviewCustomerSaveCommand))), nameof(AutoDataPreviewCustomerEditStepVisibility)),
-                CommandButton("Cancel", nameof(AutoDataPreviewCustomerCancelCommand))), nameof(AutoDataCustomerOverlayVisibility)),
-            ShownBy(Overlay(AutoDataVehicleFinderOverlayRoot,
+                CommandButton("Cancel", nameof(AutoDataPreviewCustomerCancelCommand)))), nameof(AutoDataCustomerOverlayVisibility)),
+            ShownBy(Scrolled(Overlay(AutoDataVehicleFinderOverlayRoot,
                 BoundText(nameof(AutoDataPreviewVehicleFinderTitle)),
                 BoundText(nameof(AutoDataPreviewVehicleFinderSubtitle)),
                 ShownBy(Fill(new Border(),
@@ -914,7 +914,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     CreateVehicleSelectors(),
                     Labelled("Back to Search", CreateButton(this.AutoDataPreviewVehicleShowSearch_Click)),
                     Labelled("Use Vehicle", CreateButton(this.AutoDataPreviewVehicleUseManual_Click))), nameof(AutoDataPreviewVehicleManualVisibility)),
-                CommandButton("Cancel", nameof(AutoDataPreviewVehicleCancelCommand))), nameof(AutoDataVehicleFinderOverlayVisibility)),
+                CommandButton("Cancel", nameof(AutoDataPreviewVehicleCancelCommand)))), nameof(AutoDataVehicleFinderOverlayVisibility)),
         })
         {
             AddOverlay(dialog);
@@ -925,7 +925,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         var feedbackThreads = ListOf(new ListBox(), nameof(FeedbackThreads), nameof(FeedbackThreadSummary.Subject));
         feedbackThreads.SelectionChanged += FeedbackThreadSelectionChanged;
         FeedbackMessageScrollViewer.Content = ListOf(new ItemsControl(), nameof(FeedbackMessages), nameof(FeedbackMessage.Body));
-        AddOverlay(ShownBy(Overlay(FeedbackOverlayRoot,
+        AddOverlay(ShownBy(Scrolled(Overlay(FeedbackOverlayRoot,
             BoundText(nameof(FeedbackLinkText)),
             Labelled("Refresh", CreateButton(FeedbackRefresh_Click)),
             Labelled("Close", CreateButton(FeedbackCancel_Click)),
@@ -947,7 +947,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 BoundTo(ListOf(new ComboBox(), nameof(FeedbackCategories), ""), Selector.SelectedItemProperty, nameof(FeedbackCategory))), nameof(FeedbackNewConversationVisibility)),
             BoundInput(new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap }, nameof(FeedbackText)),
             BoundText(nameof(FeedbackStatusMessage)),
-            BoundTo(BoundTo(CreateButton(FeedbackSubmit_Click), ContentControl.ContentProperty, nameof(FeedbackSendText)), UIElement.IsEnabledProperty, nameof(FeedbackCanSend))), nameof(FeedbackVisibility)));
+            BoundTo(BoundTo(CreateButton(FeedbackSubmit_Click), ContentControl.ContentProperty, nameof(FeedbackSendText)), UIElement.IsEnabledProperty, nameof(FeedbackCanSend)))), nameof(FeedbackVisibility)));
 
         AddOverlay(ShownBy(Overlay(SyncConflictOverlayRoot,
             BoundText(nameof(SyncConflictTitle)),
@@ -1199,7 +1199,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         group.AppendChild(parts);
         var fitmentGroups = new ItemsControl { ItemTemplate = new DataTemplate { VisualTree = group } };
         fitmentGroups.SetBinding(ItemsControl.ItemsSourceProperty, nameof(SpecFitmentGroups));
-        AddOverlay(ShownBy(Overlay(SpecOverlayRoot,
+        AddOverlay(ShownBy(Scrolled(Overlay(SpecOverlayRoot,
             BoundText(nameof(SpecModalEyebrow)),
             BoundText(nameof(SpecModalTitle)),
             BoundText(nameof(SpecModalSubtitle)),
@@ -1231,7 +1231,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     CommandButton("Clear Filter", nameof(SpecHistoryClearFilterCommand))), nameof(SpecHistoryFilterPanelVisibility)),
                 ShownBy(BoundTo(SpecHistoryOrdersGrid, ItemsControl.ItemsSourceProperty, nameof(SpecHistoryOrderRows)), nameof(SpecHistoryOrdersVisibility)),
                 ShownBy(CommandButton("Back", nameof(SpecHistoryBackCommand)), nameof(SpecHistoryBackVisibility)),
-                ShownBy(BoundTo(new DataGrid { IsReadOnly = true }, ItemsControl.ItemsSourceProperty, nameof(SpecHistoryRows)), nameof(SpecHistoryLinesVisibility))), nameof(SpecHistoryVisibility))),
+                ShownBy(BoundTo(new DataGrid { IsReadOnly = true }, ItemsControl.ItemsSourceProperty, nameof(SpecHistoryRows)), nameof(SpecHistoryLinesVisibility))), nameof(SpecHistoryVisibility)))),
             nameof(SpecDetailVisibility)));
     }
 
@@ -1269,7 +1269,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             inspectionActions.Children.Add(button);
         }
 
-        AddOverlay(ShownBy(Overlay(PaidReceiptNotesOverlayRoot, SubmitFirst(new StackPanel { Children = {
+        AddOverlay(ShownBy(Scrolled(Overlay(PaidReceiptNotesOverlayRoot, SubmitFirst(new StackPanel { Children = {
                 BoundTo(CommandButton("Save & Continue", nameof(SavePaidReceiptNotesCommand)), ContentControl.ContentProperty, nameof(PaidReceiptNotesPrimaryText)),
                 BoundTo(CommandButton("Skip", nameof(SkipPaidReceiptNotesCommand)), ContentControl.ContentProperty, nameof(PaidReceiptNotesSecondaryText)) } },
             BoundText(nameof(PaidReceiptNotesEyebrow)),
@@ -1287,7 +1287,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             BoundInput(PaidReceiptNotesBox, nameof(PaidReceiptNotesText)),
             new TextBlock { Text = "Private Comments" },
             BoundInput(nameof(PaidPrivateCommentsText)),
-            BoundText(nameof(PaidReceiptNotesMessage)))),
+            BoundText(nameof(PaidReceiptNotesMessage))))),
             nameof(PaidReceiptNotesVisibility)));
         AddOverlay(ShownBy(Overlay(ReceiptEmailOverlayRoot,
             new TextBlock { Text = "Email Receipt" },
@@ -1591,12 +1591,12 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             ShownBy(CommandButton("Mileage History", nameof(OneScreenOdometerHistoryCommand)), nameof(OneScreenOdometerHistoryActionVisibility))),
             nameof(OneScreenOdometerOverlayVisibility)));
 
-        AddOverlay(ShownBy(Overlay(OneScreenOdometerHistoryOverlayRoot,
+        AddOverlay(ShownBy(Scrolled(Overlay(OneScreenOdometerHistoryOverlayRoot,
             BoundText(nameof(OneScreenOdometerHistoryTitle)),
             BoundText(nameof(OneScreenOdometerHistoryCountText)),
             ItemRows(nameof(OneScreenPreviousOdometerRows), null, nameof(OneScreenOdometerReadingRow.Date),
                 nameof(OneScreenOdometerReadingRow.Mileage), nameof(OneScreenOdometerReadingRow.InvoiceNumber)),
-            CommandButton("Close", nameof(CloseOneScreenOdometerHistoryCommand))), nameof(OneScreenOdometerHistoryOverlayVisibility)));
+            CommandButton("Close", nameof(CloseOneScreenOdometerHistoryCommand)))), nameof(OneScreenOdometerHistoryOverlayVisibility)));
         AddOverlay(ShownBy(Overlay(OneScreenSaleDetailsOverlayRoot,
             BoundText(nameof(OneScreenSaleType)),
             BoundText(nameof(OneScreenSaleSummary)),
@@ -1650,7 +1650,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             Labelled("Cancel", CreateButton(this.ServiceCategorySettingsCancel_Click)))), nameof(ServiceCategorySettingsOverlayVisibility)));
 
         var fleetForm = nameof(OneScreenFleetForm) + ".";
-        AddOverlay(ShownBy(Overlay(OneScreenFleetOverlayRoot,
+        AddOverlay(ShownBy(Scrolled(Overlay(OneScreenFleetOverlayRoot,
             Fill(OneScreenFleetDialog,
                 BoundText(nameof(OneScreenFleetModalTitle)),
                 ShownBy(new StackPanel { Children = {
@@ -1672,9 +1672,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     Labelled("Back to Search", CreateButton(this.OneScreenFleetShowSearch_Click)) } },
                     nameof(OneScreenFleetFormVisibility)),
                 // Enter presses the dialog's first button, so Close follows Search and the form's save.
-                Labelled("Close", CreateButton(this.OneScreenFleetClose_Click)))), nameof(OneScreenFleetOverlayVisibility)));
+                Labelled("Close", CreateButton(this.OneScreenFleetClose_Click))))), nameof(OneScreenFleetOverlayVisibility)));
 
-        AddOverlay(ShownBy(Overlay(OneScreenCustomerOverlayRoot,
+        AddOverlay(ShownBy(Scrolled(Overlay(OneScreenCustomerOverlayRoot,
             Fill(OneScreenCustomerDialog,
                 BoundText(nameof(OneScreenCustomerModalTitle)),
                 ShownBy(new StackPanel { Children = {
@@ -1712,9 +1712,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     BoundTo(CreateButton(this.OneScreenCustomerShowSearch_Click), ContentControl.ContentProperty, nameof(OneScreenCustomerFormBackText))),
                     nameof(OneScreenCustomerAddVisibility)),
                 // Enter presses the dialog's first button, so Close follows Search and the form's submit.
-                Labelled("Close", CreateButton(this.OneScreenCustomerClose_Click)))), nameof(OneScreenCustomerOverlayVisibility)));
+                Labelled("Close", CreateButton(this.OneScreenCustomerClose_Click))))), nameof(OneScreenCustomerOverlayVisibility)));
 
-        AddOverlay(ShownBy(Overlay(OneScreenCustomerVehicleOverlayRoot,
+        AddOverlay(ShownBy(Scrolled(Overlay(OneScreenCustomerVehicleOverlayRoot,
             Fill(OneScreenCustomerVehicleDialog, SubmitFirst(
                 Labelled("Use Vehicle", CreateButton(this.OneScreenCustomerVehicleUse_Click)),
                 new TextBlock { Text = "Choose the customer's vehicle" },
@@ -1727,13 +1727,13 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 Choices(new ListBox(), nameof(OneScreenCustomerVehicleChoices), nameof(OneScreenCustomerVehicleSelection), nameof(OneScreenCustomerVehicleChoice.Title)),
                 ShownBy(Labelled("View More", CreateButton(this.OneScreenCustomerVehicleViewMore_Click)), nameof(OneScreenCustomerVehicleViewMoreVisibility)),
                 Labelled("Delete Vehicle", CreateButton(this.OneScreenCustomerVehicleDelete_Click)),
-                Labelled("Choose Another Vehicle", CreateButton(this.OneScreenCustomerVehicleChooseAnother_Click))))), nameof(OneScreenCustomerVehicleOverlayVisibility)));
+                Labelled("Choose Another Vehicle", CreateButton(this.OneScreenCustomerVehicleChooseAnother_Click)))))), nameof(OneScreenCustomerVehicleOverlayVisibility)));
 
         // The finder's search reads the quick-sale lookup text and the vehicle state, as the
         // quick-sale lookup does. VehicleStateText raises no change notice, so the state lists
         // follow the vehicle form workflow that holds it.
         var vehicleState = nameof(VehicleFormScreen) + "." + nameof(VehicleFormWorkflow.State);
-        AddOverlay(ShownBy(Overlay(OneScreenVehicleOverlayRoot,
+        AddOverlay(ShownBy(Scrolled(Overlay(OneScreenVehicleOverlayRoot,
             Fill(OneScreenVehicleDialog,
                 BoundText(nameof(OneScreenVehicleTitle)),
                 ShownBy(new StackPanel { Children = {
@@ -1761,7 +1761,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     ShownBy(BoundTo(new CheckBox { Content = "Dealer plate" }, ToggleButton.IsCheckedProperty, nameof(OneScreenManualPlateIsDealer)), nameof(DealerPlateOptionVisibility)),
                     Labelled("Back to Search", CreateButton(this.OneScreenVehicleShowSearch_Click))), nameof(OneScreenVehicleManualVisibility)),
                 // Enter presses the dialog's first button, so Close follows Search and the manual form's Use Vehicle.
-                Labelled("Close", CreateButton(this.OneScreenVehicleClose_Click)))),
+                Labelled("Close", CreateButton(this.OneScreenVehicleClose_Click))))),
             nameof(OneScreenVehicleOverlayVisibility)));
 
         // Enter in the lookup box presses the prompt's first button, so Search comes first.
@@ -2015,6 +2015,20 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         Fill(overlay, [.. content, BoundText(nameof(FooterRight))]);
         overlay.Background ??= Brushes.White;
         overlay.Visibility = Visibility.Collapsed;
+        return overlay;
+    }
+
+    /// <summary>
+    /// An overlay whose rows can run past the window's foot scrolls them. The viewer takes no
+    /// focus, so Tab and Enter still land on the overlay's buttons and boxes, and the one focused
+    /// is scrolled into view. A viewer takes PageUp and PageDown for itself, so an overlay with a
+    /// Previous/Next pager is left without one.
+    /// </summary>
+    private static Border Scrolled(Border overlay)
+    {
+        var body = overlay.Child;
+        overlay.Child = null;
+        overlay.Child = new ScrollViewer { Content = body, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Focusable = false };
         return overlay;
     }
 
