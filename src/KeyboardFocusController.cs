@@ -304,6 +304,8 @@ namespace MelreVo
             AddModal(__mainWindow.requiredDriveChoiceSource != null, __mainWindow.RequiredDriveChoiceOverlayRoot);
             AddModal(__mainWindow.requiredEngineChoiceSource != null, __mainWindow.RequiredEngineChoiceOverlayRoot);
             AddModal(__mainWindow.showStoreShiftOverlay, __mainWindow.StoreShiftOverlayRoot);
+            // The end-of-day print prompt is drawn by the same view once the shift form has closed.
+            AddModal(__mainWindow.showStoreShiftEodPrintPrompt, __mainWindow.StoreShiftOverlayRoot);
             AddModal(__mainWindow.showTimeClockPromptOverlay, __mainWindow.TimeClockPromptOverlayRoot);
             AddModal(__mainWindow.showEodOpenOrdersOverlay, __mainWindow.EodOpenOrdersOverlayRoot);
             AddModal(__mainWindow.showOrderStaffOverlay, __mainWindow.OrderStaffOverlayRoot);

@@ -835,6 +835,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             new TextBlock { Text = "Total" }, BoundText(nameof(AutoDataPreviewInvoiceTotalText)),
             CommandButton("Pay", nameof(AutoDataPreviewPaymentCommand))),
             nameof(AutoDataOneScreenPreviewVisibility)));
+        // Tab, left to WPF in the preview, cycles through its fields rather than leaving for the
+        // screen beneath.
+        KeyboardNavigation.SetTabNavigation(AutoDataPreviewRoot, KeyboardNavigationMode.Cycle);
         // The preview's dialogs are layered over it like the window's other overlays, so each
         // opens in view however long the preview is. Leaving the preview clears their flags.
         foreach (var dialog in new UIElement[]

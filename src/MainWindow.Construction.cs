@@ -81,8 +81,9 @@ public partial class MainWindow
         Loaded += this.Window_Loaded;
         KeyDown += this.Window_KeyDown;
         // A keyboard-wedge VIN scan is recognised before the focused control handles its keys;
-        // a key that the dedicated scanner claims is swallowed first.
-        PreviewKeyDown += (_, e) => _ = BarcodeScannerController.TrySuppressForegroundKey(this, e) || this.TryHandleGlobalVinScannerKey(e);
+        // a key that the dedicated scanner claims is swallowed first. PageDown and PageUp reach the
+        // pager here, before the card scroll viewer takes them.
+        PreviewKeyDown += (_, e) => _ = BarcodeScannerController.TrySuppressForegroundKey(this, e) || this.TryHandleGlobalVinScannerKey(e) || this.TryHandlePageKey(e);
         PreviewTouchDown += this.Window_PreviewTouchDown;
         GotKeyboardFocus += this.Window_GotKeyboardFocus;
         LostKeyboardFocus += this.Window_LostKeyboardFocus;

@@ -82,20 +82,23 @@ internal static class WindowEventsController
         }
         // Tab and Shift+Tab cycle through the targets of the open overlay, or of the workspace when
         // none is open. There Shift+Tab from the first target (or from outside the workspace, as
-        // in the header) is left to WPF, so the header's buttons stay reachable.
+        // in the header) is left to WPF, so the header's buttons stay reachable. The AutoData
+        // preview, drawn over the workspace, leaves Tab to WPF, which cycles through its own
+        // fields; the first Tab from outside it enters it. Its targets stay out of Enter's reach,
+        // so Enter in its fields does not press its Back.
         else if (e.Key == Key.Tab)
         {
             var forward = !Keyboard.Modifiers.HasFlag(ModifierKeys.Shift);
-            if (forward || __mainWindow.IsModalOverlayActive() || !__mainWindow.IsAtFirstKeyboardTarget())
+            if (__mainWindow.showAutoDataOneScreenPreview && !__mainWindow.IsModalOverlayActive())
+            {
+                e.Handled = !__mainWindow.AutoDataPreviewRoot.IsKeyboardFocusWithin
+                    && __mainWindow.AutoDataPreviewRoot.MoveFocus(new TraversalRequest(FocusNavigationDirection.First));
+            }
+            else if (forward || __mainWindow.IsModalOverlayActive() || !__mainWindow.IsAtFirstKeyboardTarget())
             {
                 __mainWindow.MoveKeyboardFocus(forward);
                 e.Handled = true;
             }
-        }
-        // PageDown and PageUp press the Next and Previous pager buttons.
-        else if (e.Key is Key.PageDown or Key.PageUp)
-        {
-            e.Handled = __mainWindow.TryActivateNavigationShortcut(e.Key == Key.PageDown);
         }
         // On the payment screen the digits, the decimal point and Backspace enter the amount,
         // unless a text box has the focus and takes them itself.
@@ -108,6 +111,21 @@ internal static class WindowEventsController
         {
             e.Handled = __mainWindow.TryHandleAutoDataPreviewPaymentKey(e.Key);
         }
+    }
+
+    /// <summary>
+    /// PageDown and PageUp press the Next and Previous pager buttons. They are taken on the way
+    /// down, before the card scroll viewer pages with them, while a card or nothing has the focus;
+    /// a text box or list keeps them, and the environment switch screen lets none through.
+    /// </summary>
+    internal static bool TryHandlePageKey(this MainWindow __mainWindow, KeyEventArgs e)
+    {
+        if (e.Key is not (Key.PageDown or Key.PageUp) || __mainWindow.EnvironmentSwitchScreen.IsVisible
+            || Keyboard.FocusedElement is not (null or ButtonBase or ScrollViewer or Window))
+        {
+            return false;
+        }
+        return e.Handled = __mainWindow.TryActivateNavigationShortcut(e.Key == Key.PageDown);
     }
 
     /// <summary>
@@ -208,6 +226,7 @@ internal static class WindowEventsController
                __mainWindow.requiredDriveChoiceSource != null ||
                __mainWindow.requiredEngineChoiceSource != null ||
                __mainWindow.showStoreShiftOverlay ||
+               __mainWindow.showStoreShiftEodPrintPrompt ||
                __mainWindow.showTimeClockPromptOverlay ||
                __mainWindow.showEodOpenOrdersOverlay ||
                __mainWindow.showOrderStaffOverlay ||
