@@ -850,6 +850,7 @@ internal static class CardActionController
                 __mainWindow.OnPropertyChanged(nameof(__mainWindow.SyncConflictTitle));
                 __mainWindow.OnPropertyChanged(nameof(__mainWindow.SyncConflictMessage));
                 __mainWindow.OnPropertyChanged(nameof(__mainWindow.SyncConflictPayload));
+                __mainWindow.FocusOpenedOverlay(__mainWindow.SyncConflictOverlayRoot);
                 break;
             case "product-page-prev" when __mainWindow.productPageIndex > 0:
                 __mainWindow.productPageIndex--;

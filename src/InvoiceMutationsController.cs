@@ -70,6 +70,7 @@ internal static class InvoiceMutationsController
         // The unlock command's CanExecute reads the editor state set above, so it is refreshed
         // last.
         __mainWindow.RefreshInvoicePriceUnlockCommandState();
+        __mainWindow.FocusOpenedOverlay(__mainWindow.InvoiceEditOverlayRoot);
     }
 
     internal static void RefreshInvoicePriceUnlockCommandState(this MainWindow __mainWindow)

@@ -60,6 +60,30 @@ namespace MelreVo
             Keyboard.Focus(target);
         }
 
+        /// <summary>
+        /// Moves the focus into an overlay that has just opened: its first box to type into, else
+        /// its first button, the submit, so Enter presses the submit. Deferred to ContextIdle, as
+        /// FocusOneScreenModalTextBox is, so the overlay has been laid out and shows by then. The
+        /// parts of a control's template are passed over, such as a date picker's box, which keeps
+        /// Enter for its date.
+        /// </summary>
+        internal static void FocusOpenedOverlay(this MainWindow __mainWindow, FrameworkElement overlay)
+        {
+            _ = __mainWindow.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ContextIdle, new Action(() =>
+            {
+                var controls = EnumerateVisualChildren(overlay).OfType<Control>().Where(control => control.Focusable && control.IsEnabled && control.IsVisible && control.TemplatedParent == null).ToList();
+                var target = controls.FirstOrDefault(control => control is TextBox { IsReadOnly: false } or PasswordBox)
+                    ?? controls.FirstOrDefault(control => control is ButtonBase);
+                if (target != null)
+                {
+                    target.Focus();
+                    Keyboard.Focus(target);
+                    // As FocusAmountInput does, the first keystroke replaces a filled-in value.
+                    (target as TextBox)?.SelectAll();
+                }
+            }));
+        }
+
         internal static void MoveKeyboardFocus(this MainWindow __mainWindow, bool forward)
         {
             var targets = __mainWindow.GetKeyboardTargets();

@@ -80,6 +80,7 @@ internal static class AdjustmentsCustomersController
             return;
         }
         __mainWindow.selectedRefundLine = null; __mainWindow.orderAdjustmentMode = "void"; __mainWindow.OrderAdjustmentTitle = "Void Order"; __mainWindow.OrderAdjustmentSubtitle = "Same-day only. This cancels the order without deleting the invoice history."; __mainWindow.OrderAdjustmentOriginalPaymentText = __mainWindow.CurrentAdjustmentOriginalPayment(); __mainWindow.OrderAdjustmentPaymentMethodText = "Original tender · " + __mainWindow.OrderAdjustmentOriginalPaymentText; __mainWindow.OrderAdjustmentTaxText = $"Includes {__mainWindow.orderTaxAmount:C} tax from the original sale."; __mainWindow.OrderAdjustmentAmountText = ""; __mainWindow.OrderAdjustmentPinText = ""; __mainWindow.OrderAdjustmentReasonText = ""; __mainWindow.OrderAdjustmentSubmitText = "Void Order"; __mainWindow.showOrderAdjustment = true; InvoiceMutationsController.RefreshOrderAdjustmentBindings(__mainWindow);
+        __mainWindow.FocusOpenedOverlay(__mainWindow.OrderAdjustmentOverlayRoot);
     }
 
     internal static void ShowRefundOverlay(this MainWindow __mainWindow, InvoiceLine? line = null)
@@ -96,6 +97,7 @@ internal static class AdjustmentsCustomersController
         // quote is set whenever line is not null, so the null-forgiving use in the item subtitle
         // holds. A custom amount starts with an empty amount box.
         __mainWindow.OrderAdjustmentTitle = line is null ? "Refund Custom Amount" : "Refund Item"; __mainWindow.OrderAdjustmentSubtitle = line is null ? "Enter the gross refund amount. Tax is allocated from the original sale." : $"{line.Name} · refundable tax-inclusive total {quote!.RemainingTotal:C}"; __mainWindow.OrderAdjustmentAmountText = quote?.RemainingTotal.ToString("0.00") ?? ""; __mainWindow.OrderAdjustmentOriginalPaymentText = __mainWindow.CurrentAdjustmentOriginalPayment(); __mainWindow.OrderAdjustmentPaymentMethodText = "Original tender · " + __mainWindow.OrderAdjustmentOriginalPaymentText; __mainWindow.OrderAdjustmentTaxText = quote is null ? "The exact included tax will be calculated from the remaining original tax." : $"Includes up to {quote.RemainingTax:C} remaining tax."; __mainWindow.OrderAdjustmentPinText = ""; __mainWindow.OrderAdjustmentReasonText = ""; __mainWindow.OrderAdjustmentSubmitText = "Record Refund"; __mainWindow.showOrderAdjustment = true; InvoiceMutationsController.RefreshOrderAdjustmentBindings(__mainWindow);
+        __mainWindow.FocusOpenedOverlay(__mainWindow.OrderAdjustmentOverlayRoot);
     }
 
     /// <summary>

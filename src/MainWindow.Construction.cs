@@ -298,7 +298,7 @@ public partial class MainWindow
         ReportCostSettingsCancelCommand = new RelayCommand(_ => TrackUiAction("report-cost-settings-cancel", this.CloseReportCostSettings));
         ReportCustomRangeApplyCommand = new RelayCommand(async _ => await TrackUiActionAsync("report-custom-range-apply", ApplyReportCustomRangeAsync));
         ReportCustomRangeCancelCommand = new RelayCommand(_ => TrackUiAction("report-custom-range-cancel", CloseReportCustomRange));
-        WorkforceCreateCommand = new RelayCommand(_ => TrackUiAction("workforce-create-open", () => WorkforceScreen.OpenCreate(currentUserRole == "admin")), _ => this.CanManageWorkforce());
+        WorkforceCreateCommand = new RelayCommand(_ => TrackUiAction("workforce-create-open", () => { WorkforceScreen.OpenCreate(currentUserRole == "admin"); this.FocusOpenedOverlay(WorkforceWorkspace.EditorOverlayRoot); }), _ => this.CanManageWorkforce());
         WorkforcePinCommand = new RelayCommand(ComputerAdminPinChanged, _ => this.CanManageWorkforce());
         WorkforceStatusCommand = new RelayCommand(ComputerAdminManagePersonnel, _ => this.CanManageWorkforce());
         WorkforceSaveCommand = new RelayCommand(async _ => await TrackUiActionAsync("workforce-save", this.SaveWorkforceEditorAsync));

@@ -207,6 +207,7 @@ internal static partial class StickerPrintingController
         __mainWindow.CustomStickerMessage = "";
         __mainWindow.showCustomStickerOverlay = true;
         __mainWindow.OnPropertyChanged(nameof(MainWindow.CustomStickerOverlayVisibility));
+        __mainWindow.FocusOpenedOverlay(__mainWindow.CustomStickerOverlayRoot);
     }
 
     internal static void CloseCustomStickerOverlay(this MainWindow __mainWindow)

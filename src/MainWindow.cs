@@ -311,12 +311,12 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
     private void ComputerAdminPinChanged(object? parameter)
     {
-        TrackUiAction("workforce-pin-open", () => { if (parameter is WorkforceUserSummary user) WorkforceScreen.OpenPin(user); });
+        TrackUiAction("workforce-pin-open", () => { if (parameter is WorkforceUserSummary user) WorkforceScreen.OpenPin(user); this.FocusOpenedOverlay(WorkforceWorkspace.EditorOverlayRoot); });
     }
 
     private void ComputerAdminManagePersonnel(object? parameter)
     {
-        TrackUiAction("workforce-status-open", () => { if (parameter is WorkforceUserSummary user) WorkforceScreen.OpenStatus(user); });
+        TrackUiAction("workforce-status-open", () => { if (parameter is WorkforceUserSummary user) WorkforceScreen.OpenStatus(user); this.FocusOpenedOverlay(WorkforceWorkspace.EditorOverlayRoot); });
     }
 
     /// <summary>

@@ -314,5 +314,6 @@ internal static class OrderRecallController
         __mainWindow.OrderAdjustmentSubmitText = submitText;
         __mainWindow.showOrderAdjustment = true;
         InvoiceMutationsController.RefreshOrderAdjustmentBindings(__mainWindow);
+        __mainWindow.FocusOpenedOverlay(__mainWindow.OrderAdjustmentOverlayRoot);
     }
 }

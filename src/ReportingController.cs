@@ -83,5 +83,6 @@ internal static class ReportingController
         __mainWindow.OnPropertyChanged(nameof(MainWindow.ReportCustomToDate));
         __mainWindow.OnPropertyChanged(nameof(MainWindow.ReportCustomRangeError));
         __mainWindow.OnPropertyChanged(nameof(MainWindow.ReportCustomRangeVisibility));
+        __mainWindow.FocusOpenedOverlay(__mainWindow.ReportCustomRangeOverlayRoot);
     }
 }

@@ -14,5 +14,6 @@ internal static partial class StoreShiftController
         __mainWindow.StoreShiftScreen.Open(closing, __mainWindow.currentStoreShiftStatus);
         __mainWindow.showStoreShiftOverlay = true;
         RefreshStoreShiftOverlay(__mainWindow);
+        __mainWindow.FocusOpenedOverlay(__mainWindow.StoreShiftOverlayRoot);
     }
 }

@@ -557,6 +557,7 @@ internal static class ToolsManagementController
         window.ReportLaborCostRateText = rate.ToString("0.00", CultureInfo.CurrentCulture);
         window.showReportCostSettings = true;
         window.OnPropertyChanged(nameof(window.ReportCostSettingsVisibility));
+        window.FocusOpenedOverlay(window.ReportCostSettingsOverlayRoot);
     }
 
     internal static void CloseReportCostSettings(this MainWindow window)
