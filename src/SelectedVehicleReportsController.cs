@@ -37,8 +37,8 @@ internal static class SelectedVehicleReportsController
             openedCard = window.currentSpecCards.FirstOrDefault(card => card.IsSelected);
         });
         ShellPresentationController.RefreshShell(window, true);
-        // Opening on Part Fitments loads its parts as a click on that card does.
-        if (openedCard?.Id == "spec-fitments")
+        // Opening on Part Fitments or Vehicle History loads it as a click on that card does.
+        if (openedCard?.Id is "spec-fitments" or "spec-history")
         {
             await VehicleSpecsController.ShowVehicleSpecDetailAsync(window, openedCard);
         }
