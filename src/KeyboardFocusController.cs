@@ -186,9 +186,11 @@ namespace MelreVo
         internal static bool TryActivateNavigationShortcut(this MainWindow __mainWindow, bool next)
         {
             // The first matching button in target order wins, so an explicit Next/Previous button
-            // takes precedence over the modal primary command.
+            // takes precedence over the modal primary command. The open-order navigator above the
+            // services comes last, so their pager pages first.
             var targetButton = __mainWindow.GetKeyboardTargets().OfType<ButtonBase>()
                 .Where(candidate => candidate.IsEnabled && candidate.IsVisible)
+                .OrderBy(candidate => candidate.Command == __mainWindow.NextOpenOrderCommand || candidate.Command == __mainWindow.PreviousOpenOrderCommand)
                 .FirstOrDefault(candidate => MatchesNavigationShortcut(candidate, next));
             if (targetButton != null)
             {

@@ -350,6 +350,7 @@ internal static class OneScreenVehicleHistoryController
         if (__mainWindow.OneScreenPreviousOdometerRows.Count <= 1) return;
         __mainWindow.showOneScreenOdometerHistoryOverlay = true;
         __mainWindow.OnPropertyChanged(nameof(MainWindow.OneScreenOdometerHistoryOverlayVisibility));
+        __mainWindow.FocusOpenedOverlay(__mainWindow.OneScreenOdometerHistoryOverlayRoot);
     }
 
 

@@ -115,13 +115,14 @@ internal static class WindowEventsController
 
     /// <summary>
     /// PageDown and PageUp press the Next and Previous pager buttons. They are taken on the way
-    /// down, before the card scroll viewer pages with them, while a card or nothing has the focus;
-    /// a text box or list keeps them, and the environment switch screen lets none through.
+    /// down, before the card scroll viewer pages with them, while a card, a one-line search box or
+    /// nothing has the focus; with no pager button they are left to that control, a list or a
+    /// multi-line box keeps them, and the environment switch screen lets none through.
     /// </summary>
     internal static bool TryHandlePageKey(this MainWindow __mainWindow, KeyEventArgs e)
     {
         if (e.Key is not (Key.PageDown or Key.PageUp) || __mainWindow.EnvironmentSwitchScreen.IsVisible
-            || Keyboard.FocusedElement is not (null or ButtonBase or ScrollViewer or Window))
+            || Keyboard.FocusedElement is not (null or ButtonBase or ScrollViewer or Window or TextBox { AcceptsReturn: false }))
         {
             return false;
         }
