@@ -32,7 +32,8 @@ namespace MelreVo
                 // A pending id or title is consumed after one attempt, found or not, so a stale
                 // request never steers a later autofocus. The id is tried first; the title only
                 // applies if the id matched nothing.
-                target = targets.FirstOrDefault(target => target is Button { DataContext: ActionCard card } && string.Equals(card.Id, __mainWindow.pendingFocusId, StringComparison.OrdinalIgnoreCase));
+                target = targets.FirstOrDefault(target => target is Button { DataContext: ActionCard card } && string.Equals(card.Id, __mainWindow.pendingFocusId, StringComparison.OrdinalIgnoreCase))
+                    ?? targets.FirstOrDefault(target => string.Equals(target.Uid, __mainWindow.pendingFocusId, StringComparison.OrdinalIgnoreCase));
                 __mainWindow.pendingFocusId = "";
             }
 

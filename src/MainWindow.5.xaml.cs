@@ -365,10 +365,11 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         // With no Grid.SetColumn call this stays in column 0, beside the button in column 1. The
         // services pager sits under the cards, in the row that their paged layout keeps for it.
         var servicePager = new StackPanel { Orientation = Orientation.Horizontal };
-        servicePager.Children.Add(CommandButton("Previous", nameof(ServicePreviousPageCommand)));
+        // Their ids take the focus back after a page move, as NavigateServicePage asks.
+        servicePager.Children.Add(Identified(CommandButton("Previous", nameof(ServicePreviousPageCommand)), "services-page-prev"));
         servicePager.Children.Add(BoundText(nameof(ServicePaginationPageText)));
         servicePager.Children.Add(BoundText(nameof(ServicePaginationRangeText)));
-        servicePager.Children.Add(CommandButton("Next", nameof(ServiceNextPageCommand)));
+        servicePager.Children.Add(Identified(CommandButton("Next", nameof(ServiceNextPageCommand)), "services-page-next"));
         body.Children.Add(ShownBy(new StackPanel { Children = { CardList(CardItemsControl, nameof(Cards), nameof(CardCommand)), ShownBy(servicePager, nameof(ServicePaginationVisibility)) } }, nameof(LegacyCardsVisibility)));
         // The modern one-screen workspace lists the same cards as service rows in their place,
         // beside the sale context.
@@ -2039,7 +2040,18 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     {
         var body = overlay.Child;
         overlay.Child = null;
-        overlay.Child = new ScrollViewer { Content = body, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Focusable = false };
+        var viewer = new ScrollViewer { Content = body, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Focusable = false };
+        // The lists inside, given all the height they ask for, cannot scroll but would take the
+        // wheel; the overlay scrolls with it instead, unless an open drop-down holds the mouse.
+        viewer.PreviewMouseWheel += (_, e) =>
+        {
+            if (Mouse.Captured == null)
+            {
+                viewer.ScrollToVerticalOffset(viewer.VerticalOffset - e.Delta);
+                e.Handled = true;
+            }
+        };
+        overlay.Child = viewer;
         return overlay;
     }
 
@@ -2136,6 +2148,12 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     {
         var button = new Button { Content = label, CommandParameter = parameter };
         button.SetBinding(ButtonBase.CommandProperty, commandPath);
+        return button;
+    }
+
+    private static Button Identified(Button button, string id)
+    {
+        button.Uid = id;
         return button;
     }
 
