@@ -106,8 +106,9 @@ internal static class WindowEventsController
         {
             e.Handled = __mainWindow.TryHandlePaymentKey(e.Key);
         }
-        // The AutoData preview's payment pad takes the digits, Backspace and Delete the same way.
-        else if (__mainWindow.showAutoDataPaymentOverlay && !KeyboardFocusController.IsTextEntryFocused())
+        // The AutoData preview's payment pad takes the digits, Backspace and Delete the same way,
+        // the digits also from its own entry, where the focus starts, so they shift in as its keys do.
+        else if (__mainWindow.showAutoDataPaymentOverlay && (__mainWindow.AutoDataPaymentOverlayRoot.IsKeyboardFocusWithin || !KeyboardFocusController.IsTextEntryFocused()))
         {
             e.Handled = __mainWindow.TryHandleAutoDataPreviewPaymentKey(e.Key);
         }
