@@ -347,6 +347,7 @@ namespace MelreVo
             AddModal(__mainWindow.showPaidReceiptNotes, __mainWindow.PaidReceiptNotesOverlayRoot);
             AddModal(__mainWindow.showReceiptEmail, __mainWindow.ReceiptEmailOverlayRoot);
             AddModal(__mainWindow.showReceiptEmailResult, __mainWindow.ReceiptEmailResultOverlayRoot);
+            AddModal(__mainWindow.showManufacturerRecommendations, __mainWindow.ManufacturerRecommendationsOverlayRoot);
             AddModal(__mainWindow.showOilReset, __mainWindow.OilResetOverlayRoot);
             AddModal(__mainWindow.showFleetSearchOverlay, __mainWindow.FleetSearchOverlayRoot);
             AddModal(__mainWindow.showFleetPaymentOverlay, __mainWindow.FleetPaymentOverlayRoot);
