@@ -281,7 +281,9 @@ namespace MelreVo
                 sequence++;
             }
 
-            AddModal(__mainWindow.isBusy, __mainWindow.BusyOverlayRoot);
+            // The busy notice, drawn above all, has no controls: a prompt that the busy work waits
+            // on keeps Tab and Enter beneath it.
+            AddModal(__mainWindow.isBusy && !__mainWindow.IsOperatorPromptWaitingForInput(), __mainWindow.BusyOverlayRoot);
             AddModal(__mainWindow.showVehicleFitmentLoadingOverlay, __mainWindow.VehicleFitmentLoadingOverlayRoot);
             AddModal(__mainWindow.showF1ServiceSummary, __mainWindow.F1ServiceSummaryOverlayRoot);
             AddModal(__mainWindow.WorkforceScreen.EditorOpen, __mainWindow.WorkforceWorkspace.EditorOverlayRoot);
