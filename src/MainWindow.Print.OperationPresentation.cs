@@ -51,6 +51,8 @@ internal static class PrintOperationPresentationController
         window.PrinterStatusMessage = message;
         window.showPrinterStatusOverlay = true;
         window.OnPropertyChanged(nameof(MainWindow.PrinterStatusOverlayVisibility));
+        // Called on the UI thread (the status read hands over by Dispatcher.Invoke); Enter then presses Close, not the button beneath.
+        window.FocusOpenedOverlay(window.PrinterStatusOverlayRoot);
     }
 
     internal static void ClosePrinterStatusOverlay(this MainWindow window)
