@@ -537,7 +537,8 @@ namespace MelreVo
             __mainWindow.autoDataPreviewPaymentStatusText = "Ready to close this bay. Done will close the open order and print two customer receipts.";
             __mainWindow.showAutoDataPaymentOverlay = true;
             RefreshAutoDataPreviewPaymentBindings(__mainWindow);
-            // The focus leaves Pay beneath for the pad's entry, so Enter presses Done, not Pay.
+            // The focus leaves Pay beneath for the pad's Done, so the keys reach the pad and Enter
+            // presses Done, not Pay.
             __mainWindow.FocusOpenedOverlay(__mainWindow.AutoDataPaymentOverlayRoot);
         }
         internal static void CloseAutoDataPaymentOverlay(this MainWindow __mainWindow)

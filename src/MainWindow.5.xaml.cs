@@ -871,7 +871,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 new TextBlock { Text = "Change" }, BoundText(nameof(AutoDataPreviewPaymentChangeText)),
                 BoundText(nameof(AutoDataPreviewPaymentMethodText)),
                 paymentMethods,
-                BoundInput(nameof(AutoDataPreviewPaymentEntryText)),
+                BoundInput(new TextBox { IsReadOnly = true }, nameof(AutoDataPreviewPaymentEntryText)),
                 paymentPad,
                 BoundText(nameof(AutoDataPreviewPaymentStatusText)),
                 CommandButton("Cancel", nameof(AutoDataPreviewPaymentCancelCommand)))), nameof(AutoDataPaymentOverlayVisibility)),

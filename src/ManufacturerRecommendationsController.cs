@@ -32,7 +32,7 @@ internal static class ManufacturerRecommendationsController
         window.manufacturerRecommendationsStatus = "";
         window.ManufacturerRecommendations.Clear();
         NotifyManufacturerRecommendationBindings(window);
-        KeyboardFocusController.FocusFirstInteractiveControl(window);
+        window.FocusOpenedOverlay(window.ManufacturerRecommendationsOverlayRoot);
 
         // The 8-second limit is linked to window shutdown. A timeout alone does not satisfy the
         // shutdown filter below, so it reaches the general catch and shows the "unavailable"

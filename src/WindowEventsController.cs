@@ -107,7 +107,7 @@ internal static class WindowEventsController
             e.Handled = __mainWindow.TryHandlePaymentKey(e.Key);
         }
         // The AutoData preview's payment pad takes the digits, Backspace and Delete the same way,
-        // the digits also from its own entry, where the focus starts, so they shift in as its keys do.
+        // also from its entry, which only shows what the pad's keys enter.
         else if (__mainWindow.showAutoDataPaymentOverlay && (__mainWindow.AutoDataPaymentOverlayRoot.IsKeyboardFocusWithin || !KeyboardFocusController.IsTextEntryFocused()))
         {
             e.Handled = __mainWindow.TryHandleAutoDataPreviewPaymentKey(e.Key);
