@@ -99,10 +99,12 @@ namespace MelreVo
                 return;
 
             preparationRunning = true;
+            bool checkSucceeded = false;
             lastCheckUtc = DateTimeOffset.UtcNow;
             try
             {
                 PendingUpdate = await service().CheckAsync(cancellationToken);
+                checkSucceeded = true;
                 Notify();
                 if (PendingUpdate is not null)
                 {
@@ -142,9 +144,9 @@ namespace MelreVo
             catch (Exception ex)
             {
                 FileLogger.Warning("Update check or background staging skipped: " + ex.Message);
-                // PendingUpdate is still set here only when the check succeeded and staging
-                // failed, so the failure is recorded against that release.
-                if (PendingUpdate is not null)
+                // The failure is recorded against PendingUpdate only when the check succeeded
+                // and staging failed.
+                if (checkSucceeded && PendingUpdate is not null)
                 {
                     NativeUpdateTransactionStore.RecordPreparationFailure(
                         App.RuntimeProfile,
