@@ -1096,7 +1096,7 @@ namespace MelreVo
                             PaymentMethodId: null,
                             PaymentMethod: methodName,
                             MethodType: methodType,
-                            Amount: total,
+                            Amount: applied,
                             Reference: clientToken)
                     };
                     completedPayments = payments;
