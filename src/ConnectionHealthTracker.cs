@@ -28,6 +28,7 @@ public sealed class ConnectionHealthTracker
     private NativeConnectionState state;
     private int consecutiveFailures;
     private int consecutiveSuccesses;
+    private bool restorationPending;
     private DateTimeOffset firstFailureUtc = DateTimeOffset.MinValue;
     private DateTimeOffset lastCountedFailureUtc = DateTimeOffset.MinValue;
     private DateTimeOffset nextProbeUtc = DateTimeOffset.MinValue;
@@ -95,7 +96,7 @@ public sealed class ConnectionHealthTracker
         {
             // Captured before the counters are cleared, so a run of failures still counts as
             // degraded even if the state stayed Online.
-            var wasDegraded = state != NativeConnectionState.Online || consecutiveFailures > 0;
+            var wasDegraded = restorationPending || state != NativeConnectionState.Online || consecutiveFailures > 0;
             consecutiveFailures = 0;
             firstFailureUtc = DateTimeOffset.MinValue;
             lastCountedFailureUtc = DateTimeOffset.MinValue;
@@ -115,6 +116,7 @@ public sealed class ConnectionHealthTracker
             // Restored is reported only on the second success in a row, so one success after a
             // single failure never shows it.
             var restored = wasDegraded && consecutiveSuccesses >= 2;
+            restorationPending = wasDegraded && !restored;
             return Snapshot(restored);
         }
     }
@@ -143,6 +145,7 @@ public sealed class ConnectionHealthTracker
         lock (stateGate)
         {
             state = NativeConnectionState.Online;
+            restorationPending = false;
             consecutiveFailures = 0;
             consecutiveSuccesses = 0;
             firstFailureUtc = DateTimeOffset.MinValue;
