@@ -377,9 +377,13 @@ internal static async System.Threading.Tasks.Task SaveCustomerConfirmationAndCon
         var updated = BuildCustomerFromConfirmation(__mainWindow, original);
         __mainWindow.selectedCustomer = updated;
 
-        // Only saved customers (ID above zero) with real edits queue a server update; new or
-        // ownerless customers continue without one.
-        if (original.Id > 0 && CustomerConfirmationChanged(__mainWindow, original))
+        // Only saved customers (ID above zero) with real edits queue a server update; new,
+        // ownerless or not-yet-loaded placeholder customers continue without one. The placeholder
+        // shown when the owner detail could not be loaded carries blank fields and the
+        // "Saved on vehicle" caption, which every copy of it keeps.
+        if (original.Id > 0 &&
+            original.Meta != "Saved on vehicle" &&
+            CustomerConfirmationChanged(__mainWindow, original))
         {
             QueueCustomerConfirmationUpdate(__mainWindow, updated);
             __mainWindow.FooterRight = $"{updated.DisplayName} update queued";
