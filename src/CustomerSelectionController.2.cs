@@ -25,7 +25,7 @@ internal static async Task<bool> ApplyCustomerContextForSelectionAsync(this Main
     {
         if (vehicle.CustomerId == targetCustomerId)
         {
-            var updated = await __mainWindow.ApplyCustomerContextPreservingVehicleAsync(serverCustomerId, reason, fleetAccountId, fleetAccountClientKey);
+            var updated = await __mainWindow.ApplyCustomerContextPreservingVehicleAsync(serverCustomerId, reason, fleetAccountId, fleetAccountClientKey, updateFleetAccount: updateFleetAccount);
             if (updated)
             {
                 __mainWindow.customerSelectionKeptVehicle = true;
@@ -314,7 +314,10 @@ internal static void ResetVehicleContextForCustomerSelection(this MainWindow __m
 /// Keeps the selected vehicle and only changes the order's customer and fleet account; returns
 /// false when no order id exists after materializing.
 /// </summary>
-internal static async Task<bool> ApplyCustomerContextPreservingVehicleAsync(this MainWindow __mainWindow, int? serverCustomerId, string reason, int? fleetAccountId = null, string fleetAccountClientKey = "")
+internal static Task<bool> ApplyCustomerContextPreservingVehicleAsync(this MainWindow __mainWindow, int? serverCustomerId, string reason, int? fleetAccountId = null, string fleetAccountClientKey = "")
+    => __mainWindow.ApplyCustomerContextPreservingVehicleAsync(serverCustomerId, reason, fleetAccountId, fleetAccountClientKey, updateFleetAccount: true);
+
+private static async Task<bool> ApplyCustomerContextPreservingVehicleAsync(this MainWindow __mainWindow, int? serverCustomerId, string reason, int? fleetAccountId, string fleetAccountClientKey, bool updateFleetAccount)
 {
     if (!await __mainWindow.MaterializeOneScreenDraftOrderAsync(reason))
     {
@@ -328,7 +331,7 @@ internal static async Task<bool> ApplyCustomerContextPreservingVehicleAsync(this
         {
             // Negative ids are locally queued orders and use the selected customer's id instead of
             // the server id.
-            await __mainWindow.customerVehicleCoordinator.AttachOrderContextAsync(orderId, orderId >= 0 ? serverCustomerId : __mainWindow.selectedCustomer?.Id, __mainWindow.selectedVehicle?.Id, fleetAccountId: fleetAccountId, fleetAccountClientKey: fleetAccountClientKey, updateFleetAccount: true);
+            await __mainWindow.customerVehicleCoordinator.AttachOrderContextAsync(orderId, orderId >= 0 ? serverCustomerId : __mainWindow.selectedCustomer?.Id, __mainWindow.selectedVehicle?.Id, fleetAccountId: fleetAccountId, fleetAccountClientKey: fleetAccountClientKey, updateFleetAccount: updateFleetAccount);
             contextSaved = true;
         });
     }
