@@ -296,11 +296,11 @@ internal static class FirstDeviceSetupController {
         if (pin.Length != 4 || pin.Any(ch => !char.IsDigit(ch))) { __mainWindow.FirstSetupTechMessage = "Enter exactly four digits for the technician PIN."; return; }
         FirstSetupTechResult? result = null;
         await __mainWindow.WithBusyAsync("Creating technician", async () => {
-            result = await __mainWindow.api.CreateFirstSetupTechAsync(name, pin, __mainWindow.lifetime.Token);
-            // A failed API result raises with the server's message, which leaves result set but
-            // skips the success steps below only when the wrapper nulls nothing. The check below
-            // covers an exception thrown before result is assigned.
-            if (!result.Ok) throw new InvalidOperationException(result.Message);
+            var created = await __mainWindow.api.CreateFirstSetupTechAsync(name, pin, __mainWindow.lifetime.Token);
+            // A failed API result raises with the server's message before result is assigned, so
+            // the check below covers it as well as an exception thrown by the call itself.
+            if (!created.Ok) throw new InvalidOperationException(created.Message);
+            result = created;
         });
         // A null result means the call itself failed, so the busy wrapper's footer text is shown
         // in the form.
