@@ -66,7 +66,10 @@ public sealed class FleetAccountSummaryWorkflow : ObservableViewModel
         private set
         {
             if (SetProperty(ref hasMore, value))
+            {
                 OnPropertyChanged(nameof(LoadMoreVisibility));
+                OnPropertyChanged(nameof(CanLoadMore));
+            }
         }
     }
     public bool PageLoading
