@@ -214,7 +214,8 @@ internal static class InvoiceMutationsController
             MetricOilPackagePolicy.IsBase(__mainWindow.editingInvoiceLine))
         {
             if (__mainWindow.editingInvoiceLine.ServerItemId is null ||
-                baseQuarts is null || basePrice is null || extraPrice is null)
+                baseQuarts is null || basePrice is null || extraPrice is null ||
+                !__mainWindow.InvoiceLines.Contains(__mainWindow.editingInvoiceLine))
             {
                 __mainWindow.FooterRight = "The oil package could not be identified. Reload the invoice and try again.";
                 return;
@@ -1573,7 +1574,7 @@ internal static class InvoiceMutationsController
         try
         {
             // Unlike the single-line delete, the package rows stay on screen during the server
-            // call. They disappear only through the reconcile after the server confirms.
+            // call. They are removed once the server confirms, before the reconcile.
             await __mainWindow.CaptureVisibleOrderMirrorAsync(
                 orderId,
                 "delete_metric_oil_package",
@@ -1591,6 +1592,13 @@ internal static class InvoiceMutationsController
                 InvoiceIdentityPresentation.DisplayNumber(
                     order.InvoiceNumber,
                     order.OrderNumber);
+            var deletedExtra = MetricOilPackagePolicy.FindExtra(
+                __mainWindow.InvoiceLines,
+                baseLine);
+            __mainWindow.InvoiceLines.Remove(baseLine);
+            if (deletedExtra != null)
+                __mainWindow.InvoiceLines.Remove(deletedExtra);
+            __mainWindow.authoritativeOrderTotal = null;
             await __mainWindow.ReconcileActiveInvoiceFromServerAsync(
                 orderId);
             await __mainWindow.RefreshVisibleOrderMirrorAfterConfirmedAsync(
