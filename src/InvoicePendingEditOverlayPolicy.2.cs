@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 
 namespace MelreVo;
@@ -222,6 +223,7 @@ public static class InvoicePendingEditOverlayPolicy
     {
         value = 0;
         return payload.TryGetProperty(name, out var property) &&
+               property.ValueKind == JsonValueKind.Number &&
                property.TryGetInt32(out value) &&
                value > 0;
     }
@@ -234,7 +236,7 @@ public static class InvoicePendingEditOverlayPolicy
         value = 0m;
         return payload.TryGetProperty(name, out var property) &&
                (property.ValueKind == JsonValueKind.Number && property.TryGetDecimal(out value) ||
-                property.ValueKind == JsonValueKind.String && decimal.TryParse(property.GetString(), out value));
+                property.ValueKind == JsonValueKind.String && decimal.TryParse(property.GetString(), NumberStyles.Number, CultureInfo.InvariantCulture, out value));
     }
 
     /// <summary>
