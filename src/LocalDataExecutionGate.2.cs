@@ -164,6 +164,7 @@ public sealed class LocalDataExecutionGate
         // it as soon as the waiter is visible in a queue.
         waiter.SetContinuation(continuation);
         var grantedWithoutQueue = false;
+        var cancelledBeforeQueue = false;
 
         lock (sync)
         {
@@ -172,6 +173,7 @@ public sealed class LocalDataExecutionGate
             if (waiter.CancellationToken.IsCancellationRequested)
             {
                 waiter.CancelWhileQueued();
+                cancelledBeforeQueue = true;
             }
             else if (!held)
             {
@@ -201,7 +203,7 @@ public sealed class LocalDataExecutionGate
             return;
         }
 
-        if (waiter.IsCancelled)
+        if (cancelledBeforeQueue)
             waiter.DispatchContinuation();
     }
 
@@ -325,7 +327,7 @@ public sealed class LocalDataExecutionGate
             if (Interlocked.CompareExchange(ref state, Granted, Queued) != Queued)
                 return false;
 
-            cancellationRegistration.Dispose();
+            cancellationRegistration.Unregister();
             return true;
         }
 
