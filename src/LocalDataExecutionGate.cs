@@ -111,11 +111,13 @@ public sealed class LocalDataExecutionGate
     {
         waiter.SetContinuation(continuation);
         var granted = false;
+        var cancelledNow = false;
         lock (sync)
         {
             if (waiter.CancellationToken.IsCancellationRequested)
             {
                 waiter.CancelWhileQueued();
+                cancelledNow = true;
             }
             else if (!held)
             {
@@ -137,7 +139,7 @@ public sealed class LocalDataExecutionGate
 
         // Even an immediate grant resumes through the thread pool.
         if (granted) waiter.Grant();
-        else if (waiter.IsCancelled) waiter.DispatchContinuation();
+        else if (cancelledNow) waiter.DispatchContinuation();
     }
 
     private void Cancel(Waiter waiter)
@@ -300,7 +302,7 @@ public sealed class LocalDataExecutionGate
         {
             if (Interlocked.CompareExchange(ref state, Granted, Queued) != Queued)
                 return false;
-            cancellationRegistration.Dispose();
+            _ = cancellationRegistration.Unregister();
             return true;
         }
 

@@ -249,6 +249,30 @@ public sealed class LocalSecureStoreTests : IDisposable
         Assert.Null(await store.TryLoginOfflineAsync("tech1", "pw-124", CancellationToken.None));
     }
 
+    // Data gate: a queued wait cancelled while it registers or while the lease is handed off
+
+    [Fact]
+    public async Task CancelledGateWaiterResumesOnceAndReleaseDoesNotHang()
+    {
+        var gate = new LocalDataExecutionGate();
+        var resumed = new SemaphoreSlim(0);
+        for (var i = 0; i < 100; i++)
+        {
+            await gate.WaitAsync(CancellationToken.None);
+            using var cancel = new CancellationTokenSource();
+            var waiter = gate.WaitAsync(cancel.Token).GetAwaiter();
+            var canceller = new Thread(cancel.Cancel);
+            canceller.Start();
+            waiter.UnsafeOnCompleted(() => resumed.Release());
+            await Task.Run(gate.Release).WaitAsync(TimeSpan.FromSeconds(5));
+            canceller.Join();
+            await resumed.WaitAsync();
+            try { waiter.GetResult(); gate.Release(); } catch (OperationCanceledException) { }
+        }
+        await Task.Delay(200);
+        Assert.Equal(0, resumed.CurrentCount);
+    }
+
     private static OfflineOrderShadowRequest ShadowRequest(int serverOrderId) => new(
         serverOrderId, "SO-" + serverOrderId, "work_order", 31, 41, 52000, "2019 FORD FOCUS", "DANA REYES", false, "ABC123", "", null, "", "",
         0m, "", "", "after_tax", "", 0m, false, 0.06m,
