@@ -111,7 +111,7 @@ public static class LocalEodReportPolicy
         // Methods group by trimmed, case-folded name and type, keeping the first label seen.
         var payments = (summary.PaymentMethods ?? Array.Empty<PaymentMethodTotal>())
             .Concat(eventPayments.Select(part => new PaymentMethodTotal(part.Name, part.Type, 1, part.Amount)))
-            .GroupBy(part => (Method: part.Method.Trim().ToUpperInvariant(), MethodType: part.MethodType.Trim().ToLowerInvariant()))
+            .GroupBy(part => (Method: part.Method.Trim().ToUpperInvariant(), MethodType: (part.MethodType ?? "").Trim().ToLowerInvariant()))
             .Select(group => new PaymentMethodTotal(group.First().Method, group.First().MethodType, group.Sum(part => part.Orders), group.Sum(part => part.Total)))
             .OrderBy(part => part.Method, StringComparer.OrdinalIgnoreCase)
             .ToArray();

@@ -182,6 +182,17 @@ public sealed class LocalSecureStoreTests : IDisposable
         Assert.Empty(await store.LoadEodAdjustmentsAsync(Scope, CancellationToken.None));
     }
 
+    [Fact]
+    public void RecallCollectionWhosePaymentHasNoTypeStillBuildsTheEndOfDayReport()
+    {
+        var now = DateTimeOffset.UtcNow;
+        var collected = new LocalEodAdjustment("recall_collect", 7, 9, 12.5m, 0m, 0m, [new AdjustmentAllocation("Cash", null!, 12.5m)], "", now, "recall-41", "", "41", 5);
+
+        var summary = LocalEodReportPolicy.Build([], now, [collected], businessTimeZone: TimeZoneInfo.Utc);
+
+        Assert.Equal(12.5m, Assert.Single(summary.PaymentMethods!).Total);
+    }
+
     // Offline manager PIN verifiers
 
     [Theory]
