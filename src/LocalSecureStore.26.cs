@@ -109,7 +109,7 @@ public sealed partial class LocalSecureStore
                 .Where(item => item.PricingMode == "extra_quart"
                     && item.ProductId.HasValue
                     && item.ProductId == baseLine.ProductId
-                    && item.Price == extraQuartPrice
+                    && item.Price == baseLine.ExtraQuartPrice
                     && string.Equals(item.ProductReference, baseLine.ProductReference, StringComparison.OrdinalIgnoreCase))
                 .ToArray();
             // Zero or one matching Extra Oil row can be edited. More than one stops the edit
