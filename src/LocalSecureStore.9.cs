@@ -98,7 +98,7 @@ SELECT local_id, client_key, server_id, name, contact, customer_id, balance, pen
             // CustomerID makes the local row ambiguous.
             payload = payload with
             {
-                CustomerId = customerId ?? payload.CustomerId,
+                CustomerId = customerId is null or 0 ? payload.CustomerId : customerId.Value,
                 Customer = appliedCustomer?.DisplayName ?? (appliedCustomerChanged ? "Customer" : payload.Customer),
                 VehicleId = clearVehicle ? null : vehicleId ?? payload.VehicleId,
                 Vehicle = clearVehicle ? "Quick Sale" : payload.Vehicle,
