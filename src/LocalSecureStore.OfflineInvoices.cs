@@ -23,8 +23,8 @@ public sealed partial class LocalSecureStore
         // forbidden, ignoring case.
         var unsafeWhereSql = """
             AND substr(
-                    instr(response_json, '"error"'),
-                    instr(substr(response_json, instr(response_json, '"error"') + 8), '"') + 9,
+                    response_json,
+                    instr(response_json, '"error"') + 8,
                     4
                 ) = 'null'
             AND LOWER(COALESCE(json_extract(response_json, '$.error.code'), '')) NOT IN ('401', '403')
@@ -259,7 +259,10 @@ public sealed partial class LocalSecureStore
                 // When a customer is linked, the invoice switches to existing-customer mode.
                 // Otherwise the account name fills the customer name only if that name is blank.
                 if (customerId is > 0 || linkedCustomerId is > 0)
+                {
                     order.CustomerMode = "existing";
+                    order = order with { CustomerId = customerId is > 0 ? customerId : linkedCustomerId };
+                }
                 else if (string.IsNullOrWhiteSpace(order.CustomerName))
                     order.CustomerName = accountName;
                 if (string.Equals(order.Channel, "Roadside", StringComparison.OrdinalIgnoreCase)
