@@ -139,7 +139,7 @@ public sealed partial class LocalSecureStore
         // Every extra row for this parent is dropped and the base is re-appended, so the base line
         // moves to the end of the list. A zero extra quantity leaves no extra row at all.
         List<OfflineOrderItemPayload> updatedItems = order.Items
-            .Where(item => !item.IsOfflineExtraOil || item.ParentOrderItemId != itemId)
+            .Where(item => item.LocalItemId != itemId && (!item.IsOfflineExtraOil || item.ParentOrderItemId != itemId))
             .Append(updatedBase)
             .ToList();
         if (plan.ExtraQuantity > 0m)
