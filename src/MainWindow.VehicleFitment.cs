@@ -43,6 +43,11 @@ internal static class VehicleFitmentController
             return null;
         }
 
+        if (__mainWindow.requiredEngineChoiceSource is not null)
+        {
+            return null;
+        }
+
         var chosen = await __mainWindow.ShowRequiredEngineChoiceAsync(vehicle, variants);
         if (chosen is null)
         {
