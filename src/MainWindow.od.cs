@@ -60,6 +60,7 @@ public partial class MainWindow
                 if (created == null)
                 {
                     if (ReferenceEquals(selectedVehicle, selectedVehicleSnapshot)) OneScreenVehicleIdentityController.EndUnconfirmedVehicleSave(this, fitmentLoadingGeneration);
+                    else OneScreenVehicleIdentityController.ReleaseVehicleFitmentLoadingLock(this, fitmentLoadingGeneration);
                     return false;
                 }
                 // When the created record has the requested plate but a blank state, the
@@ -121,6 +122,7 @@ public partial class MainWindow
             if (!await StartNewOrderController.MaterializeOneScreenDraftOrderAsync(this, "vehicle selected", currentOdometer).ConfigureAwait(true))
             {
                 if (customerVehicleContextGuard.IsCurrent(customerVehicleGeneration)) OneScreenVehicleIdentityController.EndUnconfirmedVehicleSave(this, fitmentLoadingGeneration);
+                else OneScreenVehicleIdentityController.ReleaseVehicleFitmentLoadingLock(this, fitmentLoadingGeneration);
                 return false;
             }
             // Read after materialization, because the draft's id can be replaced by the real
