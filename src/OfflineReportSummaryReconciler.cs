@@ -30,7 +30,10 @@ public static class OfflineReportSummaryReconciler
             .ToArray();
         // Open orders are matched to today by creation time, not update time. They only raise
         // OpenOrders and add nothing to sales.
-        var openOrders = pendingOrders.Count(order =>
+        var openOrders = pendingOrders
+            .GroupBy(order => order.LocalOrderKey, StringComparer.OrdinalIgnoreCase)
+            .Select(group => group.OrderByDescending(order => order.UpdatedUtc).First())
+            .Count(order =>
             string.Equals(order.Status, "open", StringComparison.OrdinalIgnoreCase)
             && TimeZoneInfo.ConvertTime(order.CreatedUtc, zone).Date == today);
 
@@ -479,7 +482,12 @@ public static class OfflineReportSummaryReconciler
             return "fleet";
         }
 
-        var payment = order.PaymentMethod.Trim();
+        var payment = order.PaymentMethod?.Trim() ?? "";
+        if (payment.Length == 0)
+        {
+            return "cash";
+        }
+
         // "cash" is tested first, so a method naming both cash and card counts as cash.
         if (payment.Contains("cash", StringComparison.OrdinalIgnoreCase))
         {

@@ -183,6 +183,17 @@ public sealed class LocalSecureStoreTests : IDisposable
     }
 
     [Fact]
+    public void ClosedCopyWithNoPaymentMethodIsDrawerCashAndItsOpenCopyIsNoLongerOpen()
+    {
+        var open = KeyedOrder(localOrderId: -1);
+        var closed = open with { Status = "closed", UpdatedUtc = open.UpdatedUtc.AddSeconds(1), ClosedAtUtc = open.UpdatedUtc };
+
+        var summary = OfflineReportSummaryReconciler.Reconcile(null, [open, closed], open.UpdatedUtc, businessTimeZone: TimeZoneInfo.Utc);
+
+        Assert.Equal((20.14m, 20.14m, 0), (summary.DrawerCash, summary.ExpectedCashAtClose, summary.OpenOrders));
+    }
+
+    [Fact]
     public void RecallCollectionWhosePaymentHasNoTypeStillBuildsTheEndOfDayReport()
     {
         var now = DateTimeOffset.UtcNow;
