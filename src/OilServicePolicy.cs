@@ -94,7 +94,7 @@ public static class OilServicePolicy
         // This workflow is explicitly for manual US quart capacities. Reject
         // unlabeled or impossible values at entry so a typo cannot add an
         // extreme Extra Oil charge later.
-        if (!decimal.TryParse((value ?? "").Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out var quarts) &&
+        if (!decimal.TryParse((value ?? "").Trim(), NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var quarts) &&
             !decimal.TryParse((value ?? "").Trim(), NumberStyles.Number, CultureInfo.CurrentCulture, out quarts))
         {
             return null;
