@@ -1334,10 +1334,13 @@ internal static class OneScreenCustomerFleetController
                     __mainWindow.OneScreenNewCustomerAutoEmailReceipt);
         });
 
-        // A null result means the save failed inside WithBusyAsync. The shell is refreshed to
-        // reflect the cleared fleet fields.
+        // A null result means the save failed inside WithBusyAsync. The prior fleet fields are
+        // restored and the shell is refreshed to reflect them.
         if (savedCustomer is null)
         {
+            __mainWindow.selectedFleetAccount = priorFleetAccount;
+            __mainWindow.paymentFleetAccount = priorPaymentFleetAccount;
+            __mainWindow.activeOrderSummary = priorSummary;
             ShellPresentationController.RefreshShell(__mainWindow, true);
             return;
         }
