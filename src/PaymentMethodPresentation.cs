@@ -70,10 +70,10 @@ public static class PaymentMethodPresentation
             {
                 Id = "pay-method:" + method.Id.ToString() + ":" + method.Name,
                 Title = method.Name,
-                Subtitle = string.IsNullOrWhiteSpace(method.DisplayLabel) ? Subtitle(method.MethodType) : method.DisplayLabel,
-                Meta = (isSelected ? "SELECTED  •  " : "") + (string.IsNullOrWhiteSpace(detail) ? Subtitle(method.MethodType) : detail),
-                Icon = Icon(method.Name, method.MethodType),
-                Accent = Accent(method.Name, method.MethodType, green, red, purple, orange, blue, slate),
+                Subtitle = string.IsNullOrWhiteSpace(method.DisplayLabel) ? Subtitle(methodType) : method.DisplayLabel,
+                Meta = (isSelected ? "SELECTED  •  " : "") + (string.IsNullOrWhiteSpace(detail) ? Subtitle(methodType) : detail),
+                Icon = Icon(method.Name, methodType),
+                Accent = Accent(method.Name, methodType, green, red, purple, orange, blue, slate),
                 IsSelected = isSelected,
                 Payload = method
             });
