@@ -336,13 +336,16 @@ namespace MelreVo
         public static decimal ParseMoney(string value)
         {
             var clean = (value ?? "").Replace("$", "", StringComparison.Ordinal).Trim();
-            // Current-culture parsing is tried first and invariant parsing second. Negative
-            // results become 0, and text that parses either way also gives 0.
-            return decimal.TryParse(clean, NumberStyles.Number, CultureInfo.CurrentCulture, out var currentCulture)
-                ? Math.Max(0, currentCulture)
-                : decimal.TryParse(clean, NumberStyles.Number, CultureInfo.InvariantCulture, out var invariant)
-                    ? Math.Max(0, invariant)
-                    : 0;
+            // Invariant parsing without group separators is tried first, current-culture parsing
+            // second and invariant parsing with group separators last, so "1,234.50" still parses.
+            // Negative results become 0, and text that parses no way also gives 0.
+            return decimal.TryParse(clean, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var invariant)
+                ? Math.Max(0, invariant)
+                : decimal.TryParse(clean, NumberStyles.Number, CultureInfo.CurrentCulture, out var currentCulture)
+                    ? Math.Max(0, currentCulture)
+                    : decimal.TryParse(clean, NumberStyles.Number, CultureInfo.InvariantCulture, out var grouped)
+                        ? Math.Max(0, grouped)
+                        : 0;
         }
 
         public static string PaymentMethodType(string methodName)

@@ -70,6 +70,22 @@ public sealed class PaymentTenderTests
     }
 
     [Fact]
+    public void AnAutoDataTenderKeepsItsDecimalPointUnderACommaCulture()
+    {
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            Assert.Equal(42.50m, AutoDataPreviewPolicy.ParseMoney(AutoDataPreviewPolicy.FormatMoneyInput("42,50")));
+            Assert.Equal(1234.50m, AutoDataPreviewPolicy.ParseMoney("$1,234.50"));
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
+    }
+
+    [Fact]
     public async Task ALostTerminalAnswerIsFoundByItsRequestKeyWithoutASecondCharge()
     {
         var server = new BackOffice(action => action == "start_terminal_payment"
