@@ -342,10 +342,13 @@ public sealed class PriceBookEditablePriceRow : ObservableViewModel
     public bool TryGetPrice(out decimal value)
     {
         var text = (PriceText ?? "").Trim().Replace("$", "", StringComparison.Ordinal);
-        // Tries the current culture first, then invariant, so "12.50" still parses under a culture
-        // that uses a comma decimal separator. Example: "$1,234.50" becomes 1234.50 once the
-        // dollar sign is stripped.
-        return (decimal.TryParse(text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out value)
+        // Tries the current culture first, then invariant; text with a dot but no current-culture
+        // decimal separator goes straight to invariant, so "12.50" still parses as 12.50 under a
+        // culture that uses a comma decimal separator. Example: "$1,234.50" becomes 1234.50 once
+        // the dollar sign is stripped.
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        var dotIsDecimal = text.Contains('.') && !text.Contains(culture.NumberFormat.NumberDecimalSeparator, StringComparison.Ordinal);
+        return ((!dotIsDecimal && decimal.TryParse(text, System.Globalization.NumberStyles.Number, culture, out value))
             || decimal.TryParse(text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out value))
                && value >= 0m
                && value <= 999_999.99m;

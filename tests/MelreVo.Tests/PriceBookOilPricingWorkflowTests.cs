@@ -47,6 +47,30 @@ public class PriceBookOilPricingWorkflowTests
     }
 
     [Fact]
+    public void ABulkPriceTypedWithADecimalPointIsReadAsTypedUnderACommaCulture()
+    {
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            var row = new PriceBookEditablePriceRow(new ProductSummary("p1", "Wiper", "", "", 12.50m, true, true), false);
+            Assert.False(row.IsDirty);
+
+            row.PriceText = "12.50";
+            Assert.True(row.TryGetPrice(out var price));
+            Assert.Equal(12.50m, price);
+
+            row.PriceText = "$1,234.50";
+            Assert.True(row.TryGetPrice(out price));
+            Assert.Equal(1234.50m, price);
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
+    }
+
+    [Fact]
     public void OilRulesCannotBeAddedWhileLoading()
     {
         var oil = new PriceBookOilPricingWorkflow();
