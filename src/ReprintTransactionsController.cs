@@ -471,6 +471,11 @@ internal static class ReprintTransactionsController
                 var comparison = await window.api.GetOrderRecallAsync(
                     order.RecallSessionId,
                     window.lifetime.Token);
+                if (!window.IsActiveOrderWorkspaceCurrent(workspaceGeneration) ||
+                    window.activeOrderId != order.Id)
+                {
+                    return;
+                }
                 window.selectedCommittedOrderRecall = comparison;
                 window.ReplaceInvoiceLinesNewestFirst(comparison.Items.Select(item => new InvoiceLine
                 {
@@ -490,6 +495,11 @@ internal static class ReprintTransactionsController
                 window.ReplaceInvoiceLinesNewestFirst(lines);
             }
             await window.LoadOrderTotalsAsync(order.Id);
+            if (!window.IsActiveOrderWorkspaceCurrent(workspaceGeneration) ||
+                window.activeOrderId != order.Id)
+            {
+                return;
+            }
             if (window.selectedCommittedOrderRecall is { } adjustmentComparison)
             {
                 // The original tax and total must be captured from LoadOrderTotalsAsync before
