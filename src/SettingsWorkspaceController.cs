@@ -468,11 +468,22 @@ internal static class SettingsWorkspaceController
     }
 
     /// <summary>
-    /// Changes the store-wide oil selection order. This works only online, with no local override.
+    /// Changes the store-wide oil selection order. In live preview the change stays on this
+    /// workstation and is not saved; otherwise it works only online, with no local override.
     /// The request is always the opposite of the current normalized sequence.
     /// </summary>
     internal static async Task ToggleOilSelectionSequenceAsync(this MainWindow window)
     {
+        if (App.IsProductionLivePreview)
+        {
+            window.oilSelectionSequence = OilServicePolicy.NormalizeOilSelectionSequence(
+                OilServicePolicy.UsesOilChoiceFirst(window.oilSelectionSequence) ? "viscosity_first" : "oil_choice_first");
+            window.prefetch.ClearProductCache();
+            window.FooterRight = "LIVE test only: oil-selection order changed locally. Production was not changed.";
+            ShowSettings(window);
+            return;
+        }
+
         if (window.api.IsOfflineMode)
         {
             window.FooterRight = "Connect to PitPro POS to change the store oil-selection order.";
