@@ -252,12 +252,14 @@ public sealed class ShiftsWorkflow : ObservableViewModel
                 CustomToDate = customTo;
 
             // An invalid custom range returns before anything is cleared, so the rows from the
-            // previous load stay on screen and only the messages change.
+            // previous load stay on screen and only the messages and the loading state change.
             if (!ValidateCustomRange(out var rangeError))
             {
                 StatusText = "Choose a valid From / To range";
                 SummaryText = rangeError;
                 ManagementMessage = rangeError;
+                IsLoading = false;
+                OnPropertyChanged(nameof(EmptyVisibility));
                 return;
             }
         }
