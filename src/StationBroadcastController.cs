@@ -176,7 +176,9 @@ static partial class StationBroadcastController
                 {
                     // Server HTML is already sanitized. Never follow a link or allow script-
                     // driven navigation; this preserves only the static text/basic styling.
-                    if (!navigation.Uri.StartsWith("about:blank", StringComparison.OrdinalIgnoreCase))
+                    if (!navigation.Uri.StartsWith("about:blank", StringComparison.OrdinalIgnoreCase) &&
+                        !(!navigation.IsUserInitiated &&
+                          navigation.Uri.StartsWith("data:", StringComparison.OrdinalIgnoreCase)))
                     {
                         navigation.Cancel = true;
                     }
