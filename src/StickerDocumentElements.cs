@@ -71,9 +71,9 @@ internal static class StickerDocumentElements
             Match space = Regex.Match(rawLine, @"^\[space=([0-9]+(?:\.[0-9]+)?)\]$", RegexOptions.IgnoreCase);
             if (space.Success && double.TryParse(space.Groups[1].Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double millimetres))
             {
-                // The space value is clamped to 0 to 5 and then multiplied by 96; for example
-                // [space=0.5] gives a 48-unit gap.
-                parent.Children.Add(new System.Windows.Controls.Border { Height = Math.Clamp(millimetres, 0, 5) * 96 });
+                // The space value is clamped to 0 to 5 millimetres and then converted at 96 units
+                // per 25.4 mm; for example [space=2.54] gives a 9.6-unit gap.
+                parent.Children.Add(new System.Windows.Controls.Border { Height = Math.Clamp(millimetres, 0, 5) * 96 / 25.4 });
                 continue;
             }
             // An empty line becomes a gap one point taller than the font, at least 4; size 10
