@@ -332,6 +332,7 @@ namespace MelreVo
                 __mainWindow.StoreShiftScreen.UpdateStatus(status);
                 // Clears the same state as a normal close so both paths leave the window alike.
                 __mainWindow.currentTimeClockStatus = null;
+                __mainWindow.showStoreShiftOverlay = false;
                 __mainWindow.showEodOpenOrdersOverlay = false;
                 __mainWindow.openOrdersBlockFromStoreShift = false;
                 __mainWindow.eodOpenOrderCount = 0;
