@@ -105,10 +105,11 @@ static class SyncOperationsController
             mainWindow.FooterRight = "Syncing local changes and refreshing store data...";
             ShellPresentationController.RefreshShell(mainWindow, false);
             await RunBackgroundSyncAsync(mainWindow, true);
+            var syncFailed = mainWindow.FooterRight.StartsWith("Sync failed:", StringComparison.Ordinal);
             await AuthenticatedWorkspaceController.RefreshTerminalAvailabilityAsync(mainWindow);
-            // The completion message replaces whatever RunBackgroundSyncAsync wrote, including a
+            // The completion message replaces whatever RunBackgroundSyncAsync wrote, except a
             // "Sync failed" footer, once terminal availability has been refreshed.
-            mainWindow.FooterRight = PaymentEntryController.ActiveValorTerminals(mainWindow).Count > 0
+            if (!syncFailed) mainWindow.FooterRight = PaymentEntryController.ActiveValorTerminals(mainWindow).Count > 0
                 ? "Sync complete. Available card terminals refreshed."
                 : "Sync complete. No active card terminal is available; manual card payment is enabled.";
             ShellPresentationController.RefreshShell(mainWindow, false);
