@@ -46,6 +46,7 @@ public sealed partial class TechApiClient : ITechApiClient
                     return result;
                 }
             }
+            return result;
         }
         catch (HttpRequestException) when (localStore is not null)
         {
@@ -56,9 +57,8 @@ public sealed partial class TechApiClient : ITechApiClient
             FileLogger.Warning("Server login timed out. Attempting encrypted local login.");
         }
 
-        // Reached after a server failure and also after a server sign-in that returned success
-        // false, so a locally cached PIN can still sign in then. A PIN carries no user name, so
-        // only an entry cached under a blank name matches it.
+        // Reached only after a server failure, so a locally cached PIN can still sign in then. A
+        // PIN carries no user name, so only an entry cached under a blank name matches it.
         if (localStore is not null && await localStore.TryLoginOfflineAsync("", pin, cancellationToken) is { Success: true } offline)
         {
             await AfterSuccessfulLoginAsync(cancellationToken);
