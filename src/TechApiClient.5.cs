@@ -177,8 +177,17 @@ public sealed partial class TechApiClient : ITechApiClient
                 await EnsureNativeApiSuccessAsync(response, url, cancellationToken);
                 MarkOnlineAfterNetworkSuccess();
                 var raw = await response.Content.ReadAsStringAsync(cancellationToken);
-                document = JsonDocument.Parse(raw);
-                ThrowIfApiError(document.RootElement);
+                var parsed = JsonDocument.Parse(raw);
+                try
+                {
+                    ThrowIfApiError(parsed.RootElement);
+                }
+                catch
+                {
+                    parsed.Dispose();
+                    throw;
+                }
+                document = parsed;
                 if (localStore is not null)
                 {
                     // No expectedVehicleIdentityRevision is passed here, unlike the payload path.
