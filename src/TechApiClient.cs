@@ -93,8 +93,9 @@ public sealed partial class TechApiClient : ITechApiClient
                 await EnsureNativeApiSuccessAsync(response, url, cancellationToken);
                 MarkOnlineAfterNetworkSuccess();
                 var raw = await response.Content.ReadAsStringAsync(cancellationToken);
-                document = JsonDocument.Parse(raw);
-                ThrowIfApiError(document.RootElement);
+                var parsed = JsonDocument.Parse(raw);
+                ThrowIfApiError(parsed.RootElement);
+                document = parsed;
                 if(localStore!=null)
                     await localStore.CacheResponseAsync(action,profileKey,raw,TimeSpan.FromDays(365),cancellationToken);
                 ReportIfSlow("GET",action,url,timer);
