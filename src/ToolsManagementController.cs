@@ -582,6 +582,7 @@ internal static class ToolsManagementController
             return;
         }
 
+        bool saved = false;
         await window.WithBusyAsync("Saving report cost basis", async () =>
         {
             ReportCostSettings settings = await window.api.SaveReportCostSettingsAsync(
@@ -589,9 +590,15 @@ internal static class ToolsManagementController
                 true,
                 window.lifetime.Token);
             // If saving the rate fails, the error is handled inside WithBusyAsync and this method
-            // still goes on to close the panel and reload the report.
+            // returns with the panel still open and the entered rate kept.
             window.FooterRight = settings.Message;
+            saved = true;
         }, false, false, false);
+
+        if (!saved)
+        {
+            return;
+        }
 
         // Closing and reloading happen after the save so the report is rebuilt with the new cost
         // basis for the same range and custom dates the manager was viewing.
