@@ -19,6 +19,8 @@ public partial class TransactionsView : UserControl
     /// </summary>
     private bool rowsSubscribed;
 
+    private MainWindow? subscribedHost;
+
     public TransactionsView()
     {
         InitializeComponent();
@@ -159,6 +161,7 @@ public partial class TransactionsView : UserControl
         if (!rowsSubscribed && WindowHost is { } host)
         {
             host.TransactionLedgerRows.CollectionChanged += TransactionLedgerRows_CollectionChanged;
+            subscribedHost = host;
             rowsSubscribed = true;
         }
 
@@ -167,9 +170,10 @@ public partial class TransactionsView : UserControl
 
     private void TransactionsView_Unloaded(object sender, RoutedEventArgs e)
     {
-        if (rowsSubscribed && WindowHost is { } host)
+        if (rowsSubscribed && subscribedHost is { } host)
         {
             host.TransactionLedgerRows.CollectionChanged -= TransactionLedgerRows_CollectionChanged;
+            subscribedHost = null;
             rowsSubscribed = false;
         }
     }
