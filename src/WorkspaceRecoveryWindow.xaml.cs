@@ -11,6 +11,7 @@ namespace MelreVo
         /// </summary>
         private readonly NativeRuntimeProfile runtimeProfile;
         private LocalWorkspaceRecoveryResult? recoveryResult;
+        private bool working;
 
         public WorkspaceRecoveryWindow(
             LocalWorkspaceSecurityException failure,
@@ -88,7 +89,7 @@ namespace MelreVo
         {
             // Re-evaluated on every check change so the preserve button cannot come back on after
             // a successful recovery.
-            PreserveButton.IsEnabled = PreserveAcknowledgement.IsChecked == true && recoveryResult is null;
+            PreserveButton.IsEnabled = PreserveAcknowledgement.IsChecked == true && recoveryResult is null && !working;
         }
 
         private void ContinueButton_Click(object sender, RoutedEventArgs e)
@@ -134,6 +135,7 @@ namespace MelreVo
         {
             // All three conditions must hold: not busy, no recovery yet, and the acknowledgement
             // ticked.
+            working = isWorking;
             PreserveButton.IsEnabled = !isWorking
                 && recoveryResult is null
                 && PreserveAcknowledgement.IsChecked == true;
