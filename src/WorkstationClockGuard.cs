@@ -17,8 +17,10 @@ public static class WorkstationClockGuard
         Window owner,
         CancellationToken cancellationToken)
     {
-        // Captured once so the repair duration can be added to the server time afterwards.
         var checkedAt = DateTime.Now;
+        // Started once so the repair duration can be added to the server time afterwards; unlike
+        // DateTime.Now, it does not move when the repair corrects the clock.
+        var elapsedTimer = Stopwatch.StartNew();
         var check = WorkstationClockPolicy.Evaluate(
             login.ServerLocalTime,
             login.LocationTimezone,
@@ -82,7 +84,7 @@ public static class WorkstationClockGuard
 
         // The server time from login is stale after the repair, so it is advanced by the elapsed
         // time; e.g. 40 seconds spent repairing moves it forward 40 seconds before comparing.
-        var repairElapsed = DateTime.Now - checkedAt;
+        var repairElapsed = elapsedTimer.Elapsed;
         var estimatedServerNow = DateTime.TryParse(login.ServerLocalTime, CultureInfo.InvariantCulture,
             DateTimeStyles.AllowWhiteSpaces, out var originalServerTime)
                 ? originalServerTime.Add(repairElapsed)
