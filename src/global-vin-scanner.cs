@@ -161,6 +161,12 @@ internal static class GlobalVinScannerController
         }
         // With Alt held, WPF reports Key.System and places the real key in SystemKey.
         var key = e.Key == Key.System ? e.SystemKey : e.Key;
+        // Shift alone carries no character; a scanner presses it before uppercase letters, so it
+        // passes through without breaking the sequence.
+        if (key is Key.LeftShift or Key.RightShift)
+        {
+            return false;
+        }
         var isTerminator = key is Key.Enter or Key.Tab;
         char? character = TryMapCharacter(key, out var mapped) ? mapped : null;
         var modifiers = Keyboard.Modifiers
