@@ -115,7 +115,7 @@ public sealed partial class LocalSecureStore
             ?? throw new InvalidOperationException("Offline oil package was not found.");
         if (!MetricOilPackagePolicy.IsOfflineBase(baseLine))
             throw new InvalidOperationException("The selected item is not a base-plus-extra oil package.");
-        var matchingExtras = order.Items.Where(item => item.IsOfflineExtraOil && item.ParentOrderItemId == itemId).ToArray();
+        var matchingExtras = order.Items.Where(item => item.IsOfflineExtraOil && (item.ParentOrderItemId == itemId || MetricOilPackagePolicy.IsOfflineMatch(baseLine, item))).ToArray();
         // Editing refuses to proceed with two or more Extra Oil children, because the reused extra
         // id below relies on there being at most one.
         if (matchingExtras.Length > 1)
@@ -139,7 +139,7 @@ public sealed partial class LocalSecureStore
         // Every extra row for this parent is dropped and the base is re-appended, so the base line
         // moves to the end of the list. A zero extra quantity leaves no extra row at all.
         List<OfflineOrderItemPayload> updatedItems = order.Items
-            .Where(item => item.LocalItemId != itemId && (!item.IsOfflineExtraOil || item.ParentOrderItemId != itemId))
+            .Where(item => item.LocalItemId != itemId && !matchingExtras.Contains(item))
             .Append(updatedBase)
             .ToList();
         if (plan.ExtraQuantity > 0m)

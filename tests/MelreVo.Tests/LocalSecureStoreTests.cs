@@ -115,6 +115,26 @@ public sealed class LocalSecureStoreTests : IDisposable
         Assert.Equal(501, Assert.Single(await store.LoadOpenShadowOrdersAsync(CancellationToken.None)).OriginServerOrderId);
     }
 
+    [Fact]
+    public async Task EditedOilPackageKeepsOneBaseAndOneExtraOilRow()
+    {
+        var store = await OpenAsync();
+        var order = KeyedOrder(localOrderId: -1) with
+        {
+            Items =
+            [
+                new OfflineOrderItemPayload(-1, "Synthetic 5W-30", "oil", 5m, 6m, true, false, "base_plus_extra", "", 5m, 30m, 4m, ProductReference: "OIL-5W30"),
+                new OfflineOrderItemPayload(-2, "Extra Oil · Synthetic 5W-30", "oil_extra", 1m, 4m, true, false, "extra_quart", "", 5m, 30m, 4m, ProductReference: "OIL-5W30")
+            ]
+        };
+        await SeedOrderAsync(order);
+
+        await store.UpdateOfflineMetricOilPackageAsync(-1, -1, 7m, 5m, 30m, 4m, true, "", "", "Synthetic", "5W-30", CancellationToken.None);
+
+        var items = Assert.Single(await store.LoadPendingOfflineOrdersAsync(CancellationToken.None)).Items;
+        Assert.Equal([(-1, 5m), (-2, 2m)], items.Select(item => (item.LocalItemId, item.Quantity)));
+    }
+
     // Outbox: replay order, failures and conflicts
 
     [Fact]
