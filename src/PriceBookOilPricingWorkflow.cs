@@ -263,12 +263,14 @@ public sealed class PriceBookOilPricingRow : ObservableViewModel
     private static string Text(decimal value) => value.ToString("0.00", CultureInfo.CurrentCulture);
 
     /// <summary>
-    /// Current culture first, then invariant, with a leading "$" ignored; 0 to 999,999.99.
+    /// Current culture first, then invariant, with a leading "$" ignored; 0 to 999,999.99. Text
+    /// with a dot but no current-culture decimal separator goes straight to invariant.
     /// </summary>
     private static bool TryPrice(string text, out decimal value)
     {
         var cleaned = (text ?? "").Trim().Replace("$", "", StringComparison.Ordinal);
-        var ok = (decimal.TryParse(cleaned, NumberStyles.Number, CultureInfo.CurrentCulture, out value)
+        var dotIsDecimal = cleaned.Contains('.') && !cleaned.Contains(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator, StringComparison.Ordinal);
+        var ok = ((!dotIsDecimal && decimal.TryParse(cleaned, NumberStyles.Number, CultureInfo.CurrentCulture, out value))
                 || decimal.TryParse(cleaned, NumberStyles.Number, CultureInfo.InvariantCulture, out value))
             && value >= 0m
             && value <= 999_999.99m;
