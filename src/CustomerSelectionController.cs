@@ -44,7 +44,8 @@ internal static class CustomerSelectionController
                     serverCustomerId,
                     reason,
                     fleetAccountId,
-                    fleetAccountClientKey);
+                    fleetAccountClientKey,
+                    updateFleetAccount);
                 if (sameCustomerApplied)
                 {
                     __mainWindow.customerSelectionKeptVehicle = true;
@@ -423,7 +424,8 @@ internal static class CustomerSelectionController
         int? serverCustomerId,
         string reason,
         int? fleetAccountId = null,
-        string fleetAccountClientKey = "")
+        string fleetAccountClientKey = "",
+        bool updateFleetAccount = true)
     {
         if (!await __mainWindow.MaterializeOneScreenDraftOrderAsync(reason))
         {
@@ -466,7 +468,7 @@ internal static class CustomerSelectionController
                     __mainWindow.selectedVehicle?.Id,
                     fleetAccountId: fleetAccountId,
                     fleetAccountClientKey: fleetAccountClientKey,
-                    updateFleetAccount: true);
+                    updateFleetAccount: updateFleetAccount);
                 contextSaved = true;
             });
         }
