@@ -37,6 +37,9 @@ internal static class VehicleFitmentController
             .ToList();
         // No size-compatible variant means no prompt, and the caller gets null.
         if (choices.Count == 0) return null;
+        // An engine prompt already pending keeps its overlay; replacing its source would leave
+        // that workflow waiting forever.
+        if (__mainWindow.requiredEngineChoiceSource is not null) return null;
 
         var chosen = await __mainWindow.ShowRequiredEngineChoiceAsync(vehicle, choices);
         if (chosen is null)
