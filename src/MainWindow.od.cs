@@ -172,7 +172,7 @@ public partial class MainWindow
         {
             FileLogger.Error("One-screen vehicle odometer/context save failed.", ex);
             // Failures from a superseded selection are logged but never overwrite the footer or
-            // end another selection's save.
+            // end another selection's save; they only release this generation's fitment lock.
             if (customerVehicleContextGuard.IsCurrent(customerVehicleGeneration))
             {
                 FooterRight = VehicleSaveFailurePolicy.Describe(
@@ -180,6 +180,7 @@ public partial class MainWindow
                     ex.Message);
                 OneScreenVehicleIdentityController.EndUnconfirmedVehicleSave(this, fitmentLoadingGeneration);
             }
+            else OneScreenVehicleIdentityController.ReleaseVehicleFitmentLoadingLock(this, fitmentLoadingGeneration);
             return false;
         }
         showOneScreenVehicleOverlay = false;
