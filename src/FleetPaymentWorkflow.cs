@@ -436,19 +436,14 @@ public sealed class FleetPaymentWorkflow
     /// <param name="amount">Rounded positive amount.</param>
     public bool TryGetAmount(out decimal amount)
     {
-        // DecimalOnly always stores '.', so in a culture whose decimal separator is ',' the
-        // current-culture parse may fail or read the dot as grouping; the invariant parse then
-        // applies. Zero and negative amounts are rejected.
-        var success = (decimal.TryParse(
-                AmountText,
-                NumberStyles.Number,
-                CultureInfo.CurrentCulture,
-                out amount)
-            || decimal.TryParse(
+        // DecimalOnly always stores '.', so the text is read with the invariant culture; in a
+        // culture whose decimal separator is ',' a current-culture parse would read the dot as
+        // grouping. Zero and negative amounts are rejected.
+        var success = decimal.TryParse(
                 AmountText,
                 NumberStyles.Number,
                 CultureInfo.InvariantCulture,
-                out amount))
+                out amount)
             && amount > 0m;
         // Rounding happens after the positivity check, so 0.004 passes as positive but is returned
         // as 0.00.

@@ -23,4 +23,21 @@ public class FleetCheckoutPolicyTests
 
         Assert.Equal(expectedSearch, FleetCheckoutPolicy.RequiresAccountSearch(methodType, context));
     }
+
+    [Fact]
+    public void AFleetPaymentAmountKeepsItsDecimalPointUnderACommaCulture()
+    {
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            var payment = new FleetPaymentWorkflow { AmountText = "12,50" };
+            Assert.True(payment.TryGetAmount(out var amount));
+            Assert.Equal(12.50m, amount);
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
+    }
 }
