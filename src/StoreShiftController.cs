@@ -194,12 +194,15 @@ internal static partial class StoreShiftController
     internal static async Task SubmitStoreShiftAsync(this MainWindow __mainWindow)
     {
         // The current culture is tried first, with currency symbols allowed, so "$1,250.00"
-        // parses. The invariant culture is tried only if that fails.
-        if (!decimal.TryParse(
+        // parses. The invariant culture is tried only if that fails, or at once for text with a
+        // dot but no current-culture decimal separator, so "1250.00" is not read as grouping.
+        var dotIsDecimal = __mainWindow.StoreShiftAmountText.Contains('.') &&
+            !__mainWindow.StoreShiftAmountText.Contains(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator, StringComparison.Ordinal);
+        if ((dotIsDecimal || !decimal.TryParse(
                 __mainWindow.StoreShiftAmountText,
                 NumberStyles.Currency | NumberStyles.Number,
                 CultureInfo.CurrentCulture,
-                out var amount) &&
+                out var amount)) &&
             !decimal.TryParse(
                 __mainWindow.StoreShiftAmountText,
                 NumberStyles.Number,
@@ -354,11 +357,13 @@ internal static partial class StoreShiftController
 
         // Same parsing and range as SubmitStoreShiftAsync, applied to the Close Shift amount
         // field.
-        if (!decimal.TryParse(
+        var closingDotIsDecimal = __mainWindow.StoreShiftAmountText.Contains('.') &&
+            !__mainWindow.StoreShiftAmountText.Contains(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator, StringComparison.Ordinal);
+        if ((closingDotIsDecimal || !decimal.TryParse(
                 __mainWindow.StoreShiftAmountText,
                 NumberStyles.Currency | NumberStyles.Number,
                 CultureInfo.CurrentCulture,
-                out var closingCash) &&
+                out var closingCash)) &&
             !decimal.TryParse(
                 __mainWindow.StoreShiftAmountText,
                 NumberStyles.Number,
