@@ -79,7 +79,7 @@ public static class OptionalPaymentMethodPolicy
     /// </summary>
     public static bool IsGiftCard(PaymentMethodSummary method)
         => string.Equals(method.Name.Trim(), GiftCardName, StringComparison.OrdinalIgnoreCase) ||
-           string.Equals(method.MethodType.Trim(), "gift", StringComparison.OrdinalIgnoreCase);
+           string.Equals(method.MethodType?.Trim(), "gift", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
     /// A specific type decides on its own. Only a blank type or "other" falls back to name
