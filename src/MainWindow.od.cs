@@ -60,6 +60,7 @@ public partial class MainWindow
                 if (created == null)
                 {
                     if (ReferenceEquals(selectedVehicle, selectedVehicleSnapshot)) OneScreenVehicleIdentityController.EndUnconfirmedVehicleSave(this, fitmentLoadingGeneration);
+                    else OneScreenVehicleIdentityController.ReleaseVehicleFitmentLoadingLock(this, fitmentLoadingGeneration);
                     return false;
                 }
                 // When the created record has the requested plate but a blank state, the
@@ -121,6 +122,7 @@ public partial class MainWindow
             if (!await StartNewOrderController.MaterializeOneScreenDraftOrderAsync(this, "vehicle selected", currentOdometer).ConfigureAwait(true))
             {
                 if (customerVehicleContextGuard.IsCurrent(customerVehicleGeneration)) OneScreenVehicleIdentityController.EndUnconfirmedVehicleSave(this, fitmentLoadingGeneration);
+                else OneScreenVehicleIdentityController.ReleaseVehicleFitmentLoadingLock(this, fitmentLoadingGeneration);
                 return false;
             }
             // Read after materialization, because the draft's id can be replaced by the real
@@ -170,7 +172,7 @@ public partial class MainWindow
         {
             FileLogger.Error("One-screen vehicle odometer/context save failed.", ex);
             // Failures from a superseded selection are logged but never overwrite the footer or
-            // end another selection's save.
+            // end another selection's save; they only release this generation's fitment lock.
             if (customerVehicleContextGuard.IsCurrent(customerVehicleGeneration))
             {
                 FooterRight = VehicleSaveFailurePolicy.Describe(
@@ -178,6 +180,7 @@ public partial class MainWindow
                     ex.Message);
                 OneScreenVehicleIdentityController.EndUnconfirmedVehicleSave(this, fitmentLoadingGeneration);
             }
+            else OneScreenVehicleIdentityController.ReleaseVehicleFitmentLoadingLock(this, fitmentLoadingGeneration);
             return false;
         }
         showOneScreenVehicleOverlay = false;

@@ -115,6 +115,26 @@ public sealed class LocalSecureStoreTests : IDisposable
         Assert.Equal(501, Assert.Single(await store.LoadOpenShadowOrdersAsync(CancellationToken.None)).OriginServerOrderId);
     }
 
+    [Fact]
+    public async Task EditedOilPackageKeepsOneBaseAndOneExtraOilRow()
+    {
+        var store = await OpenAsync();
+        var order = KeyedOrder(localOrderId: -1) with
+        {
+            Items =
+            [
+                new OfflineOrderItemPayload(-1, "Synthetic 5W-30", "oil", 5m, 6m, true, false, "base_plus_extra", "", 5m, 30m, 4m, ProductReference: "OIL-5W30"),
+                new OfflineOrderItemPayload(-2, "Extra Oil · Synthetic 5W-30", "oil_extra", 1m, 4m, true, false, "extra_quart", "", 5m, 30m, 4m, ProductReference: "OIL-5W30")
+            ]
+        };
+        await SeedOrderAsync(order);
+
+        await store.UpdateOfflineMetricOilPackageAsync(-1, -1, 7m, 5m, 30m, 4m, true, "", "", "Synthetic", "5W-30", CancellationToken.None);
+
+        var items = Assert.Single(await store.LoadPendingOfflineOrdersAsync(CancellationToken.None)).Items;
+        Assert.Equal([(-1, 5m), (-2, 2m)], items.Select(item => (item.LocalItemId, item.Quantity)));
+    }
+
     // Outbox: replay order, failures and conflicts
 
     [Fact]
@@ -182,6 +202,28 @@ public sealed class LocalSecureStoreTests : IDisposable
         Assert.Empty(await store.LoadEodAdjustmentsAsync(Scope, CancellationToken.None));
     }
 
+    [Fact]
+    public void ClosedCopyWithNoPaymentMethodIsDrawerCashAndItsOpenCopyIsNoLongerOpen()
+    {
+        var open = KeyedOrder(localOrderId: -1);
+        var closed = open with { Status = "closed", UpdatedUtc = open.UpdatedUtc.AddSeconds(1), ClosedAtUtc = open.UpdatedUtc };
+
+        var summary = OfflineReportSummaryReconciler.Reconcile(null, [open, closed], open.UpdatedUtc, businessTimeZone: TimeZoneInfo.Utc);
+
+        Assert.Equal((20.14m, 20.14m, 0), (summary.DrawerCash, summary.ExpectedCashAtClose, summary.OpenOrders));
+    }
+
+    [Fact]
+    public void RecallCollectionWhosePaymentHasNoTypeStillBuildsTheEndOfDayReport()
+    {
+        var now = DateTimeOffset.UtcNow;
+        var collected = new LocalEodAdjustment("recall_collect", 7, 9, 12.5m, 0m, 0m, [new AdjustmentAllocation("Cash", null!, 12.5m)], "", now, "recall-41", "", "41", 5);
+
+        var summary = LocalEodReportPolicy.Build([], now, [collected], businessTimeZone: TimeZoneInfo.Utc);
+
+        Assert.Equal(12.5m, Assert.Single(summary.PaymentMethods!).Total);
+    }
+
     // Offline manager PIN verifiers
 
     [Theory]
@@ -247,6 +289,30 @@ public sealed class LocalSecureStoreTests : IDisposable
         Assert.Null(await store.TryGetSavedLoginCredentialsAsync("https://other.example.test", CancellationToken.None));
         Assert.Equal("Tech One", (await store.TryLoginOfflineAsync("tech1", "pw-123", CancellationToken.None))?.DisplayName);
         Assert.Null(await store.TryLoginOfflineAsync("tech1", "pw-124", CancellationToken.None));
+    }
+
+    // Data gate: a queued wait cancelled while it registers or while the lease is handed off
+
+    [Fact]
+    public async Task CancelledGateWaiterResumesOnceAndReleaseDoesNotHang()
+    {
+        var gate = new LocalDataExecutionGate();
+        var resumed = new SemaphoreSlim(0);
+        for (var i = 0; i < 100; i++)
+        {
+            await gate.WaitAsync(CancellationToken.None);
+            using var cancel = new CancellationTokenSource();
+            var waiter = gate.WaitAsync(cancel.Token).GetAwaiter();
+            var canceller = new Thread(cancel.Cancel);
+            canceller.Start();
+            waiter.UnsafeOnCompleted(() => resumed.Release());
+            await Task.Run(gate.Release).WaitAsync(TimeSpan.FromSeconds(5));
+            canceller.Join();
+            await resumed.WaitAsync();
+            try { waiter.GetResult(); gate.Release(); } catch (OperationCanceledException) { }
+        }
+        await Task.Delay(200);
+        Assert.Equal(0, resumed.CurrentCount);
     }
 
     private static OfflineOrderShadowRequest ShadowRequest(int serverOrderId) => new(
