@@ -88,7 +88,7 @@ LEFT JOIN outbox_write_revisions revisions ON revisions.outbox_id = commands.id
                 {
                     try
                     {
-                        var command2 = new LocalOutboxCommand(
+                        var outboxCommand = new LocalOutboxCommand(
                             reader.GetInt64(0),
                             reader.GetString(1),
                             reader.GetString(2),
@@ -103,9 +103,9 @@ LEFT JOIN outbox_write_revisions revisions ON revisions.outbox_id = commands.id
                         // revision is null when no outbox_write_revisions row exists, because of
                         // the LEFT JOIN.
                         long? revision = reader.IsDBNull(11) ? null : reader.GetInt64(11);
-                        if (ShadowCommandEquivalencePolicy.IsCaptured(submitted, command2, revision))
+                        if (ShadowCommandEquivalencePolicy.IsCaptured(submitted, outboxCommand, revision))
                         {
-                            reconciled.Add((command2.Id, command2.IdempotencyKey));
+                            reconciled.Add((outboxCommand.Id, outboxCommand.IdempotencyKey));
                         }
                     }
                     catch (Exception exception) when (exception is CryptographicException or FormatException) { }
