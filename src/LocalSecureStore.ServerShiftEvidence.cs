@@ -81,7 +81,7 @@ public sealed partial class LocalSecureStore
       var status = server with { IsLocalJournal = true };
       // An existing entry keeps its key, actors and opening time, and its revision goes up by one.
       // A new entry starts at revision 1.
-      var entry2 = new LocalStoreShiftEntry(localKey, status, existing?.OpenActorId ?? 0,
+      var journalEntry = new LocalStoreShiftEntry(localKey, status, existing?.OpenActorId ?? 0,
         existing?.CloseActorId, server.ShiftId, existing?.OpenedUtc ?? serverOpenedUtc,
         server.IsClosed ? serverClosedUtc : null, existing is null ? 1 : existing.Revision + 1);
       await using var write = connection.CreateCommand();
@@ -97,11 +97,11 @@ public sealed partial class LocalSecureStore
         write.Parameters.AddWithValue("$id", matches[0].Id);
       }
       write.Parameters.AddWithValue("$scope", scopeHash);
-      write.Parameters.AddWithValue("$key", entry2.LocalKey);
-      write.Parameters.AddWithValue("$json", Protect(JsonSerializer.Serialize(entry2)));
+      write.Parameters.AddWithValue("$key", journalEntry.LocalKey);
+      write.Parameters.AddWithValue("$json", Protect(JsonSerializer.Serialize(journalEntry)));
       write.Parameters.AddWithValue("$state", server.IsClosed ? "closed" : "open");
       write.Parameters.AddWithValue("$now", UtcNow());
-      write.Parameters.AddWithValue("$revision", entry2.Revision);
+      write.Parameters.AddWithValue("$revision", journalEntry.Revision);
       await write.ExecuteNonQueryAsync(cancellationToken);
       await transaction.CommitAsync(cancellationToken);
     }
