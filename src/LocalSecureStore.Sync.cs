@@ -191,8 +191,7 @@ public sealed partial class LocalSecureStore
         try
         {
             await using var connection = OpenConnection();
-            var commands = await ReadOutboxCommandsAsync(connection, limit, cancellationToken);
-            return commands;
+            return await ReadOutboxCommandsAsync(connection, limit, cancellationToken);
         }
         finally
         {
