@@ -24,10 +24,10 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 {
     #region Shared Presentation State
     /// <summary>
-    /// Each partial cast of this window to MainWindow goes through here, so the window is assumed
-    /// to always be a MainWindow.
+    /// Each partial hands this window on as a MainWindow through here, for example to the
+    /// controllers.
     /// </summary>
-    internal MainWindow Host => (MainWindow)this;
+    internal MainWindow Host => this;
     internal RewardStatus? currentRewardStatus => RewardsScreen.Status;
     internal RewardStatus? pendingRewardStatement => RewardsScreen.PendingStatement;
     internal bool showRewardOverlay => RewardsScreen.OverlayVisibility == Visibility.Visible;
@@ -68,13 +68,13 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     /// Change detection and notification go through ResponsiveHelpersController; it returns whether
     /// the value changed, and callers use that to raise dependent properties.
     /// </summary>
-    internal bool Set<T>(ref T field, T value, [CallerMemberName] string? propertyName = null) => ResponsiveHelpersController.Set((MainWindow)this, ref field, value, propertyName);
+    internal bool Set<T>(ref T field, T value, [CallerMemberName] string? propertyName = null) => ResponsiveHelpersController.Set(this, ref field, value, propertyName);
     #pragma warning disable CS0108
     /// <summary>
     /// Hides an inherited member of the same name; the warning is suppressed on purpose so bindings
     /// go through the controller.
     /// </summary>
-    internal void OnPropertyChanged([CallerMemberName] string? propertyName = null) => ResponsiveHelpersController.OnPropertyChanged((MainWindow)this, propertyName);
+    internal void OnPropertyChanged([CallerMemberName] string? propertyName = null) => ResponsiveHelpersController.OnPropertyChanged(this, propertyName);
     #pragma warning restore CS0108
     /// <summary>
     /// Raises the event directly; nothing is raised when there are no subscribers.
