@@ -572,11 +572,11 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     /// <summary>
     /// Minutes to wait for a terminal payment response.
     /// </summary>
-    internal int terminalPaymentTimeoutMinutes = 3;
+    internal int terminalPaymentTimeoutMinutes = TerminalPaymentTimeoutPolicy.DefaultMinutes;
     /// <summary>
     /// Processing timeout in minutes; it starts equal to the payment timeout.
     /// </summary>
-    internal int terminalProcessingTimeoutMinutes = 3;
+    internal int terminalProcessingTimeoutMinutes = TerminalPaymentTimeoutPolicy.DefaultMinutes;
     internal string terminalProcessingRequestKey = "";
     private string cashDrawerReasonText = "";
     /// <summary>
