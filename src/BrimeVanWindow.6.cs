@@ -299,21 +299,21 @@ public partial class MainWindow
         get
         {
             // The fleet account is appended only when one is set, giving text like "Fleet - Acme".
-            var base2 = string.IsNullOrWhiteSpace(paymentFleetAccount) ? paymentMethod : paymentMethod + " - " + paymentFleetAccount;
+            var text = string.IsNullOrWhiteSpace(paymentFleetAccount) ? paymentMethod : paymentMethod + " - " + paymentFleetAccount;
             if (selectedPaymentTerminalId.HasValue)
             {
                 var terminal = storeValorTerminals.FirstOrDefault(row => row.Id == selectedPaymentTerminalId.Value);
-                if (terminal != null) base2 += $" / {terminal.Name} ({terminal.Status})";
+                if (terminal != null) text += $" / {terminal.Name} ({terminal.Status})";
             }
             else if (selectedPaymentOfflineProcessing)
             {
-                base2 += " / Offline card processing";
+                text += " / Offline card processing";
             }
             else if (PaymentEntryController.IsCardPaymentSelected(Host) && manualCardBrandWorkflow.HasSelection)
             {
-                base2 += " / " + manualCardBrandWorkflow.SelectedBrand;
+                text += " / " + manualCardBrandWorkflow.SelectedBrand;
             }
-            return base2;
+            return text;
         }
     }
     public string InvoiceEditTitle => editingInvoiceLine?.DisplayName ?? "Invoice item";
