@@ -1,8 +1,0 @@
-using System.ComponentModel;
-using System.Windows;
-
-namespace MelreVo;
-
-public partial class MainWindow : Window, INotifyPropertyChanged
-{
-}
