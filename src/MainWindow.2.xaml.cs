@@ -119,55 +119,55 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     /// Replacing api is therefore seen by every controller on its next call.
     /// </summary>
     ITechApiClient
-        GetApiForController1()
+        GetApiForFinancialCoordinator()
     {
         return api;
     }
 
     ITechApiClient
-        GetApiForController2()
+        GetApiForCustomerVehicleCoordinator()
     {
         return api;
     }
 
     ITechApiClient
-        GetApiForController3()
+        GetApiForNativeSyncCoordinator()
     {
         return api;
     }
 
     ITechApiClient
-        GetApiForController4()
+        GetApiForStoreShiftCoordinator()
     {
         return api;
     }
 
     ITechApiClient
-        GetApiForController5()
+        GetApiForLoginAttemptCoordinator()
     {
         return api;
     }
 
     ITechApiClient
-        GetApiForController6()
+        GetApiForPaymentSetupCoordinator()
     {
         return api;
     }
 
     ITechApiClient
-        GetApiForController7()
+        GetApiForVehicleInvoiceCleanupCoordinator()
     {
         return api;
     }
 
     ITechApiClient
-        GetApiForController8()
+        GetApiForCacheMaintenanceCoordinator()
     {
         return api;
     }
 
     ITechApiClient
-        GetApiForController9()
+        GetApiForReleaseInformation()
     {
         return api;
     }
@@ -245,13 +245,13 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     }
 
     ITechApiClient
-        GetApiForWorkflowA()
+        GetApiForUiActionTelemetry()
     {
         return api;
     }
 
     string
-        GetCurrentScreenForWorkflowA()
+        GetCurrentScreenForUiActionTelemetry()
     {
         return currentScreen;
     }

@@ -30,15 +30,15 @@ public partial class MainWindow
 
         telemetryMonitor = new WpfTelemetryMonitor(GetApiForSupport, GetCurrentScreenForSupport);
         this.ConfigureBackendClients();
-        uiActionTelemetryCoordinator = new UiActionTelemetryCoordinator(GetApiForWorkflowA, GetCurrentScreenForWorkflowA, this.RecordUserActivity);
-        financialCoordinator = new OrderFinancialCoordinator(GetApiForController1, lifetime.Token);
-        customerVehicleCoordinator = new CustomerVehiclePersistenceCoordinator(GetApiForController2, lifetime.Token);
-        nativeSyncCoordinator = new NativeSyncCoordinator(GetApiForController3, lifetime.Token);
-        storeShiftCoordinator = new StoreShiftExecutionCoordinator(GetApiForController4, lifetime.Token);
-        loginAttemptCoordinator = new LoginAttemptCoordinator(GetApiForController5, lifetime.Token);
-        paymentSetupCoordinator = new PaymentSetupCoordinator(GetApiForController6, lifetime.Token);
-        vehicleInvoiceCleanupCoordinator = new VehicleInvoiceCleanupCoordinator(GetApiForController7, lifetime.Token);
-        cacheMaintenanceCoordinator = new NativeCacheMaintenanceCoordinator(GetApiForController8, lifetime.Token);
+        uiActionTelemetryCoordinator = new UiActionTelemetryCoordinator(GetApiForUiActionTelemetry, GetCurrentScreenForUiActionTelemetry, this.RecordUserActivity);
+        financialCoordinator = new OrderFinancialCoordinator(GetApiForFinancialCoordinator, lifetime.Token);
+        customerVehicleCoordinator = new CustomerVehiclePersistenceCoordinator(GetApiForCustomerVehicleCoordinator, lifetime.Token);
+        nativeSyncCoordinator = new NativeSyncCoordinator(GetApiForNativeSyncCoordinator, lifetime.Token);
+        storeShiftCoordinator = new StoreShiftExecutionCoordinator(GetApiForStoreShiftCoordinator, lifetime.Token);
+        loginAttemptCoordinator = new LoginAttemptCoordinator(GetApiForLoginAttemptCoordinator, lifetime.Token);
+        paymentSetupCoordinator = new PaymentSetupCoordinator(GetApiForPaymentSetupCoordinator, lifetime.Token);
+        vehicleInvoiceCleanupCoordinator = new VehicleInvoiceCleanupCoordinator(GetApiForVehicleInvoiceCleanupCoordinator, lifetime.Token);
+        cacheMaintenanceCoordinator = new NativeCacheMaintenanceCoordinator(GetApiForCacheMaintenanceCoordinator, lifetime.Token);
         terminalPaymentCoordinator = new TerminalPaymentCoordinator(financialCoordinator, lifetime.Token);
         updateCoordinator = new NativeUpdateCoordinator(
             GetUpdateServiceForStartup,
@@ -56,7 +56,7 @@ public partial class MainWindow
             GetAppVersionTextForStartup,
             () => Application.Current.Shutdown());
         ReleaseInformationScreen = new ReleaseInformationWorkflow(
-            GetApiForController9,
+            GetApiForReleaseInformation,
             BootstrapController.DeploymentPreviewPrefix,
             BuildReleaseSupportContext,
             GetDeviceIdForSupportAsync,
