@@ -29,7 +29,7 @@ internal static class KeyboardRoutingController
             "AutoData vehicle",
             "AutoData vehicle selection",
             () => AutoDataCustomerBayController.SelectAutoDataPreviewVehicle(window, window.AutoDataPreviewVehicleSelection),
-            restoreGuicode: false);
+            restoreFooter: false);
     }
 
     /// <summary>
@@ -47,6 +47,6 @@ internal static class KeyboardRoutingController
             "AutoData customer",
             "AutoData customer selection",
             () => AutoDataCustomerBayController.SelectAutoDataPreviewCustomer(window, window.AutoDataPreviewCustomerSelection),
-            restoreGuicode: false);
+            restoreFooter: false);
     }
 }

@@ -487,14 +487,14 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Runs one tracked setup step. restoreGuicode puts back the footer message shown before the
+    /// Runs one tracked setup step. restoreFooter puts back the footer message shown before the
     /// step.
     /// </summary>
-    internal Task RunSetupStepAsync(string step, string detail, Action work, bool restoreGuicode = true)
+    internal Task RunSetupStepAsync(string step, string detail, Action work, bool restoreFooter = true)
     {
         var footer = FooterRight;
         TrackUiAction(ChildTelemetryAction(step, detail), work);
-        if (restoreGuicode)
+        if (restoreFooter)
         {
             FooterRight = footer;
         }
