@@ -416,8 +416,7 @@ namespace MelreVo
         {
             var timeZone = MainWindow.ResolveStoreTimeZone(__mainWindow.currentLocationTimezone);
             // Store time comes from the location's time zone, not the machine's clock zone.
-            var localNow = TimeZoneInfo.ConvertTime(DateTimeOffset.UtcNow, timeZone).DateTime;
-            return localNow;
+            return TimeZoneInfo.ConvertTime(DateTimeOffset.UtcNow, timeZone).DateTime;
         }
         internal static void SetAutoDataPreviewAdjustmentMode(this MainWindow __mainWindow, bool discount, object parameter)
         {
@@ -1014,8 +1013,7 @@ namespace MelreVo
 
             // The normalized viscosity is removed from the inside text, and whatever remains is
             // taken as the oil type.
-            string remainder = inside.Replace(viscosity, "", StringComparison.OrdinalIgnoreCase).Trim();
-            return remainder;
+            return inside.Replace(viscosity, "", StringComparison.OrdinalIgnoreCase).Trim();
         }
 
         internal static string AutoDataPreviewLiveViscosity(AutoDataPreviewInvoiceLine line)

@@ -166,14 +166,13 @@ namespace MelreVo;
 		/// </summary>
 		public static HttpClient CreateTerminalStatusClient()
 		{
-			HttpClient client = new(new SocketsHttpHandler
+			return new HttpClient(new SocketsHttpHandler
 			{
 				ConnectTimeout = TimeSpan.FromSeconds(3),
 				PooledConnectionIdleTimeout = TimeSpan.FromSeconds(30),
 				PooledConnectionLifetime = TimeSpan.FromMinutes(5),
 				MaxConnectionsPerServer = 4
 			}, disposeHandler: true) { Timeout = TimeSpan.FromSeconds(25) };
-			return client;
 		}
 		public RotatingHttpClientPool(Func<HttpClient> factory) { this.factory = factory ?? throw new ArgumentNullException(nameof(factory)); current = new Entry(factory(), nextGeneration); }
 		/// <summary>

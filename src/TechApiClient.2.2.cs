@@ -6,8 +6,7 @@ public sealed partial class TechApiClient : ITechApiClient
 {
     public async Task<OrderCreateResult> CreateOrderAsync(CustomerSummary customer, FleetAccountSummary? fleetAccount, int? odometer, CancellationToken cancellationToken)
     {
-        var result = await PostAsync<OrderCreateResult>("create_order", BuildCreateOrderRequest(customer, fleetAccount, odometer), cancellationToken);
-        return result;
+        return await PostAsync<OrderCreateResult>("create_order", BuildCreateOrderRequest(customer, fleetAccount, odometer), cancellationToken);
     }
 
     public async Task<VehicleSummary?> GetVehicleByIdAsync(int vehicleId, CancellationToken cancellationToken)

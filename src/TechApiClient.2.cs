@@ -19,11 +19,8 @@ public sealed partial class TechApiClient : ITechApiClient
     private async Task<StickerOilMappingSettings> LoadStickerOilMappingAsync(CancellationToken cancellationToken) =>
         LocalStickerOilMappingNormalizer.Normalize(await FetchPayloadAsync<StickerOilMappingSettings>(TechActionRegistry.StickerOilMapping, cancellationToken));
 
-    private async Task<StoreWorkflowSettings> LoadStoreWorkflowSettingsAsync(CancellationToken cancellationToken)
-    {
-        var settings = await FetchPayloadAsync<StoreWorkflowSettings>(TechActionRegistry.StoreWorkflowSettings, cancellationToken);
-        return settings;
-    }
+    private async Task<StoreWorkflowSettings> LoadStoreWorkflowSettingsAsync(CancellationToken cancellationToken) =>
+        await FetchPayloadAsync<StoreWorkflowSettings>(TechActionRegistry.StoreWorkflowSettings, cancellationToken);
 
     private async Task<ShiftSummary> LoadShiftSummaryAsync(string action, CancellationToken cancellationToken)
     {
@@ -128,7 +125,7 @@ public sealed partial class TechApiClient : ITechApiClient
         var reportTime = DateTimeOffset.Now;
         var shiftHistory = await localStore.LoadLocalStoreShiftHistoryAsync(scope, cancellationToken);
         var paymentEvidence = await localStore.LoadTerminalPaymentEvidenceAsync(scope, cancellationToken);
-        var summary = LocalEodReportPolicy.Build(
+        return LocalEodReportPolicy.Build(
             orders,
             reportTime,
             adjustments,
@@ -139,6 +136,5 @@ public sealed partial class TechApiClient : ITechApiClient
         {
             LocalHistoricalCashEvidenceCount = await localStore.CountRecoverableHistoricalCashSalesAsync(scope, cancellationToken)
         };
-        return summary;
     }
 }

@@ -303,7 +303,7 @@ public sealed class VehicleHistoryReportWindow : Window
     /// </summary>
     private static Button Button(string content, Brush background, Brush foreground)
     {
-        var button = new Button
+        return new Button
         {
             Content = content,
             MinWidth = 150,
@@ -319,7 +319,6 @@ public sealed class VehicleHistoryReportWindow : Window
             FocusVisualStyle = null,
             Template = RoundedButtonTemplate(radius: 17),
         };
-        return button;
     }
 
     // WPF's stock Button chrome is visually rigid. Provide a small template
