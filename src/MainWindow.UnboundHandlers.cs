@@ -1,11 +1,11 @@
-// Handlers moved here from MainWindow.2.xaml.cs and MainWindow.cs. No command, event or caller reaches them,
+// Handlers moved here from MainWindow.CommandExecutors.cs and MainWindow.cs. No command, event or caller reaches them,
 // and they call screens and members that exist nowhere in this program, so this file stays out of the
 // build (README, "Left out of the build").
 namespace MelreVo;
 
 public partial class MainWindow
 {
-    // From MainWindow.2.xaml.cs
+    // From MainWindow.CommandExecutors.cs
     private async void
         ExecuteManualSync(
             object?
