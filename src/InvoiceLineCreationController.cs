@@ -1281,11 +1281,11 @@ namespace MelreVo
                 return;
             }
 
-            string detail2 = __mainWindow.pricePromptIsOil
+            string pricingDetail = __mainWindow.pricePromptIsOil
                 ? $"{qty:0.##} qt x {unitPrice:C}/qt"
                 : $"{qty:0.##} x {unitPrice:C}";
             __mainWindow.ResolvePricePrompt(new PricePromptResult(
-                qty, unitPrice, __mainWindow.PricePromptTaxable, __mainWindow.pricePromptIsOil ? "straight" : "unit", detail2,
+                qty, unitPrice, __mainWindow.PricePromptTaxable, __mainWindow.pricePromptIsOil ? "straight" : "unit", pricingDetail,
                 Active: __mainWindow.PricePromptActive,
                 StockQuantity: stockQuantityToSave,
                 PriceLocked: __mainWindow.PricePromptPriceLocked));
@@ -1336,15 +1336,15 @@ namespace MelreVo
             }
 
             // With no valid quantity the preview assumes one unit, so a total still shows.
-            decimal q2 = TryReadPositiveDecimal(__mainWindow.PricePromptQtyText, out decimal parsedQ) ? parsedQ : decimal.One;
-            decimal total2 = q2 * unitPrice;
+            decimal previewQuantity = TryReadPositiveDecimal(__mainWindow.PricePromptQtyText, out decimal parsedQ) ? parsedQ : decimal.One;
+            decimal previewTotal = previewQuantity * unitPrice;
             return __mainWindow.pricePromptIsOil
-                ? $"Straight pricing: {q2:0.##} qt x {unitPrice:C} per qt = {total2:C} total."
+                ? $"Straight pricing: {previewQuantity:0.##} qt x {unitPrice:C} per qt = {previewTotal:C} total."
                 : __mainWindow.pricePromptIsOilFilter && unitPrice == 0m
                     ? "Oil filter upgrade pricing: included with the oil service; no surcharge."
                 : unitPrice == 0m
                     ? "Unit pricing: configured as free ($0.00)."
-                    : $"Unit pricing: {q2:0.##} x {unitPrice:C} = {total2:C} total.";
+                    : $"Unit pricing: {previewQuantity:0.##} x {unitPrice:C} = {previewTotal:C} total.";
         }
 
         internal static void RefreshPricePromptCalculatedFields(this MainWindow __mainWindow)

@@ -1123,13 +1123,13 @@ internal static class PrintingController
         items.Columns.Add(new TableColumn { Width = new GridLength(1.3, GridUnitType.Star) });
         var itemGroup = new TableRowGroup();
         items.RowGroups.Add(itemGroup);
-        var header2 = new TableRow { Background = ink };
-        header2.Cells.Add(ReceiptDocumentElements.NewFullPageTableCell("Description", FontWeights.Bold, Brushes.White, TextAlignment.Left, new Thickness(8, 5, 6, 5), null, 9));
-        header2.Cells.Add(ReceiptDocumentElements.NewFullPageTableCell("Qty", FontWeights.Bold, Brushes.White, TextAlignment.Right, new Thickness(6, 5, 6, 5), null, 9));
-        header2.Cells.Add(ReceiptDocumentElements.NewFullPageTableCell("Unit", FontWeights.Bold, Brushes.White, TextAlignment.Right, new Thickness(6, 5, 6, 5), null, 9));
-        header2.Cells.Add(ReceiptDocumentElements.NewFullPageTableCell("Tax", FontWeights.Bold, Brushes.White, TextAlignment.Center, new Thickness(6, 5, 6, 5), null, 9));
-        header2.Cells.Add(ReceiptDocumentElements.NewFullPageTableCell("Amount", FontWeights.Bold, Brushes.White, TextAlignment.Right, new Thickness(6, 5, 8, 5), null, 9));
-        itemGroup.Rows.Add(header2);
+        var itemsHeader = new TableRow { Background = ink };
+        itemsHeader.Cells.Add(ReceiptDocumentElements.NewFullPageTableCell("Description", FontWeights.Bold, Brushes.White, TextAlignment.Left, new Thickness(8, 5, 6, 5), null, 9));
+        itemsHeader.Cells.Add(ReceiptDocumentElements.NewFullPageTableCell("Qty", FontWeights.Bold, Brushes.White, TextAlignment.Right, new Thickness(6, 5, 6, 5), null, 9));
+        itemsHeader.Cells.Add(ReceiptDocumentElements.NewFullPageTableCell("Unit", FontWeights.Bold, Brushes.White, TextAlignment.Right, new Thickness(6, 5, 6, 5), null, 9));
+        itemsHeader.Cells.Add(ReceiptDocumentElements.NewFullPageTableCell("Tax", FontWeights.Bold, Brushes.White, TextAlignment.Center, new Thickness(6, 5, 6, 5), null, 9));
+        itemsHeader.Cells.Add(ReceiptDocumentElements.NewFullPageTableCell("Amount", FontWeights.Bold, Brushes.White, TextAlignment.Right, new Thickness(6, 5, 8, 5), null, 9));
+        itemGroup.Rows.Add(itemsHeader);
 
         // An empty order still prints one spanning placeholder row so the table is never just a
         // header.
