@@ -48,66 +48,66 @@ internal static partial class PriceBookController
                 .ConfigureAwait(true);
             // Volatile shop fees are all service workflows, not stocked-product lists. They are
             // displayed as one Service Fees tab to avoid exposing identical parallel tabs.
-            var volatilecards = new List<ActionCard>();
+            var rootCards = new List<ActionCard>();
             // Both fee categories go into this list whatever their order, so the aggregate card
             // can take its Enabled and Hidden flags from either of them.
-            var volatilecategories = categories.Where(item => !item.IsLayoutSpacer && NormalizeCategory(item.Id) is "shop_service_fee" or "skid_plate_removal").ToList();
+            var volatileCategories = categories.Where(item => !item.IsLayoutSpacer && NormalizeCategory(item.Id) is "shop_service_fee" or "skid_plate_removal").ToList();
             // Prefers shop_service_fee as the source of the aggregate card's icon and accent. If
             // only skid_plate_removal comes back, that one is used instead.
-            var primaryservice = volatilecategories.FirstOrDefault(item => string.Equals(NormalizeCategory(item.Id), "shop_service_fee", StringComparison.OrdinalIgnoreCase))
-                ?? volatilecategories.FirstOrDefault();
-            var volatilegroupadded = false;
+            var primaryService = volatileCategories.FirstOrDefault(item => string.Equals(NormalizeCategory(item.Id), "shop_service_fee", StringComparison.OrdinalIgnoreCase))
+                ?? volatileCategories.FirstOrDefault();
+            var volatileGroupAdded = false;
             foreach (var category in categories)
             {
                 // Layout spacers and the "next" entry are not price book sections, so they never
                 // get a card.
                 if (category.IsLayoutSpacer || string.Equals(category.Id, "next", StringComparison.OrdinalIgnoreCase)) continue;
-                var customcategory = category.CustomServiceCategory;
-                var volatilecharge = NormalizeCategory(category.Id) is "shop_service_fee" or "skid_plate_removal";
-                if (volatilecharge)
+                var customCategory = category.CustomServiceCategory;
+                var volatileCharge = NormalizeCategory(category.Id) is "shop_service_fee" or "skid_plate_removal";
+                if (volatileCharge)
                 {
                     // Only the first fee category met in the loop adds the aggregate card, and the
                     // card sits at that position. Every later fee category is skipped.
-                    if (!volatilegroupadded && primaryservice is not null)
+                    if (!volatileGroupAdded && primaryService is not null)
                     {
-                        volatilegroupadded = true;
-                        volatilecards.Add(new ActionCard { Id = "price-book-built-in", Title = "Service Fees",
+                        volatileGroupAdded = true;
+                        rootCards.Add(new ActionCard { Id = "price-book-built-in", Title = "Service Fees",
                             DefaultTitle = "Service Fees",
                             Subtitle = "Edit shop fee, skid plate removal, customer-provided oil, and customer-provided filter charges.",
-                            Meta = "CATALOG", Icon = primaryservice.Icon, IconGeometry = primaryservice.IconGeometry, IconFontFamily = primaryservice.IconFontFamily, Accent = primaryservice.Accent,
-                            Enabled = volatilecategories.Any(item => item.Enabled),
+                            Meta = "CATALOG", Icon = primaryService.Icon, IconGeometry = primaryService.IconGeometry, IconFontFamily = primaryService.IconFontFamily, Accent = primaryService.Accent,
+                            Enabled = volatileCategories.Any(item => item.Enabled),
                             IsPriceBookAggregate = true,
-                            HiddenFromPriceBookSetup = volatilecategories.Any(item => item.HiddenFromPriceBookSetup),
+                            HiddenFromPriceBookSetup = volatileCategories.Any(item => item.HiddenFromPriceBookSetup),
                             PriceBookVisibilityKey = "service_fees",
-                            Payload = primaryservice });
+                            Payload = primaryService });
                     }
                 }
                 else
                 {
                     // engine_oil is already in PricedCatalogCategories, so the second test only
                     // repeats it.
-                    var catalogcategory = PricedCatalogCategories.Contains(NormalizeCategory(category.Id))
+                    var catalogCategory = PricedCatalogCategories.Contains(NormalizeCategory(category.Id))
                         || string.Equals(NormalizeCategory(category.Id), "engine_oil", StringComparison.OrdinalIgnoreCase);
-                    volatilecards.Add(new ActionCard { Id = customcategory ? "price-book-custom-root" : "price-book-built-in",
+                    rootCards.Add(new ActionCard { Id = customCategory ? "price-book-custom-root" : "price-book-built-in",
                         Title = category.Title,
                         DefaultTitle = category.DefaultTitle,
-                        Subtitle = customcategory
+                        Subtitle = customCategory
                             ? category.DirectCustomItem
                                 ? $"Custom store item · {category.DirectItemPrice:C}"
                                 : "Custom category · Open to manage subcategories and items."
-                            : catalogcategory
+                            : catalogCategory
                                 ? NormalizeCategory(category.Id) is "shop_service_fee" or "skid_plate_removal"
                                     ? "Edit shop, skid plate, own-oil, and own-filter charges together."
                                     : NormalizeCategory(category.Id) == "engine_oil"
                                         ? "Open the dedicated engine-oil pricing editor."
                                         : "Open a table of preferred-brand items for bulk price updates."
                                 : "Enabled service category · No reusable product price list is attached.",
-                        Meta = customcategory ? "CUSTOM" : catalogcategory ? "CATALOG" : "ENABLED",
+                        Meta = customCategory ? "CUSTOM" : catalogCategory ? "CATALOG" : "ENABLED",
                         Icon = category.Icon, IconGeometry = category.IconGeometry, IconFontFamily = category.IconFontFamily,
-                        Accent = customcategory
+                        Accent = customCategory
                             ? window.green
                             : category.Accent,
-                        CustomServiceCategory = customcategory,
+                        CustomServiceCategory = customCategory,
                         DirectCustomItem = category.DirectCustomItem,
                         DirectItemPrice = category.DirectItemPrice,
                         DirectItemTaxable = category.DirectItemTaxable,
@@ -120,9 +120,9 @@ internal static partial class PriceBookController
             // The section count in the footer includes the single Service Fees card and custom
             // cards. The enabled count is taken from the raw server list, fee categories counted
             // one by one, so the two numbers can differ.
-            window.PriceBookWorkspaceScreen.ShowRoot(volatilecards);
+            window.PriceBookWorkspaceScreen.ShowRoot(rootCards);
             var enabled = categories.Count(category => !category.IsLayoutSpacer && category.Enabled);
-            window.FooterRight = $"{volatilecards.Count} Price Book section{(volatilecards.Count == 1 ? "" : "s")} · {enabled} enabled service categories · Location scoped";
+            window.FooterRight = $"{rootCards.Count} Price Book section{(rootCards.Count == 1 ? "" : "s")} · {enabled} enabled service categories · Location scoped";
             // Place the next keyboard navigation on the static Create Category tile.
             window.pendingFocusId = "price-book-new-category";
             ShellPresentationController.RefreshShell(window);
