@@ -250,7 +250,7 @@ internal sealed class BarcodeScannerRawInput : IDisposable
         // Input is capped at 4096 characters; further keys only set the overflow flag, and an
         // overflowed scan never yields a VIN but is still reported as rejected with the truncated
         // text.
-        if (buffer.Length >= 4096)
+        if (buffer.Length >= BarcodeScannerPolicy.MaximumPayloadCharacters)
         {
             payloadOverflowed = true;
         }
