@@ -534,7 +534,7 @@ internal static async System.Threading.Tasks.Task LoadFleetAccountDirectoryAsync
             var page = await __mainWindow.api.SearchFleetAccountsPageAsync(
                 query,
                 offset,
-                10,
+                FleetAccountDirectoryWorkflow.PageSize,
                 __mainWindow.lifetime.Token);
 
             // A response is applied only if no newer request started and the operator is still on
@@ -868,7 +868,7 @@ internal static async System.Threading.Tasks.Task LoadFleetInvoicePageAsync(this
                 accountId,
                 workflow.CurrentFilter,
                 offset,
-                10,
+                FleetAccountSummaryWorkflow.PageSize,
                 workflow.AdvancedFilter,
                 __mainWindow.lifetime.Token);
 
@@ -925,7 +925,7 @@ internal static void ShowFleetOrders(this MainWindow __mainWindow, bool outstand
         // rounding leftovers such as 0.004 are not treated as outstanding.
         var rows = __mainWindow.selectedFleetAccountDetail.Orders
             .Where(row => row.Status.Equals("Closed", StringComparison.OrdinalIgnoreCase) &&
-                          (!outstandingOnly || row.BalanceDue > 0.005m))
+                          (!outstandingOnly || row.BalanceDue > FleetReceivablePolicy.SettlementTolerance))
             .ToArray();
         __mainWindow.FleetAccountWorkspaceScreen.ShowOrders(rows, outstandingOnly);
         ShellPresentationController.RefreshShell(__mainWindow);

@@ -227,7 +227,7 @@ public sealed record FleetAccountDirectoryRow(
             string.IsNullOrWhiteSpace(details) ? "No phone or email" : details,
             string.IsNullOrWhiteSpace(location) ? "Address not set" : location,
             account.Balance.ToString("C", CultureInfo.CurrentCulture),
-            account.Balance > 0.005m);
+            account.Balance > FleetReceivablePolicy.SettlementTolerance);
     }
 
     private static string FirstNonBlank(params string?[] values)

@@ -173,7 +173,7 @@ public sealed class FleetAccountSummaryWorkflow : ObservableViewModel
             .ToArray();
         // Balances at or below half a cent count as paid, so rounding residue such as 0.004 never
         // lists an invoice as due.
-        var outstandingOrders = completedOrders.Where(order => order.BalanceDue > 0.005m).ToArray();
+        var outstandingOrders = completedOrders.Where(order => order.BalanceDue > FleetReceivablePolicy.SettlementTolerance).ToArray();
         var historicalVehicleCount = completedOrders
             .Where(order => order.VehicleId is > 0)
             .Select(order => order.VehicleId!.Value)
@@ -263,7 +263,7 @@ public sealed class FleetAccountSummaryWorkflow : ObservableViewModel
     {
         // Only a balance below minus half a cent is shown as credit. A small negative such as
         // -0.003 is clamped to $0.00 under the balance label.
-        var isCredit = balance < -0.005m;
+        var isCredit = balance < -FleetReceivablePolicy.SettlementTolerance;
         BalanceLabel = isCredit ? "ACCOUNT CREDIT" : "ACCOUNT BALANCE";
         BalanceText = (isCredit ? Math.Abs(balance) : Math.Max(0m, balance))
             .ToString("C", CultureInfo.CurrentCulture);
@@ -361,7 +361,7 @@ public sealed class FleetAccountSummaryWorkflow : ObservableViewModel
         RefreshFilters();
         Rows.Clear();
         var source = string.Equals(currentFilter, "outstanding", StringComparison.Ordinal)
-            ? completedOrders.Where(order => order.BalanceDue > 0.005m)
+            ? completedOrders.Where(order => order.BalanceDue > FleetReceivablePolicy.SettlementTolerance)
             : completedOrders;
         var filtered = source.Where(MatchesAdvancedFilter).ToArray();
         foreach (var order in filtered.Take(PageSize))
