@@ -71,7 +71,7 @@ public static class ResilientApiHttpClientFactory
             var failureKinds = new List<string>();
             var endpoint = SafeEndpoint(request.RequestUri);
 
-            for (var attempt = 1; attempt <= 3; attempt++)
+            for (var attempt = 1; attempt <= TransientConnectionRecoveryPolicy.MaximumAttempts; attempt++)
             {
                 // Each attempt rents the client current at that moment, so after a rotation the
                 // retry goes out on a new client rather than the failed one.
@@ -116,7 +116,7 @@ public static class ResilientApiHttpClientFactory
                             request.RequestUri,
                             endpoint,
                             attempt,
-                            3,
+                            TransientConnectionRecoveryPolicy.MaximumAttempts,
                             exception);
                     }
                     else
@@ -126,7 +126,7 @@ public static class ResilientApiHttpClientFactory
                             request.RequestUri,
                             endpoint,
                             attempt,
-                            3,
+                            TransientConnectionRecoveryPolicy.MaximumAttempts,
                             exception);
                     }
 
@@ -136,7 +136,7 @@ public static class ResilientApiHttpClientFactory
 
                     // The third failure ends the loop without a delay and falls through to the
                     // throw below.
-                    if (attempt == 3)
+                    if (attempt == TransientConnectionRecoveryPolicy.MaximumAttempts)
                     {
                         ConnectionFailureDiagnostics.Complete(
                             diagnosticId,
