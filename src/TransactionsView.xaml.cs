@@ -201,7 +201,7 @@ public partial class TransactionsView : UserControl
             TransactionLedgerPresentation.Matches(row, searchText, tenderFilter);
         view.Refresh();
 
-        var visibleRows = view.Cast<object>().OfType<TransactionLedgerRow>().ToArray();
+        var visibleRows = view.OfType<TransactionLedgerRow>().ToArray();
         // The label says FILTERED only when a search or a tender other than "all" is narrowing the
         // page. Otherwise the total covers every row on the page.
         var filtered =
