@@ -97,16 +97,13 @@ internal static class VehicleFinderGuardController
         }
         finally
         {
-            // Only the current search clears the in-progress flag; a stale one finishing late must
-            // not clear the flag of the search that replaced it.
-            if (@__mainWindow.customerVehicleContextGuard.IsCurrent(customerVehicleGeneration))
-            {
-                @__mainWindow.oneScreenVehicleSearchInProgress = false;
-                @__mainWindow.OnPropertyChanged(nameof(MainWindow.OneScreenVehicleSearchInProgress));
-                @__mainWindow.OnPropertyChanged(nameof(MainWindow.OneScreenVehicleSearchSpinnerVisibility));
-                @__mainWindow.OnPropertyChanged(nameof(MainWindow.OneScreenVehicleNoResultsVisibility));
-                NotifyOneScreenVehicleActionStateChanged(@__mainWindow);
-            }
+            // The in-progress flag belongs to this search, since no other can start while it is
+            // set, so it is cleared even when the context changed and the response was dropped.
+            @__mainWindow.oneScreenVehicleSearchInProgress = false;
+            @__mainWindow.OnPropertyChanged(nameof(MainWindow.OneScreenVehicleSearchInProgress));
+            @__mainWindow.OnPropertyChanged(nameof(MainWindow.OneScreenVehicleSearchSpinnerVisibility));
+            @__mainWindow.OnPropertyChanged(nameof(MainWindow.OneScreenVehicleNoResultsVisibility));
+            NotifyOneScreenVehicleActionStateChanged(@__mainWindow);
         }
     }
 

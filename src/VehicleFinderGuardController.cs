@@ -89,16 +89,13 @@ internal static class VehicleFinderGuardController
         }
         finally
         {
-            // Only the current generation clears the in-progress flag and spinner. A stale
-            // completion leaves them untouched.
-            if (__mainWindow.customerVehicleContextGuard.IsCurrent(customerVehicleGeneration))
-            {
-                __mainWindow.oneScreenVehicleSearchInProgress = false;
-                __mainWindow.OnPropertyChanged(nameof(MainWindow.OneScreenVehicleSearchInProgress));
-                __mainWindow.OnPropertyChanged(nameof(MainWindow.OneScreenVehicleSearchSpinnerVisibility));
-                __mainWindow.OnPropertyChanged(nameof(MainWindow.OneScreenVehicleNoResultsVisibility));
-                NotifyOneScreenVehicleActionStateChanged(__mainWindow);
-            }
+            // The in-progress flag belongs to this search, since no other can start while it is
+            // set, so it is cleared even when the context changed and the response was dropped.
+            __mainWindow.oneScreenVehicleSearchInProgress = false;
+            __mainWindow.OnPropertyChanged(nameof(MainWindow.OneScreenVehicleSearchInProgress));
+            __mainWindow.OnPropertyChanged(nameof(MainWindow.OneScreenVehicleSearchSpinnerVisibility));
+            __mainWindow.OnPropertyChanged(nameof(MainWindow.OneScreenVehicleNoResultsVisibility));
+            NotifyOneScreenVehicleActionStateChanged(__mainWindow);
         }
     }
 
