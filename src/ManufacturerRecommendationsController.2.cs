@@ -101,11 +101,16 @@ internal static class ManufacturerRecommendationsController
         finally
         {
             // Old and canceled requests must not clear a newer panel's busy
-            // indicator. Only the latest vehicle request owns this lifecycle.
+            // indicator. Only the latest vehicle request owns this lifecycle; when
+            // its vehicle changed without a newer request, the panel is cleared.
             if (window.IsCurrentManufacturerRecommendationRequest(requestGeneration, vehicleId))
             {
                 window.isManufacturerRecommendationsLoading = false;
                 NotifyManufacturerRecommendationBindings(window);
+            }
+            else if (requestGeneration == Interlocked.Read(ref window.manufacturerRecommendationsRequestGeneration))
+            {
+                ClearManufacturerRecommendations(window);
             }
         }
     }
